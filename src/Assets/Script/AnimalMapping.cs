@@ -1,0 +1,11 @@
+using UnityEngine;
+
+[System.Serializable]
+public struct AnimalMapping
+{
+
+    public ItemData animalItem;
+
+
+    public GameObject animalPrefab;
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public static class BotDieuKhien
+{
+    public static Vector2 Huong;
+}

@@ -1,0 +1,8 @@
+using UnityEngine;
+
+public enum DigOutcome
+{
+    Trat,
+    RaThe,
+    RaBanDo
+}

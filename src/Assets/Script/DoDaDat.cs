@@ -1,0 +1,5 @@
+public struct DoDaDat
+{
+    public short doId;
+    public short o;
+}

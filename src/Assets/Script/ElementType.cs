@@ -1,0 +1,6 @@
+public enum ElementType { 
+  None, 
+  Fire, 
+  Water, 
+  Lightning 
+}

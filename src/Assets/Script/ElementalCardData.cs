@@ -1,0 +1,13 @@
+public enum ElementalCardType
+{
+    Element,
+    Magic
+}
+public enum MagicType
+{
+    None,
+
+    Reflect,    
+    Double,     
+    Skip        
+}

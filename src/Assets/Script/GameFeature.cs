@@ -1,0 +1,12 @@
+public enum GameFeature
+{
+
+    LuckyWheel,
+
+    PrisonGrid,
+    PrisonBomb,
+    PrisonElemental,
+    PrisonBlackMarket,
+    PrisonCard21,
+    PrisonDice
+}

@@ -1,0 +1,8 @@
+using System;
+
+[Serializable]
+public struct ItemRequirement
+{
+    public string itemName;
+    public int amount;
+}

@@ -1,0 +1,7 @@
+using FishNet.Broadcast;
+
+public struct KdCauBroadcast : IBroadcast
+{
+
+    public long sangDen;
+}

@@ -1,0 +1,11 @@
+using UnityEngine;
+
+public enum KieuKhungCamera
+{
+
+    TuDong,
+
+
+    DungSoCuaCong,
+    DungMapBoundsCuaMap
+}

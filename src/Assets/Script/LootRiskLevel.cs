@@ -1,0 +1,6 @@
+public enum LootRiskLevel
+{
+    Safe,
+    Hot,
+    Forbidden
+}

@@ -1,0 +1,7 @@
+public enum NgonNgu
+{
+    vi,
+    en,
+    zh,
+    ja
+}

@@ -1,0 +1,9 @@
+public enum NhomNhiemVu
+{
+
+    CayTrong,
+    VatNuoi,
+    NguyenLieuMo,
+    MonAn,
+    Ca
+}

@@ -1,0 +1,10 @@
+public enum NhomThanhTuu
+{
+
+    NongTrai,
+    NauAnDaoMo,
+    TruongThanh,
+    ThuCung,
+    SuuTam,
+    PhieuLuu
+}

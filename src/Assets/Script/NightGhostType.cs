@@ -1,0 +1,10 @@
+public enum NightGhostType
+{
+
+    Wisp,
+
+    Shadow,
+
+
+    Ancient
+}

@@ -1,0 +1,3 @@
+using UnityEngine;
+
+public enum PetRarity { C, B, A, S }

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public enum RPSChoice
+{
+    None,
+    Rock,
+    Paper,
+    Scissors
+}

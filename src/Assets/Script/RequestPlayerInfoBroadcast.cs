@@ -1,0 +1,3 @@
+using FishNet.Broadcast;
+
+public struct RequestPlayerInfoBroadcast : IBroadcast { public string targetCharName; }

@@ -1,0 +1,3 @@
+using FishNet.Broadcast;
+
+public struct ResponsePlayerInfoBroadcast : IBroadcast { public PlayerEquipmentInfo info; }

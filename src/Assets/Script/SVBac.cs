@@ -1,0 +1,10 @@
+public enum SVBac
+{
+    Thuong = 0,  
+
+    Kha = 1,  
+    Hiem = 2,  
+
+    Co = 3  
+
+}

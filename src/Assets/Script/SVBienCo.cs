@@ -1,0 +1,9 @@
+public enum SVBienCo : byte
+{
+    Khong = 0,         
+    TrangMau,          
+    SuongDay,          
+    DemLuyen,          
+    CuongNo,           
+    QuaiCuong,         
+}

@@ -1,0 +1,9 @@
+public enum SVBienHoa
+{
+    No = 0,     
+    Xuyen,      
+    Re,         
+    Vong,       
+    Phan,       
+    Doi         
+}

@@ -1,0 +1,14 @@
+public enum SVChiSo
+{
+
+    Cong = 0,  
+    ChiMang,   
+    HungTan,   
+    Tam,       
+    Nhanh,     
+    Hut,       
+    Mau,       
+    Noi,       
+    Giap,      
+    Nhe        
+}

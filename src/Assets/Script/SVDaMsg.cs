@@ -1,0 +1,9 @@
+using FishNet.Broadcast;
+using UnityEngine;
+
+public struct SVDaMsg
+{
+    public string ma;
+    public byte bac;
+    public int maRieng;
+}

@@ -1,0 +1,6 @@
+public enum SVDoHiemTK : byte
+{
+    PhoThong = 0,   
+    Hiem = 1,
+    TruyenThuyet = 2,
+}

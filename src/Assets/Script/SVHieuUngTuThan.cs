@@ -1,0 +1,8 @@
+using UnityEngine;
+
+public struct SVHieuUngTuThan
+{
+    public float giapTam;   
+    public float giayGiapTam;
+    public bool danhThemLan;
+}

@@ -1,0 +1,5 @@
+public enum SVKieuQuai
+{
+    Chem = 0,   
+    Ban = 1,    
+}

@@ -1,0 +1,1 @@
+public enum Season { None, Spring, Summer, Autumn, Winter }

@@ -1,0 +1,9 @@
+using System;
+using UnityEngine;
+
+[Serializable]
+public struct ShopSlot
+{
+    public string itemName;
+    public int price;
+}

@@ -1,0 +1,9 @@
+public enum WandererRewardType
+{
+
+    CrimeReduce,
+
+    Gold,
+
+    SecretGift
+}

@@ -1,0 +1,7 @@
+using FishNet.Broadcast;
+
+public struct WorldChatBroadcastMsg : IBroadcast
+{
+    public string senderName;
+    public string message;
+}

@@ -1,0 +1,8 @@
+using UnityEngine;
+
+public class ArenaNetworkManagerPersister : MonoBehaviour
+{
+    private void Awake()
+    {
+    }
+}

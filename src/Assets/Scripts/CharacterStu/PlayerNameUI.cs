@@ -1,0 +1,54 @@
+using FishNet.Object;
+using TMPro;
+using UnityEngine;
+
+public class PlayerNameUI : NetworkBehaviour
+{
+    [Header("UI Reference")]
+    public TextMeshProUGUI nameText;
+
+    private PlayerStats stats;
+
+    // Sử dụng OnStartClient thay vì Render hay Update
+    public override void OnStartClient()
+    {
+        base.OnStartClient();
+
+        // 1. Tìm nhạc trưởng PlayerStats
+        stats = GetComponent<PlayerStats>();
+
+        if (stats != null)
+        {
+            // 2. Hiển thị ngay tên hiện tại (nếu có)
+            if (nameText != null) nameText.text = stats.playerName.Value;
+
+            // 3. Đăng ký sự kiện: Cứ khi nào tên đổi, tự động gọi hàm OnNameChanged
+            // Cú pháp: +=  là đăng ký nghe sự kiện
+            stats.playerName.OnChange += OnNameChanged;
+        }
+        else
+        {
+            Debug.LogWarning($"[PlayerNameUI] Không tìm thấy Component PlayerStats trên {gameObject.name}");
+        }
+    }
+
+    // Nên hủy đăng ký khi bị xóa để tránh lỗi OnDestroy
+    public override void OnStopClient()
+    {
+        base.OnStopClient();
+        if (stats != null)
+        {
+            // Cú pháp: -= là hủy đăng ký nghe sự kiện
+            stats.playerName.OnChange -= OnNameChanged;
+        }
+    }
+
+    // Hàm này sẽ tự chạy khi SyncVar thay đổi giá trị. Code sẽ cực kỳ SẠCH!
+    private void OnNameChanged(string prev, string next, bool asServer)
+    {
+        if (nameText != null)
+        {
+            nameText.text = next;
+        }
+    }
+}

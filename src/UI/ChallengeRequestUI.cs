@@ -1,0 +1,60 @@
+using UnityEngine;
+using TMPro;
+using FishNet.Object;
+using FishNet.Connection;
+
+public class ChallengeRequestUI : MonoBehaviour
+{
+    public static ChallengeRequestUI Instance;
+
+    [Header("UI References")]
+    public GameObject panel;
+    public TextMeshProUGUI messageText;
+
+    private string currentChallengerName;
+
+    private void Awake()
+    {
+        if (Instance == null)
+            Instance = this;
+
+        if (panel != null)
+            panel.SetActive(false);
+    }
+
+    public void ShowRequest(string challengerName)
+    {
+        currentChallengerName = challengerName;
+
+        if (messageText != null)
+            messageText.text = $"Người chơi <color={(GiaoDienChung.CoC ? "#C84F78" : "yellow")}>{challengerName}</color> muốn thách đấu Pet với bạn!";
+
+        if (panel != null)
+            panel.SetActive(true);
+    }
+
+    public void OnAcceptClicked()
+    {
+        if (PlayerStats.Instance != null && !string.IsNullOrEmpty(currentChallengerName))
+        {
+            PlayerStats.Instance.CmdReplyPetChallenge(currentChallengerName, true);
+        }
+        HidePanel();
+    }
+
+    public void OnDeclineClicked()
+    {
+        if (PlayerStats.Instance != null && !string.IsNullOrEmpty(currentChallengerName))
+        {
+            PlayerStats.Instance.CmdReplyPetChallenge(currentChallengerName, false);
+        }
+        HidePanel();
+    }
+
+    private void HidePanel()
+    {
+        if (panel != null)
+            panel.SetActive(false);
+        currentChallengerName = "";
+    }
+}
