@@ -15,7 +15,7 @@ public partial class PlayerStats : NetworkBehaviour
     // =========================================================
 
     [ServerRpc]
-    void CmdAdminAddWealth(string targetName, int coinsToAdd, int diamondsToAdd, int levelToSet, int skillPointsToAdd, NetworkConnection conn = null)
+    public void CmdAdminAddWealth(string targetName, int coinsToAdd, int diamondsToAdd, int levelToSet, int skillPointsToAdd, NetworkConnection conn = null)
     {
         if (IsAdmin <= 0) return; 
         
@@ -42,7 +42,7 @@ public partial class PlayerStats : NetworkBehaviour
     }
 
     [TargetRpc]
-    void TargetAddSkillPoints(NetworkConnection conn, int amount)
+    public void TargetAddSkillPoints(NetworkConnection conn, int amount)
     {
         SkillPoints += amount;
         Debug.Log($"[Admin] Đã được cộng thêm {amount} điểm kỹ năng.");
@@ -50,7 +50,7 @@ public partial class PlayerStats : NetworkBehaviour
 
     // Admin tự cấp vật phẩm cho chính mình.
     [ServerRpc]
-    void CmdAdminSpawnItem(string itemName, int amount, NetworkConnection conn = null)
+    public void CmdAdminSpawnItem(string itemName, int amount, NetworkConnection conn = null)
     {
         if (IsAdmin <= 0) return;
         if (amount <= 0) return;
@@ -111,7 +111,7 @@ public partial class PlayerStats : NetworkBehaviour
     // Ép mọi người chơi đang online ghi kho xuống DB, rồi đối soát lại sổ cái thẻ.
     // Là lưới cuối cùng, không phải việc hàng ngày.
     [ServerRpc]
-    void CmdAdminQuetLaiSoThe(NetworkConnection conn = null)
+    public void CmdAdminQuetLaiSoThe(NetworkConnection conn = null)
     {
         if (IsAdmin <= 0) return;
 
@@ -136,25 +136,25 @@ public partial class PlayerStats : NetworkBehaviour
     }
 
     [ServerRpc]
-    void CmdAdminSetTime(int day, int month, int year, int hour, int minute, NetworkConnection conn = null)
+    public void CmdAdminSetTime(int day, int month, int year, int hour, int minute, NetworkConnection conn = null)
     {
         if (IsAdmin <= 0) return;
 
-        if (TimeManager.Instance != null)
+        if (global::TimeManager.Instance != null)
         {
             // NGÀY TIẾP THEO: ngày/tháng/năm là 0/âm và giờ/phút âm.
             // Server tự chuyển sang ngày kế tiếp theo lịch của TimeManager.
             if (day <= 0 && month <= 0 && year <= 0 && hour < 0 && minute < 0)
             {
-                TimeManager.Instance.AdminAdvanceToNextDay();
+                global::TimeManager.Instance.AdminAdvanceToNextDay();
                 return;
             }
-            TimeManager.Instance.AdminSetTime(day, month, year, hour, minute);
+            global::TimeManager.Instance.AdminSetTime(day, month, year, hour, minute);
         }
     }
 
     [ServerRpc]
-    void CmdAdminTimeSpace(int actionType, string targetName, NetworkConnection conn = null)
+    public void CmdAdminTimeSpace(int actionType, string targetName, NetworkConnection conn = null)
     {
         if (IsAdmin <= 0) return;
 
@@ -204,7 +204,7 @@ public partial class PlayerStats : NetworkBehaviour
     }
 
     [ServerRpc]
-    void CmdAdminSummonBoss(int which, NetworkConnection conn = null)
+    public void CmdAdminSummonBoss(int which, NetworkConnection conn = null)
     {
         if (IsAdmin <= 0) return;
 
@@ -250,7 +250,7 @@ public partial class PlayerStats : NetworkBehaviour
     // Admin gõ tên nhân vật → ghi khoá cho tài khoản đó trong cơ sở dữ liệu.
     // 0 giờ (hoặc âm) = mở khoá.
     [ServerRpc]
-    void CmdAdminBanAccount(string charName, int hours, string reason, NetworkConnection conn = null)
+    public void CmdAdminBanAccount(string charName, int hours, string reason, NetworkConnection conn = null)
     {
         if (IsAdmin <= 0) return;
         if (DatabaseManager.Instance == null) return;
@@ -303,7 +303,7 @@ public partial class PlayerStats : NetworkBehaviour
     // Tra IP của một nhân vật: dùng khi nghi NHIỀU người cùng 1 IP, hoặc
     // 1 người đổi IP liên tục để né khoá. Đây là CÔNG CỤ, không phát hiện tự động.
     [ServerRpc]
-    void CmdAdminCheckIp(string charName, NetworkConnection conn = null)
+    public void CmdAdminCheckIp(string charName, NetworkConnection conn = null)
     {
         if (IsAdmin <= 0) return;
         if (DatabaseManager.Instance == null) return;
@@ -347,7 +347,7 @@ public partial class PlayerStats : NetworkBehaviour
     // LỆNH NỘI BỘ: Xuống đồ tự động (Không cần trỏ chuột)
     // =========================================================
     [ServerRpc]
-    void CmdUnequipItem(int slotIndex)
+    public void CmdUnequipItem(int slotIndex)
     {
         if (string.IsNullOrEmpty(serverInventoryJson)) return;
         InventorySaveData data = JsonUtility.FromJson<InventorySaveData>(serverInventoryJson);

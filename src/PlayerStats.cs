@@ -418,5 +418,16 @@ public partial class PlayerStats : NetworkBehaviour
         this.RpcLogic___TargetKdMoiDiCung___3794826047(base.LocalConnection, tenNguoiMoi, kieu);
     }
 
+    [ServerRpc] public void CmdKdChiaTay(byte kieu) => RpcLogic___CmdKdChiaTay___1246646286(kieu);
+    [ServerRpc] public void CmdKdMuaNhan(byte nhan) => RpcLogic___CmdKdMuaNhan___1246646286(nhan);
+    [ServerRpc] public void CmdKdDatLe(byte kieu, bool traKC) => RpcLogic___CmdKdDatLe___2774100791(kieu, traKC);
+    [ServerRpc] public void CmdKdXinThongTin() => RpcLogic___CmdKdXinThongTin___2166136261();
+    [ServerRpc] public void CmdKdXinBangQT() => RpcLogic___CmdKdXinBangQT___2166136261();
+    [ServerRpc] public void CmdKdDenRaldavexTruong() => RpcLogic___CmdKdDenRaldavexTruong___2166136261();
+    [ServerRpc] public void CmdKdXinBang(byte tab) => RpcLogic___CmdKdXinBang___1246646286(tab);
+    [TargetRpc] public void TargetKdBangQT(NetworkConnection conn, KdDongBang[] ds) => RpcLogic___TargetKdBangQT___1924707719(conn, ds);
+    [TargetRpc] public void TargetKdLoiMoi(NetworkConnection conn, string tenNguoiNgo, byte loai, byte nhan) => RpcLogic___TargetKdLoiMoi___2984805404(conn, tenNguoiNgo, loai, nhan);
+    [TargetRpc] public void TargetKdMoiDiCung(NetworkConnection conn, string tenNguoiMoi, byte kieu) => RpcLogic___TargetKdMoiDiCung___3794826047(conn, tenNguoiMoi, kieu);
+
     #endregion
 }

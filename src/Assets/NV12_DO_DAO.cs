@@ -202,12 +202,6 @@ public partial class PlayerStats
     }
 
 
-    [TargetRpc] private void TargetNvBatDauRen(NetworkConnection conn, int[] mau)
-    {
-        try { NhiemVuChinhUI.NhanBatDauRen(mau); }
-        catch (Exception e) { Debug.LogError($"[Nhiệm vụ chính] Nhận bắt đầu rèn: {e}"); }
-    }
-
 
     // ---------- SERVER: BẮT ĐẦU RÈN (bốc nhịp mẫu mỗi công đoạn, lưu lại và gửi cho client) ----------
     [ServerRpc]

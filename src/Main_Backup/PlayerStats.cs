@@ -25,7 +25,7 @@ public partial class PlayerStats
 
     /// <summary>Dâng lễ vật cho phe của mình.</summary>
     [ServerRpc(RequireOwnership = true)]
-    void CmdGtDang(int a)
+    public void CmdGtDang(int a)
     {
         if (GtChanSpam(0.3f) || !GtSanSang()) return;
         GioTo.Nguoi n = GtNguoiCoPhe();
@@ -62,7 +62,7 @@ public partial class PlayerStats
 
     /// <summary>Mua bẫy cá (chỉ phe Thủy Tinh): bẫy VIP trả bằng Kim Cương, bẫy thường trả bằng xu.</summary>
     [ServerRpc(RequireOwnership = true)]
-    void CmdGtMuaBay(bool vip, int so)
+    public void CmdGtMuaBay(bool vip, int so)
     {
         if (GtChanSpam(0.3f) || !GtSanSang()) return;
         GioTo.Nguoi n = GtNguoiCoPhe();
@@ -104,7 +104,7 @@ public partial class PlayerStats
 
     /// <summary>Góp rương thắng (loai 0) hoặc rương an ủi để lấy điểm.</summary>
     [ServerRpc(RequireOwnership = true)]
-    void CmdGtGop(int loai, int so)
+    public void CmdGtGop(int loai, int so)
     {
         if (GtChanSpam(0.3f) || !GtSanSang()) return;
         GioTo.Nguoi n = GtNguoiCoPhe();
@@ -125,7 +125,7 @@ public partial class PlayerStats
 
     /// <summary>Đổi điểm lấy món trong danh sách quầy.</summary>
     [ServerRpc(RequireOwnership = true)]
-    void CmdGtDoi(int chiSo, int so)
+    public void CmdGtDoi(int chiSo, int so)
     {
         if (GtChanSpam(0.3f) || !GtSanSang()) return;
         GioToConfig cfg = GioToConfig.Lay();
@@ -150,7 +150,7 @@ public partial class PlayerStats
 
     /// <summary>Client xin trạng thái và thông tin sự kiện (kèm bảng xếp hạng nếu kemTop).</summary>
     [ServerRpc(RequireOwnership = true)]
-    void CmdGtXin(bool kemTop)
+    public void CmdGtXin(bool kemTop)
     {
         if (GtChanSpam(0.5f)) return;
         GioTo.DamBao();
@@ -164,7 +164,7 @@ public partial class PlayerStats
     }
 
     [ServerRpc(RequireOwnership = true)]
-    void CmdGtMo(int viTri, string tenMon, int so)
+    public void CmdGtMo(int viTri, string tenMon, int so)
     {
         if (GtChanSpam(0.6f)) return;
         GioToConfig cfg = GioToConfig.Lay();
@@ -224,7 +224,7 @@ public partial class PlayerStats
     [TargetRpc] private void TargetGtAdmin(NetworkConnection conn, string cau) => GioToClient.NhanAdmin(cau);
 
     [ServerRpc(RequireOwnership = true)]
-    void CmdGtAdmin(int lenh, int soNgay)
+    public void CmdGtAdmin(int lenh, int soNgay)
     {
         if (IsAdmin <= 0) return;
         if (GtChanSpam(1f)) return;

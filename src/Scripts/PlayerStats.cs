@@ -23,11 +23,6 @@ public partial class PlayerStats : NetworkBehaviour
         return false;
     }
 
-    [ServerRpc]
-    public void UseConsumableServerRpc(string itemName, NetworkConnection conn = null)
-    {
-    }
-
     /// <summary>
     /// Xử lý khi mở Giftbox (Hột ngẫu nhiên). Tạo 1, 2 hoặc 3 vật phẩm dựa trên tỷ lệ 
     /// và thêm thẳng vào túi đồ mà KHÔNG cho người chơi bốc bài ngẫu nhiên (reroll).
@@ -146,11 +141,6 @@ public partial class PlayerStats : NetworkBehaviour
             if (fullCount > 0)
                 TargetNotifyClient(conn, $"Ba lô đầy — {fullCount} trang bị không nhận được!");
         }
-    }
-
-    [TargetRpc]
-    public void TargetShowGiftBoxRewards(NetworkConnection conn, string giftBoxName, string[] rollItemNames)
-    {
     }
 
     public int IsAdmin { get; private set; }
@@ -502,11 +492,6 @@ public partial class PlayerStats : NetworkBehaviour
         }
     }
 
-    [TargetRpc]
-    public void TargetLoadInventory(NetworkConnection conn, string invJson)
-    {
-    }
-
     private void ApDungNapKho(string invJson)
     {
         if (InventoryManager.Instance != null)
@@ -516,11 +501,6 @@ public partial class PlayerStats : NetworkBehaviour
             return;
         }
         Debug.LogWarning("[PlayerStats Client] Không tìm thấy InventoryManager để nạp rương đồ.");
-    }
-
-    [TargetRpc]
-    public void TargetLoadSkillData(NetworkConnection conn, string skillJson)
-    {
     }
 
     public void SaveToDatabase()
@@ -751,37 +731,7 @@ public partial class PlayerStats : NetworkBehaviour
         }
     }
 
-    [TargetRpc]
-    public void TargetUpdatePrisonTimer(NetworkConnection conn, int hoursLeft)
-    {
-    }
-
     public event Action<int> OnPrisonTimerUpdated;
-
-    [ServerRpc]
-    public void CmdRequestAdminUI(NetworkConnection conn = null)
-    {
-    }
-
-    [TargetRpc]
-    public void TargetShowAdminUI(NetworkConnection conn)
-    {
-    }
-
-    [ServerRpc]
-    public void CmdAdminAddWealth(string targetName, int coinsToAdd, int diamondsToAdd, int levelToSet, int skillPointsToAdd, NetworkConnection conn = null)
-    {
-    }
-
-    [TargetRpc]
-    public void TargetAddSkillPoints(NetworkConnection conn, int amount)
-    {
-    }
-
-    [ServerRpc]
-    public void CmdAdminSpawnItem(string itemName, int amount, NetworkConnection conn = null)
-    {
-    }
 
     private static ItemData FindItemByQueryOnServer(string itemQuery)
     {
@@ -817,10 +767,5 @@ public partial class PlayerStats : NetworkBehaviour
             }
         }
         return null;
-    }
-
-    [ServerRpc]
-    public void CmdAdminQuetLaiSoThe(NetworkConnection conn = null)
-    {
     }
 }

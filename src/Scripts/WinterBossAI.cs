@@ -107,9 +107,9 @@ public class WinterBossAI : NetworkBehaviour
         base.OnStartServer();
         ChonDiemDenMoi();
 
-        if (TimeManager.Instance != null)
+        if (global::TimeManager.Instance != null)
         {
-            gioRaDonCuoi = TimeManager.Instance.currentHour.Value;
+            gioRaDonCuoi = global::TimeManager.Instance.currentHour.Value;
         }
 
         if (raDonNgayKhiHien)
@@ -184,9 +184,9 @@ public class WinterBossAI : NetworkBehaviour
 
     private void KiemGioRaDon()
     {
-        if (TimeManager.Instance == null) return;
+        if (global::TimeManager.Instance == null) return;
 
-        float gioBay = TimeManager.Instance.currentHour.Value;
+        float gioBay = global::TimeManager.Instance.currentHour.Value;
 
         // Sang một giờ mới là mới cho ra đòn; không được từ 9:40 quay lại 9:05
         // rồi lại ra đòn ngay lần nữa.

@@ -63,7 +63,7 @@ public class AnimalTrap : NetworkBehaviour
     public override void OnStartServer()
     {
         base.OnStartServer();
-        TimeManager.OnTimeChanged += HandleTimeChanged;
+        global::TimeManager.OnTimeChanged += HandleTimeChanged;
         if (debugFastSnap)
         {
             targetGameDays = 0.01f; // Bẫy sập cực nhanh để test!
@@ -80,7 +80,7 @@ public class AnimalTrap : NetworkBehaviour
     public override void OnStopServer()
     {
         base.OnStopServer();
-        TimeManager.OnTimeChanged -= HandleTimeChanged;
+        global::TimeManager.OnTimeChanged -= HandleTimeChanged;
     }
 
     private void OnIsTriggeredChanged(bool prev, bool next, bool asServer)

@@ -31,13 +31,13 @@ public class ArenaTurtleSpawnerNPC : NetworkBehaviour
     {
         base.OnStartServer();
         remaining.Value = perHour;
-        TimeManager.OnHourChanged += OnHour;
+        global::TimeManager.OnHourChanged += OnHour;
     }
 
     public override void OnStopServer()
     {
         base.OnStopServer();
-        TimeManager.OnHourChanged -= OnHour;
+        global::TimeManager.OnHourChanged -= OnHour;
     }
 
     public override void OnStartClient()

@@ -143,13 +143,13 @@ public class BeehiveAI : NetworkBehaviour
         if (animator == null && (honeyFrames == null || honeyFrames.Length == 0)) animator = GetComponentInChildren<UnityEngine.Animator>();
         stage.Value = Mathf.Clamp(startStage, 0, 3);
         stageMinuteAccum = 0f;
-        TimeManager.OnTimeChanged += HandleTimeChanged;
+        global::TimeManager.OnTimeChanged += HandleTimeChanged;
     }
 
     public override void OnStopServer()
     {
         base.OnStopServer();
-        TimeManager.OnTimeChanged -= HandleTimeChanged;
+        global::TimeManager.OnTimeChanged -= HandleTimeChanged;
     }
 
     void HandleTimeChanged(int hour, int minute)
@@ -255,8 +255,8 @@ public class BeehiveAI : NetworkBehaviour
 
     bool IsNight()
     {
-        if (TimeManager.Instance == null) return false;
-        int h = TimeManager.Instance.currentHour.Value;
+        if (global::TimeManager.Instance == null) return false;
+        int h = global::TimeManager.Instance.currentHour.Value;
         if (nightStartHour > nightEndHour)
             return h >= nightStartHour || h < nightEndHour;
         return h >= nightStartHour && h < nightEndHour;

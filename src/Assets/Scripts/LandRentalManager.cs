@@ -75,15 +75,15 @@ public class LandRentalManager : NetworkBehaviour
         // 2. Load tenant từ DB lên các LandPlotGroup trong scene
         LoadAllRentalsFromDB();
         // Đăng ký đổi ngày
-        if (TimeManager.Instance != null)
-            TimeManager.OnDayChanged += OnGameDayChanged;
+        if (global::TimeManager.Instance != null)
+            global::TimeManager.OnDayChanged += OnGameDayChanged;
     }
 
     public override void OnStopServer()
     {
         base.OnStopServer();
-        if (TimeManager.Instance != null)
-            TimeManager.OnDayChanged -= OnGameDayChanged;
+        if (global::TimeManager.Instance != null)
+            global::TimeManager.OnDayChanged -= OnGameDayChanged;
     }
 
     // ═══════════════════════════════════════════════════════════
@@ -128,7 +128,7 @@ public class LandRentalManager : NetworkBehaviour
 
     void CheckExpirations()
     {
-        if (TimeManager.Instance == null) return;
+        if (global::TimeManager.Instance == null) return;
 
         int todayAbs = TodayAbsolute();
         foreach (var group in allPlotGroups)
@@ -181,7 +181,7 @@ public class LandRentalManager : NetworkBehaviour
     [ServerRpc(RequireOwnership = false)]
     public void RentLandServerRpc(string plotGroupId, bool useDiamonds, NetworkConnection conn = null)
     {
-        if (DatabaseManager.Instance == null || TimeManager.Instance == null) return;
+        if (DatabaseManager.Instance == null || global::TimeManager.Instance == null) return;
 
         PlayerStats stats = GetPlayerStats(conn);
         if (stats == null) return;
@@ -226,9 +226,9 @@ public class LandRentalManager : NetworkBehaviour
         }
 
         // Tính ngày hết hạn theo ngày game hiện tại
-        int startDay   = TimeManager.Instance.currentDay.Value;
-        int startMonth = TimeManager.Instance.currentMonth.Value;
-        int startYear  = TimeManager.Instance.currentYear.Value;
+        int startDay   = global::TimeManager.Instance.currentDay.Value;
+        int startMonth = global::TimeManager.Instance.currentMonth.Value;
+        int startYear  = global::TimeManager.Instance.currentYear.Value;
         CalcFutureDate(startDay, startMonth, startYear, rentDurationDays, out int rentDay, out int rentMonth, out int rentYear);
         CalcFutureDate(rentDay,  rentMonth,  rentYear,  gracePeriodDays,  out int graceDay, out int graceMonth, out int graceYear);
 
@@ -261,7 +261,7 @@ public class LandRentalManager : NetworkBehaviour
     [ServerRpc(RequireOwnership = false)]
     public void RenewLandServerRpc(string plotGroupId, bool useDiamonds, NetworkConnection conn = null)
     {
-        if (DatabaseManager.Instance == null || TimeManager.Instance == null) return;
+        if (DatabaseManager.Instance == null || global::TimeManager.Instance == null) return;
 
         PlayerStats stats = GetPlayerStats(conn);
         if (stats == null) return;
@@ -290,9 +290,9 @@ public class LandRentalManager : NetworkBehaviour
         int oldRentDay   = group.rentEndDay.Value;
         int oldRentMonth = group.rentEndMonth.Value;
         int oldRentYear  = group.rentEndYear.Value;
-        int todayDay   = TimeManager.Instance.currentDay.Value;
-        int todayMonth = TimeManager.Instance.currentMonth.Value;
-        int todayYear  = TimeManager.Instance.currentYear.Value;
+        int todayDay   = global::TimeManager.Instance.currentDay.Value;
+        int todayMonth = global::TimeManager.Instance.currentMonth.Value;
+        int todayYear  = global::TimeManager.Instance.currentYear.Value;
 
         int todayAbs  = TodayAbsolute();
         int expiredAbs = ToAbsoluteDay(oldRentYear, oldRentMonth, oldRentDay);
@@ -364,14 +364,14 @@ public class LandRentalManager : NetworkBehaviour
     public static int ToAbsoluteDay(int year, int month, int day)
     {
         // Nếu year <= 0 (chưa có dữ liệu trong DB), dùng năm hiện tại của game
-        if (year <= 0 && TimeManager.Instance != null)
-            year = TimeManager.Instance.currentYear.Value;
+        if (year <= 0 && global::TimeManager.Instance != null)
+            year = global::TimeManager.Instance.currentYear.Value;
         return (year * 12 + (month - 1)) * 30 + day;
     }
 
     public static int TodayAbsolute()
     {
-        var tm = TimeManager.Instance;
+        var tm = global::TimeManager.Instance;
         if (tm == null) return 0;
         return ToAbsoluteDay(tm.currentYear.Value, tm.currentMonth.Value, tm.currentDay.Value);
     }
@@ -380,8 +380,8 @@ public class LandRentalManager : NetworkBehaviour
         out int resultDay, out int resultMonth, out int resultYear)
     {
         // Nếu startYear <= 0, dùng năm hiện tại của game
-        if (startYear <= 0 && TimeManager.Instance != null)
-            startYear = TimeManager.Instance.currentYear.Value;
+        if (startYear <= 0 && global::TimeManager.Instance != null)
+            startYear = global::TimeManager.Instance.currentYear.Value;
         int abs = ToAbsoluteDay(startYear, startMonth, startDay) + addDays - 1;
         resultDay   = (abs % 30) + 1;
         int totalMonths = abs / 30;

@@ -80,7 +80,7 @@ public class NPCMerchantManager : NetworkBehaviour
 
     private static int NgayTuyetDoiHienTai()
     {
-        var tm = TimeManager.Instance;
+        var tm = global::TimeManager.Instance;
         return tm.currentYear.Value * 360 + tm.currentMonth.Value * 30 + tm.currentDay.Value;
     }
 
@@ -100,13 +100,13 @@ public class NPCMerchantManager : NetworkBehaviour
     {
         if (!IsServerInitialized) return;
         
-        if (TimeManager.Instance == null) return;
+        if (global::TimeManager.Instance == null) return;
 
         // Chờ bản lưu thế giới nạp xong, tối đa 60 giây.
         if (WorldSaveManager.Instance != null && !WorldSaveManager.Instance.DaNapTheGioi && Time.realtimeSinceStartup < 60f)
             return;
 
-        int ngayTiepTheo = TimeManager.Instance.currentDay.Value;
+        int ngayTiepTheo = global::TimeManager.Instance.currentDay.Value;
 
         if (ngayTiepTheo != lastUpdatedDay)
         {
@@ -134,9 +134,9 @@ public class NPCMerchantManager : NetworkBehaviour
     [Server]
     public void GenerateDailyShop()
     {
-        if (TimeManager.Instance == null) return;
+        if (global::TimeManager.Instance == null) return;
 
-        string mua = TimeManager.Instance.GetCurrentSeason();
+        string mua = global::TimeManager.Instance.GetCurrentSeason();
         List<ItemData> khoMua;
         switch (mua)
         {
@@ -168,7 +168,7 @@ public class NPCMerchantManager : NetworkBehaviour
         daMuaBiAn.Clear();
         NgayTuyetDoiCuaHang = NgayTuyetDoiHienTai();
 
-        int ngay = TimeManager.Instance.currentDay.Value;
+        int ngay = global::TimeManager.Instance.currentDay.Value;
         if (ngay == 15 || ngay == 30)
         {
             List<ItemData> khoBiAn = null;

@@ -21,25 +21,25 @@ public partial class PlayerStats : NetworkBehaviour
     [TargetRpc]
     private void TargetGsDong(NetworkConnection conn, string map, int[] id, int[] dang, float[] x, float[] y)
     {
-        RpcWriter___Target_TargetGsDong___3187431624(conn, map, id, dang, x, y);
+        RpcLogic___TargetGsDong___3187431624(conn, map, id, dang, x, y);
     }
 
     [TargetRpc]
     private void TargetGsDongMoi(NetworkConnection conn, string map, int id, int dang, float x, float y)
     {
-        RpcWriter___Target_TargetGsDongMoi___12443656(conn, map, id, dang, x, y);
+        RpcLogic___TargetGsDongMoi___12443656(conn, map, id, dang, x, y);
     }
 
     [TargetRpc]
     private void TargetGsDongDi(NetworkConnection conn, int id)
     {
-        RpcWriter___Target_TargetGsDongDi___2681120339(conn, id);
+        RpcLogic___TargetGsDongDi___2681120339(conn, id);
     }
 
     [TargetRpc]
     private void TargetGsDapFx(NetworkConnection conn, int id)
     {
-        RpcWriter___Target_TargetGsDapFx___2681120339(conn, id);
+        RpcLogic___TargetGsDapFx___2681120339(conn, id);
     }
 
     // Xe Noel: gửi xe đang đẩy + quà đang rải ra máy người chơi.
@@ -73,49 +73,7 @@ public partial class PlayerStats : NetworkBehaviour
     private void TargetGsXe(NetworkConnection conn, string map, int idXe, float ax, float ay,
         float bx, float by, float giay, float daBay, int[] id, float[] x, float[] y, float[] roi)
     {
-        RpcWriter___Target_TargetGsXe___2711856285(conn, map, idXe, ax, ay, bx, by, giay, daBay, id, x, y, roi);
-    }
-
-    [TargetRpc]
-    private void TargetGsQuaDi(NetworkConnection conn, int id)
-    {
-        RpcWriter___Target_TargetGsQuaDi___2681120339(conn, id);
-    }
-
-    [ServerRpc]
-    public void CmdGsNhatQua(int id)
-    {
-        RpcWriter___Server_CmdGsNhatQua___3316948804(id);
-    }
-
-    [ServerRpc]
-    public void CmdGsMoTat(int viTri, string tenMon, int so)
-    {
-        RpcWriter___Server_CmdGsMoTat___987676289(viTri, tenMon, so);
-    }
-
-    [ServerRpc]
-    public void CmdGsMoTui(int viTri, string tenMon, int so)
-    {
-        RpcWriter___Server_CmdGsMoTui___987676289(viTri, tenMon, so);
-    }
-
-    [TargetRpc]
-    private void TargetGsMo(NetworkConnection conn, int loai, int soCai, string[] ten, int[] so, int[] bac, bool trungLon)
-    {
-        RpcWriter___Target_TargetGsMo___3207421263(conn, loai, soCai, ten, so, bac, trungLon);
-    }
-
-    [ServerRpc]
-    public void CmdGsDoi(int chiSo, int so)
-    {
-        RpcWriter___Server_CmdGsDoi___1692629761(chiSo, so);
-    }
-
-    [ServerRpc]
-    public void CmdGsXin()
-    {
-        RpcWriter___Server_CmdGsXin___2166136261();
+        RpcLogic___TargetGsXe___2711856285(conn, map, idXe, ax, ay, bx, by, giay, daBay, id, x, y, roi);
     }
 
     // Gửi điểm và số hôm nay ra máy người chơi.
@@ -125,24 +83,6 @@ public partial class PlayerStats : NetworkBehaviour
         GiangSinh.Nguoi me = GiangSinh.LayNguoi(this);
         if (me == null) return;
         TargetGsThongTin(base.Owner, me.d.diem, GiangSinh.TatHomNay(me), (int)GiangSinh.DemNguoiTuyet);
-    }
-
-    [TargetRpc]
-    private void TargetGsThongTin(NetworkConnection conn, int diem, int tat, int demNguoiTuyet)
-    {
-        RpcWriter___Target_TargetGsThongTin___70229263(conn, diem, tat, demNguoiTuyet);
-    }
-
-    [ServerRpc]
-    public void CmdGsAdmin(int lenh, int soNgay)
-    {
-        RpcWriter___Server_CmdGsAdmin___1692629761(lenh, soNgay);
-    }
-
-    [TargetRpc]
-    private void TargetGsAdmin(NetworkConnection conn, string cau)
-    {
-        RpcWriter___Target_TargetGsAdmin___2971853958(conn, cau);
     }
 
     // ==================== GIỖ TỔ HÙNG VƯƠNG ====================
@@ -205,12 +145,6 @@ public partial class PlayerStats : NetworkBehaviour
     {
         if (base.Owner == null || !base.Owner.IsValid) return;
         TargetGtTrangThai(base.Owner, GioTo.DangChay, GioTo.KetThuc);
-    }
-
-    [TargetRpc]
-    private void TargetGtTrangThai(NetworkConnection conn, bool chay, long ketThuc)
-    {
-        RpcWriter___Target_TargetGtTrangThai___535253015(conn, chay, ketThuc);
     }
 
     // Hết sự kiện: lễ vật trong ba lô và rương biến mất.
@@ -279,43 +213,7 @@ public partial class PlayerStats : NetworkBehaviour
         GtThemLeVat(2, GioTo.LamTron(tyLe * GioTo.HeSoRoi(2)));
     }
 
-    [ServerRpc]
-    public void CmdGtChonPhe(int phe)
-    {
-        RpcWriter___Server_CmdGtChonPhe___3316948804(phe);
-    }
-
-    [ServerRpc]
-    public void CmdGtDang(int so)
-    {
-        RpcWriter___Server_CmdGtDang___3316948804(so);
-    }
-
-    [ServerRpc]
-    public void CmdGtMuaBay(bool vip, int so)
-    {
-        RpcWriter___Server_CmdGtMuaBay___3648907713(vip, so);
-    }
-
-    [ServerRpc]
-    public void CmdGtGop(int loai, int so)
-    {
-        RpcWriter___Server_CmdGtGop___1692629761(loai, so);
-    }
-
-    [ServerRpc]
-    public void CmdGtDoi(int chiSo, int so)
-    {
-        RpcWriter___Server_CmdGtDoi___1692629761(chiSo, so);
-    }
-
     // ==================== BẢNG XẾP HẠNG ====================
-    [ServerRpc]
-    public void CmdGtXin(bool kemTop)
-    {
-        RpcWriter___Server_CmdGtXin___1140765316(kemTop);
-    }
-
     // Gửi điểm / hạng ra máy người chơi.
     private void GtGuiThongTin(bool kemTop)
     {
@@ -356,40 +254,6 @@ public partial class PlayerStats : NetworkBehaviour
             ten[i] = top[i].ten;
             so[i] = top[i].loc;
         }
-    }
-
-    [TargetRpc]
-    private void TargetGtThongTin(NetworkConnection conn, int phe, int diem, int homNay, int hang,
-        int[] soNguoi, int[] nguoiDang, long[] tong, int ketQuaTruoc, bool coTop,
-        string[] ten1, int[] so1, string[] ten2, int[] so2)
-    {
-        RpcWriter___Target_TargetGtThongTin___301716852(conn, phe, diem, homNay, hang, soNguoi,
-            nguoiDang, tong, ketQuaTruoc, coTop, ten1, so1, ten2, so2);
-    }
-
-    [ServerRpc]
-    public void CmdGtMo(int viTri, string tenMon, int so)
-    {
-        RpcWriter___Server_CmdGtMo___987676289(viTri, tenMon, so);
-    }
-
-    [TargetRpc]
-    private void TargetGtMo(NetworkConnection conn, int loai, int soCai, string[] ten, int[] so, int[] bac)
-    {
-        RpcWriter___Target_TargetGtMo___2318113014(conn, loai, soCai, ten, so, bac);
-    }
-
-    // ==================== ADMIN ====================
-    [ServerRpc]
-    public void CmdGtAdmin(int lenh, int soNgay)
-    {
-        RpcWriter___Server_CmdGtAdmin___1692629761(lenh, soNgay);
-    }
-
-    [TargetRpc]
-    private void TargetGtAdmin(NetworkConnection conn, string cau)
-    {
-        RpcWriter___Target_TargetGtAdmin___2971853958(conn, cau);
     }
 
     // ==================== HALLOWEEN ====================
@@ -461,12 +325,6 @@ public partial class PlayerStats : NetworkBehaviour
     {
         if (base.Owner == null || !base.Owner.IsValid) return;
         TargetHwTrangThai(base.Owner, Halloween.DangChay, Halloween.KetThuc);
-    }
-
-    [TargetRpc]
-    private void TargetHwTrangThai(NetworkConnection conn, bool chay, long ketThuc)
-    {
-        RpcWriter___Target_TargetHwTrangThai___535253015(conn, chay, ketThuc);
     }
 
     // Hết Halloween: thu Bộ Đầu Bí Ngô trong ba lô và rương.
@@ -560,25 +418,7 @@ public partial class PlayerStats : NetworkBehaviour
         RpcWriter___Server_CmdHwDoi___1692629761(chiSo, so);
     }
 
-    [ServerRpc]
-    public void CmdHwMo(int viTri, string tenMon, int so)
-    {
-        RpcWriter___Server_CmdHwMo___987676289(viTri, tenMon, so);
-    }
-
-    [TargetRpc]
-    private void TargetHwMo(NetworkConnection conn, int soCai, string[] ten, int[] so, int[] bac)
-    {
-        RpcWriter___Target_TargetHwMo___734821097(conn, soCai, ten, so, bac);
-    }
-
     // ==================== BẢNG XẾP HẠNG ====================
-    [ServerRpc]
-    public void CmdHwXin(bool kemTop)
-    {
-        RpcWriter___Server_CmdHwXin___1140765316(kemTop);
-    }
-
     // Gửi điểm / hạng ra máy người chơi.
     public void HwGuiThongTin(bool kemTop)
     {
@@ -608,26 +448,6 @@ public partial class PlayerStats : NetworkBehaviour
             }
         }
         TargetHwThongTin(base.Owner, me.d.diem, me.d.loc, hang, Halloween.DangTuMac(me), Halloween.LuaHomNay(me), kemTop, ten, so);
-    }
-
-    [TargetRpc]
-    private void TargetHwThongTin(NetworkConnection conn, int diem, int tong, int hang,
-        bool tuMac, int lua, bool coTop, string[] ten, int[] so)
-    {
-        RpcWriter___Target_TargetHwThongTin___104759119(conn, diem, tong, hang, tuMac, lua, coTop, ten, so);
-    }
-
-    // ==================== ADMIN ====================
-    [ServerRpc]
-    public void CmdHwAdmin(int lenh, int soNgay)
-    {
-        RpcWriter___Server_CmdHwAdmin___1692629761(lenh, soNgay);
-    }
-
-    [TargetRpc]
-    private void TargetHwAdmin(NetworkConnection conn, string cau)
-    {
-        RpcWriter___Target_TargetHwAdmin___2971853958(conn, cau);
     }
 
     // Chi phí sức khoẻ cho mỗi lần làm.
@@ -762,13 +582,6 @@ public partial class PlayerStats : NetworkBehaviour
             SkBao(L.S("Sự kiện Tết đã kết thúc: nguyên liệu, bánh và lì xì Tết còn lại đã biến mất."));
     }
 
-    // Gửi trạng thái sự kiện Tết ra máy người chơi
-    [TargetRpc]
-    private void TargetSkTrangThai(NetworkConnection conn, bool chay, long dot, long ketThuc, long tongLoc)
-    {
-        RpcWriter___Target_TargetSkTrangThai___704655063(conn, chay, dot, ketThuc, tongLoc);
-    }
-
     // Rơi nguyên liệu Tết khi thu hoạch; ba lô đầy thì thôi.
     public void SkRoiKhiThuHoach(float giayMoc)
     {
@@ -784,46 +597,4 @@ public partial class PlayerStats : NetworkBehaviour
         }
     }
 
-    [ServerRpc]
-    public void CmdSkGoi(int loai, int so)
-    {
-        RpcWriter___Server_CmdSkGoi___1692629761(loai, so);
-    }
-
-    [TargetRpc]
-    private void TargetSkGoiXong(NetworkConnection conn, bool ok)
-    {
-        RpcWriter___Target_TargetSkGoiXong___214505783(conn, ok);
-    }
-
-    [ServerRpc]
-    public void CmdSkGop(int loai, int so)
-    {
-        RpcWriter___Server_CmdSkGop___1692629761(loai, so);
-    }
-
-    [ServerRpc]
-    public void CmdSkDoi(int chiSo, int so)
-    {
-        RpcWriter___Server_CmdSkDoi___1692629761(chiSo, so);
-    }
-
-    [ServerRpc]
-    public void CmdSkTreo(int loai, int so)
-    {
-        RpcWriter___Server_CmdSkTreo___1692629761(loai, so);
-    }
-
-    [ServerRpc]
-    public void CmdSkHaiLoc()
-    {
-        RpcWriter___Server_CmdSkHaiLoc___2166136261();
-    }
-
-    // ==================== BẢNG XẾP HẠNG ====================
-    [ServerRpc]
-    public void CmdSkXin(bool kemTop)
-    {
-        RpcWriter___Server_CmdSkXin___1140765316(kemTop);
-    }
 }

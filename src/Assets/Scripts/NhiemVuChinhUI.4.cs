@@ -24,7 +24,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
             Sprite sp = NhiemVu31DuLieu.Anh(traK);
             if (sp != null)
             {
-                var a = GiaoDienChung.Anh(ruotHoiThoai, "AnhDo", new Vector2(0f, 175f), new Vector2(110f, 110f), sp);
+                var a = GiaoDienChung.Anh(ruotHoiThoai, "AnhDo", new Vector2(0f, 175f), new Vector2(110f, 110f), sp, Color.white);
                 a.preserveAspect = true;
             }
             var chu = GiaoDienChung.Chu(GiaoDienChung.Khung(ruotHoiThoai, "Loi",
@@ -61,7 +61,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
             Sprite sp = NhiemVu31DuLieu.Anh(k);
             if (sp != null)
             {
-                var a0 = GiaoDienChung.Anh(o.transform, "Anh", new Vector2(-145f, 0f), new Vector2(54f, 54f), sp);
+                var a0 = GiaoDienChung.Anh(o.transform, "Anh", new Vector2(-145f, 0f), new Vector2(54f, 54f), sp, Color.white);
                 a0.preserveAspect = true;
             }
             var chuT = GiaoDienChung.Chu(o.transform, "Ten", (duoc ? ">> " : "") + L.T(NhiemVu31DuLieu.DO[k].ten),

@@ -15,7 +15,7 @@ public partial class PlayerStats : NetworkBehaviour
 {
     #region NHIỆM VỤ CHÍNH 2.0 — nhiệm vụ 21:
 
-    [Command]
+    [ServerRpc]
     public void CmdNvChiBao(int bao, bool nang)
     {
         try
@@ -53,7 +53,7 @@ public partial class PlayerStats : NetworkBehaviour
     // ---------------------------------------------------------------------
     //  🔐 Nhiệm vụ 22: ổ khóa.
     // ---------------------------------------------------------------------
-    [Command]
+    [ServerRpc]
     public void CmdNvThuKhoa(int[] thu)
     {
         try
@@ -97,7 +97,7 @@ public partial class PlayerStats : NetworkBehaviour
     // ---------------------------------------------------------------------
     //  🌙 Nhiệm vụ 23: đong nước.
     // ---------------------------------------------------------------------
-    [Command]
+    [ServerRpc]
     public void CmdNvNopNuoc(int[] buoc)
     {
         try
@@ -127,7 +127,7 @@ public partial class PlayerStats : NetworkBehaviour
     // ---------------------------------------------------------------------
     //  🔥 Nhiệm vụ 24: thắp đuốc.
     // ---------------------------------------------------------------------
-    [Command]
+    [ServerRpc]
     public void CmdNvThapDuoc(int[] cham)
     {
         try
@@ -146,7 +146,7 @@ public partial class PlayerStats : NetworkBehaviour
             Debug.LogError(string.Format("[Nhiệm vụ chính] Thắp đuốc: {0}", ex));
         }
     }
-    [Command]
+    [ServerRpc]
     public void CmdNvBayLaiDuoc()
     {
         try
@@ -174,7 +174,7 @@ public partial class PlayerStats : NetworkBehaviour
     // ---------------------------------------------------------------------
     //  🔔 Nhiệm vụ 25: chuông.
     // ---------------------------------------------------------------------
-    [Command]
+    [ServerRpc]
     public void CmdNvChuongXinCho()
     {
         try
@@ -213,7 +213,7 @@ public partial class PlayerStats : NetworkBehaviour
         }
     }
 
-    [Command]
+    [ServerRpc]
     public void CmdNvNhatChuong()
     {
         try
@@ -239,7 +239,7 @@ public partial class PlayerStats : NetworkBehaviour
             Debug.LogError(string.Format("[Nhiệm vụ chính] Nhặt chuông: {0}", ex));
         }
     }
-    [Command]
+    [ServerRpc]
     public void CmdNvTreoChuong()
     {
         try

@@ -95,7 +95,7 @@ public class TownManager : NetworkBehaviour
         // Nạp lại danh sách dự án Làng tự động từ cơ sở dữ liệu nếu server vừa mở lại
         if (WorldSaveManager.Instance != null)
         {
-            _ = WorldSaveManager.Instance.RestoreTownProjects();
+            WorldSaveManager.Instance.RestoreTownProjects();
         }
     }
 
@@ -173,7 +173,7 @@ public class TownManager : NetworkBehaviour
         // Lưu trạng thái toàn bộ thế giới/dự án vào cơ sở dữ liệu
         if (WorldSaveManager.Instance != null)
         {
-            _ = WorldSaveManager.Instance.SaveWorldState();
+            WorldSaveManager.Instance.SaveWorldState();
         }
 
         // Nếu dự án vừa hoàn thành

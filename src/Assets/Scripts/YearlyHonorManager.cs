@@ -31,9 +31,9 @@ public class YearlyHonorManager : NetworkBehaviour
     public void RequestTopDataServerRpc(int tabIndex, NetworkConnection conn = null)
     {
         if (conn == null) return;
-        if (TimeManager.Instance == null || DatabaseManager.Instance == null) return;
+        if (global::TimeManager.Instance == null || DatabaseManager.Instance == null) return;
 
-        int year = TimeManager.Instance.currentYear.Value;
+        int year = global::TimeManager.Instance.currentYear.Value;
 
         switch (tabIndex)
         {
@@ -55,7 +55,7 @@ public class YearlyHonorManager : NetworkBehaviour
                 break;
             case 4: // Cả Năm (Của năm vừa qua nếu đang ở tháng 1, hoặc năm hiện tại nếu đang chơi)
                 int displayYear = year;
-                if (TimeManager.Instance.currentMonth.Value == 1)
+                if (global::TimeManager.Instance.currentMonth.Value == 1)
                 {
                     displayYear = year - 1;
                     if (displayYear < 1) displayYear = 1;
@@ -76,10 +76,10 @@ public class YearlyHonorManager : NetworkBehaviour
         PlayerStats stats = PlayerStats.GetPlayerStatsOfConnection(conn);
         if (stats == null) return;
 
-        if (TimeManager.Instance == null || DatabaseManager.Instance == null) return;
+        if (global::TimeManager.Instance == null || DatabaseManager.Instance == null) return;
 
-        int currentMonth = TimeManager.Instance.currentMonth.Value;
-        int currentYear = TimeManager.Instance.currentYear.Value;
+        int currentMonth = global::TimeManager.Instance.currentMonth.Value;
+        int currentYear = global::TimeManager.Instance.currentYear.Value;
 
         // 1. Kiểm tra có phải tháng 1 không
         if (currentMonth != 1)

@@ -46,12 +46,12 @@ public class PlayerAutumnEvent : NetworkBehaviour
     {
         PlayerStats stats = GetComponent<PlayerStats>();
         if (stats == null || string.IsNullOrEmpty(stats.accountUsername)) return;
-        if (TimeManager.Instance == null)
+        if (global::TimeManager.Instance == null)
         {
             TargetReceiveResponse(conn, false, "Máy chủ chưa sẵn sàng, thử lại sau.");
             return;
         }
-        if (!AutumnEventCore.IsRacingPhase(TimeManager.Instance.currentMonth.Value))
+        if (!AutumnEventCore.IsRacingPhase(global::TimeManager.Instance.currentMonth.Value))
         {
             TargetReceiveResponse(conn, false, "Chỉ có thể mua bẫy vào tháng 7 và 8!");
             return;
@@ -139,11 +139,11 @@ public class PlayerAutumnEvent : NetworkBehaviour
     {
         PlayerStats stats = GetComponent<PlayerStats>();
         if (stats == null || string.IsNullOrEmpty(stats.accountUsername)) return;
-        if (TimeManager.Instance == null || DatabaseManager.Instance == null) return;
+        if (global::TimeManager.Instance == null || DatabaseManager.Instance == null) return;
 
-        int currentMonth = TimeManager.Instance.currentMonth.Value;
-        int currentDay = TimeManager.Instance.currentDay.Value;
-        int currentYear = TimeManager.Instance.currentYear.Value;
+        int currentMonth = global::TimeManager.Instance.currentMonth.Value;
+        int currentDay = global::TimeManager.Instance.currentDay.Value;
+        int currentYear = global::TimeManager.Instance.currentYear.Value;
 
         // CHỈ CHO NỘP TỪ NGÀY 1 ĐẾN 15 THÁNG 9
         if (!AutumnEventCore.IsSubmitPhase(currentMonth, currentDay))
@@ -196,9 +196,9 @@ public class PlayerAutumnEvent : NetworkBehaviour
     [ServerRpc]
     public void CmdRequestTop10(NetworkConnection conn = null)
     {
-        if (TimeManager.Instance == null || DatabaseManager.Instance == null) return;
+        if (global::TimeManager.Instance == null || DatabaseManager.Instance == null) return;
         
-        int currentYear = TimeManager.Instance.currentYear.Value;
+        int currentYear = global::TimeManager.Instance.currentYear.Value;
         List<AutumnTopData> top10 = DatabaseManager.Instance.GetAutumnTop10(currentYear);
         
         // Đóng gói thành mảng JSON để gửi về client
@@ -227,9 +227,9 @@ public class PlayerAutumnEvent : NetworkBehaviour
     {
         PlayerStats stats = GetComponent<PlayerStats>();
         if (stats == null || string.IsNullOrEmpty(stats.accountUsername)) return;
-        if (TimeManager.Instance == null || DatabaseManager.Instance == null) return;
+        if (global::TimeManager.Instance == null || DatabaseManager.Instance == null) return;
         
-        int currentYear = TimeManager.Instance.currentYear.Value;
+        int currentYear = global::TimeManager.Instance.currentYear.Value;
         AutumnTopData myData = DatabaseManager.Instance.GetUserAutumnData(stats.accountUsername, currentYear);
         if (myData != null)
         {
@@ -258,11 +258,11 @@ public class PlayerAutumnEvent : NetworkBehaviour
     {
         PlayerStats stats = GetComponent<PlayerStats>();
         if (stats == null || string.IsNullOrEmpty(stats.accountUsername)) return;
-        if (TimeManager.Instance == null || DatabaseManager.Instance == null) return;
+        if (global::TimeManager.Instance == null || DatabaseManager.Instance == null) return;
 
-        int currentMonth = TimeManager.Instance.currentMonth.Value;
-        int currentDay = TimeManager.Instance.currentDay.Value;
-        int currentYear = TimeManager.Instance.currentYear.Value;
+        int currentMonth = global::TimeManager.Instance.currentMonth.Value;
+        int currentDay = global::TimeManager.Instance.currentDay.Value;
+        int currentYear = global::TimeManager.Instance.currentYear.Value;
 
         // CHỈ CHO NHẬN TỪ NGÀY 16 ĐẾN HẾT THÁNG 9
         if (!AutumnEventCore.IsRewardPhase(currentMonth, currentDay))

@@ -20,19 +20,19 @@ public class SpringEventManager : NetworkBehaviour
     public override void OnStartServer()
     {
         base.OnStartServer();
-        TimeManager.OnDayChanged += CheckSpringEventDay;
+        global::TimeManager.OnDayChanged += CheckSpringEventDay;
     }
 
     public override void OnStopServer()
     {
         base.OnStopServer();
-        TimeManager.OnDayChanged -= CheckSpringEventDay;
+        global::TimeManager.OnDayChanged -= CheckSpringEventDay;
     }
 
     private void CheckSpringEventDay(int day)
     {
-        if (TimeManager.Instance == null) return;
-        int month = TimeManager.Instance.currentMonth.Value;
+        if (global::TimeManager.Instance == null) return;
+        int month = global::TimeManager.Instance.currentMonth.Value;
 
         // Chỉ chạy ở tháng 1, 2, 3
         if (month >= 1 && month <= 3)

@@ -308,7 +308,7 @@ public partial class PlayerStats
                 return;
             }
             nvHanTrinh = Time.time + NhiemVuChinhConfig.Lay().giayChoTrinhLai;
-            int gio = TimeManager.Instance != null ? TimeManager.Instance.currentHour.Value : -1;
+            int gio = global::TimeManager.Instance != null ? global::TimeManager.Instance.currentHour.Value : -1;
             int kq;
             if (gio >= 0 && !NhiemVu7DuLieu.TrongKhung(nvChinh.thuGio[nhan], gio))
             {

@@ -49,7 +49,7 @@ public class ChuTuDich : MonoBehaviour
         cauGoc.Remove(t);
         daGhi.Remove(t);
 
-        if (L.HienTai == Ngon.vi || string.IsNullOrEmpty(T)) return;
+        if (L.HienTai == NgonNgu.vi || string.IsNullOrEmpty(T)) return;
         if (LaONhap(t)) return;
         if (!L.CoBanDich(T)) return;
 
@@ -85,10 +85,10 @@ public class ChuTuDich : MonoBehaviour
             string kq = L.T(da[i].Value);
             daGhi[t] = kq;
             t.text = kq;
-            if (L.HienTai == Ngon.vi) { cauGoc.Remove(t); daGhi.Remove(t); }
+            if (L.HienTai == NgonNgu.vi) { cauGoc.Remove(t); daGhi.Remove(t); }
         }
 
-        if (L.HienTai != Ngon.vi)
+        if (L.HienTai != NgonNgu.vi)
         {
             var moi = FindObjectsByType<TMP_Text>(FindObjectsInactive.Include, FindObjectsSortMode.None);
             for (int i = 0; i < moi.Length; i++)

@@ -8,19 +8,19 @@ using TMPro;
 using UnityEngine;
 
 public partial class PlayerStats : NetworkBehaviour {
-    [TargetRpc] void TargetKdHoiChiaTay(NetworkConnection conn, string tenNguoiHoi) => KetDuyenUI.HienHoiChiaTay(tenNguoiHoi);
+    [TargetRpc] public void TargetKdHoiChiaTay(NetworkConnection conn, string tenNguoiHoi) => KetDuyenUI.HienHoiChiaTay(tenNguoiHoi);
 
     [TargetRpc] void TargetKdThongTin(NetworkConnection conn, KdThongTin tt) => KetDuyenUI.NhanThongTin(tt);
     [TargetRpc] void TargetKdBang(NetworkConnection conn, byte tab, KdDongBang[] ds) => KetDuyenUI.NhanBang(tab, ds);
-    [TargetRpc] void TargetKdThatTichSang(NetworkConnection conn, long sangDen) => KetDuyenHinh.DatSangOThuoc(sangDen);
+    [TargetRpc] public void TargetKdThatTichSang(NetworkConnection conn, long sangDen) => KetDuyenHinh.DatSangOThuoc(sangDen);
     /// Hiệu ứng ở client (server không tự chạy).
-    [ObserversRpc] void RpcKdHieuUng(byte loai, string tenKia)
+    [ObserversRpc] public void RpcKdHieuUng(byte loai, string tenKia)
     {
         if (Application.isBatchMode || GameAudioManager.IsServerProcess) return;
         KetDuyenHinh.HieuUng(this, loai, tenKia);
     }
 
-    [ObserversRpc] void RpcKdLe(byte buoc, string tenKia)
+    [ObserversRpc] public void RpcKdLe(byte buoc, string tenKia)
     {
         if (Application.isBatchMode || GameAudioManager.IsServerProcess) return;
         KetDuyenHinh.Le(this, buoc, tenKia);

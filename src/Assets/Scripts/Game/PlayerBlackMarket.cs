@@ -47,7 +47,7 @@ public class PlayerBlackMarket : NetworkBehaviour
         BlackMarketManager.Instance?.ServerExchangeDiamondToGold(this, diamondAmount);
     }
 
-    public void SendResult(bool ok, string message, bool refreshInfo)
+    public void SendResult(bool ok, string message, bool refreshInfo = false)
     {
         TargetResult(Owner, new BlackMarketResultMsg { ok = ok, message = message, refreshInfo = refreshInfo });
     }

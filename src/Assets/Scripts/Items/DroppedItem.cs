@@ -32,8 +32,8 @@ public class DroppedItem : NetworkBehaviour
 
 private void OnEnable()
 {
-TimeManager.OnDayChanged += HandleDayChanged;
-TimeManager.OnHourChanged += HandleHourChanged;
+global::TimeManager.OnDayChanged += HandleDayChanged;
+global::TimeManager.OnHourChanged += HandleHourChanged;
     
     // Thêm vào danh sách để quản lý prefab
     if (!TatCa.Contains(this)) TatCa.Add(this);
@@ -41,8 +41,8 @@ TimeManager.OnHourChanged += HandleHourChanged;
 
 private void OnDisable()
 {
-TimeManager.OnDayChanged -= HandleDayChanged;
-TimeManager.OnHourChanged -= HandleHourChanged;
+global::TimeManager.OnDayChanged -= HandleDayChanged;
+global::TimeManager.OnHourChanged -= HandleHourChanged;
     
     // Xóa khỏi danh sách
     TatCa.Remove(this);

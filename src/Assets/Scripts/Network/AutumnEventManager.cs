@@ -91,13 +91,13 @@ public class AutumnEventManager : NetworkBehaviour
     {
         base.OnStartServer();
         // Đăng ký lắng nghe sự kiện đổi ngày của trục thời gian thế giới
-        TimeManager.OnDayChanged += CheckAutumnEventDay;
+        global::TimeManager.OnDayChanged += CheckAutumnEventDay;
     }
 
     public override void OnStopServer()
     {
         base.OnStopServer();
-        TimeManager.OnDayChanged -= CheckAutumnEventDay;
+        global::TimeManager.OnDayChanged -= CheckAutumnEventDay;
     }
 
     /// <summary>
@@ -105,9 +105,9 @@ public class AutumnEventManager : NetworkBehaviour
     /// </summary>
     private void CheckAutumnEventDay(int day)
     {
-        if (TimeManager.Instance == null) return;
+        if (global::TimeManager.Instance == null) return;
 
-        int currentMonth = TimeManager.Instance.currentMonth.Value;
+        int currentMonth = global::TimeManager.Instance.currentMonth.Value;
 
         if (day == 1)
         {

@@ -223,7 +223,7 @@ public class PlayerNightHunter : NetworkBehaviour
     /// <summary>Id đêm hiện tại, hoặc -1 nếu không xác định được.</summary>
     public static int CurrentNightId()
     {
-        var tm = TimeManager.Instance;
+        var tm = global::TimeManager.Instance;
         if (tm == null) return -1;
         return NightHunterConfig.NightId(
             tm.currentYear.Value, tm.currentMonth.Value, tm.currentDay.Value, tm.currentHour.Value);
@@ -232,7 +232,7 @@ public class PlayerNightHunter : NetworkBehaviour
     /// <summary>Đồng hồ TimeManager đang ở khung đêm (không phụ thuộc ánh sáng map).</summary>
     public static bool IsNightNow()
     {
-        var tm = TimeManager.Instance;
+        var tm = global::TimeManager.Instance;
         if (tm == null) return false;
         return NightHunterConfig.IsNightHour(tm.currentHour.Value);
     }

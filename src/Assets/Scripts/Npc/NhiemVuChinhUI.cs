@@ -6,11 +6,7 @@ using UnityEngine;
 /// </summary>
 public partial class NhiemVuChinhUI : MonoBehaviour
 {
-    static NvChinhGoiTin goi;
     const float CAO_THE_QUA = 100f, O_CH = 54f, CO_GHE = 150f;
-    readonly int[] khai = new int[NhiemVu2DuLieu.NHAN_CHUNG.Length];
-
-    static NvChinhTienDo TD => NvChinhQuanLy.Local;
 
     // ===================== NHIỆM VỤ 2 =====================
 

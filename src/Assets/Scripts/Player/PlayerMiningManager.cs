@@ -47,12 +47,12 @@ public class PlayerMiningManager : NetworkBehaviour
 
     public double GetAbsoluteGameDays()
     {
-        if (TimeManager.Instance == null) return 0.0;
-        return (TimeManager.Instance.currentYear.Value * 360.0) +
-               (TimeManager.Instance.currentMonth.Value * 30.0) +
-                TimeManager.Instance.currentDay.Value +
-               (TimeManager.Instance.currentHour.Value / 24.0) +
-               (TimeManager.Instance.currentMinute.Value / 1440.0);
+        if (global::TimeManager.Instance == null) return 0.0;
+        return (global::TimeManager.Instance.currentYear.Value * 360.0) +
+               (global::TimeManager.Instance.currentMonth.Value * 30.0) +
+                global::TimeManager.Instance.currentDay.Value +
+               (global::TimeManager.Instance.currentHour.Value / 24.0) +
+               (global::TimeManager.Instance.currentMinute.Value / 1440.0);
     }
 
     public int GetUnlockedSlotCount()

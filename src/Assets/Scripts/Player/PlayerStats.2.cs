@@ -9,7 +9,7 @@ public partial class PlayerStats : NetworkBehaviour
     // ============ CỦA KỀNH: OẲN TÙ XÌ & CUA CON ============
 
     [ServerRpc(RequireOwnership = true)]
-    private void CmdCkOanTuXi(int tay)
+    public void CmdCkOanTuXi(int tay)
     {
         if (tay < 0 || tay > 2) return;
         if (!CkSanSang() || !CkGanCua()) return;
@@ -52,7 +52,7 @@ public partial class PlayerStats : NetworkBehaviour
     }
 
     [ServerRpc(RequireOwnership = true)]
-    private void CmdCkXinCua()
+    public void CmdCkXinCua()
     {
         if (CkChanSpam(0.5f)) return;
         CuaKenh.DamBao();
@@ -85,7 +85,7 @@ public partial class PlayerStats : NetworkBehaviour
     }
 
     [ServerRpc(RequireOwnership = true)]
-    private void CmdCkBatCuaCon(int id)
+    public void CmdCkBatCuaCon(int id)
     {
         if (CkChanSpam(0.3f)) return;
         if (!CkSanSang()) return;
@@ -130,7 +130,7 @@ public partial class PlayerStats : NetworkBehaviour
 
     // Đổi điểm Cua Kềnh lấy 1 món quà
     [ServerRpc(RequireOwnership = true)]
-    private void CmdCkDoi(int chiSo, int so)
+    public void CmdCkDoi(int chiSo, int so)
     {
         if (CkChanSpam(0.3f)) return;
         if (!CkSanSang()) return;
@@ -155,7 +155,7 @@ public partial class PlayerStats : NetworkBehaviour
 
     // Mở hộp Cua Kềnh — ruột rút giải ở SERVER rồi kèm kết quả đã định sẵn xuống máy
     [ServerRpc(RequireOwnership = true)]
-    private void CmdCkMo(int viTri, string tenMon, int so)
+    public void CmdCkMo(int viTri, string tenMon, int so)
     {
         if (CkChanSpam(0.6f)) return;
         CuaKenhConfig cfg = CuaKenhConfig.Lay();

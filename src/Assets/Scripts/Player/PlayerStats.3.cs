@@ -211,10 +211,4 @@ public partial class PlayerStats : NetworkBehaviour
         TtBao(L.S("Đã đổi {0} {1} (-{2} điểm, còn {3}).", conLai, hang.itemName, gia * conLai, t.d.diem));
         TtGuiThongTin(false);
     }
-
-    [ServerRpc]
-    public void CmdTtAn(int viTri, string tenMon, int so)
-    {
-        CmdTtAnBanh();
-    }
 }

@@ -1,7 +1,6 @@
 using UnityEngine;
 using FishNet.Object;
 using FishNet.Connection;
-using ChucNang;
 
 public partial class PlayerStats : NetworkBehaviour
 {

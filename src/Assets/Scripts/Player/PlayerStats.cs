@@ -203,26 +203,4 @@ public partial class PlayerStats : NetworkBehaviour
         try { NhiemVuChinhUI.NhanKetQuaTraDo(ma, k, dung); }
         catch (Exception e) { Debug.LogError($"[Nhiệm vụ chính] Nhận kết quả trả đồ: {e}"); }
     }
-
-    [ServerRpc]
-    void CmdNvGiaiBua(int vat)
-    {
-        try
-        {
-            if (!nvChinhDaNap || nvChinh.nv != 32 || nvChinh.buoc != 1) { NvGuiTrangThai(); return; }
-            if (!NvDungCanh("NPC_SafeZone_Shop")) { TargetNotifyClient(Owner, "Hãy lại gần Em Ngơ hơn!"); return; }
-            if (Time.time < nvHanTrinh) return;
-            nvHanTrinh = Time.time + NhiemVuChinhConfig.Lay().giayChoTrinhLai;
-            bool dung = NhiemVu32DuLieu.Cham(nvChinh.gmMat, nvChinh.gmCham, nvChinh.gmTay, nvChinh.gmThu, vat, nvChinh.gmHom);
-            TargetNvGiaiBuaKetQua(Owner, dung);
-            if (dung)
-                NvXongNv32();
-            else
-            {
-                NvGhi();
-                NvGuiTrangThai();
-            }
-        }
-        catch (Exception e) { Debug.LogError($"[Nhiệm vụ chính] Giải bùa nước tắm: {e}"); }
-    }
 }

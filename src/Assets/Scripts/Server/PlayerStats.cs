@@ -204,7 +204,7 @@ public partial class PlayerStats : NetworkBehaviour
 
     [TargetRpc]
     // Gửi kết quả ván Oẳn tù tì về cho client và phát âm thanh thắng/thua
-    public void TargetRPSOutcome(NetworkConnection conn, bool isWin, RPSChoice serverChoice, RPSChoice clientChoice, string message, ItemData rewardItem, int amount)
+    public void TargetRPSOutcome(NetworkConnection conn, bool isWin, RPSChoice serverChoice, RPSChoice clientChoice, string message, ItemData rewardItem = null, int amount = 0)
     {
         GameAudioManager.Play(isWin ? "win" : "lose", 1f, 1f);
         

@@ -451,9 +451,6 @@ public partial class PlayerStats : NetworkBehaviour
         return soLuong - remaining;
     }
 
-    [ServerRpc(RequireOwnership = true)]
-    public void CmdSplitItem(int slotIndex, int splitAmount, string tenMon) => RpcWriter___Server_CmdSplitItem___1952281135(slotIndex, splitAmount, tenMon);
-
     private static int GetItemSortPriority(string itemName)
     {
         ItemData item = ItemData.FindItem(itemName);
@@ -467,15 +464,6 @@ public partial class PlayerStats : NetworkBehaviour
             default: return 4;
         }
     }
-
-    [ServerRpc(RequireOwnership = true)]
-    public void CmdSortInventory() => RpcWriter___Server_CmdSortInventory___2166136261();
-
-    [ServerRpc(RequireOwnership = true)]
-    public void CmdMoveItem(int fromIndex, int toIndex, string tenMon) => RpcWriter___Server_CmdMoveItem___1952281135(fromIndex, toIndex, tenMon);
-
-    [ServerRpc(RequireOwnership = true)]
-    public void CmdDropItem(int slotIndex, string tenMon) => RpcWriter___Server_CmdDropItem___2801973956(slotIndex, tenMon);
 
     /// <summary>[SERVER] Thẻ thú cưng rời túi → trả lại hạn ngạch cho thị trường thẻ và ghi nhận lên bảng đào.</summary>
     private void ServerReleaseCardLedger(InventoryItemData item)
@@ -496,9 +484,6 @@ public partial class PlayerStats : NetworkBehaviour
         PlayerPetManager pm = GetComponent<PlayerPetManager>();
         if (pm != null) pm.ServerRemovePetByGuid(item.instanceId);
     }
-
-    [ServerRpc(RequireOwnership = true)]
-    public void CmdUnlockBagSlots() => RpcWriter___Server_CmdUnlockBagSlots___2166136261();
 
     // ==============================================================================================
     // ================ [KHU VỰC 2: VÒNG LẶP ĐỒNG BỘ VÀ ĐỊNH DẠNG DỮ LIỆU KẾT QUẢ] =================
@@ -529,15 +514,6 @@ public partial class PlayerStats : NetworkBehaviour
     public void SyncClientDataToServer()
     {
     }
-
-    [ServerRpc] 
-    public void SpendDiamondsServerRpc(int amount) => RpcWriter___Server_SpendDiamondsServerRpc___3316948804(amount);
-
-    [ServerRpc(RequireOwnership = true)] 
-    public void SellItemServerRpc(int bagSlotIndex, int amount, string tenMon, NetworkConnection conn = null) => RpcWriter___Server_SellItemServerRpc___2848871896(bagSlotIndex, amount, tenMon, conn);
-
-    [TargetRpc] 
-    public void TargetOnSellSuccess(NetworkConnection conn, string itemName) => RpcWriter___Target_TargetOnSellSuccess___2971853958(conn, itemName);
 
     public void AddXP(float amount)
     {
@@ -587,12 +563,6 @@ public partial class PlayerStats : NetworkBehaviour
         return level * 800f;
     }
 
-    [TargetRpc] 
-    private void TargetLevelUpSound(NetworkConnection conn) => RpcWriter___Target_TargetLevelUpSound___328543758(conn);
-
-    [TargetRpc] 
-    public void TargetPickupSound(NetworkConnection conn) => RpcWriter___Target_TargetPickupSound___328543758(conn);
-
     // ======================== GỬI KHO NÉN (GZip, hẹn giờ gộp) ========================
     public void HenGuiKho()
     {
@@ -613,15 +583,9 @@ public partial class PlayerStats : NetworkBehaviour
         }
     }
 
-    [TargetRpc]
-    private void TargetNapKhoNen(NetworkConnection conn, byte[] nen) => RpcWriter___Target_TargetNapKhoNen___2479668183(conn, nen);
-
     // --- Báo thay đổi Backpack: hẹn gửi lại kho ---
     public void TargetRemoveItemFromBackpack(NetworkConnection conn, string itemName, int amount) => HenGuiKho();
     public void TargetAddItemToBackpack(NetworkConnection conn, ItemData rewardItem, int amount) => HenGuiKho();
-
-    [ServerRpc(RequireOwnership = true)]
-    public void CmdXinNapLaiKho() => RpcWriter___Server_CmdXinNapLaiKho___2166136261();
 
     /// <summary>Kiểm ô bấm so với item thật: lệch thì nói máy khách đồng bộ lại — tránh thao tác nhầm ô.</summary>
     private bool KhopMonTaiO(InventorySaveData inv, int viTri, string tenMon)
@@ -634,12 +598,6 @@ public partial class PlayerStats : NetworkBehaviour
         HenGuiKho();
         return false;
     }
-
-    [TargetRpc] 
-    public void TargetNotifyClient(NetworkConnection conn, string message) => RpcWriter___Target_TargetNotifyClient___2971853958(conn, message);
-
-    [TargetRpc]
-    public void TargetRPSOutcome(NetworkConnection conn, bool isWin, RPSChoice serverChoice, RPSChoice clientChoice, string message, ItemData rewardItem, int amount) => RpcWriter___Target_TargetRPSOutcome___3599241617(conn, isWin, serverChoice, clientChoice, message, rewardItem, amount);
 
     // ==============================================================================================
     // ===================== [KHU VỰC 4: CÔNG CỤ LIÊN KẾT HỆ THỐNG KHÁC] ============================

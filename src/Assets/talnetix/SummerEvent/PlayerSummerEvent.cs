@@ -27,8 +27,8 @@ public class PlayerSummerEvent : NetworkBehaviour
     private void SrvGuiTop10(NetworkConnection conn)
     {
         if (conn == null) return;
-        if (TimeManager.Instance == null || DatabaseManager.Instance == null) return;
-        int year = TimeManager.Instance.currentYear.Value;
+        if (global::TimeManager.Instance == null || DatabaseManager.Instance == null) return;
+        int year = global::TimeManager.Instance.currentYear.Value;
         List<SummerTopData> top10 = DatabaseManager.Instance.GetSummerTop10(year);
         // Danh sách được bọc vào wrapper JSON để gửi qua RPC dạng chuỗi.
         string json = JsonUtility.ToJson(new SerializationTopWrapper { list = top10 });
@@ -58,8 +58,8 @@ public class PlayerSummerEvent : NetworkBehaviour
         PlayerStats ps = GetComponent<PlayerStats>();
         if (ps == null || string.IsNullOrEmpty(ps.accountUsername)) return;
         
-        if (TimeManager.Instance == null || DatabaseManager.Instance == null) return;
-        int year = TimeManager.Instance.currentYear.Value;
+        if (global::TimeManager.Instance == null || DatabaseManager.Instance == null) return;
+        int year = global::TimeManager.Instance.currentYear.Value;
         SummerTopData data = DatabaseManager.Instance.GetUserSummerData(ps.accountUsername, year);
         
         if (data != null) TargetReceiveMyRank(conn, data.rank, data.foodCount, data.rewardClaimed);
@@ -100,14 +100,14 @@ public class PlayerSummerEvent : NetworkBehaviour
             return;
         }
         
-        if (TimeManager.Instance == null || DatabaseManager.Instance == null) 
+        if (global::TimeManager.Instance == null || DatabaseManager.Instance == null) 
         {
             TargetReceivePopup(conn, "Lỗi", "Máy chủ chưa sẵn sàng (Thiếu TimeManager hoặc Database).");
             return;
         }
         
-        int year = TimeManager.Instance.currentYear.Value;
-        if (TimeManager.Instance.currentMonth.Value != 5) 
+        int year = global::TimeManager.Instance.currentYear.Value;
+        if (global::TimeManager.Instance.currentMonth.Value != 5) 
         {
             TargetReceivePopup(conn, "Lỗi", "Chỉ được nộp món ăn vào Tháng 5.");
             return;
@@ -170,10 +170,10 @@ public class PlayerSummerEvent : NetworkBehaviour
     {
         PlayerStats ps = GetComponent<PlayerStats>();
         if (ps == null || string.IsNullOrEmpty(ps.accountUsername)) return;
-        if (TimeManager.Instance == null || DatabaseManager.Instance == null) return;
+        if (global::TimeManager.Instance == null || DatabaseManager.Instance == null) return;
 
-        int year = TimeManager.Instance.currentYear.Value;
-        if (TimeManager.Instance.currentMonth.Value != 6)
+        int year = global::TimeManager.Instance.currentYear.Value;
+        if (global::TimeManager.Instance.currentMonth.Value != 6)
         {
             TargetReceivePopup(conn, "Lỗi", "Chỉ được nhận phần thưởng vào Tháng 6.");
             return;

@@ -73,11 +73,11 @@ public class WinterBossManager : NetworkBehaviour
             }
         }
 
-        if (TimeManager.Instance == null) return;
+        if (global::TimeManager.Instance == null) return;
 
-        string currentSeason = TimeManager.Instance.GetCurrentSeason();
-        int currentDay = TimeManager.Instance.currentDay.Value;
-        float currentHour = TimeManager.Instance.currentHour.Value;
+        string currentSeason = global::TimeManager.Instance.GetCurrentSeason();
+        int currentDay = global::TimeManager.Instance.currentDay.Value;
+        float currentHour = global::TimeManager.Instance.currentHour.Value;
 
         // CHECK MÙA ĐÔNG VÀ NGÀY ĐÚNG QUY ĐỊNH
         if (currentSeason == "Đông" && currentDay >= 1 && currentDay <= 24)

@@ -180,15 +180,15 @@ public class WandererManager : MonoBehaviour
 
         if (!HasQuest)
         {
-            player.SendResult(false, "Hiện chưa có nhiệm vụ nào.", toast: true);
+            player.SendResult(false, "Hiện chưa có nhiệm vụ nào.", refreshInfo: true);
             return;
         }
         if (!string.IsNullOrEmpty(accepter))
         {
             if (accepter == player.Stats.accountUsername)
-                player.SendResult(false, "Bạn đang làm nhiệm vụ này rồi.", toast: true);
+                player.SendResult(false, "Bạn đang làm nhiệm vụ này rồi.", refreshInfo: true);
             else
-                player.SendResult(false, "Người khác nhanh tay hơn rồi! Chờ nhiệm vụ sau nhé.", toast: true);
+                player.SendResult(false, "Người khác nhanh tay hơn rồi! Chờ nhiệm vụ sau nhé.", refreshInfo: true);
             return;
         }
 
@@ -198,7 +198,7 @@ public class WandererManager : MonoBehaviour
         int phut = Mathf.CeilToInt(SecondsLeft / 60f);
         player.SendResult(true,
             $"Nhận nhiệm vụ! Mang {questAmount} {questItemName} về trong ~{phut} phút.",
-            toast: true);
+            refreshInfo: true);
     }
 
     public void ServerCompleteQuest(PlayerWanderer player, int rewardType)
@@ -208,13 +208,13 @@ public class WandererManager : MonoBehaviour
         string username = player.Stats.accountUsername;
         if (!HasQuest || accepter != username)
         {
-            player.SendResult(false, "Bạn không phải người đang làm nhiệm vụ này.", toast: true);
+            player.SendResult(false, "Bạn không phải người đang làm nhiệm vụ này.", refreshInfo: true);
             return;
         }
 
         if (player.Stats.ServerCountItem(questItemName) < questAmount)
         {
-            player.SendResult(false, $"Chưa đủ {questAmount} {questItemName} trong balo.", toast: true);
+            player.SendResult(false, $"Chưa đủ {questAmount} {questItemName} trong balo.", refreshInfo: true);
             return;
         }
 
@@ -222,19 +222,19 @@ public class WandererManager : MonoBehaviour
         // chơi có quà mà vẫn còn vật phẩm.
         if (!player.Stats.ServerTryConsumeItem(questItemName, questAmount))
         {
-            player.SendResult(false, "Không trừ được vật phẩm, thử lại.", toast: true);
+            player.SendResult(false, "Không trừ được vật phẩm, thử lại.", refreshInfo: true);
             return;
         }
 
         string rewardLog = GiveReward(player, (WandererRewardType)rewardType);
-        ThanhTuu.Cong(player.Stats, LoaiThanhTuu.NhiemVu);
+        ThanhTuu.Cong(player.Stats, LoaiThanhTuu.NhiemVu, 1);
 
         Debug.Log($"[Wanderer] {username} hoan thanh nhiem vu '{questItemName}' x{questAmount}, thuong: {rewardLog}");
 
         ClearQuest();
         TryGenerateQuest();
 
-        player.SendResult(true, "Hoàn thành nhiệm vụ! " + rewardLog, toast: true);
+        player.SendResult(true, "Hoàn thành nhiệm vụ! " + rewardLog, refreshInfo: true);
     }
 
     string GiveReward(PlayerWanderer player, WandererRewardType type)
@@ -277,7 +277,7 @@ public class WandererManager : MonoBehaviour
                 {
                     // Balo đầy thì coi như mất quà — nhưng vẫn tính là xong nhiệm
                     // vụ, nếu không người chơi bị trừ đồ mà không được thưởng gì.
-                    player.SendResult(false, "Balo đầy nên không nhận được quà bí mật! Nhiệm vụ vẫn tính hoàn thành.", toast: false);
+                    player.SendResult(false, "Balo đầy nên không nhận được quà bí mật! Nhiệm vụ vẫn tính hoàn thành.", refreshInfo: false);
                     return "nhưng balo đầy nên quà bay mất.";
                 }
                 stats.TargetLoadInventory(player.Owner, stats.serverInventoryJson);

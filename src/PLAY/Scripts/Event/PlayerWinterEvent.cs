@@ -80,20 +80,20 @@ public class PlayerWinterEvent : NetworkBehaviour
         currentYear = 0;
         currentDay = 0;
 
-        if (TimeManager.Instance == null || DatabaseManager.Instance == null)
+        if (global::TimeManager.Instance == null || DatabaseManager.Instance == null)
         {
             TargetReceiveWinterResponse(conn, false, "Máy chủ chưa sẵn sàng, thử lại sau.");
             return false;
         }
 
-        if (TimeManager.Instance.GetCurrentSeason() != "Đông")
+        if (global::TimeManager.Instance.GetCurrentSeason() != "Đông")
         {
             TargetReceiveWinterResponse(conn, false, "Sự kiện chỉ diễn ra vào Mùa Đông!");
             return false;
         }
 
-        currentYear = TimeManager.Instance.currentYear.Value;
-        currentDay = TimeManager.Instance.currentDay.Value;
+        currentYear = global::TimeManager.Instance.currentYear.Value;
+        currentDay = global::TimeManager.Instance.currentDay.Value;
         return true;
     }
 
@@ -163,9 +163,9 @@ public class PlayerWinterEvent : NetworkBehaviour
         PlayerStats playerStats = GetComponent<PlayerStats>();
         if (playerStats == null || string.IsNullOrEmpty(playerStats.accountUsername)) return;
 
-        if (TimeManager.Instance == null || DatabaseManager.Instance == null) return;
+        if (global::TimeManager.Instance == null || DatabaseManager.Instance == null) return;
 
-        int currentYear = TimeManager.Instance.currentYear.Value;
+        int currentYear = global::TimeManager.Instance.currentYear.Value;
         int myPoints = DatabaseManager.Instance.GetWinterPoints(playerStats.accountUsername, currentYear);
         TargetUpdateWinterPointsLocal(conn, myPoints);
     }
@@ -199,7 +199,7 @@ public class PlayerWinterEvent : NetworkBehaviour
         }
 
         // Hàng bán và giá được chọn theo năm và tháng hiện tại
-        int thang = TimeManager.Instance.currentMonth.Value;
+        int thang = global::TimeManager.Instance.currentMonth.Value;
         List<WinterShopItem> hangTuanNay = WinterEventCore.GetRandomShopItems(
             new List<WinterShopItem>(storeItems), currentYear, thang);
 

@@ -93,8 +93,6 @@ public partial class PlayerStats : NetworkBehaviour
         return thanhTuu.diem;
     }
 
-    [ServerRpc] public void CmdXinThanhTuu() { GuiThanhTuu(); }
-
     [Server]
     private void GuiThanhTuu()
     {
@@ -115,72 +113,6 @@ public partial class PlayerStats : NetworkBehaviour
         thanhTuu.diem = TinhDiemThanhTuu();
         TargetThanhTuu(Owner, ids, dem, daNhan, thanhTuu.diem);
     }
-
-    [ServerRpc]
-    public void CmdNhanThanhTuu(int loaiChon)
-    {
-        if (Owner == null || !Owner.IsValid || thanhTuu == null) return;
-        ThanhTuuConfig cfg = ThanhTuuConfig.Lay();
-
-        LoaiThanhTuu loai = LoaiThanhTuu.BanStarIU;
-        bool daHieu = false, nhanDuoc = false, hetBac = false;
-
-        foreach (var d in cfg.danhSach)
-        {
-            if (d == null || (int)d.loai != loaiChon) continue;
-            loai = d.loai; daHieu = true;
-            ThanhTuuMuc muc = LayMucThanhTuu(loai);
-            int chi = d.ChiSoKe(muc.daNhan, muc.dem);
-            if (chi < 0) { hetBac = true; break; }
-            int g = d.BacDat(muc.dem);
-            int cong = cfg.DiemCongDon(g) - cfg.DiemCongDon(muc.daNhan);
-            if (cong <= 0) break;
-
-            if (!ThanhTuuQua.hangPhu.TryGetValue(loai, out bool coHangGui)) coHangGui = false;
-            bool nhanHetPhan = true;
-            if (coHangGui)
-            {
-                int phan = d.SoTienChia(muc.daNhan, g);
-                if (phan > 0)
-                {
-                    if (Owner.FirstObject == null) { TargetThanhTuuNhanQua(Owner, "Cần vào game để Tinh Hồng chuyển thưởng."); nhanHetPhan = false; }
-                    else if (!GuiMot(Owner.FirstObject.GetComponent<PlayerVang>(), phan, "ThuongThanhTuu:" + d.loai)) { TargetThanhTuuNhanQua(Owner, "Không gửi được Tinh Hồng, thử lại sau."); nhanHetPhan = false; }
-                }
-            }
-
-            if (nhanHetPhan && HangPhuDuNgay(loai) && !TraHangPhuThanhTuu(default, d.BacDat(muc.dem), loai))
-                nhanHetPhan = false;
-
-            if (!nhanHetPhan) { nhanDuoc = false; break; }
-
-            threadLock(muc, d.BacDat(muc.dem), this, thanhTuu); muc.daNhan = d.BacDat(muc.dem);
-            nhanDuoc = true; thanhTuuBan = true;
-        }
-
-        if (hetBac) TargetThanhTuuDatBac(Owner, "Đã đạt bậc cao nhất.");
-        else if (nhanDuoc) TargetThanhTuuNhanQua(Owner, "Nhận thưởng thành tựu.");
-        else if (daHieu) TargetThanhTuuNhanQua(Owner, "Chưa hoàn thành.");
-
-        GuiThanhTuu();
-        GuiMonDaNhanchoClient();
-        TinhLaiChiSoTuTrangBi();
-
-        void threadLock(ThanhTuuMuc muc, int g, PlayerStats s, ThanhTuuSaveData d) {
-            if(muc.daNhan < g) { 
-                 bool hangMoi = !ThanhTuuQua.hangPhu.TryGetValue(loai, out bool nhanHang) || !nhanHang;
-                 Debug.Log($"[Thanh Tuu] {s._PlayerName()} dat bac {g} {loai} (thuong: {hangMoi})");
-            }
-        }
-    }
-
-    [TargetRpc]
-    private void TargetThanhTuu(NetworkConnection conn, string[] ids, long[] dem, int[] daNhan, int diem) { }
-
-    [TargetRpc]
-    private void TargetThanhTuuDatBac(NetworkConnection conn, string thongBao) { }
-
-    [TargetRpc]
-    private void TargetThanhTuuNhanQua(NetworkConnection conn, string thongBao) { }
 
     public event Action OnThuocDoi;
 
@@ -257,10 +189,6 @@ public partial class PlayerStats : NetworkBehaviour
         if (!IsServerInitialized || Owner == null || !Owner.IsValid) return;
         TargetDoiThuoc(Owner, ChuoiThuoc());
     }
-
-    [TargetRpc]
-    private void TargetDoiThuoc(NetworkConnection conn, string chuoi)
-    { hanThuocClient = DocChuoiThuoc(chuoi); OnThuocDoi?.Invoke(); }
 
     public string ChuoiThuoc()
     {
@@ -347,9 +275,6 @@ public partial class PlayerStats : NetworkBehaviour
         catch (Exception ex) { Debug.LogError("[Cua Kềnh] Đăng nhập: " + ex); }
     }
  
-    [TargetRpc]
-    private void TargetCkTrangThai(NetworkConnection conn, bool chay, long ketThuc) { }
-
     public void CkGuiTrangThai()
     {
         if (Owner == null || !Owner.IsValid) return;
@@ -412,16 +337,6 @@ public partial class PlayerStats : NetworkBehaviour
         CuaKenh.GhiDem(n, d);
     }
 
-    [ServerRpc] public void CmdCkNhanKem() { CkThemKem(CuaKenhConfig.Lay().kemMoiNgay); }
- 
-    [ServerRpc] public void CmdCkAnKem(int viTri, string tenMon, int so) { if (CkAn(CuaKenh.LoaiTiemKem.Kem, viTri, tenMon, so)) CkGuiBanMon(); }
- 
-    [ServerRpc] public void CmdCkChoAn() { if (CkCho(CuaKenh.LoaiTiemKem.Kem)) CkGuiBanMon(); }
- 
-    [ServerRpc] public void CmdCkOanTuXi(int tay) { CkOanTuXi(tay); }
- 
-    [TargetRpc] private void TargetCkKetQua(NetworkConnection conn, int tay, int cua, int kq, int diem) { }
- 
     public void CkBiKep(float so)
     {
         if (so <= 0f) return;
@@ -436,8 +351,6 @@ public partial class PlayerStats : NetworkBehaviour
         CkBao(L.S("Nhận 1 {0} vì góp sức hạ Cua Kềnh!", mon.itemName));
     }
 
-    [ServerRpc] public void CmdCkXinCua() { CkGuiCua(); CkGuiCuaCon(); CkGuiBanMon(); }
- 
     public void CkGuiCua()
     {
         if (Owner == null || !Owner.IsValid) return;
@@ -475,28 +388,7 @@ public partial class PlayerStats : NetworkBehaviour
         TargetCkKep(Owner, bi);
     }
  
-    [TargetRpc]
-    private void TargetCkCua(NetworkConnection conn, string map, bool song, int luot, int mau, int mauMax, int tat, float x, float y) { }
-
-    [TargetRpc]
-    private void TargetCkCuaCon(NetworkConnection conn, string map, int[] id, int[] hat, float[] x, float[] y, float[] daChay) { }
-
-    [TargetRpc]
-    private void TargetCkCuaConDi(NetworkConnection conn, int id, string tenNguoi) { }
-
-    [TargetRpc]
-    private void TargetCkKep(NetworkConnection conn, string[] bi) { }
-
-    [ServerRpc] public void CmdCkBatCuaCon(int id) { CuaKenh.BatCuaCon(this, id); }
- 
-    [ServerRpc] public void CmdCkDoi(int chiSo, int so) { CkDoi(chiSo, so); }
- 
-    [ServerRpc] public void CmdCkMo(int viTri, string tenMon, int so) { if (CkAn(CuaKenh.LoaiTiemKem.Rao, viTri, tenMon, so)) CkGuiBanMon(); }
-
-    [TargetRpc]
-    private void TargetCkMo(NetworkConnection conn, int loai, int soCai, string[] ten, int[] so, int[] bac) { }
-
-    [ServerRpc] public void CmdCkXin(bool kemTop) { CkGuiThongTin(kemTop); }
+    [ServerRpc] public void CmdCkXin(bool kemTop) { RpcLogic___CmdCkXin___1140765316(kemTop); }
  
     private void CkGuiThongTin(bool kemTop)
     {
@@ -522,12 +414,12 @@ public partial class PlayerStats : NetworkBehaviour
     }
  
     [TargetRpc]
-    private void TargetCkThongTin(NetworkConnection conn, int diem, int tong, int hang, int[] dem, bool coTop, string[] ten, int[] so) { }
+    private void TargetCkThongTin(NetworkConnection conn, int diem, int tong, int hang, int[] dem, bool coTop, string[] ten, int[] so) { RpcLogic___TargetCkThongTin___1957058700(conn, diem, tong, hang, dem, coTop, ten, so); }
  
-    [ServerRpc] public void CmdCkAdmin(int lenh, int soNgay) { CkAdmin(lenh, soNgay); }
+    [ServerRpc] public void CmdCkAdmin(int lenh, int soNgay) { RpcLogic___CmdCkAdmin___1692629761(lenh, soNgay); }
  
     [TargetRpc]
-    private void TargetCkAdmin(NetworkConnection conn, string cau) { }
+    private void TargetCkAdmin(NetworkConnection conn, string cau) { RpcLogic___TargetCkAdmin___2971853958(conn, cau); }
 
     private bool GsChanSpam(float giay = 0.3f)
     { if (Time.unscaledTime < _hanGs) return true; _hanGs = Time.unscaledTime + giay; return false; }
@@ -572,13 +464,13 @@ public partial class PlayerStats : NetworkBehaviour
     }
  
     [TargetRpc]
-    private void TargetGsTrangThai(NetworkConnection conn, bool chay, long ketThuc) { }
+    private void TargetGsTrangThai(NetworkConnection conn, bool chay, long ketThuc) { RpcLogic___TargetGsTrangThai___535253015(conn, chay, ketThuc); }
 
-    [ServerRpc] public void CmdGsLayTuyet() { }
+    [ServerRpc] public void CmdGsLayTuyet() { RpcLogic___CmdGsLayTuyet___2166136261(); }
 
-    [ServerRpc] public void CmdGsDap(int id) { }
+    [ServerRpc] public void CmdGsDap(int id) { RpcLogic___CmdGsDap___3316948804(id); }
 
-    [ServerRpc] public void CmdGsXinDong() { }
+    [ServerRpc] public void CmdGsXinDong() { RpcLogic___CmdGsXinDong___2166136261(); }
 
     private void GsGuiDongCuaMap()
     {
@@ -604,65 +496,4 @@ public partial class PlayerStats : NetworkBehaviour
     }
  
     public static event Action<NgoaiHinhDong[]> OnNgoaiHinh;
-
-    [ServerRpc]
-    public void CmdXinNgoaiHinh(string[] tenNhanVat)
-    {
-        if (Owner == null || !Owner.IsValid) return;
-        NgoaiHinhDong[] ds = ThanhTuuConfig.Lay().XemNgoaiHinh(tenNhanVat);
-        TargetNgoaiHinh(Owner, ds);
-    }
-
-    [TargetRpc]
-    public void TargetNgoaiHinh(NetworkConnection conn, NgoaiHinhDong[] ds) { OnNgoaiHinh?.Invoke(ds); }
-
-    [ServerRpc]
-    public void CmdXinBangVang()
-    {
-        if (Owner == null || !Owner.IsValid) return;
-
-        string me = accountUsername;
-        string map = gameObject.scene.name;
-        NetworkConnection conn = Owner;
-
-        int phut = LeaderboardConfig.Lay().thoiGianCacheBangVang;
-        LeaderboardServer.LayHayCache(map, phut, ban =>
-        {
-            LeaderboardBanChuan[] dsChuan = ban ?? new LeaderboardBanChuan[0];
-
-            string[] ma = new string[dsChuan.Length];
-            for (int i = 0; i < ma.Length; i++) ma[i] = dsChuan[i].username;
-
-            DatabaseManager.Instance.LayPhanThuongTheoBang(ma, phanThuong =>
-            {
-                var top = new List<BangVangDong>(dsChuan.Length);
-                int hang = 0;
-                for (int i = 0; i < dsChuan.Length; i++)
-                {
-                    var x = dsChuan[i];
-                    int tamThoi = (phanThuong != null && phanThuong.TryGetValue(x.username, out int vv)) ? vv : 0;
-                    int kimCuong = (int)x.diem;
-                    long tong = tamThoi + kimCuong;
-
-                    int xu = (int)(tong / ShopConfig.TI_LE_XU);
-                    int phan = (int)(tong % ShopConfig.TI_LE_XU);
-
-                    top.Add(new BangVangDong
-                    {
-                        tenHienThi   = x.displayName,
-                        soLieu       = $"{kimCuong} 💎  +  {phan}{ShopConfig.LogoTinh(tamThoi)} = {phan}{ShopConfig.LogoTinh(tamThoi)} + {kimCuong} 💎",
-                        tongQuyDoi   = xu,
-                        tenNhanVat   = x.characterName
-                    });
-                }
-                int hangIndex = Array.IndexOf(ma, me);
-                BangVangDong toi = hangIndex >= 0 ? top[hangIndex] : null;
-                if (toi != null) hang = hangIndex + 1;
-                TargetBangVang(conn, top.ToArray(), hang, toi == null ? 0 : (int)GiamDanhHieu.SauGiam(toi.tongQuyDoi));
-            });
-        });
-    }
-
-    [TargetRpc]
-    public void TargetBangVang(NetworkConnection conn, BangVangDong[] dong, int hangCuaToi, int diemCuaToi) { }
 }

@@ -221,90 +221,33 @@ public partial class PlayerStats : NetworkBehaviour
     }
 
     [ServerRpc]
-    public void CmdDkVao(int manhDich) => ServerDkVao(manhDich);
+    public void CmdDkVao(int manhDich) => RpcLogic___CmdDkVao___3316948804(manhDich);
     [ServerRpc]
-    public void CmdDkVe() => ServerDkVe();
+    public void CmdDkVe() => RpcLogic___CmdDkVe___2166136261();
     [ServerRpc]
-    public void CmdDkXinManh(int[] ids) => ServerDkGuiManh(ids);
+    public void CmdDkXinManh(int[] ids) => RpcLogic___CmdDkXinManh___3431215272(ids);
     [ServerRpc]
-    public void CmdDkBoManh(int[] ids) => ServerDkNhanManh(ids);
+    public void CmdDkBoManh(int[] ids) => RpcLogic___CmdDkBoManh___3431215272(ids);
 
     [ServerRpc]
-    public void CmdDkTongQuan() => ServerDkGuiTongQuan();
+    public void CmdDkTongQuan() => RpcLogic___CmdDkTongQuan___2166136261();
 
     [ServerRpc]
-    public void CmdDkMuaManh(int id, bool kimCuong) => ServerDkMuaManh(id, kimCuong);
+    public void CmdDkMuaManh(int id, bool kimCuong) => RpcLogic___CmdDkMuaManh___3658436649(id, kimCuong);
     [ServerRpc]
-    public void CmdDkMoMieng(int mieng, bool kimCuong) => ServerDkMoMieng(mieng, kimCuong);
+    public void CmdDkMoMieng(int mieng, bool kimCuong) => RpcLogic___CmdDkMoMieng___3658436649(mieng, kimCuong);
     [ServerRpc]
-    public void CmdDkXay(int idManh, int lop, int[] cacO, int gachId) => ServerDkXay(idManh, lop, cacO, gachId);
+    public void CmdDkXay(int idManh, int lop, int[] cacO, int gachId) => RpcLogic___CmdDkXay___3491777977(idManh, lop, cacO, gachId);
     [ServerRpc]
-    public void CmdDkDatDo(int idManh, int doId, int o) => ServerDkDatDo(idManh, doId, o);
+    public void CmdDkDatDo(int idManh, int doId, int o) => RpcLogic___CmdDkDatDo___1805552400(idManh, doId, o);
     [ServerRpc]
-    public void CmdDkGoDo(int idManh, int o) => ServerDkGoDo(idManh, o);
+    public void CmdDkGoDo(int idManh, int o) => RpcLogic___CmdDkGoDo___1692629761(idManh, o);
     [ServerRpc]
-    public void CmdDkCuoc(int o) => ServerDkCuoc(o);
+    public void CmdDkCuoc(int o) => RpcLogic___CmdDkCuoc___3316948804(o);
     [ServerRpc]
-    public void CmdDkGieo(int o, string hat) => ServerDkGieo(o, hat);
+    public void CmdDkGieo(int o, string hat) => RpcLogic___CmdDkGieo___2801973956(o, hat);
     [ServerRpc]
-    public void CmdDkTuoi(int idManh, int o) => ServerDkTuoi(idManh, o);
-    [ServerRpc]
-    public void CmdDkGieoNhanh(string hat) => ServerDkGieoNhanh(hat);
-    [ServerRpc]
-    public void CmdDkTuoiNhanh(int idManh) => ServerDkTuoiNhanh(idManh);
-    [ServerRpc]
-    public void CmdDkThuNhanh(int idManh) => ServerDkThuNhanh(idManh);
-    [ServerRpc]
-    public void CmdDkBonPhan(int idManh, int o) => ServerDkBonPhan(idManh, o);
-    [ServerRpc]
-    public void CmdDkThu(int idManh, int o) => ServerDkThu(idManh, o);
-    [ServerRpc]
-    public void CmdDkBoOTrong(int o) => ServerDkBoOTrong(o);
-    [ServerRpc]
-    public void CmdDkThaThu(string vatPham) => ServerDkThaThu(vatPham);
-    [ServerRpc]
-    public void CmdDkVatNuoi(int idManh, int vatId) => ServerDkVatNuoi(idManh, vatId);
-    [ServerRpc]
-    public void CmdDkChoAn(int soLuong) => ServerDkChoAn(soLuong);
-    [ServerRpc]
-    public void CmdDkChoPhep(string ten, bool them) => ServerDkChoPhep(ten, them);
-    [ServerRpc]
-    public void CmdDkAdminDatLai(int id) => ServerDkAdminDatLai(id);
-    [ServerRpc]
-    public void CmdDkAdminKhoaXay(int id, int soNgay) => ServerDkAdminKhoaXay(id, soNgay);
-
-    [TargetRpc]
-    public void TargetDkManh(NetworkConnection conn, byte[] goi)
-    {
-        OnDkManh?.Invoke(goi);
-    }
-
-    [TargetRpc]
-    public void TargetDkTongQuan(NetworkConnection conn, int[] ids, string[] ten, bool[] kyNiem, int daBan,
-        int giaXu, int manhCuaToi, bool daNap, int manhNguoiAy)
-    {
-        DkTongQuan goi = new DkTongQuan();
-        goi.ids = ids;
-        goi.ten = ten;
-        goi.kyNiem = kyNiem;
-        goi.daBan = daBan;
-        goi.giaXu = giaXu;
-        goi.manhCuaToi = manhCuaToi;
-        goi.daNap = daNap;
-        goi.manhNguoiAy = manhNguoiAy;
-
-        DkTongQuanGanNhat = goi;
-        OnDkTongQuan?.Invoke(goi);
-    }
-
-    /// <summary>
-    /// Server bảo máy của chủ nhân vật tự dời nhân vật tới đích.
-    /// </summary>
-    [TargetRpc]
-    public void TargetDkDiToi(NetworkConnection conn, Vector3 dich)
-    {
-        DkDiToiTaiCho(dich);
-    }
+    public void CmdDkTuoi(int idManh, int o) => RpcLogic___CmdDkTuoi___1692629761(idManh, o);
 
     public void DkDiToiTaiCho(Vector3 dich)
     {
@@ -318,43 +261,6 @@ public partial class PlayerStats : NetworkBehaviour
         if (nt != null) nt.Teleport();
         CameraFollow cam = FindFirstObjectByType<CameraFollow>();
         if (cam != null) cam.SnapToTarget();
-    }
-    /// <summary>
-    /// Hành động vui: server kiểm loại rồi phát cho mọi người.
-    /// </summary>
-    [ServerRpc]
-    public void CmdHanhDongVui(byte loai, string tenDich)
-    {
-        if (!RpcHanhDongVuiType.HopLe(loai)) return;
-        if (loai == RpcHanhDongVuiType.NoThienThach) ServerBuaNo();
-        RpcHanhDongVui(loai, ServerTimNguoiTheoTen(tenDich));
-    }
-
-    [ObserversRpc]
-    private void RpcHanhDongVui(byte loai, PlayerStats nguoiLam)
-    {
-        if (nguoiLam == null) return;
-        OnHanhDongVui?.Invoke(nguoiLam, loai);
-    }
-
-    /// <summary>
-    /// Phát cho mọi máy; server không có đồ hoạ nên bỏ qua.
-    /// </summary>
-    [ObserversRpc]
-    private void RpcHoiMau()
-    {
-        if (UnityEngine.Application.isBatchMode || GameAudioManager.IsServerProcess) return;
-        HieuUngNhanVat hieuUng = GetComponent<HieuUngNhanVat>();
-        if (hieuUng != null) hieuUng.ChiuSatThuong();
-    }
-
-    [ObserversRpc]
-    private void RpcBuff(byte loai)
-    {
-        if (UnityEngine.Application.isBatchMode || GameAudioManager.IsServerProcess) return;
-        HieuUngNhanVat hieuUng = GetComponent<HieuUngNhanVat>();
-        if (hieuUng == null) return;
-        if (loai == 1) hieuUng.ripDenSac = true; else hieuUng.luotSieu = true;
     }
 
     // ── Viền danh vọng & Áo Cầu Vồng ──────────────────────────────────────────
@@ -414,30 +320,11 @@ public partial class PlayerStats : NetworkBehaviour
         }
     }
 
-    /// <summary>
-    /// Máy nào đang nhìn nhân vật này cũng phát hiệu ứng trúng đòn; server bỏ qua.
-    /// </summary>
-    [ObserversRpc]
-    private void RpcTrungDon()
-    {
-        if (UnityEngine.Application.isBatchMode || GameAudioManager.IsServerProcess) return;
-        HieuUngNhanVat hieuUng = GetComponent<HieuUngNhanVat>();
-        if (hieuUng != null) hieuUng.TrungDon();
-    }
-
     /// <summary>Server đặt trạng thái hiệu ứng thì phát xuống, máy nào cũng thấy.</summary>
     public void ServerTrangThai(HieuUngNhanVat.TrangThai tt, float giay)
     {
         if (!IsServerInitialized) return;
         RpcTrangThai((byte)tt, giay);
-    }
-
-    [ObserversRpc]
-    private void RpcTrangThai(byte tt, float giay)
-    {
-        if (UnityEngine.Application.isBatchMode || GameAudioManager.IsServerProcess) return;
-        HieuUngNhanVat hieuUng = GetComponent<HieuUngNhanVat>();
-        if (hieuUng != null) hieuUng.DatTrangThai((HieuUngNhanVat.TrangThai)tt, giay);
     }
 
     /// <summary>
@@ -504,27 +391,6 @@ public partial class PlayerStats : NetworkBehaviour
         syncAoCauVong.Value = thanhTuu.coAoCauVong && thanhTuu.batAoCauVong;
     }
 
-    /// <summary>Người chơi bật bảng Viền Danh Vọng trong Sổ Thành Tựu.</summary>
-    [ServerRpc] public void CmdXemVien() => GuiVien();
-    [ServerRpc]
-    public void CmdChonVien(byte ma)
-    {
-        if (!daNapThanhTuu || thanhTuu == null) return;
-        thanhTuu.vien = Mathf.Clamp(ma, 0, 255);
-        thanhTuuBan = true;
-        ServerApDungVien();
-        GuiVien();
-    }
-
-    [ServerRpc] public void CmdBatAoCauVong(bool bat)
-    {
-        if (!daNapThanhTuu || thanhTuu == null || !thanhTuu.coAoCauVong) return;
-        thanhTuu.batAoCauVong = bat;
-        thanhTuuBan = true;
-        ServerApDungVien();
-        GuiVien();
-    }
-
     private void GuiVien()
     {
         if (Owner == null || !Owner.IsValid) return;
@@ -532,14 +398,6 @@ public partial class PlayerStats : NetworkBehaviour
         TargetVien(Owner, VienMoKhoa(pt), pt, syncVien.Value,
             thanhTuu != null && thanhTuu.coAoCauVong, thanhTuu != null && thanhTuu.batAoCauVong);
     }
-
-    [TargetRpc]
-    private void TargetVien(NetworkConnection conn, uint moKhoa, byte[] pt, byte dangDeo, bool coAo, bool batAo)
-    {
-        OnVienDanhVong?.Invoke(moKhoa, pt, dangDeo, coAo, batAo);
-    }
-
-    [ServerRpc] public void CmdChatFull() => ServerChatFull();
 
     /// <summary>
     /// Bùa Áo Cầu Vồng — dùng một lần là mở <b>vĩnh viễn</b>; từ đó bật/tắt ở bảng Viền Danh Vọng.
@@ -570,20 +428,6 @@ public partial class PlayerStats : NetworkBehaviour
         hdBuoc = DatabaseManager.Instance.HuongDanDoc(accountUsername);
         hdDaNap = true;
     }
-
-    /// <summary>Client vào được trò chơi thì hỏi: chưa xong là nó mở bản hướng dẫn</summary>
-    [ServerRpc]
-    public void CmdHdXin() => ServerHdXin();
-
-    /// <summary>Client đã tự làm một bước; server ghi nhớ rồi trao thưởng nếu vừa VÀO mốc trao thưởng</summary>
-    [ServerRpc]
-    public void CmdHdBuoc(int moi) => ServerHdLenMoc(moi);
-
-    [ServerRpc]
-    public void CmdHdBoQua() => ServerHdBoQua();
-
-    [ServerRpc]
-    public void CmdHdXemLai() => ServerHdXemLai();
 
     private void ServerHdLenMoc(int moi)
     {
@@ -619,7 +463,7 @@ public partial class PlayerStats : NetworkBehaviour
     }
 
     [TargetRpc]
-    private void TargetHdTrangThai(NetworkConnection conn, int buoc, bool xemLai) => ClientHdTrangThai(buoc, xemLai);
+    private void TargetHdTrangThai(NetworkConnection conn, int buoc, bool xemLai) => RpcLogic___TargetHdTrangThai___338960014(conn, buoc, xemLai);
 
 
     /// <summary>Người chơi này đã có người ấy chưa</summary>
@@ -638,15 +482,15 @@ public partial class PlayerStats : NetworkBehaviour
         return false;
     }
 
-    [ServerRpc] public void CmdKdCauHon(string tenDich, byte loai, byte nhan) => ServerKdCauHon(tenDich, loai, nhan);
-    [ServerRpc] public void CmdKdTraLoi(bool dongY) => ServerKdTraLoi(dongY);
-    [ServerRpc] public void CmdKdGiatChi() => ServerKdGiatChi();
-    [ServerRpc] public void CmdKdDichChuyen() => ServerKdDichChuyen();
-    [ServerRpc] public void CmdKdHanhDong(byte loai) => ServerKdHanhDong(loai);
-    [ServerRpc] public void CmdKdTraLoiDiCung(bool dongY) => ServerKdTraLoiDiCung(dongY);
-    [ServerRpc] public void CmdKdBuongTay() => ServerKdBuongTay();
+    [ServerRpc] public void CmdKdCauHon(string tenDich, byte loai, byte nhan) => RpcLogic___CmdKdCauHon___840533573(tenDich, loai, nhan);
+    [ServerRpc] public void CmdKdTraLoi(bool dongY) => RpcLogic___CmdKdTraLoi___1140765316(dongY);
+    [ServerRpc] public void CmdKdGiatChi() => RpcLogic___CmdKdGiatChi___2166136261();
+    [ServerRpc] public void CmdKdDichChuyen() => RpcLogic___CmdKdDichChuyen___2166136261();
+    [ServerRpc] public void CmdKdHanhDong(byte loai) => RpcLogic___CmdKdHanhDong___1246646286(loai);
+    [ServerRpc] public void CmdKdTraLoiDiCung(bool dongY) => RpcLogic___CmdKdTraLoiDiCung___1140765316(dongY);
+    [ServerRpc] public void CmdKdBuongTay() => RpcLogic___CmdKdBuongTay___2166136261();
 
     /// <summary>Bật/tắt đeo danh hiệu kết duyên</summary>
     [ServerRpc]
-    public void CmdKdDeoDanhHieu(bool deo) => ServerKdDeoDanhHieu(deo);
+    public void CmdKdDeoDanhHieu(bool deo) => RpcLogic___CmdKdDeoDanhHieu___1140765316(deo);
 }

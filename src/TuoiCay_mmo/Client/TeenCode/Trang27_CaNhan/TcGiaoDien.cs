@@ -187,7 +187,7 @@ public static class TcGiaoDien
         if (hest != null && hest.kieu != K_TINH) vien.gameObject.AddComponent<TcKhungDong>().Dat(hest.kieu, hest.mau);
         float d = idKhung > 0 ? Mathf.Max(4f, co * 0.07f) : 3f;   // có khung → VIỀN DÀY chính là khung
         var trong = TcUi.O(vien.transform, "Long", Vector2.zero, new Vector2(co - d * 2, co - d * 2), nen ?? new Color32(44, 31, 20, 255));
-        GiaoDienChung.Anh(trong.transform, "Sang", new Vector2(0, co * 0.05f), new Vector2(co * 0.9f, co * 0.9f), HatSang(), new Color(1f, 0.92f, 0.7f, 0.22f), ngang: false);
+        GiaoDienChung.Anh(trong.transform, "Sang", new Vector2(0, co * 0.05f), new Vector2(co * 0.9f, co * 0.9f), HatSang(), new Color(1f, 0.92f, 0.7f, 0.22f), cuon9: false);
         var mang = new GameObject("Mask", typeof(RectTransform)); mang.transform.SetParent(trong.transform, false);
         TcUi.Keo((RectTransform)mang.transform, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
         mang.AddComponent<RectMask2D>();
@@ -206,7 +206,7 @@ public static class TcGiaoDien
         float v = co * KHUNG_PHONG, k = v / 64f;
         Vector2 mat = new Vector2(38, 29) * k, lech = new Vector2(0f, 1.5f) * k;   // lỗ mặt 38×29 px ảnh, nhích lên 1.5 px
         var trong = TcUi.O(vien.transform, "Long", lech, mat + new Vector2(4, 4) * k, nen ?? new Color32(44, 31, 20, 255));
-        GiaoDienChung.Anh(trong.transform, "Sang", new Vector2(0, mat.y * 0.08f), new Vector2(mat.x, mat.x) * 0.95f, HatSang(), new Color(1f, 0.92f, 0.7f, 0.22f), ngang: false);
+        GiaoDienChung.Anh(trong.transform, "Sang", new Vector2(0, mat.y * 0.08f), new Vector2(mat.x, mat.x) * 0.95f, HatSang(), new Color(1f, 0.92f, 0.7f, 0.22f), cuon9: false);
         var mang = new GameObject("Mask", typeof(RectTransform));
         mang.transform.SetParent(vien.transform, false);
         var rt = (RectTransform)mang.transform;

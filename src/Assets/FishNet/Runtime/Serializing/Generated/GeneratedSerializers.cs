@@ -188,6 +188,11 @@ namespace FishNet.Serializing.Generated
             return reader.ReadArrayAllocated<float>();
         }
 
+        // Tên rút gọn mà mã RPC sinh sẵn trong các file PlayerStats gọi.
+        public static int[] hwx(Reader reader) => ReadInt32Array(reader);
+        public static string[] hww(Reader reader) => ReadStringArray(reader);
+        public static float[] hwy(Reader reader) => ReadSingleArray(reader);
+
         public static WorldChatBroadcastMsg ReadWorldChatBroadcastMsg(Reader reader)
         {
             return new WorldChatBroadcastMsg() { senderName = reader.ReadStringAllocated(), message = reader.ReadStringAllocated() };

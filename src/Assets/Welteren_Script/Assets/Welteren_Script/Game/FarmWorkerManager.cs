@@ -65,14 +65,14 @@ public class FarmWorkerManager : NetworkBehaviour
         LoadWorkersFromDB();
 
         // Subscribe to day change de kiem tra worker het han
-        TimeManager.OnDayChanged += OnGameDayChanged;
+        global::TimeManager.OnDayChanged += OnGameDayChanged;
     }
 
     public override void OnStopServer()
     {
         base.OnStopServer();
         UnityEngine.SceneManagement.SceneManager.sceneLoaded -= OnSceneLoaded;
-        TimeManager.OnDayChanged -= OnGameDayChanged;
+        global::TimeManager.OnDayChanged -= OnGameDayChanged;
     }
 
     private void OnSceneLoaded(UnityEngine.SceneManagement.Scene scene, UnityEngine.SceneManagement.LoadSceneMode mode)
@@ -223,7 +223,7 @@ public class FarmWorkerManager : NetworkBehaviour
     [ServerRpc(RequireOwnership = false)]
     public void HireWorkerServerRpc(int workerType, int days, bool useDiamonds, NetworkConnection conn = null)
     {
-        if (DatabaseManager.Instance == null || TimeManager.Instance == null) return;
+        if (DatabaseManager.Instance == null || global::TimeManager.Instance == null) return;
         if (farmWorkerPrefab == null)
         {
             TargetHireResult(conn, false, "Lỗi hệ thống: chưa gán Prefab người giúp việc!");
@@ -297,8 +297,8 @@ public class FarmWorkerManager : NetworkBehaviour
             player.SpendCoins(cost);
         }
 
-        int currentDay = TimeManager.Instance.currentDay.Value;
-        int currentMonth = TimeManager.Instance.currentMonth.Value;
+        int currentDay = global::TimeManager.Instance.currentDay.Value;
+        int currentMonth = global::TimeManager.Instance.currentMonth.Value;
 
         // Tinh ngay het han
         CalcFutureDate(currentDay, currentMonth, days, out int expireDay, out int expireMonth);
@@ -392,10 +392,10 @@ public class FarmWorkerManager : NetworkBehaviour
 
     private void CheckExpiredWorkers()
     {
-        if (TimeManager.Instance == null) return;
+        if (global::TimeManager.Instance == null) return;
 
-        int currentDay = TimeManager.Instance.currentDay.Value;
-        int currentMonth = TimeManager.Instance.currentMonth.Value;
+        int currentDay = global::TimeManager.Instance.currentDay.Value;
+        int currentMonth = global::TimeManager.Instance.currentMonth.Value;
 
         List<FarmWorkerNPC> toRemove = new List<FarmWorkerNPC>();
         foreach (var w in new List<FarmWorkerNPC>(activeWorkers))

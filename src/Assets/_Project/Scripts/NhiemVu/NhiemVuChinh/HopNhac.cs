@@ -188,7 +188,7 @@ public class HopNhac : MonoBehaviour
     /// Phát dãy nốt: chờ một chút rồi phát lần lượt từng nốt. Nếu có <paramref name="noiBay"/>,
     /// mỗi nốt bay lên một hình nốt nhạc phía trên đó.
     /// </summary>
-    public static void ChoiDay(IList<int> day, float nhip, Action<int> khiToi,
+    public static void ChoiDay(IList<int> day, float nhip = 0.12f, Action<int> khiToi = null,
         Transform noiBay = null, int ngatCau = 0)
     {
         HopNhac m = Lay();

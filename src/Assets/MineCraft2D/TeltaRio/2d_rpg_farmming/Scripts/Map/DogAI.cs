@@ -785,8 +785,8 @@ public class DogAI : NetworkBehaviour
 
     private bool IsNight()
     {
-        if (TimeManager.Instance == null) return false;
-        int h = TimeManager.Instance.currentHour.Value;
+        if (global::TimeManager.Instance == null) return false;
+        int h = global::TimeManager.Instance.currentHour.Value;
         if (nightStartHour > nightEndHour)
             return h >= nightStartHour || h < nightEndHour;
         return h >= nightStartHour && h < nightEndHour;

@@ -1,0 +1,2 @@
+using UnityEngine;
+public class HalloweenConfig : ScriptableObject { public static HalloweenConfig Lay() => null; }

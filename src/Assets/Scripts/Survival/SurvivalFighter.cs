@@ -1,0 +1,5 @@
+using FishNet.Object;
+
+public class SurvivalFighter : NetworkBehaviour
+{
+}

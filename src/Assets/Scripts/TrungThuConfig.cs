@@ -1,0 +1,2 @@
+using UnityEngine;
+public class TrungThuConfig : ScriptableObject { public static TrungThuConfig Lay() => null; }

@@ -1,0 +1,5 @@
+// Stand-in for FishNet's FishNet.Broadcast.IBroadcast (FishNet runtime).
+namespace FishNet.Broadcast
+{
+    public interface IBroadcast { }
+}
