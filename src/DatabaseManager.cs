@@ -241,7 +241,7 @@ public partial class DatabaseManager : MonoBehaviour
     /// <summary>
     /// Gửi thư thưởng khi hoàn thành Dự án/Cống hiến ngoại tuyến cho nhân vật (Offline Reward)
     /// </summary>
-    public void AddOfflineProjectReward(string username, string title, string content, int coinsReward, int diamondsReward)
+    public void AddOfflineProjectReward(string username, string title, string content, int coinsReward, int diamondsReward = 0)
     {
         using (MySqlConnection conn = new MySqlConnection(connectionString))
         {

@@ -163,7 +163,7 @@ public class CameraFollow : MonoBehaviour
         float expectedAspect = 160f / 9f;
 
         MapBounds bounds = MapBounds.TimChoDiem(scene, (Vector2)target.position,
-            expectedAspect, radius, requireContains: !isUnboundedMap);
+            expectedAspect, radius, khongCoThiLayCaiDau: isUnboundedMap);
 
         if (bounds != null)
         {

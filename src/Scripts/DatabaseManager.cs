@@ -210,7 +210,7 @@ public partial class DatabaseManager : MonoBehaviour
         return td;
     }
 
-    public void SuKienGhiTrangThai(string ma, long dot, long ketThuc, int trangThai, long tongLoc, bool ngay)
+    public void SuKienGhiTrangThai(string ma, long dot, long ketThuc, int trangThai, long tongLoc = 0, bool ngay = false)
     {
         System.Action viec = () =>
         {
@@ -262,7 +262,7 @@ public partial class DatabaseManager : MonoBehaviour
         }
     }
 
-    public void SuKienGhiNguoi(string ma, long dot, SuKienNguoiDb n, bool ngay)
+    public void SuKienGhiNguoi(string ma, long dot, SuKienNguoiDb n, bool ngay = false)
     {
         if (n == null || string.IsNullOrEmpty(n.user)) return;
         string user = n.user, ten = n.ten ?? "";

@@ -25,7 +25,7 @@ namespace TMPro
         private TMP_FontAsset m_fontAsset;
         private Material m_fontMaterial, m_sharedMaterial;
 
-        public virtual string text { get => m_text; set => m_text = value ?? ""; }
+        public virtual string text { get => m_text; set { if (m_text == (value ?? "")) return; m_text = value ?? ""; TMPro_EventManager.TEXT_CHANGED_EVENT.Call(this); } }
         public TMP_FontAsset font { get => m_fontAsset ??= TMP_Settings.defaultFontAsset; set => m_fontAsset = value; }
         public float fontSize { get; set; } = 36f;
         public bool enableAutoSizing { get; set; }

@@ -1,18 +1,13 @@
-// Stand-in for Unity's animation types (UnityEngine.AnimationModule): Animator, AnimatorStateInfo, RuntimeAnimatorController, AnimatorOverrideController, AnimationClip, WrapMode. Parameters and the current state are kept; nothing is animated.
+// Stand-in for Unity's animation types (UnityEngine.AnimationModule): Animator, AnimatorStateInfo, RuntimeAnimatorController, AnimatorOverrideController, AnimationClip. Parameters and the current state are kept; nothing is animated.
 using System;
 using System.Collections.Generic;
 namespace UnityEngine
 {
-    public enum WrapMode { Default = 0, Once = 1, Clamp = 1, Loop = 2, PingPong = 4, ClampForever = 8 }
     public enum AnimatorCullingMode { AlwaysAnimate = 0, CullUpdateTransforms = 1, CullCompletely = 2 }
-    public enum AnimatorUpdateMode { Normal = 0, AnimatePhysics = 1, UnscaledTime = 2 }
 
     public class AnimationClip : Object
     {
         public float length { get; set; } = 1f;
-        public float frameRate { get; set; } = 60f;
-        public WrapMode wrapMode { get; set; }
-        public bool isLooping => wrapMode == WrapMode.Loop || wrapMode == WrapMode.PingPong;
     }
 
     public class RuntimeAnimatorController : Object
@@ -35,13 +30,9 @@ namespace UnityEngine
     {
         internal int hash; internal float len, time;
         public int shortNameHash => hash;
-        public int fullPathHash => hash;
         public float length => len;
         public float normalizedTime => time;
-        public float speed => 1f;
-        public bool loop => false;
         public bool IsName(string name) => Animator.StringToHash(name) == hash || Animator.StringToHash("Base Layer." + name) == hash;
-        public bool IsTag(string tag) => false;
     }
 
     public class Animator : Behaviour
@@ -50,12 +41,7 @@ namespace UnityEngine
         readonly Dictionary<int, int> stateByLayer = new Dictionary<int, int>();
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public float speed { get; set; } = 1f;
-        public bool applyRootMotion { get; set; }
         public AnimatorCullingMode cullingMode { get; set; }
-        public AnimatorUpdateMode updateMode { get; set; }
-        public bool keepAnimatorStateOnDisable { get; set; }
-        public bool isInitialized => runtimeAnimatorController != null;
-        public int layerCount => 1;
 
         // CRC-32 of the name, as Unity's hashes.
         public static int StringToHash(string name)
@@ -112,17 +98,12 @@ namespace UnityEngine
         }
         float stateTime;
         public void CrossFade(string stateName, float duration, int layer = -1, float normalizedTime = float.NegativeInfinity) => Play(stateName, layer, normalizedTime);
-        public void CrossFadeInFixedTime(string stateName, float duration, int layer = -1) => Play(stateName, layer);
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
         {
             stateByLayer.TryGetValue(layerIndex, out int h);
             var clip = Clip(h);
             return new AnimatorStateInfo { hash = h, len = clip != null ? clip.length : 1f, time = stateTime };
         }
-        public bool IsInTransition(int layerIndex) => false;
-        public float GetLayerWeight(int layerIndex) => 1f;
-        public void SetLayerWeight(int layerIndex, float weight) { }
-        public void Rebind() { stateByLayer.Clear(); stateTime = 0f; }
         public void Update(float deltaTime) { }
     }
 }

@@ -17,17 +17,11 @@ namespace UnityEngine
             if (n <= 0) return false;
             Array.Copy(src, 0, data, start, n); return true;
         }
-        public bool GetData(float[] dst, int offsetSamples)
-        {
-            int start = offsetSamples * channels, n = Math.Min(dst.Length, data.Length - start);
-            if (n <= 0) return false;
-            Array.Copy(data, start, dst, 0, n); return true;
-        }
     }
 
     public sealed class AudioSource : Behaviour
     {
-        bool playing, paused;
+        bool playing;
         public AudioClip clip { get; set; }
         public float volume { get => vol; set => vol = Mathf.Clamp01(value); }
         float vol = 1f;
@@ -39,21 +33,13 @@ namespace UnityEngine
         public float panStereo { get; set; }
         public int priority { get; set; } = 128;
         public bool ignoreListenerPause { get; set; }
-        public bool ignoreListenerVolume { get; set; }
-        public float minDistance { get; set; } = 1f;
-        public float maxDistance { get; set; } = 500f;
         public float time { get; set; }
         // Without a mixer a clip never ends by itself: a source plays until stopped.
-        public bool isPlaying => playing && !paused && clip != null;
-        public void Play() { playing = true; paused = false; time = 0f; }
-        public void Play(ulong delay) => Play();
-        public void PlayDelayed(float delay) => Play();
+        public bool isPlaying => playing && clip != null;
+        public void Play() { playing = true; time = 0f; }
         public void PlayOneShot(AudioClip c) { }
         public void PlayOneShot(AudioClip c, float volumeScale) { }
-        public void Stop() { playing = false; paused = false; time = 0f; }
-        public void Pause() => paused = true;
-        public void UnPause() => paused = false;
-        public static void PlayClipAtPoint(AudioClip c, Vector3 position, float volume = 1f) { }
+        public void Stop() { playing = false; time = 0f; }
     }
 
     public sealed class AudioListener : Behaviour

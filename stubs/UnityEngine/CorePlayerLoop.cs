@@ -53,6 +53,7 @@ namespace UnityEngine
                     Time.fixedTimeD += fdt;
                     Time.deltaTime = fdt; Time.inFixedTimeStep = true;
                     RunMessage(2);
+                    Physics2D.Simulate(fdt);
                     CoroutineRunner.Resume(CoroutineRunner.Phase.Fixed);
                     Time.deltaTime = frameDelta; Time.inFixedTimeStep = false;
                 }

@@ -21,21 +21,12 @@ namespace UnityEngine
         public Keyframe[] keys { get => (Keyframe[])m_Keys.Clone(); set => m_Keys = Sorted(value ?? new Keyframe[0]); }
         public int length => m_Keys.Length;
         public Keyframe this[int i] => m_Keys[i];
-        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
-        public int AddKey(Keyframe k)
-        {
-            var l = new List<Keyframe>(m_Keys);
-            if (l.Exists(x => x.time == k.time)) return -1;
-            l.Add(k); m_Keys = Sorted(l.ToArray());
-            return Array.FindIndex(m_Keys, x => x.time == k.time);
-        }
         public static AnimationCurve Linear(float t0, float v0, float t1, float v1)
         {
             float s = t1 == t0 ? 0f : (v1 - v0) / (t1 - t0);
             return new AnimationCurve(new Keyframe(t0, v0, 0f, s), new Keyframe(t1, v1, s, 0f));
         }
         public static AnimationCurve EaseInOut(float t0, float v0, float t1, float v1) => new AnimationCurve(new Keyframe(t0, v0), new Keyframe(t1, v1));
-        public static AnimationCurve Constant(float t0, float t1, float v) => new AnimationCurve(new Keyframe(t0, v), new Keyframe(t1, v));
         // Cubic Hermite between neighbouring keys, clamped outside the key range.
         public float Evaluate(float t)
         {
@@ -76,8 +67,6 @@ namespace UnityEngine
         [SerializeField] GradientColorKey[] m_ColorKeys = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
         [SerializeField] GradientAlphaKey[] m_AlphaKeys = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
         public GradientMode mode { get; set; } = GradientMode.Blend;
-        public GradientColorKey[] colorKeys { get => (GradientColorKey[])m_ColorKeys.Clone(); set => m_ColorKeys = SortC(value); }
-        public GradientAlphaKey[] alphaKeys { get => (GradientAlphaKey[])m_AlphaKeys.Clone(); set => m_AlphaKeys = SortA(value); }
         static GradientColorKey[] SortC(GradientColorKey[] k) { var c = (GradientColorKey[])(k ?? new GradientColorKey[0]).Clone(); Array.Sort(c, (a, b) => a.time.CompareTo(b.time)); return c; }
         static GradientAlphaKey[] SortA(GradientAlphaKey[] k) { var c = (GradientAlphaKey[])(k ?? new GradientAlphaKey[0]).Clone(); Array.Sort(c, (a, b) => a.time.CompareTo(b.time)); return c; }
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { m_ColorKeys = SortC(colorKeys); m_AlphaKeys = SortA(alphaKeys); }

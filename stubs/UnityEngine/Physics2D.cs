@@ -6,8 +6,6 @@ namespace UnityEngine
 {
     public enum RigidbodyType2D { Dynamic = 0, Kinematic = 1, Static = 2 }
     public enum RigidbodyInterpolation2D { None = 0, Interpolate = 1, Extrapolate = 2 }
-    public enum CollisionDetectionMode2D { Discrete = 0, Continuous = 1 }
-    public enum ForceMode2D { Force = 0, Impulse = 1 }
     [Flags] public enum RigidbodyConstraints2D { None = 0, FreezePositionX = 1, FreezePositionY = 2, FreezeRotation = 4, FreezePosition = 3, FreezeAll = 7 }
 
     [Serializable]
@@ -30,7 +28,6 @@ namespace UnityEngine
                 return -1;
             }
         }
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? names[layer] ?? "" : "";
         public static int GetMask(params string[] layerNames)
         {
             int m = 0;
@@ -39,21 +36,12 @@ namespace UnityEngine
         }
     }
 
-    public sealed class PhysicsMaterial2D : Object
-    {
-        public float friction { get; set; } = 0.4f;
-        public float bounciness { get; set; }
-    }
-
     public abstract class Collider2D : Behaviour
     {
         internal static readonly List<Collider2D> all = new List<Collider2D>();
         protected Collider2D() { lock (all) all.Add(this); }
         public bool isTrigger { get; set; }
         public Vector2 offset { get; set; }
-        public bool usedByEffector { get; set; }
-        public float density { get; set; } = 1f;
-        public PhysicsMaterial2D sharedMaterial { get; set; }
         public Rigidbody2D attachedRigidbody => EngineGeo.FindRigidbody(this);
         internal bool Usable => EngineGeo.Live(this) && enabled && EngineGeo.Active(this);
         internal Vector2 WorldCenter { get { var s = EngineGeo.Scale(this); return (Vector2)EngineGeo.Pos(this) + new Vector2(offset.x * s.x, offset.y * s.y); } }
@@ -64,7 +52,6 @@ namespace UnityEngine
         internal abstract float RayHit(Vector2 origin, Vector2 dir, float r, out Vector2 normal);
         public bool OverlapPoint(Vector2 point) => Contains(point);
         public Vector2 ClosestPoint(Vector2 position) => Closest(position);
-        public bool IsTouching(Collider2D other) => other != null && bounds.Intersects(other.bounds);
         internal static List<Collider2D> Live()
         {
             lock (all) { all.RemoveAll(c => !EngineGeo.Live(c)); return new List<Collider2D>(all); }
@@ -74,9 +61,7 @@ namespace UnityEngine
     public class BoxCollider2D : Collider2D
     {
         public Vector2 size { get; set; } = Vector2.one;
-        public float edgeRadius { get; set; }
-        public bool autoTiling { get; set; }
-        internal Vector2 Half { get { var s = EngineGeo.Scale(this); return new Vector2(Mathf.Abs(size.x * s.x) / 2f + edgeRadius, Mathf.Abs(size.y * s.y) / 2f + edgeRadius); } }
+        internal Vector2 Half { get { var s = EngineGeo.Scale(this); return new Vector2(Mathf.Abs(size.x * s.x) / 2f, Mathf.Abs(size.y * s.y) / 2f); } }
         public override Bounds bounds { get { var h = Half; return new Bounds(new Vector3(WorldCenter.x, WorldCenter.y, EngineGeo.Pos(this).z), new Vector3(h.x * 2f, h.y * 2f, 0f)); } }
         internal override bool Contains(Vector2 p) { var c = WorldCenter; var h = Half; return Mathf.Abs(p.x - c.x) <= h.x && Mathf.Abs(p.y - c.y) <= h.y; }
         internal override Vector2 Closest(Vector2 p) { var c = WorldCenter; var h = Half; return new Vector2(Mathf.Clamp(p.x, c.x - h.x, c.x + h.x), Mathf.Clamp(p.y, c.y - h.y, c.y + h.y)); }
@@ -124,10 +109,6 @@ namespace UnityEngine
         public LayerMask layerMask;
         public float minDepth, maxDepth;
         public static ContactFilter2D noFilter => new ContactFilter2D { useTriggers = true };
-        public ContactFilter2D NoFilter() => noFilter;
-        public void SetLayerMask(LayerMask m) { layerMask = m; useLayerMask = true; }
-        public void ClearLayerMask() => useLayerMask = false;
-        public void SetDepth(float min, float max) { minDepth = min; maxDepth = max; useDepth = true; }
         internal bool Accepts(Collider2D c)
         {
             if (!useTriggers && c.isTrigger) return false;
@@ -142,7 +123,6 @@ namespace UnityEngine
         public Vector2 point, normal, centroid;
         public float distance, fraction;
         public Collider2D collider { get; set; }
-        public Rigidbody2D rigidbody => collider != null ? collider.attachedRigidbody : null;
         public Transform transform => collider != null ? collider.transform : null;
         public static implicit operator bool(RaycastHit2D h) => h.collider != null;
     }
@@ -152,63 +132,39 @@ namespace UnityEngine
         internal static readonly List<Rigidbody2D> all = new List<Rigidbody2D>();
         public Rigidbody2D() { lock (all) all.Add(this); }
         public RigidbodyType2D bodyType { get; set; }
-        public bool isKinematic { get => bodyType == RigidbodyType2D.Kinematic; set => bodyType = value ? RigidbodyType2D.Kinematic : RigidbodyType2D.Dynamic; }
         public bool simulated { get; set; } = true;
         public Vector2 linearVelocity { get; set; }
         public Vector2 velocity { get => linearVelocity; set => linearVelocity = value; }
-        public float angularVelocity { get; set; }
         public float gravityScale { get; set; } = 1f;
-        public float mass { get; set; } = 1f;
-        public float linearDamping { get; set; }
-        public float drag { get => linearDamping; set => linearDamping = value; }
-        public float angularDamping { get; set; } = 0.05f;
-        public float angularDrag { get => angularDamping; set => angularDamping = value; }
         public RigidbodyConstraints2D constraints { get; set; }
         public bool freezeRotation { get => (constraints & RigidbodyConstraints2D.FreezeRotation) != 0; set => constraints = value ? constraints | RigidbodyConstraints2D.FreezeRotation : constraints & ~RigidbodyConstraints2D.FreezeRotation; }
         public RigidbodyInterpolation2D interpolation { get; set; }
-        public CollisionDetectionMode2D collisionDetectionMode { get; set; }
-        bool sleeping;
         public Vector2 position { get => EngineGeo.Pos(this); set => EngineGeo.SetPos(this, new Vector3(value.x, value.y, EngineGeo.Pos(this).z)); }
         public float rotation { get => EngineGeo.AngleZ(this); set => EngineGeo.SetAngleZ(this, value); }
         public void MovePosition(Vector2 p) => position = p;
-        public void MoveRotation(float angle) => rotation = angle;
-        public void AddForce(Vector2 force, ForceMode2D mode = ForceMode2D.Force)
-        {
-            if (bodyType != RigidbodyType2D.Dynamic) return;
-            linearVelocity += mode == ForceMode2D.Impulse ? force / Mathf.Max(mass, 1e-4f) : force / Mathf.Max(mass, 1e-4f) * Time.fixedDeltaTime;
-            sleeping = false;
-        }
-        public void Sleep() => sleeping = true;
-        public void WakeUp() => sleeping = false;
-        public bool IsSleeping() => sleeping;
-        public bool IsAwake() => !sleeping;
+        public void Sleep() { }
         internal void Step(float dt)
         {
-            if (!simulated || sleeping || bodyType == RigidbodyType2D.Static) return;
+            if (!simulated || bodyType == RigidbodyType2D.Static) return;
             var v = linearVelocity;
             if (bodyType == RigidbodyType2D.Dynamic)
             {
                 v += Physics2D.gravity * gravityScale * dt;
-                if (linearDamping > 0f) v *= 1f / (1f + dt * linearDamping);
             }
             if ((constraints & RigidbodyConstraints2D.FreezePositionX) != 0) v.x = 0f;
             if ((constraints & RigidbodyConstraints2D.FreezePositionY) != 0) v.y = 0f;
             linearVelocity = v;
             if (v != Vector2.zero) position += v * dt;
-            if (angularVelocity != 0f && !freezeRotation) rotation += angularVelocity * dt;
         }
     }
 
     public static class Physics2D
     {
-        public const int AllLayers = -1;
         public const int DefaultRaycastLayers = ~(1 << 2);
         public static Vector2 gravity { get; set; } = new Vector2(0f, -9.81f);
-        public static bool queriesHitTriggers { get; set; } = true;
-        public static bool queriesStartInColliders { get; set; } = true;
         static readonly HashSet<(Collider2D, Collider2D)> ignored = new HashSet<(Collider2D, Collider2D)>();
 
-        static bool Pass(Collider2D c, int mask) => c.Usable && (mask & (1 << EngineGeo.Layer(c))) != 0 && (queriesHitTriggers || !c.isTrigger);
+        static bool Pass(Collider2D c, int mask) => c.Usable && (mask & (1 << EngineGeo.Layer(c))) != 0;
         static List<Collider2D> Find(Func<Collider2D, bool> hit, int mask)
         {
             var r = new List<Collider2D>();
@@ -230,13 +186,10 @@ namespace UnityEngine
         public static Collider2D OverlapCircle(Vector2 point, float radius, int layerMask = DefaultRaycastLayers) { var l = Find(InCircle(point, radius), layerMask); return l.Count > 0 ? l[0] : null; }
         public static int OverlapCircle(Vector2 point, float radius, ContactFilter2D filter, Collider2D[] results) => Fill(Find(InCircle(point, radius), filter), results);
         public static int OverlapCircle(Vector2 point, float radius, ContactFilter2D filter, List<Collider2D> results) => Fill(Find(InCircle(point, radius), filter), results);
-        public static int OverlapCircleNonAlloc(Vector2 point, float radius, Collider2D[] results, int layerMask = DefaultRaycastLayers) => Fill(Find(InCircle(point, radius), layerMask), results);
         public static Collider2D OverlapPoint(Vector2 point, int layerMask = DefaultRaycastLayers) { var l = Find(c => c.Contains(point), layerMask); return l.Count > 0 ? l[0] : null; }
-        public static Collider2D[] OverlapPointAll(Vector2 point, int layerMask = DefaultRaycastLayers) => Find(c => c.Contains(point), layerMask).ToArray();
         public static int OverlapPoint(Vector2 point, ContactFilter2D filter, Collider2D[] results) => Fill(Find(c => c.Contains(point), filter), results);
         public static int OverlapPoint(Vector2 point, ContactFilter2D filter, List<Collider2D> results) => Fill(Find(c => c.Contains(point), filter), results);
         public static Collider2D OverlapBox(Vector2 point, Vector2 size, float angle, int layerMask = DefaultRaycastLayers) { var l = Find(InBox(point, size), layerMask); return l.Count > 0 ? l[0] : null; }
-        public static Collider2D[] OverlapBoxAll(Vector2 point, Vector2 size, float angle, int layerMask = DefaultRaycastLayers) => Find(InBox(point, size), layerMask).ToArray();
 
         static RaycastHit2D[] Cast(Vector2 origin, float radius, Vector2 direction, float distance, int layerMask)
         {
@@ -249,7 +202,6 @@ namespace UnityEngine
                 if (!Pass(c, layerMask)) continue;
                 float t = c.RayHit(origin, d, radius, out var n);
                 if (t < 0f || t > distance) continue;
-                if (t == 0f && !queriesStartInColliders) continue;
                 var p = origin + d * t;
                 hits.Add(new RaycastHit2D { collider = c, distance = t, fraction = distance > 0f ? t / distance : 0f, normal = n, point = radius > 0f ? p - n * radius : p, centroid = p });
             }
@@ -257,7 +209,6 @@ namespace UnityEngine
             return hits.ToArray();
         }
         public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) { var h = Cast(origin, 0f, direction, distance, layerMask); return h.Length > 0 ? h[0] : default; }
-        public static RaycastHit2D[] RaycastAll(Vector2 origin, Vector2 direction, float distance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => Cast(origin, 0f, direction, distance, layerMask);
         public static RaycastHit2D Linecast(Vector2 start, Vector2 end, int layerMask = DefaultRaycastLayers) { var h = Cast(start, 0f, end - start, (end - start).magnitude, layerMask); return h.Length > 0 ? h[0] : default; }
         public static RaycastHit2D CircleCast(Vector2 origin, float radius, Vector2 direction, float distance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) { var h = Cast(origin, radius, direction, distance, layerMask); return h.Length > 0 ? h[0] : default; }
 
@@ -266,7 +217,7 @@ namespace UnityEngine
             if (a == null || b == null) return;
             lock (ignored) { if (ignore) { ignored.Add((a, b)); ignored.Add((b, a)); } else { ignored.Remove((a, b)); ignored.Remove((b, a)); } }
         }
-        public static bool GetIgnoreCollision(Collider2D a, Collider2D b) { lock (ignored) return ignored.Contains((a, b)); }
+        static bool GetIgnoreCollision(Collider2D a, Collider2D b) { lock (ignored) return ignored.Contains((a, b)); }
         public static void SyncTransforms() { }
 
         // Trigger pairs touching in the last step, by the pair (lower id first).

@@ -1,4 +1,4 @@
-// Stand-in for Unity's rendering types (UnityEngine.CoreModule): Renderer, SpriteRenderer, Sprite, Texture, Texture2D, RenderTexture, Material, Shader, MaterialPropertyBlock, Mesh, MeshRenderer, MeshFilter, LineRenderer, TrailRenderer, TextMesh, SortingLayer, Screen, Gizmos, Graphics; UnityEngine.Rendering enums, SortingGroup, GraphicsSettings. They keep their values and draw nothing.
+// Stand-in for Unity's rendering types (UnityEngine.CoreModule): Renderer, SpriteRenderer, Sprite, Texture, Texture2D, RenderTexture, Material, Shader, MaterialPropertyBlock, Mesh, MeshRenderer, LineRenderer, TrailRenderer, TextMesh, SortingLayer, Screen, Gizmos, Graphics; UnityEngine.Rendering enums, SortingGroup, GraphicsSettings. They keep their values and draw nothing.
 using System;
 using System.Collections.Generic;
 namespace UnityEngine
@@ -9,7 +9,6 @@ namespace UnityEngine
     public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7 }
     public enum RenderTextureReadWrite { Default = 0, Linear = 1, sRGB = 2 }
     public enum SpriteMeshType { FullRect = 0, Tight = 1 }
-    public enum SpriteDrawMode { Simple = 0, Sliced = 1, Tiled = 2 }
     public enum LineTextureMode { Stretch = 0, Tile = 1, DistributePerSegment = 2, RepeatPerSegment = 3 }
     public enum LineAlignment { View = 0, TransformZ = 1 }
     public enum TextAlignment { Left = 0, Center = 1, Right = 2 }
@@ -36,7 +35,6 @@ namespace UnityEngine
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; }
         public bool receiveShadows { get; set; }
         public bool forceRenderingOff { get; set; }
-        public bool isVisible => enabled && EngineGeo.Active(this);
         public virtual Bounds bounds => new Bounds(EngineGeo.Pos(this), Vector3.zero);
         MaterialPropertyBlock block;
         public void SetPropertyBlock(MaterialPropertyBlock p) { block = p == null ? null : p.Copy(); }
@@ -62,10 +60,8 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public bool flipX { get; set; }
         public bool flipY { get; set; }
-        public SpriteDrawMode drawMode { get; set; }
         Vector2 sz;
         public Vector2 size { get => sz == Vector2.zero && sprite != null ? (Vector2)sprite.bounds.size : sz; set => sz = value; }
-        public SpriteMaskInteraction maskInteraction { get; set; }
         public override Bounds bounds
         {
             get
@@ -73,12 +69,11 @@ namespace UnityEngine
                 if (sprite == null) return new Bounds(EngineGeo.Pos(this), Vector3.zero);
                 var sb = sprite.bounds; Vector3 s = EngineGeo.Scale(this);
                 Vector3 c = sb.center; if (flipX) c.x = -c.x; if (flipY) c.y = -c.y;
-                Vector3 ext = drawMode != SpriteDrawMode.Simple && sz != Vector2.zero ? new Vector3(sz.x, sz.y, 0f) : sb.size;
+                Vector3 ext = sb.size;
                 return new Bounds(EngineGeo.Pos(this) + Vector3.Scale(c, s), new Vector3(Mathf.Abs(ext.x * s.x), Mathf.Abs(ext.y * s.y), 0f));
             }
         }
     }
-    public enum SpriteMaskInteraction { None = 0, VisibleInsideMask = 1, VisibleOutsideMask = 2 }
 
     public sealed class Sprite : Object
     {
@@ -101,22 +96,16 @@ namespace UnityEngine
         public virtual int height { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
-        public TextureWrapMode wrapModeU { get => wrapMode; set => wrapMode = value; }
-        public TextureWrapMode wrapModeV { get => wrapMode; set => wrapMode = value; }
-        public int anisoLevel { get; set; } = 1;
-        public int mipmapCount => 1;
     }
 
     public sealed class Texture2D : Texture
     {
         Color32[] px;
-        public TextureFormat format { get; private set; }
-        public bool isReadable => true;
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
-            base.width = Math.Max(width, 0); base.height = Math.Max(height, 0); format = textureFormat; name = "";
+            base.width = Math.Max(width, 0); base.height = Math.Max(height, 0); name = "";
             px = new Color32[base.width * base.height];
             for (int i = 0; i < px.Length; i++) px[i] = new Color32(205, 205, 205, 205);
         }
@@ -135,7 +124,6 @@ namespace UnityEngine
         }
         public void SetPixel(int x, int y, Color c) { if (x < 0 || y < 0 || x >= base.width || y >= base.height) return; px[y * base.width + x] = c; }
         public Color GetPixel(int x, int y) { int i = Idx(x, y); return i < 0 ? Color.clear : (Color)px[i]; }
-        public Color GetPixelBilinear(float u, float v) => GetPixel((int)(u * base.width), (int)(v * base.height));
         public void SetPixels(Color[] colors) => SetPixels(0, 0, base.width, base.height, colors);
         public void SetPixels(int x, int y, int bw, int bh, Color[] colors)
         {
@@ -150,12 +138,8 @@ namespace UnityEngine
                 if (px0 >= 0 && py0 >= 0 && px0 < base.width && py0 < base.height) px[py0 * base.width + px0] = colors[j * bw + i];
             }
         }
-        public Color[] GetPixels() { var r = new Color[px.Length]; for (int i = 0; i < px.Length; i++) r[i] = px[i]; return r; }
-        public Color[] GetPixels(int x, int y, int bw, int bh) { var r = new Color[bw * bh]; for (int j = 0; j < bh; j++) for (int i = 0; i < bw; i++) r[j * bw + i] = GetPixel(x + i, y + j); return r; }
-        public Color32[] GetPixels32() => (Color32[])px.Clone();
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
-        public bool Reinitialize(int w, int h) { base.width = w; base.height = h; px = new Color32[w * h]; return true; }
         // Reads from RenderTexture.active: the blit there kept its source texture.
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
         {
@@ -218,7 +202,6 @@ namespace UnityEngine
         public Color color { get => GetColor(ColorId); set => SetColor(ColorId, value); }
         public Texture mainTexture { get => GetTexture(MainTexId); set => SetTexture(MainTexId, value); }
         public int renderQueue { get => queue >= 0 ? queue : shader != null ? shader.renderQueue : 2000; set => queue = value; }
-        public string[] shaderKeywords { get { var a = new string[keywords.Count]; keywords.CopyTo(a); return a; } set { keywords.Clear(); if (value != null) foreach (var k in value) keywords.Add(k); } }
         T Get<T>(int id, T def) => props.TryGetValue(id, out var v) && v is T t ? t : def;
         public bool HasProperty(string name) => true;
         public bool HasProperty(int id) => true;
@@ -234,16 +217,12 @@ namespace UnityEngine
         public void SetColor(int id, Color v) => props[id] = v;
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int id) => Get(id, id == ColorId ? Color.white : Color.clear);
-        public void SetVector(string name, Vector4 v) => props[Shader.PropertyToID(name)] = v;
-        public void SetVector(int id, Vector4 v) => props[id] = v;
-        public Vector4 GetVector(string name) => Get(Shader.PropertyToID(name), Vector4.zero);
         public void SetTexture(string name, Texture t) => props[Shader.PropertyToID(name)] = t;
         public void SetTexture(int id, Texture t) => props[id] = t;
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int id) => Get<Texture>(id, null);
         public void EnableKeyword(string k) => keywords.Add(k);
         public void DisableKeyword(string k) => keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => keywords.Contains(k);
     }
 
     [Serializable]
@@ -252,7 +231,6 @@ namespace UnityEngine
         readonly Dictionary<int, object> props = new Dictionary<int, object>();
         internal MaterialPropertyBlock Copy() { var b = new MaterialPropertyBlock(); b.CopyFrom(this); return b; }
         internal void CopyFrom(MaterialPropertyBlock o) { props.Clear(); if (o != null) foreach (var kv in o.props) props[kv.Key] = kv.Value; }
-        public bool isEmpty => props.Count == 0;
         public void Clear() => props.Clear();
         public void SetFloat(string name, float v) => props[Shader.PropertyToID(name)] = v;
         public void SetFloat(int id, float v) => props[id] = v;
@@ -262,8 +240,6 @@ namespace UnityEngine
         public void SetColor(int id, Color v) => props[id] = v;
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int id) => props.TryGetValue(id, out var v) && v is Color c ? c : Color.clear;
-        public void SetVector(string name, Vector4 v) => props[Shader.PropertyToID(name)] = v;
-        public void SetVector(int id, Vector4 v) => props[id] = v;
         public void SetTexture(string name, Texture t) => props[Shader.PropertyToID(name)] = t;
         public void SetTexture(int id, Texture t) => props[id] = t;
     }
@@ -276,7 +252,6 @@ namespace UnityEngine
         public Color[] colors { get; set; } = new Color[0];
         public int[] triangles { get; set; } = new int[0];
         public Bounds bounds { get; set; }
-        public int vertexCount => verts.Length;
         public void MarkDynamic() { }
         public void Clear() { verts = new Vector3[0]; uv = new Vector2[0]; colors = new Color[0]; triangles = new int[0]; bounds = default; }
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
@@ -284,7 +259,6 @@ namespace UnityEngine
         public void SetColors(List<Color> c) => colors = c.ToArray();
         public void SetTriangles(List<int> t, int submesh) { if (submesh == 0) triangles = t.ToArray(); }
         public void SetTriangles(int[] t, int submesh) { if (submesh == 0) triangles = (int[])t.Clone(); }
-        public void RecalculateNormals() { }
         public void RecalculateBounds()
         {
             if (verts.Length == 0) { bounds = default; return; }
@@ -293,20 +267,13 @@ namespace UnityEngine
     }
 
     public sealed class MeshRenderer : Renderer { }
-    public sealed class MeshFilter : Component
-    {
-        public Mesh mesh { get; set; }
-        public Mesh sharedMesh { get => mesh; set => mesh = value; }
-    }
 
     public sealed class LineRenderer : Renderer
     {
         Vector3[] pts = new Vector3[0];
         public int positionCount { get => pts.Length; set { var n = new Vector3[Math.Max(0, value)]; Array.Copy(pts, n, Math.Min(pts.Length, n.Length)); pts = n; } }
         public void SetPosition(int i, Vector3 p) => pts[i] = p;
-        public Vector3 GetPosition(int i) => pts[i];
         public void SetPositions(Vector3[] p) { for (int i = 0; i < p.Length && i < pts.Length; i++) pts[i] = p[i]; }
-        public int GetPositions(Vector3[] p) { int n = Math.Min(p.Length, pts.Length); Array.Copy(pts, p, n); return n; }
         public AnimationCurve widthCurve { get; set; } = new AnimationCurve(new Keyframe(0f, 1f));
         public float widthMultiplier { get; set; } = 1f;
         public float startWidth { get => widthCurve.length > 0 ? widthCurve.keys[0].value * widthMultiplier : widthMultiplier; set { widthMultiplier = 1f; widthCurve = new AnimationCurve(new Keyframe(0f, value), new Keyframe(1f, endWidthRaw)); } }
@@ -328,7 +295,6 @@ namespace UnityEngine
     {
         public float time { get; set; } = 5f;
         public bool emitting { get; set; } = true;
-        public bool autodestruct { get; set; }
         public float minVertexDistance { get; set; } = 0.1f;
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
@@ -352,8 +318,6 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public int fontSize { get; set; }
         public float characterSize { get; set; } = 1f;
-        public float lineSpacing { get; set; } = 1f;
-        public float offsetZ { get; set; }
         public TextAlignment alignment { get; set; }
         public TextAnchor anchor { get; set; }
         public FontStyle fontStyle { get; set; }
@@ -372,9 +336,6 @@ namespace UnityEngine
         public static Color color { get; set; } = Color.white;
         public static void DrawWireSphere(Vector3 center, float radius) { }
         public static void DrawWireCube(Vector3 center, Vector3 size) { }
-        public static void DrawLine(Vector3 from, Vector3 to) { }
-        public static void DrawSphere(Vector3 center, float radius) { }
-        public static void DrawCube(Vector3 center, Vector3 size) { }
     }
 }
 

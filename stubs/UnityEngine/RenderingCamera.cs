@@ -2,7 +2,6 @@
 using System.Collections.Generic;
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
 
     public sealed class Camera : Behaviour
     {
@@ -27,19 +26,12 @@ namespace UnityEngine
                 }
             }
         }
-        public static int allCamerasCount { get { lock (all) { all.RemoveAll(c => !EngineGeo.Live(c)); return all.Count; } } }
         public bool orthographic { get; set; } = true;
         public float orthographicSize { get; set; } = 5f;
-        public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
-        public float depth { get; set; }
         public int cullingMask { get; set; } = -1;
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.30f, 0.47f, 0f);
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.SolidColor;
-        public RenderTexture targetTexture { get; set; }
-        public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
-        public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
+        public int pixelWidth => Screen.width;
+        public int pixelHeight => Screen.height;
         public float aspect { get => pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f; set { } }
         public Vector3 ScreenToWorldPoint(Vector3 p)
         {
@@ -52,8 +44,5 @@ namespace UnityEngine
             return new Vector3(w / 2f + (p.x - c.x) * u, h / 2f + (p.y - c.y) * u, p.z - c.z);
         }
         public Vector3 ViewportToWorldPoint(Vector3 p) => ScreenToWorldPoint(new Vector3(p.x * pixelWidth, p.y * pixelHeight, p.z));
-        public Vector3 WorldToViewportPoint(Vector3 p) { var s = WorldToScreenPoint(p); return new Vector3(s.x / pixelWidth, s.y / pixelHeight, s.z); }
-        public Vector3 ScreenToViewportPoint(Vector3 p) => new Vector3(p.x / pixelWidth, p.y / pixelHeight, p.z);
-        public Vector3 ViewportToScreenPoint(Vector3 p) => new Vector3(p.x * pixelWidth, p.y * pixelHeight, p.z);
     }
 }

@@ -12,10 +12,5 @@ namespace UnityEngine.Rendering.Universal
         public float pointLightOuterRadius { get; set; } = 1f;
         public float pointLightInnerAngle { get; set; } = 360f;
         public float pointLightOuterAngle { get; set; } = 360f;
-        public float shadowIntensity { get; set; }
-        public bool shadowsEnabled { get; set; }
-        public float volumeIntensity { get; set; }
-        public int lightOrder { get; set; }
-        public int blendStyleIndex { get; set; }
     }
 }

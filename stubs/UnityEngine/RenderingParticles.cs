@@ -19,9 +19,6 @@ namespace UnityEngine
         public float velocityScale { get; set; }
         public float lengthScale { get; set; } = 2f;
         public ParticleSystemRenderSpace alignment { get; set; }
-        public float minParticleSize { get; set; }
-        public float maxParticleSize { get; set; } = 0.5f;
-        public float sortingFudge { get; set; }
     }
 
     public sealed class ParticleSystem : Component
@@ -93,34 +90,30 @@ namespace UnityEngine
             public Vector3 position { get; set; }
             public Vector3 velocity { get; set; }
             public float startSize { get; set; }
-            public Vector3 startSize3D { get; set; }
             public float startLifetime { get; set; }
             public Color32 startColor { get; set; }
             public float rotation { get; set; }
-            public Vector3 rotation3D { get; set; }
-            public float angularVelocity { get; set; }
-            public bool applyShapeToPosition { get; set; }
         }
 
         // Every module's settings live here; the module structs are views onto it.
         [Serializable]
         internal sealed class Data
         {
-            public float duration = 5f, startDelay, simulationSpeed = 1f;
-            public bool loop = true, prewarm, playOnAwake = true, useUnscaledTime;
+            public float duration = 5f;
+            public bool loop = true, prewarm, playOnAwake = true;
             public MinMaxCurve startLifetime = 5f, startSpeed = 5f, startSize = 1f, startRotation = 0f, gravityModifier = 0f;
             public MinMaxGradient startColor = Color.white;
             public ParticleSystemSimulationSpace simulationSpace;
             public ParticleSystemScalingMode scalingMode = ParticleSystemScalingMode.Local;
             public int maxParticles = 1000;
-            public bool emissionOn = true; public MinMaxCurve rateOverTime = 10f, rateOverDistance = 0f; public Burst[] bursts = new Burst[0];
-            public bool shapeOn = true; public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone; public float radius = 1f, radiusThickness = 1f, angle = 25f, arc = 360f;
+            public bool emissionOn = true; public MinMaxCurve rateOverTime = 10f; public Burst[] bursts = new Burst[0];
+            public bool shapeOn = true; public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone; public float radius = 1f, radiusThickness = 1f, angle = 25f;
             public Vector3 shapeScale = Vector3.one, shapePosition, shapeRotation;
-            public bool velOn; public MinMaxCurve velX = 0f, velY = 0f, velZ = 0f, speedModifier = 1f; public ParticleSystemSimulationSpace velSpace;
+            public bool velOn; public MinMaxCurve velX = 0f, velY = 0f, velZ = 0f; public ParticleSystemSimulationSpace velSpace;
             public bool colOn; public MinMaxGradient colColor = Color.white;
             public bool sizeOn; public MinMaxCurve size = 1f;
             public bool rotOn; public MinMaxCurve rotX = 0f, rotY = 0f, rotZ = 0f;
-            public bool noiseOn; public MinMaxCurve noiseStrength = 1f, scrollSpeed = 0f; public float frequency = 0.5f; public bool damping = true; public ParticleSystemNoiseQuality quality = ParticleSystemNoiseQuality.High; public int octaveCount = 1;
+            public bool noiseOn; public MinMaxCurve noiseStrength = 1f, scrollSpeed = 0f; public float frequency = 0.5f; public bool damping = true; public ParticleSystemNoiseQuality quality = ParticleSystemNoiseQuality.High;
         }
         readonly Data d = new Data();
 
@@ -131,18 +124,12 @@ namespace UnityEngine
             public bool loop { get => d.loop; set => d.loop = value; }
             public bool prewarm { get => d.prewarm; set => d.prewarm = value; }
             public bool playOnAwake { get => d.playOnAwake; set => d.playOnAwake = value; }
-            public bool useUnscaledTime { get => d.useUnscaledTime; set => d.useUnscaledTime = value; }
-            public float startDelayConstant { get => d.startDelay; set => d.startDelay = value; }
-            public float simulationSpeed { get => d.simulationSpeed; set => d.simulationSpeed = value; }
             public MinMaxCurve startLifetime { get => d.startLifetime; set => d.startLifetime = value; }
             public MinMaxCurve startSpeed { get => d.startSpeed; set => d.startSpeed = value; }
             public MinMaxCurve startSize { get => d.startSize; set => d.startSize = value; }
             public MinMaxCurve startRotation { get => d.startRotation; set => d.startRotation = value; }
             public MinMaxCurve gravityModifier { get => d.gravityModifier; set => d.gravityModifier = value; }
             public MinMaxGradient startColor { get => d.startColor; set => d.startColor = value; }
-            public float startLifetimeMultiplier { get => d.startLifetime.constantMax; set => d.startLifetime.constant = value; }
-            public float startSizeMultiplier { get => d.startSize.constantMax; set => d.startSize.constant = value; }
-            public float startSpeedMultiplier { get => d.startSpeed.constantMax; set => d.startSpeed.constant = value; }
             public ParticleSystemSimulationSpace simulationSpace { get => d.simulationSpace; set => d.simulationSpace = value; }
             public ParticleSystemScalingMode scalingMode { get => d.scalingMode; set => d.scalingMode = value; }
             public int maxParticles { get => d.maxParticles; set => d.maxParticles = value; }
@@ -152,13 +139,7 @@ namespace UnityEngine
             internal Data d;
             public bool enabled { get => d.emissionOn; set => d.emissionOn = value; }
             public MinMaxCurve rateOverTime { get => d.rateOverTime; set => d.rateOverTime = value; }
-            public float rateOverTimeMultiplier { get => d.rateOverTime.constantMax; set => d.rateOverTime.constant = value; }
-            public MinMaxCurve rateOverDistance { get => d.rateOverDistance; set => d.rateOverDistance = value; }
-            public int burstCount => d.bursts.Length;
             public void SetBursts(Burst[] bursts) => d.bursts = (Burst[])(bursts ?? new Burst[0]).Clone();
-            public void SetBursts(Burst[] bursts, int size) { var b = new Burst[Math.Min(size, bursts.Length)]; Array.Copy(bursts, b, b.Length); d.bursts = b; }
-            public void SetBurst(int index, Burst burst) => d.bursts[index] = burst;
-            public Burst GetBurst(int index) => d.bursts[index];
         }
         public struct ShapeModule
         {
@@ -168,7 +149,6 @@ namespace UnityEngine
             public float radius { get => d.radius; set => d.radius = value; }
             public float radiusThickness { get => d.radiusThickness; set => d.radiusThickness = value; }
             public float angle { get => d.angle; set => d.angle = value; }
-            public float arc { get => d.arc; set => d.arc = value; }
             public Vector3 scale { get => d.shapeScale; set => d.shapeScale = value; }
             public Vector3 position { get => d.shapePosition; set => d.shapePosition = value; }
             public Vector3 rotation { get => d.shapeRotation; set => d.shapeRotation = value; }
@@ -180,7 +160,6 @@ namespace UnityEngine
             public MinMaxCurve x { get => d.velX; set => d.velX = value; }
             public MinMaxCurve y { get => d.velY; set => d.velY = value; }
             public MinMaxCurve z { get => d.velZ; set => d.velZ = value; }
-            public MinMaxCurve speedModifier { get => d.speedModifier; set => d.speedModifier = value; }
             public ParticleSystemSimulationSpace space { get => d.velSpace; set => d.velSpace = value; }
         }
         public struct ColorOverLifetimeModule
@@ -212,7 +191,6 @@ namespace UnityEngine
             public MinMaxCurve scrollSpeed { get => d.scrollSpeed; set => d.scrollSpeed = value; }
             public bool damping { get => d.damping; set => d.damping = value; }
             public ParticleSystemNoiseQuality quality { get => d.quality; set => d.quality = value; }
-            public int octaveCount { get => d.octaveCount; set => d.octaveCount = value; }
         }
 
         public MainModule main => new MainModule { d = d };
@@ -224,26 +202,17 @@ namespace UnityEngine
         public RotationOverLifetimeModule rotationOverLifetime => new RotationOverLifetimeModule { d = d };
         public NoiseModule noise => new NoiseModule { d = d };
 
-        bool started, playing, paused;
-        int count;
+        bool started, playing;
         // Until Play or Stop is called, a system plays when it is set to play on awake, as Unity starts it.
-        public bool isPlaying => (started ? playing : d.playOnAwake) && !paused;
-        public bool isEmitting => isPlaying && d.emissionOn;
-        public bool isStopped => !(started ? playing : d.playOnAwake) && !paused;
-        public bool isPaused => paused;
-        public int particleCount => count;
+        public bool isPlaying => started ? playing : d.playOnAwake;
         public float time { get; set; }
-        public void Play(bool withChildren = true) { started = true; playing = true; paused = false; }
+        public void Play(bool withChildren = true) { started = true; playing = true; }
         public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
         {
-            started = true; playing = false; paused = false; time = 0f;
-            if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) count = 0;
+            started = true; playing = false; time = 0f;
         }
-        public void Pause(bool withChildren = true) => paused = true;
-        public void Clear(bool withChildren = true) => count = 0;
-        public void Simulate(float t, bool withChildren = true, bool restart = true) { if (restart) time = 0f; time += t; }
-        public void Emit(int n) => count = Math.Min(d.maxParticles, count + Math.Max(0, n));
+        public void Clear(bool withChildren = true) { }
+        public void Emit(int n) { }
         public void Emit(EmitParams emitParams, int n) => Emit(n);
-        public bool IsAlive(bool withChildren = true) => isPlaying || count > 0;
     }
 }

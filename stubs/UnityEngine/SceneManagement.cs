@@ -234,4 +234,12 @@ namespace UnityEngine.SceneManagement
             sceneLoaded = null; sceneUnloaded = null; activeSceneChanged = null;
         }
     }
+    // Unity's typed scene handle: converts to and from the int handle.
+    public readonly struct SceneHandle
+    {
+        readonly int v;
+        SceneHandle(int v) { this.v = v; }
+        public static explicit operator SceneHandle(int v) => new SceneHandle(v);
+        public static implicit operator int(SceneHandle h) => h.v;
+    }
 }

@@ -6,18 +6,14 @@ namespace UnityEngine
     public class GridLayout : Behaviour
     {
         public virtual Vector3 cellSize { get; set; } = new Vector3(1f, 1f, 0f);
-        public Vector3 cellGap { get; set; }
         public Vector3Int WorldToCell(Vector3 world)
         {
-            var l = WorldToLocal(world); var cs = cellSize; var gap = cellGap;
-            float sx = cs.x + gap.x, sy = cs.y + gap.y;
-            return new Vector3Int(sx != 0 ? Mathf.FloorToInt(l.x / sx) : 0, sy != 0 ? Mathf.FloorToInt(l.y / sy) : 0, 0);
+            var l = WorldToLocal(world); var cs = cellSize;
+            return new Vector3Int(cs.x != 0 ? Mathf.FloorToInt(l.x / cs.x) : 0, cs.y != 0 ? Mathf.FloorToInt(l.y / cs.y) : 0, 0);
         }
         public Vector3 CellToWorld(Vector3Int cell) => LocalToWorld(CellToLocal(cell));
-        public Vector3 CellToLocal(Vector3Int cell) { var cs = cellSize; var gap = cellGap; return new Vector3(cell.x * (cs.x + gap.x), cell.y * (cs.y + gap.y), cell.z * cs.z); }
+        public Vector3 CellToLocal(Vector3Int cell) { var cs = cellSize; return new Vector3(cell.x * cs.x, cell.y * cs.y, cell.z * cs.z); }
         public Vector3 GetCellCenterWorld(Vector3Int cell) => LocalToWorld(CellToLocal(cell) + new Vector3(cellSize.x * 0.5f, cellSize.y * 0.5f, 0f));
-        public Vector3 GetCellCenterLocal(Vector3Int cell) => CellToLocal(cell) + new Vector3(cellSize.x * 0.5f, cellSize.y * 0.5f, 0f);
-        public Vector3Int LocalToCell(Vector3 local) => WorldToCell(LocalToWorld(local));
         internal Vector3 WorldToLocal(Vector3 w) { var p = EngineGeo.Pos(this); var s = EngineGeo.Scale(this); return new Vector3(s.x != 0 ? (w.x - p.x) / s.x : 0, s.y != 0 ? (w.y - p.y) / s.y : 0, w.z - p.z); }
         internal Vector3 LocalToWorld(Vector3 l) { var p = EngineGeo.Pos(this); var s = EngineGeo.Scale(this); return new Vector3(p.x + l.x * s.x, p.y + l.y * s.y, p.z + l.z * s.z); }
     }
@@ -55,13 +51,9 @@ namespace UnityEngine.Tilemaps
         readonly Dictionary<Vector3Int, TileFlags> flags = new Dictionary<Vector3Int, TileFlags>();
         BoundsInt bounds;
         public Color color { get; set; } = Color.white;
-        public Vector3 tileAnchor { get; set; } = new Vector3(0.5f, 0.5f, 0f);
         public GridLayout layoutGrid => EngineGeo.InParent<Grid>(this);
         public override Vector3 cellSize { get => layoutGrid != null ? layoutGrid.cellSize : base.cellSize; set => base.cellSize = value; }
         public BoundsInt cellBounds => bounds;
-        public Vector3Int origin { get => bounds.position; set => bounds.position = value; }
-        public Vector3Int size { get => bounds.size; set => bounds.size = value; }
-        public Bounds localBounds { get { var a = CellToLocal(bounds.min); var b = CellToLocal(bounds.max); var r = new Bounds(); r.SetMinMax(a, b); return r; } }
         void Grow(Vector3Int p)
         {
             if (bounds.size.x <= 0 || bounds.size.y <= 0) { bounds = new BoundsInt(p, new Vector3Int(1, 1, 1)); return; }
@@ -76,20 +68,12 @@ namespace UnityEngine.Tilemaps
             flags[p] = tile is Tile t ? t.flags : TileFlags.LockColor;
             Grow(p);
         }
-        public void SetTiles(Vector3Int[] positions, TileBase[] tileArray) { for (int i = 0; i < positions.Length; i++) SetTile(positions[i], tileArray[i]); }
         public void SetTilesBlock(BoundsInt position, TileBase[] tileArray)
         {
             int i = 0;
             foreach (var p in position.allPositionsWithin) { if (i >= tileArray.Length) break; SetTile(p, tileArray[i++]); }
         }
-        public TileBase[] GetTilesBlock(BoundsInt position)
-        {
-            var r = new List<TileBase>();
-            foreach (var p in position.allPositionsWithin) r.Add(GetTile(p));
-            return r.ToArray();
-        }
         public TileBase GetTile(Vector3Int p) => tiles.TryGetValue(p, out var t) && t != null ? t : null;
-        public T GetTile<T>(Vector3Int p) where T : TileBase => GetTile(p) as T;
         public bool HasTile(Vector3Int p) => GetTile(p) != null;
         public Sprite GetSprite(Vector3Int p) => GetTile(p) is Tile t ? t.sprite : null;
         public void ClearAllTiles() { tiles.Clear(); colors.Clear(); flags.Clear(); bounds = default; }
@@ -98,24 +82,17 @@ namespace UnityEngine.Tilemaps
             bounds = default;
             foreach (var p in new List<Vector3Int>(tiles.Keys)) if (HasTile(p)) Grow(p);
         }
-        public int GetUsedTilesCount() { var s = new HashSet<TileBase>(); foreach (var t in tiles.Values) if (t != null) s.Add(t); return s.Count; }
         public void SetTileFlags(Vector3Int p, TileFlags f) { if (HasTile(p)) flags[p] = f; }
-        public void RemoveTileFlags(Vector3Int p, TileFlags f) { if (HasTile(p)) flags[p] = GetTileFlags(p) & ~f; }
         public TileFlags GetTileFlags(Vector3Int p) => flags.TryGetValue(p, out var f) ? f : TileFlags.None;
         // As Unity: a cell's colour can be set only when its tile does not lock colour.
         public void SetColor(Vector3Int p, Color c) { if (HasTile(p) && (GetTileFlags(p) & TileFlags.LockColor) == 0) colors[p] = c; }
         public Color GetColor(Vector3Int p) => colors.TryGetValue(p, out var c) ? c : GetTile(p) is Tile t ? t.color : Color.white;
         public void RefreshTile(Vector3Int p) { }
-        public void RefreshAllTiles() { }
         internal IEnumerable<Vector3Int> Cells { get { foreach (var kv in tiles) if (kv.Value != null) yield return kv.Key; } }
     }
 
     public sealed class TilemapRenderer : Renderer
     {
-        public enum Mode { Chunk = 0, Individual = 1, SRPBatch = 2 }
-        public enum SortOrder { BottomLeft = 0, BottomRight = 1, TopLeft = 2, TopRight = 3 }
-        public Mode mode { get; set; }
-        public SortOrder sortOrder { get; set; }
     }
 
     // The shape is the cells of the Tilemap on the same object whose tile has a collider.

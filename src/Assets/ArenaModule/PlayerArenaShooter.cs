@@ -66,7 +66,7 @@ public class PlayerArenaShooter : NetworkBehaviour
 
         ApplyRegisteredVisual(registered.Value);
         UpdateHpBar();
-        SceneManager.activeSceneChanged += OnSceneChanged;      // qua cửa ra khỏi trung tâm = hủy đăng ký
+        UnityEngine.SceneManagement.SceneManager.activeSceneChanged += OnSceneChanged;      // qua cửa ra khỏi trung tâm = hủy đăng ký
     }
 
     public override void OnStopClient()
@@ -75,7 +75,7 @@ public class PlayerArenaShooter : NetworkBehaviour
         if (Local == this) Local = null;
         registered.OnChange -= OnRegisteredChanged;
         if (stats != null) stats.currentHealth.OnChange -= OnHpChanged;
-        SceneManager.activeSceneChanged -= OnSceneChanged;
+        UnityEngine.SceneManagement.SceneManager.activeSceneChanged -= OnSceneChanged;
     }
 
     // Rời trung tâm (qua cửa sang scene khác) = hủy đăng ký, tính lại chỉ số.

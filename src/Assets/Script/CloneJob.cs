@@ -3,7 +3,7 @@ using FishNet.Broadcast;
 public enum CloneJob
 {
 
-    KhongLam = 0,
+    Ranh = 0,
 
 
     NhatDoRoi = 1,

@@ -31,5 +31,7 @@ public enum HanhDongVui : byte
     DenLong = 18,
     BanTayMeo = 19,
     CaVoiMay = 20,
-    Pinata = 21
+    Pinata = 21,
+
+    Hoa = 22        // tặng hoa (sự kiện Hoa): chỉ có hiệu ứng, không nằm trong bảng hành động
 }

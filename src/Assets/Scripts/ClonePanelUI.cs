@@ -103,7 +103,7 @@ public class ClonePanelUI : MonoBehaviour
         Gan(btnDong, Close);
         Gan(btnThuHoach, () => { if (PlayerClone.Local != null) PlayerClone.Local.CmdThuHoach(); });
         Gan(btnNghiViec, () => {
-            if (PlayerClone.Local != null) PlayerClone.Local.CmdGiaoViec((int)CloneJob.RanhRoi);
+            if (PlayerClone.Local != null) PlayerClone.Local.CmdGiaoViec((int)CloneJob.Ranh);
         });
         Gan(btnMuaMau, DatTranHoiMau);
         Gan(btnCapNhatNgoaiHinh, () => { if (PlayerClone.Local != null) PlayerClone.Local.CmdCapNhatNgoaiHinh(); });
@@ -294,7 +294,7 @@ public class ClonePanelUI : MonoBehaviour
         if (thanhMau != null && m.mauToiDa > 0f) thanhMau.fillAmount = Mathf.Clamp01(m.mau / m.mauToiDa);
 
         if (txtNgheHienTai != null)
-            txtNgheHienTai.text = nghe == CloneJob.RanhRoi
+            txtNgheHienTai.text = nghe == CloneJob.Ranh
                 ? "Đang rảnh — hãy giao việc cho nó."
                 : $"{def.ten}  ·  {MoTaHao(nghe, m.nhipPhut)}\n<size=80%>{def.moTa}</size>";
 

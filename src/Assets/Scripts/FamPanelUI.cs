@@ -476,7 +476,7 @@ public class FamPanelUI : MonoBehaviour
             {
                 dich.text =
                     $"Bạn chưa ở trong fam nào.\n\n" +
-                    $"• <b>Lập fam riêng</b>: tốn {FamConfig.CreateCostDiamond:N0} kim cương\n" +
+                    $"• <b>Lập fam riêng</b>: tốn {FamConfig.CREATE_COST_DIAMOND:N0} kim cương\n" +
                     "• <b>Xin vào fam có sẵn</b>: trả phí kim cương do chủ fam đặt\n" +
                     "  (phí được hoàn lại nếu bị từ chối hoặc bạn huỷ đơn)\n\n" +
                     "Vào fam bạn sẽ có: nông trại chung, kho vật phẩm, quỹ vàng/kim cương\n" +
@@ -584,7 +584,7 @@ public class FamPanelUI : MonoBehaviour
 
             string padCap = info.capMaxed
                 ? "Nâng sức chứa: <color=#8FE3A8>đã tối đa</color>"
-                : $"Nâng sức chứa (+{FamConfig.CapStep} chỗ, chuồng +{FamConfig.CapStep} con): fam cấp " +
+                : $"Nâng sức chứa (+{FamConfig.CAP_STEP} chỗ, chuồng +{FamConfig.CAP_STEP} con): fam cấp " +
                   $"<b>{info.capReqLevel}</b> + <b>{info.capGold:N0}</b> vàng + " +
                   $"<b>{info.capDiamond:N0}</b> KC";
             string padRow = info.rowMaxed
@@ -594,7 +594,7 @@ public class FamPanelUI : MonoBehaviour
                 "<b>Chủ fam:</b> " + info.leaderName + "\n" +
                 "<b>Thông báo:</b> " + (string.IsNullOrEmpty(info.notice) ? "<i>(chưa có)</i>" : info.notice) + "\n" +
                 $"<b>Cấp bang:</b> {curXp:N0}/{reqXp:N0} để lên cấp {info.level + 1} " +
-                $"<size=78%>(mỗi ô cây +{FamConfig.XpPerPlot}, mỗi sản phẩm vật nuôi +{FamConfig.XpPerAnimalGather}; góp tiền không tính)</size>\n" +
+                $"<size=78%>(mỗi ô cây +{FamConfig.GUILD_XP_CROP_HARVEST}, mỗi sản phẩm vật nuôi +{FamConfig.GUILD_XP_ANIMAL_HARVEST}; góp tiền không tính)</size>\n" +
                 $"<b>Phí xin vào:</b> {info.joinFee:N0} kim cương · " +
                 $"<b>Điểm cống hiến của bạn:</b> {info.myCp:N0}\n\n" +
                 // Hai quỹ hiện cạnh nhau để thấy quỹ nào phát được, quỹ nào chỉ để nâng cấp.
@@ -607,8 +607,8 @@ public class FamPanelUI : MonoBehaviour
                 "    <size=78%>Chỉ dùng để nâng cấp, không phát cho ai được.</size>\n\n" +
                 "<size=84%><color=#C8A8FF>Khi nâng cấp: trừ Quỹ Cống Nạp TRƯỚC, hết mới lấy sang Quỹ Nông Trại — " +
                 "tiêu tới đó là mất phần phát cho thành viên.</color></size>\n" +
-                $"<b>Nông trại:</b> {info.farmRows}/{FamConfig.MaxRows} hàng " +
-                $"({info.farmRows * FamConfig.Cols} ô)\n" +
+                $"<b>Nông trại:</b> {info.farmRows}/{FamConfig.FARM_ROWS_MAX} hàng " +
+                $"({info.farmRows * FamConfig.PLOTS_PER_ROW} ô)\n" +
                 padRow + "\n" + padCap;
         }
 
@@ -1031,7 +1031,7 @@ public class FamPanelUI : MonoBehaviour
         }
 
         // ---- Công cụ admin: xử kết quả ngẫu nhiên cho vòng đang chạy ----
-        if (fbInfo.laAdmin && fbInfo.state == FbConfig.STATE_CHAY)
+        if (fbInfo.laAdmin && fbInfo.state == FootballConfig.TOUR_RUNNING)
         {
             var row = AddRow("<color=#C08080><b>[Admin]</b> Xử kết quả ngẫu nhiên cho vòng đang chạy</color>");
             AddRowButton(row, "Xử vòng", new Color(0.42f, 0.24f, 0.30f), () =>
@@ -1053,8 +1053,8 @@ public class FamPanelUI : MonoBehaviour
                     AddInfoRow("<color=#9ED8FF>▌" + m.tenVong + "</color>");
                     vongTruoc = m.round;
                 }
-                string ti = m.state == FbConfig.MATCH_XONG ? $"<b>{m.ti1} - {m.ti2}</b>"
-                          : m.state == FbConfig.MATCH_DANG ? "<color=#FFD98A>đang đá</color>"
+                string ti = m.state == FootballConfig.MATCH_DONE ? $"<b>{m.ti1} - {m.ti2}</b>"
+                          : m.state == FootballConfig.MATCH_PLAYING ? "<color=#FFD98A>đang đá</color>"
                           : "vs";
                 string dong = $"{m.doi1}  {ti}  {m.doi2}";
                 if (m.laFamToi) dong = "<color=#FFD98A>" + dong + "</color>";
@@ -1327,7 +1327,7 @@ public class FamPanelUI : MonoBehaviour
         make("Góp vàng",        new Color(0.36f, 0.30f, 0.16f),
             () => ShowPrompt(
                 "Góp bao nhiêu vàng vào Quỹ Cống Nạp?\n" +
-                $"<size=84%>Cứ {FamConfig.DonationGoldPerCp:N0} vàng = 1 điểm cống hiến. " +
+                $"<size=84%>Cứ {FamConfig.GOLD_PER_CP:N0} vàng = 1 điểm cống hiến. " +
                 $"Góp KHÔNG làm tăng cấp bang.</size>",
                 "10000",
                 s => { if (int.TryParse(s, out int n) && n > 0) Send(p => p.CmdDonateGold(n)); }));
@@ -1335,7 +1335,7 @@ public class FamPanelUI : MonoBehaviour
         make("Góp kim cương",   new Color(0.26f, 0.32f, 0.46f),
             () => ShowPrompt(
                 "Góp bao nhiêu kim cương vào Quỹ Cống Nạp?\n" +
-                $"<size=84%>1 kim cương = {FamConfig.DonationCpPerDiamond} điểm cống hiến. " +
+                $"<size=84%>1 kim cương = {FamConfig.CP_PER_DIAMOND} điểm cống hiến. " +
                 $"Góp KHÔNG làm tăng cấp bang.</size>",
                 "10",
                 s => { if (int.TryParse(s, out int n) && n > 0) Send(p => p.CmdDonateDiamond(n)); }));
@@ -1345,8 +1345,8 @@ public class FamPanelUI : MonoBehaviour
             if (!info.capMaxed)
                 make("Nâng sức chứa", new Color(0.30f, 0.26f, 0.44f),
                     () => ShowConfirm(
-                        $"Nâng sức chứa lên {info.memberCap + FamConfig.CapStep} người " +
-                        $"(chuồng {FamConfig.FarmAnimalCap(info.memberCap + FamConfig.CapStep)} con)?\n\n" +
+                        $"Nâng sức chứa lên {info.memberCap + FamConfig.CAP_STEP} người " +
+                        $"(chuồng {FamConfig.FarmAnimalCap(info.memberCap + FamConfig.CAP_STEP)} con)?\n\n" +
                         $"Yêu cầu: fam cấp {info.capReqLevel} (đang cấp {info.level})\n" +
                         $"Chi phí: {info.capGold:N0} vàng + {info.capDiamond:N0} kim cương\n\n" +
                         $"<size=84%>Vàng trừ Quỹ Cống Nạp ({info.donaGold:N0}) trước, thiếu mới lấy " +
@@ -1356,7 +1356,7 @@ public class FamPanelUI : MonoBehaviour
             make("Đặt phí vào", new Color(0.34f, 0.28f, 0.20f),
                 () => ShowPrompt(
                     $"Phí xin vào fam là bao nhiêu kim cương?\n" +
-                    $"<size=84%>Từ {FamConfig.JoinFeeMin} đến {FamConfig.JoinFeeMax:N0}</size>",
+                    $"<size=84%>Từ {FamConfig.JOIN_FEE_MIN} đến {FamConfig.JOIN_FEE_MAX:N0}</size>",
                     info.joinFee.ToString(),
                     s => { if (int.TryParse(s, out int n)) Send(p => p.CmdSetJoinFee(n)); }));
 
@@ -1366,9 +1366,9 @@ public class FamPanelUI : MonoBehaviour
 
             make("Đổi icon", new Color(0.32f, 0.24f, 0.40f),
                 () => ShowIconPicker(
-                    $"Đổi icon fam <size=84%>(tốn {FamConfig.ChangeIconCost} kim cương của bạn)</size>",
+                    $"Đổi icon fam <size=84%>(tốn {FamConfig.CHANGE_ICON_COST_DIAMOND} kim cương của bạn)</size>",
                     icon => ShowConfirm(
-                        $"Đổi sang icon này?\n\nTốn <b>{FamConfig.ChangeIconCost} kim cương</b> " +
+                        $"Đổi sang icon này?\n\nTốn <b>{FamConfig.CHANGE_ICON_COST_DIAMOND} kim cương</b> " +
                         "lấy từ túi riêng của bạn, không trừ quỹ fam.",
                         () => Send(p => p.CmdChangeIcon(icon)))));
 
@@ -1659,7 +1659,7 @@ public class FamPanelUI : MonoBehaviour
         Wire(createBtn, () =>
         {
             ShowPrompt(
-                $"Đặt tên cho fam của bạn:\n<size=84%>{FamConfig.NameMinLen}-{FamConfig.NameMaxLen} ký tự, " +
+                $"Đặt tên cho fam của bạn:\n<size=84%>{FamConfig.NAME_MIN}-{FamConfig.NAME_MAX} ký tự, " +
                 "chỉ chữ, số, dấu cách</size>", "",
                 name =>
                 {
@@ -1824,7 +1824,7 @@ public class FamPanelUI : MonoBehaviour
         createBtn = PvpUiUtil.Button(noFamRoot.transform, "Create",
             new Vector2(-150, -180), new Vector2(260, 46),
             new Color(0.22f, 0.40f, 0.28f), out var t1);
-        t1.text = $"Lập fam ({FamConfig.CreateCostDiamond:N0} KC)";
+        t1.text = $"Lập fam ({FamConfig.CREATE_COST_DIAMOND:N0} KC)";
 
         findBtn = PvpUiUtil.Button(noFamRoot.transform, "Find",
             new Vector2(150, -180), new Vector2(260, 46),

@@ -161,7 +161,7 @@ namespace GameSave
         public int amount;
         public int daysAlive;
         public int hoursTillExpire;
-        public int expirationHour;
+        public float expirationHour;
     }
 
     [Serializable]

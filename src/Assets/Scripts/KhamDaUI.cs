@@ -375,24 +375,24 @@ public class KhamDaUI : MonoBehaviour
         else
         {
             ItemData da = daKhamChon;
-            bool dacBiet = da.LaDaDacBiet();
+            bool laDacBiet = da.LaDaDacBiet();
             int cap = da.capDaKham;
-            int vang = dacBiet ? cg.giaKhamDacBietVang : DaKhamConfig.TheoCap(cg.giaKhamVang, cap);
-            int kc = dacBiet ? cg.giaKhamDacBietKC : DaKhamConfig.TheoCap(cg.giaKhamKC, cap);
-            float tiVang = DaKham.CongMayMan(ps, dacBiet ? cg.tiLeKhamDacBietVang : DaKhamConfig.TheoCap(cg.tiLeKhamVang, cap));
-            float tiKC   = DaKham.CongMayMan(ps, dacBiet ? cg.tiLeKhamDacBietKC   : DaKhamConfig.TheoCap(cg.tiLeKhamKC, cap));
+            int vang = laDacBiet ? cg.giaKhamDacBietVang : DaKhamConfig.TheoCap(cg.giaKhamVang, cap);
+            int kc = laDacBiet ? cg.giaKhamDacBietKC : DaKhamConfig.TheoCap(cg.giaKhamKC, cap);
+            float tiVang = DaKham.CongMayMan(ps, laDacBiet ? cg.tiLeKhamDacBietVang : DaKhamConfig.TheoCap(cg.tiLeKhamVang, cap));
+            float tiKC   = DaKham.CongMayMan(ps, laDacBiet ? cg.tiLeKhamDacBietKC   : DaKhamConfig.TheoCap(cg.tiLeKhamKC, cap));
 
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
             sb.Append($"<b>{da.itemName}</b>  →  {o.currentItem.itemName}\n");
-            sb.Append(dacBiet ? $"<color=#E7A6FF>{DaKham.MoTaDacBiet(da.daDacBiet)}</color>\n"
+            sb.Append(laDacBiet ? $"<color=#E7A6FF>{DaKham.MoTaDacBiet(da.daDacBiet)}</color>\n"
                               : $"<color=#FFD37A>{DaKham.ChuGiaTri(da)}</color>   (đá chỉ số {coDa}/{soO})\n");
             sb.Append($"Vàng: {vang:N0}  —  tỉ lệ <color=#00FFFF>{tiVang:0.#}%</color>\n");
             sb.Append($"Vàng + {kc} KC  —  tỉ lệ <color=#FF66FF>{tiKC:0.#}%</color>\n");
             if (DaKham.Co(ps, DaDacBiet.MayMan)) sb.Append("<color=#7CFC00>(đã cộng Đá May Mắn)</color>\n");
-            bool dayRoi = !dacBiet && coDa >= soO;
+            bool dayRoi = !laDacBiet && coDa >= soO;
             if (dayRoi)
                 sb.Append($"<color=#FF6666>Món này đã đủ {soO} viên đá chỉ số.</color>");
-            else if (dacBiet && du != null && !string.IsNullOrEmpty(du.daDacBiet))
+            else if (laDacBiet && du != null && !string.IsNullOrEmpty(du.daDacBiet))
             {
                 ItemData cu = ItemData.FindItem(du.daDacBiet);
                 sb.Append("<color=#FFB347>Thành công sẽ THAY " + (cu != null ? cu.itemName : du.daDacBiet) + " (viên cũ mất).</color>");

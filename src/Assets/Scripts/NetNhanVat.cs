@@ -361,43 +361,43 @@ public partial class PlayerStats : NetworkBehaviour
     [TargetRpc]
     private void TargetHwBiAm(NetworkConnection conn, bool biAm, float giay)
     {
-        RpcWriter___Target_TargetHwBiAm___3621715770(conn, biAm, giay);
+        RpcLogic___TargetHwBiAm___3621715770(conn, biAm, giay);
     }
 
     [ServerRpc]
     public void CmdHwMuaKeo(int so)
     {
-        RpcWriter___Server_CmdHwMuaKeo___3316948804(so);
+        RpcLogic___CmdHwMuaKeo___3316948804(so);
     }
 
     [ServerRpc]
     public void CmdHwMuaBoDo()
     {
-        RpcWriter___Server_CmdHwMuaBoDo___2166136261();
+        RpcLogic___CmdHwMuaBoDo___2166136261();
     }
 
     [ServerRpc]
     public void CmdHwMac(int viTri, string tenMon)
     {
-        RpcWriter___Server_CmdHwMac___2801973956(viTri, tenMon);
+        RpcLogic___CmdHwMac___2801973956(viTri, tenMon);
     }
 
     [ServerRpc]
     public void CmdHwAnKeo(int viTri, string tenMon, int so)
     {
-        RpcWriter___Server_CmdHwAnKeo___987676289(viTri, tenMon, so);
+        RpcLogic___CmdHwAnKeo___987676289(viTri, tenMon, so);
     }
 
     [ServerRpc]
     public void CmdHwChoKeo(int objectIdNguoiMac)
     {
-        RpcWriter___Server_CmdHwChoKeo___3316948804(objectIdNguoiMac);
+        RpcLogic___CmdHwChoKeo___3316948804(objectIdNguoiMac);
     }
 
     [TargetRpc]
     private void TargetHwKetQua(NetworkConnection conn, int kq, int diem, int ruong)
     {
-        RpcWriter___Target_TargetHwKetQua___70229263(conn, kq, diem, ruong);
+        RpcLogic___TargetHwKetQua___70229263(conn, kq, diem, ruong);
     }
 
     public void HwGuiKeoBung(int objectId)
@@ -409,13 +409,13 @@ public partial class PlayerStats : NetworkBehaviour
     [TargetRpc]
     private void TargetHwKeoBung(NetworkConnection conn, int objectId)
     {
-        RpcWriter___Target_TargetHwKeoBung___2681120339(conn, objectId);
+        RpcLogic___TargetHwKeoBung___2681120339(conn, objectId);
     }
 
     [ServerRpc]
     public void CmdHwDoi(int chiSo, int so)
     {
-        RpcWriter___Server_CmdHwDoi___1692629761(chiSo, so);
+        RpcLogic___CmdHwDoi___1692629761(chiSo, so);
     }
 
     // ==================== BẢNG XẾP HẠNG ====================

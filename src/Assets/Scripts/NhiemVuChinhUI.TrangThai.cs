@@ -274,6 +274,15 @@ public partial class NhiemVuChinhUI : MonoBehaviour
     public static void NhanKetQuaLat(int o, string thu, int kq, int luot, int soDoi) { if (may != null) may.KhiCoKetQuaLat(o, thu, kq, luot, soDoi); }
     public static void NhanKetQuaHg(int ben, int cach, int doi, int kq, int tinh) { if (may != null) may.KhiCoKetQuaHg(ben, cach, doi, kq, tinh); }
     public static void NhanMoiKy(string nguoiXin, NetworkObject doiTuong) { if (may != null) may.MoMoiKy(nguoiXin, doiTuong); }
+    public static void NhanDaKy(string nguoiXin, int xu)
+    {
+        GameNotice.Show(L.F("Đã ký đơn cho {0}, góp {1} xu làm cầu.", nguoiXin, xu.ToString("N0")), GameNotice.Kind.Good);
+    }
+    public static void NhanKetQuaKy(string nguoiKy, int xu, int soChuKy)
+    {
+        if (may != null) may.choKy = false;
+        GameNotice.Show(L.F("{0} đã ký đơn (góp {1} xu) · {2}/3 chữ ký.", nguoiKy, xu.ToString("N0"), soChuKy), GameNotice.Kind.Good);
+    }
     public static void NhanKetQuaKhai(int sai) { if (may != null) may.KhiCoKetQuaKhai(sai); }
     public static void NhanKetQuaDoan(bool dung, int monDung) { if (may != null) may.KhiCoKetQuaDoan(dung, monDung); }
     public static void NhanKetQuaChiBao(bool dung, int baoDung, bool nangDung) { if (may != null) may.KhiCoKetQuaChiBao(dung, baoDung, nangDung); }

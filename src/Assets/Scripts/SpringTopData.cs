@@ -12,6 +12,18 @@ public class SpringTopData
     public int rank;
 }
 
+// Dữ liệu Top Mùa Hè (số món ăn đã nộp)
+[System.Serializable]
+public class SummerTopData
+{
+    public string username;
+    public string charName;
+    public int foodCount;
+    public long lastSubmitTime;
+    public int rank;
+    public bool rewardClaimed;
+}
+
 // Dữ liệu Top Mùa Đông
 [System.Serializable]
 public class WinterTopData

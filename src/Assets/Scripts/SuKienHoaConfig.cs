@@ -180,10 +180,10 @@ public class SuKienHoaConfig : ScriptableObject
     public static readonly (string file, HanhDongVui loai)[] BI_KIP =
     {
         ($"{TIEN_TO_BI_KIP}hoa_no",    HanhDongVui.HoaNo),
-        ($"{TIEN_TO_BI_KIP}bong_bong", HanhDongVui.BongBong),
+        ($"{TIEN_TO_BI_KIP}bong_bong", HanhDongVui.BongBongXaPhong),
         ($"{TIEN_TO_BI_KIP}den_long",  HanhDongVui.DenLong),
-        ($"{TIEN_TO_BI_KIP}tay_meo",   HanhDongVui.TayMeo),
-        ($"{TIEN_TO_BI_KIP}ca_voi",    HanhDongVui.CaVoi),
+        ($"{TIEN_TO_BI_KIP}tay_meo",   HanhDongVui.BanTayMeo),
+        ($"{TIEN_TO_BI_KIP}ca_voi",    HanhDongVui.CaVoiMay),
         ($"{TIEN_TO_BI_KIP}pinata",    HanhDongVui.Pinata),
     };
     /// <summary>11 Vé Vào Map — (tên file, nhãn hiển thị).</summary>

@@ -307,12 +307,12 @@ public class SuKienHoaUI : MonoBehaviour
 
         t.Append(Tieu(L.T("4. Bí Kíp · Hành động vĩnh viễn"))).Append(L.T("Bấm Dùng Bí Kíp trong ba lô để mở vĩnh viễn, rồi dùng miễn phí ở nút Hành Động khi chạm người chơi:")).Append('\n');
         foreach (var bk in SuKienHoaConfig.BI_KIP)
-            t.Append("   • ").Append(L.T(HanhDongVuiConfig.Thong(bk.hanhDong)?.ten ?? bk.ten)).Append('\n');
+            t.Append("   • ").Append(L.T(HanhDongVuiConfig.Thong(bk.loai)?.ten ?? bk.file)).Append('\n');
         t.Append('\n');
 
         t.Append(Tieu(L.T("5. Vé · Hiệu ứng vào map"))).Append(L.T("Bấm Dùng Vé để mở, chọn ở Tủ Sưu Tầm → Vào map. Mỗi lần sang map mới, mọi người thấy bạn xuất hiện theo kiểu đã chọn:")).Append('\n');
         foreach (var v in SuKienHoaConfig.VAO_MAP)
-            t.Append("   • ").Append(L.T(v.ten)).Append('\n');
+            t.Append("   • ").Append(L.T(v.nhan)).Append('\n');
         t.Append('\n');
 
         t.Append(Tieu(L.T("Lưu ý"))).Append(L.T("Hết sự kiện, bó hoa chưa tặng sẽ héo mất. Bí Kíp, Vé và mọi quà đã nhận giữ mãi."));

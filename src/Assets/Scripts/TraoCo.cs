@@ -87,11 +87,11 @@ public class TraoCoConfig : ScriptableObject {
                 new SuKienTetConfig.MocLiXi(0, 2, 1.5f), new SuKienTetConfig.MocLiXi(0, 5, 0.5f, true) };
         if (top == null || top.Count == 0)
             top = new List<SuKienTetConfig.HangTop> {
-                new SuKienTetConfig.HangTop(1, 1, 150, 1500000, itemSlots: 1),
-                new SuKienTetConfig.HangTop(2, 3, 100, 1000000, itemSlots: 1),
-                new SuKienTetConfig.HangTop(4, 10, 50, 500000, itemSlots: 1),
-                new SuKienTetConfig.HangTop(11, 30, 20, 200000, itemSlots: 1),
-                new SuKienTetConfig.HangTop(31, 100, 8, 80000, itemSlots: 1),
+                new SuKienTetConfig.HangTop(1, 1, 150, 1500000, 1),
+                new SuKienTetConfig.HangTop(2, 3, 100, 1000000, 1),
+                new SuKienTetConfig.HangTop(4, 10, 50, 500000, 1),
+                new SuKienTetConfig.HangTop(11, 30, 20, 200000, 1),
+                new SuKienTetConfig.HangTop(31, 100, 8, 80000, 1),
             };
         if (cacMap == null || cacMap.Length == 0) cacMap = new[] { "SampleScene", "City", "KhuVucRung", "Land", "NhaTu" };
     }

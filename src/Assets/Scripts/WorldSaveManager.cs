@@ -806,7 +806,7 @@ public class WorldSaveManager : MonoBehaviour
                 plot.stageStartTime.Value = 0f;
             }
 
-            if (saved.state > (int)FarmPlot.PlotState.Empty)
+            if (saved.state > (int)FarmPlot.PlotState.Raw)
             {
                 Debug.Log($"[WorldSaveManager] Restored plot at {plot.transform.position} to state={saved.state}, seedName={saved.seedName}");
             }
@@ -864,23 +864,29 @@ public class WorldSaveManager : MonoBehaviour
 
         if (saved != null)
         {
-            animal.isAdult.Value = saved.isAdult;
-            animal.hasPettedToday.Value = saved.hasPettedToday;
-            animal.hasEatenToday.Value = saved.hasEatenToday;
-            animal.isProductReady.Value = saved.isProductReady;
-            animal.isNextProductPoor.Value = saved.isNextProductPoor;
-            animal.harvestsRemaining.Value = saved.harvestsRemaining;
-            animal.LivingDays = saved.livingDays;
-            animal.chuThaTaiKhoan = saved.ownerAccount ?? "";
-            animal.chuThaTen.Value = saved.ownerName ?? "";
-            
-            animal.nguoiDaVuotVe.Clear();
-            if (saved.petters != null) animal.nguoiDaVuotVe.AddRange(saved.petters);
+            ApDuLieuVatNuoi(animal, saved);
 
             Debug.Log($"[WorldSaveManager] Restored animal {animal.gameObject.name} at {animal.transform.position} to isAdult={saved.isAdult}, harvests={saved.harvestsRemaining}, livingDays={saved.livingDays}");
             return true;
         }
         return false;
+    }
+
+    /// <summary>Chép trạng thái đã lưu vào một vật nuôi (nông trại fam cũng dùng).</summary>
+    public static void ApDuLieuVatNuoi(AnimalAI animal, GameSave.AnimalSaveData saved)
+    {
+        animal.isAdult.Value = saved.isAdult;
+        animal.hasPettedToday.Value = saved.hasPettedToday;
+        animal.hasEatenToday.Value = saved.hasEatenToday;
+        animal.isProductReady.Value = saved.isProductReady;
+        animal.isNextProductPoor.Value = saved.isNextProductPoor;
+        animal.harvestsRemaining.Value = saved.harvestsRemaining;
+        animal.LivingDays = saved.livingDays;
+        animal.chuThaTaiKhoan = saved.ownerAccount ?? "";
+        animal.chuThaTen.Value = saved.ownerName ?? "";
+
+        animal.nguoiDaVuotVe.Clear();
+        if (saved.petters != null) animal.nguoiDaVuotVe.AddRange(saved.petters);
     }
 
     private void RestoreSceneState(Scene scene)

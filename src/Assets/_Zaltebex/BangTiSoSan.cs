@@ -52,7 +52,7 @@ public class BangTiSoSan : MonoBehaviour
                 if (x != null && x.pitchIndex == mh.pitchIndex) { p = x; break; }
             }
 
-            bool coTran = p != null && p.trangThai.Value != FootballPitch.TrangThai.Trong;
+            bool coTran = p != null && p.trangThai.Value != FootballConfig.PITCH_IDLE;
             Ve(mh, coTran ? p.tiSo1.Value : -1, coTran ? p.tiSo2.Value : -1);
         }
     }

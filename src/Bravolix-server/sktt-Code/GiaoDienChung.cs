@@ -280,16 +280,16 @@ static string HexTen(string m) => m.Trim('"').ToLowerInvariant() switch
 
     /// <summary>Image trong 1 hộp + sprite + màu + (tùy cờ) 9-slice.</summary>
     public static UnityEngine.UI.Image Anh(UnityEngine.Transform cha, string ten, UnityEngine.Vector2 tam, UnityEngine.Vector2 co,
-        UnityEngine.Sprite anh, UnityEngine.Color mau, bool cuon9 = false)
+        UnityEngine.Sprite anh = null, UnityEngine.Color? mau = null, bool cuon9 = false, bool raycast = false)
     {
         var img = Hop(cha, ten, tam, co).gameObject.AddComponent<UnityEngine.UI.Image>();
         img.sprite = anh;
-        img.color = mau;
-        img.raycastTarget = false;
+        img.color = mau ?? UnityEngine.Color.white;
+        img.raycastTarget = raycast;
         if (anh != null && cuon9) img.type = UnityEngine.UI.Image.Type.Sliced;
         // Khung bo góc cũ được đổi sang ảnh của bộ C.
         var gt = GiaoDienChung.Lay();
-        if (gt != null && gt.theC != null && anh != null && anh == gt.theBoGoc) DoiTheCu(img, mau, cha, co);
+        if (gt != null && gt.theC != null && anh != null && anh == gt.theBoGoc) DoiTheCu(img, img.color, cha, co);
         return img;
     }
 
@@ -361,7 +361,7 @@ static string HexTen(string m) => m.Trim('"').ToLowerInvariant() switch
 
     /// <summary>Chữ TextMeshPro: Font Tiêu đề / Font chữ (trống thì dùng font Vĩnh Danh).</summary>
     public static TMPro.TextMeshProUGUI Chu(UnityEngine.Transform cha, string ten, string chu,
-        UnityEngine.Vector2 tam, UnityEngine.Vector2 co, float coChu, UnityEngine.Color mau,
+        UnityEngine.Vector2 tam, UnityEngine.Vector2 co, float coChu, UnityEngine.Color? mau = null,
         TMPro.TextAlignmentOptions canh = TMPro.TextAlignmentOptions.Center, bool tieuDe = false)
     {
         var txt = Hop(cha, ten, tam, co).gameObject.AddComponent<TMPro.TextMeshProUGUI>();
@@ -373,8 +373,7 @@ static string HexTen(string m) => m.Trim('"').ToLowerInvariant() switch
             f = tieuDe ? fTieu : fChon;
         }
         if (f != null) txt.font = f;
-        mau = MauChuC(cha, mau);
-        txt.text = chu; txt.fontSize = coChu; txt.color = mau; txt.alignment = canh;
+        txt.text = chu; txt.fontSize = coChu; txt.color = MauChuC(cha, mau ?? C_CHU); txt.alignment = canh;
         txt.textWrappingMode = TMPro.TextWrappingModes.Normal;               // bẻ dòng chữ dài
         txt.richText = true; txt.raycastTarget = false;
         GanBoMau(txt);

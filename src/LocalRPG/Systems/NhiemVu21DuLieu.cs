@@ -10,6 +10,7 @@ public static class NhiemVu21DuLieu
     public const string TEN = "Mười Hai Bao Hạt";
     public const string NGUOI_GIAO = "NPC_LandLord";
     public const string TEN_NGUOI_GIAO = "Quản Lý Đất";
+    public const int NHIEM_VU = 21, BUOC_MOI = 0, BUOC_CAN = 1;
 
     public const int SO_BAO = 12;
     public const int TAT_CA = (1 << SO_BAO) - 1;

@@ -139,7 +139,7 @@ public class FarmInteraction : MonoBehaviour
 
     private void SvCuoc(PlayerStats stats, NetworkConnection conn)
     {
-        if (plot.currentState.Value == FarmPlot.PlotState.Citadel)
+        if (plot.currentState.Value == FarmPlot.PlotState.Locked)
             return;
         if (!HasLandPermission(stats))
         {

@@ -51,3 +51,10 @@ public class KdDongBang
     public string tenA = "";
     public string tenB = "";
 }
+
+/// <summary>Giới tính nhân vật như accounts.gender lưu (0 nam, 1 nữ).</summary>
+public enum GioiTinhNhanVat
+{
+    NamGioi = 0,
+    NuGioi = 1
+}

@@ -237,7 +237,7 @@ public partial class PlayerStats : NetworkBehaviour
 
     public void ServerHieuUngDau(HieuUngDau loai)
     {
-        if (!IsServerInitialized || loai == HieuUngDau.None) return;
+        if (!IsServerInitialized || loai == HieuUngDau.Khong) return;
         int ma = (int)loai;
         float lanCuoi;
         if (hieuUngLanCuoi.TryGetValue(ma, out lanCuoi) && Time.time - lanCuoi < 2.5f) return;
@@ -471,7 +471,7 @@ public partial class PlayerStats : NetworkBehaviour
         tapNgoaiTrang = new System.Collections.Generic.HashSet<string>(thanhTuu.ngoaiTrang);
         khoDaQuetNgoaiTrang = null;
         daNapThanhTuu = true;
-        System.Collections.Generic.Dictionary<string, long> choCong
+        System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, long>> choCong
             = DatabaseManager.Instance.ThanhTuuLayCho(accountUsername);
         foreach (System.Collections.Generic.KeyValuePair<string, long> kv in choCong)
         {

@@ -175,12 +175,12 @@ public class CuaKenhConfig : ScriptableObject
         {
             thuongVang = new()
             {
-                new MocLiXi(xu: 5000, kem: 0, tiLe: 40, uuTien: false),
-                new MocLiXi(xu: 10000, kem: 0, tiLe: 25, uuTien: false),
-                new MocLiXi(xu: 20000, kem: 0, tiLe: 12, uuTien: false),
-                new MocLiXi(xu: 0, kem: 2, tiLe: 15, uuTien: false),
-                new MocLiXi(xu: 0, kem: 5, tiLe: 6, uuTien: false),
-                new MocLiXi(xu: 0, kem: 20, tiLe: 2, uuTien: true),
+                new MocLiXi(5000, 0, 40, false),
+                new MocLiXi(10000, 0, 25, false),
+                new MocLiXi(20000, 0, 12, false),
+                new MocLiXi(0, 2, 15, false),
+                new MocLiXi(0, 5, 6, false),
+                new MocLiXi(0, 20, 2, true),
             };
         }
 

@@ -31,7 +31,7 @@ public partial class PlayerStats
         int[] dem2;
         dem2 = GeneratedReaders___Internal.hwx(PooledReader0);
         if (!base.IsClientInitialized) { return; };
-        RpcLogic___TargetCkMo___2318113014(base.LocalConnection, giaTri1, giaTri2,
+        TargetCkMo(base.LocalConnection, giaTri1, giaTri2,
             ten, dem1, dem2);
     }
 

@@ -242,7 +242,7 @@ public class ItemData : ScriptableObject
     public int capDaKham = 1;
 
     [Tooltip("Chỉ dùng khi Loai Da Kham = Dac Biet.")]
-    public DaDacBiet daDacBiet = DaDacBiet.KhongPhai;
+    public DaDacBiet daDacBiet = DaDacBiet.Khong;
 
     // ============================================================
     // Thẻ rèn — giảm cấp trang bị quá cao về cấp người mặc được.
@@ -318,7 +318,7 @@ public class ItemData : ScriptableObject
 
     public bool LaDaDacBiet()
     {
-        return loaiDaKham == LoaiDaKham.DacBiet && daDacBiet != DaDacBiet.KhongPhai;
+        return loaiDaKham == LoaiDaKham.DacBiet && daDacBiet != DaDacBiet.Khong;
     }
 
     public bool LaTheRen() { return loaiTheRen != LoaiTheRen.KhongPhai; }

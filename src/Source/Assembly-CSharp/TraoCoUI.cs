@@ -132,7 +132,7 @@ public class TraoCoUI : MonoBehaviour
         }
         if (anhCo != null)
         {
-            Sprite[] lan = CoVe.Khung();
+            Sprite[] lan = CoVe.Khung(42, 10, 26f);
             anhCo.sprite = lan[(int)(Time.unscaledTime * 10f) % lan.Length];
         }
     }
@@ -204,7 +204,7 @@ public class TraoCoUI : MonoBehaviour
 
         RectTransform cot1 = GiaoDienChung.Khung(noiDung, "Co",
             new Vector2(-255f, 0f), new Vector2(490f, 540f));
-        Sprite[] lan = CoVe.Khung();
+        Sprite[] lan = CoVe.Khung(42, 10, 26f);
         anhCo = GiaoDienChung.Anh(cot1, "AnhCo", new Vector2(0f, 135f), new Vector2(300f, 220f), lan[0], Color.white, false);
         anhCo.preserveAspect = true;
         anhCo.raycastTarget = false;
@@ -398,7 +398,7 @@ public class TraoCoUI : MonoBehaviour
         Nut(khung, "Tru5", "−5", new Vector2(-170f, 45f), new Vector2(80f, 52f), () => u.DoiNgay(-5), 22f);
         Nut(khung, "Tru1", "−1", new Vector2(-90f, 45f), new Vector2(70f, 52f), () => u.DoiNgay(-1), 22f);
         u.chuSoNgay = GiaoDienChung.Chu(khung, "SoNgay", u.soNgayAdmin.ToString(), new Vector2(0f, 45f),
-            new Vector2(100f, 52f), 30f, GiaoDienChung.C_TIEUDE, dam: true);
+            new Vector2(100f, 52f), 30f, GiaoDienChung.C_TIEUDE, tieuDe: true);
         Nut(khung, "Cong1", "+1", new Vector2(90f, 45f), new Vector2(70f, 52f), () => u.DoiNgay(1), 22f);
         Nut(khung, "Cong5", "+5", new Vector2(170f, 45f), new Vector2(80f, 52f), () => u.DoiNgay(5), 22f);
 

@@ -13,6 +13,7 @@ namespace FishNet.Managing
 {
     public enum RemoteTimeoutType { Disabled = 0, Release = 1, Development = 2 }
 
+    [DefaultExecutionOrder(short.MinValue)]
     public sealed class NetworkManager : MonoBehaviour
     {
         private static readonly List<NetworkManager> _instances = new List<NetworkManager>();
@@ -37,10 +38,17 @@ namespace FishNet.Managing
         public void LogWarning(string message) => Debug.LogWarning(message);
         public void LogError(string message) => Debug.LogError(message);
 
-        private void Awake() => Initialize();
+        // As FishNet's defaults: the NetworkManager is kept across scene loads, and a newer one (a reloaded scene's) destroys itself.
+        private void Awake()
+        {
+            foreach (NetworkManager other in _instances)
+                if (other != null && other != this) { Destroy(gameObject); return; }
+            if (transform.parent == null) DontDestroyOnLoad(gameObject);
+            Initialize();
+        }
 
-        // Creates the managers (also reached lazily, so a NetworkManager added to an inactive object still works).
-        internal void Initialize()
+        // The managers, and the transport found on this object (a Tugboat is added when there is none).
+        private void Initialize()
         {
             if (Initialized) return;
             if (!_instances.Contains(this)) _instances.Add(this);

@@ -17,6 +17,7 @@ namespace FishNet.Object
         [NonSerialized] private NetworkBehaviour[] _behaviours;
         [NonSerialized] private int _objectId = -1;
         [NonSerialized] private bool _serverInitialized, _clientInitialized, _networkStarted, _sceneObject, _deinitializing;
+        [NonSerialized] internal bool DespawnedSceneObject;   // a scene object the game despawned: not spawned again until the server restarts
 
         public int ObjectId => _objectId;
         public NetworkConnection Owner => _owner ?? NetworkManager.EmptyConnection;
@@ -63,8 +64,8 @@ namespace FishNet.Object
             prev.RemoveObject(this);
             _owner = newOwner;
             newOwner?.AddObject(this);
-            Invoke(nb => nb.OnOwnershipServer(prev));
-            if (_clientInitialized) Invoke(nb => nb.OnOwnershipClient(prev));
+            ForEachBehaviour(nb => nb.OnOwnershipServer(prev));
+            if (_clientInitialized) ForEachBehaviour(nb => nb.OnOwnershipClient(prev));
         }
 
         public void RemoveOwnership() => GiveOwnership(null);
@@ -80,7 +81,7 @@ namespace FishNet.Object
             return null;
         }
 
-        // Spawned children first-level and deeper (nested NetworkObjects), parents before children.
+        // This object and the network objects nested under it, this one first.
         internal List<NetworkObject> SelfAndNested()
         {
             var list = new List<NetworkObject>();
@@ -95,22 +96,30 @@ namespace FishNet.Object
             _networkManager = manager;
             _objectId = objectId;
             _sceneObject = sceneObject;
+            DespawnedSceneObject = false;
             _deinitializing = false;
             _behaviours = null;
             _owner = owner != null && owner.IsValid ? owner : null;
             _owner?.AddObject(this);
             _serverInitialized = true;
             manager.ServerManager.Objects.Add(this);
+            // A behaviour on an inactive object has not run Awake: initialize its generated code now, as FishNet does.
+            foreach (NetworkBehaviour nb in NetworkBehaviours)
+                if ((object)nb != null && !nb.m_Awoken)
+                {
+                    try { nb.NetworkInitializeIfDisabled(); }
+                    catch (Exception e) { Debug.LogException(e); }
+                }
             StartNetwork();
-            Invoke(nb => nb.OnStartServer());
-            Invoke(nb => nb.OnOwnershipServer(NetworkManager.EmptyConnection));
+            ForEachBehaviour(nb => nb.OnStartServer());
+            ForEachBehaviour(nb => nb.OnOwnershipServer(NetworkManager.EmptyConnection));
             foreach (NetworkConnection conn in manager.ServerManager.ObserverConnections())
-                Invoke(nb => nb.OnSpawnServer(conn));
+                ForEachBehaviour(nb => nb.OnSpawnServer(conn));
         }
 
         internal void ObserverAdded(NetworkConnection conn)
         {
-            if (_serverInitialized) Invoke(nb => nb.OnSpawnServer(conn));
+            if (_serverInitialized) ForEachBehaviour(nb => nb.OnSpawnServer(conn));
         }
 
         internal void InitializeClient()
@@ -118,14 +127,14 @@ namespace FishNet.Object
             if (_clientInitialized || !_serverInitialized) return;
             _clientInitialized = true;
             StartNetwork();
-            Invoke(nb => nb.OnStartClient());
-            Invoke(nb => nb.OnOwnershipClient(NetworkManager.EmptyConnection));
+            ForEachBehaviour(nb => nb.OnStartClient());
+            ForEachBehaviour(nb => nb.OnOwnershipClient(NetworkManager.EmptyConnection));
         }
 
         internal void DeinitializeClient()
         {
             if (!_clientInitialized) return;
-            Invoke(nb => nb.OnStopClient());
+            ForEachBehaviour(nb => nb.OnStopClient());
             _clientInitialized = false;
             if (!_serverInitialized) StopNetwork();
         }
@@ -139,10 +148,10 @@ namespace FishNet.Object
             if (_serverInitialized && server != null)
             {
                 foreach (NetworkConnection conn in server.ObserverConnections())
-                    Invoke(nb => nb.OnDespawnServer(conn));
-                Invoke(nb => nb.OnStopServer());
+                    ForEachBehaviour(nb => nb.OnDespawnServer(conn));
+                ForEachBehaviour(nb => nb.OnStopServer());
             }
-            if (_clientInitialized) Invoke(nb => nb.OnStopClient());
+            if (_clientInitialized) ForEachBehaviour(nb => nb.OnStopClient());
             _serverInitialized = _clientInitialized = false;
             StopNetwork();
             server?.Objects.Remove(this);
@@ -156,18 +165,18 @@ namespace FishNet.Object
         {
             if (_networkStarted) return;
             _networkStarted = true;
-            Invoke(nb => nb.OnStartNetwork());
+            ForEachBehaviour(nb => nb.OnStartNetwork());
         }
 
         private void StopNetwork()
         {
             if (!_networkStarted) return;
             _networkStarted = false;
-            Invoke(nb => nb.OnStopNetwork());
+            ForEachBehaviour(nb => nb.OnStopNetwork());
         }
 
         // Each callback runs for every NetworkBehaviour; an exception is logged and the others still run, as in Unity.
-        private void Invoke(Action<NetworkBehaviour> callback)
+        private void ForEachBehaviour(Action<NetworkBehaviour> callback)
         {
             foreach (NetworkBehaviour nb in NetworkBehaviours)
             {

@@ -7,7 +7,7 @@ public partial class PlayerStats : NetworkBehaviour
 {
     #region FishNet RPC
     [ServerRpc]
-    private void CmdNvLenKho(int[] buoc)
+    public void CmdNvLenKho(int[] buoc)
     {
         try
         {
@@ -54,7 +54,7 @@ public partial class PlayerStats : NetworkBehaviour
     }
 
     [ServerRpc]
-    private void CmdNvNgheTin(string ma)
+    public void CmdNvNgheTin(string ma)
     {
         try
         {
@@ -85,7 +85,7 @@ public partial class PlayerStats : NetworkBehaviour
     }
 
     [ServerRpc]
-    private void CmdNvKeoCo(int[] chia)
+    public void CmdNvKeoCo(int[] chia)
     {
         try
         {
@@ -157,7 +157,7 @@ public partial class PlayerStats : NetworkBehaviour
     }
 
     [ServerRpc]
-    private void CmdNvTruyLua(int o, int gio)
+    public void CmdNvTruyLua(int o, int gio)
     {
         try
         {
@@ -204,7 +204,7 @@ public partial class PlayerStats : NetworkBehaviour
     }
 
     [ServerRpc]
-    private void CmdNvThiVao(int vong)
+    public void CmdNvThiVao(int vong)
     {
         try
         {
@@ -257,7 +257,7 @@ public partial class PlayerStats : NetworkBehaviour
     }
 
     [ServerRpc]
-    private void CmdNvThiNop(int vong, int[] tl)
+    public void CmdNvThiNop(int vong, int[] tl)
     {
         try
         {

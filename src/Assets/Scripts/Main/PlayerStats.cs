@@ -741,4 +741,18 @@ public partial class PlayerStats : NetworkBehaviour
         base.SendTargetRpc(104u, pooledWriter, channel, DataOrderType.Default, conn, false, true);
         pooledWriter.Store();
     }
+
+    // ---- Các RPC mà phần sinh mã ở trên thực thi ----
+    [ServerRpc] public void CmdNvTraHoiAm() => RpcLogic___CmdNvTraHoiAm___2166136261();
+    [TargetRpc] void TargetNvDuaThuKetQua(NetworkConnection conn, int ketQua, int nguoi, int sap) => RpcLogic___TargetNvDuaThuKetQua___70229263(conn, ketQua, nguoi, sap);
+    [ServerRpc] public void CmdNvLenDay(int[] dien) => RpcLogic___CmdNvLenDay___3431215272(dien);
+    [TargetRpc] void TargetNvLenDayKetQua(NetworkConnection conn, int matDung) => RpcLogic___TargetNvLenDayKetQua___2681120339(conn, matDung);
+    [ServerRpc] public void CmdNvBatDauGhep() => RpcLogic___CmdNvBatDauGhep___2166136261();
+    [ServerRpc] public void CmdNvGhepXong() => RpcLogic___CmdNvGhepXong___2166136261();
+    [TargetRpc] void TargetNvBatDauGhep(NetworkConnection conn) => RpcLogic___TargetNvBatDauGhep___328543758(conn);
+    [TargetRpc] void TargetNvGhepKetQua(NetworkConnection conn, bool dung) => RpcLogic___TargetNvGhepKetQua___214505783(conn, dung);
+    [ServerRpc] public void CmdNvTraoKhan(NetworkObject nguoi) => RpcLogic___CmdNvTraoKhan___3323014238(nguoi);
+    [TargetRpc] void TargetNvTraoKhanKetQua(NetworkConnection conn, int ketQua, string ten, int xu) => RpcLogic___TargetNvTraoKhanKetQua___852719592(conn, ketQua, ten, xu);
+    [TargetRpc] void TargetNvNhanKhan(NetworkConnection conn, string nguoiTrao, int xu) => RpcLogic___TargetNvNhanKhan___3905681115(conn, nguoiTrao, xu);
+    [ServerRpc] public void CmdNvKbb(int nuoc) => RpcLogic___CmdNvKbb___3316948804(nuoc);
 }

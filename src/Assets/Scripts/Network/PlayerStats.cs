@@ -35,6 +35,23 @@ private void DangKyOnChange()
     minigameDataRaw.OnChange += OnMinigameDataChanged;
 }
 
+[ServerRpc]
+public void CmdBatSieuCap(bool bat) => RpcLogic___CmdBatSieuCap___1140765316(bat);
+[ServerRpc]
+public void CmdSieuCap() => RpcLogic___CmdSieuCap___2166136261();
+[ObserversRpc]
+private void RpcSieuCap(int hat) => RpcLogic___RpcSieuCap___3316948804(hat);
+[ServerRpc]
+public void CmdBatSuuTam(int a, int b) => RpcLogic___CmdBatSuuTam___1692629761(a, b);
+[ServerRpc]
+public void CmdChonThuCuoi(int viTri, string tenMon) => RpcLogic___CmdChonThuCuoi___2801973956(viTri, tenMon);
+[ServerRpc]
+public void CmdCuoiThu(bool cuoi) => RpcLogic___CmdCuoiThu___1140765316(cuoi);
+[ServerRpc]
+public void CmdCamBong(bool cam) => RpcLogic___CmdCamBong___1140765316(cam);
+[ServerRpc]
+public void CmdDungDoNuoiThu(int viTri, string tenMon, int soLuong) => RpcLogic___CmdDungDoNuoiThu___987676289(viTri, tenMon, soLuong);
+
 private void RpcWriter___Server_CmdBatSieuCap___1140765316(bool bat)
 {
     if (!base.IsClientInitialized)
@@ -415,12 +432,12 @@ private void RpcReader___Server_CmdBatSieuCap___1140765316(PooledReader PooledRe
                 foreach (var m in inv.items) if (m != null && ItemNameMatches(m.itemName, suat.itemName)) cuaBan += m.amount;
                 if (cuaBan < can)
                 { TargetNotifyClient(base.Owner, L.S("Lên {0} sao cần {1} Đá Thăng Sao, bạn đang có {2}.", sao + 1, can, cuaBan)); return; }
-                TruMonTrongKho(inv, suat.itemName, can);
+                TruTrongKho(inv, suat.itemName, can);
                 pet.saoThu = sao + 1;
                 TargetNotifyClient(base.Owner, L.S("{0} lên {1} sao! Toàn bộ chỉ số ×{2}.", L.Ten(tenThu), sao + 1, cfg.HeSoSao(sao + 1).ToString("0.##")));
                 SaveAndPushInventory(inv);
                 RecalculateEquipmentStats(serverInventoryJson);
-                return; // đá đã trừ bằng TruMonTrongKho
+                return; // đá đã trừ bằng TruTrongKho
             }
             case ItemData.LoaiDoNuoiThu.ThuocNhuom:
             {

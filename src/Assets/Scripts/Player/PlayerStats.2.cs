@@ -140,7 +140,7 @@ public partial class PlayerStats : NetworkBehaviour
         ItemData item = ItemData.FindItem(mon.ten);
         if (item == null) { CkBao("Món này chưa có trên máy chủ."); return; }
         var ng = CkNguoi(); if (ng == null) return;
-        so = Mathf.Clamp(so, 1, mon.kieu == MonQuayLoai.KhiDungDu ? 300 : 5);
+        so = Mathf.Clamp(so, 1, mon.kieu == 2 ? 300 : 5);
         int giaDiem = Mathf.Max(1, mon.diem);
         so = Mathf.Min(so, ng.d.diem / giaDiem);
         if (so <= 0) { CkBao(L.S("Chưa đủ điểm: cần {0}, đang có {1}.", giaDiem, ng.d.diem)); return; }

@@ -9,7 +9,7 @@ using UnityEngine.UI;
 public partial class PlayerStats : NetworkBehaviour
 {
     [ServerRpc]
-    void CmdNvQuaSong(int[] chuyen)
+    public void CmdNvQuaSong(int[] chuyen)
     {
         try
         {
@@ -33,7 +33,7 @@ public partial class PlayerStats : NetworkBehaviour
     }
 
     [ServerRpc]
-    void CmdNvXepRuong(int[] dat)
+    public void CmdNvXepRuong(int[] dat)
     {
         try
         {
@@ -56,7 +56,7 @@ public partial class PlayerStats : NetworkBehaviour
     }
 
     [ServerRpc]
-    void CmdNvVeBua(int[] net)
+    public void CmdNvVeBua(int[] net)
     {
         try
         {
@@ -79,7 +79,7 @@ public partial class PlayerStats : NetworkBehaviour
     }
 
     [ServerRpc]
-    void CmdNvTangMon(string ma)
+    public void CmdNvTangMon(string ma)
     {
         try
         {
@@ -129,7 +129,7 @@ public partial class PlayerStats : NetworkBehaviour
     }
 
     [ServerRpc]
-    void CmdNvNopDem(int cau, int so)
+    public void CmdNvNopDem(int cau, int so)
     {
         try
         {
@@ -170,7 +170,7 @@ public partial class PlayerStats : NetworkBehaviour
     }
 
     [ServerRpc]
-    void CmdNvTraDo(string ma, int k)
+    public void CmdNvTraDo(string ma, int k)
     {
         try
         {

@@ -392,7 +392,7 @@ public class SurvivalTuyetKyUI : MonoBehaviour
             : tk.nham == SVNhamTK.NhamHuong
                 ? SurvivalSkillIndicator.Kieu.NhamHuong
                 : tk.tam > 0f
-                    ? SurvivalSkillIndicator.Kieu.MucTieu
+                    ? SurvivalSkillIndicator.Kieu.TuThan
                     : SurvivalSkillIndicator.Kieu.Khong;
         if (kieu == SurvivalSkillIndicator.Kieu.Khong)
         {
@@ -484,7 +484,7 @@ public class SurvivalTuyetKyUI : MonoBehaviour
         if (nguong <= 0f)
         {
             // Không còn luyện được — vòng đầy, chỉ hiện từ bậc Tiên trở lên.
-            vong.enabled = (int)da >= (int)SVBac.Tien;
+            vong.enabled = (int)da >= (int)SVBac.Co;
             vong.fillAmount = 1f;
             vong.color = new Color(SurvivalConfig.MauCuaBac(SVBac.Co).r, SurvivalConfig.MauCuaBac(SVBac.Co).g, SurvivalConfig.MauCuaBac(SVBac.Co).b, 0.55f);
             return;
@@ -508,9 +508,9 @@ public class SurvivalTuyetKyUI : MonoBehaviour
         string ten = SurvivalThucTinh.TenDangHienTai(ma, b);
 
         // "Thức tỉnh" là biến hình — bảo đúng vậy, đừng giả vờ như vừa "lên bậc".
-        string bao = bac >= (byte)SVBac.Tien
+        string bao = bac >= (byte)SVBac.Co
             ? g.ten.ToUpper() + " — THỨC TỈNH!"
-            : bac >= (byte)SVBac.Dong
+            : bac >= (byte)SVBac.Hiem
                 ? g.ten.ToUpper() + " — BIẾN CHIÊU!"
                 : g.ten + " lên bậc " + SurvivalConfig.TenBac(b);
         BaoLon(bao, SurvivalConfig.MauCuaBac(b), 2.2f);
@@ -520,7 +520,7 @@ public class SurvivalTuyetKyUI : MonoBehaviour
             string moTa = MoTaDang(ma, b);
             BaoNho(ten + " — " + moTa, 3f);
         }
-        GameAudioManager.Play(bac >= (byte)SVBac.Dong ? "level_up" : "upgrade_success", 1f, 1f);
+        GameAudioManager.Play(bac >= (byte)SVBac.Hiem ? "level_up" : "upgrade_success", 1f, 1f);
 
         // Icon của chính nó phát ánh sáng — vũ khí hay kỹ năng đều được.
         Image icon = TimIconCua(ma, g);
@@ -535,7 +535,7 @@ public class SurvivalTuyetKyUI : MonoBehaviour
     /// </summary>
     static string MoTaDang(string ma, SVBac bac)
     {
-        SurvivalThucTinh.Dang d = (int)bac < (int)SVBac.Tien
+        SurvivalThucTinh.Dang d = (int)bac < (int)SVBac.Co
             ? SurvivalThucTinh.DangHiem(ma)
             : SurvivalThucTinh.DangCo(ma);
         return d.moTa ?? "";
@@ -693,7 +693,7 @@ public class SurvivalTuyetKyUI : MonoBehaviour
         }
         bienCoDaBao = m.bienCo;
         SVBienCo b = (SVBienCo)m.bienCo;
-        chuBienCo.text = b == SVBienCo.KhongCo
+        chuBienCo.text = b == SVBienCo.Khong
             ? ""
             : "⚡ " + SurvivalTuyetKy.TenBienCo(b) + ": " + SurvivalTuyetKy.MoTaBienCo(b);
     }

@@ -357,9 +357,6 @@ public partial class PlayerStats : NetworkBehaviour
     // Server đã xác nhận admin → Client mở AdminPanel
     public void TargetShowAdminUI(NetworkConnection conn)
     {
-        if (AdminUIManager.Instance != null)
-        {
-            AdminUIManager.Instance.ShowPanel();
-        }
+        AdminToolkitUI.Mo();
     }
 }

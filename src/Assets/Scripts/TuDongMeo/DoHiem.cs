@@ -26,8 +26,8 @@ public static class DoHiem
                 break;
         }
         if (it.category == ItemData.ItemCategory.Gem_Rainbow) b = 3;
-        else if (it.category >= ItemData.ItemCategory.Gem_Attack &&
-                 it.category <= ItemData.ItemCategory.Gem_Utility && it.gemLevel >= 3)
+        else if (it.category >= ItemData.ItemCategory.Gem_Green &&
+                 it.category <= ItemData.ItemCategory.Gem_Blue && it.gemLevel >= 3)
             b = Mathf.Max(b, 2);
         if (it.isGiftBox) b = Mathf.Max(b, 1);
         return b;

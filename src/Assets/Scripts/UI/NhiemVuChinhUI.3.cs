@@ -47,7 +47,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         RectTransform hinh = GiaoDienChung.Khung(ruotHoiThoai, "Hinh",
             new Vector2(-300, CAO_THE_QUA), new Vector2(CO_GHE, CO_GHE));
         Image anh = GiaoDienChung.Anh(hinh, "Anh", Vector2.zero, new Vector2(120, 120),
-            NhiemVu3DuLieu.Anh(k.hinh));
+            NhiemVu3DuLieu.Anh(k.hinh), Color.white);
         anh.preserveAspect = true;
 
         RectTransform khung = GiaoDienChung.Khung(ruotHoiThoai, "Dan",
@@ -88,7 +88,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
 
         float kc = co.y - 14;
         Image anh = GiaoDienChung.Anh(the, "Anh", new Vector2(-co.x / 2 + 10 + kc / 2, 0),
-            new Vector2(kc, kc), NhiemVu2DuLieu.Anh(ma));
+            new Vector2(kc, kc), NhiemVu2DuLieu.Anh(ma), Color.white);
         anh.preserveAspect = true;
 
         float mep = -co.x / 2 + 24 + kc;

@@ -89,7 +89,7 @@ public class TuDongC : MonoBehaviour
             if (Sang(c) >= 0.45f) continue;
             // Nằm trọn trong khung đã bo thì ẩn đi, giao cho khung đó vẽ.
             if (LongTrongKhung(a, co)) a.color = new Color(1f, 1f, 1f, 0f);
-            else GiaoDienChung.DatAnh(a, gd.theC, phuCaDao: true);
+            else GiaoDienChung.DatAnh(a, gd.theC, cuon9: true);
         }
 
         for (int i = 0; i < chu.Count; i++)

@@ -101,7 +101,7 @@ public class PlayerTrapPlacer : NetworkBehaviour
         // Di chuyển bẫy sang đúng scene của người đặt.
         if (spawnedTrap.scene != gameObject.scene)
         {
-            SceneManager.MoveGameObjectToScene(spawnedTrap, gameObject.scene);
+            UnityEngine.SceneManagement.SceneManager.MoveGameObjectToScene(spawnedTrap, gameObject.scene);
         }
 
         // Gán tên người đặt để biết quyền sở hữu

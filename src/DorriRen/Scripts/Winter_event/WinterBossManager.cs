@@ -156,7 +156,7 @@ public class WinterBossManager : NetworkBehaviour
             WinterBossAI ai = currentBoss.GetComponent<WinterBossAI>();
             if (ai != null) ai.spawnArea = diemDuoc;
 
-            SceneManager.MoveGameObjectToScene(currentBoss, diemDuoc.gameObject.scene);
+            UnityEngine.SceneManagement.SceneManager.MoveGameObjectToScene(currentBoss, diemDuoc.gameObject.scene);
             InstanceFinder.ServerManager.Spawn(currentBoss, null, default(Scene));
 
             // Chỉ in tên boss, KHÔNG ghép chữ "Mùa Đông": nếu admin đổi `tenBoss`

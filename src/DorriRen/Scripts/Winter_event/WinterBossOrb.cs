@@ -97,7 +97,7 @@ public class WinterBossOrb : NetworkBehaviour
         }
 
         // Orb 0.25 đơn vị mà bay 11 ô — nhìn không ra cái gì đang đi.
-        VetBay.Gan(gameObject, new Color(0.7f, 0.85f, 1f), ngang: 0.25f, doc: 0.25f, thuTu: 59);
+        VetBay.Gan(gameObject, new Color(0.7f, 0.85f, 1f), 0.25f, 0.25f, 59);
     }
 
     private IEnumerator RungKhiCham(Vector3 den, float giay)

@@ -16,7 +16,7 @@ public static class CuocNhaTu
 
     public static int CuocToiDa(int cap)
     {
-        int dinhMuc = PlayerStats.XpLenCap(Mathf.Max(1, cap)); // XP cần lên cấp tiếp
+        float dinhMuc = PlayerStats.XpLenCap(Mathf.Max(1, cap)); // XP cần lên cấp tiếp
         int raw = Mathf.CeilToInt(dinhMuc * TI_LE_XP_MOT_VAN) * XU_MOI_XP;
         raw = Mathf.CeilToInt(raw / (float)BUOC) * BUOC;
         return Mathf.Max(CUOC_TOI_DA_SAN, raw);

@@ -154,7 +154,7 @@ public partial class PlayerStats : NetworkBehaviour
             ten = (ten ?? "").Trim();
 
             // Người đang online thì tác động trực tiếp + đẩy trạng thái xuống luôn — đúng như mong đợi của admin
-            var trenMang = ten.Length == 0 ? this : NvTimNguoiOnline(ten);
+            var trenMang = ten.Length == 0 ? this : DaKham.TimNguoiChoi(ten, ten);
             if (trenMang != null)
             {
                 if (!trenMang.nvChinhDaNap || trenMang.nvChinh == null) { TargetNotifyClient(Owner, "[ADMIN] Người này chưa nạp xong tiến độ nhiệm vụ, thử lại sau vài giây."); return; }

@@ -63,7 +63,8 @@ namespace FishNet.Managing.Client
         // Stops the acting client.
         public bool StopConnection() => _acting != null && StopConnection(_acting);
 
-        // Stops one local client: the server sees it leave (its objects despawned); the last client leaving ends the client side of every object.
+        // Stops one local client: the server sees it leave (its objects despawned), then the last client leaving ends the client side of every
+        // object, then the client's Stopped (acting during its own events).
         public bool StopConnection(NetworkConnection connection)
         {
             if (connection == null || !_clients.Contains(connection)) return false;
@@ -71,11 +72,11 @@ namespace FishNet.Managing.Client
             _acting = connection;
             ServerManager.Raise(OnClientConnectionState, new ClientConnectionStateArgs(LocalConnectionState.Stopping, 0));
             NetworkManager.ServerManager.ClientDisconnected(connection);
-            if (_clients.Count == 1)
+            _clients.Remove(connection);
+            if (_clients.Count == 0)
                 foreach (NetworkObject nob in NetworkManager.ServerManager.Objects.SpawnedSnapshot())
                     if (nob != null) nob.DeinitializeClient();
             ServerManager.Raise(OnClientConnectionState, new ClientConnectionStateArgs(LocalConnectionState.Stopped, 0));
-            _clients.Remove(connection);
             _acting = previous != connection && _clients.Contains(previous) ? previous : (_clients.Count > 0 ? _clients[_clients.Count - 1] : null);
             return true;
         }

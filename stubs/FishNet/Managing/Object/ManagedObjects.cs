@@ -18,6 +18,11 @@ namespace FishNet.Managing.Object
         {
             if (_spawned.TryGetValue(nob.ObjectId, out NetworkObject found) && (object)found == nob) _spawned.Remove(nob.ObjectId);
         }
-        internal List<NetworkObject> SpawnedSnapshot() => new List<NetworkObject>(_spawned.Values);
+        internal List<NetworkObject> SpawnedSnapshot()
+        {
+            var list = new List<NetworkObject>(_spawned.Values);
+            list.Sort((a, b) => a.ObjectId.CompareTo(b.ObjectId));
+            return list;
+        }
     }
 }

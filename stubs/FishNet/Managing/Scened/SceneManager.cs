@@ -49,7 +49,12 @@ namespace FishNet.Managing.Scened
             {
                 if (lookup == null) continue;
                 Scene scene = lookup.GetScene(out _);
-                if (scene.IsValid() && scene.isLoaded && !data.Options.AllowStacking) { scenes.Add(scene); continue; }
+                if (scene.IsValid() && scene.isLoaded && !data.Options.AllowStacking)
+                {
+                    SpawnSceneObjects(scene, false);   // loaded before, perhaps outside FishNet
+                    scenes.Add(scene);
+                    continue;
+                }
                 if (string.IsNullOrEmpty(lookup.Name)) continue;
                 waiting++;
                 RequestLoad(lookup.Name, data.Options.AutomaticallyUnload, Arrived);
@@ -74,10 +79,15 @@ namespace FishNet.Managing.Scened
             if (_pending.Count == 0) UnitySceneManager.sceneLoaded -= OnUnitySceneLoaded;
             if (!NetworkManager.IsServerStarted) return;
             _loadedByManager[scene] = pending.AutomaticallyUnload;
+            SpawnSceneObjects(scene, true);
+            pending.Arrived(scene);
+        }
+
+        private void SpawnSceneObjects(Scene scene, bool includeDespawned)
+        {
             var found = new List<NetworkObject>();
             foreach (GameObject root in scene.GetRootGameObjects()) found.AddRange(root.GetComponentsInChildren<NetworkObject>(true));
-            NetworkManager.ServerManager.SpawnSceneObjects(found);
-            pending.Arrived(scene);
+            NetworkManager.ServerManager.SpawnSceneObjects(found, includeDespawned);
         }
 
         // The scenes are loaded: the connections join them (leaving their others when replacing), the moved objects go to the first.

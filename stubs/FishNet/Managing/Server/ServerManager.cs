@@ -48,7 +48,7 @@ namespace FishNet.Managing.Server
             Raise(OnServerConnectionState, new ServerConnectionStateArgs(LocalConnectionState.Starting, 0));
             Started = true;
             NetworkManager.TimeManager.ResetTick();
-            SpawnSceneObjects(UnityEngine.Object.FindObjectsOfType<NetworkObject>(true));
+            SpawnSceneObjects(UnityEngine.Object.FindObjectsOfType<NetworkObject>(true), true);
             Raise(OnServerConnectionState, new ServerConnectionStateArgs(LocalConnectionState.Started, 0));
             return true;
         }
@@ -84,6 +84,7 @@ namespace FishNet.Managing.Server
             if (!Started) { Debug.LogWarning("Cannot spawn object because server is not active."); return; }
             if (nob == null) { Debug.LogError("Cannot spawn a null NetworkObject."); return; }
             if (nob.IsSpawned) { Debug.LogWarning($"{nob.name} is already spawned."); return; }
+            if (!nob.gameObject.scene.IsValid()) { Debug.LogError($"{nob.name} is a prefab, not an instance: instantiate it before spawning."); return; }
             if (scene.IsValid() && nob.transform.parent == null) SceneManager.MoveGameObjectToScene(nob.gameObject, scene);
             SpawnTree(nob, ownerConnection, false);
         }
@@ -103,7 +104,7 @@ namespace FishNet.Managing.Server
             if (!nob.IsSpawned || nob.IsDeinitializing) { Debug.LogWarning($"{nob.name} is not spawned."); return; }
             List<NetworkObject> tree = nob.SelfAndNested();
             bool sceneObject = nob.IsSceneObject;
-            for (int i = tree.Count - 1; i >= 0; i--) tree[i].Deinitialize();
+            for (int i = tree.Count - 1; i >= 0; i--) { tree[i].DespawnedSceneObject = tree[i].IsSceneObject; tree[i].Deinitialize(); }
             if (!sceneObject && despawnType.GetValueOrDefault(DespawnType.Destroy) == DespawnType.Destroy) UnityEngine.Object.Destroy(nob.gameObject);
             else nob.gameObject.SetActive(false);
         }
@@ -193,11 +194,12 @@ namespace FishNet.Managing.Server
             NetworkManager.SceneManager.RemoveConnection(conn);
         }
 
-        internal void SpawnSceneObjects(IEnumerable<NetworkObject> candidates)
+        // Scene objects: the unspawned network objects in loaded scenes (prefab assets are in none); parents first.
+        internal void SpawnSceneObjects(IEnumerable<NetworkObject> candidates, bool includeDespawned)
         {
             var list = new List<NetworkObject>();
             foreach (NetworkObject nob in candidates)
-                if (nob != null && !nob.IsSpawned && nob.gameObject.scene.IsValid()) list.Add(nob);
+                if (nob != null && !nob.IsSpawned && nob.gameObject.scene.IsValid() && (includeDespawned || !nob.DespawnedSceneObject)) list.Add(nob);
             list.Sort((a, b) => Depth(a.transform).CompareTo(Depth(b.transform)));
             foreach (NetworkObject nob in list)
                 if (!nob.IsSpawned) nob.InitializeServer(NetworkManager, _nextObjectId++, null, true);

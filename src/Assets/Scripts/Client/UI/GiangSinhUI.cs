@@ -280,7 +280,7 @@ public class GiangSinhUI : MonoBehaviour
         Nut(khungAdmin, "Tru5", "−5", new Vector2(-170f, 65f), new Vector2(80, 52), () => ui.DoiNgay(-5), 22);
         Nut(khungAdmin, "Tru1", "−1", new Vector2(-90f, 65f), new Vector2(70, 52), () => ui.DoiNgay(-1), 22);
         ui.chuSoNgay = GiaoDienChung.Chu(khungAdmin, "SoNgay", ui.soNgayAdmin.ToString(),
-            new Vector2(0, 65f), new Vector2(100, 52), 30, GiaoDienChung.C_TIEUDE, dam: true);
+            new Vector2(0, 65f), new Vector2(100, 52), 30, GiaoDienChung.C_TIEUDE, tieuDe: true);
         Nut(khungAdmin, "Cong1", "+1", new Vector2(90f, 65f), new Vector2(70, 52), () => ui.DoiNgay(1), 22);
         Nut(khungAdmin, "Cong5", "+5", new Vector2(170f, 65f), new Vector2(80, 52), () => ui.DoiNgay(5), 22);
         Nut(khungAdmin, "Bat", "Bật sự kiện", new Vector2(-280f, -30f), new Vector2(250, 60), () => PlayerStats.Instance?.CmdGsAdmin(1, ui.soNgayAdmin), 22);

@@ -129,7 +129,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         KhachPhuongXaNv33.CheDo cheDo = KhachPhuongXaNv33.CheDo.An;
         if (me != null && td != null && td.nv == 33)
         {
-            if (td.buoc == 1) cheDo = td.khQuen ? KhachPhuongXaNv33.CheDo.Doi : KhachPhuongXaNv33.CheDo.DiQuen;
+            if (td.buoc == 1) cheDo = td.khQuen ? KhachPhuongXaNv33.CheDo.DiTheo : KhachPhuongXaNv33.CheDo.Cho;
             else if (td.buoc == 2) cheDo = KhachPhuongXaNv33.CheDo.DiTheo;
         }
         // Vừa xong nhiệm vụ 33: khách vẫn đi theo
@@ -259,7 +259,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
             Vector2 vt = new Vector2((idx % cot - 1.5f) * gan, 100 - (idx / cot) * taoCao);
             TextMeshProUGUI bi;
             var nut = GiaoDienChung.NutVang(ruotHoiThoai, "Nguoi" + idx, "", vt, new Vector2(o, o - 28), 18, out bi);
-            GiaoDienChung.Anh(nut.transform, "Anh", new Vector2(0, 20), new Vector2(90, 90), NhiemVu3DuLieu.Anh(NhiemVu34De.HINH_NGUOI[idx])).preserveAspect = true;
+            GiaoDienChung.Anh(nut.transform, "Anh", new Vector2(0, 20), new Vector2(90, 90), NhiemVu3DuLieu.Anh(NhiemVu34De.HINH_NGUOI[idx]), Color.white).preserveAspect = true;
             // Tên tự co 17→11 để tên dài vẫn vừa ô
             var ten = GiaoDienChung.Chu(nut.transform, "Ten", (dangChon ? ">> " : "") + L.T(NhiemVu34De.TEN_NGUOI[idx]),
                 new Vector2(0, -50), new Vector2(o - 10, 40), 17, dangChon ? GiaoDienChung.TD : GiaoDienChung.KEM, TextAlignmentOptions.Center, dangChon);

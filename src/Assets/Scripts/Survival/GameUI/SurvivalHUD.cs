@@ -771,7 +771,7 @@ public class SurvivalHUD : MonoBehaviour
             case SVHo.No:   nutDanh.DatKieu(SVNutNham.KieuChiBao.VongTron, def.ma == "vk_bom" ? 0.5f : tam, 0f, def.banKinhNo); break;
             case SVHo.Phep: nutDanh.DatKieu(def.gocQuet > 0 ? SVNutNham.KieuChiBao.HinhQuat
                                                             : SVNutNham.KieuChiBao.DuongThang, tam, def.gocQuet); break;
-            default: nutDanh.DatKieu(SVNutNham.KieuChiBao.DuongThang, tam); break;
+            default: nutDanh.DatKieu(SVNutNham.KieuChiBao.DuongThang, tam, 0f); break;
         }
     }
     #endregion

@@ -72,7 +72,7 @@ public partial class PlayerStats : NetworkBehaviour
         }
         if (HoaXuLyTangQua(bagSlotIndex, targetPlayerName, tenMon)) return;
 
-        int ngayHomNay = NgayGameGoiLai();
+        int ngayHomNay = NgayGameTuyetDoi();
         if (ngayHomNay < 0)
         {
             TargetNotifyClient(Owner, "Máy chủ chưa sẵn sàng, thử lại sau!");

@@ -588,7 +588,7 @@ public class SurvivalMatchManager : MonoBehaviour
     {
         if (m == null || m.DaChet) return;
         m.SrvChoang(giay);
-        m.RpcHieuUng(kieu, (Vector2)m.transform.position, (Vector2)m.transform.position, giay);
+        m.RpcHieuUng(kieu, (Vector2)m.transform.position, (Vector2)m.transform.position, giay, 0f);
     }
 
     /// Đếm đòn băng trên quái; đủ ba đòn trong 2 giây thì trả true.
@@ -1910,7 +1910,7 @@ public class SurvivalMatchManager : MonoBehaviour
         float nua = 48f;
         for (int i = 0; i < 25; i++)
         {
-            var kieu = Random.value < 0.35f ? SVKieuQuai.KiemKhach : SVKieuQuai.Thuong;
+            var kieu = Random.value < 0.35f ? SVKieuQuai.Ban : SVKieuQuai.Chem;
             TaoQuai(quaiPrefab, DiemNgauNhien(nua * 0.9f), scene, false, kieu);
         }
         var tam = SurvivalConfig.TAM_BAN_DO;
@@ -1921,7 +1921,7 @@ public class SurvivalMatchManager : MonoBehaviour
             tam + new Vector2(0f, nua * 0.66f)
         };
         for (int i = 0; i < 3 && i < choTrum.Length; i++)
-            TaoQuai(trumPrefab, choTrum[i], scene, true, i == 2 ? SVKieuQuai.KiemKhach : SVKieuQuai.Thuong);
+            TaoQuai(trumPrefab, choTrum[i], scene, true, i == 2 ? SVKieuQuai.Ban : SVKieuQuai.Chem);
         Random.state = cu;
     }
 
@@ -2624,7 +2624,7 @@ public class SurvivalMatchManager : MonoBehaviour
             var gVk = vk != null ? vk.Goc() : null;
             if (SurvivalThucTinh.ThucTinh(mt.phanDonBac))
             {
-                if (gVk != null && gVk.ho == SVHo.CanChien) stPhan *= 1.5f;
+                if (gVk != null && gVk.ho == SVHo.Can) stPhan *= 1.5f;
                 if (fNd != null && hinhMucTieu != null)
                 {
                     var v = (Vector2)fNd.transform.position - (Vector2)hinhMucTieu.transform.position;
@@ -2698,7 +2698,7 @@ public class SurvivalMatchManager : MonoBehaviour
         }
         // Vũ khí cận chiến đánh nhanh thì hất lùi nhẹ
         var g = vk != null ? vk.Goc() : null;
-        if (g != null && g.ho == SVHo.CanChien && g.nhipDanh > 0f && g.nhipDanh <= 0.8f)
+        if (g != null && g.ho == SVHo.Can && g.nhipDanh > 0f && g.nhipDanh <= 0.8f)
             hinhMucTieu.SrvDay(vet.huong.normalized * 1.9f);
         var fDanh = LayHinh(maNguoiDanh);
         if (fDanh != null && fDanh.Owner != null)

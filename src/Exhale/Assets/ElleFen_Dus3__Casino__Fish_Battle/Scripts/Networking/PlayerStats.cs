@@ -15,7 +15,7 @@ public partial class PlayerStats : NetworkBehaviour
     { ThoTranhUI.Huy(); }
 
     [ServerRpc]
-    void CmdTtNop(bool choAnNot)
+    public void CmdTtNop(bool choAnNot)
     {
         if (TtChanSpam(0.8f)) return;
         if (!TtSanSang() || !TtGanChiHang()) return;
@@ -34,7 +34,7 @@ public partial class PlayerStats : NetworkBehaviour
         }
 
         int soBanh = Mathf.Clamp(tho.daAn, 1, tho.tham);
-        TrungThu.BoDat(tho);
+        TrungThu.BoDat(tho, null);
         var bac = config.BacCuaTho(soBanh);
 
         var gom = new Dictionary<string, int>();
@@ -103,7 +103,7 @@ public partial class PlayerStats : NetworkBehaviour
     }
 
     [ServerRpc]
-    void CmdTtXin(bool kemTop)
+    public void CmdTtXin(bool kemTop)
     {
         if (TtChanSpam(0.5f)) return;
         TrungThu.DamBao();
@@ -116,7 +116,7 @@ public partial class PlayerStats : NetworkBehaviour
     { TrungThuClient.NhanThongTin(diem, soTho, hang, coTop, ten, so); }
 
     [ServerRpc]
-    void CmdTtAdmin(int lenh, int soNgay)
+    public void CmdTtAdmin(int lenh, int soNgay)
     {
         if (IsAdmin <= 0) return;
         if (TtChanSpam(1f)) return;
@@ -208,7 +208,7 @@ public partial class PlayerStats : NetworkBehaviour
 
         var dich = GetComponent<PlayerTeleport>();
         if (dich == null) return;
-        Scene sceneMucTieu = SceneManager.GetSceneByName(mucTieu);
+        Scene sceneMucTieu = UnityEngine.SceneManagement.SceneManager.GetSceneByName(mucTieu);
         if (!TraoCoViTri.TamMap(sceneMucTieu, out Vector2 tam) ||
             !TraoCoViTri.ChonGanTam(sceneMucTieu, tam, out Vector2 diem, 60))
         {

@@ -378,7 +378,7 @@ public class WorldBossManager : NetworkBehaviour
         // Ép Pet vào đúng scene có vùng Boss
         if (petAvatar.gameObject.scene != this.gameObject.scene)
         {
-            SceneManager.MoveGameObjectToScene(petAvatar.gameObject, this.gameObject.scene);
+            UnityEngine.SceneManagement.SceneManager.MoveGameObjectToScene(petAvatar.gameObject, this.gameObject.scene);
         }
         
         petAvatar.ownerName.Value = ownerName;
@@ -724,7 +724,7 @@ public class WorldBossManager : NetworkBehaviour
             // Đưa vật phẩm rơi vào cùng scene với boss.
             DroppedItem droppedObj = Instantiate(droppedItemPrefab, spawnPos, Quaternion.identity);
             if (droppedObj.gameObject.scene != gameObject.scene)
-                SceneManager.MoveGameObjectToScene(droppedObj.gameObject, gameObject.scene);
+                UnityEngine.SceneManagement.SceneManager.MoveGameObjectToScene(droppedObj.gameObject, gameObject.scene);
                 
             droppedObj.itemData.Value = item;
             droppedObj.amount.Value = 1;

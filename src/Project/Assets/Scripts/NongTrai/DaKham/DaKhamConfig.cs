@@ -175,7 +175,7 @@ public class DaKhamConfig : ScriptableObject
         return cache;
     }
 
-    public static T TheoCap<T>(T[] mang, int cap, T macDinh)
+    public static T TheoCap<T>(T[] mang, int cap, T macDinh = default)
     {
         if (mang == null || mang.Length == 0) return macDinh;
         return mang[Mathf.Clamp(cap - 1, 0, mang.Length - 1)];

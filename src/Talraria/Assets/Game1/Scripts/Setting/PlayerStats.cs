@@ -5,7 +5,7 @@ using UnityEngine;
 public partial class PlayerStats : NetworkBehaviour
 {
     [ServerRpc(RequireOwnership = true)]
-    private void CmdNvXinKy(NetworkObject doiTuong)
+    public void CmdNvXinKy(NetworkObject doiTuong)
     {
         try
         {
@@ -45,7 +45,7 @@ public partial class PlayerStats : NetworkBehaviour
     }
 
     [ServerRpc(RequireOwnership = true)]
-    private void CmdNvTraLoiKy(NetworkObject nguoiXin, bool dongY)
+    public void CmdNvTraLoiKy(NetworkObject nguoiXin, bool dongY)
     {
         try
         {
@@ -90,7 +90,7 @@ public partial class PlayerStats : NetworkBehaviour
     }
 
     [ServerRpc(RequireOwnership = true)]
-    private void CmdNvNopDon()
+    public void CmdNvNopDon()
     {
         try
         {
@@ -132,7 +132,7 @@ public partial class PlayerStats : NetworkBehaviour
     }
 
     [ServerRpc(RequireOwnership = true)]
-    private void CmdNvKhaiTinDon(int[] khai)
+    public void CmdNvKhaiTinDon(int[] khai)
     {
         try
         {
@@ -171,7 +171,7 @@ public partial class PlayerStats : NetworkBehaviour
     }
 
     [ServerRpc(RequireOwnership = true)]
-    private void CmdNvHoiGac(int cau)
+    public void CmdNvHoiGac(int cau)
     {
         try
         {
@@ -195,7 +195,7 @@ public partial class PlayerStats : NetworkBehaviour
     }
 
     [ServerRpc(RequireOwnership = true)]
-    private void CmdNvDoanMon(int mon)
+    public void CmdNvDoanMon(int mon)
     {
         try
         {
@@ -224,7 +224,7 @@ public partial class PlayerStats : NetworkBehaviour
     }
 
     [ServerRpc(RequireOwnership = true)]
-    private void CmdNvCanBao(int trai, int phai)
+    public void CmdNvCanBao(int trai, int phai)
     {
         try
         {
