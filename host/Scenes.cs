@@ -1,0 +1,274 @@
+// What each scene of the build holds, as Unity's scene files would: the first scene (SampleScene, the hub with the network, database,
+// login and loading objects), the maps that the code loads by name, and the additive UIScene; plus the player prefabs.
+using System;
+using FishNet.Component.Transforming;
+using FishNet.Managing;
+using FishNet.Object;
+using FishNet.Transporting.Tugboat;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+
+public static class Scenes
+{
+    public const string First = "SampleScene";
+
+    // Build order: the first scene, then every scene the code loads by name. Each map is laid out at its own place in the world
+    // (the server holds several at once); `walk` maps have a portal to and from the hub.
+    static readonly (string name, bool walk)[] Maps =
+    {
+        ("SampleScene", false), ("City", true), ("KhuVucRung", true), ("Land", true), ("VuonCay", true), ("NhaTu", false), ("Arena", false),
+        ("SanBanDem", false), ("NongTraiFam", false), ("WorldBossScene", false), ("DatKyNiem", false), ("SinhTon", false), ("SanBong", false),
+    };
+    public const string UIScene = "UIScene";
+    const float MapSpacing = 200f, MapHalfWidth = 20f, MapHalfHeight = 12f;
+
+    // The scene managers that the login and travel jobs reach through `Instance` or FindObjectOfType and whose fields keep their defaults.
+    // By name: a type the game does not (yet) define is reported and skipped. A NetworkBehaviour gets its NetworkObject.
+    public static readonly string[] WorldManagers = { "DigQuestManager", "WorldSaveManager", "FamManager", "CloneManager", "FootballManager" };
+
+    // The components that src/ gets from the player object (a gameObject's GetComponent on PlayerStats and its siblings), by name for the same reason.
+    public static readonly string[] PlayerComponents =
+    {
+        "PlayerStats", "PlayerController", "PlayerTeleport", "PlayerVisibility", "CrimeSystem", "SkillManager", "PlayerChat", "PlayerChest",
+        "PlayerMailbox", "PlayerPetManager", "PlayerCookingManager", "PlayerFriendManager", "PlayerQuestManager", "PlayerFam", "PlayerDigging",
+        "PlayerClone", "PlayerLoginReward", "PlayerSurvival", "PlayerRefineryMachine", "PlayerMiningManager", "PlayerNightHunter", "PlayerArenaShooter",
+        "PlayerLuckyWheel", "PlayerWinterEvent", "PlayerSummerEvent", "PlayerAutumnEvent", "PlayerSpringEvent", "PlayerBlackMarket",
+        "PlayerGiftcodeManager", "PlayerTrapPlacer", "PlayerWanderer", "PlayerFootball", "PlayerFishing", "BugReportManager", "PlayerNameUI",
+        "OutfitVisualController", "WingVisualController", "AuraVisualController", "SpecialOrbitController", "EquipSetAuraController",
+    };
+
+    static GameObject s_Male, s_Female;
+
+    public static void Register()
+    {
+        for (int i = 0; i < Maps.Length; i++)
+        {
+            int index = i;
+            SceneBuilders.Register(Maps[i].name, scene => BuildMap(scene, index));
+        }
+        SceneBuilders.Register(UIScene, _ => BuildUIScene());
+    }
+
+    static Vector2 Center(int mapIndex) => new Vector2(mapIndex * MapSpacing, 0f);
+
+    static void BuildMap(Scene scene, int index)
+    {
+        string name = Maps[index].name;
+        if (name == First) BuildHub();
+        var c = Center(index);
+        var bounds = new GameObject("Map_Bounds").AddComponent<MapBounds>();
+        bounds.minCameraPos = c - new Vector2(MapHalfWidth, MapHalfHeight);
+        bounds.maxCameraPos = c + new Vector2(MapHalfWidth, MapHalfHeight);
+        if (name == First)
+        {
+            for (int i = 0; i < Maps.Length; i++)
+                if (Maps[i].walk) Portal(c + new Vector2(MapHalfWidth - 2f, 4f * i - 10f), Maps[i].name, Arrival(i));
+        }
+        else if (Maps[index].walk) Portal(c + new Vector2(-MapHalfWidth + 2f, 0f), First, Center(0) + new Vector2(MapHalfWidth - 6f, 4f * index - 10f));
+    }
+
+    // Where a portal into the map sets the player down: beside the map's portal back, not on it.
+    public static Vector3 Arrival(int mapIndex) => Center(mapIndex) + new Vector2(-MapHalfWidth + 6f, 0f);
+    public static int MapIndex(string sceneName) => Array.FindIndex(Maps, m => m.name == sceneName);
+
+    static void Portal(Vector2 at, string target, Vector3 spawn)
+    {
+        var go = new GameObject("Cong_" + target);
+        go.transform.position = at;
+        var portal = go.AddComponent<MapPortal>();
+        portal.targetSceneName = target;
+        portal.spawnPosition = spawn;
+        go.GetComponent<BoxCollider2D>().size = new Vector2(1.5f, 3f);
+    }
+
+    // The hub: network, database, login, loading, camera and the world managers.
+    static void BuildHub()
+    {
+        var net = new GameObject("NetworkManager");
+        net.AddComponent<Tugboat>();
+        net.AddComponent<NetworkManager>();
+        // Kept loaded on the server: the maps that the game's code says must be listed here (the prison for VaoGame, the night hunt,
+        // the survival arena and the football pitch) and the city (ServerSceneLoader's own example).
+        net.AddComponent<ServerSceneLoader>().scenesToLoadOnServer = new[] { "NhaTu", "City", "SanBanDem", "SinhTon", "SanBong" };
+        net.AddComponent<ServerConsoleManager>();
+
+        var menu = Canvas("MenuCanvas");
+        var mainMenu = Panel(menu, "MainMenuPanel");
+        var connect = menu.AddComponent<NetworkConnectUI>();
+        Serialized.Set(connect, "hostButton", Button(mainMenu, "HostButton"));
+        Serialized.Set(connect, "clientButton", Button(mainMenu, "ClientButton"));
+        Serialized.Set(connect, "ipInputField", Input(mainMenu, "IpInputField"));
+        Serialized.Set(connect, "mainMenuPanel", mainMenu);
+        Serialized.Set(connect, "serverAddress", "127.0.0.1");
+
+        new GameObject("DatabaseManager").AddComponent<DatabaseManager>();
+        var auth = new GameObject("AuthManager", typeof(NetworkObject)).AddComponent<AuthManager>();
+        if (s_Male == null) s_Male = PlayerPrefab("Player");
+        if (s_Female == null) s_Female = PlayerPrefab("PlayerNu");
+        auth.playerPrefab = s_Male;
+        auth.femalePlayerPrefab = s_Female;
+        new GameObject("TimeManager", typeof(NetworkObject)).AddComponent<global::TimeManager>();
+
+        BuildLogin();
+        BuildLoading();
+        new GameObject("EventSystem").AddComponent<EventSystem>();
+        var cam = new GameObject("Main Camera") { tag = "MainCamera" };
+        cam.AddComponent<Camera>().orthographicSize = MapBounds.CO_NHIN_GOC;
+        cam.AddComponent<CameraFollow>();
+        foreach (string name in WorldManagers) AddByName(new GameObject(name), name);
+    }
+
+    static void BuildLogin()
+    {
+        var canvas = Canvas("AuthCanvas");
+        var ui = canvas.AddComponent<AuthUIManager>();
+        var login = ui.panelLogin = Panel(canvas, "PanelLogin");
+        ui.inputLoginUser = Input(login, "InputUser");
+        ui.inputLoginPass = Input(login, "InputPass");
+        ui.btnLogin = Button(login, "BtnLogin");
+        ui.btnSwitchToRegister = Button(login, "BtnToRegister");
+        ui.btnSwitchToChangePassword = Button(login, "BtnToChangePassword");
+        ui.toggleRememberMe = Child(login, "ToggleRemember").AddComponent<Toggle>();
+
+        var reg = ui.panelRegister = Panel(canvas, "PanelRegister");
+        ui.inputRegUser = Input(reg, "InputUser");
+        ui.inputRegPass = Input(reg, "InputPass");
+        ui.inputRegConfirmPass = Input(reg, "InputConfirmPass");
+        ui.inputCharName = Input(reg, "InputCharName");
+        ui.dropdownGender = Child(reg, "DropdownGender").AddComponent<TMP_Dropdown>();
+        ui.dropdownGender.options.Add(new TMP_Dropdown.OptionData("Nam"));
+        ui.dropdownGender.options.Add(new TMP_Dropdown.OptionData("Nữ"));
+        ui.btnRegister = Button(reg, "BtnRegister");
+        ui.btnSwitchToLogin = Button(reg, "BtnToLogin");
+
+        var change = ui.panelChangePassword = Panel(canvas, "PanelChangePassword");
+        ui.inputChangeUser = Input(change, "InputUser");
+        ui.inputChangeOldPass = Input(change, "InputOldPass");
+        ui.inputChangeNewPass = Input(change, "InputNewPass");
+        ui.inputChangeConfirmPass = Input(change, "InputConfirmPass");
+        ui.btnSubmitChangePassword = Button(change, "BtnSubmit");
+        ui.btnCancelChangePassword = Button(change, "BtnCancel");
+        ui.txtChangePasswordStatus = Text(change, "TxtStatus");
+
+        ui.txtStatus = Text(canvas, "TxtStatus");
+        var note = ui.panelNotification = Panel(canvas, "PanelNotification");
+        ui.txtNotificationMsg = Text(note, "TxtMessage");
+        ui.btnCloseNotification = Button(note, "BtnClose");
+    }
+
+    static void BuildLoading()
+    {
+        var go = new GameObject("LoadingManager");
+        var loading = go.AddComponent<LoadingManager>();
+        var panel = Child(go, "LoadingPanel");
+        panel.AddComponent<Canvas>();
+        loading.loadingPanel = panel.AddComponent<CanvasGroup>();
+        loading.anhNen = Child(panel, "Image").AddComponent<Image>();
+        loading.txtChu = Text(panel, "Text (TMP)");
+        loading.anhNgauNhien = new[] { Resources.Load<Sprite>("Loading/AnhCho1"), Resources.Load<Sprite>("Loading/AnhCho2") };
+    }
+
+    // The HUD scene that UISceneLoader adds to every scene: the settings panel and the arrival banner.
+    static void BuildUIScene()
+    {
+        var canvas = Canvas("HUDCanvas");
+        var settings = canvas.AddComponent<SettingsUIManager>();
+        var panel = settings.panelSettings = Panel(canvas, "Panel_Settings");
+        panel.SetActive(false);
+        settings.btnOpenSettings = Button(canvas, "BtnSettings");
+        settings.btnCloseSettings = Button(panel, "BtnClose");
+        settings.btnLogout = Button(panel, "BtnLogout");
+        settings.sliderCameraZoom = Child(panel, "SliderZoom").AddComponent<Slider>();
+        settings.btnModeDefault = Button(panel, "BtnModeDefault");
+        settings.btnModeTouch = Button(panel, "BtnModeTouch");
+        settings.btnModeFourButton = Button(panel, "BtnModeFourButton");
+        settings.btnModeAnalog = Button(panel, "BtnModeAnalog");
+        settings.toggleEffects = Child(panel, "ToggleEffects").AddComponent<Toggle>();
+
+        var banner = Child(canvas, "MapArrivalBanner");
+        var b = banner.AddComponent<MapArrivalBanner>();
+        Serialized.Set(b, "khung", Child(banner, "Khung").AddComponent<RectTransform>());
+        Serialized.Set(b, "nhom", banner.AddComponent<CanvasGroup>());
+        Serialized.Set(b, "txtTen", Text(banner, "TxtTen"));
+        Serialized.Set(b, "txtNguoi", Text(banner, "TxtNguoi"));
+        Serialized.Set(b, "vach", Child(banner, "Vach").AddComponent<Image>());
+    }
+
+    // The player prefab: NetworkObject, its network transform and body, and every component that src/ gets from the player object.
+    public static GameObject PlayerPrefab(string name)
+    {
+        var go = PlayerLoopStandIn.CreatePrefab(name);
+        go.tag = "Player";
+        var bubble = new GameObject("ChatBubble");
+        bubble.transform.SetParent(go.transform, false);
+        var wing = new GameObject("Wing");
+        wing.transform.SetParent(go.transform, false);
+        var body = go.AddComponent<SpriteRenderer>();
+        go.AddComponent<Animator>();
+        go.AddComponent<Rigidbody2D>().gravityScale = 0f;
+        go.AddComponent<BoxCollider2D>().size = new Vector2(0.6f, 0.9f);
+        go.AddComponent<NetworkObject>();
+        go.AddComponent<NetworkTransform>();
+        foreach (string c in PlayerComponents) AddByName(go, c);
+
+        var chat = bubble.AddComponent<PlayerChatBubble>();
+        chat.bubblePanel = Child(bubble, "BubblePanel");
+        chat.bubbleText = Text(chat.bubblePanel, "BubbleText");
+        chat.bubblePanel.SetActive(false);
+        var wings = go.GetComponent<WingVisualController>();
+        if (wings != null) { wings.wingRenderer = wing.AddComponent<SpriteRenderer>(); wings.wingAnimator = wing.AddComponent<Animator>(); }
+        var visibility = go.GetComponent<PlayerVisibility>();
+        if (visibility != null) visibility.playerSprite = body;
+        return go;
+    }
+
+    public static Component AddByName(GameObject go, string typeName)
+    {
+        var type = typeof(AuthManager).Assembly.GetType(typeName);
+        if (type == null || !typeof(Component).IsAssignableFrom(type)) { Debug.LogWarning("[Host] The game has no component '" + typeName + "': left out of " + go.name + "."); return null; }
+        if (typeof(NetworkBehaviour).IsAssignableFrom(type) && go.GetComponent<NetworkObject>() == null) go.AddComponent<NetworkObject>();
+        return go.GetComponent(type) ?? go.AddComponent(type);
+    }
+
+    // ---- UI pieces: they keep their state and draw nothing ----
+    static GameObject Canvas(string name)
+    {
+        var go = new GameObject(name);
+        go.AddComponent<RectTransform>();
+        go.AddComponent<Canvas>();
+        go.AddComponent<CanvasGroup>();
+        return go;
+    }
+    static GameObject Child(GameObject parent, string name)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(parent.transform, false);
+        go.AddComponent<RectTransform>();
+        return go;
+    }
+    static GameObject Panel(GameObject parent, string name)
+    {
+        var go = Child(parent, name);
+        go.AddComponent<Image>();
+        return go;
+    }
+    static Button Button(GameObject parent, string name)
+    {
+        var go = Child(parent, name);
+        go.AddComponent<Image>();
+        Text(go, "Text (TMP)");
+        return go.AddComponent<Button>();
+    }
+    static TextMeshProUGUI Text(GameObject parent, string name) => Child(parent, name).AddComponent<TextMeshProUGUI>();
+    static TMP_InputField Input(GameObject parent, string name)
+    {
+        var go = Child(parent, name);
+        var field = go.AddComponent<TMP_InputField>();
+        field.textComponent = Text(go, "Text");
+        field.placeholder = Text(go, "Placeholder");
+        return field;
+    }
+}
