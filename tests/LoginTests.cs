@@ -1,47 +1,20 @@
 // The start and the login, as a player does them: the host boots the first scene and takes the Host button's path; the account is
 // registered and logged in through the login screen (AuthUIManager), against the local MariaDB (db/schema.sql loaded).
 using System;
-using System.IO;
 using System.Linq;
-using MySql.Data.MySqlClient;
 using UnityEngine;
 using Xunit;
 
 public class LoginTests : IDisposable
 {
-    const string Db = "Server=127.0.0.1;Database=nongtrai_db;Uid=nongtrai;Pwd=nongtrai;";
-    readonly string folder = Path.Combine(Path.GetTempPath(), "nongtrai-host-" + Guid.NewGuid().ToString("N"));
-
-    public LoginTests()
-    {
-        PlayerLoopStandIn.Reset();
-        GameHost.UseProgramFolder(folder);
-        File.WriteAllText(Path.Combine(folder, "dbconfig.txt"), Db);
-        GameHost.Boot();
-        GameHost.PressHostButton();
-    }
-
-    public void Dispose()
-    {
-        PlayerLoopStandIn.Reset();
-        try { Directory.Delete(folder, true); } catch (IOException) { }
-    }
-
-    static void Sql(string sql, string user)
-    {
-        using var conn = new MySqlConnection(Db);
-        conn.Open();
-        using var cmd = new MySqlCommand(sql, conn);
-        cmd.Parameters.AddWithValue("@u", user);
-        cmd.ExecuteNonQuery();
-    }
+    readonly TestGame game = new TestGame();
+    public void Dispose() => game.Dispose();
 
     [Fact]
     public void RegisterThenLogInSpawnsTheCharacterFromItsRow()
     {
         string id = Guid.NewGuid().ToString("N").Substring(0, 8), user = "t" + id, name = "Tn" + id, pass = "matkhau1";
         var ui = UnityEngine.Object.FindFirstObjectByType<AuthUIManager>();
-        Assert.True(GameHost.RunUntil(() => AuthManager.Instance != null && AuthManager.Instance.IsSpawned));
 
         // A name with a space is refused by the server's IsValidCharName (a client that skips the screen's own check).
         AuthManager.Instance.CmdRegister(user, pass, "Ten Sai", 0);
@@ -55,7 +28,7 @@ public class LoginTests : IDisposable
         ui.btnRegister.onClick.Invoke();
         Assert.True(GameHost.RunUntil(() => ui.txtStatus.text == "Đăng ký tài khoản thành công!"), ui.txtStatus.text);
         Assert.True(GameHost.RunUntil(() => ui.panelLogin.activeSelf), "back to the login panel");
-        Sql("UPDATE accounts SET level = 7, coins = 1234 WHERE username = @u", user);
+        TestGame.Sql("UPDATE accounts SET level = 7, coins = 1234 WHERE username = @u", user);
 
         ui.inputLoginUser.text = user;
         ui.inputLoginPass.text = pass;

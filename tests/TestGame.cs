@@ -1,0 +1,89 @@
+// The game started as the program starts it (host/: the first scene, the Host button's path) against the local MariaDB, for the tests:
+// players log in through the game's own login (AuthManager), each on its own client connection; frames run the game's clock.
+using System;
+using System.IO;
+using System.Linq;
+using FishNet;
+using FishNet.Connection;
+using MySql.Data.MySqlClient;
+using UnityEngine;
+using Xunit;
+
+public sealed class TestGame : IDisposable
+{
+    public const string Db = "Server=127.0.0.1;Database=nongtrai_db;Uid=nongtrai;Pwd=nongtrai;";
+    public const string Pass = "matkhau1";
+    public readonly string Folder = Path.Combine(Path.GetTempPath(), "nongtrai-host-" + Guid.NewGuid().ToString("N"));
+
+    public TestGame()
+    {
+        PlayerLoopStandIn.Reset();
+        GameHost.UseProgramFolder(Folder);
+        File.WriteAllText(Path.Combine(Folder, "dbconfig.txt"), Db);
+        GameHost.Boot();
+        GameHost.PressHostButton();
+        Assert.True(GameHost.RunUntil(() => AuthManager.Instance != null && AuthManager.Instance.IsSpawned), "AuthManager spawned");
+    }
+
+    public void Dispose()
+    {
+        PlayerLoopStandIn.Reset();
+        try { Directory.Delete(Folder, true); } catch (IOException) { }
+    }
+
+    public static string NewId() => Guid.NewGuid().ToString("N").Substring(0, 8);
+
+    // Registers a new account and logs it in through AuthManager's server calls, on the acting client (the host's own, or a new one
+    // with newClient). `row` runs on the account's row (SQL SET list) between registering and logging in. Returns the spawned player.
+    public PlayerStats Login(string row = null, bool newClient = false, string user = null)
+    {
+        if (newClient) InstanceFinder.ClientManager.StartConnection();
+        NetworkConnection conn = InstanceFinder.ClientManager.Connection;
+        user ??= "t" + NewId();
+        if (Scalar("SELECT COUNT(*) FROM accounts WHERE username = @u", user) == 0)
+        {
+            AuthManager.Instance.CmdRegister(user, Pass, "Tn" + user.Substring(1), 0);
+            Assert.True(GameHost.RunUntil(() => Scalar("SELECT COUNT(*) FROM accounts WHERE username = @u", user) == 1), "registered " + user);
+        }
+        if (row != null) Sql("UPDATE accounts SET " + row + " WHERE username = @u", user);
+        AuthManager.Instance.CmdLogin(user, Pass);
+        PlayerStats p = null;
+        Assert.True(GameHost.RunUntil(() => (p = Player(user)) != null && p.Owner == conn), "logged in " + user);
+        GameHost.Frame(3);
+        return p;
+    }
+
+    public static PlayerStats Player(string user) =>
+        UnityEngine.Object.FindObjectsByType<PlayerStats>(FindObjectsSortMode.None).FirstOrDefault(p => p.accountUsername == user && p.IsSpawned);
+
+    // Makes `p`'s client the acting one: its own server calls come from its connection.
+    public static void Act(PlayerStats p) => InstanceFinder.ClientManager.SetActingClient(p.Owner);
+
+    public static void Sql(string sql, string user = null)
+    {
+        using var conn = new MySqlConnection(Db);
+        conn.Open();
+        using var cmd = new MySqlCommand(sql, conn);
+        cmd.Parameters.AddWithValue("@u", user);
+        cmd.ExecuteNonQuery();
+    }
+
+    public static long Scalar(string sql, string user = null)
+    {
+        using var conn = new MySqlConnection(Db);
+        conn.Open();
+        using var cmd = new MySqlCommand(sql, conn);
+        cmd.Parameters.AddWithValue("@u", user);
+        object v = cmd.ExecuteScalar();
+        return v == null || v is DBNull ? 0 : Convert.ToInt64(v);
+    }
+
+    public static string Text(string sql, string user = null)
+    {
+        using var conn = new MySqlConnection(Db);
+        conn.Open();
+        using var cmd = new MySqlCommand(sql, conn);
+        cmd.Parameters.AddWithValue("@u", user);
+        return cmd.ExecuteScalar() as string;
+    }
+}
