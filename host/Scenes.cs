@@ -11,7 +11,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
-public static class Scenes
+public static partial class Scenes
 {
     public const string First = "SampleScene";
 
@@ -27,7 +27,7 @@ public static class Scenes
 
     // The scene managers that the login and travel jobs reach through `Instance` or FindObjectOfType and whose fields keep their defaults.
     // By name: a type the game does not (yet) define is reported and skipped. A NetworkBehaviour gets its NetworkObject.
-    public static readonly string[] WorldManagers = { "DigQuestManager", "WorldSaveManager", "FamManager", "CloneManager", "FootballManager" };
+    public static readonly string[] WorldManagers = { "DigQuestManager", "WorldSaveManager", "FamManager", "CloneManager", "FootballManager", "GemUpgradeManager" };
 
     // The components that src/ gets from the player object (a gameObject's GetComponent on PlayerStats and its siblings), by name for the same reason.
     public static readonly string[] PlayerComponents =
@@ -68,6 +68,17 @@ public static class Scenes
                 if (Maps[i].walk) Portal(c + new Vector2(MapHalfWidth - 2f, 4f * i - 10f), Maps[i].name, Arrival(i));
         }
         else if (Maps[index].walk) Portal(c + new Vector2(-MapHalfWidth + 2f, 0f), First, Center(0) + new Vector2(MapHalfWidth - 6f, 4f * index - 10f));
+        // What each area of the game puts in this map (host/Scenes.<Area>.cs), one line an area.
+        Social(name);
+        Economy(name);
+        Farming(name);
+        Inventory(name);
+        Quests(name);
+        Events(name);
+        Start(name);
+        Pets(name);
+        Minigames(name);
+        MemorialLand(name);
     }
 
     // Where a portal into the map sets the player down: beside the map's portal back, not on it.
@@ -222,6 +233,7 @@ public static class Scenes
         if (wings != null) { wings.wingRenderer = wing.AddComponent<SpriteRenderer>(); wings.wingAnimator = wing.AddComponent<Animator>(); }
         var visibility = go.GetComponent<PlayerVisibility>();
         if (visibility != null) visibility.playerSprite = body;
+        FarmingPrefab(go);
         return go;
     }
 

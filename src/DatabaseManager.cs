@@ -518,7 +518,7 @@ public partial class DatabaseManager : MonoBehaviour
     /// <summary>Cập nhật ngân sách (Xu Vàng) của kỳ bầu cử.</summary>
     public void SetElectionBudget(int electionId, long budget)
     {
-        System.Threading.Tasks.Task.Run(() =>
+        XepHangGhi(() =>
         {
             using (MySqlConnection conn = new MySqlConnection(connectionString))
             {

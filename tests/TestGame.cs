@@ -27,6 +27,7 @@ public sealed class TestGame : IDisposable
 
     public void Dispose()
     {
+        if (DatabaseManager.Instance != null) DatabaseManager.Instance.ChoGhiXong();   // queued writes land before the next test's game
         PlayerLoopStandIn.Reset();
         try { Directory.Delete(Folder, true); } catch (IOException) { }
     }

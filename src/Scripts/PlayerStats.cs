@@ -151,6 +151,7 @@ public partial class PlayerStats : NetworkBehaviour
         IsAdmin = isAdmin;
         playerName.Value = charName;
         currentLevel.Value = level;
+        xpToNextLevel = CalculateXPToNextLevel(level);
         CurrentXP = currentXP;
         this.coins.Value = coins;
         this.diamonds.Value = diamonds;

@@ -166,8 +166,10 @@ namespace UnityEngine
 
         static void DestroyAll()
         {
-            foreach (var go in s_GameObjects.ToArray()) if (!go.m_Destroyed && go.m_Transform.m_Parent == null) DestroyNow(go);
-            foreach (var so in s_ScriptableObjects.ToArray()) DestroyNow(so);
+            // An OnDisable/OnDestroy may create objects (a notice, a singleton): they go too, a few passes at most.
+            for (int pass = 0; pass < 5 && s_GameObjects.Exists(g => !g.m_Destroyed); pass++)
+                foreach (var go in s_GameObjects.ToArray()) if (!go.m_Destroyed && go.m_Transform.m_Parent == null) DestroyNow(go);
+            // Assets (ScriptableObjects) are left alive, as in one Unity process: the game's static caches (ItemData, PetRegistry...) keep them.
             Compact();
         }
 

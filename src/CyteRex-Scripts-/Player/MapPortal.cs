@@ -66,7 +66,8 @@ public class MapPortal : MonoBehaviour
 
         if (teleport.IsOwner && teleport.CanTeleport())
         {
-            teleport.SetPortalCooldown();
+            // Máy host dùng chung object với server: server tự ghi cooldown khi nhận lệnh, ghi trước ở đây thì server từ chối.
+            if (!teleport.IsServerInitialized) teleport.SetPortalCooldown();
 
             Debug.Log($"[MapPortal] Local Player ({other.name}) chạm vào cổng dịch chuyển. Chuẩn bị sang Scene '{targetSceneName}' tại {spawnPosition}.");
 

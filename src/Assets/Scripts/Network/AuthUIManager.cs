@@ -122,7 +122,7 @@ public class AuthUIManager : MonoBehaviour
 
     private void OnClientConnectionStateChanged(FishNet.Transporting.ClientConnectionStateArgs args)
     {
-        if (args.ConnectionState == FishNet.Transporting.LocalConnectionState.Starting)
+        if (args.ConnectionState == FishNet.Transporting.LocalConnectionState.Stopped)
         {
             if (KetNoiLai.SeTuKetNoiLai())
             {

@@ -137,6 +137,20 @@ public class InventorySlot : MonoBehaviour, IPointerClickHandler, IPointerEnterH
             return;
         }
 
+        // Bẫy thú: đặt ngay dưới chân (PlayerTrapPlacer).
+        if (currentItem.category == ItemData.ItemCategory.Trap_Normal || currentItem.category == ItemData.ItemCategory.Trap_VIP)
+        {
+            PlayerTrapPlacer bay = stats.GetComponent<PlayerTrapPlacer>();
+            if (bay != null) { bay.UseTrapFromInventory(currentItem); return; }
+        }
+
+        // Rọ cá: thả xuống nước cạnh bờ (PlayerFishing).
+        if (currentItem.category == ItemData.ItemCategory.FishTrap_Normal || currentItem.category == ItemData.ItemCategory.FishTrap_VIP)
+        {
+            PlayerFishing cau = stats.GetComponent<PlayerFishing>();
+            if (cau != null) { cau.BatDauCau(currentItem); return; }
+        }
+
         GameNotice.Show(L.F("{0} không dùng trực tiếp được.", L.Ten(currentItem.itemName)), GameNotice.Kind.Info);
     }
 

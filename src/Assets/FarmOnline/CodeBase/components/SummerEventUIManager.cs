@@ -218,7 +218,7 @@ public class SummerEventUIManager : MonoBehaviour
             GameObject item = Instantiate(topItemPrefab, topContent);
             item.SetActive(true);
             
-            TextMeshProUGUI[] texts = item.GetComponentsInChildren<TextMeshProUGUI>();
+            TextMeshProUGUI[] texts = item.GetComponentsInChildren<TextMeshProUGUI>(true);
             if (texts.Length >= 2)
             {
                 texts[0].text = $"Top {data.rank}: {data.charName}";

@@ -338,7 +338,7 @@ public class ThanhTuuUI : MonoBehaviour
         DatTL(d.txtQua.rectTransform, 712f, 6f, 208f, 50f);
 
         d.nut = TaoNut(t, "Nhan", "Nhận", 730f, 58f, 176f, 36f, 18);
-        d.txtNut = d.nut.GetComponentInChildren<TextMeshProUGUI>();
+        d.txtNut = d.nut.GetComponentInChildren<TextMeshProUGUI>(true);
         LoaiThanhTuu loai = dn.loai;
         d.nut.onClick.AddListener(() => PlayerStats.Instance?.CmdNhanThanhTuu((int)loai));
 
@@ -789,7 +789,7 @@ public class ThanhTuuUI : MonoBehaviour
             string ten = so == 0 ? "Bỏ viền" : VienDanhVong.TEN_KIEU[o.kieu[k]];
 
             o.nut[k] = TaoNut(khung, "Nut" + k, ten, xNut, yNut, NUT_W, NUT_H, 17);
-            o.chuNut[k] = o.nut[k].GetComponentInChildren<TextMeshProUGUI>();
+            o.chuNut[k] = o.nut[k].GetComponentInChildren<TextMeshProUGUI>(true);
 
             byte ma = so == 0 ? (byte)0 : VienDanhVong.Ma(so, o.kieu[k]);
             o.nut[k].onClick.AddListener(() => PlayerStats.Instance?.CmdChonVien(ma));

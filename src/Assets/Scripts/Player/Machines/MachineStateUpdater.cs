@@ -24,6 +24,13 @@ public class MachineStateUpdater : MonoBehaviour
 
     private PlayerRefineryMachine localMachine;
 
+    // Bấm vào cỗ máy: mở bảng Luyện Kim cho máy của mình.
+    private void OnMouseDown()
+    {
+        if (UIClickGuard.IsPointerOverUI() || localMachine == null || RefineryUIManager.Instance == null) return;
+        RefineryUIManager.Instance.OpenRefinery(localMachine);
+    }
+
     private void Update()
     {
         if (localMachine == null && PlayerStats.Instance != null)

@@ -166,7 +166,7 @@ public class FarmElectionUIManager : MonoBehaviour
             bool hasVoted = false;
             if (localStats != null)
             {
-                hasVoted = FarmElectionManager.Instance.votedCharNames.Contains(localStats.playerName.Value);
+                hasVoted = FarmElectionManager.Instance.votedCharNames.Contains(localStats.accountUsername);
             }
 
             for (int i = 0; i < 5; i++)

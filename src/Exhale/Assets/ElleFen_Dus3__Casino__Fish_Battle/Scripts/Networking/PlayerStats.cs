@@ -236,21 +236,21 @@ public partial class PlayerStats : NetworkBehaviour
     #region Teencode
 
     [ServerRpc]
-    void CmdTcMo()
+    public void CmdTcMo()
     {
         try { TeencodeServer.Mo(this); }
         catch (Exception e) { Debug.LogError($"[Teencode] Mo: {e}"); }
     }
 
     [ServerRpc]
-    void CmdTcBangTin(int loai, int trang, string ten)
+    public void CmdTcBangTin(int loai, int trang, string ten)
     {
         try { TeencodeServer.BangTin(this, loai, trang, ten); }
         catch (Exception e) { Debug.LogError($"[Teencode] BangTin: {e}"); }
     }
 
     [ServerRpc]
-    void CmdTcDang(byte[] icon, byte loai, string dapAn, bool kemDat, long goc)
+    public void CmdTcDang(byte[] icon, byte loai, string dapAn, bool kemDat, long goc)
     {
         try { TeencodeServer.Dang(this, icon, loai, dapAn, kemDat, goc); }
         catch (Exception e) { Debug.LogError($"[Teencode] Dang: {e}"); }

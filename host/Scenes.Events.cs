@@ -1,0 +1,163 @@
+// The seasonal events' part of the hub (SampleScene), as the scene file would hold it: the calendar events' managers (spring, autumn, the winter boss),
+// their NPCs with the config the server reads from them (shop stock, rewards) and their panels.
+using System.Collections.Generic;
+using FishNet.Object;
+using UnityEngine;
+using UnityEngine.UI;
+
+public static partial class Scenes
+{
+    static void Events(string scene)
+    {
+        if (scene != First) return;
+        var canvas = Canvas("EventCanvas");
+
+        // Spring: the manager (phase announcements), the NPC with the shop stock, the panel with its shop-row prefab.
+        new GameObject("SpringEventManager", typeof(NetworkObject)).AddComponent<SpringEventManager>();
+        var springNpc = new GameObject("NPC_SpringEvent").AddComponent<NPCSpringEventInteraction>();
+        springNpc.allShopItems = new List<SpringShopItem>
+        {
+            new SpringShopItem { itemData = Resources.Load<ItemData>("Items/HatCaRot"), pricePoints = 100, quantity = 15 },
+            new SpringShopItem { itemData = Resources.Load<ItemData>("Items/HatBi"), pricePoints = 200, quantity = 10 },
+        };
+        var spring = Panel(canvas, "SpringEventPanel").AddComponent<SpringEventUIManager>();
+        spring.mainPanel = Panel(spring.gameObject, "MainPanel");
+        spring.collectPanel = Panel(spring.mainPanel, "CollectPanel");
+        spring.collectInfoText = Text(spring.collectPanel, "TxtInfo");
+        spring.submitFlowersButton = Button(spring.collectPanel, "BtnSubmit");
+        spring.shopPanel = Panel(spring.mainPanel, "ShopPanel");
+        spring.currentPointsText = Text(spring.shopPanel, "TxtPoints");
+        spring.shopContent = Child(spring.shopPanel, "Content").transform;
+        var springRow = PlayerLoopStandIn.CreatePrefab("SpringShopItem");
+        springRow.AddComponent<RectTransform>();
+        var row = springRow.AddComponent<SpringShopItemUI>();
+        row.itemIcon = Child(springRow, "Icon").AddComponent<Image>();
+        row.itemNameText = Text(springRow, "TxtName");
+        row.priceText = Text(springRow, "TxtPrice");
+        row.buyButton = Button(springRow, "BtnBuy");
+        spring.shopItemPrefab = springRow;
+        spring.popupPanel = Panel(spring.gameObject, "Popup");
+        spring.popupTitleText = Text(spring.popupPanel, "TxtTitle");
+        spring.popupMessageText = Text(spring.popupPanel, "TxtMessage");
+        spring.closePopupButton = Button(spring.popupPanel, "BtnClose");
+        spring.closeMainButton = Button(spring.mainPanel, "BtnClose");
+        spring.gameObject.SetActive(false);
+
+        // Summer: the NPC with the top-cook reward table, the panel (top 10, hand-in, reward) with its top-row prefab.
+        var summerNpc = new GameObject("NPC_SummerEvent").AddComponent<NPCSummerEventInteraction>();
+        summerNpc.topRewards = new List<SummerTopReward>
+        {
+            new SummerTopReward { topFrom = 1, topTo = 1, xuReward = 1000, diamondReward = 5, itemReward = Resources.Load<ItemData>("Items/HatCaRot"), itemQuantity = 5, minFoods = 2 },
+            new SummerTopReward { topFrom = 2, topTo = 10, xuReward = 300, diamondReward = 1, minFoods = 5 },
+        };
+        var summer = Panel(canvas, "SummerEventPanel").AddComponent<SummerEventUIManager>();
+        summer.mainPanel = Panel(summer.gameObject, "MainPanel");
+        summer.topPanel = Panel(summer.mainPanel, "TopPanel");
+        summer.topContent = Child(summer.topPanel, "Content").transform;
+        var summerRow = PlayerLoopStandIn.CreatePrefab("SummerTopItem");
+        summerRow.AddComponent<RectTransform>();
+        Text(summerRow, "TxtName");
+        Text(summerRow, "TxtCount");
+        summer.topItemPrefab = summerRow;
+        summer.myRankText = Text(summer.topPanel, "TxtMyRank");
+        summer.submitPanel = Panel(summer.mainPanel, "SubmitPanel");
+        summer.submitInfoText = Text(summer.submitPanel, "TxtInfo");
+        summer.submitFoodButton = Button(summer.submitPanel, "BtnSubmit");
+        summer.rewardPanel = Panel(summer.mainPanel, "RewardPanel");
+        summer.rewardInfoText = Text(summer.rewardPanel, "TxtInfo");
+        summer.claimRewardButton = Button(summer.rewardPanel, "BtnClaim");
+        summer.navTopButton = Button(summer.mainPanel, "BtnTop");
+        summer.navSubmitButton = Button(summer.mainPanel, "BtnSubmitTab");
+        summer.closeMainButton = Button(summer.mainPanel, "BtnClose");
+        summer.popupPanel = Panel(summer.gameObject, "Popup");
+        summer.popupTitleText = Text(summer.popupPanel, "TxtTitle");
+        summer.popupMessageText = Text(summer.popupPanel, "TxtMessage");
+        summer.closePopupButton = Button(summer.popupPanel, "BtnClose");
+        summer.gameObject.SetActive(false);
+
+        // Autumn: the manager (phase announcements), the NPC with the trap prices and the top rewards, the panel.
+        new GameObject("AutumnEventManager", typeof(NetworkObject)).AddComponent<AutumnEventManager>();
+        var autumnNpc = new GameObject("NPC_AutumnEvent").AddComponent<NPC_AutumnEvent>();
+        autumnNpc.normalTrapItem = Resources.Load<ItemData>("Items/BayCa");
+        autumnNpc.normalTrapPriceXu = 50;
+        autumnNpc.vipTrapItem = Resources.Load<ItemData>("Items/BayCaVIP");
+        autumnNpc.vipTrapPriceDiamond = 2;
+        autumnNpc.topRewards = new List<AutumnRewardConfig>
+        {
+            new AutumnRewardConfig { rank = 1, rankTo = 1, xuReward = 2000, diamondReward = 10, itemsReward = new List<ItemData> { Resources.Load<ItemData>("Items/BayCaVIP") }, soLuongMoiMon = 3, minPoints = 30 },
+            new AutumnRewardConfig { rank = 2, rankTo = 2, xuReward = 1000, diamondReward = 5, minPoints = 100 },
+        };
+        var autumn = Panel(canvas, "AutumnEventPanel").AddComponent<AutumnEventUIManager>();
+        autumn.mainPanel = Panel(autumn.gameObject, "MainPanel");
+        autumn.shopPanel = Panel(autumn.mainPanel, "ShopPanel");
+        autumn.shopNormalTrapText = Text(autumn.shopPanel, "TxtNormal");
+        autumn.shopVipTrapText = Text(autumn.shopPanel, "TxtVip");
+        autumn.buyNormalTrapBtn = Button(autumn.shopPanel, "BtnNormal1");
+        autumn.buyNormal10Btn = Button(autumn.shopPanel, "BtnNormal10");
+        autumn.buyNormal100Btn = Button(autumn.shopPanel, "BtnNormal100");
+        autumn.buyVipTrapBtn = Button(autumn.shopPanel, "BtnVip1");
+        autumn.buyVip10Btn = Button(autumn.shopPanel, "BtnVip10");
+        autumn.buyVip100Btn = Button(autumn.shopPanel, "BtnVip100");
+        autumn.submitPanel = Panel(autumn.mainPanel, "SubmitPanel");
+        autumn.submitInfoText = Text(autumn.submitPanel, "TxtInfo");
+        autumn.submitAllFishBtn = Button(autumn.submitPanel, "BtnSubmit");
+        autumn.rewardPanel = Panel(autumn.mainPanel, "RewardPanel");
+        autumn.topContent = Child(autumn.rewardPanel, "Content").transform;
+        var autumnRow = PlayerLoopStandIn.CreatePrefab("AutumnTopItem");
+        autumnRow.AddComponent<RectTransform>();
+        Text(autumnRow, "TxtRow");
+        autumn.topItemPrefab = autumnRow;
+        autumn.myRankText = Text(autumn.rewardPanel, "TxtMyRank");
+        autumn.rewardInfoText = Text(autumn.rewardPanel, "TxtReward");
+        autumn.claimRewardBtn = Button(autumn.rewardPanel, "BtnClaim");
+        autumn.closeMainBtn = Button(autumn.mainPanel, "BtnClose");
+        autumn.popupPanel = Panel(autumn.gameObject, "Popup");
+        autumn.popupTitleText = Text(autumn.popupPanel, "TxtTitle");
+        autumn.popupMessageText = Text(autumn.popupPanel, "TxtMessage");
+        autumn.closePopupBtn = Button(autumn.popupPanel, "BtnClose");
+        autumn.gameObject.SetActive(false);
+
+        // Winter: the NPC with the shop stock and the gift box it takes, the shop panel with its row prefab.
+        var winterNpc = new GameObject("NPC_WinterEvent").AddComponent<NPC_WinterEvent>();
+        winterNpc.transform.position = new Vector3(3f, 2f, 0f);
+        winterNpc.hopDuocNop = Resources.Load<ItemData>("Items/HopQuaNoel");
+        winterNpc.shopItems = new[]
+        {
+            new WinterShopItem { item = Resources.Load<ItemData>("Items/HatCaRot"), pointCost = 100 },
+            new WinterShopItem { item = Resources.Load<ItemData>("Items/HatBi"), pointCost = 5000 },
+        };
+        var winter = Panel(canvas, "WinterShop").AddComponent<WinterShopUIManager>();
+        winter.shopPanel = Panel(winter.gameObject, "ShopPanel");
+        winter.itemsContainer = Child(winter.shopPanel, "Items").transform;
+        winter.myPointsText = Text(winter.shopPanel, "TxtPoints");
+        winter.closeButton = Button(winter.shopPanel, "BtnClose");
+        var winterRow = PlayerLoopStandIn.CreatePrefab("WinterShopItem");
+        winterRow.AddComponent<RectTransform>();
+        Child(winterRow, "Icon").AddComponent<Image>();
+        Text(winterRow, "CostText");
+        Text(winterRow, "NameText");
+        Button(winterRow, "BuyBtn");
+        winter.shopItemPrefab = winterRow;
+
+        // The winter boss: its manager (daily schedule, admin summon), the boss prefab and a place it appears at.
+        var boss = PlayerLoopStandIn.CreatePrefab("WinterBoss");
+        boss.AddComponent<SpriteRenderer>();
+        boss.AddComponent<Animator>();
+        boss.AddComponent<NetworkObject>();
+        var bossAi = boss.AddComponent<WinterBossAI>();
+        var orb = PlayerLoopStandIn.CreatePrefab("WinterBossOrb");
+        orb.AddComponent<SpriteRenderer>();
+        orb.AddComponent<Animator>();
+        orb.AddComponent<NetworkObject>();
+        orb.AddComponent<WinterBossOrb>();
+        bossAi.quaCauPrefab = orb;
+        var giftBox = PlayerLoopStandIn.CreatePrefab("DroppedGiftBox");
+        giftBox.AddComponent<SpriteRenderer>();
+        giftBox.AddComponent<NetworkObject>();
+        giftBox.AddComponent<DroppedItem>();
+        bossAi.dropItemPrefab = giftBox;
+        bossAi.giftBoxItemData = Resources.Load<ItemData>("Items/HopQuaNoel");
+        new GameObject("WinterBossManager", typeof(NetworkObject)).AddComponent<WinterBossManager>().bossPrefab = boss;
+        new GameObject("WinterBossSpawnArea").AddComponent<WinterBossSpawnArea>().transform.position = new Vector3(8f, 6f, 0f);
+    }
+}

@@ -1,0 +1,201 @@
+// The inventory area's part of the hub (SampleScene), as the scene file would hold it: the backpack window (InventoryManager with its
+// 100 slots, 5 equipment slots, action menu and split panel), the HUD bars and currency, the chest, mailbox, sell, gift-box and
+// gift-code panels, and the chest, mailbox and smith (NPC_UpgradeEquipment) that players click; the player prefab's skill list.
+// Panels whose Awake reads their fields are built inactive, then switched on, as Unity sets serialized fields before Awake.
+using UnityEngine;
+using UnityEngine.UI;
+
+public static partial class Scenes
+{
+    static void Inventory(string scene)
+    {
+        if (scene != First) return;
+        InventorySkills();
+        var canvas = Canvas("InventoryCanvas");
+
+        var inv = canvas.AddComponent<InventoryManager>();
+        inv.inventoryWindow = Panel(canvas, "InventoryWindow");
+        inv.equipmentPanel = Panel(inv.inventoryWindow, "EquipmentPanel");
+        inv.characterPreviewImage = Child(inv.equipmentPanel, "CharacterPreview").AddComponent<Image>();
+        inv.openBackpackBtn = Button(canvas, "BtnBackpack");
+        var grid = Child(inv.inventoryWindow, "Grid");
+        for (int i = 0; i < 100; i++) inv.allBackpackSlots.Add(Slot(grid, "Slot" + i).gameObject);
+        for (int i = 0; i < 5; i++) inv.equipmentSlots[i] = Slot(inv.equipmentPanel, "EquipSlot" + i);
+        inv.expandBagBtn = Button(grid, "BtnExpand");
+        inv.sortBtn = Button(inv.inventoryWindow, "BtnSort");
+        inv.btnCloseInventory = Button(inv.inventoryWindow, "BtnClose");
+        inv.actionMenu = Panel(canvas, "ActionMenu");
+        Text(inv.actionMenu, "TxtDaChon");
+        inv.btnUse = Button(inv.actionMenu, "BtnUse");
+        inv.btnDrop = Button(inv.actionMenu, "BtnDrop");
+        inv.btnSplit = Button(inv.actionMenu, "BtnSplit");
+        inv.btnCloseAction = Button(inv.actionMenu, "BtnClose");
+        inv.splitPanel = Panel(canvas, "SplitPanel");
+        inv.splitSlider = Child(inv.splitPanel, "Slider").AddComponent<Slider>();
+        inv.txtSplitAmount = Text(inv.splitPanel, "TxtAmount");
+        inv.btnSplitOK = Button(inv.splitPanel, "BtnOK");
+        inv.btnSplitCancel = Button(inv.splitPanel, "BtnCancel");
+
+        var hud = Child(canvas, "HUD");
+        var bars = hud.AddComponent<PlayerUIManager>();
+        bars.healthSlider = Child(hud, "HealthSlider").AddComponent<Slider>();
+        bars.txtHealth = Text(hud, "TxtHealth");
+        bars.xpSlider = Child(hud, "XPSlider").AddComponent<Slider>();
+        bars.txtXP = Text(hud, "TxtXP");
+        bars.txtLevel = Text(hud, "TxtLevel");
+        bars.skillWindow = Panel(canvas, "SkillWindow");
+        bars.txtSkillPoints = Text(bars.skillWindow, "TxtSkillPoints");
+        bars.skillUIElements = new PlayerUIManager.SkillUIElement[0];
+        var money = hud.AddComponent<CurrencyUIManager>();
+        money.txtCoins = Text(hud, "TxtCoins");
+        money.txtDiamonds = Text(hud, "TxtDiamonds");
+
+        var chest = Panel(canvas, "ChestPanel").AddComponent<ChestUI>();
+        chest.chestPanel = chest.gameObject;
+        chest.chestGrid = Child(chest.gameObject, "ChestGrid").transform;
+        var chestSlot = PlayerLoopStandIn.CreatePrefab("ChestSlot");
+        chestSlot.AddComponent<RectTransform>();
+        SlotParts(chestSlot);
+        chest.chestSlotPrefab = chestSlot;
+        chest.btnDong = Button(chest.gameObject, "BtnDong");
+        chest.btnTrangTruoc = Button(chest.gameObject, "BtnTrangTruoc");
+        chest.btnTrangSau = Button(chest.gameObject, "BtnTrangSau");
+        chest.btnMoThemO = Button(chest.gameObject, "BtnMoThemO");
+        chest.txtTrang = Text(chest.gameObject, "TxtTrang");
+        chest.txtSoO = Text(chest.gameObject, "TxtSoO");
+        chest.txtGiaMoO = Text(chest.gameObject, "TxtGiaMoO");
+
+        var mail = Child(canvas, "MailUI").AddComponent<MailUIManager>();
+        mail.mailPanel = Panel(canvas, "MailPanel");
+        mail.mailGrid = Child(mail.mailPanel, "MailGrid").transform;
+        var mailSlot = PlayerLoopStandIn.CreatePrefab("MailSlot");
+        mailSlot.AddComponent<RectTransform>();
+        var ms = mailSlot.AddComponent<MailSlotUI>();
+        ms.txtTitle = Text(mailSlot, "TxtTitle");
+        ms.btnOpen = mailSlot.AddComponent<Button>();
+        ms.claimedOverlay = Child(mailSlot, "ClaimedOverlay");
+        mail.mailSlotPrefab = mailSlot;
+        mail.btnCloseMailbox = Button(mail.mailPanel, "BtnClose");
+        var detail = mail.detailPanel = Panel(mail.mailPanel, "DetailPanel");
+        mail.txtDetailTitle = Text(detail, "TxtTitle");
+        mail.txtDetailContent = Text(detail, "TxtContent");
+        mail.detailRewardItemArea = Child(detail, "RewardItem");
+        mail.detailRewardIcon = Child(mail.detailRewardItemArea, "Icon").AddComponent<Image>();
+        mail.txtDetailRewardName = Text(mail.detailRewardItemArea, "TxtName");
+        mail.txtDetailCoins = Text(detail, "TxtCoins");
+        mail.txtDetailDiamonds = Text(detail, "TxtDiamonds");
+        mail.btnClaimReward = Button(detail, "BtnClaim");
+        mail.txtClaimButton = mail.btnClaimReward.GetComponentInChildren<TMPro.TextMeshProUGUI>();
+        mail.btnCloseDetail = Button(detail, "BtnCloseDetail");
+        mail.btnDeleteMail = Button(detail, "BtnDelete");
+
+        var box = Panel(canvas, "GiftBoxPopup");
+        var rewardSlot = PlayerLoopStandIn.CreatePrefab("RewardSlot");
+        rewardSlot.AddComponent<RectTransform>();
+        Child(rewardSlot, "Icon").AddComponent<Image>();
+        Text(rewardSlot, "Amount");
+        var boxGo = Child(canvas, "GiftBoxUI");
+        boxGo.SetActive(false);
+        var boxUi = boxGo.AddComponent<GiftBoxUIManager>();
+        boxUi.popupPanel = box;
+        boxUi.rewardsContainer = Child(box, "Rewards").transform;
+        boxUi.rewardPrefab = rewardSlot;
+        boxUi.closeButton = Button(box, "BtnClose");
+        box.SetActive(false);
+        boxGo.SetActive(true);
+
+        var shopGo = Child(canvas, "SellShopUI");
+        shopGo.SetActive(false);
+        var shop = shopGo.AddComponent<ShopUIManager>();
+        shop.shopPanel = Panel(canvas, "SellShopPanel");
+        shop.itemListParent = Child(shop.shopPanel, "ItemList").transform;
+        var row = PlayerLoopStandIn.CreatePrefab("SellRow");
+        row.AddComponent<RectTransform>();
+        var rowUi = row.AddComponent<ShopItemUIElement>();
+        rowUi.icon = Child(row, "Icon").AddComponent<Image>();
+        rowUi.txtNameAndAmount = Text(row, "TxtName");
+        rowUi.btnSelect = row.AddComponent<Button>();
+        shop.itemPrefab = rowUi;
+        shop.btnClose = Button(shop.shopPanel, "BtnClose");
+        shop.detailPanel = Panel(shop.shopPanel, "DetailPanel");
+        shop.selectedIcon = Child(shop.detailPanel, "Icon").AddComponent<Image>();
+        shop.txtSelectedName = Text(shop.detailPanel, "TxtName");
+        shop.amountSlider = Child(shop.detailPanel, "Slider").AddComponent<Slider>();
+        shop.txtAmount = Text(shop.detailPanel, "TxtAmount");
+        shop.txtTotalPrice = Text(shop.detailPanel, "TxtTotalPrice");
+        shop.btnSell = Button(shop.detailPanel, "BtnSell");
+        shopGo.SetActive(true);
+
+        var chestObj = new GameObject("RuongChua");
+        chestObj.transform.position = ChestAt;
+        chestObj.AddComponent<BoxCollider2D>();
+        chestObj.AddComponent<ChestInteraction>();
+        var mailbox = new GameObject("HopThuLang");
+        mailbox.transform.position = MailboxAt;
+        mailbox.AddComponent<BoxCollider2D>();
+        mailbox.AddComponent<MailboxInteraction>();
+
+        // The smith (NPC_UpgradeEquipment) with its upgrade panel; its upgrade config keeps the script's own defaults.
+        var smith = new GameObject("NPC_ThoRen");
+        smith.transform.position = SmithAt;
+        smith.AddComponent<BoxCollider2D>();
+        var npc = smith.AddComponent<NPC_UpgradeEquipment>();
+        npc.chatBubble = Child(smith, "ChatBubble");
+        npc.txtChat = Text(npc.chatBubble, "TxtChat");
+        var up = npc.upgradePanel = Panel(canvas, "Panel_NangCap");
+        npc.txtItemInfo = Text(up, "Text_NangCap_ThongTin");
+        npc.txtCost = Text(up, "Text_ChiPhi");
+        npc.txtSuccessRate = Text(up, "Text_tile");
+        npc.txtResult = Text(up, "Text_NangCap_KetQua");
+        npc.btnUpgrade = Button(up, "Button_Xu");
+        npc.btnUpgradeDiamond = Button(up, "Button_KimCuong");
+        npc.btnClose = Button(up, "Button_Dong");
+        string[] slotButtons = { "Btn_DanhHieu", "Btn_Canh", "Btn_HaoRaldavex", "Btn_TrangPhuc", "Btn_DacBiet" };
+        for (int i = 0; i < 5; i++) npc.btnSelectSlots[i] = Button(up, slotButtons[i]);
+
+        var code = Child(canvas, "GiftcodeUI").AddComponent<GiftcodeUIManager>();
+        code.mainPanel = Panel(canvas, "GiftcodePanel");
+        code.codeInputField = Input(code.mainPanel, "InputCode");
+        code.confirmButton = Button(code.mainPanel, "BtnConfirm");
+        code.closeButton = Button(code.mainPanel, "BtnClose");
+        code.popupPanel = Panel(canvas, "GiftcodePopup");
+        code.popupTitleText = Text(code.popupPanel, "TxtTitle");
+        code.popupMessageText = Text(code.popupPanel, "TxtMessage");
+        code.popupCloseButton = Button(code.popupPanel, "BtnClose");
+    }
+
+    // The player prefab's skill list (SkillManager, Inspector): the skills the game's code asks for by name, 5 levels of 5% each.
+    static void InventorySkills()
+    {
+        foreach (var prefab in new[] { s_Male, s_Female })
+        {
+            var sm = prefab != null ? prefab.GetComponent<SkillManager>() : null;
+            if (sm == null || sm.skills.Count > 0) continue;
+            foreach (var (ma, ten) in new[] { ("Bargaining", "Mặc Cả"), ("LuckyHarvest", "Thu Hoạch May Mắn"), ("Swiftness", "Nhanh Nhẹn"),
+                         ("ChefMastery", "Bếp Trưởng"), ("EcoProtector", "Bảo Vệ Môi Trường"), ("TrueFarmer", "Nông Dân Thực Thụ") })
+                sm.skills.Add(new SkillManager.Skill { skillName = ma, displayName = ten, maxLevel = 5, effectPerLevel = 0.05f });
+        }
+    }
+
+    // Where the hub's storage chest, village mailbox and smith stand.
+    public static readonly Vector2 ChestAt = new Vector2(4f, -3f), MailboxAt = new Vector2(-4f, -3f), SmithAt = new Vector2(0f, -6f);
+
+    static InventorySlot Slot(GameObject parent, string name)
+    {
+        var go = Child(parent, name);
+        go.AddComponent<Image>();
+        return SlotParts(go);
+    }
+
+    static InventorySlot SlotParts(GameObject go)
+    {
+        var icon = Child(go, "Icon").AddComponent<Image>();
+        var amount = Text(go, "Amount");
+        var frame = Child(go, "KhungChon");
+        var slot = go.AddComponent<InventorySlot>();
+        slot.itemIcon = icon;
+        slot.amountText = amount;
+        slot.khungChon = frame;
+        return slot;
+    }
+}

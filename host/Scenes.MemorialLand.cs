@@ -1,0 +1,36 @@
+// The memorial land's (Đất Kỷ Niệm) content: the client's plot renderer (DatKyNiemCanh) with its tilemaps in the "DatKyNiem" map; the
+// animal prefab its animal table (Resources/DatKyNiem/BangVatNuoiNhe) names, with the AnimalAI figures the land reads.
+using UnityEngine;
+using UnityEngine.Tilemaps;
+
+public static partial class Scenes
+{
+    static void MemorialLand(string scene)
+    {
+        if (scene == "DatKyNiem")
+        {
+            var canh = new GameObject("DatKyNiemCanh");
+            foreach (string ten in new[] { "Tilemap_NenDat", "Lop_San", "Lop_TrangTri", "Lop_VatCan", "Lop_XemTruoc" })
+                new GameObject(ten, typeof(Tilemap)).transform.SetParent(canh.transform, false);
+            canh.AddComponent<DatKyNiemCanh>();
+        }
+        if (scene != First) return;
+        // The table is kept by the game (a static cache) from one start to the next, the prefab is not: give it a live one.
+        foreach (var a in BangVatNuoiNhe.Lay().danhSach)
+            if (a.prefab == null || a.prefab.GetComponent<AnimalAI>() == null) a.prefab = GaTrang();
+    }
+
+    static GameObject GaTrang()
+    {
+        var ga = PlayerLoopStandIn.CreatePrefab("GaTrang");
+        var ai = ga.AddComponent<AnimalAI>();
+        ai.goodHarvestItem = Resources.Load<ItemData>("Items/Trứng Gà");
+        ai.poorHarvestItem = Resources.Load<ItemData>("Items/Trứng Gà Lép");
+        ai.finalDropItem = Resources.Load<ItemData>("Items/Thịt Gà");
+        ai.maxHarvests = 2;
+        ai.daysToAdult = 1;
+        ai.daysPerProduct = 1;
+        ai.poorItemChanceWhenSad = 100f;
+        return ga;
+    }
+}

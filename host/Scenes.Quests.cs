@@ -1,0 +1,94 @@
+// Quests area (host/Scenes.Quests.cs): the quest book panel, the quest givers that PlayerStats.NvDungCanh looks up by component name,
+// the check-in board with its manager, and the yearly honours manager, as Unity's scenes hold them.
+using System.Collections.Generic;
+using FishNet.Object;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+public static partial class Scenes
+{
+    // Where the hub's quest givers stand when no other area has placed them.
+    public static readonly Vector3 MayorAt = new Vector3(6f, -4f, 0f), FarmWorkerAt = new Vector3(-6f, -8f, 0f), ElectionAt = new Vector3(-12f, 6f, 0f);
+
+    static void Quests(string scene)
+    {
+        if (scene != First) return;
+        // The quest book / NPC dialog / minigame panel: its Update asks for the state and drives the markers and panels.
+        var questCanvas = Canvas("NhiemVuChinhCanvas");
+        questCanvas.AddComponent<NhiemVuChinhUI>();
+        // The HUD's scrolling button bar, where the quest book puts its button.
+        var bar = Child(questCanvas, "ThanhNutCuonVong");
+        bar.AddComponent<ThanhNutCuonVong>().khungNut = (RectTransform)Child(bar, "KhungNut").transform;
+        // The quest givers that PlayerStats.NvDungCanh finds by component name (unless another area placed them): the Mayor (NV1-3, NV40)...
+        if (Object.FindObjectsByType<NPCMayorInteraction>(FindObjectsSortMode.None).Length == 0)
+        {
+            var mayor = new GameObject("NPC_TruongLang");
+            mayor.transform.position = MayorAt;
+            mayor.AddComponent<NPCMayorInteraction>();
+        }
+        // The farm-hands' manager: a villager NV1 greets, the NV2 witness of the hub, the NV4/NV5 giver (unless another area placed one).
+        if (Object.FindObjectsByType<NPC_FarmWorkerShop>(FindObjectsSortMode.None).Length == 0)
+        {
+            var worker = new GameObject("NPC_FarmWorkerShop");
+            worker.transform.position = FarmWorkerAt;
+            worker.AddComponent<BoxCollider2D>().size = new Vector2(1f, 1.5f);
+            worker.AddComponent<NPC_FarmWorkerShop>();
+        }
+        // The election officer: giver of NV18 (petition) and NV30 (census).
+        if (Object.FindObjectsByType<NPCElectionInteraction>(FindObjectsSortMode.None).Length == 0)
+        {
+            var officer = new GameObject("NPC_CanBoBauCu", typeof(NetworkObject));
+            officer.transform.position = ElectionAt;
+            officer.AddComponent<BoxCollider2D>().size = new Vector2(1f, 1.5f);
+            officer.AddComponent<NPCElectionInteraction>();
+        }
+
+        // Check-in board (Điểm Danh): one manager (kept across loads) and the panel with its day template and the big day-7 slot.
+        new GameObject("LoginRewardManager").AddComponent<LoginRewardManager>();
+        var canvas = Canvas("DiemDanhCanvas");
+        var root = Panel(canvas, "BangDiemDanh");
+        var content = Child(root, "Content");
+        var mau = Panel(content, "MauONgay");
+        Child(mau, "Icon").AddComponent<Image>();
+        Text(mau, "TxtNgay");
+        Text(mau, "TxtMon");
+        Text(mau, "TxtNut");
+        mau.AddComponent<Button>();
+        var o7 = Panel(root, "ONgay7");
+        canvas.SetActive(false);
+        var panel = canvas.AddComponent<LoginRewardPanelUI>();
+        Serialized.Set(panel, "root", root);
+        Serialized.Set(panel, "btnDong", Button(root, "BtnDong"));
+        Serialized.Set(panel, "txtTieuDe", Text(root, "TxtTieuDe"));
+        Serialized.Set(panel, "luoiContent", content.transform);
+        Serialized.Set(panel, "mauONgay", mau);
+        Serialized.Set(panel, "oNgay7", o7);
+        Serialized.Set(panel, "icon7", Child(o7, "Icon").AddComponent<Image>());
+        Serialized.Set(panel, "txtMon7", Text(o7, "TxtMon"));
+        Serialized.Set(panel, "txtNut7", Text(o7, "TxtNut"));
+        Serialized.Set(panel, "btnNhan7", Button(o7, "BtnNhan"));
+        canvas.SetActive(true);
+
+        // Yearly honours: the server's manager with its top-5 rewards (Inspector) and the client's board that keeps what it is sent.
+        var honor = new GameObject("YearlyHonorManager", typeof(NetworkObject)).AddComponent<YearlyHonorManager>();
+        for (int rank = 1; rank <= 5; rank++)
+            honor.rewardConfigs.Add(new YearlyRewardConfig { topRank = rank, xuReward = 60000 - rank * 10000, diamondReward = 60 - rank * 10, itemsReward = new List<ItemData>() });
+        var board = Canvas("VinhDanhCanvas").AddComponent<YearlyHonorUIManager>();
+        board.mainPanel = Panel(board.gameObject, "MainPanel");
+        board.mainPanel.SetActive(false);
+
+        // The player prefab's online-time milestones (PlayerMailbox, Inspector): a mail each at 5, 30 and 60 minutes a day.
+        foreach (var prefab in new[] { s_Male, s_Female })
+        {
+            var mailbox = prefab.GetComponent<PlayerMailbox>();
+            if (mailbox == null) continue;
+            mailbox.milestones = new List<PlayerMailbox.RewardMilestone>
+            {
+                new PlayerMailbox.RewardMilestone { minutes = 5, title = "Quà online 5 phút", content = "Cảm ơn bạn đã ghé làng hôm nay!", coins = 1000 },
+                new PlayerMailbox.RewardMilestone { minutes = 30, title = "Quà online 30 phút", content = "Nửa giờ chăm chỉ, nhận chút quà nhé!", coins = 3000 },
+                new PlayerMailbox.RewardMilestone { minutes = 60, title = "Quà online 60 phút", content = "Một giờ bên nông trại, tặng bạn kim cương!", diamonds = 5 },
+            };
+        }
+    }
+}

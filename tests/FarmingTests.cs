@@ -1,0 +1,504 @@
+// The farming area's jobs, started where the player starts them (the plot click and the farm panel's buttons, the NPC boards, the
+// item handlers, else the client's own server call), with what comes back to the client and the rows in the database.
+using System;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+public class FarmingTests : IDisposable
+{
+    const string Hat = "Hạt Giống Củ Cải Trắng", Cu = "Củ Cải Trắng";
+    readonly TestGame game = Fresh();
+
+    // The world's saved plots, troughs and rentals outlive a run (server_state, land_rentals): each test starts from an empty world.
+    static TestGame Fresh()
+    {
+        TestGame.Sql("UPDATE server_state SET farm_data = NULL, livestock_data = NULL, trap_data = NULL");
+        try { TestGame.Sql("DELETE FROM land_rentals"); TestGame.Sql("UPDATE farm_workers SET is_active = 0"); } catch (MySql.Data.MySqlClient.MySqlException) { }
+        return new TestGame();
+    }
+    public void Dispose() => game.Dispose();
+
+    static string Items(params (string name, int amount)[] items) =>
+        "inventory_data = '{\"items\":[" + string.Join(",", items.Select(i => "{\"itemName\":\"" + i.name + "\",\"amount\":" + i.amount + "}")) + "]}'";
+
+    static FarmPlot Plot(int i) => GameObject.Find("NongTraiChung").transform.GetChild(i).GetComponent<FarmPlot>();
+
+    // Đứng cạnh ô rồi bấm vào nó (ClickablePlot: chín thì thu, không thì mở bảng hành động).
+    static void Click(PlayerStats p, FarmPlot plot) => ClickOn(p, plot.gameObject);
+
+    [Fact]
+    public void TillPlantWaterGrowAndHarvestACommonPlot()
+    {
+        var p = game.Login(row: Items((Hat, 2)));
+        var plot = Plot(0);
+        var ui = FarmUIManager.Instance;
+        Click(p, plot);
+        Assert.Same(plot, ui.DangChon);
+        Assert.Equal("Trạng thái: Đất hoang", ui.txtCropName.text);
+
+        float hp = p.CurrentHealth;
+        ui.btnTill.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => plot.currentState.Value == FarmPlot.PlotState.Tilled, 2f), "tilled");
+        Assert.True(p.CurrentHealth < hp, "tilling costs HP");
+
+        Select(Hat);   // chọn túi hạt trong ba lô rồi bấm Gieo
+        ui.btnPlant.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => plot.currentState.Value == FarmPlot.PlotState.Planted, 2f), "planted");
+        Assert.Equal(p.playerName.Value, plot.cropOwnerName.Value);
+        Assert.Equal(1, p.ServerCountItem(Hat));
+
+        // Chưa tưới thì không lớn; tưới rồi thì lớn theo giờ mạng tới khi chín.
+        GameHost.Frame(150);
+        Assert.Equal(0, plot.currentStage.Value);
+        Click(p, plot);
+        ui.btnWater.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => plot.currentStage.Value == 1, 5f), "grows a stage once watered");
+        ui.btnWater.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => plot.currentStage.Value == 2, 5f), "ripe");
+        Click(p, plot);
+        Assert.Equal("<color=#7CFF9A>Đã trưởng thành! Có thể thu hoạch</color>", ui.txtRemainingTime.text);
+
+        Click(p, plot);   // chín: bấm là thu
+        Assert.True(GameHost.RunUntil(() => plot.currentState.Value == FarmPlot.PlotState.Dead, 2f), "harvested");
+        Assert.Equal(3, p.ServerCountItem(Cu));   // 2 + 1 cho chủ ruộng
+        GameHost.Frame(90);
+        Assert.Contains(Cu, TestGame.Text("SELECT inventory_data FROM accounts WHERE username = @u", p.accountUsername));
+    }
+
+    static string[] Notices()
+    {
+        var go = GameObject.Find("[GameNotice]");
+        return go == null ? new string[0] : go.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true).Select(t => t.text).ToArray();
+    }
+    static bool Shown(string part) => Notices().Any(n => n.Contains(part));
+
+    // Người chơi p bấm từ máy của mình.
+    static void Use(PlayerStats p) { TestGame.Act(p); PlayerStats.Instance = p; }
+
+    [Fact]
+    public void FertiliseAdminRipenClearAndTheftShareTheCrop()
+    {
+        var a = game.Login(row: Items((Hat, 1), ("Phân Bón", 1)) + ", diamonds = 0, is_admin = 1");
+        var b = game.Login(newClient: true, row: "diamonds = 1");
+        var plot = Plot(1);
+        var fi = plot.GetComponent<FarmInteraction>();
+        Use(a);
+        a.transform.position = plot.transform.position;
+        fi.TillPlotServerRpc();
+        GameHost.Frame(2);
+        fi.PlantPlotServerRpc(Hat);
+        Assert.True(GameHost.RunUntil(() => plot.currentState.Value == FarmPlot.PlotState.Planted, 2f), "planted");
+
+        // Bón: dùng Phân Bón; lần sau không còn phân, không đủ 5 kim cương thì bị từ chối.
+        fi.FertilizePlotServerRpc();
+        Assert.True(GameHost.RunUntil(() => plot.currentStage.Value == 1, 2f), "fertilised");
+        Assert.Equal(0, a.ServerCountItem("Phân Bón"));
+        fi.FertilizePlotServerRpc();
+        Assert.True(GameHost.RunUntil(() => Shown("không đủ 5 kim cương để bón"), 2f), string.Join("|", Notices()));
+        Assert.Equal(1, plot.currentStage.Value);
+
+        // Admin: "Cây lớn ngay".
+        a.CmdAdminTimeSpace(1, "");
+        GameHost.Frame(2);
+        Assert.Equal(2, plot.currentStage.Value);
+
+        // B: phá cây người khác cần 2 kim cương (có 1) → không được; hái trộm → +1 tội ác, chia một nửa cho người gieo.
+        Use(b);
+        b.transform.position = plot.transform.position;
+        fi.DestroyPlotServerRpc();
+        GameHost.Frame(2);
+        Assert.Equal(FarmPlot.PlotState.Planted, plot.currentState.Value);
+        int crime = b.crimePoints.Value;
+        Click(b, plot);
+        Assert.True(GameHost.RunUntil(() => plot.currentState.Value == FarmPlot.PlotState.Dead, 2f), "harvested by the thief");
+        Assert.Equal(crime + 1, b.crimePoints.Value);
+        Assert.Equal(1, b.ServerCountItem(Cu));
+        Assert.Equal(1, a.ServerCountItem(Cu));
+        Assert.True(GameHost.RunUntil(() => Shown("Hái trộm ruộng của " + a.playerName.Value), 2f), string.Join("|", Notices()));
+
+        // Ô chết tự về đất hoang sau deadDuration giây (giờ mạng).
+        Assert.True(GameHost.RunUntil(() => plot.currentState.Value == FarmPlot.PlotState.Raw, 15f), "dead plot turns raw");
+    }
+
+    // Đi qua cổng của hub sang map khác (như LoginTests: bước lên cổng từ bên cạnh).
+    static void WalkTo(PlayerStats p, string map)
+    {
+        var portal = MapPortal.TatCa.Single(c => c.gameObject.scene.name == Scenes.First && c.targetSceneName == map);
+        Place(p, portal.transform.position + new Vector3(-3f, 0f));
+        GameHost.Frame(2);
+        Place(p, portal.transform.position);
+        Assert.True(GameHost.RunUntil(() => p.gameObject.scene.name == map, 5f), "arrived in " + map);
+        GameHost.Frame(30);
+    }
+    static void Place(PlayerStats p, Vector3 at)
+    {
+        p.transform.position = at;
+        p.GetComponent<Rigidbody2D>().position = at;
+    }
+    static void ClickOn(PlayerStats p, GameObject target)
+    {
+        Place(p, target.transform.position + new Vector3(0.5f, 0f));
+        PlayerLoopStandIn.SendMessage(target, "OnMouseDown");
+        GameHost.Frame(2);
+    }
+    static LandRentalSlotUI[] Slots() => LandRentalUI.Instance.slotContainer.GetComponentsInChildren<LandRentalSlotUI>();
+    static long Rentals(string user) => TestGame.Scalar("SELECT COUNT(*) FROM land_rentals WHERE tenant_username = @u AND is_active = 1", user);
+
+    [Fact]
+    public void RentALandPlotAtTheLandlordFarmItRenewAndLoseItAfterTheGrace()
+    {
+        var a = game.Login(row: "coins = 100000, diamonds = 1");
+        WalkTo(a, "Land");
+        var group = UnityEngine.Object.FindObjectsByType<LandPlotGroup>(FindObjectsSortMode.None).Single(g => g.plotGroupId == "Dat1");
+        var plot = group.farmPlots[0];
+        Assert.Equal(FarmPlot.PlotState.Locked, plot.currentState.Value);
+
+        ClickOn(a, GameObject.Find("NPC_LandLord"));
+        Assert.True(LandRentalUI.Instance.mainPanel.activeSelf, "the rental board opens");
+        Assert.Equal(2, Slots().Length);
+        Assert.Contains("3 kim cương", Slots()[0].txtPrice.text);
+
+        // Thiếu kim cương: từ chối; trả xu: thuê được, ô mở khoá, hợp đồng vào land_rentals.
+        Slots()[0].btnRentDiamonds.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Shown("Bạn cần 3 kim cương để thuê đất này!"), 2f), string.Join("|", Notices()));
+        Slots()[0].btnRentCoins.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => group.isRented.Value, 2f), "rented");
+        GameHost.Frame(2);
+        Assert.Equal(71000, a.coins.Value);
+        Assert.Equal(a.playerName.Value, group.tenantCharname.Value);
+        Assert.Equal(FarmPlot.PlotState.Raw, plot.currentState.Value);
+        Assert.Equal(1, Rentals(a.accountUsername));
+        Assert.Contains(a.playerName.Value, Slots()[0].txtOwnerName.text);
+
+        // Mỗi người một mảnh.
+        Slots()[1].btnRentCoins.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Shown("Mỗi người chỉ được thuê một mảnh."), 2f), string.Join("|", Notices()));
+
+        // Gia hạn thêm 30 ngày.
+        int end = LandRentalManager.ToAbsoluteDay(group.rentEndYear.Value, group.rentEndMonth.Value, group.rentEndDay.Value);
+        Slots()[0].btnRenewCoins.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => LandRentalManager.ToAbsoluteDay(group.rentEndYear.Value, group.rentEndMonth.Value, group.rentEndDay.Value) == end + 30, 2f), "renewed");
+        Assert.Equal(42000, a.coins.Value);
+
+        // Chủ đất cày được ô của mình; người khác thì không.
+        var b = game.Login(newClient: true);
+        Use(b);
+        WalkTo(b, "Land");
+        Place(b, plot.transform.position);
+        plot.GetComponent<FarmInteraction>().TillPlotServerRpc();
+        GameHost.Frame(3);
+        Assert.Equal(FarmPlot.PlotState.Raw, plot.currentState.Value);
+        Use(a);
+        Place(a, plot.transform.position);
+        plot.GetComponent<FarmInteraction>().TillPlotServerRpc();
+        Assert.True(GameHost.RunUntil(() => plot.currentState.Value == FarmPlot.PlotState.Tilled, 2f), "the tenant tills");
+
+        // Quá hạn ân hạn (một năm sau): bị tịch thu, ô khoá lại, hợp đồng hết hiệu lực.
+        var tm = global::TimeManager.Instance;
+        tm.AdminSetTime(tm.currentDay.Value, tm.currentMonth.Value, tm.currentYear.Value + 1, 6, 0);
+        Assert.True(GameHost.RunUntil(() => !group.isRented.Value, 2f), "evicted");
+        Assert.Equal(FarmPlot.PlotState.Locked, plot.currentState.Value);
+        Assert.Equal(0, Rentals(a.accountUsername));
+    }
+
+    [Fact]
+    public void CookAtTheStoveBurnAMismatchAndGetThePotBackOnClose()
+    {
+        var p = game.Login(row: Items((Cu, 3), ("Phân Bón", 1)));
+        var ui = CookingUI.Instance;
+        var stove = GameObject.Find("BepLo");
+        Place(p, stove.transform.position + new Vector3(5f, 0f));
+        GameHost.Frame(2);
+        Place(p, stove.transform.position);   // đi vào vùng bếp rồi bấm bếp
+        GameHost.Frame(3);
+        PlayerLoopStandIn.SendMessage(stove, "OnMouseDown");
+        Assert.True(ui.cookingPanel.activeSelf, "the cooking panel opens");
+
+        // 2 Củ Cải Trắng khớp công thức ComRang (1 củ một mẻ): 2 mẻ, sổ công thức mở món, lưu cooking_data.
+        ui.potSlots[0].AddItem(ItemData.FindItem(Cu), 2);
+        ui.btnCook.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => ui.outcomePanel.activeSelf, 6f), "outcome shown");
+        Assert.Equal("Nấu thành công x2 ComRang!", ui.outcomeText.text);
+        Assert.Equal(1, p.ServerCountItem(Cu));
+        Assert.Equal(2, p.ServerCountItem("ComRang"));
+        var cook = p.GetComponent<PlayerCookingManager>();
+        Assert.Contains("ComRang", cook.unlockedRecipes);
+        Assert.True(GameHost.RunUntil(() => (TestGame.Text("SELECT cooking_data FROM accounts WHERE username = @u", p.accountUsername) ?? "").Contains("ComRang"), 6f), "cooking_data saved");
+
+        // Không khớp công thức: món hỏng (Rác Thải).
+        GameHost.Frame(120);
+        ui.potSlots[0].AddItem(ItemData.FindItem(Cu), 1);
+        ui.potSlots[1].AddItem(ItemData.FindItem("Phân Bón"), 1);
+        ui.btnCook.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => ui.outcomePanel.activeSelf, 6f), "outcome shown");
+        Assert.Equal("Nấu thất bại! Bạn nhận được Rác Thải.", ui.outcomeText.text);
+        Assert.Equal(1, p.ServerCountItem("Rác Thải"));
+        Assert.Equal(0, p.ServerCountItem(Cu));
+
+        // Nồi có món mà ba lô server không có: huỷ mẻ, không mất gì. Đóng bếp: nguyên liệu trong nồi về lại ba lô.
+        GameHost.Frame(120);
+        ui.potSlots[0].AddItem(ItemData.FindItem(Cu), 1);
+        ui.btnCook.onClick.Invoke();
+        GameHost.Frame(60);
+        Assert.True(ui.btnCook.interactable, "aborted: the cook button is back");
+        Assert.Equal(2, p.ServerCountItem("ComRang"));
+        ui.CloseCookingUI();
+        Assert.False(ui.cookingPanel.activeSelf);
+        Assert.Null(ui.potSlots[0].currentItem);
+    }
+
+    [Fact]
+    public void MineOreSlotsGatedByLevelThatResetAfterTwoGameDays()
+    {
+        var p = game.Login(row: "level = 2, current_health = 100");
+        WalkTo(p, "KhuVucRung");
+        var mining = p.GetComponent<PlayerMiningManager>();
+        var node = GameObject.Find("MoDa_1");
+        Place(p, node.transform.position);
+        GameHost.Frame(3);
+        float hp = p.CurrentHealth;
+        PlayerLoopStandIn.SendMessage(node, "OnMouseDown");
+        Assert.True(GameHost.RunUntil(() => mining.minedSlots.Contains(1), 2f), "slot 1 mined");
+        Assert.Equal(1, p.ServerCountItem("Chip Hỏng"));
+        Assert.Equal(hp - 5f, p.CurrentHealth);
+        Assert.True(GameHost.RunUntil(() => (TestGame.Text("SELECT mining_data FROM accounts WHERE username = @u", p.accountUsername) ?? "").Contains("minedSlots"), 6f),
+            "mining_data: " + TestGame.Text("SELECT mining_data FROM accounts WHERE username = @u", p.accountUsername));
+
+        // Ô đã đào trong chu kỳ, ô trên cấp người chơi: từ chối.
+        mining.CmdMineSlot(1);
+        Assert.True(GameHost.RunUntil(() => Shown("Mỏ đá này đã được khai thác"), 2f), string.Join("|", Notices()));
+        Place(p, GameObject.Find("MoDa_3").transform.position);
+        GameHost.Frame(3);
+        mining.CmdMineSlot(3);
+        Assert.True(GameHost.RunUntil(() => Shown("Mỏ số 3 chưa mở khóa!"), 2f), string.Join("|", Notices()));
+        Assert.Equal(1, p.ServerCountItem("Chip Hỏng"));
+
+        // Hai ngày game sau: các ô mỏ mở lại.
+        var tm = global::TimeManager.Instance;
+        for (int i = 0; i < 3; i++) tm.AdminAdvanceToNextDay();
+        Assert.True(GameHost.RunUntil(() => mining.minedSlots.Count == 0, 2f), "reset");
+    }
+
+    [Fact]
+    public void BeesStingByDayAndHoneyIsCollectedWithACooldown()
+    {
+        var p = game.Login(row: "current_health = 100");
+        WalkTo(p, "KhuVucRung");
+        var hive = GameObject.Find("ToOng").GetComponent<BeehiveAI>();
+        var tm = global::TimeManager.Instance;
+
+        // Ban ngày: đứng sát tổ là bị đốt.
+        tm.AdminSetTime(0, 0, 0, 10, 0);
+        float hp = p.CurrentHealth;
+        Place(p, hive.transform.position);
+        Assert.True(GameHost.RunUntil(() => hive.aggro.Value && p.CurrentHealth < hp, 4f), "stung by day");
+
+        // Ban đêm: ong ngủ; lấy mật mất 2.5 s, rồi có kết quả; lấy lại ngay thì tổ còn cáu.
+        tm.AdminSetTime(0, 0, 0, 22, 0);
+        Assert.True(GameHost.RunUntil(() => !hive.aggro.Value, 2f), "calm at night");
+        hp = p.CurrentHealth;
+        PlayerLoopStandIn.SendMessage(hive.gameObject, "OnMouseDown");
+        Assert.True(GameHost.RunUntil(() => Shown("Đang lấy mật..."), 2f), string.Join("|", Notices()));
+        Assert.True(GameHost.RunUntil(() => Shown("Bạn lấy được 1x Lọ Mật Ong!") || Shown("Đàn ong hung quá"), 4f), string.Join("|", Notices()));
+        Assert.Equal(Shown("Bạn lấy được") ? 1 : 0, p.ServerCountItem("Lọ Mật Ong"));
+        Assert.Equal(hp, p.CurrentHealth);
+        PlayerLoopStandIn.SendMessage(hive.gameObject, "OnMouseDown");
+        Assert.True(GameHost.RunUntil(() => Shown("Tổ ong còn cáu vì bạn vừa lấy."), 2f), string.Join("|", Notices()));
+    }
+
+    // Chọn món trong ba lô (bấm ô: InventoryManager giữ ô đang chọn).
+    static void Select(string item)
+    {
+        var inv = InventoryManager.Instance;
+        Assert.True(GameHost.RunUntil(() => inv.allBackpackSlots.Any(g => g.GetComponent<InventorySlot>().currentItem?.itemName == item), 2f), item + " in the backpack");
+        inv.ShowActionMenu(inv.allBackpackSlots.Select(g => g.GetComponent<InventorySlot>()).First(s => s.currentItem?.itemName == item));
+    }
+
+    [Fact]
+    public void FillTheTroughTheChickenEatsGrowsLaysAndDropsItsMeatAfterItsLastHarvest()
+    {
+        var p = game.Login(row: Items(("Thức ăn gia súc", 2)));
+        var trough = GameObject.Find("MangAn").GetComponent<Trough>();
+        var hen = GameObject.Find("Ga").GetComponent<AnimalAI>();
+        var tm = global::TimeManager.Instance;
+
+        // Bấm máng khi chưa chọn thức ăn: chỉ nhắc; chọn "Thức ăn gia súc" rồi bấm: máng có 1 phần.
+        Place(p, trough.transform.position + new Vector3(1f, 0f));
+        InventoryManager.Instance.HideActionMenu();
+        PlayerLoopStandIn.SendMessage(trough.gameObject, "OnMouseDown");
+        Assert.True(Shown("Hãy mở Balo và bấm chọn 'Thức ăn gia súc'"), string.Join("|", Notices()));
+        Select("Thức ăn gia súc");
+        PlayerLoopStandIn.SendMessage(trough.gameObject, "OnMouseDown");
+        Assert.True(GameHost.RunUntil(() => trough.currentFood.Value == 1, 2f), "trough filled");
+        Assert.Equal(1, p.ServerCountItem("Thức ăn gia súc"));
+
+        // Gà tự tìm tới máng và ăn; vuốt ve một lần mỗi ngày.
+        Assert.True(GameHost.RunUntil(() => hen.hasEatenToday.Value, 20f), "the chicken eats");
+        Assert.Equal(0, trough.currentFood.Value);
+        Place(p, hen.transform.position + new Vector3(0.5f, 0f));
+        PlayerLoopStandIn.SendMessage(hen.gameObject, "OnMouseDown");
+        Assert.True(GameHost.RunUntil(() => hen.hasPettedToday.Value, 2f), "petted");
+
+        // Lớn sau 2 ngày, đẻ mỗi ngày; hết 2 lượt thu thì chết, rơi thịt xuống đất.
+        for (int day = 1; day <= 3; day++) tm.AdminAdvanceToNextDay();
+        Assert.True(hen.isAdult.Value && hen.isProductReady.Value, "adult with an egg");
+        Assert.False(hen.hasPettedToday.Value || hen.hasEatenToday.Value);
+        int Eggs() => p.ServerCountItem("Trứng Gà") + p.ServerCountItem("Trứng Gà Lép");
+        Place(p, hen.transform.position + new Vector3(0.5f, 0f));
+        PlayerLoopStandIn.SendMessage(hen.gameObject, "OnMouseDown");
+        Assert.True(GameHost.RunUntil(() => Eggs() == 1, 2f), "egg collected");
+        Assert.False(hen.isProductReady.Value);
+        Assert.NotNull(TestGame.Text("SELECT livestock_data FROM server_state WHERE id = 1"));
+        tm.AdminAdvanceToNextDay();
+        Place(p, hen.transform.position + new Vector3(0.5f, 0f));
+        Vector3 at = hen.transform.position;
+        PlayerLoopStandIn.SendMessage(hen.gameObject, "OnMouseDown");
+        Assert.True(GameHost.RunUntil(() => Eggs() == 2 && !hen.IsSpawned, 2f), "last egg: the chicken is gone");
+        var meat = DroppedItem.TatCa.Single(d => d.itemData.Value != null && d.itemData.Value.itemName == "Thịt Gà");
+        Assert.True(Vector2.Distance(meat.transform.position, at) < 0.1f);
+
+        // Nhặt thịt (đứng trong 3 m).
+        Place(p, meat.transform.position + new Vector3(1f, 0f));
+        PlayerLoopStandIn.SendMessage(meat.gameObject, "OnMouseDown");
+        Assert.True(GameHost.RunUntil(() => p.ServerCountItem("Thịt Gà") == 1 && meat == null, 2f), "meat picked up");
+    }
+
+    static void PlantAt(PlayerStats p, FarmPlot plot)
+    {
+        var fi = plot.GetComponent<FarmInteraction>();
+        Place(p, plot.transform.position);
+        fi.TillPlotServerRpc();
+        GameHost.Frame(2);
+        fi.PlantPlotServerRpc(Hat);
+        Assert.True(GameHost.RunUntil(() => plot.currentState.Value == FarmPlot.PlotState.Planted, 2f), "planted");
+    }
+
+    [Fact]
+    public void HireAWorkerThatHarvestsAndWatersTakeItsHarvestAndItLeavesWhenTheHireEnds()
+    {
+        var p = game.Login(row: Items((Hat, 2)) + ", diamonds = 5, is_admin = 1, current_health = 100");
+        var tm = global::TimeManager.Instance;
+        tm.AdminSetTime(1, 1, 0, 8, 0);   // ngày 1/1, 8 giờ sáng: hạn thuê tính từ đây
+        var hire = FarmWorkerHireUI.Instance;
+        ClickOn(p, GameObject.Find("NPC_FarmWorkerShop"));
+        Assert.True(hire.mainPanel.activeSelf, "the hire window opens");
+
+        // Thợ xu cần mảnh đất thuê; thợ kim cương 3 ngày cần 6 kim cương (có 5).
+        hire.btnHireCoins.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => hire.txtResult.text.Contains("Bạn chưa có mảnh đất nào!"), 2f), hire.txtResult.text);
+        hire.daySlider.value = 3;
+        hire.btnHireDiamonds.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => hire.txtResult.text.Contains("Cần 6 kim cương (2/ngày × 3 ngày)!"), 2f), hire.txtResult.text);
+        hire.daySlider.value = 2;
+        hire.btnHireDiamonds.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => hire.txtResult.text.Contains("Thuê thành công! Người giúp việc sẽ làm 2 ngày."), 2f), hire.txtResult.text);
+        Assert.Equal(1, p.diamonds.Value);
+        var worker = FarmWorkerNPC.AllWorkers.Single(w => w.OwnerCharname.Value == p.playerName.Value);
+        Assert.Equal(1, TestGame.Scalar("SELECT COUNT(*) FROM farm_workers WHERE owner_username = @u AND is_active = 1", p.accountUsername));
+
+        // Thợ thu ô chín và tưới ô khô của ruộng chung.
+        PlantAt(p, Plot(2));
+        p.CmdAdminTimeSpace(1, "");
+        PlantAt(p, Plot(3));
+        Assert.True(GameHost.RunUntil(() => worker.SyncBackpackJson.Value.Contains(Cu) && Plot(3).isWatered.Value, 30f), "worked: " + worker.SyncBackpackJson.Value);
+        Assert.Equal(FarmPlot.PlotState.Dead, Plot(2).currentState.Value);
+        string Row() => TestGame.Text("SELECT backpack_json FROM farm_workers WHERE owner_username = @u AND is_active = 1", p.accountUsername) ?? "";
+        Assert.True(GameHost.RunUntil(() => Row().Contains(Cu), 3f), "backpack_json: " + Row() + " workers " + TestGame.Scalar("SELECT COUNT(*) FROM farm_workers WHERE owner_username = @u", p.accountUsername));
+
+        // Chủ bấm thợ: mở ba lô; lấy món ra.
+        var bag = FarmWorkerBackpackUI.Instance;
+        Place(p, worker.transform.position + new Vector3(0.5f, 0f));
+        PlayerLoopStandIn.SendMessage(worker.gameObject, "OnMouseDown");
+        Assert.True(bag.mainPanel.activeSelf, "the worker's backpack opens");
+        bag.slotContainer.GetComponentsInChildren<FarmWorkerBackpackSlotUI>().First(x => x.btnTake.gameObject.activeSelf).btnTake.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => p.ServerCountItem(Cu) == 2, 2f), "taken");
+        Assert.DoesNotContain(Cu, worker.SyncBackpackJson.Value);
+
+        // Hết hạn thuê: thợ rời đi, hợp đồng hết hiệu lực.
+        for (int i = 0; i < 3; i++) tm.AdminAdvanceToNextDay();
+        Assert.True(GameHost.RunUntil(() => !worker.IsSpawned, 2f), "the worker leaves");
+        Assert.Equal(0, TestGame.Scalar("SELECT COUNT(*) FROM farm_workers WHERE owner_username = @u AND is_active = 1", p.accountUsername));
+    }
+
+    // Cho đồng hồ game chạy từng phút bằng lệnh đặt giờ của admin (mỗi lần là một phút game, như đồng hồ tự sang).
+    static void Minutes(int count, Func<bool> until = null)
+    {
+        var tm = global::TimeManager.Instance;
+        for (int i = 0; i < count && (until == null || !until()); i++)
+        {
+            int m = tm.currentMinute.Value + 1, h = tm.currentHour.Value;
+            if (m == 60) { m = 0; h = (h + 1) % 24; }
+            if (m == 0 && h == 0) tm.AdminAdvanceToNextDay(); else tm.AdminSetTime(0, 0, 0, h, m);
+        }
+    }
+
+    [Fact]
+    public void PlaceATrapInTheForestItSpringsAndTheCatchIsPlayedForAtRockPaperScissors()
+    {
+        var p = game.Login(row: Items(("Bẫy Thú Thường", 2)));
+        WalkTo(p, "KhuVucRung");
+        var inv = InventoryManager.Instance;
+
+        // Ngoài vùng thú hoang: không đặt được; trong vùng: bẫy nằm dưới chân, ba lô bớt một bẫy.
+        Select("Bẫy Thú Thường");
+        inv.btnUse.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Shown("Chỉ có thể đặt bẫy ở trong Khu Vực Rừng!"), 2f), string.Join("|", Notices()));
+        var wild = GameObject.Find("VungThuHoang");
+        Place(p, wild.transform.position);
+        GameHost.Frame(2);
+        Select("Bẫy Thú Thường");
+        inv.btnUse.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Shown("Đặt thành công Bẫy Thường ngay dưới chân!"), 2f), string.Join("|", Notices()));
+        var trap = UnityEngine.Object.FindObjectsByType<AnimalTrap>(FindObjectsSortMode.None).Single();
+        Assert.Equal(p.accountUsername, trap.ownerId.Value);
+        Assert.Equal(1, p.ServerCountItem("Bẫy Thú Thường"));
+
+        // Sập sau 0.8–1 ngày game.
+        Minutes(1000);
+        Assert.False(trap.isTriggered.Value);
+        Minutes(500, () => trap.isTriggered.Value);
+        Assert.True(trap.isTriggered.Value, "sprung within a game day");
+
+        // Bấm bẫy: bảng Oẳn tù tì; chọn Búa: thắng thì được Thỏ Rừng, thua/hòa thì thú chạy mất; bẫy được dọn.
+        var rps = RPSManager.Instance;
+        PlayerLoopStandIn.SendMessage(trap.gameObject, "OnMouseDown");
+        Assert.True(GameHost.RunUntil(() => rps.rpsPanel.activeSelf, 2f), "the RPS panel opens");
+        rps.btnRock.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => rps.txtStatus.text.StartsWith("THẮNG! ") || rps.txtStatus.text.StartsWith("THUA! "), 2f), rps.txtStatus.text);
+        Assert.Equal(rps.txtStatus.text.StartsWith("THẮNG! ") ? 1 : 0, p.ServerCountItem("Thỏ Rừng"));
+        Assert.True(GameHost.RunUntil(() => !trap.IsSpawned, 2f), "the trap is cleared");
+    }
+
+    [Fact]
+    public void OpenTheRefineryAndRepairItWithChips()
+    {
+        var p = game.Login(row: Items(("Chip Hỏng", 305)));
+        var ui = RefineryUIManager.Instance;
+        var machine = p.GetComponent<PlayerRefineryMachine>();
+        var m = GameObject.Find("MayTinhLuyen");
+        Place(p, m.transform.position + new Vector3(1f, 0f));
+        GameHost.Frame(2);
+        PlayerLoopStandIn.SendMessage(m, "OnMouseDown");
+        Assert.True(ui.panelRefinery.activeSelf, "the refinery panel opens");
+        GameHost.Frame(2);
+        Assert.True(ui.panelRepair.activeSelf && !ui.panelMainMachine.activeSelf, "broken: the repair panel");
+
+        ui.btnContribute10.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => machine.contributedChips.Value == 10, 2f), "10 chips in");
+        Assert.Equal(295, p.ServerCountItem("Chip Hỏng"));
+        GameHost.Frame();
+        Assert.Equal("10 / 300 Chip", ui.txtRepairProgress.text);
+
+        // Quá số chip đang có: máy từ chối; "Tất cả": nạp đủ phần còn thiếu rồi máy chạy.
+        machine.CmdContributeChips(1000);
+        Assert.True(GameHost.RunUntil(() => Shown("Không đủ Chip Hỏng trong balo để nạp!"), 2f), string.Join("|", Notices()));
+        ui.btnContributeAll.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => machine.isRepaired.Value, 2f), "repaired");
+        Assert.Equal(5, p.ServerCountItem("Chip Hỏng"));
+        GameHost.Frame(2);
+        Assert.True(ui.panelMainMachine.activeSelf && !ui.panelRepair.activeSelf, "working: the machine panel");
+        Assert.True(GameHost.RunUntil(() => (TestGame.Text("SELECT mining_data FROM accounts WHERE username = @u", p.accountUsername) ?? "").Contains("\"isRepaired\":true"), 6f),
+            "mining_data: " + TestGame.Text("SELECT mining_data FROM accounts WHERE username = @u", p.accountUsername));
+    }
+}

@@ -1,0 +1,521 @@
+// The inventory area's jobs run from the start: the backpack window's buttons (InventoryManager), drag and drop between slots
+// (InventorySlot), the chest, the mailbox, gift codes, selling, equipment, XP; checked on the client's window and in accounts' rows.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+public class InventoryTests : IDisposable
+{
+    readonly TestGame game = new TestGame();
+    readonly List<string> notices = new List<string>();
+
+    public InventoryTests() => Application.logMessageReceived += OnLog;
+    public void Dispose() { Application.logMessageReceived -= OnLog; game.Dispose(); }
+    void OnLog(string text, string stack, LogType type) { if (text.StartsWith("[GameNotice]") || text.StartsWith("[GemUpgrade]")) lock (notices) notices.Add(text); }
+    bool Noticed(string part) { lock (notices) return notices.Any(n => n.Contains(part)); }
+
+    static string Bag(params (string name, int amount)[] items) =>
+        "inventory_data = '{\"unlockedSlots\":30,\"items\":[" + string.Join(",", items.Select(i => "{\"itemName\":\"" + i.name + "\",\"amount\":" + i.amount + "}")) + "]}'";
+
+    static InventoryManager Inv => InventoryManager.Instance;
+    static InventorySlot Slot(int i) => Inv.allBackpackSlots[i].GetComponent<InventorySlot>();
+    static string Shown(int i) => Slot(i).currentItem == null ? "" : Slot(i).currentItem.itemName + "x" + Slot(i).amount;
+    static InventorySaveData Saved(PlayerStats p) => JsonUtility.FromJson<InventorySaveData>(TestGame.Text("SELECT inventory_data FROM accounts WHERE username = @u", p.accountUsername) ?? "{}") ?? new InventorySaveData();
+    static string Row(PlayerStats p) => string.Join(",", Saved(p).items.Select(i => i.itemName + "x" + i.amount));
+    static bool Shows(params string[] slots) => Enumerable.Range(0, slots.Length + 1).All(i => Shown(i) == (i < slots.Length ? slots[i] : ""));
+
+    [Fact]
+    public void BackpackSplitSortMoveAndDropFromTheWindow()
+    {
+        var p = game.Login(Bag(("Củ Cải Trắng", 10), ("ThuocHoiMau", 3), ("Củ Cải Trắng", 5)));
+        Assert.True(GameHost.RunUntil(() => Shows("Củ Cải Trắngx10", "ThuocHoiMaux3", "Củ Cải Trắngx5")), Shown(0));
+        Inv.openBackpackBtn.onClick.Invoke();
+        Assert.True(Inv.inventoryWindow.activeSelf);
+
+        Inv.ShowActionMenu(Slot(0));
+        Inv.btnSplit.onClick.Invoke();
+        Assert.True(Inv.splitPanel.activeSelf);
+        Inv.splitSlider.value = 4;
+        Inv.btnSplitOK.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Shows("Củ Cải Trắngx6", "Củ Cải Trắngx4", "ThuocHoiMaux3", "Củ Cải Trắngx5")), Shown(1));
+
+        Inv.sortBtn.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Shows("ThuocHoiMaux3", "Củ Cải Trắngx15")), Shown(0) + " " + Shown(1));
+
+        InventorySlot.slotBeingDragged = Slot(1);
+        Slot(0).OnDrop(null);
+        InventorySlot.slotBeingDragged = null;
+        Assert.True(GameHost.RunUntil(() => Shows("Củ Cải Trắngx15", "ThuocHoiMaux3")), Shown(0));
+
+        Inv.ShowActionMenu(Slot(1));
+        Inv.btnDrop.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Shows("Củ Cải Trắngx15")), Shown(1));
+        Assert.True(GameHost.RunUntil(() => Row(p) == "Củ Cải Trắngx15", 5f), Row(p));
+    }
+
+    [Fact]
+    public void UnlockingBagSlotsCostsDiamondsAndIsRefusedWhenTooPoor()
+    {
+        var p = game.Login("diamonds = 40");
+        Assert.True(GameHost.RunUntil(() => Inv.currentUnlockedSlots == 30));
+        Inv.expandBagBtn.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Inv.currentUnlockedSlots == 40), Inv.currentUnlockedSlots.ToString());
+        Assert.Equal(10, p.diamonds.Value);
+        Assert.True(Inv.allBackpackSlots[39].activeSelf);
+
+        Inv.expandBagBtn.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Noticed("Không đủ Kim Cương")));
+        Assert.Equal(40, Inv.currentUnlockedSlots);
+        Assert.True(GameHost.RunUntil(() => Saved(p).unlockedSlots == 40 && TestGame.Scalar("SELECT diamonds FROM accounts WHERE username = @u", p.accountUsername) == 10, 5f));
+    }
+
+    [Fact]
+    public void UsingAPotionHealsAndAGiftBoxGivesItsRewards()
+    {
+        var p = game.Login(Bag(("ThuocHoiMau", 2), ("Hop_Qua", 1), ("Củ Cải Trắng", 1)) + ", current_health = 20");
+        Assert.True(GameHost.RunUntil(() => Shows("ThuocHoiMaux2", "Hop_Quax1", "Củ Cải Trắngx1")), Shown(0));
+        Inv.ShowActionMenu(Slot(0));
+        Inv.btnUse.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Shown(0) == "ThuocHoiMaux1"), Shown(0));
+        Assert.Equal(70f, p.CurrentHealth);
+
+        Inv.ShowActionMenu(Slot(1));
+        Inv.btnUse.onClick.Invoke();
+        var box = GiftBoxUIManager.Instance;
+        Assert.True(GameHost.RunUntil(() => box.popupPanel.activeSelf), "the gift box popup opens");
+        Assert.Equal("x1", box.rewardsContainer.GetChild(0).Find("Amount").GetComponent<TMPro.TextMeshProUGUI>().text);
+        Assert.True(GameHost.RunUntil(() => Row(p) == "ThuocHoiMaux1,Củ Cải Trắngx1,HatCaRotx3", 5f), Row(p));
+        Assert.True(GameHost.RunUntil(() => Enumerable.Range(0, 4).Any(i => Shown(i) == "HatCaRotx3")), Shown(2));
+
+        // A material cannot be used; a consumable the bag no longer holds is refused by the server.
+        Inv.ShowActionMenu(Slot(Enumerable.Range(0, 4).First(i => Shown(i) == "Củ Cải Trắngx1")));
+        Inv.btnUse.onClick.Invoke();
+        Assert.True(Noticed("không dùng trực tiếp được"));
+        p.UseConsumableServerRpc("Hop_Qua");
+        Assert.True(GameHost.RunUntil(() => Noticed("Không đủ 'Hop_Qua'")));
+    }
+
+    [Fact]
+    public void SellingFromTheSellPanelPaysCoinsAndRefusesWhatCannotBeSold()
+    {
+        var p = game.Login(Bag(("Củ Cải Trắng", 5), ("CanhThienThan", 1)) + ", coins = 100");
+        Assert.True(GameHost.RunUntil(() => Shows("Củ Cải Trắngx5", "CanhThienThanx1")), Shown(0));
+        var shop = ShopUIManager.Instance;
+        shop.OpenSellShop();
+        GameHost.Frame();
+        Assert.Equal(1, shop.itemListParent.childCount);   // the wing sells for nothing: not listed
+        shop.itemListParent.GetChild(0).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        shop.amountSlider.value = 3;
+        Assert.Equal("24 xu", shop.txtTotalPrice.text);
+        shop.btnSell.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Shows("Củ Cải Trắngx2", "CanhThienThanx1")), Shown(0));
+        Assert.Equal(124, p.coins.Value);
+        Assert.False(shop.detailPanel.activeSelf);
+        Assert.True(GameHost.RunUntil(() => Row(p) == "Củ Cải Trắngx2,CanhThienThanx1" && TestGame.Scalar("SELECT coins FROM accounts WHERE username = @u", p.accountUsername) == 124, 5f));
+
+        p.SellItemServerRpc(1, 1, "CanhThienThan");
+        Assert.True(GameHost.RunUntil(() => Noticed("Vật phẩm này không bán được!")));
+        p.SellItemServerRpc(0, 9, "Củ Cải Trắng");
+        Assert.True(GameHost.RunUntil(() => Noticed("không đủ để bán")));
+        Assert.Equal(124, p.coins.Value);
+    }
+
+    [Fact]
+    public void EquipByDraggingToTheWingSlotAndUnequip()
+    {
+        var p = game.Login(Bag(("CanhThienThan", 1), ("Củ Cải Trắng", 1)));
+        Assert.True(GameHost.RunUntil(() => Shows("CanhThienThanx1", "Củ Cải Trắngx1")), Shown(0));
+
+        // Into the wrong slot: refused on the client.
+        InventorySlot.slotBeingDragged = Slot(0);
+        Inv.equipmentSlots[0].OnDrop(null);
+        Assert.True(Noticed("không mặc vào ô này được"));
+        Inv.equipmentSlots[1].OnDrop(null);
+        InventorySlot.slotBeingDragged = null;
+        Assert.True(GameHost.RunUntil(() => Inv.equipmentSlots[1].currentItem != null && Shows("Củ Cải Trắngx1")), Shown(0));
+        Assert.Equal("CanhThienThan", Inv.equipmentSlots[1].currentItem.itemName);
+        Assert.True(GameHost.RunUntil(() => Saved(p).equippedItems[1] == "CanhThienThan" && Row(p) == "Củ Cải Trắngx1", 5f), Row(p));
+
+        Inv.UnequipSlot(1);
+        Assert.True(GameHost.RunUntil(() => Inv.equipmentSlots[1].currentItem == null && Enumerable.Range(0, 2).Any(i => Shown(i) == "CanhThienThanx1")), Shown(1));
+        Assert.True(GameHost.RunUntil(() => string.IsNullOrEmpty(Saved(p).equippedItems[1]) && Row(p).Contains("CanhThienThanx1"), 5f), Row(p));
+    }
+
+    [Fact]
+    public void ChestOpenDepositWithdrawAndBuySlots()
+    {
+        var p = game.Login(Bag(("Củ Cải Trắng", 7), ("ThuocHoiMau", 2)) + ", diamonds = 5, huong_dan = 1000");   // past the tutorial, which closes open panels
+        Assert.True(GameHost.RunUntil(() => Shows("Củ Cải Trắngx7", "ThuocHoiMaux2")), Shown(0));
+        p.transform.position = Scenes.ChestAt;
+        PlayerLoopStandIn.SendMessage(GameObject.Find("RuongChua"), "OnMouseDown");
+        var chest = ChestUI.Instance;
+        Assert.True(GameHost.RunUntil(() => chest.DangMo && chest.chestGrid.childCount > 0), "the chest opens");
+        Assert.True(Inv.inventoryWindow.activeSelf);
+        InventorySlot ChestSlot(int i) => chest.chestGrid.GetComponentsInChildren<InventorySlot>().FirstOrDefault(c => c.chiSoORuong == i);
+
+        InventorySlot.slotBeingDragged = Slot(0);
+        ChestSlot(0).OnDrop(null);
+        Assert.True(GameHost.RunUntil(() => ChestSlot(0)?.amount == 7 && Shows("ThuocHoiMaux2")), Shown(0));
+        Assert.Equal("Củ Cải Trắng", ChestSlot(0).currentItem.itemName);
+        Assert.True(GameHost.RunUntil(() => Row(p) == "ThuocHoiMaux2" && (TestGame.Text("SELECT chest_data FROM accounts WHERE username = @u", p.accountUsername) ?? "").Contains("Củ Cải Trắng"), 5f), Row(p));
+
+        chest.LayRaBaLo(0, 3);
+        Assert.True(GameHost.RunUntil(() => ChestSlot(0)?.amount == 4 && Shows("ThuocHoiMaux2", "Củ Cải Trắngx3")), ChestSlot(0)?.amount + " " + Shown(1) + " " + Row(p));
+        chest.CatVaoRuong(0, 2);
+        Assert.True(GameHost.RunUntil(() => ChestSlot(1)?.amount == 2 && Shows("Củ Cải Trắngx3")), Shown(0));
+        InventorySlot.slotBeingDragged = ChestSlot(1);   // move inside the chest: the two slots swap
+        ChestSlot(0).OnDrop(null);
+        Assert.True(GameHost.RunUntil(() => ChestSlot(0)?.currentItem?.itemName == "ThuocHoiMau" && ChestSlot(1)?.amount == 4));
+        InventorySlot.slotBeingDragged = ChestSlot(1);   // chest to backpack: the whole stack, merged into the bag's
+        Slot(1).OnDrop(null);
+        InventorySlot.slotBeingDragged = null;
+        Assert.True(GameHost.RunUntil(() => ChestSlot(1)?.currentItem == null && Row(p) == "Củ Cải Trắngx7", 5f), Row(p));
+
+        chest.btnMoThemO.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Noticed("Kim Cương để mở thêm ô")));
+        Assert.Equal(5, p.diamonds.Value);
+    }
+
+    [Fact]
+    public void MailboxClaimAndDelete()
+    {
+        var p = game.Login("coins = 10");
+        var box = p.GetComponent<PlayerMailbox>();
+        box.SendMail("Quà hệ thống", "Phần thưởng", 50, 2, "ThuocHoiMau", 3);
+        p.transform.position = Scenes.MailboxAt;
+        PlayerLoopStandIn.SendMessage(GameObject.Find("HopThuLang"), "OnMouseDown");
+        var ui = MailUIManager.Instance;
+        MailSlotUI Mine() => ui.mailGrid.GetComponentsInChildren<MailSlotUI>().FirstOrDefault(m => m.txtTitle.text == "Quà hệ thống");
+        Assert.True(GameHost.RunUntil(() => ui.mailPanel.activeSelf && Mine() != null), "the mailbox opens with the mail");
+        Mine().btnOpen.onClick.Invoke();
+        Assert.True(ui.detailPanel.activeSelf);
+        Assert.Equal("ThuocHoiMau x3", ui.txtDetailRewardName.text);
+        ui.btnClaimReward.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Noticed("Đã nhận quà thành công!") && Shows("ThuocHoiMaux3")), Shown(0));
+        Assert.Equal(60, p.coins.Value);
+        Assert.Equal(2, p.diamonds.Value);
+        Assert.True(GameHost.RunUntil(() => ui.txtClaimButton.text == "ĐÃ NHẬN" && Mine()?.claimedOverlay.activeSelf == true));
+        Assert.False(ui.btnClaimReward.interactable);
+
+        // A client that claims the same mail again is refused by the server.
+        box.CmdClaimMail(box.mailbox.First(m => m.title == "Quà hệ thống").mailID);
+        Assert.True(GameHost.RunUntil(() => Noticed("đã được nhận quà trước đó")));
+        Assert.Equal(60, p.coins.Value);
+
+        ui.btnDeleteMail.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => box.mailbox.All(m => m.title != "Quà hệ thống") && Mine() == null));
+        Assert.True(GameHost.RunUntil(() => TestGame.Scalar("SELECT coins FROM accounts WHERE username = @u", p.accountUsername) == 60
+            && !(TestGame.Text("SELECT mail_data FROM accounts WHERE username = @u", p.accountUsername) ?? "").Contains("Quà hệ thống"), 5f));
+    }
+
+    [Fact]
+    public void GiftCodeGivesItsRewardsOnceAndLevelsUp()
+    {
+        string code = "GC" + TestGame.NewId();
+        TestGame.Sql($"INSERT INTO giftcodes (code, max_uses, coins, diamonds, xp, message) VALUES ('{code}', 0, 300, 4, 1000, 'Chúc mừng')");
+        var p = game.Login("coins = 0, level = 1, current_xp = 0");
+        var ui = GiftcodeUIManager.Instance;
+        ui.OpenPanel();
+        ui.codeInputField.text = code;
+        ui.confirmButton.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => ui.popupPanel.activeSelf && ui.popupTitleText.text == "Nhận Quà Thành Công"), ui.popupMessageText.text);
+        Assert.Contains("300 Xu", ui.popupMessageText.text);
+        Assert.Equal(300, p.coins.Value);
+        Assert.Equal(4, p.diamonds.Value);
+        Assert.Equal(2, p.currentLevel.Value);
+        Assert.Equal(200f, p.CurrentXP);
+        Assert.Equal(1, p.SkillPoints);
+        Assert.Equal(1, TestGame.Scalar($"SELECT COUNT(*) FROM user_giftcodes WHERE username = @u AND code = '{code}'", p.accountUsername));
+        Assert.True(GameHost.RunUntil(() => TestGame.Scalar("SELECT level FROM accounts WHERE username = @u", p.accountUsername) == 2, 5f));
+
+        ui.popupCloseButton.onClick.Invoke();
+        ui.codeInputField.text = code;
+        ui.confirmButton.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => ui.popupPanel.activeSelf && ui.popupTitleText.text == "Thất Bại"));
+        ui.popupCloseButton.onClick.Invoke();
+        ui.codeInputField.text = "KHONGCO" + TestGame.NewId();
+        ui.confirmButton.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => ui.popupPanel.activeSelf && ui.popupTitleText.text == "Thất Bại"));
+        Assert.Equal(300, p.coins.Value);
+    }
+
+    [Fact]
+    public void GiftingAnItemToAnOnlinePlayerSendsItByMailOncePerDay()
+    {
+        var giver = game.Login(Bag(("Củ Cải Trắng", 5), ("ThuocHoiMau", 1)));
+        var receiver = game.Login(newClient: true);
+        TestGame.Act(giver);
+        string to = receiver.playerName.Value;
+
+        giver.CmdGiftItem(0, 2, giver.playerName.Value, "Củ Cải Trắng");
+        Assert.True(GameHost.RunUntil(() => Noticed("Không thể tự tặng quà cho chính mình!")));
+        giver.CmdGiftItem(0, 9, to, "Củ Cải Trắng");
+        Assert.True(GameHost.RunUntil(() => Noticed("Bạn không có đủ số lượng")));
+
+        giver.CmdGiftItem(0, 2, to, "Củ Cải Trắng");
+        Assert.True(GameHost.RunUntil(() => Noticed("Đã gửi 2x Củ Cải Trắng tới hòm thư của " + to)));
+        Assert.True(Noticed(giver.playerName.Value + " vừa tặng bạn một món quà!"));
+        var mail = receiver.GetComponent<PlayerMailbox>().mailbox.Single(m => m.title == "Quà tặng từ " + giver.playerName.Value);
+        Assert.Equal(("Củ Cải Trắng", 2), (mail.itemName, mail.itemAmount));
+        Assert.True(GameHost.RunUntil(() => Row(giver) == "Củ Cải Trắngx3,ThuocHoiMaux1"
+            && (TestGame.Text("SELECT mail_data FROM accounts WHERE username = @u", receiver.accountUsername) ?? "").Contains("Quà tặng từ"), 5f), Row(giver));
+
+        giver.CmdGiftItem(1, 1, to, "ThuocHoiMau");
+        Assert.True(GameHost.RunUntil(() => Noticed("Hôm nay bạn đã tặng quà rồi!")));
+        Assert.Contains("ThuocHoiMau", Row(giver));
+    }
+
+    [Fact]
+    public void TimedItemsExpireAtLoginAndWhenTheDayChanges()
+    {
+        int today = PlayerStats.GetGameAbsoluteDay();
+        Assert.True(today > 0);
+        var p = game.Login("inventory_data = '{\"unlockedSlots\":30,\"items\":[{\"itemName\":\"CanhThienThan\",\"amount\":1,\"expireAbsDay\":" + (today - 1)
+            + "},{\"itemName\":\"ThuocHoiMau\",\"amount\":1,\"expireAbsDay\":" + today + "},{\"itemName\":\"Củ Cải Trắng\",\"amount\":2}]}', "
+            + "chest_data = '{\"unlockedSlots\":30,\"items\":[{\"itemName\":\"Hop_Qua\",\"amount\":1,\"expireAbsDay\":" + today + "},{\"itemName\":\"HatCaRot\",\"amount\":4}]}'");
+        Assert.True(GameHost.RunUntil(() => Shows("ThuocHoiMaux1", "Củ Cải Trắngx2")), Shown(0));
+
+        global::TimeManager.Instance.AdminAdvanceToNextDay();
+        Assert.True(GameHost.RunUntil(() => Shows("Củ Cải Trắngx2")), Shown(0));
+        Assert.True(GameHost.RunUntil(() => Row(p) == "Củ Cải Trắngx2", 5f), Row(p));
+        Assert.True(GameHost.RunUntil(() => !(TestGame.Text("SELECT chest_data FROM accounts WHERE username = @u", p.accountUsername) ?? "Hop_Qua").Contains("Hop_Qua"), 5f));
+        Assert.Contains("HatCaRot", TestGame.Text("SELECT chest_data FROM accounts WHERE username = @u", p.accountUsername));
+    }
+
+    [Fact]
+    public void AskingForTheBackpackAgainAndSpendingDiamonds()
+    {
+        var p = game.Login(Bag(("ThuocHoiMau", 4)) + ", diamonds = 20");
+        Assert.True(GameHost.RunUntil(() => Shows("ThuocHoiMaux4")), Shown(0));
+        Slot(0).ClearSlot();
+        p.CmdXinNapLaiKho();
+        Assert.True(GameHost.RunUntil(() => Shows("ThuocHoiMaux4")), Shown(0));
+
+        p.SpendDiamondsServerRpc(15);
+        GameHost.Frame();
+        Assert.Equal(5, p.diamonds.Value);
+        p.SpendDiamondsServerRpc(-3);
+        GameHost.Frame();
+        Assert.Equal(5, p.diamonds.Value);
+        Assert.True(GameHost.RunUntil(() => TestGame.Scalar("SELECT diamonds FROM accounts WHERE username = @u", p.accountUsername) == 5, 5f));
+    }
+
+    [Fact]
+    public void DrinkingAPotionGivesATimedBuffThatComesBackAtLogin()
+    {
+        var p = game.Login(Bag(("Thuốc Kinh Nghiệm", 1)) + ", level = 5, current_xp = 0");
+        Assert.True(GameHost.RunUntil(() => Shows("Thuốc Kinh Nghiệmx1")), Shown(0));
+        bool told = false;
+        p.OnThuocDoi += () => told = true;
+        Inv.ShowActionMenu(Slot(0));
+        Inv.btnUse.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => told && Noticed("Thuốc Kinh Nghiệm: ") && Shows()), Shown(0));
+        Assert.InRange(p.ThuocConLai(LoaiThuoc.KinhNghiem), 3590, 3600);
+        Assert.StartsWith("5|", TestGame.Text("SELECT data FROM player_buffs WHERE username = @u", p.accountUsername));
+        p.AddXP(100);
+        Assert.Equal(110f, p.CurrentXP);
+
+        // Stored buffs come back at login, the ones already run out do not.
+        string user = "t" + TestGame.NewId();
+        long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        TestGame.Sql($"REPLACE INTO player_buffs (username, data) VALUES (@u, '5|{now + 600};2|{now - 10}')", user);
+        var q = game.Login(newClient: true, user: user);
+        Assert.InRange(q.ThuocConLai(LoaiThuoc.KinhNghiem), 590, 600);
+        Assert.Equal(0, q.ThuocConLai(LoaiThuoc.GiaBan));
+    }
+
+    [Fact]
+    public void GemsMergeSocketAndDismantle()
+    {
+        string wing = "{\"itemName\":\"CanhThienThan\",\"amount\":1,\"useRandomStatsOnly\":true}";
+        var p = game.Login("coins = 10500, inventory_data = '{\"unlockedSlots\":30,\"items\":[{\"itemName\":\"Đá Máu Cấp 1\",\"amount\":6},"
+            + string.Join(",", Enumerable.Repeat(wing, 5)) + "],\"equippedItems\":[\"\",\"CanhThienThan\",\"\",\"\",\"\"]}'");
+        Assert.True(GameHost.RunUntil(() => Shown(0) == "Đá Máu Cấp 1x6"), Shown(0));
+
+        p.CmdGhepDa("Đá Máu Cấp 1");   // 5 level-1 gems always merge into one level 2 (rate 100%)
+        Assert.True(GameHost.RunUntil(() => Noticed("Ghép thành công!"), 15f));
+        Assert.Equal(8500, p.coins.Value);
+        Assert.True(GameHost.RunUntil(() => Row(p).StartsWith("Đá Máu Cấp 1x1,") && Row(p).Contains("Đá Máu Cấp 2x1"), 5f), Row(p));
+        p.CmdGhepDa("Đá Máu Cấp 1");
+        Assert.True(GameHost.RunUntil(() => Noticed("Cần 5 viên Đá Máu Cấp 1!")));
+
+        p.CmdKhamDa(0, "Đá Máu Cấp 2", false);
+        Assert.True(GameHost.RunUntil(() => Noticed("Ô này chưa mặc trang bị nào!")));
+        p.CmdKhamDa(1, "CanhThienThan", false);
+        Assert.True(GameHost.RunUntil(() => Noticed("Đó không phải đá khảm!")));
+        p.CmdKhamDa(1, "Đá Máu Cấp 2", false);   // 8000 coins, 75%: the gem is spent either way
+        Assert.True(GameHost.RunUntil(() => Noticed("Khảm thành công") || Noticed("Khảm thất bại"), 15f));
+        Assert.Equal(500, p.coins.Value);
+        Assert.True(GameHost.RunUntil(() => !Row(p).Contains("Đá Máu Cấp 2"), 5f), Row(p));
+        var gems = Saved(p).equippedItemsData[1].daChiSo ?? new string[0];
+        Assert.Equal(Noticed("Khảm thành công") ? 1 : 0, gems.Length);
+
+        p.CmdPhanGiai(Enumerable.Repeat("CanhThienThan", 5).ToArray());
+        Assert.True(GameHost.RunUntil(() => Noticed("Phân giải 5 món"), 15f));
+        Assert.Equal(0, p.coins.Value);
+        Assert.True(GameHost.RunUntil(() => !Row(p).Contains("CanhThienThan") && Saved(p).items.Sum(i => i.itemName.StartsWith("Đá Máu") ? i.amount : 0) == 2, 5f), Row(p));
+        p.CmdKhamDa(1, "Đá Máu Cấp 1", false);
+        Assert.True(GameHost.RunUntil(() => Noticed("Không đủ vàng!")));
+    }
+
+    [Fact]
+    public void MailSentToAnOfflinePlayerArrivesAtLogin()
+    {
+        string user = "t" + TestGame.NewId(), name = "Tn" + user.Substring(1);
+        AuthManager.Instance.CmdRegister(user, TestGame.Pass, name, 0);
+        Assert.True(GameHost.RunUntil(() => TestGame.Scalar("SELECT COUNT(*) FROM accounts WHERE username = @u", user) == 1));
+        DatabaseManager.Instance.GuiThuVatPhamOffline(name, "Phần thưởng dự án", "Gửi khi vắng mặt", "ThuocHoiMau", 2, 40);
+        Assert.True(GameHost.RunUntil(() => (TestGame.Text("SELECT mail_data FROM accounts WHERE username = @u", user) ?? "").Contains("Phần thưởng dự án"), 5f));
+
+        var p = game.Login(user: user);
+        var mail = p.GetComponent<PlayerMailbox>().mailbox.Single(m => m.title == "Phần thưởng dự án");
+        Assert.Equal(("ThuocHoiMau", 2, 40, false), (mail.itemName, mail.itemAmount, mail.coins, mail.isClaimed));
+    }
+
+    [Fact]
+    public void UpgradingAnEquippedWingAtTheSmith()
+    {
+        var p = game.Login("coins = 1500, diamonds = 10, huong_dan = 1000, inventory_data = '{\"unlockedSlots\":30,\"items\":[],\"equippedItems\":[\"\",\"CanhThienThan\",\"\",\"\",\"\"]}'");
+        Assert.True(GameHost.RunUntil(() => Inv.equipmentSlots[1].currentItem != null));
+        p.transform.position = Scenes.SmithAt;
+        var npc = UnityEngine.Object.FindFirstObjectByType<NPC_UpgradeEquipment>();
+        PlayerLoopStandIn.SendMessage(npc.gameObject, "OnMouseDown");
+        Assert.True(npc.upgradePanel.activeSelf);
+        npc.btnSelectSlots[0].onClick.Invoke();
+        Assert.Equal("Ô trang bị này đang trống.", npc.txtItemInfo.text);
+        npc.btnSelectSlots[1].onClick.Invoke();
+        Assert.Equal("CanhThienThan  [0/5]", npc.txtItemInfo.text);
+
+        npc.btnUpgradeDiamond.onClick.Invoke();   // 1000 coins + 5 diamonds, 90%
+        Assert.True(GameHost.RunUntil(() => npc.txtResult.text.StartsWith("Nâng cấp thành công!") || npc.txtResult.text.StartsWith("Thất bại!"), 15f), npc.txtResult.text);
+        int level = npc.txtResult.text.StartsWith("Nâng cấp") ? 1 : 0;
+        Assert.Equal((500, 5), (p.coins.Value, p.diamonds.Value));
+        Assert.Equal("CanhThienThan  [" + level + "/5]", npc.txtItemInfo.text);
+        Assert.True(GameHost.RunUntil(() => Saved(p).equippedItemsData?[1]?.upgradeLevel == level
+            && TestGame.Scalar("SELECT coins FROM accounts WHERE username = @u", p.accountUsername) == 500, 5f));
+
+        npc.btnUpgrade.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => npc.txtResult.text.StartsWith("Không đủ Xu!")), npc.txtResult.text);
+        Assert.Equal(500, p.coins.Value);
+    }
+
+    [Fact]
+    public void SpendingASkillPointRaisesTheSkillAndItsSellBonus()
+    {
+        var p = game.Login(Bag(("Củ Cải Trắng", 10)) + ", coins = 0, skill_data = '{\"skillPoints\":1,\"skills\":[{\"skillName\":\"Bargaining\",\"level\":4}]}'");
+        var skills = p.GetComponent<SkillManager>();
+        Assert.True(GameHost.RunUntil(() => skills.GetSkill("Bargaining").currentLevel == 4 && p.SkillPoints == 1));
+        skills.UpgradeSkill("Bargaining");
+        Assert.True(GameHost.RunUntil(() => skills.GetSkill("Bargaining").currentLevel == 5 && p.SkillPoints == 0));
+        Assert.True(GameHost.RunUntil(() => (TestGame.Text("SELECT skill_data FROM accounts WHERE username = @u", p.accountUsername) ?? "").Contains("\"level\":5"), 5f));
+
+        p.SellItemServerRpc(0, 10, "Củ Cải Trắng");   // 10 × 8 coins, +25% from Bargaining 5
+        Assert.True(GameHost.RunUntil(() => p.coins.Value == 100), p.coins.Value.ToString());
+
+        skills.UpgradeSkill("Bargaining");
+        Assert.True(GameHost.RunUntil(() => Noticed("Bạn không còn điểm kỹ năng!")));
+        p.SkillPoints = 1;
+        skills.UpgradeSkill("Bargaining");
+        Assert.True(GameHost.RunUntil(() => Noticed("Kỹ năng này đã đạt cấp tối đa (5)!")));
+        Assert.Equal(1, p.SkillPoints);
+    }
+
+    [Fact]
+    public void HudBarsCurrencyAndItemTooltipFollowThePlayer()
+    {
+        var p = game.Login(Bag(("ThuocHoiMau", 1)) + ", level = 3, current_xp = 100, current_health = 60, coins = 1234, diamonds = 7");
+        var hud = PlayerUIManager.Instance;
+        var money = CurrencyUIManager.Instance;
+        Assert.True(GameHost.RunUntil(() => hud.txtLevel.text == "3" && hud.txtXP.text == "100 / 2400" && hud.txtHealth.text == "60 / 100"),
+            hud.txtLevel.text + " " + hud.txtXP.text + " " + hud.txtHealth.text);
+        Assert.Equal(("1,234", "7"), (money.txtCoins.text, money.txtDiamonds.text));
+
+        p.AddXP(2400);
+        p.AddCoins(1000);
+        Assert.True(GameHost.RunUntil(() => hud.txtLevel.text == "4" && hud.txtXP.text == "100 / 3200" && money.txtCoins.text == "2,234"),
+            hud.txtLevel.text + " " + hud.txtXP.text + " " + money.txtCoins.text);
+        Assert.Equal("Điểm kỹ năng: 1", hud.txtSkillPoints.text);
+        Assert.Equal("100 / 100", hud.txtHealth.text);   // a level up heals fully
+        Assert.Equal(100f, hud.healthSlider.value);
+
+        Assert.True(GameHost.RunUntil(() => Shows("ThuocHoiMaux1")), Shown(0));
+        Slot(0).OnPointerEnter(null);
+        Assert.NotNull(ItemTooltipUI.Instance);
+        Assert.Contains(ItemTooltipUI.Instance.GetComponentsInChildren<TMPro.TextMeshProUGUI>(), t => t.text.Contains("Hồi 50 máu."));
+        Slot(0).OnPointerExit(null);
+    }
+
+    [Fact]
+    public void LearningACollectibleEffectAndLevellingIt()
+    {
+        var p = game.Login(Bag(("Dấu Chân Hoa", 6)));
+        Assert.True(GameHost.RunUntil(() => Shows("Dấu Chân Hoax6")), Shown(0));
+        p.CmdHocSuuTam(0, "Dấu Chân Hoa", 1);
+        Assert.True(GameHost.RunUntil(() => Noticed("Đã học Dấu Chân Hoa!") && Shows("Dấu Chân Hoax5")), Shown(0));
+        Assert.True(GameHost.RunUntil(() => Saved(p).dauChanBat == 1, 5f));
+
+        GameHost.Frame(30);
+        p.CmdHocSuuTam(0, "Dấu Chân Hoa", 4);   // 5 used: level 2
+        Assert.True(GameHost.RunUntil(() => Noticed("Dấu Chân Hoa lên Cấp 2!") && Shows("Dấu Chân Hoax1")), Shown(0));
+        Assert.True(GameHost.RunUntil(() => Row(p) == "Dấu Chân Hoax1" && Saved(p).suuTamDaHoc.Contains("5"), 5f), Saved(p).suuTamDaHoc);
+    }
+
+    [Fact]
+    public void RainbowGemFromOneGemOfEachColourAtTheGemMerger()
+    {
+        var p = game.Login(Bag(("Ngọc Lục Bảo Cấp 1", 2), ("Ngọc Hồng Ngọc Cấp 1", 1), ("Ngọc Lam Bảo Cấp 1", 1), ("Ngọc Hoàng Ngọc Cấp 1", 1)));
+        var gems = GemUpgradeManager.Instance;
+        var rainbow = gems.GetRecipes().Single(r => r.ma == "CAUVONG_1");
+        Assert.Equal("Ngọc Thất Sắc Cấp 1", rainbow.result.itemName);
+
+        gems.UpgradeGemServerRpc("CAUVONG_1");
+        Assert.True(GameHost.RunUntil(() => Row(p) == "Ngọc Lục Bảo Cấp 1x1,Ngọc Thất Sắc Cấp 1x1", 5f), Row(p));
+        Assert.True(GameHost.RunUntil(() => Shows("Ngọc Lục Bảo Cấp 1x1", "Ngọc Thất Sắc Cấp 1x1")), Shown(0) + " " + Shown(1));
+
+        gems.UpgradeGemServerRpc("CAUVONG_1");   // one colour left: refused, nothing taken
+        gems.UpgradeGemServerRpc("Củ Cải Trắng");
+        Assert.True(GameHost.RunUntil(() => Noticed("Không ghép được loại ngọc này!")));
+        Assert.Equal("Ngọc Lục Bảo Cấp 1x1,Ngọc Thất Sắc Cấp 1x1", Row(p));
+    }
+
+    [Fact]
+    public void GenerousGemHealsAPlayerStandingNearby()
+    {
+        var giver = game.Login("inventory_data = '{\"unlockedSlots\":30,\"items\":[],\"equippedItems\":[\"\",\"CanhThienThan\",\"\",\"\",\"\"],"
+            + "\"equippedItemsData\":[null,{\"itemName\":\"CanhThienThan\",\"amount\":1,\"daDacBiet\":\"Da_HaoPhong\"},null,null,null]}'");
+        Assert.True(DaKham.Co(giver, DaDacBiet.HaoPhong));
+        var other = game.Login("current_health = 40", newClient: true);
+        other.transform.position = giver.transform.position + new Vector3(2f, 0f, 0f);
+        Assert.True(GameHost.RunUntil(() => other.CurrentHealth == 50f, 3f), other.CurrentHealth.ToString());
+        Assert.True(Noticed(giver.playerName.Value + " hào phóng chia sẻ sinh lực! +10 máu"));
+        GameHost.Frame(30);
+        Assert.Equal(50f, other.CurrentHealth);   // once per 30 game minutes
+    }
+
+    [Fact]
+    public void ItemCatalogueFindsItemsByNameAndAdminSpawnsThem()
+    {
+        var potion = ItemData.FindItem("Thuoc_KinhNghiem");
+        Assert.Same(potion, ItemData.FindItem("thuốc kinh nghiệm"));
+        var w = FishNet.Serializing.WriterPool.Retrieve();
+        w.WriteItemData(potion);
+        w.WriteItemData(null);
+        var r = FishNet.Serializing.ReaderPool.Retrieve(w.GetArraySegment());
+        Assert.Equal("Thuốc Kinh Nghiệm", r.ReadItemData().itemName);   // sent by asset name, read back from Resources/Items
+        Assert.Null(r.ReadItemData());
+
+        var p = game.Login("is_admin = 1");
+        p.CmdAdminSpawnItem("Thuoc_KinhNghiem", 3);
+        Assert.True(GameHost.RunUntil(() => Shows("Thuốc Kinh Nghiệmx3")), Shown(0));
+        p.CmdAdminSpawnItem("Không Có Món Này", 1);
+        Assert.True(GameHost.RunUntil(() => Noticed("[Admin] Không tìm thấy vật phẩm nào khớp với 'Không Có Món Này'!")));
+        Assert.True(GameHost.RunUntil(() => Row(p) == "Thuốc Kinh Nghiệmx3", 5f), Row(p));
+
+        var q = game.Login(Bag(("ThuocHoiMau", 1)), newClient: true);   // not an admin: ignored
+        q.CmdAdminSpawnItem("Thuoc_KinhNghiem", 3);
+        GameHost.Frame(60);
+        Assert.Equal("ThuocHoiMaux1", Row(q));
+    }
+}

@@ -1,0 +1,382 @@
+// Đất Kỷ Niệm (memorial land): the jobs run from the client's own server calls (the land has no screen that calls them),
+// against the shared dat_manh table (one plot per account: every test buys with a fresh account).
+using System;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+public class MemorialLandTests : IDisposable
+{
+    readonly TestGame game = new TestGame();
+    public void Dispose() => game.Dispose();
+
+    static string[] Notices()
+    {
+        var go = GameObject.Find("[GameNotice]");
+        return go == null ? new string[0] : go.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true).Select(t => t.text).ToArray();
+    }
+    static bool Shown(string part) => GameHost.RunUntil(() => Notices().Any(n => n.Contains(part)), 3f);
+    static void Use(PlayerStats p) { TestGame.Act(p); PlayerStats.Instance = p; }
+
+    // The overview the client holds after CmdDkTongQuan.
+    static DkTongQuan Overview(PlayerStats p)
+    {
+        PlayerStats.DkTongQuanGanNhat = null;
+        Assert.True(GameHost.RunUntil(() => DatKyNiemServer.DaNap, 5f), "plots loaded");
+        p.CmdDkTongQuan();
+        Assert.True(GameHost.RunUntil(() => PlayerStats.DkTongQuanGanNhat != null, 2f), "overview");
+        return PlayerStats.DkTongQuanGanNhat;
+    }
+
+    // A free plot (not the plaza, not sold), picked at random so parallel runs don't collide.
+    static int FreePlot(DkTongQuan tq)
+    {
+        var rnd = new System.Random();
+        while (true)
+        {
+            int id = rnd.Next(DatKyNiemConfig.SO_MANH_CANH * DatKyNiemConfig.SO_MANH_CANH);
+            if (DatKyNiemConfig.MaHopLe(id) && Array.IndexOf(tq.ids, id) < 0
+                && TestGame.Scalar("SELECT COUNT(*) FROM dat_manh WHERE manh_id = " + id) == 0) return id;
+        }
+    }
+
+    // A level-50 account with the coins, its plot bought through CmdDkMuaManh; returns the plot id.
+    PlayerStats Owner(out int id, string row = "level = 50, coins = 200000000", bool newClient = false, string user = null)
+    {
+        var p = game.Login(row: row, newClient: newClient, user: user);
+        Use(p);
+        id = FreePlot(Overview(p));
+        p.CmdDkMuaManh(id, false);
+        int want = id;
+        Assert.True(GameHost.RunUntil(() => TestGame.Scalar("SELECT COUNT(*) FROM dat_manh WHERE manh_id = " + want + " AND chu_tk = @u", p.accountUsername) == 1, 5f), "plot saved");
+        return p;
+    }
+
+    [Fact]
+    public void BuyAPlotThenEnterItAndLeaveBackToTheVillage()
+    {
+        var p = Owner(out int id);
+        Assert.True(Shown($"Bạn đã sở hữu mảnh đất số {id + 1}"), string.Join("|", Notices()));
+        Assert.True(GameHost.RunUntil(() => PlayerStats.DkTongQuanGanNhat != null && PlayerStats.DkTongQuanGanNhat.manhCuaToi == id, 2f), "overview names my plot");
+        Assert.Contains(id, PlayerStats.DkTongQuanGanNhat.ids);
+        Assert.Equal(200_000_000 - DatKyNiemConfig.GiaManhXu(PlayerStats.DkTongQuanGanNhat.daBan - 1), p.coins.Value);   // the price before this sale
+        long now = p.coins.Value;
+        Assert.True(GameHost.RunUntil(() => TestGame.Scalar("SELECT coins FROM accounts WHERE username = @u", p.accountUsername) == now, 5f), "coins saved");
+
+        // Kết Duyên's "Đến Vườn Uyên Ương" takes the player to the plaza; "enter" inside the land walks him to his own plot.
+        p.CmdKdDenRaldavexTruong();
+        Assert.True(GameHost.RunUntil(() => p.gameObject.scene.name == "DatKyNiem", 3f), "entered: " + p.gameObject.scene.name);
+        Assert.True(Vector2.Distance(p.transform.position, DatKyNiemConfig.TamRaldavexTruong) < 2f, "at the plaza " + p.transform.position);
+        GameHost.Frame(31);
+        p.CmdDkVao(-1);
+        Assert.True(GameHost.RunUntil(() => Vector2.Distance(p.transform.position, DatKyNiemConfig.DiemDungManh(id)) < 0.1f, 2f), "at my plot " + p.transform.position);
+        p.CmdDkVe();
+        Assert.True(GameHost.RunUntil(() => p.gameObject.scene.name == "SampleScene", 3f), "back: " + p.gameObject.scene.name);
+        p.CmdDkVao(id);
+        Assert.True(Shown("Đợi một chút rồi thử lại!"), string.Join("|", Notices()));   // the portal's 3 s cooldown
+        GameHost.Frame(91);
+        p.CmdDkVao(id);
+        Assert.True(GameHost.RunUntil(() => p.gameObject.scene.name == "DatKyNiem", 3f), "entered: " + p.gameObject.scene.name);
+
+        // The plot as saved: its blob holds the opened centre piece.
+        var luu = new DatKyNiemManh();
+        using (var conn = new MySql.Data.MySqlClient.MySqlConnection(TestGame.Db))
+        {
+            conn.Open();
+            using var cmd = new MySql.Data.MySqlClient.MySqlCommand("SELECT du_lieu FROM dat_manh WHERE manh_id = " + id, conn);
+            luu.NapNhiPhan((byte[])cmd.ExecuteScalar());
+        }
+        Assert.Equal(1, luu.SoMieng());
+        Assert.True(luu.ODaMo(Cell));
+    }
+
+    [Fact]
+    public void BuyingIsRefusedBelowLevelFiftyWhenPoorAndForASecondPlot()
+    {
+        var low = game.Login(row: "level = 49, coins = 20000000");
+        Use(low);
+        low.isImprisoned.Value = true;
+        low.CmdDkVao(-1);
+        Assert.True(Shown("Bạn đang thụ án, không đi đâu được!"), string.Join("|", Notices()));
+        Assert.Equal("SampleScene", low.gameObject.scene.name);
+        int id = FreePlot(Overview(low));
+        low.CmdDkMuaManh(id, false);
+        Assert.True(Shown("Cần đạt cấp 50 mới mua được đất!"), string.Join("|", Notices()));
+        low.CmdDkCuoc(Cell);
+        Assert.True(Shown("Bạn chưa có mảnh đất nào ở Đất Kỷ Niệm!"), string.Join("|", Notices()));
+
+        var poor = game.Login(row: "level = 50, coins = 100, diamonds = 10", newClient: true);
+        Use(poor);
+        int kc = DatKyNiemConfig.QuyKimCuong(Overview(poor).giaXu);
+        poor.CmdDkMuaManh(id, true);
+        Assert.True(Shown($"Không đủ kim cương! Mua mảnh đất cần {kc} kim cương."), string.Join("|", Notices()));
+        Assert.Equal(0, TestGame.Scalar("SELECT COUNT(*) FROM dat_manh WHERE chu_tk = @u", poor.accountUsername));
+
+        var p = Owner(out int mine, newClient: true);
+        p.CmdDkMuaManh(FreePlot(Overview(p)), false);
+        Assert.True(Shown("Mỗi tài khoản chỉ được một mảnh đất!"), string.Join("|", Notices()));
+        Assert.Equal(1, TestGame.Scalar("SELECT COUNT(*) FROM dat_manh WHERE chu_tk = @u", p.accountUsername));
+    }
+
+    // The plot's cell in the centre piece (44) and the player standing on it, inside the land.
+    const int Cell = 22 + 22 * 50;
+    static void StandOn(PlayerStats p, int id, int o)
+    {
+        p.CmdDkVao(id);
+        Assert.True(GameHost.RunUntil(() => p.gameObject.scene.name == "DatKyNiem", 3f), "entered: " + p.gameObject.scene.name);
+        p.transform.position = DatKyNiemConfig.TamO(DatKyNiemConfig.OCuaMa(id, o));
+        GameHost.Frame();
+    }
+
+    [Fact]
+    public void OpenAPieceLayBricksThenHoeSowWaterFertiliseAndHarvestACell()
+    {
+        var p = Owner(out int id, row: "level = 50, coins = 200000000, diamonds = 5");
+        long coins = p.coins.Value;
+        p.CmdDkMoMieng(45, false);
+        Assert.True(Shown("Mảnh của bạn giờ có 2/100 miếng"), string.Join("|", Notices()));
+        Assert.Equal(coins - DatKyNiemConfig.GiaMiengXu(1), p.coins.Value);
+        p.CmdDkMoMieng(99, false);
+        Assert.True(Shown("Chỉ mở được miếng nằm sát miếng đã có!"), string.Join("|", Notices()));
+        p.CmdDkCuoc(Cell);                                                  // still in the village
+        Assert.True(Shown("Hãy lại gần ô đất hơn!"), string.Join("|", Notices()));
+
+        // Inside, the map's renderer asks for the plots around the player and draws them; a change is pushed to it.
+        StandOn(p, id, Cell);
+        var canh = DatKyNiemCanh.Instance;
+        Assert.True(GameHost.RunUntil(() => canh.LayManh(id)?.d != null, 2f), "my plot loaded around me");
+        Assert.True(canh.LayManh(id).laChu);
+        Assert.Equal(p.playerName.Value, canh.LayManh(id).chuTen);
+        Assert.NotNull(canh.LayManh(id + 1));                              // the 3×3 around
+        coins = p.coins.Value;
+        p.CmdDkXay(id, 1, new[] { Cell - 2, Cell - 1 }, 1);
+        Assert.True(GameHost.RunUntil(() => canh.LayManh(id).d.Gach(1, Cell - 1) == 1, 2f), "the change reaches the watcher");
+        Assert.Equal(coins - 100, p.coins.Value);
+        p.CmdDkXay(id, 1, new[] { Cell - 3 }, 7);
+        Assert.True(Shown("Viên gạch không hợp lệ!"), string.Join("|", Notices()));
+
+        var m = DatKyNiemServer.ManhCua(p.accountUsername);
+        p.CmdDkCuoc(Cell);
+        Assert.True(GameHost.RunUntil(() => m.cay.ContainsKey(Cell), 2f), "hoed");
+        p.CmdDkGieo(Cell, "Hạt Giống Củ Cải Trắng");
+        Assert.True(Shown("Bạn không có hạt giống này!"), string.Join("|", Notices()));
+        p.ServerAddItem(ItemData.FindItem("Hạt Giống Củ Cải Trắng"), 1);
+        p.ServerAddItem(ItemData.FindItem("Phân Bón"), 1);
+        p.CmdDkGieo(Cell, "Hạt Giống Củ Cải Trắng");
+        Assert.True(GameHost.RunUntil(() => m.cay[Cell].trangThai == 2, 2f), "sown");
+        Assert.Equal(0, p.ServerCountItem("Hạt Giống Củ Cải Trắng"));
+        p.CmdDkTuoi(id, Cell);
+        Assert.True(GameHost.RunUntil(() => m.cay[Cell].tuoi, 2f), "watered");
+
+        p.CmdDkBonPhan(id, Cell);
+        Assert.True(Shown("Đã dùng 1 Phân Bón"), string.Join("|", Notices()));
+        p.CmdDkBonPhan(id, Cell);
+        Assert.True(Shown("Không có Phân Bón, đã dùng 5 kim cương để bón."), string.Join("|", Notices()));
+        Assert.Equal(0, p.diamonds.Value);
+        p.CmdDkThu(id, Cell);
+        Assert.True(GameHost.RunUntil(() => m.cay[Cell].trangThai == 1, 2f), "harvested");
+        Assert.True(p.ServerCountItem("Củ Cải Trắng") >= 3, "yield " + p.ServerCountItem("Củ Cải Trắng"));
+        p.CmdDkBoOTrong(Cell);
+        Assert.True(GameHost.RunUntil(() => !m.cay.ContainsKey(Cell), 2f), "cleared");
+    }
+
+    // Two sown cells (two pieces open), quick-watered and fertilised until ripe.
+    static DatKyNiemManh TwoRipeCells(PlayerStats a, int id)
+    {
+        a.CmdDkMoMieng(45, false);
+        StandOn(a, id, Cell);
+        var m = DatKyNiemServer.ManhCua(a.accountUsername);
+        a.CmdDkCuoc(Cell);
+        a.CmdDkCuoc(Cell + 1);
+        Assert.True(GameHost.RunUntil(() => m.cay.Count == 2, 2f), "hoed");
+        a.CmdDkCuoc(Cell + 2);
+        Assert.True(Shown("Đã đủ 2 ô trồng!"), string.Join("|", Notices()));
+        a.ServerAddItem(ItemData.FindItem("Hạt Giống Củ Cải Trắng"), 5);
+        a.ServerAddItem(ItemData.FindItem("Phân Bón"), 4);
+        a.CmdDkGieoNhanh("Hạt Giống Củ Cải Trắng");
+        Assert.True(Shown("Đã gieo 2 ô Hạt Giống Củ Cải Trắng."), string.Join("|", Notices()));
+        Assert.Equal(3, a.ServerCountItem("Hạt Giống Củ Cải Trắng"));
+        a.CmdDkTuoiNhanh(id);
+        Assert.True(Shown("Đã tưới 2 cây."), string.Join("|", Notices()));
+        for (int i = 0; i < 2; i++) { a.CmdDkBonPhan(id, Cell); a.CmdDkBonPhan(id, Cell + 1); }
+        Assert.True(GameHost.RunUntil(() => DatKyNiemManh.CayChin(m.cay[Cell]) && DatKyNiemManh.CayChin(m.cay[Cell + 1]), 2f), "ripe");
+        return m;
+    }
+
+    [Fact]
+    public void QuickSowWaterThenAStrangerStealsAndAHelperQuickHarvests()
+    {
+        var a = Owner(out int id);
+        var m = TwoRipeCells(a, id);
+
+        var b = game.Login(newClient: true);
+        Use(b);
+        StandOn(b, id, Cell);
+        b.CmdDkThuNhanh(id);
+        Assert.True(Shown("Thu nhanh chỉ dùng trên đất của bạn"), string.Join("|", Notices()));
+        b.CmdDkTuoi(id, Cell);
+        Assert.True(Shown("Chỉ chủ đất và người được chủ cho phép mới tưới được!"), string.Join("|", Notices()));
+        b.CmdDkThu(id, Cell);
+        Assert.True(Shown($"Bạn vừa thu trộm trên đất của {a.playerName.Value}! +20 điểm tội ác."), string.Join("|", Notices()));
+        Assert.True(Shown($"{b.playerName.Value} vừa thu trộm Củ Cải Trắng trên Đất Kỷ Niệm của bạn!"), string.Join("|", Notices()));
+        Assert.Equal(20, b.crimePoints.Value);
+        Assert.True(b.ServerCountItem("Củ Cải Trắng") >= 2);
+        Assert.Contains(m.nhatKy, l => l.Contains(b.playerName.Value + " thu trộm Củ Cải Trắng"));
+
+        Use(a);
+        a.CmdDkChoPhep(b.playerName.Value, true);
+        Assert.True(Shown($"{b.playerName.Value} giờ được thu hoạch và tưới trên đất của bạn."), string.Join("|", Notices()));
+        Use(b);
+        int truoc = b.ServerCountItem("Củ Cải Trắng");
+        b.CmdDkThuNhanh(id);
+        Assert.True(Shown("Đã thu 1 ô, được"), string.Join("|", Notices()));
+        Assert.True(b.ServerCountItem("Củ Cải Trắng") >= truoc + 2);
+        Assert.Equal(20, b.crimePoints.Value);
+
+        Use(a);
+        a.CmdDkChoPhep(b.playerName.Value, false);
+        Assert.True(GameHost.RunUntil(() => !m.choPhep.Contains(b.playerName.Value), 2f), "revoked");
+    }
+
+    [Fact]
+    public void AdminLocksBuildingThenResetsThePlotsBricks()
+    {
+        var p = Owner(out int id);
+        StandOn(p, id, Cell);
+        p.CmdDkXay(id, 1, new[] { Cell }, 1);
+        var m = DatKyNiemServer.ManhCua(p.accountUsername);
+        Assert.True(GameHost.RunUntil(() => m.Gach(1, Cell) == 1, 2f), "laid");
+
+        p.CmdDkAdminKhoaXay(id, 3);   // not an admin: nothing happens
+        GameHost.Frame(5);
+        Assert.Equal(0, m.khoaXayToi);
+
+        var admin = game.Login(row: "is_admin = 1, huong_dan = 1000", newClient: true);
+        Use(admin);
+        admin.CmdDkAdminKhoaXay(id, 3);
+        Assert.True(Shown($"[Admin] Đã khoá xây mảnh {id + 1} trong 3 ngày."), string.Join("|", Notices()));
+        Use(p);
+        p.CmdDkXay(id, 1, new[] { Cell + 1 }, 1);
+        Assert.True(Shown("Mảnh đất này đang bị khoá xây do vi phạm!"), string.Join("|", Notices()));
+        Assert.Equal(0, m.Gach(1, Cell + 1));
+
+        Use(admin);
+        admin.CmdDkAdminKhoaXay(id, 0);
+        admin.CmdDkAdminDatLai(id);
+        Assert.True(Shown($"[Admin] Đã đặt lại gạch mảnh {id + 1} của {p.playerName.Value}"), string.Join("|", Notices()));
+        Assert.Equal(0, m.Gach(1, Cell));
+        Assert.Equal(0, m.khoaXayToi);
+    }
+
+    [Fact]
+    public void PlaceADecorationFromTeencodeStorageThenRemoveItBackToStorage()
+    {
+        var p = Owner(out int id);
+        Assert.True(GameHost.RunUntil(() => TeencodeServer.DaNap, 5f), "Teencode storage loaded");
+        Assert.True(TeencodeServer.KhoDoi(p.accountUsername, 1, 1));   // one chair bought in the Teencode shop
+        StandOn(p, id, Cell);
+        var m = DatKyNiemServer.ManhCua(p.accountUsername);
+
+        p.CmdDkDatDo(id, 1, Cell);
+        Assert.True(GameHost.RunUntil(() => m.doVat.Count == 1, 2f), "placed");
+        Assert.True(GameHost.RunUntil(() => PlayerStats.TcKhoIds.Length == 0, 2f), "storage sent");
+        Assert.True(GameHost.RunUntil(() => TestGame.Scalar("SELECT COALESCE(SUM(so),0) FROM tc_kho WHERE tk = @u", p.accountUsername) == 0, 5f), "storage saved");
+        p.CmdDkCuoc(Cell);
+        Assert.True(Shown("Ô này đang có vật cản hoặc đồ trang trí!"), string.Join("|", Notices()));
+        p.CmdDkDatDo(id, 1, Cell + 1);
+        Assert.True(Shown("Bạn không còn Ghế Gỗ trong kho trang trí!"), string.Join("|", Notices()));
+
+        p.CmdDkGoDo(id, Cell);
+        Assert.True(GameHost.RunUntil(() => m.doVat.Count == 0 && PlayerStats.TcKhoIds.Length == 1 && PlayerStats.TcKhoSo[0] == 1, 2f), "back in storage");
+        Assert.True(GameHost.RunUntil(() => TestGame.Scalar("SELECT so FROM tc_kho WHERE tk = @u AND do_id = 1", p.accountUsername) == 1, 5f), "storage saved");
+    }
+
+    [Fact]
+    public void ReleaseAChickenFillTheTroughPetItAndCollectItsDailyProducts()
+    {
+        var p = Owner(out int id);
+        var m = DatKyNiemServer.ManhCua(p.accountUsername);
+        p.CmdDkThaThu("Gà Trắng");
+        Assert.True(Shown("Bạn không có Gà Trắng trong ba lô!"), string.Join("|", Notices()));
+        p.ServerAddItem(ItemData.FindItem("Gà Trắng"), 1);
+        p.ServerAddItem(ItemData.FindItem("Thức ăn gia súc"), 3);
+        p.CmdDkThaThu("Gà Trắng");
+        Assert.True(Shown("Đã thả Gà Trắng lên đất của bạn!"), string.Join("|", Notices()));
+        Assert.Single(m.vat);
+        Assert.Equal(0, p.ServerCountItem("Gà Trắng"));
+        p.CmdDkChoAn(3);
+        Assert.True(Shown("Đã bỏ 3 Thức ăn gia súc vào máng. Máng còn 2 phần."), string.Join("|", Notices()));
+        Assert.Equal(0, p.ServerCountItem("Thức ăn gia súc"));
+
+        var ga = m.vat[0];
+        StandOn(p, id, Cell);
+        var tm = global::TimeManager.Instance;
+        void Day() { tm.AdminAdvanceToNextDay(); GameHost.Frame(3); }
+        p.CmdDkVatNuoi(id, ga.id);
+        Assert.True(GameHost.RunUntil(() => ga.vuotVe, 2f), "petted");
+        Day();                                  // grown up, fed from the trough
+        Assert.True(ga.lon && ga.an && !ga.vuotVe && !ga.coSanPham);
+        p.CmdDkVatNuoi(id, ga.id);
+        Assert.True(GameHost.RunUntil(() => ga.vuotVe, 2f), "petted");
+        Day();                                  // fed and petted: a good egg
+        Assert.True(ga.coSanPham && !ga.cui);
+        p.CmdDkVatNuoi(id, ga.id);
+        Assert.True(GameHost.RunUntil(() => p.ServerCountItem("Trứng Gà") == 1, 2f), "egg");
+        Day();                                  // not petted: a poor egg, its last: the chicken leaves its meat
+        Assert.True(ga.coSanPham && ga.cui);
+        p.CmdDkVatNuoi(id, ga.id);
+        Assert.True(Shown("Gà Trắng đã hết tuổi thọ."), string.Join("|", Notices()));
+        Assert.Equal(1, p.ServerCountItem("Trứng Gà Lép"));
+        Assert.Equal(1, p.ServerCountItem("Thịt Gà"));
+        Assert.Empty(m.vat);
+    }
+
+    [Fact]
+    public void APartnerDecoratesTheTổẤmAndTheBreakUpReturnsTheDecoration()
+    {
+        // a and b are a couple of 40 days (the thread as Kết Duyên saves it), read at their login.
+        string ua = "t" + TestGame.NewId(), ub = "t" + TestGame.NewId(), hn = KetDuyenConfig.HomNay();
+        TestGame.Sql($"INSERT INTO ket_duyen (tk_a, tk_b, ten_a, ten_b, loai, ngay_ket, ngay_ben_nhau, ngay_vao_a, ngay_vao_b, ngay_tinh, trang_thai) " +
+                     $"VALUES ('{ua}', '{ub}', 'Tn{ua.Substring(1)}', 'Tn{ub.Substring(1)}', 1, NOW(), 40, '{hn}', '{hn}', '{hn}', 1)");
+        var a = Owner(out int id, user: ua);
+        StandOn(a, id, Cell);
+        var b = game.Login(user: ub, newClient: true);
+        Use(b);
+        Assert.True(GameHost.RunUntil(() => TeencodeServer.DaNap, 5f), "Teencode storage loaded");
+        Assert.True(TeencodeServer.KhoDoi(ub, 1, 1));
+
+        b.CmdKdDichChuyen();                     // to the partner, standing in her plot
+        Assert.True(GameHost.RunUntil(() => b.gameObject.scene.name == "DatKyNiem", 3f), "went to the partner: " + string.Join("|", Notices()));
+        b.CmdDkDatDo(id, 1, Cell + 1);
+        var m = DatKyNiemServer.ManhCua(ua);
+        Assert.True(GameHost.RunUntil(() => m.doVat.Count == 1, 2f), "placed: " + string.Join("|", Notices()));
+        Assert.Equal(0, TeencodeServer.KhoSo(ub, 1));
+        Assert.True(GameHost.RunUntil(() => TestGame.Scalar($"SELECT COUNT(*) FROM to_am_do WHERE manh = {id} AND tk = @u", ub) == 1, 5f), "who placed it, saved");
+
+        Use(a);
+        a.CmdKdChiaTay(0);                       // both agree to part: the chair goes back to b's storage
+        Use(b);
+        b.CmdKdChiaTay(3);
+        Assert.True(GameHost.RunUntil(() => m.doVat.Count == 0 && TeencodeServer.KhoSo(ub, 1) == 1, 2f), "returned: " + string.Join("|", Notices()));
+        Assert.True(GameHost.RunUntil(() => TestGame.Scalar($"SELECT COUNT(*) FROM to_am_do WHERE manh = {id}") == 0, 5f), "to_am_do cleared");
+    }
+
+    [Fact]
+    public void LoggingInAgainUpdatesTheOwnersLastSeenInTheNextBatchSave()
+    {
+        var p = Owner(out int id, newClient: true);
+        string user = p.accountUsername;
+        var m = DatKyNiemServer.ManhCua(user);
+        m.lanCuoi = 1;                                   // last seen long ago
+        TestGame.Sql("UPDATE dat_manh SET lan_cuoi = 1 WHERE chu_tk = @u", user);
+        FishNet.InstanceFinder.ClientManager.StopConnection(p.Owner);
+        GameHost.Frame(10);
+
+        long truoc = (long)DatKyNiemConfig.GioUnix();
+        var back = game.Login(newClient: true, user: user);
+        Assert.True(m.lanCuoi >= truoc, "last seen " + m.lanCuoi);
+        Assert.True(GameHost.RunUntil(() => TestGame.Scalar("SELECT lan_cuoi FROM dat_manh WHERE chu_tk = @u", user) >= truoc, 60f), "saved in the batch");
+        Use(back);
+        Assert.Equal(id, Overview(back).manhCuaToi);
+    }
+}

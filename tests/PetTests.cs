@@ -1,0 +1,700 @@
+// Pets, pet arena and duels, pet dungeon, world boss, digging and pet cards, mounts (issue 9): each job started where its user starts it,
+// with what the client was sent or shows and the rows in the database.
+using System;
+using System.Linq;
+using GameSave;
+using TMPro;
+using UnityEngine;
+using Xunit;
+
+public class PetTests : IDisposable
+{
+    readonly TestGame game = Fresh();
+
+    // The world's saved clock and boss (server_state) outlive a run, as on a real server: these tests start a fresh world (day 1, no boss),
+    // else a world left on day 15 would raise the boss at boot.
+    static TestGame Fresh()
+    {
+        TestGame.Sql("UPDATE server_state SET boss_data = NULL, time_data = NULL");
+        return new TestGame();
+    }
+    public void Dispose() { Application.logMessageReceived -= Log; game.Dispose(); }
+
+    const string Meo = "Mèo Tam Thể";
+
+    // A row SET list: a pet (record + its bag item, equipped in the special slot when `active`) plus extra bag items.
+    static string PetRow(string guid, bool active, int star = 1, int level = 1, string extraItems = "", string more = "")
+    {
+        string pets = "{\"activePetId\":\"" + (active ? guid : "") + "\",\"pets\":[{\"id\":\"" + guid + "\",\"petId\":\"meo_tam_the\",\"starLevel\":" + star + ",\"currentLevel\":" + level + ",\"currentExp\":0}]}";
+        string inv = "{\"unlockedSlots\":30,\"items\":[{\"itemName\":\"" + Meo + "\",\"amount\":1,\"instanceId\":\"" + guid + "\"}" + extraItems + "],\"equippedItems\":[\"\",\"\",\"\",\"\",\"" + (active ? Meo : "") + "\"]}";
+        return "pets_data = '" + pets + "', inventory_data = '" + inv + "'" + (more == "" ? "" : ", " + more);
+    }
+
+    // The toasts the client shows (GameNotice.Show logs each one, also where it draws nothing).
+    readonly System.Collections.Generic.List<string> notices = new System.Collections.Generic.List<string>();
+    public PetTests() => Application.logMessageReceived += Log;
+    void Log(string text, string stack, LogType type) { if (text.StartsWith("[GameNotice]")) notices.Add(text); }
+    string[] Notices() => notices.ToArray();
+    bool Shown(string part) => notices.Any(n => n.Contains(part));
+    // The result effect (HieuUngRenDo) shows its toast when its animation reveals the result: game frames, a few seconds.
+    bool Shows(string part) => GameHost.RunUntil(() => Shown(part), 8);
+
+    // Waits (game frames) until the debounced save has written `part` into the account's column.
+    static void Saved(PlayerStats p, string column, string part) =>
+        Assert.True(GameHost.RunUntil(() => (TestGame.Text("SELECT " + column + " FROM accounts WHERE username = @u", p.accountUsername) ?? "").Contains(part), 6),
+            column + " holds " + part + ": " + TestGame.Text("SELECT " + column + " FROM accounts WHERE username = @u", p.accountUsername));
+
+    static PlayerPetData Record(string user, string guid) =>
+        JsonUtility.FromJson<PlayerPetSystemSaveData>(TestGame.Text("SELECT pets_data FROM accounts WHERE username = @u", user)).pets.FirstOrDefault(p => p.id == guid);
+
+    [Fact]
+    public void ActivePetComesBackAtLoginFollowsAndIsRecalledAndSummoned()
+    {
+        string guid = Guid.NewGuid().ToString();
+        var p = game.Login(PetRow(guid, active: true));
+        var pm = p.GetComponent<PlayerPetManager>();
+
+        // Restored at login, the list synced to the client, the follower shows.
+        Assert.Equal("meo_tam_the", pm.networkActivePetId.Value);
+        Assert.Equal(guid, pm.petSystemData.activePetId);
+        Assert.NotNull(pm.currentVisualPet);
+        Assert.NotNull(pm.currentVisualPet.GetComponent<PetFollower>());
+
+        // Recall: the same GUID again sends it home.
+        pm.CmdActivatePetByGuid(guid);
+        GameHost.Frame(3);
+        Assert.Equal("", pm.networkActivePetId.Value);
+        Assert.True(pm.currentVisualPet == null);
+        Assert.True(Shown("Thu công đã về nhà!"));
+        Saved(p, "pets_data", "\"activePetId\":\"\"");
+
+        // Summon again; an unknown GUID is refused.
+        pm.CmdActivatePetByGuid(guid);
+        GameHost.Frame(3);
+        Assert.Equal("meo_tam_the", pm.networkActivePetId.Value);
+        Saved(p, "pets_data", "\"activePetId\":\"" + guid + "\"");
+        pm.CmdActivatePetByGuid("khong-co");
+        GameHost.Frame(3);
+        Assert.True(Shown("Không tìm thấy dữ liệu thu công này!"));
+        Assert.Equal("meo_tam_the", pm.networkActivePetId.Value);
+    }
+
+    static string Item(string name, int n) => ",{\"itemName\":\"" + name + "\",\"amount\":" + n + "}";
+    static int Count(PlayerStats p, string name) => string.IsNullOrEmpty(p.serverInventoryJson) ? 0 :
+        JsonUtility.FromJson<InventorySaveData>(p.serverInventoryJson).items.Where(i => i.itemName == name).Sum(i => i.amount);
+
+    [Fact]
+    public void FeedingLevelsThePetUpToItsStarCap()
+    {
+        string guid = Guid.NewGuid().ToString();
+        var p = game.Login(PetRow(guid, active: true, extraItems: Item("Hạt Thú Cưng", 2)));
+        var pm = p.GetComponent<PlayerPetManager>();
+
+        // 250 EXP: level 1 -> 2 (100), 150 left toward level 3 (200).
+        pm.CmdFeedPet(guid, "Hạt Thú Cưng");
+        GameHost.Frame(3);
+        Assert.Equal(1, Count(p, "Hạt Thú Cưng"));
+        var mine = pm.petSystemData.pets.Single(x => x.id == guid);
+        Assert.Equal((2, 150), (mine.currentLevel, mine.currentExp));
+        Assert.True(Shown("Thú cưng đã thăng cấp lên 2!"));
+        Saved(p, "pets_data", "\"currentLevel\":2,\"currentExp\":150");
+
+        // At the cap of its stars (20 x 1) it eats nothing.
+        string full = Guid.NewGuid().ToString();
+        var q = game.Login(PetRow(full, active: true, level: 20, extraItems: Item("Hạt Thú Cưng", 1)), newClient: true);
+        TestGame.Act(q);
+        q.GetComponent<PlayerPetManager>().CmdFeedPet(full, "Hạt Thú Cưng");
+        GameHost.Frame(3);
+        Assert.True(Shown("Thú cưng đã đạt cấp tối đa 20 của 1 sao"));
+        Assert.Equal(1, Count(q, "Hạt Thú Cưng"));
+    }
+
+    [Fact]
+    public void StarUpCostsShardsAndCoinsAndMayEvolveIntoAnotherForm()
+    {
+        string guid = Guid.NewGuid().ToString();
+        var p = game.Login(PetRow(guid, active: false, level: 20, extraItems: Item(PetConfig.TEN_ITEM_MANH, 25), more: "coins = 100000"));
+        var pm = p.GetComponent<PlayerPetManager>();
+
+        pm.CmdUpgradePet(guid, false, Meo);
+        GameHost.Frame(3);
+        Assert.Equal(40000, p.coins.Value);
+        Assert.Equal(5, Count(p, PetConfig.TEN_ITEM_MANH));
+        var mine = pm.petSystemData.pets.Single(x => x.id == guid);
+        if (mine.starLevel == 2)
+        {
+            // Success: two stars and the other form of the family; the bag item follows it.
+            Assert.Equal("meo_muop", mine.petId);
+            Assert.Equal(1, Count(p, "Mèo Mướp"));
+            Saved(p, "pets_data", "\"petId\":\"meo_muop\",\"starLevel\":2");
+        }
+        else Assert.Equal((1, "meo_tam_the"), (mine.starLevel, mine.petId));
+        Assert.True(GameHost.RunUntil(() => TestGame.Scalar("SELECT coins FROM accounts WHERE username = @u", p.accountUsername) == 40000, 6));
+
+        // Not enough shards for the next try: refused before any coin is taken.
+        pm.CmdUpgradePet(guid, false, Meo);
+        GameHost.Frame(3);
+        Assert.True(Shown(mine.starLevel == 2 ? "Phải nuôi đủ cấp 40 mới tiến hóa được (đang cấp 20)" : "Không đủ Mảnh Thú Cưng!"));
+        Assert.Equal(40000, p.coins.Value);
+    }
+
+    [Fact]
+    public void SalvageAndPurifyTakeTheirPriceOrAreRefused()
+    {
+        string guid = Guid.NewGuid().ToString(), other = Guid.NewGuid().ToString();
+        string second = ",{\"itemName\":\"" + Meo + "\",\"amount\":1,\"instanceId\":\"" + other + "\"}";
+        var p = game.Login(PetRow(guid, active: false, extraItems: second + Item(PetConfig.TEN_ITEM_MANH, 10), more: "coins = 320000"));
+        var pm = p.GetComponent<PlayerPetManager>();
+        pm.petSystemData.pets.Add(new PlayerPetData { id = other, petId = "meo_tam_the" });
+
+        // Purify for coins: 10 shards and 300 000 coins, a rolled grade and rolled stats.
+        pm.CmdThanhTayPet(guid, false);
+        GameHost.Frame(3);
+        Assert.Equal(20000, p.coins.Value);
+        Assert.Equal(0, Count(p, PetConfig.TEN_ITEM_MANH));
+        var mine = pm.petSystemData.pets.Single(x => x.id == guid);
+        Assert.InRange(mine.thanhTayBac, 1, 10);
+        Assert.True(mine.thanhTayHp > 0 && mine.thanhTayAtk > 0 && mine.thanhTayDef > 0);
+        Assert.True(Shows("Thanh tẩy thành công"));
+
+        // Salvage: 20 000 coins, the pet and its record go, 5 shards (rarity C) come.
+        pm.CmdSalvagePet(guid, Meo);
+        GameHost.Frame(3);
+        Assert.Equal(0, p.coins.Value);
+        Assert.Equal(5, Count(p, PetConfig.TEN_ITEM_MANH));
+        Assert.DoesNotContain(pm.petSystemData.pets, x => x.id == guid);
+        Assert.True(Shows("Phân rã thành công, nhận được 5 Mảnh Thú Cưng!"));
+        Saved(p, "pets_data", "\"pets\":[{\"id\":\"" + other + "\"");
+
+        // Too poor for either now.
+        pm.CmdSalvagePet(other, Meo);
+        pm.CmdThanhTayPet(other, false);
+        GameHost.Frame(3);
+        Assert.True(Shown("Cần 20,000 xu để phân rã thú cưng!") || Shown("Cần 20.000 xu để phân rã thú cưng!"));
+        Assert.True(Shown("Cần 10 Mảnh Thú Cưng để thanh tẩy!"));
+        Assert.Contains(pm.petSystemData.pets, x => x.id == other);
+    }
+
+    // Walks the local player up to an NPC of the area and clicks it.
+    static void Click(PlayerStats p, Vector2 at, Type npc)
+    {
+        p.transform.position = at;
+        PlayerLoopStandIn.SendMessage(((Component)UnityEngine.Object.FindObjectOfType(npc)).gameObject, "OnMouseDown");
+        GameHost.Frame(2);
+    }
+    static UnityEngine.UI.Button Btn(string root, string name) =>
+        GameObject.Find(root).GetComponentsInChildren<UnityEngine.UI.Button>(true).First(b => b.name == name);
+    static string Txt(string root, string name) =>
+        GameObject.Find(root).GetComponentsInChildren<TextMeshProUGUI>(true).First(t => t.gameObject.name == name).text;
+
+    [Fact]
+    public void DungeonPanelBuysARunUsesMedalsAndEntersAFloor()
+    {
+        string guid = Guid.NewGuid().ToString();
+        var p = game.Login(PetRow(guid, active: true, extraItems: Item("Huy Chương Hầm Ngục Công", 10), more: "diamonds = 7"));
+        Click(p, Scenes.PetHamNguc, typeof(NPC_HamNguc));
+        Assert.True(GameHost.RunUntil(() => Txt("HamNgucUI", "ThongTin").Contains("Lượt hôm nay: <b>3</b>"), 3), Txt("HamNgucUI", "ThongTin"));
+
+        // Buy a run: 5 KC, one more run today, kept in the account's dungeon data; the second is too dear.
+        Btn("HamNgucUI", "MuaLuot").onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Txt("HamNgucUI", "ThongTin").Contains("Lượt hôm nay: <b>4</b>"), 3));
+        Assert.Equal(2, p.diamonds.Value);
+        Assert.True(Shown("Đã mua thêm 1 lượt Hầm Ngục (-5 Kim Cương)."));
+        Saved(p, "pet_dungeon_data", "\"luotMua\":1");
+        Btn("HamNgucUI", "MuaLuot").onClick.Invoke();
+        GameHost.Frame(3);
+        Assert.True(Shown("Cần 5 Kim Cương để mua thêm lượt!"));
+        Assert.Equal(2, p.diamonds.Value);
+
+        // Pick the pet in the team list, then "+10 HC Công": ten medals become permanent attack on it.
+        GameObject.Find("NoiDung").GetComponentsInChildren<UnityEngine.UI.Button>(true).First().onClick.Invoke();
+        Btn("HamNgucUI", "HC1").onClick.Invoke();
+        GameHost.Frame(3);
+        Assert.True(Shown("Mèo Tam Thể nhận vĩnh viễn +10 công!"));
+        Assert.Equal(0, Count(p, "Huy Chương Hầm Ngục Công"));
+        Assert.Equal(10, p.GetComponent<PlayerPetManager>().petSystemData.pets.Single().hnAtk);
+        Saved(p, "pets_data", "\"hnAtk\":10");
+
+        // Enter floor 1 with that team: a run is used and the battle starts on the client.
+        Btn("HamNgucUI", "VaoAi").onClick.Invoke();
+        GameHost.Frame(3);
+        Assert.True(HamNgucTranDau.DangChoi);
+        Saved(p, "pet_dungeon_data", "\"luotDaDung\":1");
+    }
+
+    static bool AnyText(Func<string, bool> f) =>
+        UnityEngine.Object.FindObjectsByType<TextMeshProUGUI>(FindObjectsInactive.Include, FindObjectsSortMode.None).Any(t => t.text != null && f(t.text));
+
+    [Fact]
+    public void DungeonLeaderboardListsTheDeepestFloorFirst()
+    {
+        TestGame.Sql("UPDATE accounts SET pet_dungeon_floor = 0 WHERE pet_dungeon_floor = 50 AND pet_dungeon_time = 1");   // earlier runs of this test
+        var p = game.Login("pet_dungeon_floor = 50, pet_dungeon_time = 1, pet_dungeon_pet = 'meo_tam_the'");
+        Click(p, Scenes.PetHamNguc, typeof(NPC_HamNguc));
+        Btn("HamNgucUI", "Bxh").onClick.Invoke();
+        GameHost.Frame(3);
+        Assert.True(BangTalnetixDanhUI.DangMo);
+        Assert.True(AnyText(t => t.Contains(p.playerName.Value)), "my row on the board");
+        Assert.True(AnyText(t => t.Contains("Tầng 50")));
+        Assert.True(AnyText(t => t.Contains("Mèo Tam Thể")));
+    }
+
+    static string DigRow(PlayerStats p) => TestGame.Text("SELECT data FROM dig_player WHERE username = @u", p.accountUsername) ?? "";
+    static string DigState() => Serialized.Get<TextMeshProUGUI>(DiggerNpcUI.Instance, "txtTinhTrang").text;
+
+    [Fact]
+    public void DiggerSellsAMachineGivesAQuestAndADigPaysACard()
+    {
+        string user = "t" + TestGame.NewId();
+        TestGame.Sql("REPLACE INTO dig_player (username, data) VALUES (@u, '{\"demKhongRaThe\":4}')", user);   // the pity counter: next card is sure
+        var p = game.Login(row: "diamonds = 40, current_health = 100", user: user);
+        var dig = p.GetComponent<PlayerDigging>();
+        DigResultMsg? ketQua = null;
+        Action<DigResultMsg> nghe = m => ketQua = m;
+        PlayerDigging.OnKetQua += nghe;
+        try
+        {
+            Click(p, Scenes.PetThoDao, typeof(NPC_Digger));
+            Assert.True(GameHost.RunUntil(() => DigState().Contains("Bạn chưa có máy đào."), 3), DigState());
+
+            // No quest without a machine.
+            Btn("DiggerCanvas", "BtnNhanNv").onClick.Invoke();
+            GameHost.Frame(3);
+            Assert.True(Shown("Bạn cần mua máy đào trước đã."));
+
+            // Buy the machine (30 KC, 100 uses), then take a quest of 5 points.
+            Btn("DiggerCanvas", "BtnMuaMay").onClick.Invoke();
+            Assert.True(GameHost.RunUntil(() => DigState().Contains("Máy đào còn <b>100/100</b> lần."), 3), DigState());
+            Assert.Equal(10, p.diamonds.Value);
+            Assert.Equal(1, Count(p, "Máy Đào"));
+            Btn("DiggerCanvas", "BtnNhanNv").onClick.Invoke();
+            Assert.True(GameHost.RunUntil(() => DigState().Contains("Đang có nhiệm vụ: còn <b>5</b> điểm."), 3), DigState());
+            Assert.True(GameHost.RunUntil(() => DigRow(p).Contains("\"maMoc\":\"hub_1\""), 5), DigRow(p));
+
+            // Away from the point: refused. On it: a dig of 1-30 s on the server's clock, then the pity card.
+            dig.CmdBatDauDao("hub_1");
+            GameHost.Frame(3);
+            Assert.True(Shown("Bạn chưa đứng đúng chỗ."));
+            p.transform.position = new Vector3(6f, -9f, 0f);
+            dig.CmdBatDauDao("hub_1");
+            Assert.True(GameHost.RunUntil(() => ketQua != null, 35), "dig result");
+            Assert.Equal(("Thẻ Mèo Tam Thể", "hub_1"), (ketQua.Value.tenVatPham, ketQua.Value.maMocVuaDao));
+            Assert.Equal("Cuối cùng cũng có! (mốc an ủi)", ketQua.Value.ghiChu);
+            Assert.Equal(1, Count(p, "Thẻ Mèo Tam Thể"));
+            Assert.True(GameHost.RunUntil(() => DigRow(p).Contains("\"doBenConLai\":99"), 5), DigRow(p));
+        }
+        finally { PlayerDigging.OnKetQua -= nghe; }
+    }
+
+    [Fact]
+    public void ChoosingAMountRidesItAndABalloonIsHeld()
+    {
+        string inv = "{\"unlockedSlots\":30,\"items\":[{\"itemName\":\"Ngựa Trắng\",\"amount\":1},{\"itemName\":\"Bóng Bay Đỏ\",\"amount\":1}]}";
+        var p = game.Login("inventory_data = '" + inv + "'");
+
+        // Nothing chosen yet: no ride.
+        p.CmdCuoiThu(true);
+        GameHost.Frame(3);
+        Assert.True(Shown("Bạn chưa chọn thú cưỡi"));
+        Assert.False(p.dangCuoi.Value);
+
+        // Choose the mount from the bag: chosen and ridden at once, its stats rolled and kept.
+        GameHost.Frame(20);
+        p.CmdChonThuCuoi(0, "Ngựa Trắng");
+        GameHost.Frame(3);
+        Assert.Equal(("Ngựa Trắng", true), (p.thuCuoiId.Value, p.dangCuoi.Value));
+        Assert.True(Shown("Đã chọn Ngựa Trắng!"));
+        Saved(p, "inventory_data", "\"thuCuoiChon\":\"" + JsonUtility.FromJson<InventorySaveData>(p.serverInventoryJson).items[0].maThuCuoi + "\"");
+
+        // Dismount, ride again.
+        p.CmdCuoiThu(false);
+        GameHost.Frame(3);
+        Assert.False(p.dangCuoi.Value);
+        GameHost.Frame(20);
+        p.CmdCuoiThu(true);
+        GameHost.Frame(3);
+        Assert.True(p.dangCuoi.Value);
+
+        // The balloon: chosen is held; put away.
+        p.CmdChonThuCuoi(1, "Bóng Bay Đỏ");
+        GameHost.Frame(3);
+        Assert.Equal(("Bóng Bay Đỏ", true), (p.bongBayId.Value, p.dangCamBong.Value));
+        p.CmdCamBong(false);
+        GameHost.Frame(3);
+        Assert.False(p.dangCamBong.Value);
+    }
+
+    [Fact]
+    public void WorldBossComesOnDay15AndAPetSentInWinsTheRewards()
+    {
+        var chat = new System.Collections.Generic.List<string>();
+        FishNet.InstanceFinder.ClientManager.RegisterBroadcast<WorldChatBroadcastMsg>((m, ch) => chat.Add(m.message));
+        string guid = Guid.NewGuid().ToString();
+        var p = game.Login(PetRow(guid, active: true, level: 20, more: "coins = 0, diamonds = 0, current_health = 100"));
+        var boss = WorldBossManager.Instance;
+        var time = global::TimeManager.Instance;
+
+        // The schedule: the warning at 23:00 on day 14, the boss on day 15.
+        int nam = 100 + new System.Random().Next(1000000);   // a date the world's saved boss state has not seen
+        time.AdminSetTime(14, -1, nam, 22, 0);
+        time.AdminSetTime(-1, -1, -1, 23, 0);
+        GameHost.Frame(2);
+        Assert.Contains(chat, m => m.Contains("Rồng Lửa"));
+        Assert.False(boss.isBossActive.Value);
+        time.AdminAdvanceToNextDay();
+        GameHost.Frame(2);
+        Assert.True(boss.isBossActive.Value);
+        Assert.Equal(5000000, boss.currentHp.Value);
+        Assert.Contains(chat, m => m.Contains("Rồng Lửa đã giáng thế"));
+
+        // Send the active pet in from the keeper's panel: -5 health, the pet fights (its follower hidden).
+        float mau = p.CurrentHealth;
+        p.transform.position = Scenes.PetCanhBoss;
+        var npc = UnityEngine.Object.FindFirstObjectByType<WorldBossNPC>();
+        npc.OnClickAttack();
+        GameHost.Frame(3);
+        Assert.True(Shown("Đã đưa Pet vào trận chiến!"));
+        Assert.Equal(mau - 5f, p.CurrentHealth);
+        var pm = p.GetComponent<PlayerPetManager>();
+        Assert.True(pm.isFightingWorldBoss.Value);
+        Assert.False(pm.currentVisualPet.activeSelf);
+        npc.OnClickAttack();
+        GameHost.Frame(3);
+        Assert.True(Shown("Pet này đang ở trong trận chiến rồi!"));
+
+        // Near the end of the fight: the last hit and the MVP are both this player.
+        boss.currentHp.Value = 1;
+        Assert.True(GameHost.RunUntil(() => !boss.isBossActive.Value, 30), "boss killed");
+        Assert.Equal((80, 70000), (p.diamonds.Value, p.coins.Value));
+        Assert.True(Shown("Bạn đã tung đòn kết liễu Rồng Lửa!"));
+        Assert.Contains(chat, m => m.Contains("Rồng Lửa đã bị đánh bại! Đòn kết liễu: " + p.playerName.Value));
+        // The world keeps the boss's state: this year's spawn, no boss left standing.
+        WorldBossSaveData luu = null;
+        Assert.True(GameHost.RunUntil(() => (luu = JsonUtility.FromJson<WorldBossSaveData>(TestGame.Text("SELECT boss_data FROM server_state LIMIT 1") ?? "{}")) != null && luu.lastSpawnYear == nam, 5));
+        Assert.Equal((15, time.currentMonth.Value), (luu.lastSpawnDay, luu.lastSpawnMonth));
+        Assert.True(luu.currentHp <= 0);
+    }
+
+    [Fact]
+    public void SkippingThePetsReviveWaitCostsFiveDiamonds()
+    {
+        var p = game.Login("diamonds = 7");
+        var boss = WorldBossManager.Instance;
+        var npc = UnityEngine.Object.FindFirstObjectByType<WorldBossNPC>();
+        npc.OnClickSkipWait();
+        GameHost.Frame(3);
+        Assert.True(Shown("Thú cưng của bạn đã sẵn sàng rồi"));
+
+        boss.deathCooldowns[p.playerName.Value] = (float)(boss.GioMang() + 60);
+        npc.OnClickSkipWait();
+        GameHost.Frame(3);
+        Assert.Equal(0f, boss.GiayChoConLai(p.playerName.Value));
+        Assert.Equal(2, p.diamonds.Value);
+        Assert.True(Shown("Đã dùng 5 Kim Cương để bỏ qua thời gian chờ!"));
+        Assert.True(GameHost.RunUntil(() => TestGame.Scalar("SELECT diamonds FROM accounts WHERE username = @u", p.accountUsername) == 2, 6));
+
+        boss.deathCooldowns[p.playerName.Value] = (float)(boss.GioMang() + 60);
+        npc.OnClickSkipWait();
+        GameHost.Frame(3);
+        Assert.True(boss.GiayChoConLai(p.playerName.Value) > 0);
+        Assert.Equal(2, p.diamonds.Value);
+    }
+
+    // p's client acts, and its screens see p as their local player (each client is its own process in the game).
+    static void AsClient(PlayerStats p) { TestGame.Act(p); PlayerStats.Instance = p; }
+
+    [Fact]
+    public void APetDuelIsOfferedAcceptedAndFoughtOrDeclined()
+    {
+        string ga = Guid.NewGuid().ToString(), gb = Guid.NewGuid().ToString();
+        var a = game.Login(PetRow(ga, active: true));
+        var b = game.Login(PetRow(gb, active: true), newClient: true);
+        var c = game.Login(newClient: true);
+        var ui = ChallengeRequestUI.Instance;
+
+        // Without a pet of one's own: refused.
+        AsClient(c);
+        c.CmdSendPetChallenge(a.playerName.Value);
+        GameHost.Frame(3);
+        Assert.True(Shown("Bạn chưa trang bị Thú Cưng để thách đấu!"));
+        Assert.False(ui.panel.activeSelf);
+
+        // A challenges B: B's prompt shows; B accepts; the fight is simulated and both pets count the match.
+        AsClient(a);
+        a.CmdSendPetChallenge(b.playerName.Value);
+        GameHost.Frame(3);
+        Assert.True(ui.panel.activeSelf);
+        Assert.Contains(a.playerName.Value + "</color> muốn thách đấu Pet với bạn!", ui.messageText.text);
+        AsClient(b);
+        Btn("ChallengeCanvas", "BtnAccept").onClick.Invoke();
+        GameHost.Frame(3);
+        Assert.False(ui.panel.activeSelf);
+        Assert.Equal(1, a.GetComponent<PlayerPetManager>().petSystemData.pets.Single().totalMatches);
+        Assert.Equal(1, b.GetComponent<PlayerPetManager>().petSystemData.pets.Single().totalMatches);
+        Assert.True(b.GetComponent<PlayerPetManager>().currentVisualPet.GetComponent<PetFollower>().isFighting);
+        Saved(b, "pets_data", "\"totalMatches\":1");
+
+        // Again, declined: A is told, nothing is fought.
+        AsClient(a);
+        a.CmdSendPetChallenge(b.playerName.Value);
+        GameHost.Frame(3);
+        AsClient(b);
+        Btn("ChallengeCanvas", "BtnDecline").onClick.Invoke();
+        GameHost.Frame(3);
+        Assert.True(Shown(b.playerName.Value + " đã từ chối lời thách đấu."));
+        Assert.Equal(1, b.GetComponent<PlayerPetManager>().petSystemData.pets.Single().totalMatches);
+    }
+
+    [Fact]
+    public void AnAdminSpawnedCardShowsInThePriceListAndSellsToTheDigger()
+    {
+        var q = game.Login();
+        var p = game.Login("is_admin = 1, coins = 0", newClient: true);   // the newest client: the screens' local player
+
+        // Not an admin: nothing is spawned.
+        AsClient(q);
+        q.CmdAdminSpawnItem("Thẻ Mèo Tam Thể", 1);
+        GameHost.Frame(3);
+        Assert.Equal(0, Count(q, "Thẻ Mèo Tam Thể"));
+
+        // The admin spawns two cards within the card quota.
+        AsClient(p);
+        long daPhat = TestGame.Scalar("SELECT IFNULL(SUM(issued), 0) FROM pet_card_state WHERE card_id = 'TheMeoTamThe'");
+        p.CmdAdminSpawnItem("Thẻ Mèo Tam Thể", 2);
+        GameHost.Frame(3);
+        Assert.Equal(2, Count(p, "Thẻ Mèo Tam Thể"));
+        Assert.True(GameHost.RunUntil(() => TestGame.Scalar("SELECT IFNULL(SUM(issued), 0) FROM pet_card_state WHERE card_id = 'TheMeoTamThe'") == daPhat + 2, 5));
+
+        // The Digger's price tab lists it with what the player holds; "Bán 1" sells one at the listed price.
+        Click(p, Scenes.PetThoDao, typeof(NPC_Digger));
+        var o = Serialized.Get<DiggerNpcUI.OThe[]>(DiggerNpcUI.Instance, "oThe").First(x => x.maThe == "TheMeoTamThe" || x.maThe == "Thẻ Mèo Tam Thể");
+        Assert.Equal("Bán 1  (có 2)", o.lblBan.text);
+        int gia = int.Parse(o.txtGia.text.TrimEnd('v').Replace(",", ""));
+        o.btnBan.onClick.Invoke();
+        GameHost.Frame(3);
+        Assert.Equal(1, Count(p, "Thẻ Mèo Tam Thể"));
+        Assert.Equal(gia, p.coins.Value);
+        Assert.True(Shown("Đã bán 1 × Thẻ Mèo Tam Thể được " + gia.ToString("N0") + " vàng."));
+        Assert.True(GameHost.RunUntil(() => TestGame.Scalar("SELECT coins FROM accounts WHERE username = @u", p.accountUsername) == gia, 6));
+
+        // More than held: refused.
+        PlayerDigging.Local.CmdBanThe("TheMeoTamThe", 5);
+        GameHost.Frame(3);
+        Assert.True(Shown("Bạn chỉ có 1 thẻ này."));
+        Assert.Equal(1, Count(p, "Thẻ Mèo Tam Thể"));
+    }
+
+    [Fact]
+    public void APetItemGrantedGetsItsRecordAndOrphanRecordsGoAtLogin()
+    {
+        // A record whose item is no longer in the bag (dropped/sold before) is cleaned when the player logs in.
+        string orphan = Guid.NewGuid().ToString();
+        var p = game.Login("is_admin = 1, inventory_data = '{\"unlockedSlots\":30,\"items\":[]}', pets_data = '{\"activePetId\":\"" + orphan + "\",\"pets\":[{\"id\":\"" + orphan + "\",\"petId\":\"meo_tam_the\"}]}'");
+        var pm = p.GetComponent<PlayerPetManager>();
+        Assert.Empty(pm.petSystemData.pets);
+        Assert.Equal("", pm.networkActivePetId.Value);
+        Saved(p, "pets_data", "\"pets\":[]");
+
+        // A pet item entering the bag registers a new pet (1 star, level 1) under the item's instance id; the client gets the list.
+        p.CmdAdminSpawnItem(Meo, 1);
+        GameHost.Frame(3);
+        var item = JsonUtility.FromJson<InventorySaveData>(p.serverInventoryJson).items.Single(i => i.itemName == Meo);
+        var rec = pm.petSystemData.pets.Single();
+        Assert.Equal((item.instanceId, "meo_tam_the", 1, 1), (rec.id, rec.petId, rec.starLevel, rec.currentLevel));
+        Saved(p, "pets_data", "\"id\":\"" + item.instanceId + "\"");
+    }
+
+    [Fact]
+    public void ArenaRegistrationThenTheMonthsRoundsAndTheRankReward()
+    {
+        var time = global::TimeManager.Instance;
+        int nam = 100 + new System.Random().Next(1000000);   // a month of its own in the arena tables
+        time.AdminSetTime(3, 1, nam, 8, 0);
+        var b = game.Login(PetRow(Guid.NewGuid().ToString(), active: true, level: 1, more: "diamonds = 50"));
+        var a = game.Login(PetRow(Guid.NewGuid().ToString(), active: true, level: 20, more: "diamonds = 60, coins = 0"), newClient: true);
+        var ui = ArenaUIManager.Instance;
+
+        // B registers from its own screen.
+        AsClient(b);
+        ui.OpenArenaUI();
+        GameHost.Frame(3);
+        ui.btnRegister.onClick.Invoke();
+        GameHost.Frame(3);
+        Assert.Equal(0, b.diamonds.Value);
+
+        // A opens the arena at its NPC: registration is open, the fee shown; registering takes 50 KC and records the pet.
+        AsClient(a);
+        Click(a, Scenes.PetDauTruong, typeof(NPCArenaInteraction));
+        Assert.True(ui.arenaPanel.activeSelf);
+        Assert.Contains("Đấu trường đã mở (Tháng 1/" + nam + ")", ui.txtRegistrationStatus.text);
+        Assert.Equal("Phí đăng ký: 50 Kim Cương", ui.txtRegistrationFee.text);
+        ui.btnRegister.onClick.Invoke();
+        GameHost.Frame(3);
+        Assert.True(Shown("Đăng ký Đấu Trường thành công! Pet Mèo Tam Thể sẽ thi đấu từ ngày 6."));
+        Assert.Equal(10, a.diamonds.Value);
+        Assert.Equal(2, TestGame.Scalar("SELECT COUNT(*) FROM pet_arena_registration WHERE month = 1 AND year = " + nam));
+        ui.RefreshUI(1, nam);
+        GameHost.Frame(3);
+        Assert.True(ui.txtAlreadyRegistered.gameObject.activeSelf);
+        ui.btnRegister.onClick.Invoke();
+        GameHost.Frame(3);
+        Assert.True(Shown("Bạn đã đăng ký tháng này rồi!"));
+        Assert.Equal(10, a.diamonds.Value);
+
+        // Too early for rewards; the game's clock then runs the rounds from day 6 and closes the month on day 26.
+        ui.btnClaimReward.onClick.Invoke();
+        GameHost.Frame(3);
+        Assert.True(Shown("Chưa tới giai đoạn nhận thưởng (ngày 26–30)."));
+        time.AdminSetTime(26, -1, -1, -1, -1);
+        GameHost.Frame(3);
+        Assert.Equal(PetArenaManager.DA_KET_THUC, PetArenaManager.Instance.currentRound.Value);
+        Assert.Equal(20, TestGame.Scalar("SELECT COUNT(*) FROM pet_arena_matches WHERE month = 1 AND year = " + nam));
+
+        // Each claims the reward of the rank the standings gave.
+        int hangA = (int)TestGame.Scalar("SELECT final_rank FROM pet_arena_standings WHERE month = 1 AND year = " + nam + " AND owner_name = @u", a.playerName.Value);
+        Assert.InRange(hangA, 1, 2);
+        ui.btnClaimReward.onClick.Invoke();
+        GameHost.Frame(3);
+        int kc = hangA == 1 ? 500 : 300, xu = hangA == 1 ? 500000 : 300000;
+        Assert.Equal((10 + kc, xu), (a.diamonds.Value, a.coins.Value));
+        Assert.True(Shown("Nhận thưởng hạng #" + hangA + ": " + kc + " kim cương + " + xu.ToString("N0") + " xu!"));
+        ui.btnClaimReward.onClick.Invoke();
+        GameHost.Frame(3);
+        Assert.True(Shown("Bạn đã nhận thưởng tháng này rồi!"));
+        Assert.Equal(10 + kc, a.diamonds.Value);
+    }
+
+    [Fact]
+    public void ATreasureMapGivesNewPointsADigStopsOnLeavingTheMapAndACardIsShownOff()
+    {
+        string user = "t" + TestGame.NewId();
+        TestGame.Sql("REPLACE INTO dig_player (username, data) VALUES (@u, '{\"coMayDao\":true,\"doBenConLai\":10}')", user);
+        string inv = "{\"unlockedSlots\":30,\"items\":[{\"itemName\":\"Bản Đồ Kho Báu\",\"amount\":1},{\"itemName\":\"Thẻ Mèo Tam Thể\",\"amount\":1}]}";
+        var p = game.Login("current_health = 100, inventory_data = '" + inv + "'", user: user);
+        var dig = p.GetComponent<PlayerDigging>();
+
+        // The map (from the Digger's panel): 1-2 new points, the map used up.
+        Click(p, Scenes.PetThoDao, typeof(NPC_Digger));
+        Btn("DiggerCanvas", "BtnBanDo").onClick.Invoke();
+        GameHost.Frame(3);
+        Assert.True(Shown("Bản đồ chỉ ra "));
+        Assert.Equal(0, Count(p, "Bản Đồ Kho Báu"));
+        Assert.InRange(dig.DuLieu.diem.Count, 1, 2);
+        Assert.Contains("Đang có nhiệm vụ: còn <b>" + dig.DuLieu.diem.Count + "</b> điểm.", DigState());
+        Btn("DiggerCanvas", "BtnBanDo").onClick.Invoke();
+        GameHost.Frame(3);
+        Assert.True(Shown("Làm xong nhiệm vụ đang có rồi hãy dùng bản đồ."));
+
+        // A dig under way is dropped when the player leaves the map; the machine keeps its use.
+        var moc = DigMarkerRegistry.TimTheoMa(dig.DuLieu.diem[0].maMoc);
+        p.transform.position = moc.viTri;
+        dig.CmdBatDauDao(moc.maMoc);
+        GameHost.Frame(2);
+        Assert.True(DigQuestManager.Instance.DangDaoDo(dig));
+        p.GetComponent<PlayerTeleport>().ServerTeleportTo("City", Scenes.Arrival(Scenes.MapIndex("City")));
+        GameHost.Frame(3);
+        Assert.False(DigQuestManager.Instance.DangDaoDo(dig));
+        Assert.False(dig.DuLieu.diem[0].daDao);
+
+        // Show off the card to everyone; again at once: wait 30 s; a card not held: refused.
+        string khoe = null;
+        Action<PlayerDigging, string, int> nghe = (ai, the, bac) => khoe = the;
+        PlayerDigging.OnKhoeThe += nghe;
+        try
+        {
+            dig.CmdKhoeThe("TheMeoTamThe");
+            GameHost.Frame(3);
+            Assert.Equal("TheMeoTamThe", khoe);
+            khoe = null;
+            dig.CmdKhoeThe("TheMeoTamThe");
+            GameHost.Frame(3);
+            Assert.Null(khoe);
+            Assert.True(Shown("Chờ 30 giây nữa mới khoe tiếp được."));
+        }
+        finally { PlayerDigging.OnKhoeThe -= nghe; }
+    }
+
+    [Fact]
+    public void AdminForcesTheBossBackAndRescansTheCardLedger()
+    {
+        var q = game.Login();
+        var p = game.Login("is_admin = 1", newClient: true);
+        var boss = WorldBossManager.Instance;
+
+        // Not an admin: nothing happens (a boss worn down to 123 stays so).
+        boss.currentHp.Value = 123;
+        AsClient(q);
+        q.CmdAdminSummonBoss(1);
+        GameHost.Frame(2);
+        Assert.Equal(123, boss.currentHp.Value);
+
+        // The admin calls the world boss: up at full health, announced.
+        AsClient(p);
+        p.CmdAdminSummonBoss(1);
+        GameHost.Frame(2);
+        Assert.True(Shown("[Admin] Đã gọi Boss Thế Giới ra quảng trường."));
+        Assert.Equal((true, 5000000), (boss.isBossActive.Value, boss.currentHp.Value));
+
+        // The ledger rescan saves online players first, then squares the card counts with every inventory: a count gone wrong is mended.
+        p.CmdAdminQuetLaiSoThe();
+        GameHost.Frame(3);
+        Assert.True(Shown("[Admin] Đã ép 2 người online ghi kho."));
+        Assert.True(GameHost.RunUntil(() => TestGame.Scalar("SELECT COUNT(*) FROM pet_card_state WHERE card_id = 'TheMeoTamThe'") == 1, 5));
+        long giu = TestGame.Scalar("SELECT held FROM pet_card_state WHERE card_id = 'TheMeoTamThe'");
+        // An offline account holds 3 cards the ledger never saw (its bag restored from a backup, say).
+        string khac = "t" + TestGame.NewId();
+        AuthManager.Instance.CmdRegister(khac, TestGame.Pass, "Tn" + khac.Substring(1), 0);
+        Assert.True(GameHost.RunUntil(() => TestGame.Scalar("SELECT COUNT(*) FROM accounts WHERE username = @u", khac) == 1));
+        TestGame.Sql("UPDATE accounts SET inventory_data = '{\"items\":[{\"itemName\":\"Thẻ Mèo Tam Thể\",\"amount\":3}]}' WHERE username = @u", khac);
+        p.CmdAdminQuetLaiSoThe();
+        GameHost.Frame(3);
+        Assert.True(Shown("sửa 1 loại thẻ"));
+        Assert.True(GameHost.RunUntil(() => TestGame.Scalar("SELECT held FROM pet_card_state WHERE card_id = 'TheMeoTamThe'") == giu + 3, 5));
+    }
+
+    [Fact]
+    public void EmptyingTheSpecialSlotSendsThePetHome()
+    {
+        string guid = Guid.NewGuid().ToString();
+        var p = game.Login(PetRow(guid, active: true, level: 3));
+        var pm = p.GetComponent<PlayerPetManager>();
+        Assert.Equal("meo_tam_the", pm.networkActivePetId.Value);
+
+        // The bag screen's unequip of slot 4: the slot empties and the pet is recalled, its record kept.
+        p.CmdUnequipItem(4);
+        GameHost.Frame(3);
+        Assert.Equal("", JsonUtility.FromJson<InventorySaveData>(p.serverInventoryJson).equippedItems[4]);
+        Assert.Equal("", pm.networkActivePetId.Value);
+        Assert.True(pm.currentVisualPet == null);
+        Saved(p, "pets_data", "\"activePetId\":\"\"");
+        Assert.Equal(3, Record(p.accountUsername, guid).currentLevel);
+    }
+
+    [Fact]
+    public void TheCombatManagersDuelCountsAWinForTheAchievement()
+    {
+        var b = game.Login(PetRow(Guid.NewGuid().ToString(), active: true, level: 1));
+        var a = game.Login(PetRow(Guid.NewGuid().ToString(), active: true, level: 20), newClient: true);
+        var duel = PetCombatManager.Instance;
+
+        // A (a level-20 pet) challenges B (level 1) through the combat manager; B's prompt shows; B accepts.
+        AsClient(a);
+        duel.CmdSendChallengeRequest(b.playerName.Value);
+        GameHost.Frame(3);
+        Assert.True(ChallengeRequestUI.Instance.panel.activeSelf);
+        AsClient(b);
+        duel.CmdReplyChallenge(a.playerName.Value, true);
+        GameHost.Frame(3);
+
+        // The stronger pet wins; the win counts toward A's "ThangTranPet" achievement; both pets count the match.
+        var muc = Serialized.Get<ThanhTuuSaveData>(a, "thanhTuu").muc.FirstOrDefault(m => m.id == "ThangTranPet");
+        Assert.NotNull(muc);
+        Assert.Equal(1, muc.dem);
+        Assert.Equal(1, b.GetComponent<PlayerPetManager>().petSystemData.pets.Single().totalMatches);
+
+        // A reply to no challenge does nothing.
+        duel.CmdReplyChallenge(a.playerName.Value, true);
+        GameHost.Frame(3);
+        Assert.Equal(1, b.GetComponent<PlayerPetManager>().petSystemData.pets.Single().totalMatches);
+    }
+}
