@@ -9,7 +9,7 @@ using UnityEngine.UI;
 public static partial class Scenes
 {
     // Where the hub's quest givers stand when no other area has placed them.
-    public static readonly Vector3 MayorAt = new Vector3(6f, -4f, 0f), FarmWorkerAt = new Vector3(-6f, -8f, 0f), ElectionAt = new Vector3(-12f, 6f, 0f);
+    public static readonly Vector3 MayorAt = new Vector3(6f, -4f, 0f), FarmWorkerAt = new Vector3(-6f, -8f, 0f), ElectionAt = new Vector3(-12f, 6f, 0f), DogAt = new Vector3(-4f, 10f, 0f);
 
     static void Quests(string scene)
     {
@@ -42,6 +42,14 @@ public static partial class Scenes
             officer.transform.position = ElectionAt;
             officer.AddComponent<BoxCollider2D>().size = new Vector2(1f, 1.5f);
             officer.AddComponent<NPCElectionInteraction>();
+        }
+
+        // A village dog (DogAI, NV4: one of them carried off the storehouse keys).
+        if (Object.FindObjectsByType<DogAI>(FindObjectsSortMode.None).Length == 0)
+        {
+            var dog = new GameObject("Dog", typeof(NetworkObject));
+            dog.transform.position = DogAt;
+            dog.AddComponent<DogAI>();
         }
 
         // Check-in board (Điểm Danh): one manager (kept across loads) and the panel with its day template and the big day-7 slot.

@@ -527,4 +527,67 @@ public class EventTests : IDisposable
         Assert.True(GameHost.RunUntil(() => chat.Any(m => m.StartsWith("Halloween đã khép lại"))), string.Join("|", chat));
         Assert.True(GameHost.RunUntil(() => !admin.hwBiNgo.Value && !player.hwBiNgo.Value), "the pumpkin heads go");
     }
+
+    static long Running(string ma) => TestGame.Scalar("SELECT trang_thai FROM su_kien WHERE ma = @u", ma);
+
+    [Fact]
+    public void AdminStartsTrungThuReleasesRabbitsThenEndsIt()
+    {
+        var admin = game.Login("is_admin = 1");
+        admin.CmdTtAdmin(3, 0);   // a round left running by an earlier run is closed first
+        Wait();
+        var player = game.Login(newClient: true);
+        TestGame.Act(player);
+        player.CmdTtAdmin(1, 3);
+        Wait();
+        Assert.NotEqual(1, Running("trungthu"));
+
+        TestGame.Act(admin);
+        admin.CmdTtAdmin(1, 3);
+        Notice("sự kiện Trung Thu lệnh 1: Đã BẬT sự kiện Trung Thu 3 ngày.");
+        Assert.True(GameHost.RunUntil(() => chat.Any(m => m.StartsWith("Trung Thu đã về! Chị Hằng xuống"))), string.Join("|", chat));
+        Assert.Equal(1, Running("trungthu"));
+        Assert.True(GameHost.RunUntil(() => TrungThuClient.DangChay), "the client's state");
+        Wait();
+        admin.CmdGsAdmin(1, 3);
+        Notice("Sự kiện Trung Thu đang chạy (cùng chỗ đứng NPC) — kết thúc Trung Thu trước đã.");
+        Wait();
+        admin.CmdTtAdmin(4, 2);
+        Notice("sự kiện Trung Thu lệnh 4: Đã thả ");
+
+        Wait();
+        admin.CmdTtAdmin(3, 0);
+        Notice("Đã KẾT THÚC sự kiện Trung Thu");
+        Assert.Equal(0, Running("trungthu"));
+        Assert.True(GameHost.RunUntil(() => !TrungThuClient.DangChay), "the client's state");
+    }
+
+    [Fact]
+    public void AdminStartsGiangSinhWhichBlocksOtherFestivalsThenEndsIt()
+    {
+        var admin = game.Login("is_admin = 1");
+        admin.CmdGsAdmin(3, 0);
+        Wait();
+        var player = game.Login(newClient: true);
+        TestGame.Act(player);
+        player.CmdGsAdmin(1, 3);
+        Wait();
+        Assert.NotEqual(1, Running("giangsinh"));
+
+        TestGame.Act(admin);
+        admin.CmdGsAdmin(1, 3);
+        Notice("sự kiện Giáng Sinh lệnh 1: Đã BẬT sự kiện Giáng Sinh 3 ngày.");
+        Assert.True(GameHost.RunUntil(() => chat.Any(m => m.StartsWith("Giáng Sinh an lành! Ông Già Noel đã tới"))), string.Join("|", chat));
+        Assert.Equal(1, Running("giangsinh"));
+        Assert.True(GameHost.RunUntil(() => GiangSinhClient.DangChay), "the client's state");
+        Wait();
+        admin.CmdTtAdmin(1, 3);
+        Notice("Sự kiện Giáng Sinh đang chạy (cùng chỗ đứng NPC) — kết thúc Giáng Sinh trước đã.");
+
+        Wait();
+        admin.CmdGsAdmin(3, 0);
+        Notice("Đã KẾT THÚC sự kiện Giáng Sinh.");
+        Assert.Equal(0, Running("giangsinh"));
+        Assert.True(GameHost.RunUntil(() => chat.Any(m => m.StartsWith("Giáng Sinh đã khép lại"))), string.Join("|", chat));
+    }
 }

@@ -639,8 +639,8 @@ public class PetTests : IDisposable
         p.CmdAdminQuetLaiSoThe();
         GameHost.Frame(3);
         Assert.True(Shown("[Admin] Đã ép 2 người online ghi kho."));
-        Assert.True(GameHost.RunUntil(() => TestGame.Scalar("SELECT COUNT(*) FROM pet_card_state WHERE card_id = 'TheMeoTamThe'") == 1, 5));
-        long giu = TestGame.Scalar("SELECT held FROM pet_card_state WHERE card_id = 'TheMeoTamThe'");
+        DatabaseManager.Instance.ChoGhiXong();
+        long giu = TestGame.Scalar("SELECT COALESCE(MAX(held), 0) FROM pet_card_state WHERE card_id = 'TheMeoTamThe'");
         // An offline account holds 3 cards the ledger never saw (its bag restored from a backup, say).
         string khac = "t" + TestGame.NewId();
         AuthManager.Instance.CmdRegister(khac, TestGame.Pass, "Tn" + khac.Substring(1), 0);

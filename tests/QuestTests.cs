@@ -298,6 +298,37 @@ public class QuestTests : IDisposable
         Eventually(() => Saved(a.accountUsername).nv == 19, "petition handed in");
     }
 
+    [Fact]
+    public void DogReturnsTheKeysForABoneFromTheFarmHandsManager()
+    {
+        var p = game.Login(row: "huong_dan = 1001, coins = 0, " + Progress("\"nv\":4,\"buoc\":1,\"lanChoAn\":" + (NhiemVuChinhConfig.Lay().soLanToiDa - 1)));
+        TestGame.Act(p);
+        var dog = UnityEngine.Object.FindObjectsByType<DogAI>(FindObjectsSortMode.None).First(d => d.gameObject.scene == p.gameObject.scene);
+        var worker = NhiemVuChinhDuLieu.TimNPCTrongScene("NPC_FarmWorkerShop", p.gameObject.scene);
+        // No bone yet: the dog gets nothing.
+        p.transform.position = dog.transform.position;
+        p.CmdNvChoAn(dog.NetworkObject);
+        GameHost.Frame(3);
+        Assert.True(Noticed("Hết xương rồi!"), All);
+
+        p.transform.position = worker.position + new Vector3(1f, 0f, 0f);
+        p.CmdNvXinXuong();
+        GameHost.Frame(3);
+        Eventually(() => Saved(p.accountUsername).xuong == 1, "bone given");
+        p.transform.position = dog.transform.position;
+        p.CmdNvChoAn(dog.NetworkObject);
+        GameHost.Frame(3);
+        Eventually(() => Saved(p.accountUsername).buoc == 2, "keys dropped");
+        Assert.Equal(2, Book.td.buoc);
+
+        p.transform.position = worker.position + new Vector3(1f, 0f, 0f);
+        p.CmdNvTraDo();
+        GameHost.Frame(3);
+        Assert.True(Noticed("Hoàn thành nhiệm vụ \"Lũ Chó Tha Chìa Khoá\"!"), All);
+        Assert.Equal(NhiemVuChinhConfig.Lay().quaXuNv4, p.coins.Value);
+        Eventually(() => Saved(p.accountUsername).nv == 5, "keys returned");
+    }
+
     // Where the quest giver stands in the player's map (PlayerStats.NvDungCanh looks it up the same way).
     static Vector3 Mayor(PlayerStats p) => NhiemVuChinhDuLieu.TimNPCTrongScene("NPCMayorInteraction", p.gameObject.scene).position;
 

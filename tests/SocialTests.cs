@@ -364,8 +364,11 @@ public class SocialTests : IDisposable
 
         // Day 10 opens registration (a fresh tournament for the date); the leader registers a squad, withdraws, registers again.
         string date = $"day = 10 AND month = {tm.currentMonth.Value} AND year = {tm.currentYear.Value}";
-        TestGame.Sql($"DELETE FROM fb_teams WHERE tour_id IN (SELECT tour_id FROM fb_tournaments WHERE {date})");
-        TestGame.Sql($"DELETE FROM fb_tournaments WHERE {date}");
+        if (TestGame.Scalar("SELECT COUNT(*) FROM information_schema.tables WHERE table_schema = DATABASE() AND table_name = 'fb_teams'") == 1)
+        {
+            TestGame.Sql($"DELETE FROM fb_teams WHERE tour_id IN (SELECT tour_id FROM fb_tournaments WHERE {date})");
+            TestGame.Sql($"DELETE FROM fb_tournaments WHERE {date}");
+        }
         tm.AdminSetTime(10, -1, -1, 8, 0);
         GameHost.Frame(2);
         long tour = TestGame.Scalar($"SELECT tour_id FROM fb_tournaments WHERE {date} AND state = 0");
