@@ -10,7 +10,7 @@ public static partial class Scenes
     // Where each NPC of the town stands in the hub (the tests walk the player there before clicking it).
     public static readonly Vector2 ChoDen = new Vector2(-12f, 8f), DoiDo = new Vector2(-8f, 8f), VongQuay = new Vector2(-4f, 8f),
         ThuongNhan = new Vector2(0f, 8f), BanHang = new Vector2(4f, 8f), ThuyHuu = new Vector2(8f, 8f), BauCu = new Vector2(12f, 8f),
-        ThiTruong = new Vector2(16f, 8f), BangGiaoHang = new Vector2(-16f, 8f);
+        ThiTruong = new Vector2(16f, 8f), BangGiaoHang = new Vector2(-16f, 8f), KhuRuong2 = new Vector2(-16f, -11f);
 
     static ItemData Item(string name) => Resources.Load<ItemData>("Items/" + name);
 
@@ -216,6 +216,17 @@ public static partial class Scenes
         pui.inputAmount = Input(projectRow, "InputAmount");
         pui.btnDonate = Button(projectRow, "BtnDonate");
         tui.projectItemPrefab = pui;
+
+        // Farm zone 2: two plots locked (zoneID 2, set in the Inspector) until the project "Khai Hoang Đất Mới" is done.
+        var khu2 = new GameObject("KhuRuongSo2");
+        khu2.SetActive(false);   // Awake reads initialPlotState: set before the zone is switched on
+        for (int i = 0; i < 2; i++)
+        {
+            var plot = FarmPlotAt(khu2, "ODat_" + i, Center(0) + KhuRuong2 + new Vector2(i, 0f));
+            plot.initialPlotState = FarmPlot.PlotState.Locked;
+            plot.zoneID = 2;
+        }
+        khu2.SetActive(true);
     }
 
     // A town NPC: its collider (clicks), its chat bubble, at its place in the hub.

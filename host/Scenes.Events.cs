@@ -1,14 +1,18 @@
 // The seasonal events' part of the hub (SampleScene), as the scene file would hold it: the calendar events' managers (spring, autumn, the winter boss),
-// their NPCs with the config the server reads from them (shop stock, rewards) and their panels.
+// their NPCs with the config the server reads from them (shop stock, rewards) and their panels; and the floor of the hub and the City
+// that the festivals put their visitors on.
 using System.Collections.Generic;
 using FishNet.Object;
 using UnityEngine;
+using UnityEngine.Tilemaps;
 using UnityEngine.UI;
 
 public static partial class Scenes
 {
     static void Events(string scene)
     {
+        // The festivals' ground in the hub and the City: the floor tilemap their visitors are put on (snow piles, flag guests, the crab).
+        if (scene == First || scene == "City") Floor(scene);
         if (scene != First) return;
         var canvas = Canvas("EventCanvas");
 
@@ -159,5 +163,18 @@ public static partial class Scenes
         bossAi.giftBoxItemData = Resources.Load<ItemData>("Items/HopQuaNoel");
         new GameObject("WinterBossManager", typeof(NetworkObject)).AddComponent<WinterBossManager>().bossPrefab = boss;
         new GameObject("WinterBossSpawnArea").AddComponent<WinterBossSpawnArea>().transform.position = new Vector3(8f, 6f, 0f);
+    }
+
+    // The map's floor ("Tilemap_NenDat*", which TraoCoViTri reads), covering the map but a margin at its edges.
+    static void Floor(string scene)
+    {
+        var c = Center(MapIndex(scene));
+        var grid = new GameObject("Grid_SuKien", typeof(Grid));
+        var floor = new GameObject("Tilemap_NenDat_SuKien", typeof(Tilemap)).GetComponent<Tilemap>();
+        floor.transform.SetParent(grid.transform, false);
+        var tile = ScriptableObject.CreateInstance<Tile>();
+        for (int x = (int)(c.x - MapHalfWidth) + 2; x < c.x + MapHalfWidth - 2; x++)
+            for (int y = (int)(c.y - MapHalfHeight) + 2; y < c.y + MapHalfHeight - 2; y++)
+                floor.SetTile(new Vector3Int(x, y, 0), tile);
     }
 }

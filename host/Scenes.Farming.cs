@@ -1,6 +1,7 @@
-// The farming area's scene content: in the hub the common farm plots with the farm panel, the stove, the barn (trough, chicken),
+// The farming area's scene content: in the hub the common farm plots with the farm panel, the stove, the barn (trough, barn manager, barn board),
 // the farm-worker manager and shop, the refinery machine; in Land the rented plot groups, their manager, landlord and board;
-// in the forest the ore slots, the beehive, the wild-animal area and the rock-paper-scissors board. Also the player prefab's loot and trap.
+// in the forest the ore slots, the beehive, the wild-animal area and the rock-paper-scissors board; in VuonCay the orchard.
+// Also the player prefab's loot and trap.
 using FishNet.Object;
 using UnityEngine;
 using UnityEngine.UI;
@@ -23,6 +24,34 @@ public static partial class Scenes
         }
         else if (scene == "Land") Land(c);
         else if (scene == "KhuVucRung") Mine(c);
+        else if (scene == "VuonCay") Orchard(c);
+    }
+
+    // Vườn Cây: ba điểm mọc cây (tối đa hai cây cùng lúc); cây ăn quả lớn theo giờ game qua ba ảnh, ảnh cuối rụng Táo Đỏ.
+    static GameObject s_Tree;
+    static void Orchard(Vector2 c)
+    {
+        for (int i = 0; i < 3; i++)
+        {
+            var point = new GameObject("DiemMocCay_" + i);
+            point.transform.position = c + new Vector2(-8f + 4f * i, 6f);
+            point.AddComponent<OrchardSpawnPoint>();
+        }
+        if (s_Tree == null)
+        {
+            s_Tree = PlayerLoopStandIn.CreatePrefab("CayTao");
+            s_Tree.AddComponent<NetworkObject>();
+            var tree = s_Tree.AddComponent<OrchardTree>();
+            tree.treeRenderer = s_Tree.AddComponent<SpriteRenderer>();
+            tree.stageSprites = new[] { Resources.Load<Sprite>("Orchard/CayTao_0"), Resources.Load<Sprite>("Orchard/CayTao_1"), Resources.Load<Sprite>("Orchard/CayTao_2") };
+            tree.hoursToGrowStage = new[] { 2, 2, 4 };
+            tree.fruitLifeHours = 2;
+            tree.dropItemPrefab = DroppedItemPrefab().gameObject;
+            tree.possibleFruits = new[] { Resources.Load<ItemData>("Items/Táo Đỏ") };
+        }
+        var manager = new GameObject("OrchardManager").AddComponent<OrchardManager>();
+        manager.orchardTreePrefabs = new[] { s_Tree };
+        manager.maxActiveTrees = 2;
     }
 
     // Trên prefab người chơi: bảng rơi quặng của PlayerMiningManager.
@@ -104,6 +133,14 @@ public static partial class Scenes
             group.plotGroupId = "Dat" + (g + 1);
             for (int i = 0; i < 2; i++) FarmPlotAt(group.gameObject, "ODat_" + i, c + new Vector2(-10f + i, -3f - 3f * g));
             group.farmPlots.AddRange(group.GetComponentsInChildren<FarmPlot>(true));
+            // Biển gỗ cạnh mảnh đất: tên chủ đất và số ngày còn lại.
+            var sign = new GameObject("BienChuDat");
+            sign.transform.SetParent(group.transform, false);
+            sign.transform.position = c + new Vector2(-12f, -3f - 3f * g);
+            var board = sign.AddComponent<LandSignBoard>();
+            board.plotGroup = group;
+            board.txtOwnerName = Text(sign, "TxtOwnerName");
+            board.txtDaysLeft = Text(sign, "TxtDaysLeft");
         }
         new GameObject("LandRentalManager").AddComponent<NetworkObject>().gameObject.AddComponent<LandRentalManager>();
 
@@ -171,9 +208,35 @@ public static partial class Scenes
         ui.outcomeIcon = Child(ui.outcomePanel, "Icon").AddComponent<Image>();
         ui.outcomeText = Text(ui.outcomePanel, "TxtOutcome");
         ui.btnCloseOutcome = Button(ui.outcomePanel, "BtnClose");
+
+        // Sổ công thức: nút trên bảng nấu ăn mở sổ (lưới 9 ô mỗi trang, ô công thức là prefab) và bảng chi tiết nguyên liệu.
+        var bc = Canvas("CookbookCanvas");
+        var book = bc.AddComponent<CookbookUI>();
+        book.cookbookPanel = Panel(bc, "CookbookPanel");
+        book.gridTransform = Child(book.cookbookPanel, "Grid").transform;
+        book.btnCloseCookbook = Button(book.cookbookPanel, "BtnClose");
+        book.btnPrevPage = Button(book.cookbookPanel, "BtnPrev");
+        book.btnNextPage = Button(book.cookbookPanel, "BtnNext");
+        book.txtPageInfo = Text(book.cookbookPanel, "TxtPage");
+        var entry = PlayerLoopStandIn.CreatePrefab("RecipeEntry");
+        entry.AddComponent<RectTransform>();
+        Child(entry, "Icon").AddComponent<Image>();
+        Text(entry, "TxtName");
+        entry.AddComponent<Button>();
+        book.recipeEntryPrefab = entry;
+        book.detailPopupPanel = Panel(bc, "DetailPopup");
+        book.detailLargeIcon = Child(book.detailPopupPanel, "Icon").AddComponent<Image>();
+        book.detailTitleText = Text(book.detailPopupPanel, "TxtTitle");
+        book.detailDescText = Text(book.detailPopupPanel, "TxtDesc");
+        book.detailIngredientsGrid = Child(book.detailPopupPanel, "Ingredients").transform;
+        book.mauNguyenLieu = Child(book.detailIngredientsGrid.gameObject, "MauNguyenLieu");
+        Child(book.mauNguyenLieu, "Icon").AddComponent<Image>();
+        Text(book.mauNguyenLieu, "TxtCount");
+        book.btnCloseDetail = Button(book.detailPopupPanel, "BtnClose");
+        Button(ui.cookingPanel, "BtnSoCongThuc").onClick.AddListener(book.OpenCookbookUI);
     }
 
-    // Chuồng trại của làng: khu chuồng (KhuChuongTrai), một máng ăn và một con gà; gà hết lượt thu rơi thịt xuống đất (DroppedItem).
+    // Chuồng trại của làng: khu chuồng (KhuChuongTrai), một máng ăn; gà thả vào chuồng hết lượt thu thì rơi thịt xuống đất (DroppedItem).
     static void Barn(Vector2 at)
     {
         var barn = new GameObject("KhuChuongTrai");
@@ -187,18 +250,67 @@ public static partial class Scenes
         trough.AddComponent<BoxCollider2D>();
         trough.AddComponent<Trough>().spriteRenderer = trough.AddComponent<SpriteRenderer>();
 
-        var chicken = new GameObject("Ga", typeof(NetworkObject));
-        chicken.transform.position = at + new Vector2(1f, 0f);
-        chicken.AddComponent<BoxCollider2D>();
-        var ai = chicken.AddComponent<AnimalAI>();
-        ai.spriteRenderer = chicken.AddComponent<SpriteRenderer>();
-        ai.roamArea = area;
+        // Vật nuôi của chuồng là những con người chơi thả vào ("Gà Trắng" trong ba lô thành một con gà) và được BarnManager
+        // dựng lại từ bản lưu mỗi khi máy chủ khởi động; cạnh chuồng là tấm biển thông tin.
+        var barnManager = new GameObject("BarnManager", typeof(NetworkObject)).AddComponent<BarnManager>();
+        barnManager.animalMappings.Add(new AnimalMapping { animalItem = Resources.Load<ItemData>("Items/Gà Trắng"), animalPrefab = ChickenPrefab() });
+        BarnBoard(at + new Vector2(-4f, 2f));
+    }
+
+    static GameObject s_Chicken;
+    // Gà Trắng: đẻ Trứng Gà (Trứng Gà Lép khi không được chăm), lớn sau 2 ngày, 2 lượt thu rồi rơi Thịt Gà.
+    static GameObject ChickenPrefab()
+    {
+        if (s_Chicken != null) return s_Chicken;
+        s_Chicken = PlayerLoopStandIn.CreatePrefab("GaTrang");
+        s_Chicken.AddComponent<NetworkObject>();
+        s_Chicken.AddComponent<BoxCollider2D>();
+        var ai = s_Chicken.AddComponent<AnimalAI>();
+        ai.spriteRenderer = s_Chicken.AddComponent<SpriteRenderer>();
         ai.goodHarvestItem = Resources.Load<ItemData>("Items/Trứng Gà");
         ai.poorHarvestItem = Resources.Load<ItemData>("Items/Trứng Gà Lép");
         ai.finalDropItem = Resources.Load<ItemData>("Items/Thịt Gà");
         ai.maxHarvests = 2;
         ai.daysToAdult = 2;
         ai.droppedItemPrefab = DroppedItemPrefab();
+        return s_Chicken;
+    }
+
+    // Biển thông tin chuồng trại (bấm khi đứng gần) và bảng của nó: lọc Tất cả / Của tôi, một dòng mỗi con.
+    static void BarnBoard(Vector2 at)
+    {
+        var sign = new GameObject("BangChuongTrai");
+        sign.transform.position = at;
+        sign.AddComponent<BoxCollider2D>();
+        sign.AddComponent<BangThongTinChuongTrai>();
+
+        var canvas = Canvas("BangChuongTraiCanvas");
+        canvas.SetActive(false);   // Awake đọc các nút: gán trước khi bật
+        var ui = canvas.AddComponent<BangThongTinChuongTraiUI>();
+        ui.panel = Panel(canvas, "Panel");
+        ui.tieuDe = Text(ui.panel, "TieuDe");
+        ui.chuThich = Text(ui.panel, "ChuThich");
+        ui.chuTrong = Text(ui.panel, "ChuTrong");
+        ui.noiDung = Child(ui.panel, "NoiDung").GetComponent<RectTransform>();
+        ui.nutDong = Button(ui.panel, "NutDong");
+        ui.nutTatCa = Button(ui.panel, "NutTatCa");
+        ui.nutCuaToi = Button(ui.panel, "NutCuaToi");
+        var row = Panel(ui.noiDung.gameObject, "HangMau").AddComponent<BangChuongTraiHang>();
+        row.nen = row.GetComponent<Image>();
+        row.anhCon = Child(row.gameObject, "AnhCon").AddComponent<Image>();
+        row.ten = Text(row.gameObject, "Ten");
+        row.chu = Text(row.gameObject, "Chu");
+        row.chamSoc = Text(row.gameObject, "ChamSoc");
+        row.tieuDeDuDoan = Text(row.gameObject, "TieuDeDuDoan");
+        row.khungTot = Child(row.gameObject, "KhungTot");
+        row.iconTot = Child(row.khungTot, "Icon").AddComponent<Image>();
+        row.chuTot = Text(row.khungTot, "Chu");
+        row.khungCui = Child(row.gameObject, "KhungCui");
+        row.iconCui = Child(row.khungCui, "Icon").AddComponent<Image>();
+        row.chuCui = Text(row.khungCui, "Chu");
+        row.tinhTrang = Text(row.gameObject, "TinhTrang");
+        ui.hangMau = row;
+        canvas.SetActive(true);
     }
 
     // Người giúp việc: quản lý (thợ kim cương làm ruộng chung của hub, thợ xu làm mảnh đất thuê), quầy thuê, bảng thuê và ba lô của thợ.
@@ -287,6 +399,29 @@ public static partial class Scenes
         ui.gridRecipes = Child(ui.panelMainMachine, "GridRecipes").transform;
         ui.gridCraftingTasks = Child(ui.panelMainMachine, "GridTasks").transform;
         ui.gridPendingOutputs = Child(ui.panelMainMachine, "GridPending").transform;
+
+        // Các ô mẫu của bảng: ô chọn ngọc, ô công thức, ô việc đang chế, ô thành phẩm chờ nhận (tìm con theo tên).
+        ui.prefabGemSelectSlot = RefinerySlot("GemSelectSlot", true, "imgIcon", "txtName", "txtLevel", "txtCount");
+        ui.prefabRecipeSlot = RefinerySlot("RecipeSlot", false, "imgInput", "txtInputName", "txtInputAmount", "imgOutput", "txtOutputName",
+            "txtOutputAmount", "txtTime", "txtQuantity", "btnMinus", "btnPlus", "btnCraft");
+        ui.prefabCraftingTaskSlot = RefinerySlot("CraftingTaskSlot", false, "txtName", "sliderProgress", "txtTimer");
+        ui.prefabPendingSlot = RefinerySlot("PendingSlot", false, "imgIcon", "txtName", "txtCount", "btnClaim");
+    }
+
+    // Ô mẫu: con "img*" là Image, "txt*" là chữ, "btn*" là nút, "slider*" là thanh trượt; `button`: cả ô là một nút.
+    static GameObject RefinerySlot(string name, bool button, params string[] children)
+    {
+        var slot = PlayerLoopStandIn.CreatePrefab(name);
+        slot.AddComponent<RectTransform>();
+        if (button) slot.AddComponent<Button>();
+        foreach (string n in children)
+        {
+            if (n.StartsWith("img")) Child(slot, n).AddComponent<Image>();
+            else if (n.StartsWith("txt")) Text(slot, n);
+            else if (n.StartsWith("btn")) Button(slot, n);
+            else Child(slot, n).AddComponent<Slider>();
+        }
+        return slot;
     }
 
     static DroppedItem s_Drop;
@@ -317,5 +452,13 @@ public static partial class Scenes
         ui.btnWater = Button(ui.actionMenuPanel, "BtnWater");
         ui.btnFertilize = Button(ui.actionMenuPanel, "BtnFertilize");
         ui.btnDestroy = Button(ui.actionMenuPanel, "BtnDestroy");
+
+        // Hiệu ứng công cụ / hạt / thu hoạch trên ô đất (ảnh công cụ là ảnh trống).
+        var vfx = new GameObject("VisualEffectManager").AddComponent<VisualEffectManager>();
+        vfx.hoeSprite = Resources.Load<Sprite>("Tools/Hoe");
+        vfx.wateringCanSprite = Resources.Load<Sprite>("Tools/WateringCan");
+        vfx.fertilizerSprite = Resources.Load<Sprite>("Tools/Fertilizer");
+        vfx.shovelSprite = Resources.Load<Sprite>("Tools/Shovel");
+        vfx.defaultSeedSprite = Resources.Load<Sprite>("Tools/Seed");
     }
 }

@@ -1,6 +1,7 @@
 // The inventory area's part of the hub (SampleScene), as the scene file would hold it: the backpack window (InventoryManager with its
 // 100 slots, 5 equipment slots, action menu and split panel), the HUD bars and currency, the chest, mailbox, sell, gift-box and
-// gift-code panels, and the chest, mailbox and smith (NPC_UpgradeEquipment) that players click; the player prefab's skill list.
+// gift-code panels, and the chest, mailbox, smith (NPC_UpgradeEquipment, with its gem tabs) and gem merger that players click;
+// the player prefab's skill list.
 // Panels whose Awake reads their fields are built inactive, then switched on, as Unity sets serialized fields before Awake.
 using UnityEngine;
 using UnityEngine.UI;
@@ -153,6 +154,51 @@ public static partial class Scenes
         string[] slotButtons = { "Btn_DanhHieu", "Btn_Canh", "Btn_HaoRaldavex", "Btn_TrangPhuc", "Btn_DacBiet" };
         for (int i = 0; i < 5; i++) npc.btnSelectSlots[i] = Button(up, slotButtons[i]);
 
+        // The smith panel's gem tabs (KhamDaUI: Nâng Cấp, Khảm Đá, Ghép Đá, Phân Giải), built off and then switched on, as its Awake wires the buttons.
+        var khamGo = Child(up, "KhamDa");
+        khamGo.SetActive(false);
+        var kham = khamGo.AddComponent<KhamDaUI>();
+        for (int i = 0; i < 4; i++) { kham.nutTab[i] = Button(khamGo, "Tab" + i); kham.noiDungTab[i] = Child(khamGo, "NoiDung" + i); }
+        kham.nhomTrangBi = Child(khamGo, "NhomTrangBi");
+        var oMau = kham.oMau = Child(khamGo, "OMau");
+        oMau.AddComponent<Image>();
+        oMau.AddComponent<Button>();
+        Child(oMau, "Icon").AddComponent<Image>();
+        Text(oMau, "Ten");
+        Text(oMau, "SoLuong");
+        oMau.SetActive(false);
+        GameObject tab = kham.noiDungTab[1];
+        kham.khamDanhSach = Child(tab, "DanhSach").transform;
+        kham.khamThongTin = Text(tab, "ThongTin");
+        kham.khamKetQua = Text(tab, "KetQua");
+        kham.khamNutVang = Button(tab, "Btn_KhamVang");
+        kham.khamNutKC = Button(tab, "Btn_KhamKC");
+        tab = kham.noiDungTab[2];
+        kham.ghepDanhSach = Child(tab, "DanhSach").transform;
+        kham.ghepThongTin = Text(tab, "ThongTin");
+        kham.ghepKetQua = Text(tab, "KetQua");
+        kham.ghepNut = Button(tab, "Btn_Ghep");
+        tab = kham.noiDungTab[3];
+        kham.pgDanhSach = Child(tab, "DanhSach").transform;
+        kham.pgThongTin = Text(tab, "ThongTin");
+        kham.pgKetQua = Text(tab, "KetQua");
+        kham.pgNut = Button(tab, "Btn_PhanGiai");
+        Button(tab, "Btn_PhanGiai_TuChon");
+        Button(tab, "Btn_PhanGiai_BoChon");
+        khamGo.SetActive(true);
+
+        // The gem merger (NPC_GemUpgrade) and its panel (GemUpgradeUI: rows built by the script's own default row).
+        var gemUi = Child(canvas, "GemUpgradeUI").AddComponent<GemUpgradeUI>();
+        gemUi.mainPanel = Panel(canvas, "GemUpgradePanel");
+        gemUi.contentParent = Child(gemUi.mainPanel, "Content").transform;
+        gemUi.btnClose = Button(gemUi.mainPanel, "BtnClose");
+        var gemNpc = new GameObject("NPC_ThoGhepNgoc");
+        gemNpc.transform.position = GemNpcAt;
+        gemNpc.AddComponent<BoxCollider2D>();
+        var ghep = gemNpc.AddComponent<NPC_GemUpgrade>();
+        ghep.chatBubble = Child(gemNpc, "ChatBubble");
+        ghep.txtChat = Text(ghep.chatBubble, "TxtChat");
+
         var code = Child(canvas, "GiftcodeUI").AddComponent<GiftcodeUIManager>();
         code.mainPanel = Panel(canvas, "GiftcodePanel");
         code.codeInputField = Input(code.mainPanel, "InputCode");
@@ -177,8 +223,8 @@ public static partial class Scenes
         }
     }
 
-    // Where the hub's storage chest, village mailbox and smith stand.
-    public static readonly Vector2 ChestAt = new Vector2(4f, -3f), MailboxAt = new Vector2(-4f, -3f), SmithAt = new Vector2(0f, -6f);
+    // Where the hub's storage chest, village mailbox, smith and gem merger stand.
+    public static readonly Vector2 ChestAt = new Vector2(4f, -3f), MailboxAt = new Vector2(-4f, -3f), SmithAt = new Vector2(0f, -6f), GemNpcAt = new Vector2(4f, -8f);
 
     static InventorySlot Slot(GameObject parent, string name)
     {

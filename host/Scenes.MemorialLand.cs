@@ -1,7 +1,9 @@
 // The memorial land's (Đất Kỷ Niệm) content: the client's plot renderer (DatKyNiemCanh) with its tilemaps in the "DatKyNiem" map; the
-// animal prefab its animal table (Resources/DatKyNiem/BangVatNuoiNhe) names, with the AnimalAI figures the land reads.
+// animal prefab its animal table (Resources/DatKyNiem/BangVatNuoiNhe) names, with the AnimalAI figures the land reads; in the first
+// scene, the HUD button that opens the land's board.
 using UnityEngine;
 using UnityEngine.Tilemaps;
+using UnityEngine.UI;
 
 public static partial class Scenes
 {
@@ -15,6 +17,8 @@ public static partial class Scenes
             canh.AddComponent<DatKyNiemCanh>();
         }
         if (scene != First) return;
+        // The HUD button that opens the land's overview board (DatKyNiemHUD: sold plots, buy, enter, go back).
+        Button(Canvas("DatKyNiemHUDCanvas"), "NutDatKyNiem").onClick.AddListener(DatKyNiemHUD.MoBang);
         // The table is kept by the game (a static cache) from one start to the next, the prefab is not: give it a live one.
         foreach (var a in BangVatNuoiNhe.Lay().danhSach)
             if (a.prefab == null || a.prefab.GetComponent<AnimalAI>() == null) a.prefab = GaTrang();

@@ -1,6 +1,7 @@
-// The minigames area's scene content, as the scene files would hold them: the village pond, fishing screen and turtle board in the hub;
-// the prison's manager, warden and game tables in "NhaTu"; the orchard's guard in "VuonCay"; the treasure ground and gate in
-// "KhuVucRung"; the arena's NPCs and HUD in "Arena".
+// The minigames area's scene content, as the scene files would hold them: the village pond, fishing screen and turtle board in the hub,
+// with the night hunt's gate, Watchman and managers, the clone and survival managers and their screens; the prison's manager, warden
+// and game tables in "NhaTu"; the orchard's guard in "VuonCay"; the treasure ground, gate and guardian in "KhuVucRung"; the arena's
+// NPCs, HUD and monster in "Arena"; the survival registrar and a clone work spot in "City"; the hunt's exit, haunt and nest point in "SanBanDem".
 using System;
 using System.Reflection;
 using FishNet.Object;
@@ -18,11 +19,44 @@ public static partial class Scenes
     public static readonly Vector2 DangKyRua = new Vector2(0f, 0f), NhaRua = new Vector2(5f, 0f);
     // The forest's treasure ground (offset from the map's centre), where chests appear from 20:00.
     public static readonly Vector2 BaiKhoBau = new Vector2(10f, 8f), CongKhoBau = new Vector2(14f, -6f);
+    // Where the forest's treasure guardian and the arena's monster prowl (offsets from the map's centre), away from the paths.
+    public static readonly Vector2 HangQuaiRung = new Vector2(-5f, -9f), HangQuaiArena = new Vector2(-10f, 9f);
+
+    // The night hunt: the gate into it and the Night Watchman in the hub; in "SanBanDem" the way out and the ghosts' haunt (offsets from the centre).
+    public static readonly Vector2 CongBanDem = new Vector2(-17f, 3f), GacDem = new Vector2(-12f, 3f), CongRaBanDem = new Vector2(-10f, 0f), ToMa = new Vector2(3f, 0f),
+        OMa = new Vector2(2f, 3f);
+
+    // Where a clone sent to pick up drops turns up in the city (offset from the centre).
+    public static readonly Vector2 MocPhanThan = new Vector2(0f, -9f);
+    // Where the Keeper of the Forgetting Mist (survival sign-up) stands in the city (offset from the centre).
+    public static readonly Vector2 GacSuongQuen = new Vector2(8f, 6f);
 
     static void Minigames(string scene)
     {
         if (scene == First)
         {
+            var night = new GameObject("NightHunterManager").AddComponent<NightHunterManager>();
+            night.wispPrefab = GhostPrefab();
+            night.nestPrefab = NestPrefab();
+            // The weekly board's prize: the top ten get 5,000 gold and the Night Owl title for 7 game days.
+            new GameObject("NightHunterLeaderboard").AddComponent<NightHunterLeaderboard>().bangThuong.Add(new MocThuongThoSan { hangTu = 1, hangDen = 10, xu = 5000, danhHieu = Resources.Load<ItemData>("Items/DH_Cudem"), soNgayDanhHieu = 7 });
+            NightGate(CongBanDem, NightPortalGate.GateMode.EnterHuntMap).huntMapSpawnPosition = Center(MapIndex("SanBanDem"));
+            var watchman = new GameObject("NightHunterNPC", typeof(NetworkObject));
+            watchman.transform.position = GacDem;
+            watchman.AddComponent<BoxCollider2D>();
+            watchman.AddComponent<NightHunterNPC>();
+            Canvas("NightHunterShopCanvas").AddComponent<NightHunterShopUI>();
+            UnityEngine.Object.FindFirstObjectByType<CloneManager>().phanThanPrefab = PuppetPrefab();
+            ClonePanel();
+            var survival = new GameObject("SurvivalMatchManager").AddComponent<SurvivalMatchManager>();
+            survival.nhanVatPrefab = NetworkPrefab("SurvivalNhanVat", typeof(SurvivalFighter));
+            survival.quaiPrefab = survival.trumPrefab = NetworkPrefab("SurvivalQuai", typeof(SurvivalMonster));
+            // The time-limited auras of the day's top three (the ranking prizes ItemData names).
+            survival.hqHangNhat = Resources.Load<ItemData>("Items/Hq_Nguyetque");
+            survival.hqHangNhi = Resources.Load<ItemData>("Items/Hq_Songnuoc");
+            survival.hqHangBa = Resources.Load<ItemData>("Items/Hq_Nuocmatho");
+            new GameObject("SurvivalLeaderboard").AddComponent<SurvivalLeaderboard>();
+            SurvivalScreens();
             new GameObject("AoCa") { tag = "WaterArea" }.transform.position = Center(0) + AoCa;
             var fishing = Canvas("FishingCanvas").AddComponent<UI_FishingMinigame>();
             fishing.minigamePanel = Panel(fishing.gameObject, "ArrowPanel");
@@ -36,7 +70,30 @@ public static partial class Scenes
             fishing.tensionProgressSlider = Child(fishing.tensionPanel, "Progress").AddComponent<Slider>();
             fishing.normalTrapDrops = new System.Collections.Generic.List<FishDrop> { new FishDrop { fishItem = Resources.Load<ItemData>("Items/CaChepThu"), dropRate = 100f } };
             fishing.vipTrapDrops = new System.Collections.Generic.List<FishDrop> { new FishDrop { fishItem = Resources.Load<ItemData>("Items/CaRoThu"), dropRate = 100f } };
-            new GameObject("TurtleLeaderboardManager").AddComponent<TurtleLeaderboardManager>();
+            // The turtle board's period prize: the top ten get 3,000 gold by mail.
+            new GameObject("TurtleLeaderboardManager").AddComponent<TurtleLeaderboardManager>().bangThuong.Add(new MocThuongRua { hangTu = 1, hangDen = 10, xu = 3000 });
+        }
+        else if (scene == "City")
+        {
+            var spot = new GameObject("MocPhanThan_NhatDo").AddComponent<CloneWorkSpot>();
+            spot.transform.position = Center(MapIndex(scene)) + MocPhanThan;
+            spot.nghe = new[] { CloneJob.NhatDoRoi };
+            var guard = new GameObject("NPC_NguoiGacSuongQuen");   // the survival match's registrar
+            guard.transform.position = Center(MapIndex(scene)) + GacSuongQuen;
+            guard.AddComponent<BoxCollider2D>().size = new Vector2(1f, 1.5f);
+            guard.AddComponent<SurvivalRegisterNPC>();
+        }
+        else if (scene == "SanBanDem")
+        {
+            var c = Center(MapIndex(scene));
+            NightGate(c + CongRaBanDem, NightPortalGate.GateMode.LeaveHuntMap);
+            var haunt = new GameObject("NightHuntZone");
+            haunt.transform.position = c + ToMa;
+            var zone = haunt.AddComponent<NightHuntZone>();
+            zone.radius = 1.5f;
+            zone.ghostWanderRadius = 1.5f;
+            zone.maxGhosts = 1;
+            new GameObject("DiemOMa").AddComponent<NightNestPoint>().transform.position = c + OMa;
         }
         else if (scene == "KhuVucRung")
         {
@@ -57,6 +114,7 @@ public static partial class Scenes
             var portal = gate.AddComponent<TreasurePortal>();
             portal.destinationPoint = Child(area, "DiemDen").transform;
             portal.destinationPoint.localPosition = new Vector3(-3f, 0f, 0f);
+            Monster(Center(MapIndex(scene)) + HangQuaiRung);
         }
         else if (scene == "Arena")
         {
@@ -75,6 +133,10 @@ public static partial class Scenes
             spawner.txtChat = Text(spawner.chatBubble, "TxtChat");
             spawner.turtlePrefab = TurtlePrefab();
             new GameObject("ArenaHudUI").AddComponent<ArenaHudUI>();
+            Monster(c + HangQuaiArena);
+            var spot = new GameObject("MocPhanThan_DatRua").AddComponent<CloneWorkSpot>();   // where a clone sent to escort turtles turns up
+            spot.transform.position = c + NhaRua + new Vector2(0f, -3f);
+            spot.nghe = new[] { CloneJob.DatRua };
         }
         else if (scene == "NhaTu")
         {
@@ -106,6 +168,145 @@ public static partial class Scenes
             g.alertIndicator = Child(guard, "Alert");
             g.viewAngle = 360f;   // the orchard's guard looks all around him (his patrol turns him every few seconds)
         }
+    }
+
+    // A biting monster (TreasureMonsterAI, a scene network object) that notices prey within 3 units of its den.
+    static void Monster(Vector2 at)
+    {
+        var go = new GameObject("QuaiCanGac", typeof(NetworkObject));
+        go.transform.position = at;
+        go.AddComponent<SpriteRenderer>();
+        go.AddComponent<Animator>();
+        go.AddComponent<TreasureMonsterAI>().detectRadius = 3f;
+    }
+
+    // The clone panel (ClonePanelUI in CloneCanvas): its fields are set before it wakes, as the scene file holds them.
+    static void ClonePanel()
+    {
+        var canvas = Canvas("CloneCanvas");
+        var go = Child(canvas, "CloneUIPanel");
+        go.SetActive(false);
+        var ui = go.AddComponent<ClonePanelUI>();
+        var root = Panel(go, "Root");
+        GameObject Row(GameObject parent, string name, string label)
+        {
+            var row = Child(parent, name);
+            row.AddComponent<Image>();
+            row.AddComponent<Button>();
+            Child(row, "Icon").AddComponent<Image>();
+            Text(row, label);
+            return row;
+        }
+        var kho = Child(root, "KhoContent");
+        var nghe = Child(root, "NgheContent");
+        var nap = Panel(root, "KhungNapDo");
+        var napContent = Child(nap, "NapContent");
+        var set = new (string, object)[]
+        {
+            ("root", root), ("btnDong", Button(root, "BtnDong")), ("txtTen", Text(root, "TxtTen")), ("txtMau", Text(root, "TxtMau")),
+            ("thanhMau", Child(root, "ThanhMau").AddComponent<Image>()), ("txtNgheHienTai", Text(root, "TxtNghe")), ("txtKho", Text(root, "TxtKho")),
+            ("khoContent", kho.transform), ("mauODo", Row(kho, "MauODo", "TxtCount")), ("ngheContent", nghe.transform), ("mauDongNghe", Row(nghe, "MauDongNghe", "Label")),
+            ("btnThuHoach", Button(root, "BtnThuHoach")), ("btnNghiViec", Button(root, "BtnNghiViec")), ("btnMuaMau", Button(root, "BtnMuaMau")),
+            ("btnCapNhatNgoaiHinh", Button(root, "BtnNgoaiHinh")), ("oSoKimCuong", Input(root, "OSoKimCuong")),
+            ("khungNapDo", nap), ("btnMoNapDo", Button(root, "BtnMoNapDo")), ("napContent", napContent.transform), ("mauONap", Row(napContent.gameObject, "MauONap", "TxtCount")),
+            ("oNapKimCuong", Input(root, "ONapKimCuong")), ("btnNapKimCuong", Button(root, "BtnNapKimCuong")),
+            ("oGioiHanRua", Input(root, "OGioiHanRua")), ("btnDatGioiHanRua", Button(root, "BtnDatGioiHanRua")),
+            ("oNhipPhut", Input(root, "ONhipPhut")), ("btnDatNhip", Button(root, "BtnDatNhip")),
+        };
+        foreach (var (name, value) in set) Serialized.Set(ui, name, value);
+        go.SetActive(true);
+    }
+
+    // The survival NPC's panel (SurvivalNpcUI) and the result/board panel (SurvivalResultUI), fields set before they wake.
+    static void SurvivalScreens()
+    {
+        var canvas = Canvas("SurvivalCanvas");
+        var go = Child(canvas, "SurvivalNpcUI");
+        go.SetActive(false);
+        var npc = go.AddComponent<SurvivalNpcUI>();
+        var root = Panel(go, "Root");
+        var dangKy = Button(root, "BtnDangKy");
+        foreach (var (name, value) in new (string, object)[] { ("root", root), ("btnDong", Button(root, "BtnDong")), ("txtTrangThai", Text(root, "TxtTrangThai")),
+            ("txtLuat", Text(root, "TxtLuat")), ("btnDangKy", dangKy), ("txtNutDangKy", dangKy.GetComponentInChildren<TextMeshProUGUI>(true)), ("btnBangNgay", Button(root, "BtnBangNgay")) })
+            Serialized.Set(npc, name, value);
+        go.SetActive(true);
+
+        go = Child(canvas, "SurvivalResultUI");
+        go.SetActive(false);
+        var result = go.AddComponent<SurvivalResultUI>();
+        root = Panel(go, "Root");
+        foreach (var (name, value) in new (string, object)[] { ("root", root), ("btnDong", Button(root, "BtnDong")), ("txtTieuDe", Text(root, "TxtTieuDe")),
+            ("txtBang", Text(root, "TxtBang")), ("txtCuaBan", Text(root, "TxtCuaBan")) })
+            Serialized.Set(result, name, value);
+        go.SetActive(true);
+    }
+
+    // A network prefab made of a body (sprite, animator, collider) and the given component (the survival fighter and monster).
+    static GameObject NetworkPrefab(string name, Type component)
+    {
+        var go = PlayerLoopStandIn.CreatePrefab(name);
+        go.AddComponent<NetworkObject>();
+        go.AddComponent<SpriteRenderer>();
+        go.AddComponent<Animator>();
+        go.AddComponent<BoxCollider2D>();
+        go.AddComponent(component);
+        return go;
+    }
+
+    static GameObject s_Puppet;
+    // The clone's body (a network prefab): sprite, click collider, its name tag and the job runner.
+    static GameObject PuppetPrefab()
+    {
+        if (s_Puppet != null) return s_Puppet;
+        s_Puppet = PlayerLoopStandIn.CreatePrefab("PhanThan");
+        s_Puppet.AddComponent<NetworkObject>();
+        s_Puppet.AddComponent<BoxCollider2D>().size = new Vector2(0.6f, 0.9f);
+        var puppet = s_Puppet.AddComponent<ClonePuppet>();
+        puppet.anhThan = s_Puppet.AddComponent<SpriteRenderer>();
+        puppet.chuTen = Child(s_Puppet, "ChuTen").AddComponent<TextMeshPro>();
+        s_Puppet.AddComponent<CloneJobRunner>();
+        return s_Puppet;
+    }
+
+    static NightPortalGate NightGate(Vector2 at, NightPortalGate.GateMode mode)
+    {
+        var go = new GameObject("CongBanDem");
+        go.transform.position = at;
+        go.AddComponent<BoxCollider2D>().size = new Vector2(1.5f, 3f);
+        var gate = go.AddComponent<NightPortalGate>();
+        gate.mode = mode;
+        return gate;
+    }
+
+    static GameObject s_Ghost;
+    // The wisp (a network prefab): body, click collider, animator and HP bar.
+    static GameObject GhostPrefab()
+    {
+        if (s_Ghost != null) return s_Ghost;
+        s_Ghost = PlayerLoopStandIn.CreatePrefab("MaTroi");
+        s_Ghost.AddComponent<NetworkObject>();
+        s_Ghost.AddComponent<CircleCollider2D>();
+        var ghost = s_Ghost.AddComponent<NightGhostAI>();
+        ghost.spriteRenderer = s_Ghost.AddComponent<SpriteRenderer>();
+        ghost.animator = s_Ghost.AddComponent<Animator>();
+        ghost.hpSlider = Child(s_Ghost, "HpBar").AddComponent<Slider>();
+        return s_Ghost;
+    }
+
+    static GameObject s_Nest;
+    // A ghost nest (a network prefab), small enough for three lanterns to break in a few seconds; its rare prize is a treasure map.
+    static GameObject NestPrefab()
+    {
+        if (s_Nest != null) return s_Nest;
+        s_Nest = PlayerLoopStandIn.CreatePrefab("OMa");
+        s_Nest.AddComponent<NetworkObject>();
+        s_Nest.AddComponent<CircleCollider2D>();
+        var nest = s_Nest.AddComponent<NightNestAI>();
+        nest.spriteRenderer = s_Nest.AddComponent<SpriteRenderer>();
+        nest.hpSlider = Child(s_Nest, "HpBar").AddComponent<Slider>();
+        nest.maxHp = 300;
+        nest.rareReward = Resources.Load<ItemData>("Items/BanDoKhoBau");
+        return s_Nest;
     }
 
     static GameObject s_Chest;

@@ -2,12 +2,13 @@
 // files would hold them.
 using FishNet.Object;
 using UnityEngine;
+using UnityEngine.UI;
 
 public static partial class Scenes
 {
     // Where the area's NPCs stand in the hub (the tests walk the player there before clicking them).
     public static readonly Vector2 PetHamNguc = new Vector2(-10f, -11f), PetThoDao = new Vector2(-5f, -11f), PetCanhBoss = new Vector2(0f, -11f),
-        PetDauTruong = new Vector2(-15f, -11f);
+        PetDauTruong = new Vector2(-15f, -11f), PetChuyenGia = new Vector2(-14f, -2f);
 
     static void Pets(string scene)
     {
@@ -79,9 +80,69 @@ public static partial class Scenes
         arena.txtAlreadyRegistered = Text(arena.tabRegisterContent, "TxtAlreadyRegistered");
         arena.btnRegister = Button(arena.tabRegisterContent, "BtnRegister");
         arena.txtCurrentRoundLabel = Text(arena.tabScheduleContent, "TxtRound");
+        arena.matchListParent = Child(arena.tabScheduleContent, "MatchList").transform;
+        arena.standingsListParent = Child(arena.tabStandingsContent, "StandingsList").transform;
         arena.txtRewardStatus = Text(arena.tabRewardContent, "TxtRewardStatus");
         arena.txtMyRankResult = Text(arena.tabRewardContent, "TxtMyRank");
         arena.txtMyRewardDetail = Text(arena.tabRewardContent, "TxtMyReward");
         arena.btnClaimReward = Button(arena.tabRewardContent, "BtnClaim");
+
+        // Chuyên Gia Thú Cưng (pet upgrade NPC) and its screen: the list of bag pets (a row prefab: icon, name, level), the three tabs.
+        var chuyenGia = new GameObject("NPC_ChuyenGiaThuCung", typeof(NetworkObject));
+        chuyenGia.transform.position = PetChuyenGia;
+        chuyenGia.AddComponent<BoxCollider2D>();
+        chuyenGia.AddComponent<NPCPetUpgradeInteraction>();
+        var nangCanvas = Canvas("PetUpgradeCanvas");
+        var nang = nangCanvas.AddComponent<PetUpgradeUIManager>();
+        var man = nang.mainPanel = Panel(nangCanvas, "MainPanel");
+        var ds = Child(man, "PetList");
+        nang.petListContainer = ds.transform;
+        var dong = nang.petListItemPrefab = Panel(ds, "PetRow");
+        dong.AddComponent<Button>();
+        Child(dong, "Icon").AddComponent<Image>();
+        Text(dong, "NameText");
+        Text(dong, "LevelText");
+        nang.selectedPetName = Text(man, "TxtName");
+        nang.selectedPetLevel = Text(man, "TxtLevel");
+        nang.selectedPetStar = Text(man, "TxtStar");
+        nang.actionMessage = Text(man, "TxtMessage");
+        nang.tabUpgradeButton = Button(man, "TabUpgrade");
+        nang.tabSalvageButton = Button(man, "TabSalvage");
+        nang.tabThanhTayButton = Button(man, "TabThanhTay");
+        nang.upgradePanel = Panel(man, "UpgradePanel");
+        nang.upgradeCoinButton = Button(nang.upgradePanel, "BtnUpgradeCoin");
+        nang.upgradeDiamondButton = Button(nang.upgradePanel, "BtnUpgradeDiamond");
+        nang.upgradeFragmentCostText = Text(nang.upgradePanel, "TxtFragmentCost");
+        nang.salvagePanel = Panel(man, "SalvagePanel");
+        nang.salvageButton = Button(nang.salvagePanel, "BtnSalvage");
+        nang.salvageRewardText = Text(nang.salvagePanel, "TxtSalvageReward");
+        nang.thanhTayPanel = Panel(man, "ThanhTayPanel");
+        nang.thanhTayCoinButton = Button(nang.thanhTayPanel, "BtnThanhTayCoin");
+        nang.thanhTayDiamondButton = Button(nang.thanhTayPanel, "BtnThanhTayDiamond");
+        nang.thanhTayInfoText = Text(nang.thanhTayPanel, "TxtThanhTayInfo");
+
+        // The active pet's stats panel on the HUD, with its button.
+        var petHud = Canvas("PetCanvas");
+        var bangPet = petHud.AddComponent<PetUIManager>();
+        bangPet.btnOpenPetPanel = Button(petHud, "BtnPet");
+        bangPet.petPanel = Panel(petHud, "PetPanel");
+        bangPet.noPetTextObj = Text(bangPet.petPanel, "TxtNoPet").gameObject;
+        bangPet.petInfoContainer = Child(bangPet.petPanel, "PetInfo");
+        bangPet.txtPetName = Text(bangPet.petInfoContainer, "TxtName");
+        bangPet.txtPetLevel = Text(bangPet.petInfoContainer, "TxtLevel");
+        bangPet.txtPetStar = Text(bangPet.petInfoContainer, "TxtStar");
+        bangPet.txtPetHp = Text(bangPet.petInfoContainer, "TxtHp");
+        bangPet.txtPetAtk = Text(bangPet.petInfoContainer, "TxtAtk");
+        bangPet.txtPetDef = Text(bangPet.petInfoContainer, "TxtDef");
+
+        // The HUD's photo-mode button ("Ẩn UI"): the mounts' quick bar (ThuCuoiUI, built by itself) lines its buttons up beside it.
+        Child(Canvas("HudCanvas"), "PhotoMode").AddComponent<PhotoModeManager>();
+
+        // The Digger's monthly leaderboard and its card exchange (one recipe set in the Inspector: two cards for five pet shards).
+        new GameObject("DigLeaderboardManager").AddComponent<DigLeaderboardManager>();
+        var doi = new GameObject("PetCardExchangeManager").AddComponent<PetCardExchangeManager>();
+        var congThuc = new PetCardExchangeManager.CongThuc { ten = "Đổi thẻ lấy mảnh", vatPhamNhan = Resources.Load<ItemData>("Items/Mảnh Thú Cưng"), soLuongNhan = 5 };
+        congThuc.nguyenLieu.Add(new PetCardExchangeManager.NguyenLieu { vatPham = Resources.Load<ItemData>("Items/TheMeoTamThe"), soLuong = 2 });
+        doi.congThuc.Add(congThuc);
     }
 }

@@ -13,6 +13,7 @@ public static partial class Scenes
 
     static void Quests(string scene)
     {
+        if (scene == "Land") { LandFloor(scene); return; }
         if (scene != First) return;
         // The quest book / NPC dialog / minigame panel: its Update asks for the state and drives the markers and panels.
         var questCanvas = Canvas("NhiemVuChinhCanvas");
@@ -43,6 +44,9 @@ public static partial class Scenes
             officer.AddComponent<BoxCollider2D>().size = new Vector2(1f, 1.5f);
             officer.AddComponent<NPCElectionInteraction>();
         }
+
+        // The other villagers the quests find by name in the player's map, once every area has laid out the hub.
+        new GameObject("NguoiNhiemVuThem").AddComponent<QuestVillagers>();
 
         // A village dog (DogAI, NV4: one of them carried off the storehouse keys).
         if (Object.FindObjectsByType<DogAI>(FindObjectsSortMode.None).Length == 0)
@@ -86,6 +90,12 @@ public static partial class Scenes
         board.mainPanel = Panel(board.gameObject, "MainPanel");
         board.mainPanel.SetActive(false);
 
+        // The HUD's countdown to the next online-time gift and its unclaimed-mail badge.
+        var hud = Canvas("PlaytimeCanvas").AddComponent<PlaytimeUIManager>();
+        hud.txtCountdown = Text(hud.gameObject, "TxtDemNguoc");
+        hud.mailNotificationBadge = Child(hud.gameObject, "HuyHieuThu");
+        hud.txtUnclaimedCount = Text(hud.mailNotificationBadge, "TxtSoThu");
+
         // The player prefab's online-time milestones (PlayerMailbox, Inspector): a mail each at 5, 30 and 60 minutes a day.
         foreach (var prefab in new[] { s_Male, s_Female })
         {
@@ -98,5 +108,47 @@ public static partial class Scenes
                 new PlayerMailbox.RewardMilestone { minutes = 60, title = "Quà online 60 phút", content = "Một giờ bên nông trại, tặng bạn kim cương!", diamonds = 5 },
             };
         }
+    }
+}
+
+public static partial class Scenes
+{
+    // The Land's ground ("NenDat" tilemap): where NV12's silver jar is buried (NhiemVu12DuLieu.ChonDiem), a margin off the map's edges.
+    static void LandFloor(string scene)
+    {
+        var c = Center(MapIndex(scene));
+        var grid = new GameObject("Grid_DongDat", typeof(Grid));
+        var floor = new GameObject("Tilemap_NenDat_DongDat", typeof(UnityEngine.Tilemaps.Tilemap)).GetComponent<UnityEngine.Tilemaps.Tilemap>();
+        floor.transform.SetParent(grid.transform, false);
+        var tile = ScriptableObject.CreateInstance<UnityEngine.Tilemaps.Tile>();
+        for (int x = (int)(c.x - MapHalfWidth) + 2; x < c.x + MapHalfWidth - 2; x++)
+            for (int y = (int)(c.y - MapHalfHeight) + 2; y < c.y + MapHalfHeight - 2; y++)
+                floor.SetTile(new Vector3Int(x, y, 0), tile);
+    }
+}
+
+// Quest givers and witnesses that PlayerStats.NvDungCanh finds by component name in the player's map (NV7, NV9, NV16, NV19, NV25...),
+// put in the hub on its first frame for those that no area placed there.
+public class QuestVillagers : MonoBehaviour
+{
+    public static readonly Vector3 SurvivalAt = new Vector3(-18f, -11f, 0f), NightHunterAt = new Vector3(-14f, -11f, 0f),
+        GemAt = new Vector3(-10f, -11f, 0f), PetExpertAt = new Vector3(-6f, -11f, 0f);
+
+    void Start()
+    {
+        Place<SurvivalRegisterNPC>("NPC_NguoiGacSuongQuen", SurvivalAt);
+        Place<NightHunterNPC>("NPC_LaoGacDem", NightHunterAt, typeof(FishNet.Object.NetworkObject));
+        Place<NPC_GemUpgrade>("NPC_ThoGhepNgoc", GemAt);
+        Place<NPCPetUpgradeInteraction>("NPC_ChuyenGiaThuCung", PetExpertAt, typeof(FishNet.Object.NetworkObject));
+    }
+
+    void Place<T>(string name, Vector3 at, params System.Type[] extra) where T : MonoBehaviour
+    {
+        if (NhiemVuChinhDuLieu.TimNPCTrongScene(typeof(T).Name, gameObject.scene) != null) return;
+        var go = new GameObject(name, extra);
+        UnityEngine.SceneManagement.SceneManager.MoveGameObjectToScene(go, gameObject.scene);
+        go.transform.position = at;
+        go.AddComponent<BoxCollider2D>().size = new Vector2(1f, 1.5f);
+        go.AddComponent<T>();
     }
 }

@@ -102,8 +102,9 @@ public static partial class Scenes
         net.AddComponent<Tugboat>();
         net.AddComponent<NetworkManager>();
         // Kept loaded on the server: the maps that the game's code says must be listed here (the prison for VaoGame, the night hunt,
-        // the survival arena and the football pitch) and the city (ServerSceneLoader's own example).
-        net.AddComponent<ServerSceneLoader>().scenesToLoadOnServer = new[] { "NhaTu", "City", "SanBanDem", "SinhTon", "SanBong" };
+        // the survival arena and the football pitch), the fam farm (FamFarmManager hands out its zones before anyone enters) and the city
+        // (ServerSceneLoader's own example).
+        net.AddComponent<ServerSceneLoader>().scenesToLoadOnServer = new[] { "NhaTu", "City", "SanBanDem", "SinhTon", "SanBong", "NongTraiFam" };
         net.AddComponent<ServerConsoleManager>();
 
         var menu = Canvas("MenuCanvas");

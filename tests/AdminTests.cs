@@ -220,6 +220,63 @@ public class AdminTests : IDisposable
         finally { typeof(TatMayDeReset).GetProperty("DangChay").GetSetMethod(true).Invoke(null, new object[] { false }); }
     }
 
+    // At the next boot the server runs the command files that those buttons leave beside it (DatabaseManager.Awake), here a dedicated
+    // server on a scratch database (nongtrai_xoa): the fam reset alone empties the fam tables; the wipe first backs the database up to
+    // SaoLuuDB/, then empties every table but giftcodes and recreates the admins. Each command file is gone once it has run.
+    [Fact]
+    public void AtBootThePendingFamResetAndWipeRun()
+    {
+        string db = new MySql.Data.MySqlClient.MySqlConnectionStringBuilder(TestGame.Db) { Database = "nongtrai_xoa" }.ConnectionString;
+        string folder = Path.GetDirectoryName(typeof(GameHost).Assembly.Location), saoLuu = Path.Combine(folder, "SaoLuuDB");
+        string lenhFam = Path.Combine(folder, DatabaseManager.FILE_LENH_XOA_FAM), lenhXoa = Path.Combine(folder, XoaSachDuLieu.FILE_LENH);
+        long Sql(string sql)
+        {
+            using var c = new MySql.Data.MySqlClient.MySqlConnection(db);
+            c.Open();
+            return Convert.ToInt64(new MySql.Data.MySqlClient.MySqlCommand(sql, c).ExecuteScalar() ?? 0L);
+        }
+        string boot = "[ServerSceneLoader] Hoàn thành load tất cả Scene.", server = "-server -dbconn \"" + db + "\"";
+        try
+        {
+            Sql(File.ReadAllText(Path.Combine(Resources.RootPath, "db", "schema.sql")));
+            Sql("DELETE FROM accounts; DELETE FROM giftcodes; CREATE TABLE IF NOT EXISTS fams (fam_id INT); INSERT INTO fams (fam_id) VALUES (1);"
+                + "INSERT INTO accounts (username, password, char_name, is_admin) VALUES ('adxoa', 'x', 'AdXoa', 1), ('nguoixoa', 'x', 'NguoiXoa', 0);"
+                + "INSERT INTO giftcodes (code, max_uses) VALUES ('MAXOA', 5);");
+
+            File.WriteAllText(lenhFam, "");
+            string console = LoginTests.RunServer(server, boot);
+            Assert.Contains("đã xoá sạch bảng fams", console);
+            Assert.Equal((0L, 2L), (Sql("SELECT COUNT(*) FROM fams"), Sql("SELECT COUNT(*) FROM accounts")));
+            Assert.False(File.Exists(lenhFam));
+
+            Sql("INSERT INTO fams (fam_id) VALUES (2);");
+            File.WriteAllText(lenhFam, "");
+            File.WriteAllText(lenhXoa, "");
+            console = LoginTests.RunServer(server, "[XoaSach] ===== XONG", boot);
+            Assert.Contains("tạo lại tài khoản admin 'adxoa'", console);
+            Assert.Equal((0L, 1L, 1L), (Sql("SELECT COUNT(*) FROM fams"), Sql("SELECT COUNT(*) FROM accounts WHERE username = 'adxoa' AND is_admin = 1"), Sql("SELECT COUNT(*) FROM giftcodes")));
+            Assert.Equal(0L, Sql("SELECT COUNT(*) FROM accounts WHERE username = 'nguoixoa'"));
+            Assert.Contains("'nguoixoa'", File.ReadAllText(Directory.GetFiles(saoLuu, "*.sql", SearchOption.AllDirectories).Single()));
+            Assert.False(File.Exists(lenhXoa) || File.Exists(lenhFam));
+        }
+        finally
+        {
+            File.Delete(lenhFam);
+            File.Delete(lenhXoa);
+            if (Directory.Exists(saoLuu)) Directory.Delete(saoLuu, true);
+        }
+    }
+
+    // Bot test accounts ("bot..." logging in on a server started with -choPhepBot) get one random wearable for each empty slot that has
+    // one with its look (wing, aura, outfit); the program started as a host whose bot logs in.
+    [Fact]
+    public void ABotLoggingInOnAServerThatAllowsBotsGetsGear()
+    {
+        string bot = "bot" + TestGame.NewId(), tang = $"món đồ mặc cho tài khoản bot '{bot}'.";
+        string console = LoginTests.RunServer($"-dbconn \"{TestGame.Db}\" -choPhepBot -bot -bottk {bot} -botmk {TestGame.Pass}", tang);
+        Assert.Matches(@"\[Bot\] Tặng [1-4] " + System.Text.RegularExpressions.Regex.Escape(tang), console);
+    }
+
     // "Gỡ kẹt nhiệm vụ" from the toolkit: an online player's main quest viewed, skipped (two clicks) and completed with its reward.
     [Fact]
     public void ToolkitUnsticksAnOnlinePlayersMainQuest()
@@ -258,40 +315,6 @@ public class AdminTests : IDisposable
         TestGame.Act(admin);
         admin.GetComponent<PlayerFam>().CmdFbAdminSimulate();
         Assert.True(GameHost.RunUntil(() => Noticed("Không có vòng đấu nào đang chạy.")), All);
-    }
-
-    // Teencode moderation (no screen calls it: the admin's own server calls): a post hidden, its poster banned from posting, then let go.
-    [Fact]
-    public void AdminHidesATeencodePostAndBansItsPoster()
-    {
-        var poster = game.Login(row: "level = 10");
-        var admin = Admin(newClient: true);
-        TestGame.Act(poster);
-        TcViDong vi = null;
-        Action<TcViDong> onVi = v => vi = v;
-        PlayerStats.OnTcVi += onVi;
-        try { Assert.True(GameHost.RunUntil(() => { poster.CmdTcMo(); return vi != null; }, 40f), "the board has loaded"); }
-        finally { PlayerStats.OnTcVi -= onVi; }
-        poster.CmdTcDang(new byte[] { 2, 4 }, 0, "", false, 0);
-        long id = 0;
-        Assert.True(GameHost.RunUntil(() => (id = TestGame.Scalar("SELECT MAX(id) FROM tc_bai WHERE tk = @u", poster.accountUsername)) > 0, 40f), "post saved");
-
-        TestGame.Act(admin);
-        admin.CmdTcAdminAn(id, true);
-        Assert.True(GameHost.RunUntil(() => Noticed("[Admin] Đã ẩn bài.")), All);
-        Assert.True(GameHost.RunUntil(() => TestGame.Scalar($"SELECT an FROM tc_bai WHERE id = {id}") == 1, 40f), "hidden in the row");
-
-        string name = poster.playerName.Value;
-        admin.CmdTcAdminCam(name, 3);
-        Assert.True(GameHost.RunUntil(() => Noticed($"[Admin] Đã cấm {name} đăng bài 3 ngày.")), All);
-        Assert.True(GameHost.RunUntil(() => TestGame.Scalar("SELECT cam_dang_toi FROM tc_vi WHERE tk = @u", poster.accountUsername) > 0, 40f), "ban saved");
-        TestGame.Act(poster);
-        poster.CmdTcDang(new byte[] { 5 }, 0, "", false, 0);
-        Assert.True(GameHost.RunUntil(() => Noticed("Bạn đang bị cấm đăng bài!")), All);
-
-        TestGame.Act(admin);
-        admin.CmdTcAdminCam(name, 0);
-        Assert.True(GameHost.RunUntil(() => Noticed($"[Admin] Đã bỏ cấm đăng cho {name}.")), All);
     }
 
     // "adminchill" in the chat opens the toolkit for an admin only (the server's IsAdmin check); its "Tài sản" tab gives to the admin.

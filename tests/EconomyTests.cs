@@ -23,18 +23,19 @@ public class EconomyTests : IDisposable
         game.Dispose();
     }
 
-    // Restarts the server on a world snapshot whose `column` of server_state holds `json`. A stopped server of an earlier test may still
-    // be writing its last snapshot from its own write queue: the row is written again until it stays put for a second.
-    void RestartWithSnapshot(string column, string json)
+    // Restarts the server on a world snapshot whose server_state columns hold the given JSON (pairs: column, json). A stopped server of an
+    // earlier test may still be writing its last snapshot from its own write queue: the row is written again until it stays put for a second.
+    void RestartWithSnapshot(params string[] columnJson)
     {
         Stop();
         var still = System.Diagnostics.Stopwatch.StartNew();
         for (var total = System.Diagnostics.Stopwatch.StartNew(); still.ElapsedMilliseconds < 1000 && total.ElapsedMilliseconds < 10000; System.Threading.Thread.Sleep(100))
-            if (TestGame.Text("SELECT " + column + " FROM server_state WHERE id = 1") != json)
-            {
-                TestGame.Sql("UPDATE server_state SET " + column + " = '" + json + "' WHERE id = 1");
-                still.Restart();
-            }
+            for (int i = 0; i < columnJson.Length; i += 2)
+                if (TestGame.Text("SELECT " + columnJson[i] + " FROM server_state WHERE id = 1") != columnJson[i + 1])
+                {
+                    TestGame.Sql("INSERT INTO server_state (id, " + columnJson[i] + ") VALUES (1, '" + columnJson[i + 1] + "') ON DUPLICATE KEY UPDATE " + columnJson[i] + " = VALUES(" + columnJson[i] + ")");
+                    still.Restart();
+                }
         game = new TestGame();
     }
 
@@ -176,11 +177,12 @@ public class EconomyTests : IDisposable
         Assert.True(GameHost.RunUntil(() => m.LastUpdatedDay == 15 && m.mysteryShop.Count == 1));
         Assert.Single(m.normalShop);
         Assert.Contains(m.normalShop[0].itemName, new[] { "HatCaRot", "HatBi" });
-        Assert.Contains(m.quanAn, s => s.itemName == "ComRang" && s.price == 50 && !s.traBangKimCuong);
+        var mon = m.quanAn.First(s => !s.laHangCoDinh);   // a dish drawn from Resources/Cook, for coins
+        Assert.False(mon.traBangKimCuong);
         Assert.Contains(m.quanAn, s => s.itemName == "ThuocHoiMau" && s.price == 3 && s.traBangKimCuong && s.laHangCoDinh);
         Assert.True(GameHost.RunUntil(() => (TestGame.Text("SELECT shop_data FROM server_state WHERE id = 1") ?? "").Contains("BuaMayMan")), "stock saved");
 
-        var p = Enter("coins = 1000, diamonds = 5");
+        var p = Enter("coins = 100000, diamonds = 5");
         var ui = MerchantUI.Instance;
         Click(p, Scenes.ThuongNhan, typeof(NPCMerchantInteraction));
         Assert.True(ui.shopPanel.activeSelf);
@@ -190,7 +192,7 @@ public class EconomyTests : IDisposable
         ui.tabChoDen.onClick.Invoke();
         ui.mysteryGrid.GetComponentInChildren<MerchantSlotUI>().btnBuy.onClick.Invoke();
         GameHost.Frame(3);
-        Assert.Equal(1000 - price - 500, p.coins.Value);
+        Assert.Equal(100000 - price - 500, p.coins.Value);
         Assert.True(Noticed("Đã mua thành công BuaMayMan (-500 Xu)!"), string.Join("\n", notices));
         // The mystery limit is one per account.
         ui.mysteryGrid.GetComponentInChildren<MerchantSlotUI>().btnBuy.onClick.Invoke();
@@ -200,14 +202,14 @@ public class EconomyTests : IDisposable
         // Food counter: a dish for coins and the fixed row for a diamond.
         ui.tabQuanAn.onClick.Invoke();
         foreach (var slot in ui.quanAnGrid.GetComponentsInChildren<MerchantSlotUI>())
-            if (slot.txtName.text == "ComRang" || slot.txtName.text == "ThuocHoiMau") slot.btnBuy.onClick.Invoke();
+            if (slot.txtName.text == mon.itemName || slot.txtName.text == "ThuocHoiMau") slot.btnBuy.onClick.Invoke();
         GameHost.Frame(3);
-        Assert.True(Noticed("Đã mua ComRang (-50 Xu)!") && Noticed("Đã mua ThuocHoiMau (-3 Kim Cương)!"), string.Join("\n", notices));
+        Assert.True(Noticed($"Đã mua {mon.itemName} (-{mon.price} Xu)!") && Noticed("Đã mua ThuocHoiMau (-3 Kim Cương)!"), string.Join("\n", notices));
         Assert.Equal(2, p.diamonds.Value);
-        Assert.True(GameHost.RunUntil(() => Col("coins", p.accountUsername) == 1000 - price - 550));
+        Assert.True(GameHost.RunUntil(() => Col("coins", p.accountUsername) == 100000 - price - 500 - mon.price));
         string inv = Inventory(p.accountUsername);
         Assert.Contains("BuaMayMan", inv);
-        Assert.Contains("ComRang", inv);
+        Assert.Contains(mon.itemName, inv);
     }
 
     [Fact]
@@ -534,5 +536,138 @@ public class EconomyTests : IDisposable
         Assert.True(Noticed("Trưởng không thể ký bãi nhiệm chính mình!"));
         Assert.Equal(1, em.impeachVotes.Value);
         Assert.True(GameHost.RunUntil(() => TestGame.Scalar($"SELECT impeach_votes FROM farm_election WHERE season_year = {year}") == 1));
+    }
+
+    [Fact]
+    public void DeliveryBoardReplacesATornOrderOnceItsWaitIsOver()
+    {
+        // Two orders torn up before logging out: one wait is over, the other has 20 minutes left.
+        string Torn(string id, DateTime end) => "{\"questID\":\"" + id + "\",\"requiredItems\":[{\"itemName\":\"HatCaRot\",\"amount\":2}],\"rewardGold\":40,\"rewardExp\":12,\"isOnCooldown\":true,\"cooldownEndTime\":\"" + end.ToString("o") + "\"}";
+        string saved = "{\"nextQuestAvailableTime\":\"\",\"activeQuests\":[" + Torn("xe-1", DateTime.UtcNow.AddMinutes(-1)) + "," + Torn("xe-2", DateTime.UtcNow.AddMinutes(20)) + "]}";
+        var p = Enter("level = 10, delivery_data = '" + saved + "'");
+        var orders = p.GetComponent<PlayerQuestManager>();
+        Assert.Equal(2, orders.activeQuests.Count);
+        Assert.NotEqual("xe-1", orders.activeQuests[0].questID);
+        Assert.False(orders.activeQuests[0].isOnCooldown);
+        Assert.Equal("xe-2", orders.activeQuests[1].questID);
+        Assert.True(orders.activeQuests[1].isOnCooldown);
+        Assert.True(GameHost.RunUntil(() => { string d = TestGame.Text("SELECT delivery_data FROM accounts WHERE username = @u", p.accountUsername) ?? ""; return !d.Contains("xe-1") && d.Contains("xe-2"); }), "saved");
+    }
+
+    [Fact]
+    public void FinishedTownProjectUnlocksItsFarmZone()
+    {
+        // No project funded and no plot saved yet: zone 2's plots are locked.
+        RestartWithSnapshot("market_data", "{\"maxAnimalCapacity\":5,\"projects\":[],\"projectContributions\":[]}", "farm_data", "{\"plots\":[]}");
+        var town = TownManager.Instance;
+        var zone = GameObject.Find("KhuRuongSo2").GetComponentsInChildren<FarmPlot>();
+        Assert.True(GameHost.RunUntil(() => town.projects.Count == 2), "projects");
+        Assert.All(zone, z => Assert.Equal(FarmPlot.PlotState.Locked, z.currentState.Value));
+
+        var p = Enter("coins = 20000, mail_data = NULL");
+        Click(p, Scenes.ThiTruong, typeof(NPCMayorInteraction));
+        var row = MayorUIManager.Instance.contentContainer.GetComponentsInChildren<ProjectItemUI>()[1];
+        row.inputAmount.text = "20000";
+        row.btnDonate.onClick.Invoke();
+        GameHost.Frame(3);
+        Assert.True(town.projects[1].isCompleted);
+        Assert.Equal(0, p.coins.Value);
+        Assert.All(zone, z => Assert.Equal(FarmPlot.PlotState.Raw, z.currentState.Value));
+        Assert.True(GameHost.RunUntil(() => JsonUtility.FromJson<GameSave.WorldFarmSaveData>(TestGame.Text("SELECT farm_data FROM server_state WHERE id = 1") ?? "{}")
+            .plots.Count(s => s.posY == Scenes.KhuRuong2.y && s.state == (int)FarmPlot.PlotState.Raw) == 2), "plots saved");
+    }
+
+    [Fact]
+    public void SceneObjectsComeBackFromTheWorldSnapshot()
+    {
+        // The snapshot: a day of its own year, the first plot of zone 2 tilled, and the merchant's stall as laid out that day.
+        int year = 1000 + new System.Random().Next(100000);
+        RestartWithSnapshot("time_data", "{\"minute\":0,\"hour\":9,\"day\":5,\"month\":2,\"year\":" + year + "}",
+            "farm_data", "{\"plots\":[{\"posX\":" + Scenes.KhuRuong2.x + ",\"posY\":" + Scenes.KhuRuong2.y + ",\"sceneName\":\"SampleScene\",\"state\":2}]}",
+            "shop_data", "{\"lastUpdatedDay\":5,\"ngayTuyetDoi\":" + (year * 360 + 2 * 30 + 5) + ",\"daMuaBiAn\":[],\"normalShop\":[{\"itemName\":\"HatBi\",\"price\":77}],\"mysteryShop\":[]}");
+        var plots = GameObject.Find("KhuRuongSo2").GetComponentsInChildren<FarmPlot>();
+        Assert.True(GameHost.RunUntil(() => plots[0].currentState.Value == FarmPlot.PlotState.Tilled), plots[0].currentState.Value.ToString());
+        Assert.Equal(FarmPlot.PlotState.Locked, plots[1].currentState.Value);
+        var m = Find<NPCMerchantManager>();
+        Assert.True(GameHost.RunUntil(() => m.normalShop.Count == 1 && m.normalShop[0].price == 77), "stall");
+        Assert.Equal("HatBi", m.normalShop[0].itemName);
+    }
+
+    [Fact]
+    public void MayorBuysTheOtherBuffsAndReportsEachDay()
+    {
+        // The citizen has played today's minigames and mined a slot.
+        string today = DateTime.Now.ToString("yyyy-MM-dd");
+        var a = Enter("level = 10, coins = 3000000");
+        var b = Enter("level = 10, coins = 0, mining_data = '{\"nextGlobalResetTime\":1e12,\"minedSlots\":[3]}', minigame_data = '{\"lastPlayDate\":\"" + today + "\",\"playCounts\":[5,1,0,0,0,0]}'", newClient: true);
+        var chat = new List<string>();
+        FishNet.InstanceFinder.ClientManager.RegisterBroadcast<WorldChatBroadcastMsg>((msg, ch) => chat.Add(msg.message));
+        var em = FarmElectionManager.Instance;
+        var tm = global::TimeManager.Instance;
+        int year = ElectMayor(a, b, 2000000);   // 1,400,000 left after the voter's 30 %
+        Assert.Single(b.GetComponent<PlayerMiningManager>().minedSlots);
+
+        // Day 30: the month's boss leaves; the mayor's daily report goes to everyone.
+        tm.AdminSetTime(29, 3, year, 8, 0);
+        tm.AdminAdvanceToNextDay();
+        GameHost.Frame(2);
+        var boss = WorldBossManager.Instance;
+        Assert.False(boss.isBossActive.Value);
+        Assert.Contains(chat, c => c.StartsWith("[BÁO CÁO NHIỆM KỲ] Trưởng [" + a.playerName.Value + "]") && c.Contains("Vé/buff giúp dân: 0 lần"));
+
+        // Buffs 0-3 from the mayor's panel: mining turns back, the boss, 3 more minigame plays, tonight's golden hour.
+        TestGame.Act(a);
+        var ui = FarmElectionUIManager.Instance;
+        foreach (var btn in new[] { ui.btnBuffMining, ui.btnBuffBoss, ui.btnBuffPardon, ui.btnBuffGoldenHour }) btn.onClick.Invoke();
+        GameHost.Frame(3);
+        Assert.Equal(20000, em.currentBudget.Value);
+        Assert.Empty(b.GetComponent<PlayerMiningManager>().minedSlots);
+        Assert.True(boss.isBossActive.Value);
+        Assert.Equal(2, b.GetGameAttempts(0));
+        Assert.Equal(0, b.GetGameAttempts(1));
+        Assert.True(em.GioVangHomNay());
+        Assert.True(GameHost.RunUntil(() => (TestGame.Text("SELECT minigame_data FROM accounts WHERE username = @u", b.accountUsername) ?? "").Contains("[2,0,0,0,0,0]")), "plays saved");
+
+        // The next day: the golden hour is over, the report counts the 4 buffs, and mining may be bought only every 2 days.
+        chat.Clear();
+        tm.AdminAdvanceToNextDay();
+        GameHost.Frame(2);
+        Assert.False(em.goldenHourActive.Value);
+        Assert.Contains(chat, c => c.Contains("Vé/buff giúp dân: 4 lần") && c.Contains("Ngân sách hiện tại: 20,000 xu"));
+        ui.btnBuffMining.onClick.Invoke();
+        GameHost.Frame(2);
+        Assert.True(Noticed("Bùa này mỗi 2 ngày game chỉ mua được 1 lần. Còn 1 ngày game nữa."), string.Join("\n", notices));
+        Assert.Equal(20000, em.currentBudget.Value);
+    }
+
+    [Fact]
+    public void FiveSignaturesImpeachTheMayor()
+    {
+        var a = Enter("level = 10, coins = 1000");
+        var citizens = Enumerable.Range(0, 5).Select(i => Enter("level = 10, coins = 0", newClient: true)).ToList();
+        var em = FarmElectionManager.Instance;
+        int year = ElectMayor(a, citizens[0], 1000);
+        TestGame.Act(a);
+        em.SetTaxRateServerRpc(0.05f);
+
+        // Each citizen signs from the board; the fifth signature (the minimum, above 30 % of the mayor's 1 vote) deposes him.
+        var ui = FarmElectionUIManager.Instance;
+        foreach (var c in citizens)
+        {
+            TestGame.Act(c);
+            ui.btnImpeach.onClick.Invoke();
+            GameHost.Frame(2);
+        }
+        Assert.True(Noticed("Đã ký bãi nhiệm! (4/5 phiếu cần thiết)"));
+        Assert.True(em.isImpeached.Value);
+        Assert.Equal(0f, em.currentTaxRate.Value);
+        Assert.True(GameHost.RunUntil(() => TestGame.Scalar($"SELECT is_impeached FROM farm_election WHERE season_year = {year}") == 1
+            && TestGame.Scalar($"SELECT tax_rate * 100 FROM farm_election WHERE season_year = {year}") == 0), "impeached row");
+
+        // The deposed mayor can no longer set the tax.
+        TestGame.Act(a);
+        em.SetTaxRateServerRpc(0.05f);
+        GameHost.Frame(2);
+        Assert.True(Noticed("Hiện không có nhiệm kỳ Trưởng Nông Trại!"));
     }
 }

@@ -1,6 +1,7 @@
 // The seasonal events' jobs run from the start: the calendar events (spring, summer, autumn, winter and its boss) opened from their
 // NPCs and panels on the date the game's TimeManager is set to (as the admin toolkit sets it), and the festivals an admin starts
-// (Tết, Halloween) through the admin's own server calls; checked on the client's panels, notices and world chat, and in the rows.
+// through the admin's own server calls, played through the players' own server calls (and the town's props where the game has them);
+// checked on the client's panels, notices and world chat, and in the rows.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -27,6 +28,14 @@ public class EventTests : IDisposable
         Application.logMessageReceived += OnLog;
         var t = global::TimeManager.Instance;
         worldDate = new[] { t.currentDay.Value, t.currentMonth.Value, t.currentYear.Value, t.currentHour.Value, t.currentMinute.Value };
+        // Each game here is a new start of the program, but the festivals' server classes are static and keep what they loaded:
+        // they load their state again, and make their clock ticks, as at a start.
+        const System.Reflection.BindingFlags tinh = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+        foreach (var festival in new[] { typeof(SuKienTet), typeof(SuKienHoa), typeof(TraoCo), typeof(GioTo), typeof(CuaKenh), typeof(TrungThu), typeof(Halloween), typeof(GiangSinh) })
+            festival.GetField("daNap", tinh).SetValue(null, false);
+        // Nor do the spots their visitors stood on in an earlier game still hold them.
+        foreach (var festival in new[] { typeof(TraoCo), typeof(TrungThu), typeof(GiangSinh) })
+            ((System.Collections.IDictionary)festival.GetField("choCu", tinh).GetValue(null)).Clear();
     }
     public void Dispose()
     {
@@ -34,6 +43,7 @@ public class EventTests : IDisposable
         Application.logMessageReceived -= OnLog;
         InstanceFinder.ClientManager.UnregisterBroadcast<WorldChatBroadcastMsg>(OnChat);
         game.Dispose();
+        TestGame.Sql("UPDATE su_kien SET trang_thai = 0");   // no festival left running for the next test, even by one that failed
     }
     void OnChat(WorldChatBroadcastMsg m, Channel c) => chat.Add(m.message);
     // What GameNotice shows the player (its banner logs each notice).
@@ -589,5 +599,920 @@ public class EventTests : IDisposable
         Notice("Đã KẾT THÚC sự kiện Giáng Sinh.");
         Assert.Equal(0, Running("giangsinh"));
         Assert.True(GameHost.RunUntil(() => chat.Any(m => m.StartsWith("Giáng Sinh đã khép lại"))), string.Join("|", chat));
+    }
+    // The box reveal shown on the client, played to its end (the bag's updates are held while it plays).
+    static void Revealed() =>
+        Assert.True(GameHost.RunUntil(() => MoBanhTetFx.DangChay, 5) && GameHost.RunUntil(() => !MoBanhTetFx.DangChay, 40), "the box reveal");
+
+    // A player's festival row (the latest round) as the game saved it.
+    static long Row(string ma, string col, PlayerStats p) =>
+        TestGame.Scalar("SELECT " + col + " FROM su_kien_nguoi WHERE ma = '" + ma + "' AND username = @u ORDER BY dot DESC LIMIT 1", p.accountUsername);
+    static void RowIs(string ma, string col, PlayerStats p, long v) => Assert.True(GameHost.RunUntil(() => Row(ma, col, p) == v, 5), col + " " + Row(ma, col, p));
+
+    // Tết started by an admin (a round an earlier run left is cancelled first); the player then acts on its own client.
+    PlayerStats StartTet()
+    {
+        var admin = game.Login("is_admin = 1");
+        admin.CmdSkAdmin(4, 0, "HUY");
+        Wait();
+        admin.CmdSkAdmin(1, 3, "");
+        Notice("Đã BẬT sự kiện Tết 3 ngày.");
+        return admin;
+    }
+    void CancelTet(PlayerStats admin)
+    {
+        TestGame.Act(admin);
+        Wait();
+        admin.CmdSkAdmin(4, 0, "HUY");
+        Assert.True(GameHost.RunUntil(() => TetRunning == 0), "Tết cancelled");
+    }
+
+    [Fact]
+    public void TetCakesAreWrappedGivenToOngDoForPointsAndTraded()
+    {
+        var admin = StartTet();
+        Wait();
+        admin.CmdSkAdmin(2, 1, "");
+        Notice("sự kiện Tết lệnh 2: Đã gia hạn 1 ngày.");
+        var p = game.Login("diamonds = 10, " + Bag(("TET_gao_nep", 12), ("TET_la_dong", 10), ("TET_dau_xanh", 5), ("TET_thit_heo", 5)), newClient: true);
+        TestGame.Act(p);
+        p.CmdSkGoi(0, 5);
+        Notice("Đã gói 5 TET_banh_chung!");
+        Saved(p, "TET_banh_chung", 5);
+        Saved(p, "TET_la_dong", 0);
+        Assert.True(GameHost.RunUntil(() => TestGame.Scalar("SELECT diamonds FROM accounts WHERE username = @u", p.accountUsername) == 0, 5), "diamonds paid");
+        Wait();
+        p.CmdSkGoi(0, 1);
+        Notice("Thiếu 2 TET_la_dong, 1 TET_dau_xanh, 1 TET_thit_heo, 2 Kim Cương để gói 1 TET_banh_chung.");
+
+        Wait();
+        p.CmdSkGop(0, 5);
+        Notice("Đã góp 5 TET_banh_chung: +50 điểm (đang có 50).");
+        RowIs("tet", "diem", p, 50);
+        Saved(p, "TET_banh_chung", 0);
+        Wait();
+        p.CmdSkDoi(3, 2);   // the counter's 4th row: 50 points each, so one is traded
+        Notice("Đã đổi 1 ST_khung_cau_doi (-50 điểm, còn 0).");
+        RowIs("tet", "diem", p, 0);
+        Saved(p, "ST_khung_cau_doi", 1);
+        Wait();
+        p.CmdSkDoi(3, 1);
+        Notice("Chưa đủ điểm: cần 50, đang có 0.");
+        CancelTet(admin);
+    }
+
+    [Fact]
+    public void TetLiXiIsHungOnTheApricotTreeAndOpened()
+    {
+        var admin = StartTet();
+        var p = game.Login(Bag(("TET_li_xi_vang", 3)), newClient: true);
+        TestGame.Act(p);
+        p.CmdSkTreo(1, 2);
+        Notice("Đã treo 2 TET_li_xi_vang lên cây mai: +10 lộc (tổng 10).");
+        RowIs("tet", "loc", p, 10);
+        Assert.True(GameHost.RunUntil(() => SuKienTetClient.Loc == 10 && SuKienTetClient.TongLoc == 10), "the panel's lộc and the village's total");
+        Saved(p, "TET_li_xi_vang", 1);
+
+        // The last one opened: coins or diamonds.
+        long before = p.coins.Value + p.diamonds.Value;
+        Wait();
+        p.CmdSkMo(0, "TET_li_xi_vang", 1);
+        Revealed();
+        Saved(p, "TET_li_xi_vang", 0);
+        Assert.True(GameHost.RunUntil(() => p.coins.Value + p.diamonds.Value > before, 5), "a prize");
+        Wait();
+        p.CmdSkTreo(1, 1);
+        Notice("Bạn không có TET_li_xi_vang.");
+        CancelTet(admin);
+    }
+    [Fact]
+    public void FlowerDayBouquetIsWrappedFromTheBagsFlowersThenWithersAtTheEnd()
+    {
+        var admin = game.Login("is_admin = 1");
+        admin.CmdHoaAdmin(3, 0, 0);   // a day left running by an earlier run is closed first
+        Wait();
+        admin.CmdHoaAdmin(1, 1, 3);
+        Notice("sự kiện Hoa lệnh 1: Đã BẬT sự kiện Quốc Tế Phụ Nữ 8/3 3 ngày.");
+        Assert.True(GameHost.RunUntil(() => chat.Any(m => m.StartsWith("Cô Bán Hoa đã về"))), string.Join("|", chat));
+
+        var p = game.Login("coins = 15000, " + Bag(("Hoa_Hong", 6), ("Hoa_Tulip", 6)), newClient: true);
+        TestGame.Act(p);
+        p.CmdHoaGoi(0, 1);
+        Notice("Đã gói 1 BOHOA_hong (dùng ");
+        Saved(p, "BOHOA_hong", 1);
+        Assert.Equal(2, Count(p, "Hoa_Hong") + Count(p, "Hoa_Tulip"));
+        Assert.True(GameHost.RunUntil(() => TestGame.Scalar("SELECT coins FROM accounts WHERE username = @u", p.accountUsername) == 5000, 5), "coins paid");
+        Wait();
+        p.CmdHoaGoi(0, 1);
+        Notice("Thiếu 8 bông hoa, ");
+
+        TestGame.Act(admin);
+        Wait();
+        admin.CmdHoaAdmin(3, 0, 0);
+        Notice("Đã KẾT THÚC sự kiện Hoa.");
+        Notice("Sự kiện Hoa đã kết thúc: bó hoa chưa tặng đã héo mất.");
+        Saved(p, "BOHOA_hong", 0);
+    }
+    // Giỗ Tổ started by an admin (a round an earlier run left is closed first).
+    PlayerStats StartGioTo()
+    {
+        var admin = game.Login("is_admin = 1");
+        admin.CmdGtAdmin(3, 0);
+        Wait();
+        admin.CmdGtAdmin(1, 3);
+        Notice("sự kiện Giỗ Tổ lệnh 1: Đã BẬT sự kiện Giỗ Tổ 3 ngày.");
+        return admin;
+    }
+    void EndGioTo(PlayerStats admin)
+    {
+        TestGame.Act(admin);
+        Wait();
+        admin.CmdGtAdmin(3, 0);
+        Notice("Đã KẾT THÚC sự kiện Giỗ Tổ");
+    }
+
+    [Fact]
+    public void GioToPlayerChoosesAFactionOffersItsTributesAndTheEndSettlesTheBattle()
+    {
+        var admin = StartGioTo();
+        var p = game.Login(Bag(("GTO_ngoc_song", 7)), newClient: true);
+        TestGame.Act(p);
+        p.CmdGtDang(1);
+        Notice("Bạn chưa chọn phe");
+        Wait();
+        p.CmdGtChonPhe(2);
+        Notice("Bạn đã theo phe Thủy Tinh!");
+        Wait();
+        p.CmdGtChonPhe(1);
+        Notice("Bạn đã theo phe Thủy Tinh rồi");
+        Wait();
+        p.CmdGtDang(7);
+        Notice("Đã dâng 7 GTO_ngoc_song cho phe Thủy Tinh (hôm nay 7).");
+        RowIs("gt_thuy", "loc", p, 7);
+        Saved(p, "GTO_ngoc_song", 0);
+        Wait();
+        p.CmdGtXin(true);   // the panel: my faction and today's offering
+        Assert.True(GameHost.RunUntil(() => GioToClient.Phe == 2 && GioToClient.HomNay == 7), "the panel");
+
+        // The end settles today's battle: the only faction that offered wins, its givers get chests by mail.
+        EndGioTo(admin);
+        Assert.True(GameHost.RunUntil(() => chat.Any(m => m.Contains("Phe Thủy Tinh THẮNG"))), string.Join("|", chat));
+        Assert.True(GameHost.RunUntil(() => (TestGame.Text("SELECT mail_data FROM accounts WHERE username = @u", p.accountUsername) ?? "").Contains("Giỗ Tổ · Trận ngày"), 5), "the chests' mail");
+    }
+
+    [Fact]
+    public void GioToThuyTinhBuysTrapsDonatesChestsTradesThePointsAndOpensAChest()
+    {
+        var admin = StartGioTo();
+        var p = game.Login("coins = 1000, " + Bag(("GTR_ruong_thang", 3)), newClient: true);
+        TestGame.Act(p);
+        p.CmdGtChonPhe(2);
+        Notice("Bạn đã theo phe Thủy Tinh!");
+        Wait();
+        p.CmdGtMuaBay(false, 2);
+        Notice("Đã mua 2 BayCa.");
+        Saved(p, "BayCa", 2);
+        Assert.True(GameHost.RunUntil(() => TestGame.Scalar("SELECT coins FROM accounts WHERE username = @u", p.accountUsername) == 600, 5), "coins paid");
+        Wait();
+        p.CmdGtMuaBay(false, 5);
+        Notice("Không đủ xu! Cần ");
+        Wait();
+        p.CmdGtGop(0, 2);
+        Notice("Đã góp 2 GTR_ruong_thang: +20 điểm (đang có 20).");
+        RowIs("gt_thuy", "diem", p, 20);
+        Wait();
+        p.CmdGtDoi(6, 3);   // 20 points a piece: one
+        Notice("Đã đổi 1 ST_khung_go (-20 điểm, còn 0).");
+        Saved(p, "ST_khung_go", 1);
+        RowIs("gt_thuy", "diem", p, 0);
+
+        // The chest left is opened.
+        Wait();
+        p.CmdGtMo(Slot(p, "GTR_ruong_thang"), "GTR_ruong_thang", 1);
+        Revealed();
+        Saved(p, "GTR_ruong_thang", 0);
+        EndGioTo(admin);
+    }
+    [Fact]
+    public void GiangSinhSnowballIsTakenNearSantaPointsExchangedAndAStockingOpened()
+    {
+        var admin = game.Login("is_admin = 1");
+        admin.CmdGsAdmin(3, 0);
+        Wait();
+        admin.CmdGsAdmin(1, 3);
+        Notice("Đã BẬT sự kiện Giáng Sinh 3 ngày.");
+        // The player's Christmas points of this round, as packing snow would have left them.
+        string user = "t" + TestGame.NewId();
+        TestGame.Sql("INSERT INTO su_kien_nguoi (ma, dot, username, diem) SELECT 'giangsinh', dot, @u, 60 FROM su_kien WHERE ma = 'giangsinh'", user);
+        var p = game.Login("coins = 60000, " + Bag(("GS_tat_noel", 1)), newClient: true, user: user);
+        TestGame.Act(p);
+
+        p.transform.position = new Vector3(40f, 40f, 0f);
+        p.CmdGsLayTuyet();
+        Notice("Hãy lại gần Ông Già Noel hơn!");
+        var npc = SuKienTetConfig.Lay();
+        p.transform.position = npc.viTriGoc + npc.viTriOngDo;
+        Wait();
+        p.CmdGsLayTuyet();
+        Assert.True(GameHost.RunUntil(() => p.gsCamTuyet.Value), "holding a snowball");
+        RowIs("gs_ngay", "loc", p, 1);
+
+        Wait();
+        p.CmdGsDoi(5, 2);   // 50 points and 50,000 coins a piece: one
+        Notice("Đã đổi 1 ST_chan_tuyet (−50 điểm, ");
+        Saved(p, "ST_chan_tuyet", 1);
+        RowIs("giangsinh", "diem", p, 10);
+        Assert.True(GameHost.RunUntil(() => TestGame.Scalar("SELECT coins FROM accounts WHERE username = @u", p.accountUsername) == 10000, 5), "coins paid");
+        Wait();
+        p.CmdGsXin();   // Santa's panel
+        Assert.True(GameHost.RunUntil(() => GiangSinhClient.Diem == 10), "the panel's points");
+        Wait();
+        p.CmdGsDoi(5, 1);
+        Notice("Chưa đủ: cần 50 điểm");
+
+        long kc = p.diamonds.Value;
+        Wait();
+        p.CmdGsMoTat(0, "GS_tat_noel", 1);
+        Revealed();
+        Saved(p, "GS_tat_noel", 0);
+        Assert.True(GameHost.RunUntil(() => p.diamonds.Value > kc), "the stocking's diamonds");
+
+        TestGame.Act(admin);
+        Wait();
+        admin.CmdGsAdmin(3, 0);
+        Notice("Đã KẾT THÚC sự kiện Giáng Sinh.");
+    }
+    [Fact]
+    public void TrungThuMooncakesAreBakedNearChiHangFromTodaysRecipeAndTurnedIntoPoints()
+    {
+        var admin = game.Login("is_admin = 1");
+        admin.CmdTtAdmin(3, 0);
+        Wait();
+        admin.CmdTtAdmin(1, 3);
+        Notice("Đã BẬT sự kiện Trung Thu 3 ngày.");
+        var recipe = TrungThuConfig.Lay().CongThucNgay(TrungThu.Dot, TrungThuConfig.HomNay())[0];
+        var p = game.Login(Bag(recipe.Select(r => (r.ten, r.so * 3)).ToArray()), newClient: true);
+        TestGame.Act(p);
+
+        p.transform.position = new Vector3(40f, 40f, 0f);
+        p.CmdTtLamBanh(0, 3);
+        Notice("Hãy lại gần Chị Hằng hơn!");
+        var npc = SuKienTetConfig.Lay();
+        p.transform.position = npc.viTriGoc + npc.viTriOngDo;
+        Wait();
+        p.CmdTtLamBanh(0, 3);
+        Notice("Làm được 3 Bánh Trung Thu thơm phức!");
+        Saved(p, "TT_banh_trung_thu", 3);
+        foreach (var r in recipe) Saved(p, r.ten, 0);
+        Wait();
+        p.CmdTtLamBanh(0, 1);
+        Notice("Chưa đủ nguyên liệu: ");
+
+        Wait();
+        p.CmdTtDoiDiem(2);
+        Notice("Đổi 2 bánh lấy 20 điểm (đang có 20).");
+        RowIs("trungthu", "diem", p, 20);
+        Saved(p, "TT_banh_trung_thu", 1);
+        Wait();
+        p.CmdTtDoi(3, 1);
+        Notice("Chưa đủ điểm: cần 50, đang có 20.");
+        Wait();
+        p.CmdTtXin(true);   // Chị Hằng's panel
+        Assert.True(GameHost.RunUntil(() => TrungThuClient.Diem == 20), "the panel's points");
+
+        // The last cake eaten: its gifts shown.
+        Wait();
+        p.CmdTtAn(Slot(p, "TT_banh_trung_thu"), "TT_banh_trung_thu", 1);
+        Revealed();
+        Saved(p, "TT_banh_trung_thu", 0);
+
+        TestGame.Act(admin);
+        Wait();
+        admin.CmdTtAdmin(3, 0);
+        Notice("Đã KẾT THÚC sự kiện Trung Thu");
+    }
+    [Fact]
+    public void FestivalItemsLeftAfterTheirFestivalsGoAtLogin()
+    {
+        var admin = game.Login("is_admin = 1");
+        admin.CmdSkAdmin(4, 0, "HUY");
+        Wait();
+        admin.CmdHoaAdmin(3, 0, 0);
+        Wait();
+        admin.CmdGtAdmin(3, 0);
+        Wait();
+        admin.CmdCkAdmin(3, 0);
+        Wait();
+        admin.CmdHwAdmin(3, 0);
+        Wait();
+        var p = game.Login(Bag(("TET_li_xi_vang", 2), ("BOHOA_hong", 1), ("GTO_ngoc_song", 3), ("HE_kem_que", 4), ("HW_bo_bi_ngo", 1), ("HatCaRot", 1)), newClient: true);
+        foreach (var item in new[] { "TET_li_xi_vang", "BOHOA_hong", "GTO_ngoc_song", "HE_kem_que", "HW_bo_bi_ngo" }) Saved(p, item, 0);
+        Saved(p, "HatCaRot", 1);
+        Assert.False(SuKienTetClient.DangChay);
+    }
+
+    [Fact]
+    public void CuaKenhFreeIceCreamIsClaimedOnceADayEatenToHealAndPointsExchanged()
+    {
+        var admin = game.Login("is_admin = 1");
+        admin.CmdCkAdmin(3, 0);
+        Wait();
+        admin.CmdCkAdmin(1, 3);
+        Notice("Đã BẬT sự kiện Cua Kềnh 3 ngày.");
+        // The player's crab points of this round, as feeding and playing with the crab would have left them.
+        string user = "t" + TestGame.NewId();
+        TestGame.Sql("INSERT INTO su_kien_nguoi (ma, dot, username, diem) SELECT 'cuakenh', dot, @u, 70 FROM su_kien WHERE ma = 'cuakenh'", user);
+        var p = game.Login(newClient: true, user: user);
+        TestGame.Act(p);
+        var npc = SuKienTetConfig.Lay();
+        p.transform.position = npc.viTriGoc + npc.viTriOngDo;
+        p.CmdCkNhanKem();
+        Notice("Nhận 20 Kem Que!");
+        Saved(p, "HE_kem_que", 20);
+        Wait();
+        p.CmdCkNhanKem();
+        Notice("Hôm nay bạn nhận kem rồi, mai quay lại nhé!");
+        Wait();
+        p.CmdCkXin(true);   // the ice-cream lady's panel
+        Assert.True(GameHost.RunUntil(() => CuaKenhClient.DaNhanKem && CuaKenhClient.Diem == 70), "the panel");
+
+        // Eaten when hurt: 5 HP a cone, no more than the bar takes.
+        p.CurrentHealth = p.maxHealth - 10f;
+        Wait();
+        p.CmdCkAnKem(0, "HE_kem_que", 5);
+        Notice("Ăn 2 Kem Que, mát lạnh! +10 máu.");
+        Assert.Equal(p.maxHealth, p.CurrentHealth);
+        Saved(p, "HE_kem_que", 18);
+        Wait();
+        p.CmdCkAnKem(0, "HE_kem_que", 1);
+        Notice("Máu đang đầy rồi.");
+
+        Wait();
+        p.CmdCkDoi(7, 2);   // 60 points a piece: one
+        Notice("Đã đổi 1 ST_chan_not_nhac (-60 điểm, còn 10).");
+        Saved(p, "ST_chan_not_nhac", 1);
+        RowIs("cuakenh", "diem", p, 10);
+
+        // The end melts the ice cream left.
+        TestGame.Act(admin);
+        Wait();
+        admin.CmdCkAdmin(3, 0);
+        Notice("Đã KẾT THÚC sự kiện Cua Kềnh");
+        Saved(p, "HE_kem_que", 0);
+    }
+    [Fact]
+    public void TraoCoFlagTakenNearCoPhatCoIsGivenToAGuestForAPhongBaoAndTheTopIsMailedAtTheEnd()
+    {
+        var admin = game.Login("is_admin = 1");
+        admin.CmdTcAdmin(3, 0);
+        Wait();
+        admin.CmdTcAdmin(1, 3);
+        Notice("Đã BẬT sự kiện Trao Cờ 3 ngày.");
+        Wait();
+        admin.CmdTcAdmin(4, 12);
+        Notice("Đã thả ");
+        var p = game.Login(newClient: true);
+        TestGame.Act(p);
+
+        p.transform.position = new Vector3(40f, 40f, 0f);
+        p.CmdTcLayCo();
+        Notice("Hãy lại gần Cô Phát Cờ hơn!");
+        var npc = SuKienTetConfig.Lay();
+        var coPhatCo = npc.viTriGoc + npc.viTriOngDo;
+        p.transform.position = coPhatCo;
+        Wait();
+        p.CmdTcLayCo();
+        Notice("Đã nhận 1 lá cờ!");
+        Assert.True(GameHost.RunUntil(() => p.tcCamCo.Value), "the flag in hand");
+        RowIs("traoco", "diem", p, 1);
+
+        // A guest wandering the maps takes the flag and leaves a Phong Bao 30/4.
+        var guest = TraoCo.DanhSachKhach.Last(k => k.map == Scenes.First);
+        Assert.True(GameHost.RunUntil(() => GameObject.Find("KhachTraoCo_" + guest.id) != null), "the guest drawn on the map's clients");
+        Go(p, guest.map, guest.p);
+        Wait();
+        p.CmdTcTrao(guest.id);
+        Notice("Trao cờ thành công! +1 Phong Bao 30/4 (đã trao 1 lá).");
+        Assert.True(GameHost.RunUntil(() => !p.tcCamCo.Value), "the flag given");
+        RowIs("traoco", "loc", p, 1);
+        Saved(p, "LE304_phong_bao", 1);
+        Wait();
+        p.CmdTcTrao(guest.id);
+        Notice("Vị khách này đã rời đi rồi.");
+        Wait();
+        p.CmdTcXin(true);   // Cô Phát Cờ's panel: my flags given, the top
+        Assert.True(GameHost.RunUntil(() => TraoCoClient.SoCo == 1 && TraoCoClient.TopTen.Contains(p.playerName.Value)), "the panel");
+
+        long before = p.coins.Value + p.diamonds.Value;
+        Wait();
+        p.CmdTcMo(0, "LE304_phong_bao", 1);
+        Revealed();
+        Saved(p, "LE304_phong_bao", 0);
+        Assert.True(GameHost.RunUntil(() => p.coins.Value + p.diamonds.Value > before), "the envelope's coins or diamonds");
+
+        // A new flag in hand when the day ends: taken back; the top giver's prize comes by mail.
+        Go(p, Scenes.First, coPhatCo);
+        Wait();
+        p.CmdTcLayCo();
+        Assert.True(GameHost.RunUntil(() => p.tcCamCo.Value), "a new flag");
+        TestGame.Act(admin);
+        Wait();
+        admin.CmdTcAdmin(3, 0);
+        Notice("Đã KẾT THÚC sự kiện Trao Cờ");
+        Assert.True(GameHost.RunUntil(() => !p.tcCamCo.Value), "the flag taken back");
+        Assert.True(GameHost.RunUntil(() => chat.Any(m => m.Contains("Top trao cờ: 1. " + p.playerName.Value + " (1 lá)"))), string.Join("|", chat));
+        Assert.True(GameHost.RunUntil(() => (TestGame.Text("SELECT mail_data FROM accounts WHERE username = @u", p.accountUsername) ?? "").Contains("Quà Top · Trao Cờ 30/4"), 5), "the top's mail");
+    }
+
+    // Halloween started by an admin (a round an earlier run left is closed first).
+    PlayerStats StartHalloween()
+    {
+        var admin = game.Login("is_admin = 1");
+        admin.CmdHwAdmin(3, 0);
+        Wait();
+        admin.CmdHwAdmin(1, 3);
+        Notice("Đã BẬT sự kiện Halloween 3 ngày.");
+        return admin;
+    }
+    void EndHalloween(PlayerStats admin)
+    {
+        TestGame.Act(admin);
+        Wait();
+        admin.CmdHwAdmin(3, 0);
+        Notice("Đã KẾT THÚC sự kiện Halloween");
+    }
+
+    [Fact]
+    public void HalloweenCandyAndTheCostumeAreBoughtAtTheWitchThenWornAndEaten()
+    {
+        var admin = StartHalloween();
+        var p = game.Login("coins = 25000, diamonds = 50, " + Bag(("HW_ruong_bi_ngo", 1)), newClient: true);
+        TestGame.Act(p);
+        var npc = SuKienTetConfig.Lay();
+        p.transform.position = npc.viTriGoc + npc.viTriOngDo;
+        p.CmdHwMuaKeo(10);
+        Notice("Đã mua 10 Kẹo Ma");
+        Saved(p, "HW_keo_ma", 10);
+        Assert.True(GameHost.RunUntil(() => TestGame.Scalar("SELECT coins FROM accounts WHERE username = @u", p.accountUsername) == 5000, 5), "coins paid");
+        Wait();
+        p.CmdHwMuaKeo(10);
+        Notice("xu để mua 10 Kẹo Ma.");
+
+        Wait();
+        p.CmdHwMuaBoDo();
+        Notice("Đã mua HW_bo_bi_ngo!");
+        Saved(p, "HW_bo_bi_ngo", 1);
+        Assert.True(GameHost.RunUntil(() => TestGame.Scalar("SELECT diamonds FROM accounts WHERE username = @u", p.accountUsername) == 0, 5), "diamonds paid");
+        Wait();
+        p.CmdHwMuaBoDo();
+        Notice("Bạn đã có Bộ Đầu Bí Ngô rồi.");
+        Wait();
+        p.CmdHwMac(Slot(p, "HW_bo_bi_ngo"), "HW_bo_bi_ngo");
+        Notice("Đã đội Bộ Đầu Bí Ngô");
+        Assert.True(GameHost.RunUntil(() => p.hwBiNgo.Value), "the pumpkin head on");
+
+        p.CurrentHealth = p.maxHealth - 10f;
+        Wait();
+        p.CmdHwAnKeo(Slot(p, "HW_keo_ma"), "HW_keo_ma", 5);
+        Notice("Ăn 2 Kẹo Ma: +10 sức khoẻ.");
+        Saved(p, "HW_keo_ma", 8);
+        Wait();
+        p.CmdHwMo(0, "HW_ruong_bi_ngo", 1);   // the pumpkin chest opened
+        Revealed();
+        Saved(p, "HW_ruong_bi_ngo", 0);
+        EndHalloween(admin);
+        Assert.True(GameHost.RunUntil(() => !p.hwBiNgo.Value), "the pumpkin head off at the end");
+        Saved(p, "HW_bo_bi_ngo", 0);   // and the costume taken back
+    }
+
+    [Fact]
+    public void HalloweenCandyGivenToAPlayerInTheCostumeIsTrickedAndItsPointsExchanged()
+    {
+        var admin = StartHalloween();
+        // The wearer's Halloween points of this round, as earlier tricks would have left them.
+        string user = "t" + TestGame.NewId();
+        TestGame.Sql("INSERT INTO su_kien_nguoi (ma, dot, username, diem) SELECT 'halloween', dot, @u, 50 FROM su_kien WHERE ma = 'halloween'", user);
+        var wearer = game.Login(Bag(("HW_bo_bi_ngo", 1)), newClient: true, user: user);
+        TestGame.Act(wearer);
+        wearer.CmdHwMac(0, "HW_bo_bi_ngo");
+        Assert.True(GameHost.RunUntil(() => wearer.hwBiNgo.Value), "the pumpkin head on");
+
+        var giver = game.Login(Bag(("HW_keo_ma", 1)), newClient: true);
+        TestGame.Act(giver);
+        giver.transform.position = wearer.transform.position;
+        giver.CmdHwChoKeo(wearer.ObjectId);
+        Notice("Lừa được kẹo của " + giver.playerName.Value + "! +3 điểm");
+        Saved(giver, "HW_keo_ma", 0);
+        RowIs("halloween", "diem", wearer, 53);
+        Wait();
+        giver.CmdHwChoKeo(wearer.ObjectId);
+        Notice("Bạn chưa có Kẹo Ma");
+
+        TestGame.Act(wearer);
+        Wait();
+        wearer.CmdHwDoi(3, 1);
+        Notice("Đã đổi 1 ST_khung_bi_ngo (−50 điểm, còn 3).");
+        Saved(wearer, "ST_khung_bi_ngo", 1);
+        RowIs("halloween", "diem", wearer, 3);
+        Wait();
+        wearer.CmdHwDoi(3, 1);
+        Notice("Chưa đủ điểm: cần 50, đang có 3.");
+        EndHalloween(admin);
+        Assert.True(GameHost.RunUntil(() => (TestGame.Text("SELECT mail_data FROM accounts WHERE username = @u", wearer.accountUsername) ?? "").Contains("Quà Top · Halloween"), 5), "the top's mail");
+    }
+    // Cua Kềnh started by an admin (a round an earlier run left is closed first) and the crab called out into the City.
+    PlayerStats SummonCrab()
+    {
+        var admin = game.Login("is_admin = 1");
+        admin.CmdCkAdmin(3, 0);
+        Wait();
+        admin.CmdCkAdmin(1, 3);
+        Notice("Đã BẬT sự kiện Cua Kềnh 3 ngày.");
+        Wait();
+        admin.CmdCkAdmin(4, 0);
+        Notice("Đã gọi Cua Kềnh ra");
+        Assert.True(GameHost.RunUntil(() => chat.Any(m => m.Contains("CUA KỀNH nổi giận bò lên"))), string.Join("|", chat));
+        return admin;
+    }
+    static void ToCity(PlayerStats p, Vector2 at) => Go(p, "City", at);
+    // The player walks to a spot of its map, or is taken to another map.
+    static void Go(PlayerStats p, string map, Vector2 at)
+    {
+        if (p.gameObject.scene.name == map) { p.transform.position = at; return; }
+        p.GetComponent<PlayerTeleport>().ServerTeleportTo(map, at);
+        Assert.True(GameHost.RunUntil(() => p.gameObject.scene.name == map && Vector2.Distance(p.transform.position, at) < 0.1f), "in " + map);
+    }
+
+    [Fact]
+    public void CuaKenhCrabPinchesThoseNearbyThenIsFedAndPlayedWith()
+    {
+        var admin = SummonCrab();
+        var p = game.Login(Bag(("HE_kem_que", 10)), newClient: true);
+        TestGame.Act(p);
+        p.CmdCkChoAn();
+        Notice("Lại gần Cua Kềnh hơn nhé!");
+        ToCity(p, CuaKenh.ViTri);
+        float hp = p.CurrentHealth;
+        Assert.True(GameHost.RunUntil(() => p.CurrentHealth == hp - 10f, 15), "pinched");
+
+        Wait();
+        p.CmdCkChoAn();
+        Assert.True(GameHost.RunUntil(() => CuaKenhClient.KetQua == 2 && CuaKenhClient.DiemVan == 2), "fed");
+        Saved(p, "HE_kem_que", 5);
+        RowIs("cuakenh", "diem", p, 2);
+        Assert.Equal(CuaKenh.MauMax - 10, CuaKenh.Mau);
+
+        // Rock-paper-scissors: a win gives 3 points and calms the crab, a loss costs HP.
+        hp = p.CurrentHealth;
+        Wait();
+        p.CmdCkOanTuXi(0);
+        Assert.True(GameHost.RunUntil(() => CuaKenhClient.TayToi == 0), "the round's result");
+        if (CuaKenhClient.KetQua > 0) RowIs("cuakenh", "diem", p, 5);
+        if (CuaKenhClient.KetQua < 0) Assert.True(p.CurrentHealth < hp, "a lost round's HP");
+        EndCuaKenh(admin);
+    }
+
+    [Fact]
+    public void CuaKenhCrabFedDownGivesItsChestsAndLeavesBabyCrabsToCatch()
+    {
+        var admin = SummonCrab();
+        int feeds = (CuaKenh.Mau + 9) / 10;
+        var p = game.Login(Bag(("HE_kem_que", 99), ("HE_kem_que", 99)), newClient: true);
+        TestGame.Act(p);
+        ToCity(p, CuaKenh.ViTri);
+        for (int i = 0; i < feeds; i++)
+        {
+            Wait();
+            if (p.CurrentHealth < 5f) { p.CmdCkAnKem(0, "HE_kem_que", 12); Wait(); }   // each feed costs 3 HP of event stamina: eat to go on
+            p.CmdCkChoAn();
+        }
+        Assert.False(CuaKenh.CuaSong, "crab HP " + CuaKenh.Mau + " / " + string.Join(" | ", notices.TakeLast(3)));
+        Assert.True(GameHost.RunUntil(() => chat.Any(m => m.StartsWith(p.playerName.Value + " hạ hỏa Cua Kềnh bằng một que kem mát lạnh!"))), string.Join("|", chat));
+        Notice("Nhận 1 HE_ruong_cua vì góp sức hạ Cua Kềnh!");
+        Saved(p, "HE_ruong_cua", 2);   // the last feed's chest and the one for its share of the calming
+
+        var baby = CuaKenh.DanhSachCuaCon[0];
+        int babies = CuaKenh.DanhSachCuaCon.Count;
+        Wait();
+        p.transform.position = CuaKenh.ViTriCuaCon(baby.goc, baby.hat, Time.unscaledTime - baby.sinh, CuaKenhConfig.Lay().banKinhCuaCon);
+        p.CmdCkBatCuaCon(baby.id);
+        Notice("Bắt được Cua Con! Nhận ");
+        Assert.Equal(babies - 1, CuaKenh.DanhSachCuaCon.Count);
+        Wait();
+        p.CmdCkBatCuaCon(baby.id);
+        Notice("Cua Con chạy mất rồi!");
+        Wait();
+        p.CmdCkMo(Slot(p, "HE_ruong_cua"), "HE_ruong_cua", 1);   // a chest opened
+        Revealed();
+        Saved(p, "HE_ruong_cua", 1);
+        EndCuaKenh(admin);
+    }
+
+    void EndCuaKenh(PlayerStats admin)
+    {
+        TestGame.Act(admin);
+        Wait();
+        admin.CmdCkAdmin(3, 0);
+        Notice("Đã KẾT THÚC sự kiện Cua Kềnh");
+    }
+    // Giáng Sinh started by an admin (a round an earlier run left is closed first).
+    PlayerStats StartGiangSinh()
+    {
+        var admin = game.Login("is_admin = 1");
+        admin.CmdGsAdmin(3, 0);
+        Wait();
+        admin.CmdGsAdmin(1, 3);
+        Notice("Đã BẬT sự kiện Giáng Sinh 3 ngày.");
+        Wait();
+        return admin;
+    }
+    void EndGiangSinh(PlayerStats admin)
+    {
+        TestGame.Act(admin);
+        Wait();
+        admin.CmdGsAdmin(3, 0);
+        Notice("Đã KẾT THÚC sự kiện Giáng Sinh.");
+    }
+    static int Slot(PlayerStats p, string item) =>
+        JsonUtility.FromJson<InventorySaveData>(TestGame.Text("SELECT inventory_data FROM accounts WHERE username = @u", p.accountUsername)).items.FindIndex(i => i.itemName == item);
+
+    [Fact]
+    public void GiangSinhSnowIsPackedOntoAPileTillItsSnowmanGivesTheNoelBagWhichIsOpened()
+    {
+        var admin = StartGiangSinh();
+        admin.CmdGsAdmin(4, 12);
+        Notice("Đã rải ");
+        var pile = GiangSinh.DanhSachDong.Last(d => d.map == Scenes.First);
+        Assert.True(GameHost.RunUntil(() => GameObject.Find("DongTuyet_" + pile.id) != null), "the pile drawn on the map's clients");
+        var p = game.Login(newClient: true);
+        TestGame.Act(p);
+        Go(p, pile.map, pile.p);
+        p.CmdGsDap(pile.id);
+        Notice("Bạn chưa cầm tuyết — tới Ông Già Noel lấy 1 cục nhé!");
+
+        var npc = SuKienTetConfig.Lay();
+        for (int i = 0; i < pile.can; i++)
+        {
+            Go(p, Scenes.First, npc.viTriGoc + npc.viTriOngDo);
+            Wait();
+            p.CmdGsLayTuyet();
+            Go(p, pile.map, pile.p);
+            Wait();
+            p.CmdGsDap(pile.id);
+        }
+        Notice("Bạn đắp cục cuối — NGƯỜI TUYẾT HOÀN THÀNH! +1 Túi Quà Noel");
+        Assert.True(pile.xong);
+        Saved(p, "GS_tui_qua_noel", 1);
+        RowIs("giangsinh", "diem", p, pile.can + GiangSinhConfig.Lay().diemHoanThanh);
+
+        Wait();
+        p.CmdGsMoTui(Slot(p, "GS_tui_qua_noel"), "GS_tui_qua_noel", 1);
+        Revealed();
+        Saved(p, "GS_tui_qua_noel", 0);
+        EndGiangSinh(admin);
+    }
+
+    [Fact]
+    public void GiangSinhSleighCalledByAnAdminDropsGiftsToPickUpInTheCity()
+    {
+        var admin = StartGiangSinh();
+        admin.CmdGsAdmin(5, 0);
+        Notice("Xe tuần lộc đang bay ngang Thành Phố");
+        Assert.True(GameHost.RunUntil(() => chat.Any(m => m.Contains("Ông Già Noel đang cưỡi xe tuần lộc bay ngang Thành Phố"))), string.Join("|", chat));
+        var sleigh = GiangSinh.XeDang;
+        var gift = sleigh.qua[0];
+        var p = game.Login(newClient: true);
+        TestGame.Act(p);
+        Go(p, "City", gift.p + new Vector2(5f, 0f));
+        Assert.True(GameHost.RunUntil(() => Time.unscaledTime - sleigh.batDau >= gift.roi), "the gift on the ground");
+        p.CmdGsNhatQua(gift.id);
+        Notice("Lại gần hộp quà hơn nhé!");
+        p.transform.position = gift.p;
+        Wait();
+        p.CmdGsNhatQua(gift.id);
+        Notice("Nhặt được Hop_Qua! (1/");
+        Saved(p, "Hop_Qua", 1);
+        Wait();
+        p.CmdGsNhatQua(gift.id);
+        Notice("Hộp quà này đã có người nhặt rồi.");
+        EndGiangSinh(admin);
+    }
+    [Fact]
+    public void TrungThuRabbitIsLuredFedAndHandedToChiHangAnotherReleased()
+    {
+        var admin = game.Login("is_admin = 1");
+        admin.CmdTtAdmin(3, 0);
+        Wait();
+        admin.CmdTtAdmin(1, 3);
+        Notice("Đã BẬT sự kiện Trung Thu 3 ngày.");
+        Wait();
+        admin.CmdTtAdmin(4, 5);
+        Notice("Đã thả ");
+        var rabbit = TrungThu.DanhSachHoang.First(h => h.tham > 1);   // one that wants more than the cake it is lured with
+        var p = game.Login(Bag(("TT_banh_trung_thu", 20)), newClient: true);
+        TestGame.Act(p);
+        Go(p, rabbit.map, rabbit.p + new Vector2(5f, 0f));
+        p.CmdTtDat(rabbit.id);
+        Notice("Lại gần Thỏ Ngọc hơn chút nữa nhé!");
+        p.transform.position = rabbit.p;
+        Wait();
+        p.CmdTtDat(rabbit.id);
+        Notice("Thỏ Ngọc ăn bánh rồi đi theo bạn!");
+        Assert.True(GameHost.RunUntil(() => p.ttTho.Value != 0), "the rabbit led");
+        Saved(p, "TT_banh_trung_thu", 19);
+        Wait();
+        p.CmdTtChoAn();
+        Notice("Thỏ Ngọc đang no, chưa đòi ăn.");
+
+        // It asks for a cake within 40 to 90 s, and is fed.
+        Assert.True(GameHost.RunUntil(() => TrungThuClient.HanDoi > 0f, 100), "the rabbit hungry");
+        p.CmdTtChoAn();
+        Notice("Thỏ Ngọc ăn ngon lành! Đã ăn 2/");
+
+        // Handed to Chị Hằng, the cakes it still wants fed with it.
+        var npc = SuKienTetConfig.Lay();
+        Go(p, Scenes.First, npc.viTriGoc + npc.viTriOngDo);
+        Wait();
+        p.CmdTtNop(true);
+        Notice("Chị Hằng cảm ơn bạn! Thỏ bậc ");
+        Revealed();
+        Assert.True(GameHost.RunUntil(() => p.ttTho.Value == 0), "the rabbit handed in");
+        RowIs("trungthu", "loc", p, 1);
+
+        // The other is lured, then let go back to the moon.
+        var other = TrungThu.DanhSachHoang[0];
+        Go(p, other.map, other.p);
+        Wait();
+        p.CmdTtDat(other.id);
+        Assert.True(GameHost.RunUntil(() => p.ttTho.Value != 0), "the second rabbit led");
+        Wait();
+        p.CmdTtTha();
+        Notice("Bạn đã thả Thỏ Ngọc về trăng.");
+        Assert.True(GameHost.RunUntil(() => p.ttTho.Value == 0), "the rabbit let go");
+
+        TestGame.Act(admin);
+        Wait();
+        admin.CmdTtAdmin(3, 0);
+        Notice("Đã KẾT THÚC sự kiện Trung Thu");
+        Assert.True(GameHost.RunUntil(() => (TestGame.Text("SELECT mail_data FROM accounts WHERE username = @u", p.accountUsername) ?? "").Contains("Quà Top · Trung Thu"), 5), "the top's mail");
+    }
+    [Fact]
+    public void TetDecoratesTheTownWhereOngDoOpensHisPanelAndThePeachTreeGivesTheLoc()
+    {
+        var admin = StartTet();   // the host's own player, who walks up to the props
+        GameObject ongDo = null, dao = null;
+        Assert.True(GameHost.RunUntil(() => (ongDo = GameObject.Find("OngDo")) != null && (dao = GameObject.Find("CayDao")) != null), "Ông Đồ and the peach tree in the town");
+        admin.transform.position = ongDo.transform.position + new Vector3(10f, 0f, 0f);
+        PlayerLoopStandIn.SendMessage(ongDo, "OnMouseDown");
+        Notice("Lại gần hơn chút nữa nhé!");
+        admin.transform.position = ongDo.transform.position + new Vector3(0.5f, 0f, 0f);
+        PlayerLoopStandIn.SendMessage(ongDo, "OnMouseDown");
+        Assert.True(GameHost.RunUntil(() => UnityEngine.Object.FindFirstObjectByType<SuKienTetUI>() != null && SuKienTetClient.TopTen != null), "Ông Đồ's panel");
+
+        admin.transform.position = dao.transform.position + new Vector3(0.5f, 0f, 0f);
+        Wait();
+        PlayerLoopStandIn.SendMessage(dao, "OnMouseDown");
+        Notice("Hái lộc đầu xuân: +1 TET_li_xi_vang!");
+        Saved(admin, "TET_li_xi_vang", 1);
+        CancelTet(admin);
+    }
+    [Fact]
+    public void FlowerBoxOpensAMapEntryEffectShownOnArrivalTillItIsTurnedOff()
+    {
+        var p = game.Login(Bag(("VEVM_may_bay", 2)));
+        p.CmdHoaDung(0, "VEVM_may_bay");
+        Notice("Đã mở hiệu ứng vào map Máy Bay Thả!");
+        Assert.True(GameHost.RunUntil(() => p.vaoMapId.Value == 1), "the effect on");
+        Saved(p, "VEVM_may_bay", 1);
+        Wait();
+        p.CmdHoaDung(0, "VEVM_may_bay");
+        Notice("Bạn đã mở cái này rồi.");
+
+        // Arriving in a map, the player appears in its effect's sparks.
+        Go(p, "City", Scenes.Arrival(Scenes.MapIndex("City")));
+        Assert.True(GameHost.RunUntil(() => GameObject.Find("[HatTheGioi]")?.GetComponentsInChildren<SpriteRenderer>().Any(h => h.enabled) == true), "the arrival's sparks");
+
+        Wait();
+        p.CmdChonVaoMap(0);
+        Assert.True(GameHost.RunUntil(() => p.vaoMapId.Value == 0), "the effect off");
+        Assert.True(GameHost.RunUntil(() => TestGame.Text("SELECT inventory_data FROM accounts WHERE username = @u", p.accountUsername).Contains("\"vaoMapBat\":0"), 5), "saved off");
+    }
+    [Fact]
+    public void TrungThuPlayerContestsAnotherPlayersRabbitAndWinsItAtRockPaperScissors()
+    {
+        var admin = game.Login("is_admin = 1");
+        admin.CmdTtAdmin(3, 0);
+        Wait();
+        admin.CmdTtAdmin(1, 3);
+        Notice("Đã BẬT sự kiện Trung Thu 3 ngày.");
+        Wait();
+        admin.CmdTtAdmin(4, 3);
+        Notice("Đã thả ");
+        var rabbit = TrungThu.DanhSachHoang[0];
+        var owner = game.Login(Bag(("TT_banh_trung_thu", 5)), newClient: true);
+        TestGame.Act(owner);
+        Go(owner, rabbit.map, rabbit.p);
+        owner.CmdTtDat(rabbit.id);
+        Assert.True(GameHost.RunUntil(() => owner.ttTho.Value != 0), "the rabbit led");
+
+        var rival = game.Login(Bag(("TT_banh_trung_thu", 2)), newClient: true);
+        TestGame.Act(rival);
+        Go(rival, owner.gameObject.scene.name, owner.transform.position + new Vector3(1f, 0f, 0f));
+        rival.CmdTtTranh(owner.ObjectId);
+        Notice("Thỏ vừa đổi chủ, còn được yên ");
+        GameHost.Frame(31 * 30);   // a rabbit just led is left alone for 30 s
+        rival.CmdTtTranh(owner.ObjectId);
+        Assert.True(GameHost.RunUntil(() => GameObject.Find("BangTranhTho") != null), "the contest's panel");
+        Saved(rival, "TT_banh_trung_thu", 0);   // it costs two cakes
+
+        TestGame.Act(owner);
+        owner.CmdTtRaTay(CuaKenhConfig.KEO);
+        TestGame.Act(rival);
+        rival.CmdTtRaTay(CuaKenhConfig.BUA);
+        Notice(rival.playerName.Value + " tranh được Thỏ Ngọc của " + owner.playerName.Value + "!");
+        Assert.True(GameHost.RunUntil(() => rival.ttTho.Value != 0 && owner.ttTho.Value == 0), "the rabbit won");
+
+        TestGame.Act(admin);
+        Wait();
+        admin.CmdTtAdmin(3, 0);
+        Notice("Đã KẾT THÚC sự kiện Trung Thu");
+    }
+    // The player leaves and comes back on a new client.
+    PlayerStats Relog(PlayerStats p)
+    {
+        string user = p.accountUsername;
+        InstanceFinder.ClientManager.StopConnection(p.Owner);
+        Assert.True(GameHost.RunUntil(() => TestGame.Player(user) == null), "logged out");
+        return game.Login(newClient: true, user: user);
+    }
+
+    [Fact]
+    public void TheFlagOrSnowballInHandComesBackAtLogin()
+    {
+        var admin = game.Login("is_admin = 1");
+        admin.CmdTcAdmin(1, 3);
+        Notice("Đã BẬT sự kiện Trao Cờ 3 ngày.");
+        var npc = SuKienTetConfig.Lay();
+        var p = game.Login(newClient: true);
+        TestGame.Act(p);
+        p.transform.position = npc.viTriGoc + npc.viTriOngDo;
+        p.CmdTcLayCo();
+        RowIs("traoco", "diem", p, 1);
+        p = Relog(p);
+        Assert.True(GameHost.RunUntil(() => p.tcCamCo.Value), "the flag back in hand");
+
+        TestGame.Act(admin);
+        Wait();
+        admin.CmdTcAdmin(3, 0);
+        Wait();
+        admin.CmdGsAdmin(1, 3);
+        Notice("Đã BẬT sự kiện Giáng Sinh 3 ngày.");
+        TestGame.Act(p);
+        p.transform.position = npc.viTriGoc + npc.viTriOngDo;
+        p.CmdGsLayTuyet();
+        RowIs("gs_ngay", "loc", p, 1);
+        p = Relog(p);
+        Assert.True(GameHost.RunUntil(() => p.gsCamTuyet.Value), "the snowball back in hand");
+        TestGame.Act(admin);
+        Wait();
+        admin.CmdGsAdmin(3, 0);
+        Notice("Đã KẾT THÚC sự kiện Giáng Sinh.");
+    }
+    [Fact]
+    public void GioToSonTinhFindsATributeWhenMining()
+    {
+        var admin = StartGioTo();
+        var p = game.Login("level = 2, current_health = 100", newClient: true);
+        TestGame.Act(p);
+        p.CmdGtChonPhe(1);
+        Notice("Bạn đã theo phe Sơn Tinh!");
+        Go(p, "KhuVucRung", Scenes.Arrival(Scenes.MapIndex("KhuVucRung")));
+        p.transform.position = GameObject.Find("MoDa_1").transform.position;   // the forest mine's first ore slot
+        p.GetComponent<PlayerMiningManager>().CmdMineSlot(1);
+        Saved(p, "GTO_da_nui", 1);
+        EndGioTo(admin);
+    }
+    [Fact]
+    public void TetAdminPanelStartsTheFestivalAndCancelsItOnTheSecondPress()
+    {
+        var admin = game.Login("is_admin = 1");   // the host's own player
+        SuKienTetUI.MoAdmin();
+        var panel = GameObject.Find("BangAdminTet");
+        UnityEngine.UI.Button Nut(string ten) => panel.GetComponentsInChildren<UnityEngine.UI.Button>(true).First(b => b.name == ten);
+        TMPro.TextMeshProUGUI status = panel.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true).First(t => t.name == "TrangThai");
+        Assert.True(GameHost.RunUntil(() => status.text.Contains("Sự kiện Tết đang TẮT.")), status.text);
+        Wait();
+        Nut("Bat").onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => status.text.StartsWith("Đã BẬT sự kiện Tết " + SuKienTetConfig.Lay().soNgayMacDinh + " ngày.")), status.text);
+        Assert.Equal(1, TetRunning);
+
+        Wait();
+        Nut("Huy").onClick.Invoke();   // the first press asks to confirm
+        Assert.StartsWith("Bấm lần nữa để HUỶ", status.text);
+        Assert.Equal(1, TetRunning);
+        Wait();
+        Nut("Huy").onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => status.text.StartsWith("Đã HUỶ sự kiện Tết (không phát quà).")), status.text);
+        Assert.Equal(0, TetRunning);
     }
 }

@@ -8,12 +8,19 @@ using Xunit;
 public class FarmingTests : IDisposable
 {
     const string Hat = "Hạt Giống Củ Cải Trắng", Cu = "Củ Cải Trắng";
-    readonly TestGame game = Fresh();
+    TestGame game = Fresh();   // replaced by a new boot where a test restarts the server
 
-    // The world's saved plots, troughs and rentals outlive a run (server_state, land_rentals): each test starts from an empty world.
+    // The world's saved plots, troughs, animals and rentals outlive a run (server_state, land_rentals): each test starts from an empty
+    // world. The stopped server of the previous test may still be writing its last snapshot: the row is emptied until it stays empty.
     static TestGame Fresh()
     {
-        TestGame.Sql("UPDATE server_state SET farm_data = NULL, livestock_data = NULL, trap_data = NULL");
+        var still = System.Diagnostics.Stopwatch.StartNew();
+        for (var total = System.Diagnostics.Stopwatch.StartNew(); still.ElapsedMilliseconds < 300 && total.ElapsedMilliseconds < 5000; System.Threading.Thread.Sleep(50))
+            if (TestGame.Scalar("SELECT COUNT(*) FROM server_state WHERE farm_data IS NOT NULL OR livestock_data IS NOT NULL OR trap_data IS NOT NULL") > 0)
+            {
+                TestGame.Sql("UPDATE server_state SET farm_data = NULL, livestock_data = NULL, trap_data = NULL");
+                still.Restart();
+            }
         try { TestGame.Sql("DELETE FROM land_rentals"); TestGame.Sql("UPDATE farm_workers SET is_active = 0"); } catch (MySql.Data.MySqlClient.MySqlException) { }
         return new TestGame();
     }
@@ -318,13 +325,19 @@ public class FarmingTests : IDisposable
     [Fact]
     public void FillTheTroughTheChickenEatsGrowsLaysAndDropsItsMeatAfterItsLastHarvest()
     {
-        var p = game.Login(row: Items(("Thức ăn gia súc", 2)));
+        var p = game.Login(row: Items(("Thức ăn gia súc", 2), ("Gà Trắng", 1)));
         var trough = GameObject.Find("MangAn").GetComponent<Trough>();
-        var hen = GameObject.Find("Ga").GetComponent<AnimalAI>();
         var tm = global::TimeManager.Instance;
 
-        // Bấm máng khi chưa chọn thức ăn: chỉ nhắc; chọn "Thức ăn gia súc" rồi bấm: máng có 1 phần.
+        // Dùng "Gà Trắng" trong ba lô cạnh máng: con gà được thả vào chuồng của làng.
         Place(p, trough.transform.position + new Vector3(1f, 0f));
+        Select("Gà Trắng");
+        InventoryManager.Instance.btnUse.onClick.Invoke();
+        AnimalAI hen = null;
+        Assert.True(GameHost.RunUntil(() => (hen = AnimalAI.AllAnimals.SingleOrDefault(a => a != null && a.IsSpawned && a.chuThaTen.Value == p.playerName.Value)) != null, 2f), "released");
+        Assert.Equal(0, p.ServerCountItem("Gà Trắng"));
+
+        // Bấm máng khi chưa chọn thức ăn: chỉ nhắc; chọn "Thức ăn gia súc" rồi bấm: máng có 1 phần.
         InventoryManager.Instance.HideActionMenu();
         PlayerLoopStandIn.SendMessage(trough.gameObject, "OnMouseDown");
         Assert.True(Shown("Hãy mở Balo và bấm chọn 'Thức ăn gia súc'"), string.Join("|", Notices()));
@@ -500,5 +513,327 @@ public class FarmingTests : IDisposable
         Assert.True(ui.panelMainMachine.activeSelf && !ui.panelRepair.activeSelf, "working: the machine panel");
         Assert.True(GameHost.RunUntil(() => (TestGame.Text("SELECT mining_data FROM accounts WHERE username = @u", p.accountUsername) ?? "").Contains("\"isRepaired\":true"), 6f),
             "mining_data: " + TestGame.Text("SELECT mining_data FROM accounts WHERE username = @u", p.accountUsername));
+    }
+
+    // Đồng hồ game sang từng giờ (lệnh đặt giờ của admin, phát sự kiện qua giờ như lúc đồng hồ tự sang).
+    static void Hours(int count)
+    {
+        var tm = global::TimeManager.Instance;
+        for (int i = 0; i < count; i++) tm.AdminSetTime(0, 0, 0, (tm.currentHour.Value + 1) % 24, 0);
+    }
+
+    [Fact]
+    public void OrchardTreesGrowDropFruitThatRotsThenDieAndRegrow()
+    {
+        var p = game.Login();
+        WalkTo(p, "VuonCay");
+        OrchardTree[] Trees() => UnityEngine.Object.FindObjectsByType<OrchardTree>(FindObjectsSortMode.None).Where(t => t.IsSpawned).ToArray();
+        DroppedItem[] Fruits() => DroppedItem.TatCa.Where(d => d != null && d.IsSpawned && d.itemData.Value?.itemName == "Táo Đỏ").ToArray();
+        Assert.True(GameHost.RunUntil(() => Trees().Length == 2, 2f), "two trees at the start");
+
+        // 2 giờ mỗi giai đoạn; ảnh cuối: quả rụng quanh gốc (3–8 quả), quả nằm được 2 giờ.
+        Hours(2);
+        Assert.All(Trees(), t => Assert.Equal(1, t.currentStageInt.Value));
+        Hours(2);
+        Assert.All(Trees(), t => Assert.Equal(2, t.currentStageInt.Value));
+        Assert.InRange(Fruits().Length, 6, 16);
+        Hours(2);
+        Assert.Empty(Fruits());
+
+        // Hết 4 giờ của giai đoạn cuối: cây chết, trả điểm mọc; 30–120 s sau một cây mới mọc ở điểm trống.
+        Hours(2);
+        Assert.True(GameHost.RunUntil(() => Trees().Length == 0, 3f), "the trees die");
+        Assert.True(GameHost.RunUntil(() => Trees().Length == 1, 125f), "a tree regrows");
+        Assert.Equal(0, Trees()[0].currentStageInt.Value);
+    }
+
+    [Fact]
+    public void TheHiveFillsANotchEveryThreeGameHoursUpToFull()
+    {
+        var p = game.Login();
+        WalkTo(p, "KhuVucRung");
+        var hive = GameObject.Find("ToOng").GetComponent<BeehiveAI>();
+        Assert.Equal(0, hive.stage.Value);
+        Minutes(179);
+        Assert.Equal(0, hive.stage.Value);
+        Minutes(1);
+        Assert.Equal(1, hive.stage.Value);
+        Minutes(600);
+        Assert.Equal(3, hive.stage.Value);
+    }
+
+    [Fact]
+    public void ASprungTrapLeftUncheckedForAGameDayIsCleared()
+    {
+        var p = game.Login(row: Items(("Bẫy Thú Thường", 1)));
+        WalkTo(p, "KhuVucRung");
+        Place(p, GameObject.Find("VungThuHoang").transform.position);
+        GameHost.Frame(2);
+        Select("Bẫy Thú Thường");
+        InventoryManager.Instance.btnUse.onClick.Invoke();
+        AnimalTrap trap = null;
+        Assert.True(GameHost.RunUntil(() => (trap = UnityEngine.Object.FindObjectsByType<AnimalTrap>(FindObjectsSortMode.None).SingleOrDefault()) != null, 2f), "trap placed");
+        Minutes(1500, () => trap.isTriggered.Value);
+        Assert.True(trap.isTriggered.Value, "sprung");
+        Minutes(1430);
+        Assert.True(trap.IsSpawned);
+        Minutes(20);
+        Assert.True(GameHost.RunUntil(() => !trap.IsSpawned, 2f), "the catch got away: trap cleared");
+    }
+
+    // Đi vào vùng bếp rồi bấm bếp: bảng nấu ăn mở.
+    static void OpenStove(PlayerStats p)
+    {
+        var stove = GameObject.Find("BepLo");
+        Place(p, stove.transform.position + new Vector3(5f, 0f));
+        GameHost.Frame(2);
+        Place(p, stove.transform.position);
+        GameHost.Frame(3);
+        PlayerLoopStandIn.SendMessage(stove, "OnMouseDown");
+        Assert.True(CookingUI.Instance.cookingPanel.activeSelf, "the cooking panel opens");
+    }
+
+    [Fact]
+    public void ADishThatDoesNotFitInTheFullBagIsSentByMail()
+    {
+        var p = game.Login(row: Items(Enumerable.Repeat(("ComRang", 99), 29).Append((Cu, 2)).ToArray()));
+        OpenStove(p);
+        var ui = CookingUI.Instance;
+        ui.potSlots[0].AddItem(ItemData.FindItem(Cu), 1);
+        ui.btnCook.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Shown("Ba lô đầy! 1 ComRang đã được gửi vào hộp thư."), 6f), string.Join("|", Notices()));
+        Assert.Contains(p.GetComponent<PlayerMailbox>().mailbox, m => m.itemName == "ComRang" && m.itemAmount == 1 && !m.isClaimed);
+        Assert.Equal(29 * 99, p.ServerCountItem("ComRang"));
+        Assert.True(GameHost.RunUntil(() => (TestGame.Text("SELECT mail_data FROM accounts WHERE username = @u", p.accountUsername) ?? "").Contains("Món ăn vừa nấu"), 6f), "mail saved");
+    }
+
+    [Fact]
+    public void TheCookbookShowsTheAccountsUnlockedRecipesWithTheirIngredients()
+    {
+        var p = game.Login(row: "cooking_data = '{\"unlockedRecipes\":[\"CanhChua\"]}'");
+        Assert.Equal(new[] { "CanhChua" }, p.GetComponent<PlayerCookingManager>().unlockedRecipes.ToArray());
+        OpenStove(p);
+        GameObject.Find("BtnSoCongThuc").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        var book = CookbookUI.Instance;
+        Assert.True(book.cookbookPanel.activeSelf, "the cookbook opens");
+        Assert.Equal("Trang 1/1", book.txtPageInfo.text);
+        Assert.Equal(new[] { "???", "CanhChua" }, book.gridTransform.GetComponentsInChildren<TMPro.TextMeshProUGUI>().Select(t => t.text).ToArray());
+
+        // Công thức chưa mở: không có chi tiết; đã mở: tên, mô tả và nguyên liệu gộp (2 Củ Cải Trắng).
+        book.gridTransform.GetChild(0).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        Assert.False(book.detailPopupPanel.activeSelf);
+        book.gridTransform.GetChild(1).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        Assert.True(book.detailPopupPanel.activeSelf, "the recipe opens");
+        Assert.Equal("CanhChua", book.detailTitleText.text);
+        Assert.Equal("x2", book.detailIngredientsGrid.Find("NguyenLieu_" + Cu).Find("TxtCount").GetComponent<TMPro.TextMeshProUGUI>().text);
+    }
+
+    static LandPlotGroup Group(string id) => UnityEngine.Object.FindObjectsByType<LandPlotGroup>(FindObjectsSortMode.None).Single(g => g.plotGroupId == id);
+
+    [Fact]
+    public void TheOwnersSignShowsTheTenantAndTheDaysLeft()
+    {
+        var a = game.Login(row: "coins = 100000");
+        WalkTo(a, "Land");
+        var group = Group("Dat2");
+        var sign = group.GetComponentInChildren<LandSignBoard>();
+        Assert.Equal("<color=#AAAAAA>Chưa có người thuê</color>", sign.txtOwnerName.text);
+        LandRentalManager.Instance.RentLandServerRpc("Dat2", false);
+        Assert.True(GameHost.RunUntil(() => group.isRented.Value, 2f), "rented");
+        GameHost.Frame(35);
+        Assert.Equal("<color=#FFD700>" + a.playerName.Value + "</color>", sign.txtOwnerName.text);
+        Assert.Equal("Còn: 30 ngày", sign.txtDaysLeft.text);
+        for (int i = 0; i < 27; i++) global::TimeManager.Instance.AdminAdvanceToNextDay();
+        GameHost.Frame(35);
+        Assert.Equal("<color=red>Sắp hết hạn: 3 ngày!</color>", sign.txtDaysLeft.text);
+    }
+
+    [Fact]
+    public void RentalsWorkersTroughsAndAnimalsAreReadBackWhenTheServerStartsAgain()
+    {
+        var p = game.Login(row: Items(("Thức ăn gia súc", 1), ("Gà Trắng", 1)) + ", coins = 100000, diamonds = 4");
+        string user = p.accountUsername, name = p.playerName.Value;
+        var trough = GameObject.Find("MangAn").GetComponent<Trough>();
+        trough.AddFoodServerRpc(1);
+        Assert.True(GameHost.RunUntil(() => trough.currentFood.Value == 1, 2f), "trough filled");
+        BarnManager.Instance.ReleaseAnimalServerRpc(Resources.Load<ItemData>("Items/Gà Trắng"));
+        Assert.True(GameHost.RunUntil(() => AnimalAI.AllAnimals.Any(a => a != null && a.IsSpawned && a.chuThaTen.Value == name), 2f), "chicken released: " + string.Join("|", Notices()));
+        FarmWorkerManager.Instance.HireWorkerServerRpc(1, 2, true);
+        Assert.True(GameHost.RunUntil(() => FarmWorkerNPC.AllWorkers.Any(w => w != null && w.OwnerCharname.Value == name), 2f), "worker hired");
+        WalkTo(p, "Land");
+        LandRentalManager.Instance.RentLandServerRpc("Dat1", false);
+        Assert.True(GameHost.RunUntil(() => Group("Dat1").isRented.Value, 2f), "rented");
+        Assert.True(GameHost.RunUntil(() => (TestGame.Text("SELECT livestock_data FROM server_state WHERE id = 1") ?? "").Contains("\"currentFood\":1"), 10f), "trough saved");
+        Assert.Contains(user, TestGame.Text("SELECT livestock_data FROM server_state WHERE id = 1"));
+
+        game.Dispose();
+        game = new TestGame();
+        Assert.Equal(1, GameObject.Find("MangAn").GetComponent<Trough>().currentFood.Value);
+        Assert.True(GameHost.RunUntil(() => AnimalAI.AllAnimals.Any(a => a != null && a.IsSpawned && a.chuThaTen.Value == name), 2f), "the chicken is back");
+        Assert.True(GameHost.RunUntil(() => FarmWorkerNPC.AllWorkers.Any(w => w != null && w.IsSpawned && w.OwnerCharname.Value == name), 2f), "the worker is back");
+        p = game.Login(user: user);
+        WalkTo(p, "Land");
+        Assert.True(Group("Dat1").isRented.Value && Group("Dat1").tenantUsername.Value == user, "the rental is back");
+        Assert.Equal(FarmPlot.PlotState.Raw, Group("Dat1").farmPlots[0].currentState.Value);
+    }
+
+    static int Effects(string name) => UnityEngine.Object.FindObjectsByType<SpriteRenderer>(FindObjectsSortMode.None).Count(r => r.name == name);
+
+    [Fact]
+    public void PlayersWatchingTheMapSeeAPlotsToolEffectWhenTheyStandNear()
+    {
+        var a = game.Login();
+        var b = game.Login(newClient: true);
+        Use(b);
+        GameHost.Frame(3);   // b's client asks for the map's plots
+        var plot = Plot(0);
+        var fi = plot.GetComponent<FarmInteraction>();
+
+        // b đứng xa (ngoài 22 m): chỉ a thấy nhát cuốc; b lại gần: cả hai thấy bình tưới.
+        Place(b, plot.transform.position + new Vector3(20f, 18f));
+        Use(a);
+        Place(a, plot.transform.position);
+        fi.TillPlotServerRpc();
+        GameHost.Frame();
+        Assert.Equal(FarmPlot.PlotState.Tilled, plot.currentState.Value);
+        Assert.Equal(1, Effects("Effect_Tool_Hoe"));
+        Place(b, plot.transform.position + new Vector3(3f, 0f));
+        fi.WaterPlotServerRpc();
+        GameHost.Frame();
+        Assert.Equal(2, Effects("Effect_Tool_WateringCan"));
+        GameHost.Frame(20);
+        Assert.Equal(0, Effects("Effect_Tool_WateringCan"));
+    }
+
+    static T In<T>(Transform slot, string child) where T : Component => slot.Find(child).GetComponent<T>();
+    const string Ngoc = "Ngọc Lục Bảo Cấp 1";
+
+    [Fact]
+    public void SocketAGemCraftSteelAtTheRefineryClaimItAndTakeTheGemBack()
+    {
+        var p = game.Login(row: Items((Ngoc, 1), ("Quặng Sắt", 5)) + ", huong_dan = 1000, mining_data = '{\"contributedChips\":300,\"isRepaired\":true}'");
+        var ui = RefineryUIManager.Instance;
+        var machine = p.GetComponent<PlayerRefineryMachine>();
+        var m = GameObject.Find("MayTinhLuyen");
+        Place(p, m.transform.position + new Vector3(1f, 0f));
+        GameHost.Frame(2);
+        PlayerLoopStandIn.SendMessage(m, "OnMouseDown");
+        GameHost.Frame(2);
+        Assert.True(ui.panelMainMachine.activeSelf, "repaired: the machine panel");
+        Assert.Equal(0, ui.gridRecipes.childCount);
+
+        // Ô 2 còn khoá (chưa có ngọc lam); ô 0: chọn ngọc lục bảo trong bảng chọn → công thức Thỏi Thép hiện ra.
+        machine.CmdSocketGem(2, Ngoc);
+        Assert.True(GameHost.RunUntil(() => Shown("Ô khảm này đang bị khóa!"), 2f), string.Join("|", Notices()));
+        ui.btnSockets[0].onClick.Invoke();
+        Assert.True(ui.panelGemSelection.activeSelf, "the gem picker opens");
+        ui.gridGems.GetChild(0).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => machine.gemSockets[0] == Ngoc, 2f), "socketed");
+        Assert.Equal(0, p.ServerCountItem(Ngoc));
+        GameHost.Frame(2);
+        var recipe = ui.gridRecipes.GetChild(0);
+        Assert.Equal("Thỏi Thép", In<TMPro.TextMeshProUGUI>(recipe, "txtOutputName").text);
+
+        // Hai mẻ (4 Quặng Sắt, 2 chip), 10 s mỗi mẻ; xong thì nằm chờ nhận.
+        In<UnityEngine.UI.Button>(recipe, "btnPlus").onClick.Invoke();
+        Assert.Equal("5 / 4", In<TMPro.TextMeshProUGUI>(recipe, "txtInputAmount").text);
+        In<UnityEngine.UI.Button>(recipe, "btnCraft").onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => machine.craftingQueue.Count == 1, 2f), "crafting");
+        Assert.Equal(1, p.ServerCountItem("Quặng Sắt"));
+        Assert.Equal(298, machine.contributedChips.Value);
+        GameHost.Frame(300);
+        Assert.Empty(machine.pendingOutputs);
+        Assert.True(GameHost.RunUntil(() => machine.pendingOutputs.Count == 1, 12f), "done");
+        GameHost.Frame(2);
+        Assert.Equal("x2", In<TMPro.TextMeshProUGUI>(ui.gridPendingOutputs.GetChild(0), "txtCount").text);
+        In<UnityEngine.UI.Button>(ui.gridPendingOutputs.GetChild(0), "btnClaim").onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => p.ServerCountItem("Thỏi Thép") == 2, 2f), "claimed");
+        Assert.Empty(machine.pendingOutputs);
+
+        // Bấm lại ô đã khảm: ngọc về ba lô.
+        ui.btnSockets[0].onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => p.ServerCountItem(Ngoc) == 1, 2f), "unsocketed");
+        Assert.Equal("", machine.gemSockets[0]);
+        Assert.True(GameHost.RunUntil(() => (TestGame.Text("SELECT mining_data FROM accounts WHERE username = @u", p.accountUsername) ?? "").Contains("\"contributedChips\":298"), 6f), "mining_data saved");
+    }
+
+    [Fact]
+    public void TheRefineryCraftsWhileItsOwnerIsAwayForAtMostADay()
+    {
+        long away = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 30 * 3600;   // vắng 30 giờ, chỉ tính bù 24 giờ
+        var p = game.Login(row: "mining_data = '{\"contributedChips\":100,\"isRepaired\":true,\"lastActiveUnixTime\":" + away + ",\"gemSockets\":[\"" + Ngoc +
+            "\",\"\",\"\",\"\",\"\"],\"craftingQueue\":[{\"recipeName\":\"Thỏi Thép\",\"amount\":1,\"remainingTime\":3600,\"maxTime\":3600},{\"recipeName\":\"Thỏi Thép\",\"amount\":2,\"remainingTime\":90000,\"maxTime\":90000}]}'");
+        var machine = p.GetComponent<PlayerRefineryMachine>();
+        Assert.Equal("Thỏi Thép", machine.pendingOutputs.Single().itemName);
+        Assert.Equal(1, machine.pendingOutputs.Single().amount);
+        Assert.InRange(machine.craftingQueue.Single().remainingTime, 3500f, 3700f);
+    }
+
+    [Fact]
+    public void TheBarnBoardListsTheVillagesAnimalsAndClosesWhenThePlayerWalksAway()
+    {
+        var p = game.Login(row: Items(("Gà Trắng", 1)) + ", huong_dan = 1000");
+        var sign = GameObject.Find("BangChuongTrai");
+        var board = BangThongTinChuongTraiUI.Instance;
+        ClickOn(p, sign);
+        Assert.True(board.panel.activeSelf, "the barn board opens");
+        Assert.StartsWith("Chuồng Trại Làng  |  0", board.tieuDe.text);
+        Assert.Equal("Chuồng đang trống.", board.chuTrong.text);
+
+        // Thả một con gà: bảng thêm dòng của nó (của mình); thả lần nữa khi hết gà thì bị từ chối.
+        BarnManager.Instance.ReleaseAnimalServerRpc(Resources.Load<ItemData>("Items/Gà Trắng"));
+        Assert.True(GameHost.RunUntil(() => board.noiDung.GetComponentsInChildren<BangChuongTraiHang>().Length == 1, 3f), "a row for the chicken (the board refreshes each second): " + string.Join("|", Notices()));
+        var row = board.noiDung.GetComponentsInChildren<BangChuongTraiHang>().Single();
+        Assert.Equal("Gà Trắng", row.ten.text);
+        Assert.Equal("<color=#7CFC8A>Chủ: BẠN</color>", row.chu.text);
+        Assert.StartsWith("Chuồng Trại Làng  |  1", board.tieuDe.text);
+        BarnManager.Instance.ReleaseAnimalServerRpc(Resources.Load<ItemData>("Items/Gà Trắng"));
+        Assert.True(GameHost.RunUntil(() => Shown("Bạn không có Gà Trắng trong balo!"), 2f), string.Join("|", Notices()));
+
+        Place(p, sign.transform.position + new Vector3(10f, 0f));
+        Assert.True(GameHost.RunUntil(() => !board.panel.activeSelf, 1f), "closes when the player walks away");
+        ClickOn(p, sign);
+        Place(p, sign.transform.position + new Vector3(6f, 0f));
+        PlayerLoopStandIn.SendMessage(sign, "OnMouseDown");
+        Assert.True(Shown("Lại gần bảng thông tin hơn để xem."), string.Join("|", Notices()));
+    }
+
+    [Fact]
+    public void TheOrchardGuardPatrolsAroundHisPostAndSeesOnlyWithinHisRange()
+    {
+        var p = game.Login();
+        WalkTo(p, "VuonCay");
+        var guard = UnityEngine.Object.FindObjectsByType<GuardNPC>(FindObjectsSortMode.None).Single(g => g.gameObject.scene == p.gameObject.scene);
+        Vector2 first = guard.transform.position;
+        var anims = new System.Collections.Generic.HashSet<string>();
+        Assert.True(GameHost.RunUntil(() => { anims.Add(guard.CurrentAnim.Value); return Vector2.Distance(guard.transform.position, first) > 1f; }, 20f), "patrolling");
+        Assert.Contains(anims, a => a.StartsWith("Walk_"));
+        for (int i = 0; i < 600; i++) { GameHost.Frame(); anims.Add(guard.CurrentAnim.Value); }
+        Assert.Contains(anims, a => a.StartsWith("Idle_"));   // dừng ở mỗi điểm tuần tra
+        Assert.InRange(Vector2.Distance(guard.transform.position, first), 0f, 2f * guard.patrolRadius);
+
+        Assert.True(guard.CanSeeTarget(guard.transform.position + new Vector3(guard.viewRadius - 1f, 0f)));
+        Assert.False(guard.CanSeeTarget(guard.transform.position + new Vector3(guard.viewRadius + 1f, 0f)));
+    }
+
+    [Fact]
+    public void TheTutorialsBarnStepLetsAPracticeChickenLooseInTheVillageBarn()
+    {
+        var p = game.Login(row: "huong_dan = 5");   // hướng dẫn tân thủ tiếp tục ở phần chuồng trại
+        TestGame.Act(p);
+        Assert.True(GameHost.RunUntil(() => HuongDanUI.DangChay, 10f), "tutorial running");
+        var barn = GameObject.Find("KhuChuongTrai");
+        Place(p, barn.transform.position);   // đi vào giữa chuồng theo mũi tên
+        var tutorial = GameObject.Find("[HuongDanUI]");
+        UnityEngine.UI.Button release = null;
+        Assert.True(GameHost.RunUntil(() => (release = tutorial.GetComponentsInChildren<UnityEngine.UI.Button>().FirstOrDefault(b =>
+            b.GetComponentInChildren<TMPro.TextMeshProUGUI>()?.text == "Thả gà!")) != null, 5f), "the release button");
+        release.onClick.Invoke();
+        HuongDanGaTap hen = null;
+        Assert.True(GameHost.RunUntil(() => (hen = UnityEngine.Object.FindFirstObjectByType<HuongDanGaTap>()) != null, 2f), "the practice chicken");
+        Assert.Null(hen.GetComponent<AnimalAI>());
+        Assert.Null(hen.GetComponent<FishNet.Object.NetworkObject>());
+        Assert.Empty(AnimalAI.AllAnimals.Where(a => a != null && a.IsSpawned));
+        Assert.True(Vector2.Distance(hen.transform.position, barn.transform.position) < 2f);
     }
 }

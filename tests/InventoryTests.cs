@@ -1,5 +1,5 @@
 // The inventory area's jobs run from the start: the backpack window's buttons (InventoryManager), drag and drop between slots
-// (InventorySlot), the chest, the mailbox, gift codes, selling, equipment, XP; checked on the client's window and in accounts' rows.
+// (InventorySlot), the chest, the mailbox, gift codes, selling, equipment, gems, XP; checked on the client's window and in accounts' rows.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -83,11 +83,13 @@ public class InventoryTests : IDisposable
 
         Inv.ShowActionMenu(Slot(1));
         Inv.btnUse.onClick.Invoke();
-        var box = GiftBoxUIManager.Instance;
-        Assert.True(GameHost.RunUntil(() => box.popupPanel.activeSelf), "the gift box popup opens");
-        Assert.Equal("x1", box.rewardsContainer.GetChild(0).Find("Amount").GetComponent<TMPro.TextMeshProUGUI>().text);
+        Assert.True(GameHost.RunUntil(() => GiftBoxOpenFx.DangChay), "the gift box opens (GiftBoxOpenFx)");
+        var won = GameObject.Find("GiftBoxOpenFx").transform.Find("ChuTrung").GetComponent<TMPro.TextMeshProUGUI>();
+        Assert.True(GameHost.RunUntil(() => won.text == "Trúng: HatCaRot"), won.text);
         Assert.True(GameHost.RunUntil(() => Row(p) == "ThuocHoiMaux1,Củ Cải Trắngx1,HatCaRotx3", 5f), Row(p));
-        Assert.True(GameHost.RunUntil(() => Enumerable.Range(0, 4).Any(i => Shown(i) == "HatCaRotx3")), Shown(2));
+        GameHost.Frame(30);
+        Assert.True(GiftBoxOpenFx.DangChay && Shown(1) == "Hop_Quax1", Shown(1));   // the backpack's refresh, sent by now, waits for the reveal
+        Assert.True(GameHost.RunUntil(() => !GiftBoxOpenFx.DangChay && Enumerable.Range(0, 4).Any(i => Shown(i) == "HatCaRotx3"), 15f), Shown(2));
 
         // A material cannot be used; a consumable the bag no longer holds is refused by the server.
         Inv.ShowActionMenu(Slot(Enumerable.Range(0, 4).First(i => Shown(i) == "Củ Cải Trắngx1")));
@@ -355,7 +357,7 @@ public class InventoryTests : IDisposable
         p.CmdPhanGiai(Enumerable.Repeat("CanhThienThan", 5).ToArray());
         Assert.True(GameHost.RunUntil(() => Noticed("Phân giải 5 món"), 15f));
         Assert.Equal(0, p.coins.Value);
-        Assert.True(GameHost.RunUntil(() => !Row(p).Contains("CanhThienThan") && Saved(p).items.Sum(i => i.itemName.StartsWith("Đá Máu") ? i.amount : 0) == 2, 5f), Row(p));
+        Assert.True(GameHost.RunUntil(() => !Row(p).Contains("CanhThienThan") && Saved(p).items.Sum(i => i.itemName.StartsWith("Đá ") ? i.amount : 0) == 2, 5f), Row(p));
         p.CmdKhamDa(1, "Đá Máu Cấp 1", false);
         Assert.True(GameHost.RunUntil(() => Noticed("Không đủ vàng!")));
     }
@@ -517,5 +519,244 @@ public class InventoryTests : IDisposable
         q.CmdAdminSpawnItem("Thuoc_KinhNghiem", 3);
         GameHost.Frame(60);
         Assert.Equal("ThuocHoiMaux1", Row(q));
+    }
+
+    [Fact]
+    public void BuffsRunOutOnTheServersFiveSecondCheck()
+    {
+        string user = "t" + TestGame.NewId();
+        long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        DatabaseManager.Instance.LuuThuoc(user, $"5|{now + 6};2|{now + 600}");
+        DatabaseManager.Instance.ChoGhiXong();
+        var p = game.Login(user: user);
+        Assert.True(p.ThuocConLai(LoaiThuoc.KinhNghiem) > 0);
+        bool told = false;
+        p.OnThuocDoi += () => told = true;
+        System.Threading.Thread.Sleep((int)Math.Max(0, (now + 7 - DateTimeOffset.UtcNow.ToUnixTimeSeconds()) * 1000));
+        Assert.True(GameHost.RunUntil(() => told, 6f), "the client is told");
+        Assert.True(GameHost.RunUntil(() => TestGame.Text("SELECT data FROM player_buffs WHERE username = @u", user) == $"2|{now + 600}", 5f));
+        Assert.InRange(p.ThuocConLai(LoaiThuoc.GiaBan), 500, 600);
+    }
+
+    [Fact]
+    public void EquippedWingAuraAndOutfitAreShownOnTheCharacter()
+    {
+        var p = game.Login("inventory_data = '{\"unlockedSlots\":30,\"items\":[{\"itemName\":\"Hq_Kinh\",\"amount\":1}],\"equippedItems\":[\"\",\"CanhThienThan\",\"\",\"Outfit_geisha\",\"\"]}'");
+        var wing = p.GetComponent<WingVisualController>();
+        var body = p.GetComponent<Animator>();
+        var aura = p.transform.Find("AuraRenderer").GetComponent<Animator>();
+        Assert.True(GameHost.RunUntil(() => wing.wingRenderer.enabled && body.runtimeAnimatorController != null && body.runtimeAnimatorController.name == "Outfit_geisha"));
+        Assert.Equal("CanhThienThan", wing.wingAnimator.runtimeAnimatorController.name);
+
+        Assert.True(GameHost.RunUntil(() => Shows("Hq_Kinhx1")), Shown(0));
+        InventorySlot.slotBeingDragged = Slot(0);
+        Inv.equipmentSlots[2].OnDrop(null);
+        InventorySlot.slotBeingDragged = null;
+        Assert.True(GameHost.RunUntil(() => aura.runtimeAnimatorController != null && aura.runtimeAnimatorController.name == "Hq_Kinh"));
+
+        Inv.UnequipSlot(1);
+        Inv.UnequipSlot(3);
+        Assert.True(GameHost.RunUntil(() => !wing.wingRenderer.enabled && body.runtimeAnimatorController == null));
+    }
+
+    [Fact]
+    public void EventItemsLeaveBagAndChestAtLoginAndTheChestRefusesThem()
+    {
+        var p = game.Login(Bag(("TET_li_xi_vang", 2), ("Củ Cải Trắng", 1)) + ", huong_dan = 1000, chest_data = "
+            + "'{\"unlockedSlots\":30,\"items\":[{\"itemName\":\"TET_li_xi_vang\",\"amount\":3},{\"itemName\":\"HatCaRot\",\"amount\":4}]}'");
+        string Chest() => TestGame.Text("SELECT chest_data FROM accounts WHERE username = @u", p.accountUsername) ?? "";
+        Assert.True(GameHost.RunUntil(() => Shows("Củ Cải Trắngx1")), Shown(0));
+        Assert.True(GameHost.RunUntil(() => Row(p) == "Củ Cải Trắngx1" && !Chest().Contains("TET_") && Chest().Contains("HatCaRot"), 5f), Row(p) + " " + Chest());
+
+        var tet = ItemData.FindItem("TET_li_xi_vang");
+        p.TargetAddItemToBackpack(p.Owner, tet, p.ServerAddItem(tet, 1));   // a Tết drop while the event runs (SkRoiKhiThuHoach)
+        p.transform.position = Scenes.ChestAt;
+        PlayerLoopStandIn.SendMessage(GameObject.Find("RuongChua"), "OnMouseDown");
+        var chest = ChestUI.Instance;
+        Assert.True(GameHost.RunUntil(() => chest.DangMo && chest.chestGrid.childCount > 0 && Shows("Củ Cải Trắngx1", "TET_li_xi_vangx1")), Shown(1));
+        chest.CatVaoRuong(1, 1);
+        Assert.True(GameHost.RunUntil(() => Noticed("Đồ Tết không cất rương được")));
+        Assert.True(Shows("Củ Cải Trắngx1", "TET_li_xi_vangx1"), Shown(1));
+        Assert.DoesNotContain("TET_", Chest());
+    }
+
+    [Fact]
+    public void GemTabsAtTheSmithMergeSocketAndDismantle()
+    {
+        string wing = "{\"itemName\":\"CanhThienThan\",\"amount\":1,\"useRandomStatsOnly\":true}";
+        var p = game.Login("coins = 10500, huong_dan = 1000, inventory_data = '{\"unlockedSlots\":30,\"items\":[{\"itemName\":\"Đá Máu Cấp 1\",\"amount\":6},"
+            + "{\"itemName\":\"Đá Máu Cấp 2\",\"amount\":1},"
+            + string.Join(",", Enumerable.Repeat(wing, 5)) + "],\"equippedItems\":[\"\",\"CanhThienThan\",\"\",\"\",\"\"]}'");
+        Assert.True(GameHost.RunUntil(() => Shown(0) == "Đá Máu Cấp 1x6" && Inv.equipmentSlots[1].currentItem != null), Shown(0));
+        p.transform.position = Scenes.SmithAt;
+        var npc = UnityEngine.Object.FindFirstObjectByType<NPC_UpgradeEquipment>();
+        PlayerLoopStandIn.SendMessage(npc.gameObject, "OnMouseDown");
+        var ui = KhamDaUI.Instance;
+        void Pick(Transform list, int row) => list.GetChild(row).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        // Here a server call's reply arrives within the call, before the panel starts the forge effect (HieuUngRenDo) that waits for it;
+        // the game's batch-mode path skips that effect, so the reply reaches the panel. The chosen gem is kept in the bag: the panel
+        // reads it again after the call.
+        Application.isBatchMode = true;
+        try
+        {
+            ui.nutTab[KhamDaUI.TAB_GHEP].onClick.Invoke();
+            Pick(ui.ghepDanhSach, 0);
+            Assert.Equal("Máu\nCấp 1", ui.ghepDanhSach.GetChild(0).Find("Ten").GetComponent<TMPro.TextMeshProUGUI>().text);
+            ui.ghepNut.onClick.Invoke();
+            Assert.StartsWith("Ghép thành công!", ui.ghepKetQua.text);
+            Assert.Equal(8500, p.coins.Value);
+
+            ui.nutTab[KhamDaUI.TAB_KHAM].onClick.Invoke();
+            npc.btnSelectSlots[1].onClick.Invoke();
+            Assert.True(GameHost.RunUntil(() => Enumerable.Range(0, 7).Any(i => Shown(i) == "Đá Máu Cấp 2x2")));
+            GameHost.Frame(15);
+            Pick(ui.khamDanhSach, 1);
+            Assert.StartsWith("<b>Đá Máu Cấp 2</b>  →  CanhThienThan", ui.khamThongTin.text);
+            Assert.True(GameHost.RunUntil(() => ui.khamNutVang.interactable, 8f));
+            ui.khamNutVang.onClick.Invoke();   // 8000 coins, 75%
+            Assert.Matches("^Khảm (thành công|thất bại)", ui.khamKetQua.text);
+            Assert.Equal(500, p.coins.Value);
+
+            ui.nutTab[KhamDaUI.TAB_PHAN_GIAI].onClick.Invoke();
+            ui.pgTuChon.onClick.Invoke();
+            Assert.True(GameHost.RunUntil(() => ui.pgNut.interactable, 8f), ui.pgThongTin.text);
+            ui.pgNut.onClick.Invoke();
+            Assert.StartsWith("Phân giải 5 món", ui.pgKetQua.text);
+        }
+        finally { Application.isBatchMode = false; }
+        Assert.True(GameHost.RunUntil(() => !Row(p).Contains("CanhThienThan") && Row(p).Contains("Đá Máu") && TestGame.Scalar("SELECT coins FROM accounts WHERE username = @u", p.accountUsername) == 0, 5f), Row(p));
+
+        ui.nutTab[KhamDaUI.TAB_KHAM].onClick.Invoke();   // no coins left: the socket buttons stay off
+        GameHost.Frame(200);
+        Pick(ui.khamDanhSach, 1);
+        Assert.Contains("Vàng: ", ui.khamThongTin.text);
+        Assert.False(ui.khamNutVang.interactable);
+    }
+
+    [Fact]
+    public void RainbowGemFromTheGemMergersPanel()
+    {
+        var p = game.Login(Bag(("Ngọc Lục Bảo Cấp 1", 2), ("Ngọc Hồng Ngọc Cấp 1", 1), ("Ngọc Lam Bảo Cấp 1", 1), ("Ngọc Hoàng Ngọc Cấp 1", 1)) + ", huong_dan = 1000");
+        Assert.True(GameHost.RunUntil(() => Shown(3) == "Ngọc Hoàng Ngọc Cấp 1x1"), Shown(3));
+        string rainbow = GemUpgradeManager.Instance.GetRecipes().Single(r => r.ma == "CAUVONG_1").displayName;
+        p.transform.position = Scenes.GemNpcAt;
+        PlayerLoopStandIn.SendMessage(GameObject.Find("NPC_ThoGhepNgoc"), "OnMouseDown");
+        var ui = GemUpgradeUI.Instance;
+        UnityEngine.UI.Button Rainbow() => ui.contentParent.GetComponentsInChildren<UnityEngine.UI.Button>()
+            .First(b => b.GetComponentInChildren<TMPro.TextMeshProUGUI>().text.StartsWith(rainbow));
+        Assert.True(ui.mainPanel.activeSelf);
+        Assert.True(Rainbow().interactable);
+
+        Rainbow().onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => !ui.mainPanel.activeSelf));
+        Assert.True(GameHost.RunUntil(() => ui.mainPanel.activeSelf && Shows("Ngọc Lục Bảo Cấp 1x1", "Ngọc Thất Sắc Cấp 1x1"), 15f), Shown(0) + " " + Shown(1));
+        Assert.False(Rainbow().interactable);   // one colour left
+        Assert.True(GameHost.RunUntil(() => Row(p) == "Ngọc Lục Bảo Cấp 1x1,Ngọc Thất Sắc Cấp 1x1", 5f), Row(p));
+    }
+
+    [Fact]
+    public void LoginDropsItemsNoLongerInTheGameAndUnequipsWrongSlots()
+    {
+        var p = game.Login("inventory_data = '{\"unlockedSlots\":30,\"items\":[{\"itemName\":\"MonDaBo\",\"amount\":2},{\"itemName\":\"Củ Cải Trắng\",\"amount\":1}],"
+            + "\"equippedItems\":[\"\",\"\",\"\",\"CanhThienThan\",\"AoDaBo\"]}'");
+        Assert.True(GameHost.RunUntil(() => Shows("Củ Cải Trắngx1", "CanhThienThanx1")), Shown(0) + " " + Shown(1));
+        Assert.True(Noticed("Đã trả CanhThienThan từ ô trang bị về ba lô"));
+        Assert.True(Noticed("Đã dọn 2 vật phẩm không còn tồn tại"));
+        Assert.Equal("", p.equippedOutfitId.Value);
+        Assert.True(GameHost.RunUntil(() => Row(p) == "Củ Cải Trắngx1,CanhThienThanx1" && Saved(p).equippedItems.All(string.IsNullOrEmpty), 5f), Row(p));
+    }
+
+    [Fact]
+    public void EquipmentStatsAreRecalculatedOnEquipAndUnequip()
+    {
+        var p = game.Login("current_health = 100, inventory_data = '{\"unlockedSlots\":30,\"items\":[{\"itemName\":\"CanhThienThan\",\"amount\":1,\"randMaxHealth\":40}]}'");
+        var hud = PlayerUIManager.Instance;
+        Assert.True(GameHost.RunUntil(() => Shows("CanhThienThanx1") && hud.txtHealth.text == "100 / 100"), hud.txtHealth.text);
+        InventorySlot.slotBeingDragged = Slot(0);
+        Inv.equipmentSlots[1].OnDrop(null);
+        InventorySlot.slotBeingDragged = null;
+        Assert.True(GameHost.RunUntil(() => hud.txtHealth.text == "100 / 140"), hud.txtHealth.text);
+        Assert.Equal(140f, p.maxHealth);
+
+        p.Heal(40);
+        Inv.UnequipSlot(1);
+        Assert.True(GameHost.RunUntil(() => p.maxHealth == 100f && hud.txtHealth.text == "100 / 100"), hud.txtHealth.text);
+        Assert.True(GameHost.RunUntil(() => Row(p) == "CanhThienThanx1" && Saved(p).items[0].randMaxHealth == 40f, 5f), Row(p));
+    }
+
+    [Fact]
+    public void BuyingTenMoreChestSlotsForDiamonds()
+    {
+        var p = game.Login("diamonds = 35, huong_dan = 1000");
+        p.transform.position = Scenes.ChestAt;
+        PlayerLoopStandIn.SendMessage(GameObject.Find("RuongChua"), "OnMouseDown");
+        var chest = ChestUI.Instance;
+        Assert.True(GameHost.RunUntil(() => chest.DangMo && chest.txtSoO.text == "0 / 30 ô"), chest.txtSoO.text);
+        chest.btnMoThemO.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => chest.txtSoO.text == "0 / 40 ô" && Noticed("Đã mở thêm 10 ô rương! Tổng 40/300.")), chest.txtSoO.text);
+        Assert.Equal(5, p.diamonds.Value);
+        Assert.True(GameHost.RunUntil(() => (TestGame.Text("SELECT chest_data FROM accounts WHERE username = @u", p.accountUsername) ?? "").Contains("\"unlockedSlots\":40")
+            && TestGame.Scalar("SELECT diamonds FROM accounts WHERE username = @u", p.accountUsername) == 5, 5f));
+    }
+
+    [Fact]
+    public void AForgeCardChosenAtTheSmithRaisesTheRateAndIsSpent()
+    {
+        var p = game.Login("coins = 1500, diamonds = 10, huong_dan = 1000, inventory_data = '{\"unlockedSlots\":30,\"items\":[{\"itemName\":\"Thẻ May Mắn +15%\",\"amount\":1}],"
+            + "\"equippedItems\":[\"\",\"CanhThienThan\",\"\",\"\",\"\"]}'");
+        Assert.True(GameHost.RunUntil(() => Inv.equipmentSlots[1].currentItem != null && Shows("Thẻ May Mắn +15%x1")), Shown(0));
+        p.transform.position = Scenes.SmithAt;
+        var npc = UnityEngine.Object.FindFirstObjectByType<NPC_UpgradeEquipment>();
+        PlayerLoopStandIn.SendMessage(npc.gameObject, "OnMouseDown");
+        npc.btnSelectSlots[1].onClick.Invoke();
+        npc.btnUpgradeDiamond.onClick.Invoke();   // the card panel (TheRenChonUI) asks first: 90% + 15%
+        var card = GameObject.Find("The" + (int)LoaiTheRen.TiLe15);
+        Assert.NotNull(GameObject.Find("KhongDung"));
+        card.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => npc.txtResult.text.StartsWith("Nâng cấp thành công!"), 15f), npc.txtResult.text);
+        Assert.Contains("Thẻ May Mắn +15% đã được dùng.", npc.txtResult.text);
+        Assert.Null(GameObject.Find("BangChonTheRen"));
+        Assert.True(GameHost.RunUntil(() => Shows() && Saved(p).equippedItemsData?[1]?.upgradeLevel == 1 && Row(p) == "", 5f), Row(p));
+
+        p.CmdUpgradeEquipment(1, false, (int)LoaiTheRen.TiLe15);   // the card is gone: refused
+        Assert.True(GameHost.RunUntil(() => npc.txtResult.text.Contains("Bạn không có Thẻ May Mắn +15% trong ba lô!"), 15f), npc.txtResult.text);
+        Assert.Equal(500, p.coins.Value);
+    }
+
+    static string Wearing(string gem) => "inventory_data = '{\"unlockedSlots\":30,\"items\":[],\"equippedItems\":[\"\",\"CanhThienThan\",\"\",\"\",\"\"],"
+        + "\"equippedItemsData\":[null,{\"itemName\":\"CanhThienThan\",\"amount\":1,\"daDacBiet\":\"" + gem + "\"},null,null,null]}'";
+
+    [Fact]
+    public void StinkMagnetAndFreeloaderGemsActOnPlayersAndDropsNearby()
+    {
+        var stinky = game.Login(Wearing("Da_HoiHam"));
+        var magnet = game.Login(Wearing("Da_NamCham") + ", current_health = 100", newClient: true);
+        var freeloader = game.Login(Wearing("Da_AnKe") + ", current_health = 10", newClient: true);
+        Vector3 at = stinky.transform.position;
+        magnet.transform.position = at + new Vector3(1f, 0f, 0f);
+        freeloader.transform.position = at + new Vector3(0f, 1f, 0f);
+        Assert.True(GameHost.RunUntil(() => magnet.CurrentHealth == 90f, 3f), magnet.CurrentHealth.ToString());
+        Assert.True(Noticed("Mùi hôi nồng nặc từ " + stinky.playerName.Value + "! -10 máu"));
+        Assert.Equal(10f, freeloader.CurrentHealth);   // at the 10% floor: spared
+
+        GameObject Drop(Vector3 where)
+        {
+            var drop = UnityEngine.Object.Instantiate(Scenes.DroppedItemPrefab().gameObject, where, Quaternion.identity);
+            drop.GetComponent<DroppedItem>().itemData.Value = ItemData.FindItem("Củ Cải Trắng");
+            FishNet.InstanceFinder.ServerManager.Spawn(drop, null, stinky.gameObject.scene);
+            return drop;
+        }
+        TestGame.Act(stinky);
+        var first = Drop(at);
+        var luck = UnityEngine.Random.state;
+        UnityEngine.Random.InitState(70051);   // a seed whose next draws all fall in the freeloader's 10% share
+        PlayerLoopStandIn.SendMessage(first, "OnMouseDown");
+        UnityEngine.Random.state = luck;
+        Assert.True(Noticed("Đá Ăn Ké: " + stinky.playerName.Value + " nhặt Củ Cải Trắng, bạn cũng được x1! (1/20 hôm nay)"));
+        Assert.True(GameHost.RunUntil(() => Row(freeloader) == "Củ Cải Trắngx1" && Row(stinky) == "Củ Cải Trắngx1", 5f), Row(freeloader));
+
+        var second = Drop(magnet.transform.position + new Vector3(1f, 0f, 0f));
+        Assert.True(GameHost.RunUntil(() => second == null && Row(magnet) == "Củ Cải Trắngx1", 5f), Row(magnet));
+        Assert.Equal("Củ Cải Trắngx1", Row(freeloader));   // a share at most every 5 s
     }
 }

@@ -342,7 +342,7 @@ public class LoginTests : IDisposable
 
     // The dedicated server as the program is started: `Host -server -dbconn "..."` (the game reads its command line itself), read from its
     // console for a bounded time. With a database it starts the server and prepares its tables; without one DatabaseManager says so.
-    static string RunServer(string args, params string[] until)
+    internal static string RunServer(string args, params string[] until)
     {
         string host = typeof(GameHost).Assembly.Location, folder = Path.Combine(Path.GetTempPath(), "nongtrai-server-" + TestGame.NewId());
         Directory.CreateDirectory(folder);

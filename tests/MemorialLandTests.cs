@@ -90,6 +90,31 @@ public class MemorialLandTests : IDisposable
         Assert.True(luu.ODaMo(Cell));
     }
 
+    // The land's board from its HUD button: the sold plots and the price; "Mua (xu)" buys the first free plot, "Vào đất" enters it.
+    [Fact]
+    public void TheHudBoardBuysAPlotAndEntersTheLand()
+    {
+        var p = game.Login(row: "level = 50, coins = 200000000");
+        Use(p);
+        Assert.True(GameHost.RunUntil(() => DatKyNiemServer.DaNap, 5f), "plots loaded");
+        Transform Nut(string ten) => GameObject.Find("DatKyNiemHUD")?.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == ten);
+        void Bam(string ten) { Transform t = null; Assert.True(GameHost.RunUntil(() => (t = Nut(ten)) != null, 2f), ten); t.GetComponent<UnityEngine.UI.Button>().onClick.Invoke(); }
+
+        GameObject.Find("NutDatKyNiem").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        Bam("MuaXu");
+        Assert.True(Shown("Bạn đã sở hữu mảnh đất số"), string.Join("|", Notices()));
+        Assert.Equal(1, TestGame.Scalar("SELECT COUNT(*) FROM dat_manh WHERE chu_tk = @u", p.accountUsername));
+
+        GameObject.Find("NutDatKyNiem").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Nut("Dau")?.GetComponent<TMPro.TextMeshProUGUI>().text.StartsWith("Đã bán") == true, 2f), "the board");
+        GameHost.Frame(2);
+        Assert.Null(Nut("MuaXu"));   // an owner is not offered another
+        Bam("Vao");
+        Assert.True(GameHost.RunUntil(() => p.gameObject.scene.name == "DatKyNiem", 3f), "entered: " + p.gameObject.scene.name);
+        GameHost.Frame(2);
+        Assert.Null(GameObject.Find("DatKyNiemHUD"));
+    }
+
     [Fact]
     public void BuyingIsRefusedBelowLevelFiftyWhenPoorAndForASecondPlot()
     {
@@ -378,5 +403,36 @@ public class MemorialLandTests : IDisposable
         Assert.True(GameHost.RunUntil(() => TestGame.Scalar("SELECT lan_cuoi FROM dat_manh WHERE chu_tk = @u", user) >= truoc, 60f), "saved in the batch");
         Use(back);
         Assert.Equal(id, Overview(back).manhCuaToi);
+    }
+    // Changed plots are saved when the server quits (before the 20 s batch comes round), and the next server loads every sold plot when
+    // its first player logs in: the program started again, a dedicated host whose bot logs in.
+    [Fact]
+    public void APlotChangedJustBeforeQuitIsSavedAndTheNextServerLoadsEveryPlot()
+    {
+        var p = Owner(out int id);
+        string Blob() => TestGame.Text("SELECT HEX(du_lieu) FROM dat_manh WHERE manh_id = " + id);
+        string truoc = Blob();
+        StandOn(p, id, Cell);
+        p.CmdDkXay(id, 1, new[] { Cell - 1 }, 1);
+        Assert.True(GameHost.RunUntil(() => DatKyNiemServer.ManhCua(p.accountUsername).Gach(1, Cell - 1) == 1, 2f), "laid");
+        Application.Quit();
+        Assert.True(GameHost.RunUntil(() => Blob() != truoc, 5f), "saved on quit");
+
+        long ban = TestGame.Scalar("SELECT COUNT(*) FROM dat_manh WHERE chu_tk <> ''");
+        string console = LoginTests.RunServer($"-dbconn \"{TestGame.Db}\" -bot -bottk bot{TestGame.NewId()} -botmk {TestGame.Pass}", "mảnh đã bán.");
+        Assert.Contains($"[Đất Kỷ Niệm] Đã nạp {ban} mảnh đã bán.", console);
+    }
+
+    // A player who logs out stops being sent the plots they watched.
+    [Fact]
+    public void LoggingOutDropsThePlayerFromThePlotsWatchers()
+    {
+        var p = Owner(out int id, newClient: true);
+        StandOn(p, id, Cell);
+        var nguoiXem = (System.Collections.Generic.Dictionary<int, System.Collections.Generic.HashSet<PlayerStats>>)typeof(DatKyNiemServer)
+            .GetField("nguoiXem", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+        Assert.True(GameHost.RunUntil(() => nguoiXem.TryGetValue(id, out var s) && s.Contains(p), 2f), "watching");
+        FishNet.InstanceFinder.ClientManager.StopConnection(p.Owner);
+        Assert.True(GameHost.RunUntil(() => !nguoiXem.Values.Any(s => s.Contains(p)), 2f), "dropped");
     }
 }

@@ -1,5 +1,6 @@
 // The minigames' jobs run from where their user starts them (the orchard, the warden and his screens, the server's clock), with what
-// the client was sent or shows and the rows in the database: crime and prison, the warden's games, traps, fishing, the arena.
+// the client was sent or shows and the rows in the database: crime and prison, the warden's games, traps, fishing, the arena, the night
+// hunt, treasure, survival and clones.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -418,6 +419,11 @@ public class MinigameTests : IDisposable
         PlayerLoopStandIn.SendMessage(reg.gameObject, "OnMouseDown");
         Assert.True(GameHost.RunUntil(() => BangTalnetixDanhUI.DangMo, 1f), "the board opens");
 
+        // At the period's end (28 game days) the board's top deliverers get their prize by mail.
+        for (int i = 0; i < 28 && !p.GetComponent<PlayerMailbox>().SaveMailboxToJson().Contains("Thưởng BXH Dắt Rùa"); i++) { Clock.AdminAdvanceToNextDay(); GameHost.Frame(2); }
+        Assert.Contains("Chúc mừng! Bạn hạng 1 kỳ vừa rồi với 1 rùa đã dắt về. Phần thưởng: 3,000 vàng.", p.GetComponent<PlayerMailbox>().SaveMailboxToJson());
+        Assert.True(Becomes("SELECT mail_data LIKE '%Thưởng BXH Dắt Rùa%' FROM accounts WHERE username = @u", user, 1), "the mail is saved");
+
         // The keeper is refilled every game hour; leaving the arena cancels the sign-up.
         NextHour();
         Assert.Equal(keeper.perHour, keeper.remaining.Value);
@@ -512,5 +518,557 @@ public class MinigameTests : IDisposable
         var left = Chest();
         Clock.AdminAdvanceToNextDay();
         Assert.True(GameHost.RunUntil(() => !left.IsSpawned, 1f), "cleared at midnight");
+    }
+
+    [Fact]
+    public void TheMayorsPardonGivesEveryoneOnlineThreeMorePlaysOfEachWardenGameAndHisGoldenHourOpensTheTreasureEarly()
+    {
+        string today = DateTime.Now.ToString("yyyy-MM-dd");
+        var mayor = Enter("level = 10, coins = 300000");
+        var b = Enter("level = 1, minigame_data = '{\"lastPlayDate\":\"" + today + "\",\"playCounts\":[5,5,4,1,0,5]}'", newClient: true);
+        // A cycle of its own year: the mayor funds his candidacy, B votes for him; month 3 is his term.
+        int year = 1000 + new System.Random().Next(100000);
+        var em = FarmElectionManager.Instance;
+        Clock.AdminSetTime(30, 12, year - 1, 8, 0); Clock.AdminAdvanceToNextDay();
+        TestGame.Act(mayor); em.DonateForCandidacyServerRpc(200000);
+        Clock.AdminSetTime(30, 1, year, 8, 0); Clock.AdminAdvanceToNextDay();
+        TestGame.Act(b); em.CastVoteServerRpc(0);
+        Clock.AdminSetTime(30, 2, year, 8, 0); Clock.AdminAdvanceToNextDay();
+        GameHost.Frame(2);
+
+        // B presses the mayor's pardon button: refused, he is not the mayor. The mayor presses it: 30,000 of the budget.
+        var ui = FarmElectionUIManager.Instance;
+        ui.btnBuffPardon.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Noticed("Bạn không phải Trưởng Nông Trại!"), 1f), string.Join("\n", notices));
+        long budget = em.currentBudget.Value;
+        TestGame.Act(mayor);
+        ui.btnBuffPardon.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Noticed("Bạn được Trưởng Nông Trại ân xá! Nhận thêm 3 lượt chơi mỗi Minigame!"), 1f), string.Join("\n", notices));
+        Assert.Equal(budget - 30000, em.currentBudget.Value);
+        Assert.Equal(2, b.GetGameAttempts(0));
+        Assert.True(Becomes("SELECT COUNT(*) FROM accounts WHERE username = @u AND minigame_data LIKE '%\"playCounts\":[2,2,1,0,0,2]%'", b.accountUsername, 1), "plays saved");
+
+        // Once a game day only.
+        ui.btnBuffPardon.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Noticed("Bùa này mỗi 1 ngày game chỉ mua được 1 lần."), 1f), string.Join("\n", notices));
+        Assert.Equal(budget - 30000, em.currentBudget.Value);
+
+        // His golden hour: tonight the forest's treasure chests come out from 18:00 instead of 20:00.
+        ui.btnBuffGoldenHour.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => em.goldenHourActive.Value, 1f), string.Join("\n", notices));
+        Goto(mayor, "KhuVucRung", Scenes.Arrival(Scenes.MapIndex("KhuVucRung")));
+        Clock.AdminSetTime(0, 0, 0, 18, 0);
+        Assert.True(GameHost.RunUntil(() => UnityEngine.Object.FindObjectsByType<TreasureChest>(FindObjectsSortMode.None).Any(c => c.IsSpawned), 12f), "a chest at 18:00");
+    }
+
+    [Fact]
+    public void TheOrchardGuardPatrolsAndPunchesAThiefHeCatchesButNeverBelowOneHealth()
+    {
+        var p = Enter("crime_points = 0, current_health = 20");
+        Goto(p, "VuonCay", Scenes.Arrival(Scenes.MapIndex("VuonCay")));
+        var guard = UnityEngine.Object.FindObjectsByType<GuardNPC>(FindObjectsSortMode.None).Single(g => g.gameObject.scene == p.gameObject.scene);
+
+        // He walks his round.
+        Vector3 from = guard.transform.position;
+        Assert.True(GameHost.RunUntil(() => guard.CurrentAnim.Value.StartsWith("Walk_") && guard.transform.position != from, 2f), "patrolling");
+
+        // Caught picking up fruit three steps from him: +2 crime, he runs up and punches (−15).
+        void Steal()
+        {
+            Vector3 spot = guard.transform.position + new Vector3(3f, 0f);
+            Place(p, spot);
+            var drop = UnityEngine.Object.Instantiate(Scenes.DroppedItemPrefab().gameObject, spot, Quaternion.identity);
+            drop.GetComponent<DroppedItem>().itemData.Value = Resources.Load<ItemData>("Items/Củ Cải Trắng");
+            InstanceFinder.ServerManager.Spawn(drop, null, p.gameObject.scene);
+            GameHost.Frame(2);
+            notices.Clear();
+            PlayerLoopStandIn.SendMessage(drop, "OnMouseDown");
+        }
+        Steal();
+        Assert.True(GameHost.RunUntil(() => Noticed("Bảo vệ vườn cây đấm bạn một cú! -15 sức khoẻ."), 3f), string.Join("\n", notices));
+        Assert.Equal(2, p.crimePoints.Value);
+        Assert.Equal(5f, p.CurrentHealth);
+        Assert.True(guard.alertIndicator.activeSelf);
+
+        // The next punch leaves him 1.
+        GameHost.Frame(120);
+        Steal();
+        Assert.True(GameHost.RunUntil(() => Noticed("Bảo vệ vườn cây đấm bạn một cú! -4 sức khoẻ."), 3f), string.Join("\n", notices));
+        Assert.Equal(1f, p.CurrentHealth);
+        Assert.Equal(4, p.crimePoints.Value);
+    }
+
+    [Fact]
+    public void TheForestGuardianBitesAPlayerWhoComesNearAndTheArenaMonsterEatsAStrayTurtle()
+    {
+        var p = Enter("diamonds = 5, current_health = 100");
+        Goto(p, "KhuVucRung", Scenes.Arrival(Scenes.MapIndex("KhuVucRung")));
+        var guardian = UnityEngine.Object.FindObjectsByType<TreasureMonsterAI>(FindObjectsSortMode.None).Single(m => m.gameObject.scene == p.gameObject.scene);
+        Place(p, guardian.transform.position + new Vector3(2f, 0f));
+        Assert.True(GameHost.RunUntil(() => p.CurrentHealth == 85f, 3f), "bitten: " + p.CurrentHealth);
+        Assert.Equal(Color.red, p.GetComponentInChildren<SpriteRenderer>().color);
+
+        // In the arena: a turtle left beside the monster, its owner out of leash, is eaten.
+        SignUp(p);
+        PlayerLoopStandIn.SendMessage(Find<ArenaTurtleSpawnerNPC>().gameObject, "OnMouseDown");
+        Assert.True(GameHost.RunUntil(() => UnityEngine.Object.FindObjectsByType<ArenaTurtle>(FindObjectsSortMode.None).Length == 1, 1f), "a turtle");
+        var turtle = UnityEngine.Object.FindObjectsByType<ArenaTurtle>(FindObjectsSortMode.None).Single();
+        float hp = p.CurrentHealth;
+        var monster = UnityEngine.Object.FindObjectsByType<TreasureMonsterAI>(FindObjectsSortMode.None).Single(m => m.gameObject.scene == p.gameObject.scene);
+        turtle.transform.position = monster.transform.position + new Vector3(1f, -1f);
+        Assert.True(GameHost.RunUntil(() => turtle.hp.Value < turtle.maxHp, 3f), "the turtle is bitten");
+        Assert.True(GameHost.RunUntil(() => Noticed("Rùa của bạn bị quái ăn thịt!"), 20f), string.Join("\n", notices));
+        Assert.True(GameHost.RunUntil(() => !turtle.IsSpawned, 2f), "gone");
+        Assert.Equal(hp, p.CurrentHealth);   // the owner, out of its reach, is not bitten
+    }
+
+    static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(o);
+    static void WalkOnto(PlayerStats p, Vector3 gate) { Place(p, gate + new Vector3(-3f, 0f)); GameHost.Frame(2); Place(p, gate); GameHost.Frame(3); }
+
+    [Fact]
+    public void AtNightTheHunterGoesThroughTheGateLightsAGhostToDeathBanksItsSoulsAndSellsThemToTheWatchman()
+    {
+        var p = Enter("coins = 0, current_health = 100");
+        string user = p.accountUsername;
+        var h = p.GetComponent<PlayerNightHunter>();
+        var gate = UnityEngine.Object.FindObjectsByType<NightPortalGate>(FindObjectsSortMode.None).Single(g => g.mode == NightPortalGate.GateMode.EnterHuntMap);
+
+        // Before 18:00 the gate is shut; at 18:00 it lets him into the hunt.
+        Clock.AdminSetTime(0, 0, 0, 17, 0);
+        WalkOnto(p, gate.transform.position);
+        Assert.True(GameHost.RunUntil(() => Noticed("Cổng chỉ mở khi trời tối (18h - 6h)."), 1f), string.Join("\n", notices));
+        NextHour();
+        GameHost.Frame(200);   // the gate's cooldown (3 s)
+        WalkOnto(p, gate.transform.position);
+        Assert.True(GameHost.RunUntil(() => p.gameObject.scene.name == "SanBanDem", 3f), "into the hunt");
+        Assert.True(Noticed("Bạn bước vào màn đêm. Giữ đèn sáng, đừng để Tinh Thần cạn!"));
+        Assert.True(h.lanternOn.Value);
+
+        // The lantern, switched off and on again, costs 5 health.
+        h.ToggleLantern();
+        GameHost.Frame(2);
+        h.ToggleLantern();
+        Assert.True(GameHost.RunUntil(() => h.lanternOn.Value, 1f));
+        Assert.Equal(95f, p.CurrentHealth);
+
+        // A wisp rises in the haunt and shows in his light; he clicks it and channels the light until it dies: its souls go in the pouch.
+        NightGhostAI ghost = null;
+        Assert.True(GameHost.RunUntil(() => (ghost = NightGhostAI.All.FirstOrDefault()) != null && ghost.revealed.Value, 20f), "a ghost in the light");
+        PlayerLoopStandIn.SendMessage(ghost.gameObject, "OnMouseDown");
+        Assert.True(GameHost.RunUntil(() => h.channeling.Value, 1f), "channeling");
+        Assert.True(GameHost.RunUntil(() => h.soulPouch.Value > 0, 15f), "the ghost dies");
+        int souls = h.soulPouch.Value;
+        Assert.InRange(souls, 12, 20);
+
+        // Out through the gate: the pouch is banked.
+        var exit = UnityEngine.Object.FindObjectsByType<NightPortalGate>(FindObjectsSortMode.None).Single(g => g.mode == NightPortalGate.GateMode.LeaveHuntMap);
+        GameHost.Frame(200);
+        WalkOnto(p, exit.transform.position);
+        Assert.True(GameHost.RunUntil(() => p.gameObject.scene.name == "SampleScene", 3f), "home");
+        Assert.True(Noticed("Về an toàn! Đã cất " + souls + " Linh Hồn vào kho."), string.Join("\n", notices));
+        Assert.True(Becomes("SELECT souls FROM night_hunter WHERE username = @u", user, souls), "souls banked");
+
+        // The Night Watchman buys them all; the gold is counted as today's soul gold. With none left, he refuses.
+        var npc = Find<NightHunterNPC>();
+        var shop = NightHunterShopUI.Instance;
+        Place(p, npc.transform.position + new Vector3(1f, 0f));
+        PlayerLoopStandIn.SendMessage(npc.gameObject, "OnMouseDown");
+        Assert.True(GameHost.RunUntil(() => Field<GameObject>(shop, "shopRoot").activeSelf, 1f), "the shop opens");
+        Assert.Contains(souls.ToString(), Field<TMPro.TextMeshProUGUI>(shop, "soulsText").text);
+        Field<UnityEngine.UI.Button>(shop, "sellAllBtn").onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => p.coins.Value > 0, 1f), "paid");
+        int gold = p.coins.Value;
+        Assert.StartsWith("Đã bán " + souls + " Linh Hồn × ", Field<TMPro.TextMeshProUGUI>(shop, "messageText").text);
+        Assert.Contains("Hôm nay đã kiếm " + gold.ToString("N0") + " vàng từ Linh Hồn", Field<TMPro.TextMeshProUGUI>(shop, "capText").text);
+        Assert.True(Becomes("SELECT COUNT(*) FROM accounts WHERE username = @u AND minigame_data LIKE '%\"soulGoldWonToday\":" + gold + "%'", user, 1), "soul gold counted");
+        Assert.True(Saved(user, "coins", gold), "coins saved");
+        Field<UnityEngine.UI.Button>(shop, "sell10Btn").onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Field<TMPro.TextMeshProUGUI>(shop, "messageText").text == "Bạn không có Linh Hồn nào trong kho.", 1f));
+        Assert.Equal(gold, p.coins.Value);
+
+        // At the week's end the board's top hunters get their prize: gold and the time-limited title.
+        for (int i = 0; i < 7 && !Noticed("Chúc mừng! Bạn hạng 1 kỳ vừa rồi."); i++) { Clock.AdminAdvanceToNextDay(); GameHost.Frame(2); }
+        Assert.Equal(gold + 5000, p.coins.Value);
+        Assert.True(Noticed("Bạn nhận DH_Cudem — dùng được 7 ngày trong game."), string.Join("\n", notices));
+        Assert.Equal(1, p.ServerCountItem("DH_Cudem"));
+    }
+
+    [Fact]
+    public void TheWatchmanSellsUpgradesAndTheBoardTheDarkEjectsAHunterForTheNightAndDawnSendsHunterHome()
+    {
+        var p = Enter("coins = 1000, current_health = 100");
+        string user = p.accountUsername;
+        var h = p.GetComponent<PlayerNightHunter>();
+        DatabaseManager.Instance.LoadNightHunter(user, out _, out _, out _);   // the server's table, as on its first hunter
+        TestGame.Sql("REPLACE INTO night_hunter (username, souls) VALUES (@u, 600)", user);
+
+        // The Watchman: a bigger oil flask for 500 souls, then too few for the next level; oil to fill it (300 gold), not past full; the week's board.
+        var npc = Find<NightHunterNPC>();
+        var shop = NightHunterShopUI.Instance;
+        var message = Field<TMPro.TextMeshProUGUI>(shop, "messageText");
+        Place(p, npc.transform.position + new Vector3(1f, 0f));
+        PlayerLoopStandIn.SendMessage(npc.gameObject, "OnMouseDown");
+        Assert.True(GameHost.RunUntil(() => Field<GameObject>(shop, "shopRoot").activeSelf, 1f), "the shop opens");
+        Field<UnityEngine.UI.Button[]>(shop, "nodeBtns")[0].onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => message.text == "Đã nâng Bình dầu lớn lên cấp 1! (+15 dầu tối đa)", 1f), message.text);
+        Assert.Equal(115f, h.maxOil.Value);
+        Assert.True(Becomes("SELECT souls FROM night_hunter WHERE username = @u", user, 100), "souls paid");
+        Field<UnityEngine.UI.Button[]>(shop, "nodeBtns")[0].onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => message.text.StartsWith("Cần ") && message.text.EndsWith(" Linh Hồn (bạn có 100)."), 1f), message.text);
+        Field<UnityEngine.UI.Button>(shop, "oilBtn").onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Noticed("Đã đổ thêm 50 dầu vào đèn."), 1f), string.Join("\n", notices));
+        Assert.Equal(115f, h.oil.Value);
+        Assert.Equal(700, p.coins.Value);
+        Field<UnityEngine.UI.Button>(shop, "oilBtn").onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Noticed("Bình dầu của bạn đang đầy."), 1f), string.Join("\n", notices));
+        Assert.Equal(700, p.coins.Value);
+        Field<UnityEngine.UI.Button>(shop, "lbBtn").onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => BangTalnetixDanhUI.DangMo, 1f), "the board opens");
+
+        // In the hunt with the lantern off, his nerve drains away until the night throws him out, for the rest of the night.
+        var gate = UnityEngine.Object.FindObjectsByType<NightPortalGate>(FindObjectsSortMode.None).Single(g => g.mode == NightPortalGate.GateMode.EnterHuntMap);
+        Clock.AdminSetTime(0, 0, 0, 18, 0);
+        WalkOnto(p, gate.transform.position);
+        Assert.True(GameHost.RunUntil(() => h.IsInHunterMap && p.gameObject.scene.name == "SanBanDem", 3f), "into the hunt");
+        h.ToggleLantern();
+        Assert.True(GameHost.RunUntil(() => h.dread.Value < 90f, 3f), "the dark drains him");
+        Assert.True(GameHost.RunUntil(() => Noticed("Tinh thần sụp đổ! Bạn bị màn đêm hất về nông trại. Đêm mai hãy quay lại."), 20f), string.Join("\n", notices));
+        Assert.True(GameHost.RunUntil(() => p.gameObject.scene.name == "SampleScene", 3f), "thrown home");
+        Assert.True(Becomes("SELECT last_locked_night FROM night_hunter WHERE username = @u", user, PlayerNightHunter.CurrentNightId()), "locked for the night");
+        GameHost.Frame(200);
+        WalkOnto(p, gate.transform.position);
+        Assert.True(GameHost.RunUntil(() => Noticed("Đêm nay màn đêm đã hất bạn ra rồi. Hãy quay lại vào đêm mai."), 1f), string.Join("\n", notices));
+
+        // The next night he stays until dawn: at 06:00 the hunters are sent home.
+        Clock.AdminAdvanceToNextDay();
+        Clock.AdminSetTime(0, 0, 0, 18, 0);
+        GameHost.Frame(200);
+        WalkOnto(p, gate.transform.position);
+        Assert.True(GameHost.RunUntil(() => p.gameObject.scene.name == "SanBanDem", 3f), "into the hunt again");
+        Clock.AdminSetTime(0, 0, 0, 6, 0);
+        Assert.True(GameHost.RunUntil(() => Noticed("Trời hửng sáng, lũ ma tan biến. Bạn trở về nông trại."), 1f), string.Join("\n", notices));
+        Assert.True(GameHost.RunUntil(() => p.gameObject.scene.name == "SampleScene", 3f), "home at dawn");
+    }
+
+    [Fact]
+    public void AClonesPanelFeedsItGivesItAJobSetsItsOptionsTakesItemsAndDiamondsAndItPicksUpDropsWhileItsOwnerIsOfflineForHimToCollect()
+    {
+        // A clone fused earlier: weak, with 500 gold, 30 XP and two potions in its store.
+        string user = "t" + TestGame.NewId();
+        DatabaseManager.Instance.TryLoadClone(user, out _);   // the server's table, as on its first clone
+        TestGame.Sql("REPLACE INTO clone_player (username, data) VALUES (@u, '{\"coPhanThan\":true,\"mau\":5,\"mauToiDa\":100,\"khoVang\":500,\"khoXp\":30,"
+            + "\"khoDo\":[{\"itemName\":\"ThuocHoiMau\",\"amount\":2}],\"theoChu\":true}')", user);
+        var p = Enter("diamonds = 20, coins = 0, inventory_data = '{\"unlockedSlots\":30,\"items\":[{\"itemName\":\"ThuocHoiMau\",\"amount\":1}]}'", newClient: true, user: user);
+        var ui = ClonePanelUI.Instance;
+        T Ui<T>(string name) => Serialized.Get<T>(ui, name);
+
+        // It follows its owner in the village; clicking it opens its panel.
+        ClonePuppet puppet = null;
+        Assert.True(GameHost.RunUntil(() => (puppet = UnityEngine.Object.FindObjectsByType<ClonePuppet>(FindObjectsSortMode.None).FirstOrDefault(c => c.ChuTaiKhoan == user)) != null, 3f), "the clone follows");
+        PlayerLoopStandIn.SendMessage(puppet.gameObject, "OnMouseDown");
+        Assert.True(GameHost.RunUntil(() => Ui<GameObject>("root").activeSelf && Ui<TMPro.TextMeshProUGUI>("txtMau").text == "5 / 100", 1f), Ui<TMPro.TextMeshProUGUI>("txtMau").text);
+        Assert.Equal("PT_" + p.playerName.Value, Ui<TMPro.TextMeshProUGUI>("txtTen").text);
+
+        // Too weak for a job until it eats a potion from its store.
+        UnityEngine.UI.Button Row(string content, string name) => Ui<Transform>(content).Find(name).GetComponent<UnityEngine.UI.Button>();
+        Row("ngheContent", "Nghe_NhatDoRoi").onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Noticed("Phân Thân quá yếu để nhận việc. Cho nó ăn trước đã."), 1f), string.Join("\n", notices));
+        Row("khoContent", "O_ThuocHoiMau").onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Noticed("Phân Thân ăn 1 ThuocHoiMau, máu 55/100."), 1f), string.Join("\n", notices));
+        GameHost.Frame(3);
+        Row("ngheContent", "Nghe_NhatDoRoi").onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Noticed("Đã giao việc: Nhặt đồ rơi. Phân Thân sẽ đi làm khi bạn thoát game."), 1f), string.Join("\n", notices));
+
+        // Its options: diamonds per self-heal, the action tick; 5 diamonds into its store (not more than he has).
+        Ui<TMPro.TMP_InputField>("oSoKimCuong").text = "3";
+        Ui<UnityEngine.UI.Button>("btnMuaMau").onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Noticed("Phân Thân được dùng tối đa 3 kim cương mỗi lần tự hồi máu."), 1f), string.Join("\n", notices));
+        Ui<TMPro.TMP_InputField>("oNhipPhut").text = "2";
+        Ui<UnityEngine.UI.Button>("btnDatNhip").onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Noticed("Phân Thân sẽ làm một việc mỗi 2 phút game."), 1f), string.Join("\n", notices));
+        Ui<TMPro.TMP_InputField>("oNapKimCuong").text = "100";
+        Ui<UnityEngine.UI.Button>("btnNapKimCuong").onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Noticed("Bạn không đủ 100 kim cương."), 1f), string.Join("\n", notices));
+        Ui<TMPro.TMP_InputField>("oNapKimCuong").text = "5";
+        Ui<UnityEngine.UI.Button>("btnNapKimCuong").onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Noticed("Đã bỏ 5 kim cương vào kho Phân Thân (còn 5)."), 1f), string.Join("\n", notices));
+        Assert.Equal(15, p.diamonds.Value);
+
+        // From his bag a potion goes into its store; its turtle-race limit; it copies his look.
+        Assert.True(GameHost.RunUntil(() => InventoryManager.Instance.GetItemCount("ThuocHoiMau") == 1, 2f), "the bag is shown");
+        Ui<UnityEngine.UI.Button>("btnMoNapDo").onClick.Invoke();
+        Row("napContent", "Nap_ThuocHoiMau").onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Noticed("Đã bỏ 1 ThuocHoiMau vào kho Phân Thân."), 1f), string.Join("\n", notices));
+        Assert.Equal(0, p.ServerCountItem("ThuocHoiMau"));
+        Ui<TMPro.TMP_InputField>("oGioiHanRua").text = "3";
+        Ui<UnityEngine.UI.Button>("btnDatGioiHanRua").onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Noticed("Phân Thân được ĐĂNG KÝ đấu trường rùa tối đa 3 lần mỗi ngày"), 1f), string.Join("\n", notices));
+        Ui<UnityEngine.UI.Button>("btnCapNhatNgoaiHinh").onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Noticed("Phân Thân đã mặc bộ đồ hiện tại của bạn."), 1f), string.Join("\n", notices));
+        p.GetComponent<PlayerClone>().CmdBatTatTheoChu();   // the client's own call: no button sends it
+        Assert.True(GameHost.RunUntil(() => Noticed("Phân Thân thôi đi theo bạn.") && puppet == null, 2f), "it stays home");
+
+        // He logs out: the clone is saved and turns up in the city, where it picks up what lies on the ground.
+        var city = UnityEngine.SceneManagement.SceneManager.GetSceneByName("City");
+        var drop = UnityEngine.Object.Instantiate(Scenes.DroppedItemPrefab().gameObject, (Vector3)(Vector2)Scenes.Arrival(Scenes.MapIndex("City")) + new Vector3(6f, -9f), Quaternion.identity);
+        drop.GetComponent<DroppedItem>().itemData.Value = Resources.Load<ItemData>("Items/Củ Cải Trắng");
+        InstanceFinder.ServerManager.Spawn(drop, null, city);
+        InstanceFinder.ClientManager.StopConnection(p.Owner);
+        Assert.True(Becomes("SELECT data LIKE '%\"nghe\":1,\"khoKimCuong\":5,\"kimCuongMoiLanHoi\":3%' FROM clone_player WHERE username = @u", user, 1), "saved on logout");
+        Assert.True(GameHost.RunUntil(() => CloneManager.Instance.LayHoSo(user).khoDo.Any(o => o.itemName == "Củ Cải Trắng"), 10f), "picked up");
+        Assert.False(drop.GetComponent<DroppedItem>().IsSpawned);
+
+        // Back in the game, he collects its store: gold, XP (1 more for the pick) and the pick come home; the potion stays for the clone.
+        p = Enter("coins = 0", newClient: true, user: user);
+        ClonePanelUI.Instance.Open();
+        notices.Clear();
+        Ui<UnityEngine.UI.Button>("btnThuHoach").onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Noticed("Thu hoạch: 500 vàng, 31 kinh nghiệm, 1 món đồ."), 1f), string.Join("\n", notices));
+        Assert.Equal(500, p.coins.Value);
+        Assert.Equal(1, p.ServerCountItem("Củ Cải Trắng"));
+        Assert.Contains("ThuocHoiMau", JsonUtility.ToJson(CloneManager.Instance.LayHoSo(user)));
+
+        // "Stop work": the clone rests, and so it stays.
+        Ui<UnityEngine.UI.Button>("btnNghiViec").onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Noticed("Phân Thân đã nghỉ việc."), 1f), string.Join("\n", notices));
+        Assert.True(GameHost.RunUntil(() => TestGame.Scalar("SELECT COUNT(*) FROM clone_player WHERE username = @u AND data LIKE '%\"nghe\":0,%'", user) == 1, 8f), "saved");
+    }
+
+    [Fact]
+    public void TheSurvivalBoardReloadsAfterARestartShowsAtItsPanelPaysAtMidnightAndHoldsThePrizeOfTheAbsent()
+    {
+        // Today's board as the server that stopped left it: B 80 points, A 50.
+        GameHost.Frame(30);
+        string a = "t" + TestGame.NewId(), b = "t" + TestGame.NewId();
+        int day = PlayerStats.GetGameAbsoluteDay();
+        DatabaseManager.Instance.NapDiemSinhTon(day);   // the server's tables, as on its first board
+        TestGame.Sql($"DELETE FROM survival_daily WHERE ngay = {day}");   // what earlier runs left on this day
+        TestGame.Sql($"INSERT INTO survival_daily (username, ngay, ten, diem) VALUES ('{a}', {day}, 'NguoiA', 50), ('{b}', {day}, 'NguoiB', 80)");
+        game.Dispose();
+        game = new TestGame();
+        var p = Enter("coins = 0, current_health = 50", user: a);
+        Assert.Equal(day, PlayerStats.GetGameAbsoluteDay());
+
+        // The Keeper of the Mist in the city opens the survival panel (from close by): its rules; sign up and cancel; today's board.
+        Goto(p, "City", Scenes.Arrival(Scenes.MapIndex("City")));
+        var keeper = UnityEngine.Object.FindObjectsByType<SurvivalRegisterNPC>(FindObjectsSortMode.None).Single(n => n.gameObject.scene == p.gameObject.scene);
+        PlayerLoopStandIn.SendMessage(keeper.gameObject, "OnMouseDown");
+        Assert.True(Noticed("Lại gần Người Gác Sương Quên hơn nhé!"), string.Join("\n", notices));
+        Place(p, keeper.transform.position + new Vector3(1f, 0f));
+        PlayerLoopStandIn.SendMessage(keeper.gameObject, "OnMouseDown");
+        var npc = SurvivalNpcUI.Instance;
+        T Ui<T>(object ui, string name) => Serialized.Get<T>(ui, name);
+        Assert.True(Ui<GameObject>(npc, "root").activeSelf, "the panel opens");
+        Assert.StartsWith("<b>SƯƠNG QUÊN</b>", Ui<TMPro.TextMeshProUGUI>(npc, "txtLuat").text);
+        Ui<UnityEngine.UI.Button>(npc, "btnDangKy").onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Noticed("Đã đăng ký. Cần 3 người mới mở được (hiện có 1)."), 1f), string.Join("\n", notices));
+        Assert.Equal("Huỷ đăng ký", Ui<TMPro.TextMeshProUGUI>(npc, "txtNutDangKy").text);
+        Assert.True(SurvivalMatchManager.Instance.DangCho(a));
+        Ui<UnityEngine.UI.Button>(npc, "btnDangKy").onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Noticed("Đã huỷ đăng ký."), 1f), string.Join("\n", notices));
+        Assert.False(SurvivalMatchManager.Instance.DangCho(a));
+        Ui<UnityEngine.UI.Button>(npc, "btnBangNgay").onClick.Invoke();
+        var board = SurvivalResultUI.Instance;
+        Assert.True(GameHost.RunUntil(() => Ui<TMPro.TextMeshProUGUI>(board, "txtBang").text.StartsWith("1. NguoiB  —  80 điểm"), 1f), Ui<TMPro.TextMeshProUGUI>(board, "txtBang").text);
+        Assert.Contains("2. NguoiA  —  50 điểm", Ui<TMPro.TextMeshProUGUI>(board, "txtBang").text);
+
+        // Too tired (20 health or less): refused.
+        p.CurrentHealth = 15f;
+        Ui<UnityEngine.UI.Button>(npc, "btnDangKy").onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Noticed("Bạn quá mệt! Mỗi ván tốn 20 sức khoẻ"), 1f), string.Join("\n", notices));
+        Assert.False(SurvivalMatchManager.Instance.DangCho(a));
+
+        // Midnight closes the day: A (second, online) is paid at once with the second's aura; B's prize and aura (first) wait for him; the day's rows go.
+        Clock.AdminAdvanceToNextDay();
+        Assert.True(GameHost.RunUntil(() => Noticed("Sương Quên — bạn xếp hạng 2 ngày hôm qua, nhận 100,000 xu!"), 1f), string.Join("\n", notices));
+        Assert.True(Noticed("nhận 100,000 xu!\nKèm Hq_Songnuoc, dùng được 1 ngày trong game."), string.Join("\n", notices));
+        Assert.Equal(100000, p.coins.Value);
+        Assert.Equal(1, p.ServerCountItem("Hq_Songnuoc"));
+        Assert.True(Becomes("SELECT xu FROM survival_reward WHERE username = @u AND hao_raldavex = 'Hq_Nguyetque' AND hq_ngay = 2", b, 150000), "held for B");
+        Assert.Equal(0, TestGame.Scalar($"SELECT COUNT(*) FROM survival_daily WHERE ngay = {day} AND username IN ('{a}', '{b}')"));
+        var q = Enter("coins = 0", newClient: true, user: b);
+        Assert.True(GameHost.RunUntil(() => Noticed("Sương Quên — nhận 150,000 xu tiền thưởng xếp hạng!"), 1f), string.Join("\n", notices));
+        Assert.True(Noticed("Sương Quên — phần thưởng còn giữ cho bạn:\nKèm Hq_Nguyetque, dùng được 2 ngày trong game."), string.Join("\n", notices));
+        Assert.Equal(1, q.ServerCountItem("Hq_Nguyetque"));
+        Assert.Equal(150000, q.coins.Value);
+        Assert.True(Becomes("SELECT COUNT(*) FROM survival_reward WHERE username = @u AND xu > 0", b, 0), "paid out");
+    }
+
+    [Fact]
+    public void ThreeSignUpForSurvivalTheMatchTakesItsFeeOnePicksAnUltimateStrikesOpensAChestPicksUpLootThoseWhoLeaveAreOutAndTheLastStandingWinsPoints()
+    {
+        var players = new[] { Enter("current_health = 100", newClient: true), Enter("current_health = 100", newClient: true), Enter("current_health = 100", newClient: true) };
+        var m = SurvivalMatchManager.Instance;
+        foreach (var p in players) { TestGame.Act(p); p.GetComponent<PlayerSurvival>().CmdDangKy(); GameHost.Frame(2); }
+        Assert.True(Noticed("Đủ người! Trận bắt đầu sau 60 giây."), string.Join("\n", notices));
+
+        // After the countdown each enters (20 health) and gets a fighter in the survival map.
+        Assert.True(GameHost.RunUntil(() => m.Pha == SVPhaTran.ChuanBi, 65f), "the match starts");
+        Assert.True(Noticed("Vào trận Sương Quên! -20 sức khoẻ."));
+        Assert.All(players, p => Assert.Equal(80f, p.CurrentHealth));
+        Assert.True(GameHost.RunUntil(() => players.All(p => m.LayHinh(p.accountUsername) != null), 5f), "fighters");
+        Assert.Equal("SinhTon", m.LayHinh(players[0].accountUsername).gameObject.scene.name);
+        Assert.Equal(25 + 3, UnityEngine.Object.FindObjectsByType<SurvivalMonster>(FindObjectsSortMode.None).Count(q => q.IsSpawned && q.gameObject.scene.name == "SinhTon"));   // its monsters and bosses
+
+        // While they get ready, the first picks the second of the three ultimate cards drawn for him.
+        var me = m.Lay(players[0].accountUsername);
+        Assert.Equal(3, me.tkLuaChon.Length);
+        TestGame.Act(players[0]);
+        players[0].GetComponent<PlayerSurvival>().CmdChonTK(1);
+        Assert.True(GameHost.RunUntil(() => Noticed("Tuyệt Kỹ trận này: " + SurvivalTuyetKy.Tra(me.tkLuaChon[1]).ten + "."), 1f), string.Join("\n", notices));
+        Assert.Equal(me.tkLuaChon[1], me.tuyetKy);
+
+        // The fight begins; two leave the game: they are out, and the last one standing wins (+100 points for the day).
+        Assert.True(GameHost.RunUntil(() => m.Pha == SVPhaTran.DangDau, 25f), "the fight");
+        // In the fight the first walks (his fighter moves) and strikes the second, who stands beside him.
+        var fa = m.LayHinh(players[0].accountUsername);
+        var fb = m.LayHinh(players[1].accountUsername);
+        Vector3 from = fa.transform.position;
+        TestGame.Act(players[0]);
+        fa.CmdDiChuyen(Vector2.right);
+        Assert.True(GameHost.RunUntil(() => fa.transform.position.x > from.x + 0.3f, 2f), "walking");
+        fa.CmdDiChuyen(Vector2.zero);
+        GameHost.Frame(2);
+        fb.transform.position = fa.transform.position + Vector3.right;
+        float mau = m.Lay(players[1].accountUsername).mau;
+        fa.CmdDanh(Vector2.right);
+        Assert.True(GameHost.RunUntil(() => m.Lay(players[1].accountUsername).mau < mau, 2f), "struck");
+
+        // He opens a chest of the map (refused from afar; standing by it, after a moment it spills its loot) and picks up what came out.
+        var chest = ((System.Collections.IList)typeof(SurvivalMatchManager).GetField("ruong", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(m))[0];
+        Vector2 at = (Vector2)chest.GetType().GetField("viTri").GetValue(chest);
+        fa.transform.position = at + new Vector2(5f, 0f);
+        fa.CmdMoRuong(0);
+        Assert.True(GameHost.RunUntil(() => Noticed("Lại gần rương đã!"), 1f), string.Join("\n", notices));
+        fa.transform.position = at;
+        fa.CmdMoRuong(0);
+        Assert.True(GameHost.RunUntil(() => m.DoRoiGan(at).Any(d => Vector2.Distance(d.viTri, at) < 1.5f), 8f), "the chest spills its loot");
+        var loot = m.DoRoiGan(at).First(d => Vector2.Distance(d.viTri, at) < 1.5f);
+        fa.transform.position = loot.viTri;
+        fa.CmdNhat(loot.id);
+        Assert.True(GameHost.RunUntil(() => Noticed("Nhặt được "), 1f), string.Join("\n", notices));
+        Assert.DoesNotContain(m.DoRoiGan(loot.viTri), d => d.id == loot.id);
+        InstanceFinder.ClientManager.StopConnection(players[1].Owner);
+        InstanceFinder.ClientManager.StopConnection(players[2].Owner);
+        Assert.True(GameHost.RunUntil(() => m.Pha == SVPhaTran.KetThuc, 3f), "the match ends");
+        var result = SurvivalResultUI.Instance;
+        Assert.True(GameHost.RunUntil(() => Serialized.Get<TMPro.TextMeshProUGUI>(result, "txtTieuDe").text == "KẾT QUẢ TRẬN", 1f));
+        Assert.StartsWith("Bạn hạng 1 với ", Serialized.Get<TMPro.TextMeshProUGUI>(result, "txtCuaBan").text);
+        Assert.True(Becomes("SELECT COUNT(*) FROM survival_daily WHERE username = @u AND diem >= 100", players[0].accountUsername, 1), "points saved");
+
+        // The map is cleared and the winner sent back to the village.
+        Assert.True(GameHost.RunUntil(() => m.LayHinh(players[0].accountUsername) == null, 25f), "cleared");
+    }
+
+    [Fact]
+    public void AHunterOfflineWhenTheWeeksPrizesArePaidIsOwedHisTitleAndGetsItWhenHeLogsInAndCallsOnTheWatchman()
+    {
+        // A hunter banked 100 souls this week (what a ghost's death records) and is offline when the week ends.
+        string user = "t" + TestGame.NewId();
+        string file = System.IO.Path.Combine(Application.persistentDataPath, "night_hunter_leaderboard.json");
+        GameHost.Frame(30);
+        NightHunterLeaderboard.Instance.ServerRecordSouls(user, user, 100);
+        string Board() => System.IO.File.Exists(file) ? System.IO.File.ReadAllText(file) : "";
+        string owed = "\"no\":[{\"user\":\"" + user + "\",\"tenItem\":\"DH_Cudem\",\"soNgay\":7}";
+        for (int i = 0; i < 7 && !Board().Contains(owed); i++) { Clock.AdminAdvanceToNextDay(); GameHost.Frame(2); }
+        Assert.Contains(owed, Board());
+
+        // He logs in and calls on the Night Watchman: his hunter record loads (once a session) and the owed title is paid.
+        var p = Enter("coins = 0", user: user);
+        var npc = Find<NightHunterNPC>();
+        Place(p, npc.transform.position + new Vector3(1f, 0f));
+        PlayerLoopStandIn.SendMessage(npc.gameObject, "OnMouseDown");
+        Assert.True(GameHost.RunUntil(() => Noticed("Phần thưởng BXH Thợ Săn còn giữ lại cho bạn: DH_Cudem — dùng được 7 ngày trong game."), 2f), string.Join("\n", notices));
+        Assert.Equal(1, p.ServerCountItem("DH_Cudem"));
+        Assert.DoesNotContain(user, Board());
+    }
+
+    [Fact]
+    public void ANestRisesForThreeHuntersItsWardHoldsAgainstTwoAndBreaksForThreeWhoShareItsSoulsAndTheTopDealerTakesTheRareItem()
+    {
+        var hunters = new[] { Enter("current_health = 100", newClient: true), Enter("current_health = 100", newClient: true), Enter("current_health = 100", newClient: true) };
+        var gate = UnityEngine.Object.FindObjectsByType<NightPortalGate>(FindObjectsSortMode.None).Single(g => g.mode == NightPortalGate.GateMode.EnterHuntMap);
+        Clock.AdminSetTime(0, 0, 0, 18, 0);
+        foreach (var p in hunters)
+        {
+            TestGame.Act(p);
+            WalkOnto(p, gate.transform.position);
+            Assert.True(GameHost.RunUntil(() => p.GetComponent<PlayerNightHunter>().IsInHunterMap && p.gameObject.scene.name == "SanBanDem", 3f), "into the hunt");
+        }
+        NightNestAI nest = null;
+        Assert.True(GameHost.RunUntil(() => (nest = NightNestAI.All.FirstOrDefault()) != null, 3f), "a nest rises");
+
+        // Two lanterns on it: the ward holds and it heals back. The third breaks the ward and the nest falls.
+        void Channel(PlayerStats p) { TestGame.Act(p); p.GetComponent<PlayerNightHunter>().RequestChannel(nest.NetworkObject); GameHost.Frame(2); }
+        Channel(hunters[0]);
+        Channel(hunters[1]);
+        GameHost.Frame(120);
+        Assert.True(nest.wardActive.Value);
+        Assert.Equal(nest.maxHp, nest.hp.Value);
+        Channel(hunters[2]);
+        Assert.True(GameHost.RunUntil(() => !nest.wardActive.Value, 2f), "the ward breaks");
+        Assert.True(GameHost.RunUntil(() => Noticed("Bạn giành được Bản Đồ Kho Báu từ Ổ Ma!"), 15f), string.Join("\n", notices));
+        Assert.True(hunters.All(p => p.GetComponent<PlayerNightHunter>().soulPouch.Value > 0), "each has a share");
+        Assert.InRange(hunters.Sum(p => p.GetComponent<PlayerNightHunter>().soulPouch.Value), 600, 1100);
+        Assert.Equal(1, hunters.Sum(p => p.ServerCountItem("Bản Đồ Kho Báu")));
+    }
+
+    [Fact]
+    public void ACloneSentToTheArenaSignsUpWithItsOwnDiamondsWhileItsOwnerIsOfflineAndAPlayerShootsItDown()
+    {
+        string owner = "t" + TestGame.NewId();
+        DatabaseManager.Instance.TryLoadClone(owner, out _);   // the server's table, as on its first clone
+        TestGame.Sql("REPLACE INTO clone_player (username, data) VALUES (@u, '{\"coPhanThan\":true,\"nghe\":8,\"mau\":100,\"mauToiDa\":100,\"khoKimCuong\":10,\"gioiHanVaoRua\":2,\"theoChu\":true}')", owner);
+        // The owner looks in and logs off: his clone goes to the arena, and once someone is there it signs up with 5 of its diamonds.
+        var o = Enter("coins = 0", newClient: true, user: owner);
+        InstanceFinder.ClientManager.StopConnection(o.Owner);
+        var s = Enter("diamonds = 5", newClient: true);
+        SignUp(s);
+        ClonePuppet clone = null;
+        Assert.True(GameHost.RunUntil(() => (clone = UnityEngine.Object.FindObjectsByType<ClonePuppet>(FindObjectsSortMode.None).FirstOrDefault(c => c.ChuTaiKhoan == owner)) != null && clone.DangThiDau, 5f), "the clone fights");
+        Assert.Equal("Arena", clone.gameObject.scene.name);
+        Assert.Equal(5, CloneManager.Instance.LayHoSo(owner).khoKimCuong);
+
+        // The player shoots it (once a second) until it is down and out of the fight.
+        TestGame.Act(s);
+        var shooter = s.GetComponent<PlayerArenaShooter>();
+        float full = clone.mauDau.Value;
+        for (int i = 0; i < 60 && clone.DangThiDau; i++)
+        {
+            Place(s, clone.transform.position + new Vector3(2f, 0f));
+            shooter.FireAt(clone.NetworkObject);
+            GameHost.Frame(32);
+            Assert.True(clone.mauDau.Value < full || !clone.DangThiDau, "hit");
+        }
+        Assert.False(clone.DangThiDau);
+
+        // The owner comes back and stops its work (kept so: a clone on a job works on in every later game).
+        o = Enter("coins = 0", newClient: true, user: owner);
+        o.GetComponent<PlayerClone>().CmdGiaoViec((int)CloneJob.Ranh);
+        Assert.True(GameHost.RunUntil(() => TestGame.Scalar("SELECT COUNT(*) FROM clone_player WHERE username = @u AND data LIKE '%\"nghe\":0,%'", owner) == 1, 8f), "stopped and saved");
+    }
+
+    [Fact]
+    public void FusingACloneTakesTheFiveLevelTwoGemsAndIsRefusedWithoutThem()
+    {
+        var p = Enter("level = 10");
+        var pc = p.GetComponent<PlayerClone>();
+        pc.CmdGhepPhanThan();   // what the gem merger's clone row sends
+        Assert.True(GameHost.RunUntil(() => Noticed("Cần đủ 5 viên ngọc cấp 2 khác màu (thiếu Gem_Green2)."), 1f), string.Join("\n", notices));
+        Assert.False(CloneManager.Instance.LayHoSo(p.accountUsername)?.coPhanThan ?? false);
+
+        // A player with one gem of each colour (and a seed whose draws fall in the 50% success): the gems go and the clone is made.
+        p = Enter("level = 10, inventory_data = '{\"unlockedSlots\":30,\"items\":[" + string.Join(",", CloneConfig.NGOC_CAN_CO.Select(g => "{\"itemName\":\"" + g + "\",\"amount\":1}")) + "]}'", newClient: true);
+        pc = p.GetComponent<PlayerClone>();
+        TestGame.Act(p);
+        var luck = UnityEngine.Random.state;
+        UnityEngine.Random.InitState(52);
+        pc.CmdGhepPhanThan();
+        UnityEngine.Random.state = luck;
+        Assert.True(Noticed("Ghép thành công! Bạn đã có Phân Thân PT_" + p.playerName.Value + "."), string.Join("\n", notices));
+        Assert.True(PlayerClone.TrangThaiCuoi.coPhanThan);
+        Assert.Equal(0, CloneConfig.NGOC_CAN_CO.Sum(g => p.ServerCountItem(g)));
+        Assert.True(Becomes("SELECT COUNT(*) FROM clone_player WHERE username = @u AND data LIKE '%\"coPhanThan\":true%'", p.accountUsername, 1), "the clone is saved");
+        Assert.True(Becomes("SELECT inventory_data NOT LIKE '%Gem_%2%' FROM accounts WHERE username = @u", p.accountUsername, 1), "the gems are gone");
     }
 }

@@ -15,7 +15,8 @@ public class PetTests : IDisposable
     // else a world left on day 15 would raise the boss at boot.
     static TestGame Fresh()
     {
-        TestGame.Sql("UPDATE server_state SET boss_data = NULL, time_data = NULL");
+        TestGame.Sql("UPDATE server_state SET time_data = NULL");
+        try { TestGame.Sql("UPDATE server_state SET boss_data = NULL"); } catch (MySql.Data.MySqlClient.MySqlException) { }   // a new database: the game adds the column at its first boot
         return new TestGame();
     }
     public void Dispose() { Application.logMessageReceived -= Log; game.Dispose(); }
@@ -306,22 +307,45 @@ public class PetTests : IDisposable
         Assert.True(Shown("Đã chọn Ngựa Trắng!"));
         Saved(p, "inventory_data", "\"thuCuoiChon\":\"" + JsonUtility.FromJson<InventorySaveData>(p.serverInventoryJson).items[0].maThuCuoi + "\"");
 
-        // Dismount, ride again.
-        p.CmdCuoiThu(false);
+        // The quick bar's mount button: dismount, ride again.
+        GameHost.Frame(40);
+        Tap("Btn_ThuCuoi");
         GameHost.Frame(3);
         Assert.False(p.dangCuoi.Value);
         GameHost.Frame(20);
-        p.CmdCuoiThu(true);
+        Tap("Btn_ThuCuoi");
         GameHost.Frame(3);
         Assert.True(p.dangCuoi.Value);
 
-        // The balloon: chosen is held; put away.
+        // Held, the button shows the horse's rolled stats.
+        var giu = (UnityEngine.EventSystems.IPointerDownHandler)UnityEngine.Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None)
+            .First(m => m.name == "Btn_ThuCuoi" && m is UnityEngine.EventSystems.IPointerDownHandler);
+        giu.OnPointerDown(null);
+        GameHost.Frame(20);
+        Assert.StartsWith("<color=#FFD24A><b>Ngựa Trắng</b></color>", GameObject.Find("Bang_ThuCuoi").GetComponentInChildren<TextMeshProUGUI>().text);
+        ((UnityEngine.EventSystems.IPointerUpHandler)giu).OnPointerUp(null);
+        Assert.True(p.dangCuoi.Value);
+        Assert.True(GameHost.RunUntil(() => GameObject.Find("Bang_ThuCuoi") == null, 4), "the stats close 3 s after release");
+
+        // The balloon: chosen is held; its button puts it away.
         p.CmdChonThuCuoi(1, "Bóng Bay Đỏ");
-        GameHost.Frame(3);
+        GameHost.Frame(20);
         Assert.Equal(("Bóng Bay Đỏ", true), (p.bongBayId.Value, p.dangCamBong.Value));
-        p.CmdCamBong(false);
+        Tap("Btn_BongBay");
         GameHost.Frame(3);
         Assert.False(p.dangCamBong.Value);
+    }
+
+    // A tap (press and release) on a button of the mounts' quick bar or cabinet.
+    static void Tap(string nut)
+    {
+        var go = UnityEngine.Object.FindObjectsByType<RectTransform>(FindObjectsInactive.Include, FindObjectsSortMode.None).First(r => r.name == nut).gameObject;
+        Assert.True(go.activeInHierarchy, nut + " shown");
+        var b = go.GetComponent<UnityEngine.UI.Button>();
+        var giu = go.GetComponents<MonoBehaviour>().OfType<UnityEngine.EventSystems.IPointerUpHandler>().FirstOrDefault();
+        if (giu == null) { b.onClick.Invoke(); return; }
+        ((UnityEngine.EventSystems.IPointerDownHandler)giu).OnPointerDown(null);
+        giu.OnPointerUp(null);
     }
 
     [Fact]
@@ -549,6 +573,15 @@ public class PetTests : IDisposable
         GameHost.Frame(3);
         Assert.Equal(PetArenaManager.DA_KET_THUC, PetArenaManager.Instance.currentRound.Value);
         Assert.Equal(20, TestGame.Scalar("SELECT COUNT(*) FROM pet_arena_matches WHERE month = 1 AND year = " + nam));
+        // The schedule tab lists the rounds with their results, the standings tab both players.
+        ui.RefreshUI(1, nam);
+        GameHost.Frame(3);
+        var lich = ui.matchListParent.GetComponentsInChildren<TextMeshProUGUI>(true).Select(t => t.text).ToArray();
+        Assert.Contains("--- Vòng 20 ---", lich);
+        Assert.Contains(lich, t => t.Contains(" thắng") || t.Contains("HÒA"));
+        var bangDiem = ui.standingsListParent.GetComponentsInChildren<TextMeshProUGUI>(true).Select(t => t.text).ToArray();
+        Assert.Contains(bangDiem, t => t.Contains(a.playerName.Value));
+        Assert.Contains(bangDiem, t => t.Contains(b.playerName.Value));
 
         // Each claims the reward of the rank the standings gave.
         int hangA = (int)TestGame.Scalar("SELECT final_rank FROM pet_arena_standings WHERE month = 1 AND year = " + nam + " AND owner_name = @u", a.playerName.Value);
@@ -696,5 +729,339 @@ public class PetTests : IDisposable
         duel.CmdReplyChallenge(a.playerName.Value, true);
         GameHost.Frame(3);
         Assert.Equal(1, b.GetComponent<PlayerPetManager>().petSystemData.pets.Single().totalMatches);
+    }
+
+    static InventorySlot BagSlot(Func<InventorySlot, bool> f)
+    {
+        InventorySlot s = null;
+        Assert.True(GameHost.RunUntil(() => (s = InventoryManager.Instance.allBackpackSlots.Select(g => g.GetComponent<InventorySlot>()).FirstOrDefault(x => x.currentItem != null && f(x))) != null, 2f), "in the backpack");
+        return s;
+    }
+
+    [Fact]
+    public void TheUpgradeNpcListsTheBagsPetsAndItsScreenSalvagesOne()
+    {
+        string active = Guid.NewGuid().ToString(), other = Guid.NewGuid().ToString();
+        string second = ",{\"itemName\":\"" + Meo + "\",\"amount\":1,\"instanceId\":\"" + other + "\"}";
+        var p = game.Login(PetRow(active, active: true, extraItems: second, more: "coins = 20000"));
+        var pm = p.GetComponent<PlayerPetManager>();
+        pm.petSystemData.pets.Add(new PlayerPetData { id = other, petId = "meo_tam_the", starLevel = 1, currentLevel = 3 });
+        var ui = PetUpgradeUIManager.Instance;
+
+        // Too far from the pet expert: nothing opens.
+        Click(p, Scenes.PetChuyenGia + new Vector2(6f, 0f), typeof(NPCPetUpgradeInteraction));
+        Assert.False(ui.mainPanel.activeSelf);
+
+        // At the NPC: the screen lists the bag's pets but the one following; pick it: level 3 of 20, too young to star up or to purify.
+        Click(p, Scenes.PetChuyenGia, typeof(NPCPetUpgradeInteraction));
+        Assert.True(ui.mainPanel.activeSelf);
+        var rows = ui.petListContainer.GetComponentsInChildren<UnityEngine.UI.Button>().Where(b => b.gameObject != ui.petListItemPrefab).ToArray();
+        Assert.Equal("Lv.3 - 1 Sao", Assert.Single(rows).transform.Find("LevelText").GetComponent<TextMeshProUGUI>().text);
+        rows[0].onClick.Invoke();
+        Assert.Equal("Cấp độ: 3/20", ui.selectedPetLevel.text);
+        Assert.False(ui.upgradeCoinButton.interactable);
+        ui.tabThanhTayButton.onClick.Invoke();
+        Assert.Equal("Chỉ thanh tẩy được thú cưng còn nguyên (cấp 1, chưa cho ăn)!", ui.actionMessage.text);
+        Assert.False(ui.thanhTayCoinButton.interactable);
+
+        // The salvage tab: 5 shards for 20 000 coins; its button salvages the chosen pet.
+        ui.tabSalvageButton.onClick.Invoke();
+        Assert.StartsWith("Nhận lại: 5 Mảnh Thú Cưng", ui.salvageRewardText.text);
+        ui.salvageButton.onClick.Invoke();
+        GameHost.Frame(3);
+        Assert.Equal(0, p.coins.Value);
+        Assert.Equal(5, Count(p, PetConfig.TEN_ITEM_MANH));
+        Assert.Equal(active, pm.petSystemData.pets.Single().id);
+        Saved(p, "pets_data", "\"pets\":[{\"id\":\"" + active + "\"");
+    }
+
+    [Fact]
+    public void ThePetButtonShowsTheFollowingPetsStats()
+    {
+        string guid = Guid.NewGuid().ToString();
+        var p = game.Login(PetRow(guid, active: true, level: 5));
+        var pm = p.GetComponent<PlayerPetManager>();
+        var ui = PetUIManager.Instance;
+
+        ui.btnOpenPetPanel.onClick.Invoke();
+        Assert.True(ui.IsPanelActive());
+        Assert.Contains("Mèo Tam Thể", ui.txtPetName.text);
+        Assert.Equal(("Cấp độ: 5/20", "Sao: 1"), (ui.txtPetLevel.text, ui.txtPetStar.text));
+        var cs = PetConfig.TinhChiSo(Resources.Load<PetBaseData>("Pets/meo_tam_the"), pm.petSystemData.pets.Single(), 0f);
+        Assert.Equal((cs.hp.ToString(), cs.atk.ToString(), cs.def.ToString()), (ui.txtPetHp.text, ui.txtPetAtk.text, ui.txtPetDef.text));
+
+        // The pet sent home: closed and opened again, the panel says there is none.
+        pm.CmdActivatePetByGuid(guid);
+        GameHost.Frame(4);
+        ui.btnOpenPetPanel.onClick.Invoke();
+        Assert.False(ui.IsPanelActive());
+        GameHost.Frame(4);
+        ui.btnOpenPetPanel.onClick.Invoke();
+        Assert.True(ui.noPetTextObj.activeSelf);
+        Assert.False(ui.petInfoContainer.activeSelf);
+    }
+
+    [Fact]
+    public void DroppingAPetFromTheBagReleasesItsRecord()
+    {
+        string guid = Guid.NewGuid().ToString(), other = Guid.NewGuid().ToString();
+        string second = ",{\"itemName\":\"" + Meo + "\",\"amount\":1,\"instanceId\":\"" + other + "\"}";
+        var p = game.Login(PetRow(guid, active: true, extraItems: second));
+        var pm = p.GetComponent<PlayerPetManager>();
+        pm.petSystemData.pets.Add(new PlayerPetData { id = other, petId = "meo_tam_the", starLevel = 1, currentLevel = 1 });
+
+        // The bag's action menu drops the following pet: its item and record go, the follower is sent home; the other pet stays.
+        var inv = InventoryManager.Instance;
+        inv.ShowActionMenu(BagSlot(s => s.instanceId == guid));
+        inv.btnDrop.onClick.Invoke();
+        GameHost.Frame(3);
+        Assert.Equal(1, Count(p, Meo));
+        Assert.Equal(other, pm.petSystemData.pets.Single().id);
+        Assert.Equal("", pm.networkActivePetId.Value);
+        Saved(p, "pets_data", "\"pets\":[{\"id\":\"" + other + "\"");
+    }
+
+    [Fact]
+    public void ADungeonMedalUsedFromTheBagGoesToTheFollowingPet()
+    {
+        string guid = Guid.NewGuid().ToString();
+        var p = game.Login(PetRow(guid, active: false, extraItems: Item("Huy Chương Hầm Ngục Thủ", 2)));
+        var inv = InventoryManager.Instance;
+
+        // No pet following: refused, the medal kept.
+        inv.ShowActionMenu(BagSlot(s => s.currentItem.itemName == "Huy Chương Hầm Ngục Thủ"));
+        inv.btnUse.onClick.Invoke();
+        GameHost.Frame(3);
+        Assert.True(Shown("Hãy cho một thú cưng đi theo rồi mới dùng huy chương!"));
+        Assert.Equal(2, Count(p, "Huy Chương Hầm Ngục Thủ"));
+
+        // With the pet following: one medal, +1 defence for good.
+        p.GetComponent<PlayerPetManager>().CmdActivatePetByGuid(guid);
+        GameHost.Frame(3);
+        inv.ShowActionMenu(BagSlot(s => s.currentItem.itemName == "Huy Chương Hầm Ngục Thủ"));
+        inv.btnUse.onClick.Invoke();
+        GameHost.Frame(3);
+        Assert.True(Shown("Mèo Tam Thể nhận vĩnh viễn +1 thủ!"));
+        Assert.Equal(1, Count(p, "Huy Chương Hầm Ngục Thủ"));
+        Assert.Equal(1, p.GetComponent<PlayerPetManager>().petSystemData.pets.Single().hnDef);
+        Saved(p, "pets_data", "\"hnDef\":1");
+    }
+
+    static int Index(PlayerStats p, string name) => JsonUtility.FromJson<InventorySaveData>(p.serverInventoryJson).items.FindIndex(i => i.itemName == name);
+
+    [Fact]
+    public void TheMountIsFedAndDyedAndACollectibleLearntToTheTopBringsTheSuperAura()
+    {
+        string inv = "{\"unlockedSlots\":30,\"items\":[{\"itemName\":\"Kẹo Ngũ Sắc\",\"amount\":1},{\"itemName\":\"Thuốc Nhuộm Hồng\",\"amount\":1}," +
+            "{\"itemName\":\"Ngựa Trắng\",\"amount\":1},{\"itemName\":\"Dấu Chân Hoa\",\"amount\":50}]}";
+        var p = game.Login("inventory_data = '" + inv + "'");
+
+        // Candy with no mount chosen: refused.
+        p.CmdDungDoNuoiThu(Index(p, "Kẹo Ngũ Sắc"), "Kẹo Ngũ Sắc", 1);
+        GameHost.Frame(20);
+        Assert.True(Shown("Hãy chọn một thú cưỡi trước (ba lô → Dùng con thú)."));
+        Assert.Equal(1, Count(p, "Kẹo Ngũ Sắc"));
+
+        // The chosen horse: the five-colour candy opens a stat line, the dye colours it (all on the server's bag).
+        p.CmdChonThuCuoi(Index(p, "Ngựa Trắng"), "Ngựa Trắng");
+        GameHost.Frame(20);
+        p.CmdDungDoNuoiThu(Index(p, "Kẹo Ngũ Sắc"), "Kẹo Ngũ Sắc", 1);
+        GameHost.Frame(3);
+        Assert.True(Shown("Ngựa Trắng mở thêm dòng "));
+        Assert.Equal(0, Count(p, "Kẹo Ngũ Sắc"));
+        p.CmdDungDoNuoiThu(Index(p, "Thuốc Nhuộm Hồng"), "Thuốc Nhuộm Hồng", 1);
+        GameHost.Frame(3);
+        Assert.True(Shown("Đã nhuộm Ngựa Trắng!"));
+        Assert.Equal(1, p.thuCuoiMau.Value);
+        Saved(p, "inventory_data", "\"mauNhuom\":1");
+
+        // Fifty "Dấu Chân Hoa" learn the footprints to the top level: the only collectible, so the Siêu Cấp aura comes on.
+        p.CmdHocSuuTam(Index(p, "Dấu Chân Hoa"), "Dấu Chân Hoa", 50);
+        GameHost.Frame(20);
+        Assert.True(Shown("Đã học Dấu Chân Hoa!"));
+        Assert.Equal(0, Count(p, "Dấu Chân Hoa"));
+        Assert.True(p.CoSieuCap);
+        Saved(p, "inventory_data", "\"suuTamDaHoc\":\"D1:50\"");
+
+        // Standing still, the aura plays for everyone; the quick bar's cabinet turns the footprints off ("Tắt"), then the aura.
+        Assert.True(GameHost.RunUntil(() => p.GetComponent<SieuCapVisual>().dangDien, 15), "the Siêu Cấp show");
+        GameHost.Frame(20);
+        Tap("Btn_SuuTam");
+        GameHost.Frame(2);
+        Tap("O0_1");
+        GameHost.Frame(20);
+        Assert.Equal(1000, p.suuTamCap.Value);
+        Tap("NutSieuCap");
+        GameHost.Frame(20);
+        Assert.False(p.CoSieuCap);
+    }
+
+    [Fact]
+    public void ADugCardPutsTheDiggerFirstOnTheMonthsBoardAndTheMonthsEndPaysHim()
+    {
+        string user = "t" + TestGame.NewId();
+        TestGame.Sql("REPLACE INTO dig_player (username, data) VALUES (@u, '{\"coMayDao\":true,\"doBenConLai\":10,\"demKhongRaThe\":4," +
+            "\"diem\":[{\"maMoc\":\"hub_1\",\"tenScene\":\"SampleScene\"}]}')", user);
+        var p = game.Login("coins = 0, diamonds = 0, current_health = 100", user: user);
+        var time = global::TimeManager.Instance;
+        time.AdminSetTime(3, 2, 100 + new System.Random().Next(1000000), 8, 0);
+        GameHost.Frame(2);
+
+        // The sure (pity) card, dug at the marker, scores on the month's board.
+        p.transform.position = new Vector3(6f, -9f, 0f);
+        p.GetComponent<PlayerDigging>().CmdBatDauDao("hub_1");
+        Assert.True(GameHost.RunUntil(() => Count(p, "Thẻ Mèo Tam Thể") == 1, 35), "the card dug");
+
+        // The Digger's "Xếp hạng" tab: first, with the prizes of the top five.
+        Click(p, Scenes.PetThoDao, typeof(NPC_Digger));
+        Btn("DiggerCanvas", "TabHang").onClick.Invoke();
+        GameHost.Frame(3);
+        Assert.True(BangTalnetixDanhUI.DangMo);
+        Assert.True(AnyText(t => t.Contains("Hạng của bạn: <b>#1</b>")), "my rank");
+        Assert.True(AnyText(t => t.Contains("Thưởng: #1 ") && t.Contains(" + 25 KC")), "the prizes");
+
+        // The month ends on the game's clock: the first's prize waits for him and is paid when he opens the Digger again.
+        time.AdminSetTime(1, 3, -1, -1, -1);
+        GameHost.Frame(3);
+        Assert.True(Shown("Bạn có phần thưởng BXH! Mở bảng Thợ Đào để nhận."));
+        Assert.Equal(0, p.coins.Value);
+        Click(p, Scenes.PetThoDao, typeof(NPC_Digger));
+        GameHost.Frame(3);
+        Assert.Equal((500000, 25), (p.coins.Value, p.diamonds.Value));
+        Assert.True(GameHost.RunUntil(() => TestGame.Scalar("SELECT coins FROM accounts WHERE username = @u", user) == 500000, 6));
+    }
+
+    [Fact]
+    public void TheDiggerExchangesTwoCardsForShardsByItsRecipe()
+    {
+        var p = game.Login("inventory_data = '{\"unlockedSlots\":30,\"items\":[{\"itemName\":\"Thẻ Mèo Tam Thể\",\"amount\":3}]}'");
+        Click(p, Scenes.PetThoDao, typeof(NPC_Digger));
+        Btn("DiggerCanvas", "TabDoi").onClick.Invoke();
+        GameHost.Frame(3);
+        var o = Serialized.Get<DiggerNpcUI.ODoi[]>(DiggerNpcUI.Instance, "oDoi")[0];
+        Assert.Equal(("Đổi thẻ lấy mảnh", "3/2", "Đổi"), (o.txtTen.text, o.txtNguyenLieu[0].text, o.lblDoi.text));
+
+        // "Đổi": two cards go, five shards come; the row now lacks cards.
+        o.btnDoi.onClick.Invoke();
+        GameHost.Frame(3);
+        Assert.True(Shown("Đổi thành công! Nhận 5 × Mảnh Thú Cưng."));
+        Assert.Equal((1, 5), (Count(p, "Thẻ Mèo Tam Thể"), Count(p, PetConfig.TEN_ITEM_MANH)));
+        Assert.True(GameHost.RunUntil(() => o.lblDoi.text == "Thiếu", 2), o.lblDoi.text);
+        Saved(p, "inventory_data", "\"itemName\":\"Mảnh Thú Cưng\",\"amount\":5");
+
+        // Again with one card: refused by the server.
+        PlayerDigging.Local.CmdDoiThe(0);
+        GameHost.Frame(3);
+        Assert.True(Shown("Thiếu Thẻ Mèo Tam Thể: cần 2, bạn có 1."));
+        Assert.Equal(1, Count(p, "Thẻ Mèo Tam Thể"));
+    }
+
+    [Fact]
+    public void TheBossPanelSendsThePetInHalfHealthDropsLootAndTheKillIsMailedToAnOwnerGoneOffline()
+    {
+        var chat = new System.Collections.Generic.List<string>();
+        FishNet.InstanceFinder.ClientManager.RegisterBroadcast<WorldChatBroadcastMsg>((m, ch) => chat.Add(m.message));
+        var p = game.Login(PetRow(Guid.NewGuid().ToString(), active: true, level: 20, more: "coins = 0, diamonds = 0, current_health = 100"), newClient: true);
+        var boss = WorldBossManager.Instance;
+
+        // No boss about: the keeper's panel says so and offers no button.
+        Click(p, Scenes.PetCanhBoss + new Vector2(1f, 0f), typeof(WorldBossNPC));
+        Assert.True(WorldBossUI.DangMo);
+        Assert.True(AnyText(t => t == "Boss chưa xuất hiện hoặc đã bị tiêu diệt!"));
+        var nutTha = UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Button>(FindObjectsInactive.Include, FindObjectsSortMode.None).First(b => b.name == "NutTha");
+        Assert.False(nutTha.gameObject.activeSelf);
+
+        // The boss forced back: the panel's button sends the following pet in.
+        boss.ForceRespawn();
+        GameHost.Frame(10);
+        Assert.True(AnyText(t => t.Contains("Thú cưng đã sẵn sàng ra trận!")));
+        nutTha.onClick.Invoke();
+        GameHost.Frame(3);
+        Assert.True(p.GetComponent<PlayerPetManager>().isFightingWorldBoss.Value);
+
+        // At half health the boss drops its first 8 items by the spawn point.
+        boss.currentHp.Value = boss.bossData.hp / 2;
+        Assert.True(GameHost.RunUntil(() => chat.Any(m => m.Contains("Rồng Lửa vừa rơi ra 8 vật phẩm quý giá!")), 5), string.Join("|", chat));
+        Assert.Equal(8, DroppedItem.TatCa.Count(d => d != null && d.IsSpawned && d.itemData.Value != null && d.itemData.Value.itemName == "Hạt Thú Cưng"));
+
+        // The owner leaves; his pet fights on and lands the last hit: the kill's and the MVP's rewards go to his mailbox.
+        string ten = p.playerName.Value, user = p.accountUsername;
+        FishNet.InstanceFinder.ClientManager.StopConnection(p.Owner);
+        GameHost.Frame(3);
+        boss.currentHp.Value = 1;
+        Assert.True(GameHost.RunUntil(() => !boss.isBossActive.Value, 10), "boss killed");
+        Assert.Contains(chat, m => m.Contains("Đòn kết liễu: " + ten + ". MVP: " + ten + "."));
+        Assert.True(GameHost.RunUntil(() => (TestGame.Text("SELECT mail_data FROM accounts WHERE username = @u", user) ?? "").Contains("Phần thưởng Rồng Lửa"), 5));
+        string thu = TestGame.Text("SELECT mail_data FROM accounts WHERE username = @u", user);
+        Assert.Contains("Bạn đã tung đòn kết liễu Rồng Lửa!", thu);
+        Assert.Contains("Bạn đạt MVP", thu);
+    }
+
+    [Fact]
+    public void AFloorWonTheFirstTimePaysItsMedalsIntoTheBagAndByMailWhenTheBagIsFull()
+    {
+        string guid = Guid.NewGuid().ToString();
+        string row = PetRow(guid, active: true, level: 20, more: "coins = 0").Replace("\"unlockedSlots\":30", "\"unlockedSlots\":2")
+            .Replace("\"currentExp\":0", "\"currentExp\":0,\"hnAtk\":5000,\"hnDef\":5000,\"hnHp\":500000");   // a pet far above floor 1
+        var p = game.Login(row);
+        Click(p, Scenes.PetHamNguc, typeof(NPC_HamNguc));
+        Assert.True(GameHost.RunUntil(() => Txt("HamNgucUI", "ThongTin").Contains("Lượt hôm nay"), 3));
+        GameObject.Find("NoiDung").GetComponentsInChildren<UnityEngine.UI.Button>(true).First().onClick.Invoke();
+        Btn("HamNgucUI", "VaoAi").onClick.Invoke();
+        GameHost.Frame(3);
+        Assert.True(HamNgucTranDau.DangChoi);
+
+        // The client plays the floor out on the game's clock; the server replays its log and pays: 2 500 coins, one medal of each kind.
+        Assert.True(GameHost.RunUntil(() => !HamNgucTranDau.DangChoi, 430), "the run ends");
+        Assert.True(Shown("Qua tầng 1 trong "), string.Join("|", Notices()));
+        Assert.Equal(2500, p.coins.Value);
+        // One free slot: the first medal goes into the bag, the other two by mail.
+        Assert.Equal(1, Count(p, "Huy Chương Hầm Ngục Công"));
+        Saved(p, "pet_dungeon_data", "\"tangCaoNhat\":1");
+        Assert.True(GameHost.RunUntil(() => (TestGame.Text("SELECT mail_data FROM accounts WHERE username = @u", p.accountUsername) ?? "").Contains("Huy Chương Hầm Ngục Máu"), 5));
+        Assert.Contains("Huy Chương Hầm Ngục Thủ", TestGame.Text("SELECT mail_data FROM accounts WHERE username = @u", p.accountUsername));
+    }
+
+    [Fact]
+    public void ATrapThatCaughtAPetGivesItToTheWinnerOfTheRockPaperScissors()
+    {
+        var p = game.Login("inventory_data = '{\"unlockedSlots\":30,\"items\":[]}'");
+        var portal = MapPortal.TatCa.Single(c => c.gameObject.scene.name == Scenes.First && c.targetSceneName == "KhuVucRung");
+        p.transform.position = portal.transform.position;
+        p.GetComponent<Rigidbody2D>().position = portal.transform.position;
+        Assert.True(GameHost.RunUntil(() => p.gameObject.scene.name == "KhuVucRung", 5f), "in the forest");
+        GameHost.Frame(30);
+        var rps = RPSManager.Instance;
+        var tm = global::TimeManager.Instance;
+
+        // A trap set with a pet among its catches (the forest's trap, a pet at every spring); played until the player wins.
+        bool thang = false;
+        for (int lan = 0; lan < 30 && !thang; lan++)
+        {
+            var bay = UnityEngine.Object.Instantiate(p.GetComponent<PlayerTrapPlacer>().normalTrapPrefab, p.transform.position, Quaternion.identity).GetComponent<AnimalTrap>();
+            bay.catchablePetItems.Add(Resources.Load<ItemData>("Items/Mèo Tam Thể"));
+            bay.petCatchChance = 100f;
+            bay.debugFastSnap = true;
+            UnityEngine.SceneManagement.SceneManager.MoveGameObjectToScene(bay.gameObject, p.gameObject.scene);
+            FishNet.InstanceFinder.ServerManager.Spawn(bay.gameObject);
+            bay.ownerId.Value = p.accountUsername;
+            for (int i = 0; i < 20; i++) tm.AdminSetTime(0, 0, 0, tm.currentHour.Value, (tm.currentMinute.Value + 1) % 60);
+            Assert.Equal((true, 0), (bay.isTriggered.Value, bay.trappedPetIndex.Value));
+            PlayerLoopStandIn.SendMessage(bay.gameObject, "OnMouseDown");
+            Assert.True(GameHost.RunUntil(() => rps.rpsPanel.activeSelf, 2f), "the RPS panel opens");
+            rps.btnRock.onClick.Invoke();
+            Assert.True(GameHost.RunUntil(() => rps.txtStatus.text.StartsWith("THẮNG! ") || rps.txtStatus.text.StartsWith("THUA! "), 2f), rps.txtStatus.text);
+            thang = rps.txtStatus.text.StartsWith("THẮNG! ");
+            Assert.True(GameHost.RunUntil(() => !bay.IsSpawned, 2f), "the trap is cleared");
+            rps.txtStatus.text = "";
+        }
+        Assert.True(thang, "won a round in 30");
+
+        // Won: a new 1-star pet, its bag item under the record's id.
+        Assert.True(Shown("Chúc mừng! Bạn đã bắt được Pet: Mèo Tam Thể"));
+        var rec = p.GetComponent<PlayerPetManager>().petSystemData.pets.Single();
+        Assert.Equal(("meo_tam_the", 1), (rec.petId, rec.starLevel));
+        Assert.Equal(rec.id, JsonUtility.FromJson<InventorySaveData>(p.serverInventoryJson).items.Single(i => i.itemName == Meo).instanceId);
+        Saved(p, "pets_data", "\"id\":\"" + rec.id + "\"");
     }
 }

@@ -612,4 +612,1099 @@ public class QuestTests : IDisposable
         Assert.True(Noticed("Bạn đã nhận phần thưởng Talnetix Danh này rồi!"), All);
         Assert.Equal(50000, p.coins.Value);
     }
+
+    // A player on quest `nv` who takes it from its giver (in `map` when the giver stands in another map).
+    PlayerStats Accept(int nv, string row = null, string map = null, bool newClient = false)
+    {
+        var p = game.Login(row: "huong_dan = 1001, coins = 0, " + (row != null ? row + ", " : "") + Progress("\"nv\":" + nv + ",\"buoc\":0"), newClient: newClient);
+        TestGame.Act(p);
+        if (map != null) Goto(p, map);
+        Near(p, NhiemVuChinhDuLieu.NguoiGiao(nv));
+        p.CmdNvNhan();
+        GameHost.Frame(3);
+        Eventually(() => Saved(p.accountUsername).buoc == 1, "NV" + nv + " accepted");
+        return p;
+    }
+
+    static void Near(PlayerStats p, string npc) =>
+        p.transform.position = NhiemVuChinhDuLieu.TimNPCTrongScene(npc, p.gameObject.scene).position + new Vector3(1f, 0f, 0f);
+
+    // Travel as the game's teleport does it.
+    static void Goto(PlayerStats p, string map)
+    {
+        p.GetComponent<PlayerTeleport>().ServerTeleportTo(map, Scenes.Arrival(Math.Max(0, Scenes.MapIndex(map))));
+        Assert.True(GameHost.RunUntil(() => p.gameObject.scene.name == map, 5f), "arrived in " + map);
+        GameHost.Frame(10);
+    }
+
+    // The quest paid (notice and coins) and the next one is saved.
+    void Finished(PlayerStats p, int nv, string ten)
+    {
+        Assert.True(Noticed("Hoàn thành nhiệm vụ \"" + ten + "\"!"), All);
+        Assert.Equal(NhiemVuChinhConfig.Lay().QuaXuCua(nv), p.coins.Value);
+        Eventually(() => Saved(p.accountUsername).nv == nv + 1, "NV" + nv + " done");
+        Assert.Equal(nv + 1, Book.td.nv);
+    }
+
+    static int Wait(float giay) => (int)(giay * 30) + 5;
+
+    [Fact]
+    public void HelperIsFetchedFromThePrisonAndOnlyTheRightSickleSendsHerHome()
+    {
+        var p = Accept(5);
+        Goto(p, "NhaTu");
+        Near(p, "PrisonWardenNPC");
+        p.CmdNvDanGiupViec();
+        GameHost.Frame(3);
+        Eventually(() => Saved(p.accountUsername).buoc == 2, "helper follows");
+
+        Goto(p, Scenes.First);
+        Near(p, "NPC_UpgradeEquipment");
+        int dung = Saved(p.accountUsername).monDung;
+        p.CmdNvLayLiem((dung + 1) % NhiemVu5DuLieu.LIEM.Length);
+        GameHost.Frame(3);
+        p.CmdNvDuaLiem();
+        GameHost.Frame(3);
+        Assert.Equal(0, Book.td.monCam);   // the wrong one is taken back
+        Assert.Equal(5, Book.td.nv);
+        p.CmdNvLayLiem(dung);
+        GameHost.Frame(3);
+        p.CmdNvDuaLiem();
+        GameHost.Frame(3);
+        Finished(p, 5, "Dẫn Người Giúp Việc Về");
+    }
+
+    [Fact]
+    public void OnlyTheDescribedButterfliesCountAndTheFlowerLadyTakesThem()
+    {
+        var p = Accept(6);
+        var can = Saved(p.accountUsername).buom;
+        int khac = Enumerable.Range(0, NhiemVu6DuLieu.BUOM.Length).First(i => !can.Contains(i));
+        p.CmdNvVotBuom(NhiemVu6DuLieu.BUOM[khac].ma);
+        GameHost.Frame(3);
+        Assert.Empty(Book.td.daBat);
+        foreach (int i in can)
+        {
+            GameHost.Frame(Wait(NhiemVuChinhConfig.Lay().giayChoTrinhLai));
+            p.CmdNvVotBuom(NhiemVu6DuLieu.BUOM[i].ma);
+            GameHost.Frame(3);
+        }
+        Eventually(() => Saved(p.accountUsername).buoc == 2, "three netted");
+        p.CmdNvNopBuom();
+        GameHost.Frame(3);
+        Finished(p, 6, "Bắt Bướm Hiếm");
+    }
+
+    [Fact]
+    public void MuteGuardAnswersYesOrNoAndAWrongDishIsRedrawn()
+    {
+        var p = Accept(20);
+        p.CmdNvHoiGac(0);
+        GameHost.Frame(3);
+        Assert.Equal(new[] { 0 }, Book.td.gcHoi);
+        int mon = Saved(p.accountUsername).gcMon;
+        Assert.Equal(NhiemVu20DuLieu.TraLoi(mon, 0) ? 1 : 0, Book.td.gcTra[0]);
+        GameHost.Frame(Wait(0.5f));
+        p.CmdNvDoanMon((mon + 1) % NhiemVu20DuLieu.MON.Length);
+        GameHost.Frame(3);
+        Eventually(() => Saved(p.accountUsername).gcLanSai == 1, "wrong guess counted");
+        GameHost.Frame(Wait(2f));
+        p.CmdNvDoanMon(Saved(p.accountUsername).gcMon);
+        GameHost.Frame(3);
+        Finished(p, 20, "Người Gác Quảng Trường");
+    }
+
+    [Fact]
+    public void BeadLockScoresAGuessAndOpensToItsCode()
+    {
+        var p = Accept(22);
+        var ma = Saved(p.accountUsername).okMa;
+        p.CmdNvThuKhoa(ma.Select(m => (m + 1) % NhiemVu22DuLieu.MAU.Length).ToArray());
+        GameHost.Frame(3);
+        Eventually(() => Saved(p.accountUsername).okLanDoi > 0 || Saved(p.accountUsername).okKq.Count == 2, "guess scored");
+        Assert.Equal(22, Book.td.nv);
+        Assert.Empty(Book.td.okMa);   // the code stays on the server
+        GameHost.Frame(Wait(0.8f));
+        p.CmdNvThuKhoa(Saved(p.accountUsername).okMa.ToArray());
+        GameHost.Frame(3);
+        Finished(p, 22, "Ổ Khoá Hạt Ngọc");
+    }
+
+    [Fact]
+    public void FireIsTracedOnlyToWhereAndWhenItReallyStarted()
+    {
+        var p = Accept(39, map: "Land");
+        var de = NhiemVu39De.Tao(Saved(p.accountUsername).chSeed);
+        p.CmdNvTruyLua((de.goc + 1) % (NhiemVu39De.RONG * NhiemVu39De.CAO), de.batDau);
+        GameHost.Frame(3);
+        Assert.Equal(39, Book.td.nv);
+        GameHost.Frame(Wait(1.5f));
+        p.CmdNvTruyLua(de.goc, de.batDau);
+        GameHost.Frame(3);
+        Finished(p, 39, "Truy Nguồn Đám Cháy");
+    }
+
+    [Fact]
+    public void WeighingTheSacksThenAWrongPickMakesTheLandlordRestackAndTheRightOnePays()
+    {
+        var a = Accept(21, map: "Land");
+        a.CmdNvCanBao(1, 2);   // sack 0 against sack 1
+        GameHost.Frame(3);
+        Assert.Single(Book.td.cbKq);
+        var td = Saved(a.accountUsername);
+        GameHost.Frame(Wait(2f));
+        a.CmdNvChiBao((td.cbBao + 1) % 12, td.cbNang == 1);
+        GameHost.Frame(3);
+        Eventually(() => Saved(a.accountUsername).cbLanSai == 1, "wrong pick counted");
+        GameHost.Frame(Wait(2f));
+        a.CmdNvChiBao(Saved(a.accountUsername).cbBao, Saved(a.accountUsername).cbNang == 1);
+        GameHost.Frame(3);
+        Assert.True(Noticed("Quản Lý Đất đang gom 12 bao mới"), All);
+
+        var b = Accept(21, map: "Land", newClient: true);
+        td = Saved(b.accountUsername);
+        b.CmdNvChiBao(td.cbBao, td.cbNang == 1);
+        GameHost.Frame(3);
+        Finished(b, 21, "Mười Hai Bao Hạt");
+    }
+
+    static string Bag(string item, int n) => "inventory_data = '{\"unlockedSlots\":30,\"items\":[{\"itemName\":\"" + item + "\",\"amount\":" + n + "}]}'";
+
+    [Fact]
+    public void CollectionQuestTakesCropsFromTheBagAndIsDeliveredWhenFull()
+    {
+        // Accepted with carrots in the bag: they are counted and taken; a second hand-in finds nothing left.
+        var b = Accept(41, Bag("Cà Rốt", 7));
+        b.CmdNvThuGomNop();
+        GameHost.Frame(3);
+        Eventually(() => Saved(b.accountUsername).tgDa[4] == 7, "carrots counted");
+        Assert.Equal(7, Book.td.tgHomNay);
+        Eventually(() => !(TestGame.Text("SELECT inventory_data FROM accounts WHERE username = @u", b.accountUsername) ?? "").Contains("Cà Rốt"), "carrots taken");
+        GameHost.Frame(Wait(2f));
+        b.CmdNvThuGomNop();
+        GameHost.Frame(3);
+        Assert.Equal(7, Saved(b.accountUsername).tgDa[4]);
+
+        // One carrot short of the whole order: the last one fills it, then the giver takes delivery up close.
+        var c = game.Login(row: "huong_dan = 1001, coins = 0, " + Bag("Cà Rốt", 3) + ", " + Progress("\"nv\":41,\"buoc\":1,\"tgDa\":[5000,4000,5000,6000,4999]"), newClient: true);
+        TestGame.Act(c);
+        c.CmdNvThuGomNop();
+        GameHost.Frame(3);
+        Eventually(() => Saved(c.accountUsername).buoc == 2, "order filled");
+        c.transform.position = NhiemVuChinhDuLieu.TimNPCTrongScene("NPC_FarmWorkerShop", c.gameObject.scene).position + new Vector3(30f, 0f, 0f);
+        c.CmdNvThuGomGiao();
+        GameHost.Frame(3);
+        Assert.True(Noticed("Hãy lại gần Người Quản Lý Nhân Công hơn!"), All);
+        Near(c, "NPC_FarmWorkerShop");
+        c.CmdNvThuGomGiao();
+        GameHost.Frame(3);
+        Finished(c, 41, "Kho Lúa Cho Mùa Đông");
+    }
+
+    [Fact]
+    public void RumourIsTracedToItsEyewitnessAndOnlyTheTrueVersionIsAccepted()
+    {
+        var p = Accept(19);
+        var td = Saved(p.accountUsername);
+        p.CmdNvKhaiTinDon(td.tdGoc.ToArray());
+        GameHost.Frame(3);
+        Assert.True(Noticed("Hãy lần ra tới người tận mắt trông thấy đã!"), All);
+        foreach (int ng in td.tdNguoi)
+        {
+            Near(p, NhiemVu19DuLieu.NGUOI[ng].ma);
+            p.CmdNvNghe(NhiemVu19DuLieu.NGUOI[ng].ma);
+            GameHost.Frame(3);
+        }
+        Eventually(() => Saved(p.accountUsername).nghe.Count == td.tdNguoi.Count, "every teller heard");
+
+        Near(p, "NPCSummerEventInteraction");
+        var sai = td.tdGoc.ToArray();
+        sai[0]++;
+        p.CmdNvKhaiTinDon(sai);
+        GameHost.Frame(3);
+        Eventually(() => Saved(p.accountUsername).tdSai == 1, "wrong version counted");
+        GameHost.Frame(Wait(NhiemVuChinhConfig.Lay().giayChoTrinhLai));
+        p.CmdNvKhaiTinDon(td.tdGoc.ToArray());
+        GameHost.Frame(3);
+        Finished(p, 19, "Tin Đồn Biến Dạng");
+    }
+
+    [Fact]
+    public void WindBellsArePickedUpWhereTheyFellInTheirMapsAndHungAtTheFogGuard()
+    {
+        var p = Accept(25);
+        var maps = Saved(p.accountUsername).cgMap;
+        for (int k = 0; k < 3; k++)
+        {
+            // In a bell's map the quest panel asks where it lies by itself; the ask is held 2 s between two.
+            Goto(p, maps[k]);
+            GameHost.Frame(Wait(2f));
+            p.CmdNvChuongXinCho();
+            Eventually(() => Saved(p.accountUsername).cgCo[k] == 1, "bell " + k + " placed");
+            GameHost.Frame(Wait(2f));
+            var td = Saved(p.accountUsername);
+            var bell = new Vector3(td.cgX[k], td.cgY[k], 0f);
+            if (k == 0)
+            {
+                p.transform.position = bell + new Vector3(20f, 0f, 0f);
+                p.CmdNvNhatChuong();
+                GameHost.Frame(Wait(1f));
+                Assert.True(Noticed("Chưa thấy chuông đâu cả"), All);
+            }
+            p.transform.position = bell;
+            p.CmdNvNhatChuong();
+            GameHost.Frame(Wait(1f));
+            Assert.Equal(1, Book.td.cgNhat[k]);
+        }
+        Eventually(() => Saved(p.accountUsername).buoc == 2, "three bells");
+        Goto(p, Scenes.First);
+        Near(p, "SurvivalRegisterNPC");
+        p.CmdNvTreoChuong();
+        GameHost.Frame(3);
+        Finished(p, 25, "Chuông Gió Lạc");
+    }
+
+    [Fact]
+    public void AnonymousLettersReachTheirReadersOnlyInTheirFreeHourThenTheEchoGoesBack()
+    {
+        var p = Accept(7);
+        var td = Saved(p.accountUsername);
+        var time = global::TimeManager.Instance;
+        void Hour(int h) { time.AdminSetTime(time.currentDay.Value, time.currentMonth.Value, time.currentYear.Value, h, 0); GameHost.Frame(2); }
+        float cho = NhiemVuChinhConfig.Lay().giayChoTrinhLai;
+        // Land's manager last: the others stand in the hub.
+        foreach (int nhan in Enumerable.Range(0, 5).OrderBy(n => NhiemVu7DuLieu.NHAN[n].ma == "NPC_LandLord"))
+        {
+            string ma = NhiemVu7DuLieu.NHAN[nhan].ma;
+            if (ma == "NPC_LandLord") Goto(p, "Land");
+            Near(p, ma);
+            int gio = NhiemVu7DuLieu.GioBatDau(td.thuGio[nhan]);
+            if (nhan == 0)
+            {
+                Hour((gio + NhiemVu7DuLieu.SoGio) % 24);   // a busy hour: the letter stays in hand
+                p.CmdNvDuaThu(ma, td.thuSap[nhan]);
+                GameHost.Frame(Wait(cho));
+                Assert.Empty(Book.td.daGiao);
+            }
+            Hour(gio);
+            p.CmdNvDuaThu(ma, td.thuSap[nhan]);
+            GameHost.Frame(Wait(cho));
+        }
+        Eventually(() => Saved(p.accountUsername).buoc == 2, "five letters delivered");
+        Goto(p, Scenes.First);
+        Near(p, "NightHunterNPC");
+        p.CmdNvTraHoiAm();
+        GameHost.Frame(3);
+        Finished(p, 7, "Năm Lá Thư Không Tên");
+    }
+
+    [Fact]
+    public void FiveRockPaperScissorsMastersEachFallAfterAWinningStreakAndALossResetsIt()
+    {
+        var p = Accept(11);
+        var luat = Saved(p.accountUsername).kbbLuat;
+        float cho = NhiemVuChinhConfig.Lay().giayChoKbbNv11;
+        int lien = NhiemVuChinhConfig.Lay().soThangLienNv11;
+        var ls = new List<int>();   // the moves this master has seen (the server reads its players the same way)
+        void Play(int master, bool thang)
+        {
+            int npc = NhiemVu11DuLieu.NuocCua(master, luat, ls);
+            int nuoc = thang ? NhiemVu11DuLieu.Thang(npc) : NhiemVu11DuLieu.Thua(npc);
+            p.CmdNvKbb(nuoc);
+            ls.Add(nuoc);
+            GameHost.Frame(Wait(cho));
+        }
+        for (int m = 0; m < NhiemVu11DuLieu.CAO_THU.Length; m++)
+        {
+            Near(p, NhiemVu11DuLieu.CAO_THU[m].ma);
+            if (m == 0)
+            {
+                for (int i = 0; i < lien - 1; i++) Play(m, true);
+                Play(m, false);   // one short of the streak: a loss starts it over
+                Assert.Equal(0, Book.td.kbbNguoi);
+            }
+            for (int i = 0; i < lien; i++) Play(m, true);
+            ls.Clear();
+            if (m + 1 < NhiemVu11DuLieu.CAO_THU.Length) Assert.Equal(m + 1, Book.td.kbbNguoi);
+        }
+        Finished(p, 11, "Năm Cao Thủ Kéo Búa Bao");
+    }
+
+    // Walks to a villager: the Prison Warden stands in the prison, the Land's manager in the Land, the others in the hub.
+    static void Visit(PlayerStats p, string ma)
+    {
+        string map = ma == "PrisonWardenNPC" ? "NhaTu" : ma == "NPC_LandLord" ? "Land" : Scenes.First;
+        if (p.gameObject.scene.name != map) Goto(p, map);
+        Near(p, ma);
+    }
+
+    [Fact]
+    public void BarterChainTradesEachVillagerWhatTheyWantUpToTheCow()
+    {
+        var p = Accept(15);
+        var td = Saved(p.accountUsername);
+        var doi = Enumerable.Range(0, NhiemVu15DuLieu.NGUOI.Length).Where(i => 2 * i < td.dcNpc.Count && td.dcNpc[2 * i] >= 0).ToList();
+        foreach (int i in doi)
+        {
+            Visit(p, NhiemVu15DuLieu.NGUOI[i].ma);
+            p.CmdNvNghe(NhiemVu15DuLieu.NGUOI[i].ma);
+            GameHost.Frame(3);
+        }
+        Eventually(() => Saved(p.accountUsername).nghe.Count == doi.Count, "every trader heard");
+
+        int khong = doi.First(i => td.dcNpc[2 * i + 1] != td.dcCam);
+        Visit(p, NhiemVu15DuLieu.NGUOI[khong].ma);
+        p.CmdNvDoiDo(NhiemVu15DuLieu.NGUOI[khong].ma);
+        GameHost.Frame(Wait(1f));
+        Assert.True(Noticed(NhiemVu15DuLieu.NGUOI[khong].ten + " không thèm món bạn đang cầm."), All);
+
+        for (int lan = 1; lan < 40 && td.buoc == 1; lan++)
+        {
+            var d = td.dcNpc;
+            // Some traders are dead ends: trade only where what they hold leads on to the cow.
+            Func<int, int, bool> toi = null;
+            toi = (mon, sau) => mon == 1 || (sau < 12 && doi.Any(j => d[2 * j + 1] == mon && toi(d[2 * j], sau + 1)));
+            int n = doi.First(i => d[2 * i + 1] == td.dcCam && toi(d[2 * i], 0));
+            Visit(p, NhiemVu15DuLieu.NGUOI[n].ma);
+            p.CmdNvDoiDo(NhiemVu15DuLieu.NGUOI[n].ma);
+            GameHost.Frame(Wait(1f));
+            Eventually(() => Saved(p.accountUsername).dcLanDoi == lan, "trade " + lan);
+            td = Saved(p.accountUsername);
+        }
+        Assert.Equal(2, td.buoc);
+        Visit(p, "NPC_Wanderer");
+        p.CmdNvNopBo();
+        GameHost.Frame(3);
+        Finished(p, 15, "Từ Kẹp Tóc Tới Con Bò");
+    }
+
+    [Fact]
+    public void LostItemsAreTakenOnlyByTheirOwners()
+    {
+        var p = Accept(31);
+        var tui = Saved(p.accountUsername).dlTui;
+        float cho = NhiemVuChinhConfig.Lay().giayChoTraNv31;
+        int k0 = tui[0];
+        string khac = NhiemVu29DuLieu.MON.Select(m => m.ma).First(m => m != NhiemVu31DuLieu.DO[k0].chu && m != "PrisonWardenNPC" && m != "NPC_LandLord");
+        Visit(p, khac);
+        p.CmdNvTraDo(khac, k0);
+        GameHost.Frame(Wait(cho));
+        Assert.Empty(Book.td.dlTra);
+        foreach (int k in tui)
+        {
+            Visit(p, NhiemVu31DuLieu.DO[k].chu);
+            p.CmdNvTraDo(NhiemVu31DuLieu.DO[k].chu, k);
+            GameHost.Frame(Wait(cho));
+        }
+        Finished(p, 31, "Đồ Thất Lạc");
+    }
+
+    // The fewest pours (the game's own moves) that leave `can` litres in a bucket.
+    static int[] Pours(IList<int> cap, int can)
+    {
+        string K(int[] c) => string.Join(",", c);
+        var truoc = new Dictionary<string, (string, int)> { [K(new int[3])] = (null, -1) };
+        var q = new Queue<int[]>();
+        q.Enqueue(new int[3]);
+        while (q.Count > 0)
+        {
+            var cur = q.Dequeue();
+            if (NhiemVu23DuLieu.CoDu(cur, can))
+            {
+                var l = new List<int>();
+                for (string k = K(cur); truoc[k].Item1 != null; k = truoc[k].Item1) l.Insert(0, truoc[k].Item2);
+                return l.ToArray();
+            }
+            for (int ma = 0; ma < 16; ma++)
+            {
+                var n = (int[])cur.Clone();
+                if (NhiemVu23DuLieu.Di(cap, n, ma) && !truoc.ContainsKey(K(n))) { truoc[K(n)] = (K(cur), ma); q.Enqueue(n); }
+            }
+        }
+        return null;
+    }
+
+    [Fact]
+    public void BrineIsMeasuredWithTheThreeBucketsAndAWrongAmountIsRefused()
+    {
+        var p = Accept(23);
+        var td = Saved(p.accountUsername);
+        p.CmdNvNopNuoc(new[] { 3 * 4 + 0 });   // only the first bucket filled
+        GameHost.Frame(3);
+        Assert.Equal(23, Book.td.nv);
+        GameHost.Frame(Wait(NhiemVuChinhConfig.Lay().giayChoTrinhLai));
+        p.CmdNvNopNuoc(Pours(td.rnCap, td.rnCan));
+        GameHost.Frame(3);
+        Finished(p, 23, "Đong Nước Muối");
+    }
+
+    // Lights every torch: the first row's presses chosen, each next row pressed under the torches still out.
+    static int[] Torches(int ban)
+    {
+        for (int dau = 0; dau < 32; dau++)
+        {
+            int b = ban;
+            var cham = new List<int>();
+            for (int o = 0; o < 25; o++)
+                if (o < 5 ? (dau >> o & 1) != 0 : (b >> (o - 5) & 1) == 0) { b = NhiemVu24DuLieu.Cham(b, o); cham.Add(o); }
+            if (b == NhiemVu24DuLieu.DU) return cham.ToArray();
+        }
+        return null;
+    }
+
+    [Fact]
+    public void CellarTorchesAreReshuffledOnRequestAndLitByTheRightTaps()
+    {
+        var p = Accept(24);
+        int ban = Saved(p.accountUsername).dtBan;
+        p.CmdNvThapDuoc(new[] { 0 });
+        GameHost.Frame(Wait(1f));
+        Assert.Equal(24, Book.td.nv);
+        p.CmdNvBayLaiDuoc();
+        GameHost.Frame(3);
+        Eventually(() => Saved(p.accountUsername).dtLanBay == 1, "torches reshuffled");
+        GameHost.Frame(Wait(5f));
+        p.CmdNvThapDuoc(Torches(Saved(p.accountUsername).dtBan));
+        GameHost.Frame(3);
+        Finished(p, 24, "Thắp Đuốc Hầm Cũ");
+    }
+
+    [Fact]
+    public void SmithsHammerRhythmIsRepeatedStageByStageAndAnOffBeatDoesNotCount()
+    {
+        var p = Accept(14);
+        p.CmdNvBatDauRen();
+        GameHost.Frame(3);
+        // The rhythm the smith played, as the forge panel got it.
+        var ui = UnityEngine.Object.FindObjectsByType<NhiemVuChinhUI>(FindObjectsSortMode.None)[0];
+        var mau = ((List<int[]>)typeof(NhiemVuChinhUI).GetField("renMau", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ui)).ToList();
+        Assert.Equal(NhiemVu14DuLieu.CONG_DOAN.Length, mau.Count);
+        GameHost.Frame(Wait(1f));   // the smith plays first
+        p.CmdNvRenGo(0, mau[0].Select(k => k * 3 + 500).ToArray());
+        GameHost.Frame(Wait(0.3f));
+        for (int cd = 0; cd < mau.Count; cd++)
+        {
+            Assert.Equal(14, Book.td.nv);
+            p.CmdNvRenGo(cd, mau[cd]);
+            GameHost.Frame(Wait(0.3f));
+        }
+        Finished(p, 14, "Nhịp Búa Thợ Rèn");
+    }
+
+    [Fact]
+    public void MusicBoxIsTunedFromTheThreeHummedPartsAndWrongNotesAreRefused()
+    {
+        var p = Accept(8);
+        var td = Saved(p.accountUsername);
+        foreach (var n in NhiemVu8DuLieu.NGUOI_NHO)
+        {
+            Visit(p, n.ma);
+            p.CmdNvNghe(n.ma);
+            GameHost.Frame(3);
+        }
+        Eventually(() => Saved(p.accountUsername).nghe.Count == NhiemVu8DuLieu.NGUOI_NHO.Length, "three parts heard");
+        var bai = NhiemVu8DuLieu.LayBai(td.monDung);
+        var dien = new List<int>();
+        for (int d = 0; d < 3; d++)
+            for (int j = 0; j < td.nhacKhoang[d * 2 + 1]; j++) dien.Add(bai.not[td.nhacKhoang[d * 2] + j]);
+
+        Visit(p, "NPCMerchantInteraction");
+        p.CmdNvLenDay(dien.Select(x => (x + 1) % NhiemVu8DuLieu.TEN_NOT.Length).ToArray());
+        GameHost.Frame(3);
+        Assert.Equal(8, Book.td.nv);
+        GameHost.Frame(Wait(NhiemVuChinhConfig.Lay().giayChoTrinhLai));
+        p.CmdNvLenDay(dien.ToArray());
+        GameHost.Frame(3);
+        Finished(p, 8, "Hộp Nhạc Phương Xa");
+    }
+
+    [Fact]
+    public void FogImpostorIsUnmaskedAfterHearingEveryoneAndReportedToTheWarden()
+    {
+        var p = Accept(13, map: "NhaTu");
+        Goto(p, Scenes.First);
+        void HearAll()
+        {
+            foreach (var n in NhiemVu13DuLieu.NGHI_PHAM) { Near(p, n.ma); p.CmdNvNghe(n.ma); GameHost.Frame(3); }
+            Eventually(() => Saved(p.accountUsername).nghe.Count == NhiemVu13DuLieu.NGHI_PHAM.Length, "everyone heard");
+        }
+        HearAll();
+        // A wrong accusation: the impostor slips into someone else and the talk starts over.
+        string sai = NhiemVu13DuLieu.NGHI_PHAM[(Saved(p.accountUsername).gmGia + 1) % NhiemVu13DuLieu.NGHI_PHAM.Length].ma;
+        Near(p, sai);
+        p.CmdNvVachMat(sai);
+        GameHost.Frame(3);
+        Eventually(() => Saved(p.accountUsername).gmLanSai == 1, "wrong accusation counted");
+        GameHost.Frame(Wait(NhiemVuChinhConfig.Lay().giayChoVachMatNv13));
+        HearAll();
+        string gia = NhiemVu13DuLieu.NGHI_PHAM[Saved(p.accountUsername).gmGia].ma;
+        Near(p, gia);
+        p.CmdNvVachMat(gia);
+        GameHost.Frame(3);
+        Eventually(() => Saved(p.accountUsername).buoc == 2, "impostor unmasked");
+        Visit(p, "PrisonWardenNPC");
+        p.CmdNvBaoQuanGiao();
+        GameHost.Frame(3);
+        Finished(p, 13, "Bóng Sương Đội Lốt");
+    }
+
+    [Fact]
+    public void ReconciliationMessagesCarriedKindlyCalmBothSides()
+    {
+        var p = Accept(17);
+        Near(p, NhiemVu17DuLieu.BEN[0]);
+        p.CmdNvHgNhan(NhiemVu17DuLieu.BEN[0]);
+        GameHost.Frame(3);
+        DatabaseManager.Instance.ChoGhiXong();
+        var td = Saved(p.accountUsername);
+        Assert.Equal(0, td.hgCam);
+        // The first message told the worst way round: the listener gets angrier. Then the kindest way each time.
+        for (int lan = 0; lan < 40 && td.buoc == 1; lan++)
+        {
+            int ben = 1 - td.hgCam, tinh = Mathf.Clamp(td.hgTinh[ben], 0, 3);
+            var cach = Enumerable.Range(0, 3).OrderBy(c => NhiemVu17DuLieu.HIEU_UNG[tinh, c]);
+            int gian = td.hgGian[ben];
+            Near(p, NhiemVu17DuLieu.BEN[ben]);
+            p.CmdNvHgDua(lan == 0 ? cach.Last() : cach.First());
+            GameHost.Frame(Wait(1f));
+            DatabaseManager.Instance.ChoGhiXong();
+            td = Saved(p.accountUsername);
+            if (lan == 0) Assert.True(td.hgGian[ben] > gian);
+        }
+        Assert.Equal(2, td.buoc);
+        Near(p, "NPCSpringEventInteraction");
+        p.CmdNvHgXong();
+        GameHost.Frame(3);
+        Finished(p, 17, "Lời Nhắn Giảng Hoà");
+    }
+
+    [Fact]
+    public void CrystalBallNightsAreJudgedByWhoTheFogShadowPosedAs()
+    {
+        var p = Accept(34, map: "NhaTu");
+        int Thief() => NhiemVu34De.Tao(Saved(p.accountUsername).qcSeed).trom;
+        p.CmdNvChiMat((Thief() + 1) % 8);
+        GameHost.Frame(3);
+        Eventually(() => Saved(p.accountUsername).qcSaiDem == 1, "a wrong night counted");
+        Assert.Equal(34, Book.td.nv);
+        for (int dem = 0; dem < NhiemVuChinhConfig.Lay().soDungCanNv34; dem++)
+        {
+            p.CmdNvChiMat(Thief());
+            GameHost.Frame(3);
+            DatabaseManager.Instance.ChoGhiXong();
+        }
+        Finished(p, 34, "Quả Cầu Tua Lại");
+    }
+
+    [Fact]
+    public void OxCartRouteIsSimulatedAndOnlyAPlanThatDeliversEverythingInTimePays()
+    {
+        var p = Accept(35);
+        var de = NhiemVu35De.Tao(Saved(p.accountUsername).ghSeed);
+        p.CmdNvGiaoHang(new[] { 1 });
+        GameHost.Frame(Wait(1.5f));
+        Assert.Equal(35, Book.td.nv);
+        p.CmdNvGiaoHang(NhiemVu35De.MotLoiGiai(de).ToArray());
+        GameHost.Frame(3);
+        Finished(p, 35, "Chuyến Xe Bò Cuối Ngày");
+    }
+
+    [Fact]
+    public void ClockTowerGearsTurnTheHandsOnlyWhenTheTrainMeshes()
+    {
+        var p = Accept(36);
+        var de = NhiemVu36De.Tao(Saved(p.accountUsername).brSeed);
+        p.CmdNvLapBanhRang(new[] { -1 });
+        GameHost.Frame(Wait(1.5f));
+        Assert.Equal(36, Book.td.nv);
+        p.CmdNvLapBanhRang(de.loiGiai);
+        GameHost.Frame(3);
+        Finished(p, 36, "Bánh Răng Tháp Đồng Hồ");
+    }
+
+    [Fact]
+    public void VillageExamOpensRoundByRoundAndFourPassedRoundsOutOfFivePassIt()
+    {
+        var p = Accept(40);
+        int Seed(int v) => Saved(p.accountUsername).thiSeed[v];
+        int[] Answer(int v) =>
+            v == 0 ? new[] { NhiemVu34De.Tao(Seed(v)).trom }
+            : v == 1 ? NhiemVu35De.MotLoiGiai(NhiemVu35De.Tao(Seed(v))).ToArray()
+            : v == 2 ? NhiemVu36De.Tao(Seed(v)).loiGiai
+            : v == 4 ? new[] { NhiemVu39De.Tao(Seed(v)).goc, NhiemVu39De.Tao(Seed(v)).batDau }
+            : new[] { -1 };   // round 3 (the warehouse) answered wrong
+        for (int v = 0; v < 5; v++)
+        {
+            p.CmdNvThiVao(v);
+            Eventually(() => Saved(p.accountUsername).thiSeed[v] != 0, "round " + v + " opened");
+            if (v == 0)
+            {
+                GameHost.Frame(Wait(0.6f));
+                p.CmdNvThiVao(1);   // one round at a time
+                GameHost.Frame(3);
+                Assert.True(Noticed("Đang thi vòng 1, nộp bài vòng đó trước đã!"), All);
+            }
+            p.CmdNvThiNop(v, Answer(v));
+            GameHost.Frame(Wait(0.6f));
+            Assert.Equal(v == 3 ? 2 : 1, Saved(p.accountUsername).thiKq[v]);
+        }
+        Finished(p, 40, "Kỳ Thi Làng");
+    }
+
+    [Fact]
+    public void PhotoJigsawIsTimedByTheServerAndARushedFinishIsNotBelieved()
+    {
+        var p = Accept(9);
+        p.CmdNvBatDauGhep();
+        GameHost.Frame(3);
+        p.CmdNvGhepXong();   // done in no time: not believed
+        GameHost.Frame(3);
+        Assert.Equal(9, Book.td.nv);
+        p.CmdNvBatDauGhep();
+        GameHost.Frame(Wait(NhiemVuChinhConfig.Lay().giayToiThieuNv9));
+        p.CmdNvGhepXong();
+        GameHost.Frame(3);
+        Finished(p, 9, "Tấm Ảnh Kỷ Niệm");
+    }
+
+    [Fact]
+    public void LuckyScarfGoesToAPlayerWhoFinishedTheTutorialAndBringsThemCoins()
+    {
+        var p = Accept(10);
+        var newcomer = game.Login(row: "huong_dan = 0, coins = 0", newClient: true);
+        var friend = game.Login(row: "huong_dan = 1001, coins = 0", newClient: true);
+        newcomer.transform.position = friend.transform.position = p.transform.position + new Vector3(1f, 0f, 0f);
+        TestGame.Act(p);
+        p.CmdNvTraoKhan(newcomer.NetworkObject);
+        GameHost.Frame(Wait(1f));
+        Assert.False(newcomer.nvDaNhanKhan.Value);
+        Assert.Equal(10, Saved(p.accountUsername).nv);
+        p.CmdNvTraoKhan(friend.NetworkObject);
+        GameHost.Frame(3);
+        Assert.True(friend.nvDaNhanKhan.Value);
+        Finished(p, 10, "Chiếc Khăn Truyền Tay");
+        Eventually(() => Saved(friend.accountUsername).daNhanKhan, "scarf saved");
+        var nhan = Saved(friend.accountUsername);
+        Assert.Equal(p.playerName.Value, nhan.khanTu);
+        Assert.Equal(nhan.khanXu, friend.coins.Value);
+    }
+
+    [Fact]
+    public void TugOfWarNeedsTheFourRumoursAndASplitThatWinsTwoBouts()
+    {
+        var p = Accept(38);
+        var de = NhiemVu38De.Tao(Saved(p.accountUsername).kcSeed);
+        var thang = NhiemVu38De.CACH_CHIA.First(c => NhiemVu38De.SoTranThang(c, de.ho) >= 2);
+        p.CmdNvKeoCo(thang);
+        GameHost.Frame(3);
+        Assert.True(Noticed("Đi hỏi cho đủ bốn tin đồn đã rồi hẵng ra sân!"), All);
+        foreach (int ng in de.nguoi)
+        {
+            Visit(p, NhiemVu38De.NGUOI_TIN[ng]);
+            p.CmdNvNgheTin(NhiemVu38De.NGUOI_TIN[ng]);
+            GameHost.Frame(3);
+        }
+        Eventually(() => Saved(p.accountUsername).kcNghe.Count == 4, "four rumours heard");
+        GameHost.Frame(Wait(2f));
+        p.CmdNvKeoCo(thang);
+        GameHost.Frame(3);
+        Finished(p, 38, "Kéo Co Đêm Hội");
+    }
+
+    // The fewest crossings, searched as the game counts them (NhiemVu26DuLieu.ItNhat), keeping each trip's load.
+    static int[] Crossings(int thu, IList<int> hai, int cho, bool boNang)
+    {
+        var truoc = new Dictionary<int, (int s, int t)> { [0] = (-1, 0) };
+        var hang = new Queue<int>();
+        hang.Enqueue(0);
+        while (hang.Count > 0)
+        {
+            int s = hang.Dequeue(), phai = s >> 1;
+            bool oPhai = (s & 1) != 0;
+            if (phai == thu && oPhai)
+            {
+                var l = new List<int>();
+                for (int k = s; truoc[k].s >= 0; k = truoc[k].s) l.Insert(0, truoc[k].t);
+                return l.ToArray();
+            }
+            int bo = oPhai ? phai : (thu & ~phai);
+            for (int t = bo; ; t = (t - 1) & bo)
+            {
+                int p2 = oPhai ? (phai & ~t) : (phai | t), s2 = (p2 << 1) | (oPhai ? 0 : 1);
+                if (NhiemVu26DuLieu.ChoDuoc(thu, phai, oPhai, t, cho, boNang) && NhiemVu26DuLieu.CapHong(oPhai ? p2 : (thu & ~p2), hai) < 0 && !truoc.ContainsKey(s2))
+                { truoc[s2] = (s, t); hang.Enqueue(s2); }
+                if (t == 0) break;
+            }
+        }
+        return null;
+    }
+
+    [Fact]
+    public void AnimalsAreFerriedAcrossOnlyByTripsThatLeaveNoPairAloneToFight()
+    {
+        var p = Accept(26);
+        var td = Saved(p.accountUsername);
+        p.CmdNvQuaSong(new[] { td.qsDo });   // everyone at once: the boat is too small
+        GameHost.Frame(Wait(NhiemVuChinhConfig.Lay().giayChoTrinhLai));
+        Assert.Equal(26, Book.td.nv);
+        p.CmdNvQuaSong(Crossings(td.qsDo, td.qsHai, td.qsCho, td.qsBo == 1));
+        GameHost.Frame(3);
+        Finished(p, 26, "Chở Thú Qua Sông");
+    }
+
+    // One stroke over every line of the charm (Hierholzer's walk), from an odd dot when there is one.
+    static int[] OneStroke(IList<int> diem, IList<int> canh)
+    {
+        int nd = diem.Count / 2, nc = canh.Count / 2;
+        var ke = Enumerable.Range(0, nd).Select(_ => new List<int>()).ToArray();
+        for (int c = 0; c < nc; c++) { ke[canh[2 * c]].Add(c); ke[canh[2 * c + 1]].Add(c); }
+        int dau = Enumerable.Range(0, nd).OrderBy(v => ke[v].Count % 2 == 1 ? 0 : ke[v].Count > 0 ? 1 : 2).First();
+        var dung = new bool[nc];
+        var ngan = new Stack<int>();
+        var net = new List<int>();
+        ngan.Push(dau);
+        while (ngan.Count > 0)
+        {
+            int v = ngan.Peek(), c = ke[v].FirstOrDefault(x => !dung[x], -1);
+            if (c < 0) { net.Add(ngan.Pop()); continue; }
+            dung[c] = true;
+            ngan.Push(canh[2 * c] == v ? canh[2 * c + 1] : canh[2 * c]);
+        }
+        return net.ToArray();
+    }
+
+    [Fact]
+    public void CharmIsDrawnInOneStrokeOverEveryLineOnce()
+    {
+        var p = Accept(28);
+        var td = Saved(p.accountUsername);
+        p.CmdNvVeBua(new[] { td.vnCanh[0], td.vnCanh[1] });   // one line only
+        GameHost.Frame(Wait(NhiemVuChinhConfig.Lay().giayChoTrinhLai));
+        Assert.Equal(28, Book.td.nv);
+        p.CmdNvVeBua(OneStroke(td.vnDiem, td.vnCanh));
+        GameHost.Frame(3);
+        Finished(p, 28, "Bùa Một Nét");
+    }
+
+    // Packs the pieces (the game's own rotations), filling the chest from its first empty square.
+    static int[] Pack(int rong, int cao, IList<int> manh)
+    {
+        var ds = NhiemVu27DuLieu.Tach(manh);
+        var phu = new bool[rong * cao];
+        var dat = new int[ds.Count * 3];
+        var dung = new bool[ds.Count];
+        bool Thu()
+        {
+            int e = Array.IndexOf(phu, false);
+            if (e < 0) return true;
+            for (int i = 0; i < ds.Count; i++)
+                for (int r = 0; r < 4 && !dung[i]; r++)
+                {
+                    var o = NhiemVu27DuLieu.Xoay(ds[i], r);
+                    foreach (var (ax, ay) in o)
+                    {
+                        int bx = e % rong - ax, by = e / rong - ay;
+                        if (!o.All(c => bx + c.x >= 0 && by + c.y >= 0 && bx + c.x < rong && by + c.y < cao && !phu[(by + c.y) * rong + bx + c.x])) continue;
+                        foreach (var c in o) phu[(by + c.y) * rong + bx + c.x] = true;
+                        dung[i] = true; dat[i * 3] = r; dat[i * 3 + 1] = bx; dat[i * 3 + 2] = by;
+                        if (Thu()) return true;
+                        foreach (var c in o) phu[(by + c.y) * rong + bx + c.x] = false;
+                        dung[i] = false;
+                    }
+                }
+            return false;
+        }
+        return Thu() ? dat : null;
+    }
+
+    [Fact]
+    public void ChestIsPackedOnlyWhenThePiecesFillItWithoutOverlapping()
+    {
+        var p = Accept(27);
+        var td = Saved(p.accountUsername);
+        p.CmdNvXepRuong(new int[NhiemVu27DuLieu.Tach(td.xhManh).Count * 3]);   // every piece in the corner
+        GameHost.Frame(Wait(NhiemVuChinhConfig.Lay().giayChoTrinhLai));
+        Assert.Equal(27, Book.td.nv);
+        p.CmdNvXepRuong(Pack(td.xhRong, td.xhCao, td.xhManh));
+        GameHost.Frame(3);
+        Finished(p, 27, "Xếp Hàng Vào Rương");
+    }
+
+    [Fact]
+    public void DowsingRodFindsTheSilverJarInTheLandAndOnlyADigRightAboveItStrikes()
+    {
+        var p = Accept(12);
+        float cho = NhiemVuChinhConfig.Lay().giayChoDoNv12;
+        p.CmdNvDao();
+        GameHost.Frame(3);
+        Assert.True(Noticed("Hũ bạc chôn ở Đồng Đất cơ mà!"), All);
+        Goto(p, "Land");
+        p.CmdNvDo();
+        GameHost.Frame(3);
+        Eventually(() => Saved(p.accountUsername).coHu, "jar buried");
+        var td = Saved(p.accountUsername);
+        Assert.Equal(td.luotDo, Book.td.luotDo);
+        Assert.Equal(0f, Book.td.huX);   // where it lies stays on the server
+        var hu = new Vector3(td.huX, td.huY, 0f);
+        GameHost.Frame(Wait(cho));
+        p.transform.position = hu + new Vector3(5f, 0f, 0f);
+        p.CmdNvDao();
+        GameHost.Frame(Wait(cho));
+        Assert.Equal(td.luotDo - 1, Book.td.luotDo);
+        p.transform.position = hu;
+        p.CmdNvDao();
+        GameHost.Frame(3);
+        Eventually(() => Saved(p.accountUsername).buoc == 2, "jar dug up");
+        Visit(p, "NPC_Digger");
+        p.CmdNvTraHu();
+        GameHost.Frame(3);
+        Finished(p, 12, "Que Dò Của Thợ Đào");
+    }
+
+    [Fact]
+    public void EachVillagerIsGivenTheirFavouriteDishFromTheBagUpClose()
+    {
+        var mon = NhiemVu29DuLieu.MON;
+        string bag = "inventory_data = '{\"unlockedSlots\":30,\"items\":[" + string.Join(",", mon.Select(m => "{\"itemName\":\"" + m.mon + "\",\"amount\":1}")) + "]}'";
+        var p = Accept(29, bag);
+        float cho = NhiemVuChinhConfig.Lay().giayChoTangNv29;
+        p.transform.position = NhiemVuChinhDuLieu.TimNPCTrongScene(mon[0].ma, p.gameObject.scene).position + new Vector3(30f, 0f, 0f);
+        p.CmdNvTangMon(mon[0].ma);
+        GameHost.Frame(3);
+        Assert.True(Noticed("Hãy lại gần " + mon[0].ten + " hơn!"), All);
+        foreach (var m in mon)
+        {
+            Visit(p, m.ma);
+            p.CmdNvTangMon(m.ma);
+            GameHost.Frame(Wait(cho));
+        }
+        Finished(p, 29, "Món Ruột Cả Làng");
+        Eventually(() => !mon.Any(m => (TestGame.Text("SELECT inventory_data FROM accounts WHERE username = @u", p.accountUsername) ?? "").Contains(m.mon)), "dishes eaten");
+    }
+
+    [Fact]
+    public void WarehouseIsEnteredTurnByTurnAndOnlyARouteBackWithTheLedgerUnseenPays()
+    {
+        var p = Accept(37);
+        var de = NhiemVu37De.Tao(Saved(p.accountUsername).lkSeed);
+        p.CmdNvLenKho(new[] { NhiemVu37De.CHO });   // stood at the door: the ledger is still inside
+        GameHost.Frame(Wait(1.5f));
+        Assert.Equal(37, Book.td.nv);
+        Assert.True(NhiemVu37De.GiaiKhongXuong(de, out var duong) > 0);
+        p.CmdNvLenKho(duong.ToArray());
+        GameHost.Frame(3);
+        Finished(p, 37, "Lẻn Vào Kho");
+    }
+
+    [Fact]
+    public void HonourFrameIsWornOnlyOnceTheAchievementsBehindItAreDone()
+    {
+        byte ma = VienDanhVong.Ma(1, 0);
+        var admin = game.Login(row: "is_admin = 1");
+        TestGame.Act(admin);
+        uint moKhoa = 0;
+        Action<uint, byte[], byte, bool, bool> seen = (m, pt, deo, co, bat) => moKhoa = m;
+        PlayerStats.OnVienDanhVong += seen;
+        try
+        {
+            admin.CmdXemVien();
+            GameHost.Frame(3);
+            Assert.False(PlayerStats.DaMoVien(moKhoa, ma));
+            admin.CmdChonVien(ma);
+            GameHost.Frame(3);
+            Assert.True(Noticed("Bạn chưa mở khoá viền này!"), All);
+            Assert.Equal(0, admin.syncVien.Value);
+
+            admin.CmdChatFull();
+            GameHost.Frame(3);
+            Assert.True(PlayerStats.DaMoVien(moKhoa, ma));
+            admin.CmdChonVien(ma);
+            GameHost.Frame(3);
+        }
+        finally { PlayerStats.OnVienDanhVong -= seen; }
+        Assert.Equal(ma, admin.syncVien.Value);
+        Eventually(() => (TestGame.Text("SELECT achievement_data FROM accounts WHERE username = @u", admin.accountUsername) ?? "").Contains("\"vien\":" + ma), "frame saved");
+    }
+
+    [Fact]
+    public void RainbowCloakCharmFromTheBagUnlocksTheCloakForGood()
+    {
+        var p = game.Login(row: "huong_dan = 1001");
+        TestGame.Act(p);
+        p.UseConsumableServerRpc(PlayerStats.TEN_BUA_AO_CAU_VONG);
+        GameHost.Frame(3);
+        Assert.True(Noticed("Không có Bùa Áo Cầu Vồng!"), All);
+        Assert.False(p.syncAoCauVong.Value);
+
+        var q = game.Login(row: "huong_dan = 1001, " + Bag(PlayerStats.TEN_BUA_AO_CAU_VONG, 1), newClient: true);
+        TestGame.Act(q);
+        q.UseConsumableServerRpc(PlayerStats.TEN_BUA_AO_CAU_VONG);
+        GameHost.Frame(3);
+        Assert.True(Noticed("Đã mở ÁO CẦU VỒNG vĩnh viễn!"), All);
+        Assert.True(q.syncAoCauVong.Value);
+        Eventually(() => (TestGame.Text("SELECT achievement_data FROM accounts WHERE username = @u", q.accountUsername) ?? "").Contains("\"coAoCauVong\":true"), "cloak saved");
+        Eventually(() => !(TestGame.Text("SELECT inventory_data FROM accounts WHERE username = @u", q.accountUsername) ?? "").Contains(PlayerStats.TEN_BUA_AO_CAU_VONG), "charm used up");
+    }
+
+    [Fact]
+    public void LeaderboardCardsAskForTheListedCharactersLooksFromTheDatabase()
+    {
+        var away = game.Login(row: "gender = 1");
+        string ten = away.playerName.Value;
+        away.Owner.Disconnect(true);
+        GameHost.Frame(10);
+        var p = game.Login(newClient: true);
+        TestGame.Act(p);
+        NgoaiHinhDong[] rows = null;
+        Action<NgoaiHinhDong[]> seen = d => rows = d;
+        PlayerStats.OnNgoaiHinh += seen;
+        try
+        {
+            TheTalnetixDanh.XinNgoaiHinhCho(new List<string> { ten, "Khong Ai Ten Nay " + TestGame.NewId() });
+            Eventually(() => rows != null, "looks sent");
+        }
+        finally { PlayerStats.OnNgoaiHinh -= seen; }
+        var nh = Assert.Single(rows);
+        Assert.Equal(ten, nh.ten);
+        Assert.Equal(1, nh.gioiTinh);
+    }
+
+    [Fact]
+    public void SeasonalBoardListsThisYearsWinterTopOnly()
+    {
+        var p = game.Login();
+        TestGame.Act(p);
+        var time = global::TimeManager.Instance;
+        int nam = 1000 + new System.Random().Next(8000);   // a year of its own: nobody else played its winter
+        DatabaseManager.Instance.AddWinterPoints(p.accountUsername, 40, nam - 1);
+        time.AdminSetTime(10, 12, nam, 8, 0);
+        GameHost.Frame(2);
+        YearlyHonorManager.Instance.RequestTopDataServerRpc(3);
+        GameHost.Frame(3);
+        Assert.Empty(YearlyHonorUIManager.Instance.winterTop);   // last winter's points do not count
+
+        DatabaseManager.Instance.AddWinterPoints(p.accountUsername, 70, nam);
+        YearlyHonorManager.Instance.RequestTopDataServerRpc(3);
+        GameHost.Frame(3);
+        var top = Assert.Single(YearlyHonorUIManager.Instance.winterTop);
+        Assert.Equal(p.playerName.Value, top.charName);
+        Assert.Equal(1, top.rank);
+    }
+
+    [Fact]
+    public void AdminCompletesAnOnlinePlayersQuestWithItsRewardAndTellsThem()
+    {
+        var stuck = game.Login(row: "huong_dan = 1001, coins = 0, " + Progress("\"nv\":6,\"buoc\":1"));
+        var admin = game.Login(row: "is_admin = 1", newClient: true);
+        TestGame.Act(admin);
+        admin.CmdNvAdminNguoi(stuck.playerName.Value, 2, 0);
+        GameHost.Frame(3);
+        Assert.True(Noticed("(online): hoàn thành NV6 (có quà) → NV7"), All);
+        Assert.True(Noticed("Admin vừa chỉnh tiến độ nhiệm vụ chính của bạn."), All);
+        Assert.Equal(NhiemVuChinhConfig.Lay().QuaXuCua(6), stuck.coins.Value);
+        Eventually(() => Saved(stuck.accountUsername).nv == 7, "NV7 saved");
+    }
+
+    [Fact]
+    public void PlaytimeHudCountsDownToTheNextGiftAndBadgesTheUnclaimedMail()
+    {
+        string save = "{\"lastLoginDate\":\"" + DateTime.Now.ToString("yyyy-MM-dd") + "\",\"totalPlayedSeconds\":290.0}";
+        var p = game.Login(row: "mail_data = '" + save + "'");
+        TestGame.Act(p);
+        var hud = PlaytimeUIManager.Instance;
+        Assert.True(GameHost.RunUntil(() => hud.txtCountdown.text.StartsWith("00:0"), 5f), hud.txtCountdown.text);
+        Assert.False(hud.mailNotificationBadge.activeSelf);
+        Assert.True(GameHost.RunUntil(() => hud.mailNotificationBadge.activeSelf, 15f), "badge");
+        Assert.Equal("1", hud.txtUnclaimedCount.text);
+        Assert.StartsWith("2", hud.txtCountdown.text);   // about 25 minutes to the 30-minute gift
+    }
+
+    [Fact]
+    public void QuestMarksHangOverTheGiverThenOverTheVillagersToGreet()
+    {
+        var p = game.Login(row: "huong_dan = 1001");
+        TestGame.Act(p);
+        SpriteRenderer Mark(string ma) => GameObject.Find("DauNhiemVu_" + ma)?.GetComponent<SpriteRenderer>();
+        Assert.True(GameHost.RunUntil(() => Mark("NPCMayorInteraction")?.enabled == true, 10f), "mark over the Mayor");
+        Assert.True(Mathf.Abs(Mark("NPCMayorInteraction").transform.position.x - Mayor(p).x) < 1.5f);
+        Assert.False(Mark("NPC_FarmWorkerShop")?.enabled == true);
+
+        p.transform.position = Mayor(p) + new Vector3(1f, 0f, 0f);
+        p.CmdNvNhan();
+        GameHost.Frame(3);
+        Assert.True(GameHost.RunUntil(() => Mark("NPC_FarmWorkerShop")?.enabled == true, 5f), "mark over a villager to greet");
+    }
+
+    // A face sent from the chat's emoji picker (the guest reads the public chat).
+    static void Face(string ten)
+    {
+        var ui = ChatUIManager.Instance;
+        T F<T>(string f) => (T)typeof(ChatUIManager).GetField(f, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public).GetValue(ui);
+        F<UnityEngine.UI.Button>("emojiToggleBtn").onClick.Invoke();
+        F<GameObject>("emojiPickerPanel").GetComponentsInChildren<UnityEngine.UI.Button>(true).First(b => b.name == "Emoji_" + NhiemVu33DuLieu.SoEmo(ten)).onClick.Invoke();
+        GameHost.Frame(3);
+    }
+
+    [Fact]
+    public void MuteGuestIsGreetedWithAFaceThenEachVillagersWordsAreTranslatedAndAWrongTranslationIsRefused()
+    {
+        var p = Accept(33);
+        string u = p.accountUsername;
+        Face(NhiemVu33DuLieu.E_CHAO);
+        Eventually(() => Saved(u).khQuen, "guest greeted");
+        var td = Saved(u);
+        for (int i = 0; i < td.khCau.Count; i++)
+        {
+            var cau = NhiemVu33DuLieu.CAU[td.khCau[i]];
+            Visit(p, cau.ma);
+            Face(cau.dung[0]);
+            Eventually(() => Saved(u).khBuoc[i] == 1, "guest understood " + cau.ma);
+            if (i == 0)
+            {
+                p.CmdNvKhachDich(cau.ma, (td.khPu[i] + 1) % 3);
+                GameHost.Frame(Wait(1.5f));
+                Assert.Equal(1, Book.td.khBuoc[0]);
+            }
+            p.CmdNvKhachDich(cau.ma, td.khPu[i]);
+            GameHost.Frame(Wait(1.5f));
+        }
+        Eventually(() => Saved(u).buoc == 2, "every villager translated");
+        Visit(p, "NPCMerchantInteraction");
+        p.CmdNvKhachVe();
+        GameHost.Frame(3);
+        Finished(p, 33, NhiemVu33DuLieu.TEN);
+    }
+
+    [Fact]
+    public void PetsHiddenInTheBoxesAreCaughtPairByPairFromMemoryUpCloseToTheExpert()
+    {
+        var p = Accept(16);
+        var ui = UnityEngine.Object.FindFirstObjectByType<NhiemVuChinhUI>();
+        UnityEngine.UI.Image[] Boxes() => (UnityEngine.UI.Image[])typeof(NhiemVuChinhUI).GetField("latThu", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ui);
+        p.transform.position += new Vector3(0f, -12f, 0f);
+        p.CmdNvBatDauLat();
+        GameHost.Frame(3);
+        Assert.True(Noticed("Hãy lại gần Chuyên Gia Thú Cưng hơn!"), All);
+        Near(p, "NPCPetUpgradeInteraction");
+        p.CmdNvBatDauLat();
+        GameHost.Frame(Wait(1f));
+        int n = Boxes().Length;
+        Assert.Equal(2 * NhiemVuChinhConfig.Lay().soCapNv16, n);
+        // Play from memory: the pet a box showed on the board.
+        var seen = new Dictionary<int, string>();
+        var caught = new HashSet<int>();
+        string Open(int o) { p.CmdNvLat(o); GameHost.Frame(Wait(0.12f)); return seen[o] = Boxes()[o].sprite.name; }
+        int Twin(int o) => seen.Keys.FirstOrDefault(k => k != o && !caught.Contains(k) && seen[k] == seen[o], -1);
+        while (caught.Count < n)
+        {
+            int a = seen.Keys.FirstOrDefault(k => !caught.Contains(k) && Twin(k) >= 0, -1);
+            if (a < 0) a = Enumerable.Range(0, n).First(o => !seen.ContainsKey(o));
+            Open(a);
+            int b = Twin(a);
+            if (b < 0) b = Enumerable.Range(0, n).First(o => !seen.ContainsKey(o));
+            Open(b);
+            if (seen[a] == seen[b]) { caught.Add(a); caught.Add(b); }
+        }
+        Finished(p, 16, NhiemVu16DuLieu.TEN);
+    }
 }

@@ -18,6 +18,8 @@ public sealed class TestGame : IDisposable
     public TestGame()
     {
         PlayerLoopStandIn.Reset();
+        // The Teencode board's flush timer is static and counts on the clock of the game that set it; each game starts its clock at 0.
+        typeof(TeencodeServer).GetField("hanGhi", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, 0f);
         GameHost.UseProgramFolder(Folder);
         File.WriteAllText(Path.Combine(Folder, "dbconfig.txt"), Db);
         GameHost.Boot();

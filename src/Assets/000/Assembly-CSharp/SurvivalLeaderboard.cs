@@ -134,6 +134,7 @@ public class SurvivalLeaderboard : MonoBehaviour
         ChotBang();
         ngayDangTinh = hienTai;
         bang.Clear();
+        NapTuDatabase();   // đồng hồ vừa nạp lại sau khi server mở: lấy điểm dang dở của ngày này
     }
 
     /// <summary>

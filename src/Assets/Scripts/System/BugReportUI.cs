@@ -82,6 +82,7 @@ public class BugReportUI : MonoBehaviour
         if (mainPanel == null)
         {
             BuildUI();
+            WireEvents();
         }
         else
         {
@@ -427,12 +428,12 @@ public class BugReportUI : MonoBehaviour
         detailDateTxt.alignment = TextAlignmentOptions.Center;
 
         detailCloseBtn = CreateButton(detailView.transform, "Btn_DetailClose", new Vector2(150, 40), new Vector2(0, -185));
-        detailCloseBtn.GetComponentInChildren<TextMeshProUGUI>().text = "Quay Lại";
+        detailCloseBtn.GetComponentInChildren<TextMeshProUGUI>(true).text = "Quay Lại";
 
         // Ô nhập + nút trả lời — chỉ  admin thấy
         adminReplyInput = CreateInputField(detailView.transform, "Input_AdminReply", new Vector2(400, 40), new Vector2(-95, -185), false);
         adminReplyBtn = CreateButton(detailView.transform, "Btn_AdminReply", new Vector2(120, 40), new Vector2(175, -185));
-        adminReplyBtn.GetComponentInChildren<TextMeshProUGUI>().text = "Trả Lời";
+        adminReplyBtn.GetComponentInChildren<TextMeshProUGUI>(true).text = "Trả Lời";
 
         adminReplyInput.gameObject.SetActive(false);
         adminReplyBtn.gameObject.SetActive(false);
@@ -530,7 +531,7 @@ public class BugReportUI : MonoBehaviour
         Button viewBtn = CreateButton(row.transform, "BtnView", new Vector2(70, 30), new Vector2(-110, -15));
         RectTransform vrt = viewBtn.GetComponent<RectTransform>();
         vrt.anchorMin = new Vector2(1f, 0.5f); vrt.anchorMax = new Vector2(1f, 0.5f); vrt.pivot = new Vector2(1f, 0.5f);
-        viewBtn.GetComponentInChildren<TextMeshProUGUI>().text = "Xem";
+        viewBtn.GetComponentInChildren<TextMeshProUGUI>(true).text = "Xem";
         SetColor(viewBtn.gameObject, COL_BTN_BLUE);
         viewBtn.onClick.AddListener(() => MoChiTiet(report));
     }

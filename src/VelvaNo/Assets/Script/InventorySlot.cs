@@ -144,6 +144,13 @@ public class InventorySlot : MonoBehaviour, IPointerClickHandler, IPointerEnterH
             if (bay != null) { bay.UseTrapFromInventory(currentItem); return; }
         }
 
+        // Vật nuôi: thả vào chuồng trại của làng (BarnManager).
+        if (BarnManager.Instance != null && BarnManager.Instance.animalMappings.Exists(m => m.animalItem == currentItem))
+        {
+            BarnManager.Instance.ReleaseAnimalServerRpc(currentItem);
+            return;
+        }
+
         // Rọ cá: thả xuống nước cạnh bờ (PlayerFishing).
         if (currentItem.category == ItemData.ItemCategory.FishTrap_Normal || currentItem.category == ItemData.ItemCategory.FishTrap_VIP)
         {

@@ -118,7 +118,7 @@ public static class NhiemVu8DuLieu
         for (int i = d.Count - 1; i > 0; i--) { int j = rd.Next(i + 1); int t = d[i]; d[i] = d[j]; d[j] = t; }
 
         // Trước mỗi chỗ lặng có ít nhất một nốt; nốt dư rải ngẫu nhiên vào ba khe và phần đuôi.
-        int du = SO_NOT - d[0] - d[1] - d[2];
+        int du = SO_NOT - d[0] - d[1] - d[2] - 3;
         int[] pas = { 1, 1, 1, 0 };
         for (int i = 0; i < du; i++) pas[rd.Next(4)]++;
 
