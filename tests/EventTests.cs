@@ -10,7 +10,7 @@ using FishNet.Transporting;
 using UnityEngine;
 using Xunit;
 
-public class EventTests : IDisposable
+public partial class EventTests : IDisposable
 {
     readonly TestGame game = new TestGame();
     readonly List<string> chat = new List<string>();

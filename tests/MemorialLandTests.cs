@@ -172,7 +172,8 @@ public class MemorialLandTests : IDisposable
         Assert.True(GameHost.RunUntil(() => canh.LayManh(id)?.d != null, 2f), "my plot loaded around me");
         Assert.True(canh.LayManh(id).laChu);
         Assert.Equal(p.playerName.Value, canh.LayManh(id).chuTen);
-        Assert.NotNull(canh.LayManh(id + 1));                              // the 3×3 around
+        int ke = new[] { id + 1, id - 1 }.First(k => k / DatKyNiemConfig.SO_MANH_CANH == id / DatKyNiemConfig.SO_MANH_CANH && DatKyNiemConfig.MaHopLe(k));
+        Assert.NotNull(canh.LayManh(ke));                                  // the 3×3 around (a neighbour on the island, not the plaza)
         coins = p.coins.Value;
         p.CmdDkXay(id, 1, new[] { Cell - 2, Cell - 1 }, 1);
         Assert.True(GameHost.RunUntil(() => canh.LayManh(id).d.Gach(1, Cell - 1) == 1, 2f), "the change reaches the watcher");
