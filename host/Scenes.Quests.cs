@@ -1,5 +1,5 @@
 // Quests area (host/Scenes.Quests.cs): the quest book panel, the quest givers that PlayerStats.NvDungCanh looks up by component name,
-// the check-in board with its manager, and the yearly honours manager, as Unity's scenes hold them.
+// the check-in board with its manager, the yearly honours manager and the in-game guide, as Unity's scenes hold them.
 using System.Collections.Generic;
 using FishNet.Object;
 using TMPro;
@@ -89,6 +89,21 @@ public static partial class Scenes
         var board = Canvas("VinhDanhCanvas").AddComponent<YearlyHonorUIManager>();
         board.mainPanel = Panel(board.gameObject, "MainPanel");
         board.mainPanel.SetActive(false);
+
+        // The in-game guide: its panel (hidden until opened; the manager sits on it, so it fills the category buttons from their template
+        // when first shown), the page's title and text, a close button, and the HUD button that opens it.
+        var guideCanvas = Canvas("HuongDanCanvas");
+        var guidePanel = Panel(guideCanvas, "PanelHuongDan");
+        guidePanel.SetActive(false);
+        var guide = guidePanel.AddComponent<GuideUIManager>();
+        guide.panelGuide = guidePanel;
+        guide.sidebarContent = Child(guidePanel, "DanhMuc").transform;
+        guide.btnCategoryPrefab = Button(guideCanvas, "MauNutDanhMuc").gameObject;
+        guide.btnCategoryPrefab.SetActive(false);
+        guide.txtGuideTitle = Text(guidePanel, "TxtTieuDe");
+        guide.txtGuideContent = Text(guidePanel, "TxtNoiDung");
+        guide.btnCloseGuide = Button(guidePanel, "BtnDong");
+        Button(guideCanvas, "NutHuongDan").onClick.AddListener(guide.ShowGuide);
 
         // The HUD's countdown to the next online-time gift and its unclaimed-mail badge.
         var hud = Canvas("PlaytimeCanvas").AddComponent<PlaytimeUIManager>();

@@ -713,23 +713,36 @@ public partial class EventTests : IDisposable
         Notice("Sự kiện Hoa đã kết thúc: bó hoa chưa tặng đã héo mất.");
         Saved(p, "BOHOA_hong", 0);
     }
-    // Giỗ Tổ started by an admin (a round an earlier run left is closed first).
-    PlayerStats StartGioTo()
+    // A festival started by an admin through its admin call (a round an earlier run left is closed first), and ended by him.
+    PlayerStats Start(Action<PlayerStats, int, int> lenh, string ten, PlayerStats admin = null)
     {
-        var admin = game.Login("is_admin = 1");
-        admin.CmdGtAdmin(3, 0);
+        admin ??= game.Login("is_admin = 1");
+        TestGame.Act(admin);
         Wait();
-        admin.CmdGtAdmin(1, 3);
-        Notice("sự kiện Giỗ Tổ lệnh 1: Đã BẬT sự kiện Giỗ Tổ 3 ngày.");
+        lenh(admin, 3, 0);
+        Wait();
+        lenh(admin, 1, 3);
+        Notice("Đã BẬT sự kiện " + ten + " 3 ngày.");
+        Wait();
         return admin;
     }
-    void EndGioTo(PlayerStats admin)
+    void End(PlayerStats admin, Action<PlayerStats, int, int> lenh, string ten)
     {
         TestGame.Act(admin);
         Wait();
-        admin.CmdGtAdmin(3, 0);
-        Notice("Đã KẾT THÚC sự kiện Giỗ Tổ");
+        lenh(admin, 3, 0);
+        Notice("Đã KẾT THÚC sự kiện " + ten);
     }
+    PlayerStats StartGioTo() => Start((a, l, n) => a.CmdGtAdmin(l, n), "Giỗ Tổ");
+    void EndGioTo(PlayerStats admin) => End(admin, (a, l, n) => a.CmdGtAdmin(l, n), "Giỗ Tổ");
+    PlayerStats StartHalloween() => Start((a, l, n) => a.CmdHwAdmin(l, n), "Halloween");
+    void EndHalloween(PlayerStats admin) => End(admin, (a, l, n) => a.CmdHwAdmin(l, n), "Halloween");
+    PlayerStats StartCuaKenh(PlayerStats admin = null) => Start((a, l, n) => a.CmdCkAdmin(l, n), "Cua Kềnh", admin);
+    void EndCuaKenh(PlayerStats admin) => End(admin, (a, l, n) => a.CmdCkAdmin(l, n), "Cua Kềnh");
+    PlayerStats StartGiangSinh() => Start((a, l, n) => a.CmdGsAdmin(l, n), "Giáng Sinh");
+    void EndGiangSinh(PlayerStats admin) => End(admin, (a, l, n) => a.CmdGsAdmin(l, n), "Giáng Sinh");
+    PlayerStats StartTrungThu() => Start((a, l, n) => a.CmdTtAdmin(l, n), "Trung Thu");
+    PlayerStats StartTraoCo() => Start((a, l, n) => a.CmdTcAdmin(l, n), "Trao Cờ");
 
     [Fact]
     public void GioToPlayerChoosesAFactionOffersItsTributesAndTheEndSettlesTheBattle()
@@ -845,11 +858,7 @@ public partial class EventTests : IDisposable
     [Fact]
     public void TrungThuMooncakesAreBakedNearChiHangFromTodaysRecipeAndTurnedIntoPoints()
     {
-        var admin = game.Login("is_admin = 1");
-        admin.CmdTtAdmin(3, 0);
-        Wait();
-        admin.CmdTtAdmin(1, 3);
-        Notice("Đã BẬT sự kiện Trung Thu 3 ngày.");
+        var admin = StartTrungThu();
         var recipe = TrungThuConfig.Lay().CongThucNgay(TrungThu.Dot, TrungThuConfig.HomNay())[0];
         var p = game.Login(Bag(recipe.Select(r => (r.ten, r.so * 3)).ToArray()), newClient: true);
         TestGame.Act(p);
@@ -914,11 +923,7 @@ public partial class EventTests : IDisposable
     [Fact]
     public void CuaKenhFreeIceCreamIsClaimedOnceADayEatenToHealAndPointsExchanged()
     {
-        var admin = game.Login("is_admin = 1");
-        admin.CmdCkAdmin(3, 0);
-        Wait();
-        admin.CmdCkAdmin(1, 3);
-        Notice("Đã BẬT sự kiện Cua Kềnh 3 ngày.");
+        var admin = StartCuaKenh();
         // The player's crab points of this round, as feeding and playing with the crab would have left them.
         string user = "t" + TestGame.NewId();
         TestGame.Sql("INSERT INTO su_kien_nguoi (ma, dot, username, diem) SELECT 'cuakenh', dot, @u, 70 FROM su_kien WHERE ma = 'cuakenh'", user);
@@ -963,11 +968,7 @@ public partial class EventTests : IDisposable
     [Fact]
     public void TraoCoFlagTakenNearCoPhatCoIsGivenToAGuestForAPhongBaoAndTheTopIsMailedAtTheEnd()
     {
-        var admin = game.Login("is_admin = 1");
-        admin.CmdTcAdmin(3, 0);
-        Wait();
-        admin.CmdTcAdmin(1, 3);
-        Notice("Đã BẬT sự kiện Trao Cờ 3 ngày.");
+        var admin = StartTraoCo();
         Wait();
         admin.CmdTcAdmin(4, 12);
         Notice("Đã thả ");
@@ -1024,23 +1025,6 @@ public partial class EventTests : IDisposable
         Assert.True(GameHost.RunUntil(() => (TestGame.Text("SELECT mail_data FROM accounts WHERE username = @u", p.accountUsername) ?? "").Contains("Quà Top · Trao Cờ 30/4"), 5), "the top's mail");
     }
 
-    // Halloween started by an admin (a round an earlier run left is closed first).
-    PlayerStats StartHalloween()
-    {
-        var admin = game.Login("is_admin = 1");
-        admin.CmdHwAdmin(3, 0);
-        Wait();
-        admin.CmdHwAdmin(1, 3);
-        Notice("Đã BẬT sự kiện Halloween 3 ngày.");
-        return admin;
-    }
-    void EndHalloween(PlayerStats admin)
-    {
-        TestGame.Act(admin);
-        Wait();
-        admin.CmdHwAdmin(3, 0);
-        Notice("Đã KẾT THÚC sự kiện Halloween");
-    }
 
     [Fact]
     public void HalloweenCandyAndTheCostumeAreBoughtAtTheWitchThenWornAndEaten()
@@ -1123,11 +1107,7 @@ public partial class EventTests : IDisposable
     // Cua Kềnh started by an admin (a round an earlier run left is closed first) and the crab called out into the City.
     PlayerStats SummonCrab()
     {
-        var admin = game.Login("is_admin = 1");
-        admin.CmdCkAdmin(3, 0);
-        Wait();
-        admin.CmdCkAdmin(1, 3);
-        Notice("Đã BẬT sự kiện Cua Kềnh 3 ngày.");
+        var admin = StartCuaKenh();
         Wait();
         admin.CmdCkAdmin(4, 0);
         Notice("Đã gọi Cua Kềnh ra");
@@ -1208,31 +1188,6 @@ public partial class EventTests : IDisposable
         EndCuaKenh(admin);
     }
 
-    void EndCuaKenh(PlayerStats admin)
-    {
-        TestGame.Act(admin);
-        Wait();
-        admin.CmdCkAdmin(3, 0);
-        Notice("Đã KẾT THÚC sự kiện Cua Kềnh");
-    }
-    // Giáng Sinh started by an admin (a round an earlier run left is closed first).
-    PlayerStats StartGiangSinh()
-    {
-        var admin = game.Login("is_admin = 1");
-        admin.CmdGsAdmin(3, 0);
-        Wait();
-        admin.CmdGsAdmin(1, 3);
-        Notice("Đã BẬT sự kiện Giáng Sinh 3 ngày.");
-        Wait();
-        return admin;
-    }
-    void EndGiangSinh(PlayerStats admin)
-    {
-        TestGame.Act(admin);
-        Wait();
-        admin.CmdGsAdmin(3, 0);
-        Notice("Đã KẾT THÚC sự kiện Giáng Sinh.");
-    }
     static int Slot(PlayerStats p, string item) =>
         JsonUtility.FromJson<InventorySaveData>(TestGame.Text("SELECT inventory_data FROM accounts WHERE username = @u", p.accountUsername)).items.FindIndex(i => i.itemName == item);
 
@@ -1300,11 +1255,7 @@ public partial class EventTests : IDisposable
     [Fact]
     public void TrungThuRabbitIsLuredFedAndHandedToChiHangAnotherReleased()
     {
-        var admin = game.Login("is_admin = 1");
-        admin.CmdTtAdmin(3, 0);
-        Wait();
-        admin.CmdTtAdmin(1, 3);
-        Notice("Đã BẬT sự kiện Trung Thu 3 ngày.");
+        var admin = StartTrungThu();
         Wait();
         admin.CmdTtAdmin(4, 5);
         Notice("Đã thả ");
@@ -1400,11 +1351,7 @@ public partial class EventTests : IDisposable
     [Fact]
     public void TrungThuPlayerContestsAnotherPlayersRabbitAndWinsItAtRockPaperScissors()
     {
-        var admin = game.Login("is_admin = 1");
-        admin.CmdTtAdmin(3, 0);
-        Wait();
-        admin.CmdTtAdmin(1, 3);
-        Notice("Đã BẬT sự kiện Trung Thu 3 ngày.");
+        var admin = StartTrungThu();
         Wait();
         admin.CmdTtAdmin(4, 3);
         Notice("Đã thả ");
@@ -1514,5 +1461,107 @@ public partial class EventTests : IDisposable
         Nut("Huy").onClick.Invoke();
         Assert.True(GameHost.RunUntil(() => status.text.StartsWith("Đã HUỶ sự kiện Tết (không phát quà).")), status.text);
         Assert.Equal(0, TetRunning);
+    }
+
+    // ---------- The festivals' drops with the fishing catch and the harvest ----------
+    // The player drops a trap by the village pond and wins the fishing game (as the bot ends it); the catch is saved with the bag.
+    void FishAtThePond(PlayerStats p, string trap, string fish, int caught)
+    {
+        var ui = UnityEngine.Object.FindFirstObjectByType<UI_FishingMinigame>(FindObjectsInactive.Include);
+        TestGame.Act(p);
+        PlayerStats.Instance = p;
+        p.transform.position = (Vector3)Scenes.AoCa + new Vector3(1f, 0f);
+        p.GetComponent<Rigidbody2D>().position = p.transform.position;
+        p.GetComponent<PlayerFishing>().BatDauCau(ItemData.FindItem(trap));
+        Assert.True(GameHost.RunUntil(() => ui.DangChoi), "the fishing game opens");
+        ui.BotKetThuc(true);
+        Saved(p, fish, caught);
+    }
+
+    [Fact]
+    public void GioToAndCuaKenhDropsComeWithTheFishingCatch()
+    {
+        var admin = StartGioTo();
+        var p = game.Login(Bag(("BayCaVIP", 3)), newClient: true);
+        TestGame.Act(p);
+        p.CmdGtChonPhe(2);
+        Notice("Bạn đã theo phe Thủy Tinh!");
+        // Thủy Tinh's fishers find a Ngọc Sóng with the catch; with a VIP trap for sure (phanTramBayVip: 100 %).
+        FishAtThePond(p, "BayCaVIP", "CaRoThu", 1);
+        Saved(p, "GTO_ngoc_song", 1);
+        EndGioTo(admin);
+        Saved(p, "GTO_ngoc_song", 0);
+
+        // No festival running: the catch alone.
+        FishAtThePond(p, "BayCaVIP", "CaRoThu", 2);
+        Assert.Equal(0, Count(p, "GTO_ngoc_song") + Count(p, "HE_kem_que"));
+
+        // Cua Kềnh: an ice cream with the catch, for sure at the config's chance of 100 %; counted in today's row.
+        var cfg = CuaKenhConfig.Lay();
+        float chance = cfg.phanTramKemCauCa;
+        cfg.phanTramKemCauCa = 100f;
+        try
+        {
+            StartCuaKenh(admin);
+            FishAtThePond(p, "BayCaVIP", "CaRoThu", 3);
+            Saved(p, "HE_kem_que", 1);
+            RowIs("ck_ngay", "diem", p, 1 << 9);
+        }
+        finally { cfg.phanTramKemCauCa = chance; }
+        EndCuaKenh(admin);
+    }
+
+    // The player tills a plot of the common farm and sows it, the admin ripens the crops ("Cây lớn ngay"), the player harvests it.
+    static void HarvestAPlot(PlayerStats p, PlayerStats admin, FarmPlot plot, string seed)
+    {
+        var fi = plot.GetComponent<FarmInteraction>();
+        TestGame.Act(p);
+        PlayerStats.Instance = p;
+        p.transform.position = plot.transform.position;
+        fi.TillPlotServerRpc();
+        Assert.True(GameHost.RunUntil(() => plot.currentState.Value == FarmPlot.PlotState.Tilled, 2f), "tilled");
+        fi.PlantPlotServerRpc(seed);
+        Assert.True(GameHost.RunUntil(() => plot.currentState.Value == FarmPlot.PlotState.Planted, 2f), "planted");
+        TestGame.Act(admin);
+        admin.CmdAdminTimeSpace(1, "");
+        TestGame.Act(p);
+        Assert.True(GameHost.RunUntil(() => plot.currentStage.Value == ItemData.FindItem(seed).growthStages.Length - 1, 2f), "ripe");
+        fi.HarvestPlotServerRpc();
+        Assert.True(GameHost.RunUntil(() => plot.currentState.Value == FarmPlot.PlotState.Dead, 2f), "harvested");
+    }
+
+    [Fact]
+    public void TetIngredientsAndCuaKenhIceCreamDropOnTheHarvest()
+    {
+        const string hat = "Hạt Giống Củ Cải Trắng";
+        var seed = ItemData.FindItem(hat);
+        var tet = SuKienTetConfig.Lay();
+        var ck = CuaKenhConfig.Lay();
+        float chacChan = tet.phutChacChan, kem = ck.phanTramKemThuHoach;
+        // A crop that grows phutChacChan minutes drops a Tết ingredient for sure: the config's minutes are this crop's; the ice cream's
+        // chance is 100 %.
+        tet.phutChacChan = seed.timePerStage * (seed.growthStages.Length - 1) / 60f;
+        ck.phanTramKemThuHoach = 100f;
+        try
+        {
+            var plots = GameObject.Find("NongTraiChung").GetComponentsInChildren<FarmPlot>().Where(f => f.currentState.Value == FarmPlot.PlotState.Raw).ToArray();
+            var admin = StartTet();
+            var p = game.Login(Bag((hat, 2)), newClient: true);
+            string[] ingredients = tet.nguyenLieuRoi.Select(m => m.ten).ToArray();
+            HarvestAPlot(p, admin, plots[0], hat);
+            Assert.True(GameHost.RunUntil(() => ingredients.Sum(i => Count(p, i)) == 1, 5), "one Tết ingredient");
+            Assert.Equal(0, Count(p, "HE_kem_que"));
+            CancelTet(admin);
+            Assert.True(GameHost.RunUntil(() => ingredients.Sum(i => Count(p, i)) == 0, 5), "the Tết items go with the festival");
+
+            // Cua Kềnh: an ice cream with the harvest, counted in today's row; Tết is over, so no ingredient.
+            StartCuaKenh(admin);
+            HarvestAPlot(p, admin, plots[1], hat);
+            Saved(p, "HE_kem_que", 1);
+            Assert.Equal(0, ingredients.Sum(i => Count(p, i)));
+            RowIs("ck_ngay", "diem", p, 1 << 1);
+            EndCuaKenh(admin);
+        }
+        finally { tet.phutChacChan = chacChan; ck.phanTramKemThuHoach = kem; }
     }
 }

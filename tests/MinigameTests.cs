@@ -145,7 +145,7 @@ public class MinigameTests : IDisposable
         GameHost.Frame(30);   // the server has restored its calendar from the world save
         Clock.AdminSetTime(10, 2, 1, 8, 0);
         int today = PlayerStats.NgayGameTuyetDoi();
-        var p = Enter("crime_points = 30, crime_ngay = " + ((today - 3) * 2 + 1) + ", inventory_data = '{\"unlockedSlots\":30,\"items\":[{\"itemName\":\"VE_giam_toi_ac\",\"amount\":1}]}'");
+        var p = Enter("crime_points = 30, crime_ngay = " + ((today - 3) * 2 + 1) + ", inventory_data = '{\"unlockedSlots\":30,\"items\":[{\"itemName\":\"VE_giam_toi_ac\",\"amount\":2}]}'");
         string user = p.accountUsername;
         Assert.Equal(20, p.crimePoints.Value);
 
@@ -158,24 +158,29 @@ public class MinigameTests : IDisposable
         GameHost.Frame(2);
         Assert.Equal(16, p.crimePoints.Value);
 
-        // The crime-reduction ticket from the bag (the client's own server call: no screen calls it).
+        // The crime-reduction ticket from the bag: the slot chosen, Use pressed.
         UseTicket(p);
         Assert.True(GameHost.RunUntil(() => Noticed("Đã giảm điểm tội ác: 16 → 6."), 1f), string.Join("\n", notices));
         Assert.Equal(6, p.crimePoints.Value);
         p.SaveToDatabase();
         Assert.True(Saved(user, "crime_points", 6), "saved");
-        Assert.DoesNotContain("VE_giam_toi_ac", TestGame.Text("SELECT inventory_data FROM accounts WHERE username = @u", user));
+        Assert.Contains("\"VE_giam_toi_ac\",\"amount\":1", TestGame.Text("SELECT inventory_data FROM accounts WHERE username = @u", user));
 
-        // Refused without a ticket in that slot.
+        // Refused with no crime points left: the second ticket stays.
+        p.GetComponent<CrimeSystem>().ServerAddCrime(-6, false);
         UseTicket(p);
-        Assert.True(GameHost.RunUntil(() => Noticed("Ba lô vừa được đồng bộ lại với máy chủ."), 1f));
-        Assert.Equal(6, p.crimePoints.Value);
+        Assert.True(GameHost.RunUntil(() => Noticed("Bạn đang không có điểm tội ác nào."), 1f), string.Join("\n", notices));
+        Assert.Equal(1, InventoryManager.Instance.allBackpackSlots.Select(g => g.GetComponent<InventorySlot>()).Where(s => s.currentItem?.itemName == "VE_giam_toi_ac").Sum(s => s.amount));
     }
 
     static void UseTicket(PlayerStats p)
     {
         GameHost.Frame(30);   // past the anti-spam gap
-        typeof(PlayerStats).GetMethod("CmdVeGiamToiAc", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(p, new object[] { 0, "VE_giam_toi_ac" });
+        TestGame.Act(p);
+        PlayerStats.Instance = p;
+        var inv = InventoryManager.Instance;
+        inv.ShowActionMenu(inv.allBackpackSlots.Select(g => g.GetComponent<InventorySlot>()).First(s => s.currentItem?.itemName == "VE_giam_toi_ac"));
+        inv.btnUse.onClick.Invoke();
         GameHost.Frame(3);
     }
 
@@ -960,6 +965,145 @@ public class MinigameTests : IDisposable
         Assert.True(GameHost.RunUntil(() => m.LayHinh(players[0].accountUsername) == null, 25f), "cleared");
     }
 
+    // Three sign up and the match runs to its fight; returns them (each with a fighter in the survival map).
+    PlayerStats[] SurvivalFight()
+    {
+        var players = new[] { Enter("current_health = 100", newClient: true), Enter("current_health = 100", newClient: true), Enter("current_health = 100", newClient: true) };
+        var m = SurvivalMatchManager.Instance;
+        foreach (var p in players) { TestGame.Act(p); p.GetComponent<PlayerSurvival>().CmdDangKy(); GameHost.Frame(2); }
+        Assert.True(GameHost.RunUntil(() => m.Pha == SVPhaTran.DangDau, 90f), "the fight");
+        Assert.True(players.All(p => m.LayHinh(p.accountUsername) != null), "fighters");
+        return players;
+    }
+
+    [Fact]
+    public void InTheFightABandageHealsAGemGoesIntoTheSwordThreeMergeTheHammerPullsOneOutAndAGhostsBombHurtsWhoStandsBy()
+    {
+        var players = SurvivalFight();
+        var m = SurvivalMatchManager.Instance;
+        var me = m.Lay(players[0].accountUsername);
+        var fa = m.LayHinh(players[0].accountUsername);
+        // What he picked up on the way: a bandage, a stone hammer, a sword (Khá: one socket) and four Blood Stones; he is hurt (30 health).
+        var bang = SurvivalCatalog.Tao("th_bang", SVBac.Thuong);
+        var bua = SurvivalCatalog.Tao("th_buathaoda", SVBac.Thuong);
+        var kiem = SurvivalCatalog.Tao("vk_kiem", SVBac.Kha);
+        var da = Enumerable.Range(0, 4).Select(_ => SurvivalCatalog.Tao("da_mau", SVBac.Thuong)).ToArray();
+        foreach (var v in new[] { bang, bua, kiem }.Concat(da)) me.Nhet(v);
+        me.mau = 30f;
+        // The three stand beyond the map's edge, where no monster roams.
+        for (int i = 0; i < 3; i++) m.LayHinh(players[i].accountUsername).transform.position = (Vector3)(SurvivalConfig.TAM_BAN_DO + new Vector2(150f, 5f * i));
+        SVTuiMsg Tui() => PlayerSurvival.TuiCuoi;   // the bag the client was sent (SurvivalBagUI.Ve)
+        TestGame.Act(players[0]);
+
+        // The bandage heals 40 and is used up; the hammer cannot be used on its own.
+        fa.CmdDung(bang.maRieng);
+        Assert.True(GameHost.RunUntil(() => Noticed("Hồi 40 máu."), 1f), string.Join("\n", notices));
+        Assert.Equal(Mathf.Min(me.mauToiDa, 70f), Tui().mau);
+        Assert.DoesNotContain(Tui().baLo, x => x.ma == "th_bang");
+        fa.CmdDung(bua.maRieng);
+        Assert.True(GameHost.RunUntil(() => Noticed("Kéo Búa Tháo Đá thả vào viên đá muốn rút ra."), 1f), string.Join("\n", notices));
+        Assert.Contains(Tui().baLo, x => x.ma == "th_buathaoda");
+
+        // He equips the sword and drags a stone into it (+20 max health); its one socket refuses a second; three stones merge into a Hiếm one.
+        fa.CmdKeoTha(kiem.maRieng, -1, 0);
+        Assert.True(GameHost.RunUntil(() => Noticed("Đã trang bị Kiếm [Khá]."), 1f), string.Join("\n", notices));
+        float mauToiDa = Tui().mauToiDa;
+        fa.CmdKeoTha(da[0].maRieng, kiem.maRieng, -1);
+        Assert.True(GameHost.RunUntil(() => Noticed("Đã cắm Đá Máu vào Kiếm."), 1f), string.Join("\n", notices));
+        Assert.Equal(mauToiDa + 20f, Tui().mauToiDa);
+        Assert.Equal("da_mau", Tui().vuKhi[0].da[0].ma);
+        fa.CmdKeoTha(da[1].maRieng, kiem.maRieng, -1);
+        Assert.True(GameHost.RunUntil(() => Noticed("Kiếm hết ô cắm rồi. Bậc cao hơn mới có thêm ô."), 1f), string.Join("\n", notices));
+        fa.CmdKeoTha(da[1].maRieng, da[2].maRieng, -1);
+        Assert.True(GameHost.RunUntil(() => Noticed("Ghép được một viên Đá Máu bậc Hiếm!"), 1f), string.Join("\n", notices));
+        Assert.Equal(new[] { (byte)SVBac.Hiem }, Tui().baLo.Where(x => x.ma == "da_mau").Select(x => x.bac));
+
+        // The hammer dropped on the socketed stone pulls it out whole, and is used up.
+        fa.CmdKeoTha(bua.maRieng, da[0].maRieng, -1);
+        Assert.True(GameHost.RunUntil(() => Noticed("Đã rút Đá Máu ra nguyên vẹn."), 1f), string.Join("\n", notices));
+        Assert.Equal(mauToiDa, Tui().mauToiDa);
+        Assert.Equal(2, Tui().baLo.Count(x => x.ma == "da_mau"));
+        Assert.DoesNotContain(Tui().baLo, x => x.ma == "th_buathaoda");
+
+        // The second falls to his sword (1 health left) and becomes a ghost; his bomb goes off 3 s later under the first.
+        var b = m.Lay(players[1].accountUsername);
+        var fb = m.LayHinh(players[1].accountUsername);
+        fb.transform.position = fa.transform.position + Vector3.right;
+        b.mau = 1f;
+        fa.CmdDanh(Vector2.right);
+        Assert.True(GameHost.RunUntil(() => b.laHon && fb.laHon.Value, 2f), "a ghost");
+        TestGame.Act(players[1]);
+        fb.transform.position = fa.transform.position;
+        float mau = me.mau;
+        fb.CmdHonDatBom(fb.transform.position);
+        GameHost.Frame(60);
+        Assert.Equal(mau, me.mau);
+        Assert.True(GameHost.RunUntil(() => me.mau < mau, 2f), "the bomb hurts");
+
+        // Refused: the ghost's next bomb before 12 s, and a bomb from the living, who is no ghost.
+        var c = m.Lay(players[2].accountUsername);
+        m.LayHinh(players[2].accountUsername).transform.position = fa.transform.position;
+        mau = me.mau;
+        float mauC = c.mau;
+        fb.CmdHonDatBom(fb.transform.position);
+        TestGame.Act(players[0]);
+        fa.CmdHonDatBom(fa.transform.position);
+        GameHost.Frame(120);
+        Assert.Equal(mau, me.mau);
+        Assert.Equal(mauC, c.mau);
+    }
+
+    [Fact]
+    public void TheFogClosesInAndStripsAStoneFromWhoStaysOutSuppliesFallInTheSafeZoneAndTheBossesRiseAgain()
+    {
+        var players = SurvivalFight();
+        var m = SurvivalMatchManager.Instance;
+        var me = m.Lay(players[0].accountUsername);
+        var fa = m.LayHinh(players[0].accountUsername);
+        // He carries a sword with a Blood Stone in it; one of the three bosses has been killed.
+        var kiem = SurvivalCatalog.Tao("vk_kiem", SVBac.Kha);
+        kiem.CamDa(SurvivalCatalog.Tao("da_mau", SVBac.Thuong));
+        me.Nhet(kiem);
+        TestGame.Act(players[0]);
+        fa.CmdKeoTha(kiem.maRieng, -1, 0);
+        Assert.True(GameHost.RunUntil(() => Noticed("Đã trang bị Kiếm [Khá]."), 1f), string.Join("\n", notices));
+        var boss = UnityEngine.Object.FindObjectsByType<SurvivalMonster>(FindObjectsSortMode.None).First(q => q.IsSpawned && q.LaTrum && q.gameObject.scene.name == "SinhTon");
+        boss.SrvAnDon(boss.mau.Value, out _);
+        Assert.True(boss.DaChet);
+        // The fight's clock (Time.time when it began) is moved on to just before each of its moments.
+        void At(float giay) => Serialized.Set(m, "batDauTran", Time.time - giay);
+
+        // Three minutes in the fog closes in (ring 1: 70% of the map, shown to the clients); out in it he loses health and the stone falls.
+        At(179.9f);
+        Assert.True(GameHost.RunUntil(() => Noticed("Sương Quên đang siết! Vòng 1."), 1f), string.Join("\n", notices));
+        Assert.True(GameHost.RunUntil(() => PlayerSurvival.TranCuoi.vongSuong == 1, 1f), "shown");
+        var tran = PlayerSurvival.TranCuoi;
+        Assert.Equal(48f * 0.7f, tran.banKinhBoKe, 3);
+        fa.transform.position = tran.tamBo + Vector2.right * (tran.banKinhBo + 10f);
+        float mau = me.mau;
+        Assert.True(GameHost.RunUntil(() => Noticed("Sương tước mất Đá Máu!"), 2f), string.Join("\n", notices));
+        Assert.True(GameHost.RunUntil(() => me.mau < mau, 1f), "the fog hurts");
+        Assert.All(kiem.daCam, d => Assert.Null(d));
+        Assert.Contains(m.DoRoiGan(fa.transform.position), d => d.mon.ma == "da_mau");
+        fa.transform.position = tran.tamBoKe;
+
+        // At 5:30 a supply crate's loot (two items, and at times a manual) falls inside the safe zone.
+        var doRoi = (System.Collections.IList)typeof(SurvivalMatchManager).GetField("doRoi", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(m);
+        int truoc = doRoi.Count;
+        At(329.9f);
+        Assert.True(GameHost.RunUntil(() => Noticed("Kiện tiếp tế vừa rơi trong vùng an toàn!"), 1f), string.Join("\n", notices));
+        Assert.InRange(doRoi.Count - truoc, 2, 4);
+        tran = PlayerSurvival.TranCuoi;
+        for (int i = truoc; i < doRoi.Count; i++)
+            Assert.True(Vector2.Distance((Vector2)doRoi[i].GetType().GetField("viTri").GetValue(doRoi[i]), tran.tamBo) <= tran.banKinhBo, "in the safe zone");
+
+        // At 9:30 the bosses rise again at full health.
+        At(569.9f);
+        Assert.True(GameHost.RunUntil(() => Noticed("Ba trùm khu đã sống lại, đồ rơi tốt hơn trước!"), 1f), string.Join("\n", notices));
+        Assert.False(boss.DaChet);
+        Assert.Equal(boss.mauToiDa.Value, boss.mau.Value);
+    }
+
     [Fact]
     public void AHunterOfflineWhenTheWeeksPrizesArePaidIsOwedHisTitleAndGetsItWhenHeLogsInAndCallsOnTheWatchman()
     {
@@ -1070,5 +1214,36 @@ public class MinigameTests : IDisposable
         Assert.Equal(0, CloneConfig.NGOC_CAN_CO.Sum(g => p.ServerCountItem(g)));
         Assert.True(Becomes("SELECT COUNT(*) FROM clone_player WHERE username = @u AND data LIKE '%\"coPhanThan\":true%'", p.accountUsername, 1), "the clone is saved");
         Assert.True(Becomes("SELECT inventory_data NOT LIKE '%Gem_%2%' FROM accounts WHERE username = @u", p.accountUsername, 1), "the gems are gone");
+    }
+
+    [Fact]
+    public void AnOnlineOwnersCloneIsSavedOnItsOwnTimerAndAnUnreadableRecordIsNeverWrittenOver()
+    {
+        // A clone on the pick-up job; its owner, in the game, sets its action tick from its panel.
+        string user = "t" + TestGame.NewId();
+        DatabaseManager.Instance.TryLoadClone(user, out _);   // the server's table, as on its first clone
+        TestGame.Sql("REPLACE INTO clone_player (username, data) VALUES (@u, '{\"coPhanThan\":true,\"nghe\":1,\"mau\":100,\"mauToiDa\":100}')", user);
+        var p = Enter("coins = 0", user: user);
+        var ui = ClonePanelUI.Instance;
+        ui.Open();
+        Serialized.Get<TMPro.TMP_InputField>(ui, "oNhipPhut").text = "7";
+        Serialized.Get<UnityEngine.UI.Button>(ui, "btnDatNhip").onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Noticed("Phân Thân sẽ làm một việc mỗi 7 phút game."), 1f), string.Join("\n", notices));
+
+        // The change waits for the clone's save timer (2.5 s of game time) and is then written, its owner still in the game.
+        const string saved = "SELECT COUNT(*) FROM clone_player WHERE username = @u AND data LIKE '%\"phutMoiHanhDong\":7%'";
+        GameHost.Frame(45);
+        Assert.Equal(0, TestGame.Scalar(saved, user));
+        Assert.True(GameHost.RunUntil(() => TestGame.Scalar(saved, user) == 1, 2f), "saved on its timer");
+        Assert.True(p.IsSpawned);
+
+        // A record that cannot be read is not loaded, and is left as it is, even when its owner logs out.
+        string other = "t" + TestGame.NewId();
+        TestGame.Sql("REPLACE INTO clone_player (username, data) VALUES (@u, 'hỏng')", other);
+        var q = Enter("coins = 0", newClient: true, user: other);
+        Assert.False(q.GetComponent<PlayerClone>().DaNap);
+        InstanceFinder.ClientManager.StopConnection(q.Owner);
+        GameHost.Frame(150);
+        Assert.Equal(1, TestGame.Scalar("SELECT COUNT(*) FROM clone_player WHERE username = @u AND data = 'hỏng'", other));
     }
 }

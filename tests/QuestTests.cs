@@ -802,6 +802,38 @@ public class QuestTests : IDisposable
     }
 
     [Fact]
+    public void FeastQuestKeepsRoomForTheDishKindsStillMissingAndIsDeliveredOnceEveryKindIsIn()
+    {
+        // NV49 asks for 750 dishes of every kind there is (the 20 of Resources/Cook): 745 are in, of 18 kinds.
+        string daCo = "\"nv\":49,\"buoc\":1,\"tgLoai\":[\"" + string.Join("|", Resources.LoadAll<ItemData>("Cook").Select(d => d.itemName).Where(t => t != "Bánh Bao" && t != "Bánh Xèo")) + "\"],\"tgDa\":";
+        string bag = "inventory_data = '{\"unlockedSlots\":30,\"items\":[{\"itemName\":\"Cơm Nắm\",\"amount\":10},{\"itemName\":\"Bánh Bao\",\"amount\":1},{\"itemName\":\"Bánh Xèo\",\"amount\":1}]}'";
+        // More of a kind already in is taken only up to the room the two missing kinds leave; then it is refused.
+        var b = game.Login(row: "huong_dan = 1001, coins = 0, " + Bag("Cơm Nắm", 10) + ", " + Progress(daCo + "[745]"));
+        TestGame.Act(b);
+        b.CmdNvThuGomNop();
+        GameHost.Frame(3);
+        Eventually(() => Saved(b.accountUsername).tgDa[0] == 748, "three dishes counted");
+        GameHost.Frame(Wait(2f));
+        b.CmdNvThuGomNop();
+        GameHost.Frame(3);
+        Assert.True(Noticed("Những món trong ba lô đã nộp đủ số rồi, cần thêm món khác."), All);
+        Assert.Equal(748, Saved(b.accountUsername).tgDa[0]);
+        Assert.Contains("\"Cơm Nắm\",\"amount\":7", TestGame.Text("SELECT inventory_data FROM accounts WHERE username = @u", b.accountUsername));
+
+        // The two missing kinds fill the order (the extra dishes stay in the bag); the head cook takes delivery.
+        var c = game.Login(row: "huong_dan = 1001, coins = 0, " + bag + ", " + Progress(daCo + "[748]"), newClient: true);
+        TestGame.Act(c);
+        c.CmdNvThuGomNop();
+        GameHost.Frame(3);
+        Eventually(() => Saved(c.accountUsername).buoc == 2, "order filled");
+        Assert.Contains("\"Cơm Nắm\",\"amount\":10", TestGame.Text("SELECT inventory_data FROM accounts WHERE username = @u", c.accountUsername));
+        Near(c, "NPCSummerEventInteraction");
+        c.CmdNvThuGomGiao();
+        GameHost.Frame(3);
+        Finished(c, 49, "Đại Tiệc Trăm Món");
+    }
+
+    [Fact]
     public void RumourIsTracedToItsEyewitnessAndOnlyTheTrueVersionIsAccepted()
     {
         var p = Accept(19);
@@ -1569,6 +1601,56 @@ public class QuestTests : IDisposable
         Assert.Equal(1, nh.gioiTinh);
     }
 
+    // Every text the leaderboard window shows (its title, cards and footer).
+    static string[] BoardTexts()
+    {
+        var b = typeof(BangTalnetixDanhUI).GetField("inst", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        var goc = (GameObject)typeof(BangTalnetixDanhUI).GetField("goc", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(b);
+        return goc.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true).Where(t => t.gameObject.activeInHierarchy).Select(t => t.text).ToArray();
+    }
+
+    [Fact]
+    public void SeasonTopsButtonOpensTheLeaderboardWithACardForEachRowInTheDatabase()
+    {
+        const int nam = 7301;   // a year that only this test plays
+        TestGame.Sql("DELETE FROM summer_event_foods WHERE year = " + nam);
+        var p = game.Login();
+        TestGame.Act(p);
+        global::TimeManager.Instance.AdminSetTime(10, 5, nam, 8, 0);
+        GameHost.Frame(2);
+        var summer = UnityEngine.Object.FindFirstObjectByType<SummerEventUIManager>(FindObjectsInactive.Include);
+        var npc = UnityEngine.Object.FindFirstObjectByType<NPCSummerEventInteraction>();
+        UnityEngine.UI.Button OpenTop()
+        {
+            npc.Interact();
+            summer.navTopButton.onClick.Invoke();
+            Assert.True(GameHost.RunUntil(() => summer.topContent.childCount > 0 && summer.topContent.GetChild(0).name == "NutXemTalnetixDanh"), "top sent");
+            return summer.topContent.GetChild(0).GetComponent<UnityEngine.UI.Button>();
+        }
+
+        // Nobody has handed a dish in this year: the board opens empty and says so.
+        OpenTop().onClick.Invoke();
+        Assert.True(BangTalnetixDanhUI.DangMo);
+        Assert.Contains("Chưa ai nộp món ăn nào.", BoardTexts());
+        BangTalnetixDanhUI.Dong();
+
+        // A rival's and the player's dishes: a card each with its rank, and the player's own rank at the foot.
+        string rival = "r" + TestGame.NewId();
+        TestGame.Sql("INSERT INTO accounts (username, password, char_name) VALUES (@u, 'x', @u)", rival);
+        TestGame.Sql("INSERT INTO summer_event_foods (username, food_list, food_count, last_submit_time, year) VALUES (@u, 'ComRang,CanhChua,Cá Kho', 3, 1, " + nam + ")", rival);
+        TestGame.Sql("INSERT INTO summer_event_foods (username, food_list, food_count, last_submit_time, year) VALUES (@u, 'ComRang', 1, 2, " + nam + ")", p.accountUsername);
+        OpenTop().onClick.Invoke();
+        Assert.True(BangTalnetixDanhUI.DangMo);
+        var texts = BoardTexts();
+        Assert.Contains("TOP ĐẦU BẾP MÙA HÈ", texts);
+        // Each card: its rank's badge, the name, the dishes.
+        string Card(string ten) { int i = Array.IndexOf(texts, ten); return i > 0 ? texts[i - 1] + " " + ten + " " + texts[i + 1] : null; }
+        Assert.Equal("#1 " + rival + " 3 món", Card(rival));
+        Assert.Equal("#2 " + p.playerName.Value + " 1 món", Card(p.playerName.Value));
+        Assert.Contains(texts, t => t.StartsWith("Hạng của bạn:") && t.Contains("#2") && t.EndsWith("1 món"));
+        Assert.DoesNotContain("Chưa ai nộp món ăn nào.", texts);
+    }
+
     [Fact]
     public void SeasonalBoardListsThisYearsWinterTopOnly()
     {
@@ -1589,6 +1671,34 @@ public class QuestTests : IDisposable
         var top = Assert.Single(YearlyHonorUIManager.Instance.winterTop);
         Assert.Equal(p.playerName.Value, top.charName);
         Assert.Equal(1, top.rank);
+    }
+
+    [Fact]
+    public void GuideButtonOpensTheGuideWithItsCategoriesAndEachCategoryButtonTurnsToItsPage()
+    {
+        game.Login();
+        var guide = UnityEngine.Object.FindFirstObjectByType<GuideUIManager>(FindObjectsInactive.Include);
+        var hud = GameObject.Find("NutHuongDan").GetComponent<UnityEngine.UI.Button>();
+        hud.onClick.Invoke();
+        GameHost.Frame();
+        Assert.True(guide.panelGuide.activeSelf);
+
+        // One button a category down the side; the last turns to its page; the close button puts the guide away.
+        var nut = guide.sidebarContent.GetComponentsInChildren<UnityEngine.UI.Button>();
+        Assert.Equal(36, nut.Length);
+        Assert.Equal("36. Kết Duyên & Sợi Tơ Hồng", nut[35].GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
+        nut[35].onClick.Invoke();
+        Assert.Equal("36. Kết Duyên & Sợi Tơ Hồng", guide.txtGuideTitle.text);
+        Assert.Contains("<b>3. Ngày Bên Nhau:</b>", guide.txtGuideContent.text);
+        guide.btnCloseGuide.onClick.Invoke();
+        Assert.False(guide.panelGuide.activeSelf);
+
+        // Opened again, it starts at the first page.
+        hud.onClick.Invoke();
+        Assert.True(guide.panelGuide.activeSelf);
+        Assert.Equal("1. Trồng trọt", guide.txtGuideTitle.text);
+        Assert.StartsWith("<color=#FFFF00><b>HƯỚNG DẪN TRỒNG TRỌT (FARMING)</b></color>", guide.txtGuideContent.text);
+        Assert.Equal(36, guide.sidebarContent.GetComponentsInChildren<UnityEngine.UI.Button>().Length);
     }
 
     [Fact]
@@ -1704,6 +1814,7 @@ public class QuestTests : IDisposable
             if (b < 0) b = Enumerable.Range(0, n).First(o => !seen.ContainsKey(o));
             Open(b);
             if (seen[a] == seen[b]) { caught.Add(a); caught.Add(b); }
+            else GameHost.Frame(Wait(0.85f));   // a wrong pair closes again before the next turn
         }
         Finished(p, 16, NhiemVu16DuLieu.TEN);
     }

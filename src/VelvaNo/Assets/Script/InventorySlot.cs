@@ -151,6 +151,16 @@ public class InventorySlot : MonoBehaviour, IPointerClickHandler, IPointerEnterH
             return;
         }
 
+        // Vé Giảm Tội Ác: bỏ 10 điểm tội ác (PlayerStats.CmdVeGiamToiAc).
+        if (currentItem.name == VeSuKien.GIAM_TOI_AC) { stats.CmdVeGiamToiAc(oBaLo, currentItem.itemName); return; }
+
+        // Vé Dịch Chuyển: bay tới map kế tiếp trong VeSuKien.MAP (PlayerStats.CmdVeDichChuyen).
+        if (currentItem.name == VeSuKien.DICH_CHUYEN)
+        {
+            stats.CmdVeDichChuyen(oBaLo, currentItem.itemName, (System.Array.IndexOf(VeSuKien.MAP, stats.gameObject.scene.name) + 1) % VeSuKien.MAP.Length);
+            return;
+        }
+
         // Rọ cá: thả xuống nước cạnh bờ (PlayerFishing).
         if (currentItem.category == ItemData.ItemCategory.FishTrap_Normal || currentItem.category == ItemData.ItemCategory.FishTrap_VIP)
         {

@@ -181,6 +181,7 @@ public class CloneManager : MonoBehaviour
     public void ServerGhiHoSo(string tk)
     {
         if (string.IsNullOrEmpty(tk)) return;
+        if (chuOnline.TryGetValue(tk, out var pc) && pc != null) { pc.Luu(); return; }   // chủ online: PlayerClone gom rồi tự lưu
         canGhi.Add(tk);
     }
 

@@ -145,7 +145,7 @@ public partial class PlayerStats : NetworkBehaviour
     /// điểm; nếu trừ vé thất bại thì không cộng — tránh vé miễn phí.
     /// </summary>
     [ServerRpc]
-    void CmdVeGiamToiAc(int viTri, string tenMon)
+    public void CmdVeGiamToiAc(int viTri, string tenMon)
     {
         if (VeChanSpam(0.6f)) return;
 
@@ -185,7 +185,7 @@ public partial class PlayerStats : NetworkBehaviour
     /// Dùng VE_dich_chuyen: bay tới gần tâm một map khác.
     /// </summary>
     [ServerRpc]
-    void CmdVeDichChuyen(int viTri, string tenMon, int chiSoMap)
+    public void CmdVeDichChuyen(int viTri, string tenMon, int chiSoMap)
     {
         if (VeChanSpam(2f)) return;
         if (chiSoMap < 0 || chiSoMap >= VeSuKien.MAP.Length) return;
