@@ -82,23 +82,15 @@ public static partial class Scenes
     {
         for (int i = 1; i <= 3; i++)
         {
-            var node = new GameObject("MoDa_" + i);
-            node.transform.position = c + new Vector2(-12f + 3f * i, 6f);
-            var area = node.AddComponent<BoxCollider2D>();
-            area.isTrigger = true;
-            area.size = new Vector2(2f, 2f);
+            var node = Area("MoDa_" + i, c + new Vector2(-12f + 3f * i, 6f), new Vector2(2f, 2f)).gameObject;
             node.AddComponent<SpriteRenderer>();
             node.AddComponent<MiningNode>().slotIndex = i;
         }
         new GameObject("MiningEffectManager").AddComponent<MiningEffectManager>();
 
         // Vùng thú hoang (nơi được đặt bẫy) và bảng Oẳn tù tì.
-        var wild = new GameObject("VungThuHoang");
-        wild.transform.position = c + new Vector2(6f, 4f);
-        var wildArea = wild.AddComponent<BoxCollider2D>();
-        wildArea.isTrigger = true;
-        wildArea.size = new Vector2(8f, 4f);
-        wild.AddComponent<WildAnimalSpawner>().spawnArea = wildArea;
+        var wildArea = Area("VungThuHoang", c + new Vector2(6f, 4f), new Vector2(8f, 4f));
+        wildArea.gameObject.AddComponent<WildAnimalSpawner>().spawnArea = wildArea;
         var canvas = Canvas("RPSCanvas");
         canvas.SetActive(false);   // Awake đọc các nút: gán trước khi bật
         var rps = canvas.AddComponent<RPSManager>();
@@ -191,12 +183,7 @@ public static partial class Scenes
     public static readonly Vector2 CookingStationAt = new Vector2(-8f, -6f);
     static void Cooking(Vector2 at)
     {
-        var stove = new GameObject("BepLo");
-        stove.transform.position = at;
-        var area = stove.AddComponent<BoxCollider2D>();
-        area.isTrigger = true;
-        area.size = new Vector2(3f, 3f);
-        stove.AddComponent<CookingStation>();
+        Area("BepLo", at, new Vector2(3f, 3f)).gameObject.AddComponent<CookingStation>();
 
         var canvas = Canvas("CookingCanvas");
         var ui = canvas.AddComponent<CookingUI>();
@@ -239,11 +226,7 @@ public static partial class Scenes
     // Chuồng trại của làng: khu chuồng (KhuChuongTrai), một máng ăn; gà thả vào chuồng hết lượt thu thì rơi thịt xuống đất (DroppedItem).
     static void Barn(Vector2 at)
     {
-        var barn = new GameObject("KhuChuongTrai");
-        barn.transform.position = at;
-        var area = barn.AddComponent<BoxCollider2D>();
-        area.isTrigger = true;
-        area.size = new Vector2(6f, 4f);
+        Area("KhuChuongTrai", at, new Vector2(6f, 4f));
 
         var trough = new GameObject("MangAn", typeof(NetworkObject));
         trough.transform.position = at + new Vector2(-2f, 0f);

@@ -99,19 +99,11 @@ public static partial class Scenes
         {
             var go = new GameObject("TreasureManager", typeof(NetworkObject));
             var treasure = go.AddComponent<TreasureManager>();
-            var area = new GameObject("VungKhoBau");
-            area.transform.position = Center(MapIndex(scene)) + BaiKhoBau;
-            treasure.spawnArea = area.AddComponent<BoxCollider2D>();
-            treasure.spawnArea.isTrigger = true;
-            treasure.spawnArea.size = new Vector2(4f, 2f);
+            treasure.spawnArea = Area("VungKhoBau", Center(MapIndex(scene)) + BaiKhoBau, new Vector2(4f, 2f));
+            var area = treasure.spawnArea.gameObject;
             treasure.maxChestsOnMap = 1;
             treasure.chestPrefabs = new System.Collections.Generic.List<GameObject> { ChestPrefab() };
-            var gate = new GameObject("CongKhoBau");
-            gate.transform.position = Center(MapIndex(scene)) + CongKhoBau;
-            var gateBox = gate.AddComponent<BoxCollider2D>();
-            gateBox.isTrigger = true;
-            gateBox.size = new Vector2(1.5f, 3f);
-            var portal = gate.AddComponent<TreasurePortal>();
+            var portal = Area("CongKhoBau", Center(MapIndex(scene)) + CongKhoBau, new Vector2(1.5f, 3f)).gameObject.AddComponent<TreasurePortal>();
             portal.destinationPoint = Child(area, "DiemDen").transform;
             portal.destinationPoint.localPosition = new Vector3(-3f, 0f, 0f);
             Monster(Center(MapIndex(scene)) + HangQuaiRung);

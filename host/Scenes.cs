@@ -255,6 +255,15 @@ public static partial class Scenes
         go.AddComponent<CanvasGroup>();
         return go;
     }
+    // A trigger area of the world at `at`: the player stands in it, or a spawner reads its bounds.
+    static BoxCollider2D Area(string name, Vector2 at, Vector2 size)
+    {
+        var box = new GameObject(name).AddComponent<BoxCollider2D>();
+        box.transform.position = at;
+        box.isTrigger = true;
+        box.size = size;
+        return box;
+    }
     static GameObject Child(GameObject parent, string name)
     {
         var go = new GameObject(name);

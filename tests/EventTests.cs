@@ -529,10 +529,7 @@ public partial class EventTests : IDisposable
         player.CmdHwXin(true);
         Assert.True(GameHost.RunUntil(() => HalloweenClient.DangChay), "the panel's state");
 
-        TestGame.Act(admin);
-        Wait();
-        admin.CmdHwAdmin(3, 0);
-        Notice("Đã KẾT THÚC sự kiện Halloween");
+        EndHalloween(admin);
         Assert.Equal(0, HalloweenRunning);
         Assert.True(GameHost.RunUntil(() => chat.Any(m => m.StartsWith("Halloween đã khép lại"))), string.Join("|", chat));
         Assert.True(GameHost.RunUntil(() => !admin.hwBiNgo.Value && !player.hwBiNgo.Value), "the pumpkin heads go");
@@ -713,7 +710,8 @@ public partial class EventTests : IDisposable
         Notice("Sự kiện Hoa đã kết thúc: bó hoa chưa tặng đã héo mất.");
         Saved(p, "BOHOA_hong", 0);
     }
-    // A festival started by an admin through its admin call (a round an earlier run left is closed first), and ended by him.
+    // A festival started by an admin through its admin call (a round an earlier run left is closed first), and ended by him
+    // (`ten` then the end of its notice).
     PlayerStats Start(Action<PlayerStats, int, int> lenh, string ten, PlayerStats admin = null)
     {
         admin ??= game.Login("is_admin = 1");
@@ -740,9 +738,11 @@ public partial class EventTests : IDisposable
     PlayerStats StartCuaKenh(PlayerStats admin = null) => Start((a, l, n) => a.CmdCkAdmin(l, n), "Cua Kềnh", admin);
     void EndCuaKenh(PlayerStats admin) => End(admin, (a, l, n) => a.CmdCkAdmin(l, n), "Cua Kềnh");
     PlayerStats StartGiangSinh() => Start((a, l, n) => a.CmdGsAdmin(l, n), "Giáng Sinh");
-    void EndGiangSinh(PlayerStats admin) => End(admin, (a, l, n) => a.CmdGsAdmin(l, n), "Giáng Sinh");
+    void EndGiangSinh(PlayerStats admin) => End(admin, (a, l, n) => a.CmdGsAdmin(l, n), "Giáng Sinh.");
     PlayerStats StartTrungThu() => Start((a, l, n) => a.CmdTtAdmin(l, n), "Trung Thu");
+    void EndTrungThu(PlayerStats admin) => End(admin, (a, l, n) => a.CmdTtAdmin(l, n), "Trung Thu");
     PlayerStats StartTraoCo() => Start((a, l, n) => a.CmdTcAdmin(l, n), "Trao Cờ");
+    void EndTraoCo(PlayerStats admin) => End(admin, (a, l, n) => a.CmdTcAdmin(l, n), "Trao Cờ");
 
     [Fact]
     public void GioToPlayerChoosesAFactionOffersItsTributesAndTheEndSettlesTheBattle()
@@ -809,11 +809,7 @@ public partial class EventTests : IDisposable
     [Fact]
     public void GiangSinhSnowballIsTakenNearSantaPointsExchangedAndAStockingOpened()
     {
-        var admin = game.Login("is_admin = 1");
-        admin.CmdGsAdmin(3, 0);
-        Wait();
-        admin.CmdGsAdmin(1, 3);
-        Notice("Đã BẬT sự kiện Giáng Sinh 3 ngày.");
+        var admin = StartGiangSinh();
         // The player's Christmas points of this round, as packing snow would have left them.
         string user = "t" + TestGame.NewId();
         TestGame.Sql("INSERT INTO su_kien_nguoi (ma, dot, username, diem) SELECT 'giangsinh', dot, @u, 60 FROM su_kien WHERE ma = 'giangsinh'", user);
@@ -850,10 +846,7 @@ public partial class EventTests : IDisposable
         Saved(p, "GS_tat_noel", 0);
         Assert.True(GameHost.RunUntil(() => p.diamonds.Value > kc), "the stocking's diamonds");
 
-        TestGame.Act(admin);
-        Wait();
-        admin.CmdGsAdmin(3, 0);
-        Notice("Đã KẾT THÚC sự kiện Giáng Sinh.");
+        EndGiangSinh(admin);
     }
     [Fact]
     public void TrungThuMooncakesAreBakedNearChiHangFromTodaysRecipeAndTurnedIntoPoints()
@@ -895,10 +888,7 @@ public partial class EventTests : IDisposable
         Revealed();
         Saved(p, "TT_banh_trung_thu", 0);
 
-        TestGame.Act(admin);
-        Wait();
-        admin.CmdTtAdmin(3, 0);
-        Notice("Đã KẾT THÚC sự kiện Trung Thu");
+        EndTrungThu(admin);
     }
     [Fact]
     public void FestivalItemsLeftAfterTheirFestivalsGoAtLogin()
@@ -959,10 +949,7 @@ public partial class EventTests : IDisposable
         RowIs("cuakenh", "diem", p, 10);
 
         // The end melts the ice cream left.
-        TestGame.Act(admin);
-        Wait();
-        admin.CmdCkAdmin(3, 0);
-        Notice("Đã KẾT THÚC sự kiện Cua Kềnh");
+        EndCuaKenh(admin);
         Saved(p, "HE_kem_que", 0);
     }
     [Fact]
@@ -1016,10 +1003,7 @@ public partial class EventTests : IDisposable
         Wait();
         p.CmdTcLayCo();
         Assert.True(GameHost.RunUntil(() => p.tcCamCo.Value), "a new flag");
-        TestGame.Act(admin);
-        Wait();
-        admin.CmdTcAdmin(3, 0);
-        Notice("Đã KẾT THÚC sự kiện Trao Cờ");
+        EndTraoCo(admin);
         Assert.True(GameHost.RunUntil(() => !p.tcCamCo.Value), "the flag taken back");
         Assert.True(GameHost.RunUntil(() => chat.Any(m => m.Contains("Top trao cờ: 1. " + p.playerName.Value + " (1 lá)"))), string.Join("|", chat));
         Assert.True(GameHost.RunUntil(() => (TestGame.Text("SELECT mail_data FROM accounts WHERE username = @u", p.accountUsername) ?? "").Contains("Quà Top · Trao Cờ 30/4"), 5), "the top's mail");
@@ -1301,10 +1285,7 @@ public partial class EventTests : IDisposable
         Notice("Bạn đã thả Thỏ Ngọc về trăng.");
         Assert.True(GameHost.RunUntil(() => p.ttTho.Value == 0), "the rabbit let go");
 
-        TestGame.Act(admin);
-        Wait();
-        admin.CmdTtAdmin(3, 0);
-        Notice("Đã KẾT THÚC sự kiện Trung Thu");
+        EndTrungThu(admin);
         Assert.True(GameHost.RunUntil(() => (TestGame.Text("SELECT mail_data FROM accounts WHERE username = @u", p.accountUsername) ?? "").Contains("Quà Top · Trung Thu"), 5), "the top's mail");
     }
     [Fact]
@@ -1379,10 +1360,7 @@ public partial class EventTests : IDisposable
         Notice(rival.playerName.Value + " tranh được Thỏ Ngọc của " + owner.playerName.Value + "!");
         Assert.True(GameHost.RunUntil(() => rival.ttTho.Value != 0 && owner.ttTho.Value == 0), "the rabbit won");
 
-        TestGame.Act(admin);
-        Wait();
-        admin.CmdTtAdmin(3, 0);
-        Notice("Đã KẾT THÚC sự kiện Trung Thu");
+        EndTrungThu(admin);
     }
     // The player leaves and comes back on a new client.
     PlayerStats Relog(PlayerStats p)
@@ -1420,10 +1398,7 @@ public partial class EventTests : IDisposable
         RowIs("gs_ngay", "loc", p, 1);
         p = Relog(p);
         Assert.True(GameHost.RunUntil(() => p.gsCamTuyet.Value), "the snowball back in hand");
-        TestGame.Act(admin);
-        Wait();
-        admin.CmdGsAdmin(3, 0);
-        Notice("Đã KẾT THÚC sự kiện Giáng Sinh.");
+        EndGiangSinh(admin);
     }
     [Fact]
     public void GioToSonTinhFindsATributeWhenMining()

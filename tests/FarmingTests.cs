@@ -483,16 +483,22 @@ public class FarmingTests : IDisposable
         Assert.True(GameHost.RunUntil(() => !trap.IsSpawned, 2f), "the trap is cleared");
     }
 
+    // The player walks up to the refinery and clicks it.
+    static void ClickRefinery(PlayerStats p)
+    {
+        var m = GameObject.Find("MayTinhLuyen");
+        Place(p, m.transform.position + new Vector3(1f, 0f));
+        GameHost.Frame(2);
+        PlayerLoopStandIn.SendMessage(m, "OnMouseDown");
+    }
+
     [Fact]
     public void OpenTheRefineryAndRepairItWithChips()
     {
         var p = game.Login(row: Items(("Chip Hỏng", 305)));
         var ui = RefineryUIManager.Instance;
         var machine = p.GetComponent<PlayerRefineryMachine>();
-        var m = GameObject.Find("MayTinhLuyen");
-        Place(p, m.transform.position + new Vector3(1f, 0f));
-        GameHost.Frame(2);
-        PlayerLoopStandIn.SendMessage(m, "OnMouseDown");
+        ClickRefinery(p);
         Assert.True(ui.panelRefinery.activeSelf, "the refinery panel opens");
         GameHost.Frame(2);
         Assert.True(ui.panelRepair.activeSelf && !ui.panelMainMachine.activeSelf, "broken: the repair panel");
@@ -714,10 +720,7 @@ public class FarmingTests : IDisposable
         var p = game.Login(row: Items((Ngoc, 1), ("Quặng Sắt", 5)) + ", huong_dan = 1000, mining_data = '{\"contributedChips\":300,\"isRepaired\":true}'");
         var ui = RefineryUIManager.Instance;
         var machine = p.GetComponent<PlayerRefineryMachine>();
-        var m = GameObject.Find("MayTinhLuyen");
-        Place(p, m.transform.position + new Vector3(1f, 0f));
-        GameHost.Frame(2);
-        PlayerLoopStandIn.SendMessage(m, "OnMouseDown");
+        ClickRefinery(p);
         GameHost.Frame(2);
         Assert.True(ui.panelMainMachine.activeSelf, "repaired: the machine panel");
         Assert.Equal(0, ui.gridRecipes.childCount);
