@@ -11,7 +11,8 @@ using Xunit;
 
 public sealed class TestGame : IDisposable
 {
-    public const string Db = "Server=127.0.0.1;Database=nongtrai_db;Uid=nongtrai;Pwd=nongtrai;";
+    // NONGTRAI_TEST_DB names another database of the same server (one per checkout when several run tests at once).
+    public static readonly string Db = "Server=127.0.0.1;Database=" + (Environment.GetEnvironmentVariable("NONGTRAI_TEST_DB") ?? "nongtrai_db") + ";Uid=nongtrai;Pwd=nongtrai;";
     public const string Pass = "matkhau1";
     public readonly string Folder = Path.Combine(Path.GetTempPath(), "nongtrai-host-" + Guid.NewGuid().ToString("N"));
 
