@@ -63,8 +63,22 @@ public static partial class Scenes
         if (traps != null) traps.normalTrapPrefab = TrapPrefab();
     }
 
+    // Cửa hầm mỏ trong rừng và lòng hầm (lệch so với tâm map).
+    public static readonly Vector2 CuaHamMo = new Vector2(-16f, -8f), LongHamMo = new Vector2(0f, -30f);
+
+    // Cổng trong cùng map (TeleportPortal): đứng vào thì tới `toi`, camera trong khung (khungMin, khungMax).
+    static void CongTrongMap(string name, Vector2 at, Vector2 toi, bool vaoMo, Vector2 khungMin, Vector2 khungMax)
+    {
+        var cong = Area(name, at, new Vector2(1.5f, 2f)).gameObject.AddComponent<TeleportPortal>();
+        cong.isEnteringMine = vaoMo;
+        cong.destination = new GameObject(name + "_DiemDen").transform;
+        cong.destination.position = toi;
+        cong.newMinCameraPos = khungMin;
+        cong.newMaxCameraPos = khungMax;
+    }
+
     static GameObject s_Trap;
-    // Bẫy thú thường: bắt Thỏ Rừng.
+    // Bẫy thú thường: bắt Thỏ Rừng, đôi khi một thú cưng hoang (Mèo Tam Thể, Mèo Mướp).
     static GameObject TrapPrefab()
     {
         if (s_Trap != null) return s_Trap;
@@ -74,6 +88,8 @@ public static partial class Scenes
         var trap = s_Trap.AddComponent<AnimalTrap>();
         trap.spriteRenderer = s_Trap.AddComponent<SpriteRenderer>();
         trap.catchableAnimals.Add(Resources.Load<ItemData>("Items/Thỏ Rừng"));
+        trap.catchablePetItems.Add(Resources.Load<ItemData>("Items/Mèo Tam Thể"));
+        trap.catchablePetItems.Add(Resources.Load<ItemData>("Items/Mèo Mướp"));
         return s_Trap;
     }
 
@@ -87,6 +103,11 @@ public static partial class Scenes
             node.AddComponent<MiningNode>().slotIndex = i;
         }
         new GameObject("MiningEffectManager").AddComponent<MiningEffectManager>();
+        // Cửa hầm mỏ (cổng trong map: vào thì người ngoài không thấy mình) và lối ra của hầm, nằm ngoài khung của rừng.
+        var khungMo = new Vector2(8f, 5f);
+        CongTrongMap("CuaHamMo", c + CuaHamMo, c + LongHamMo, true, c + LongHamMo - khungMo, c + LongHamMo + khungMo);
+        CongTrongMap("LoiRaHamMo", c + LongHamMo + new Vector2(-4f, 0f), c + CuaHamMo + new Vector2(2f, 0f), false,
+            c - new Vector2(MapHalfWidth, MapHalfHeight), c + new Vector2(MapHalfWidth, MapHalfHeight));
 
         // Vùng thú hoang (nơi được đặt bẫy) và bảng Oẳn tù tì.
         var wildArea = Area("VungThuHoang", c + new Vector2(6f, 4f), new Vector2(8f, 4f));

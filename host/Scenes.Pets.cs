@@ -24,6 +24,10 @@ public static partial class Scenes
         thoDao.AddComponent<BoxCollider2D>();
         thoDao.AddComponent<NPC_Digger>();
         Canvas("DiggerCanvas").AddComponent<DiggerNpcUI>();
+        // The dig quest's HUD (list of points, the dig's countdown; builds itself), the guide lines to the points and the card show-off.
+        Canvas("DigQuestCanvas").AddComponent<DigQuestUI>();
+        new GameObject("DigPathRenderer").AddComponent<DigPathRenderer>();
+        new GameObject("PetCardShowoff").AddComponent<PetCardShowoff>();
 
         // World boss (server side): its data, effects, the spawn point on the square, the pet avatar and drop prefabs; its keeper NPC.
         var bossGo = new GameObject("WorldBossManager", typeof(NetworkObject));
@@ -33,6 +37,12 @@ public static partial class Scenes
         var diemBoss = new GameObject("BossSpawnPoint");
         diemBoss.transform.position = PetCanhBoss + new Vector2(0f, -6f);
         boss.bossSpawnPoint = diemBoss.transform;
+        // The boss's HP bar and name over its spawn point (a world-space canvas).
+        var thanhMau = Child(diemBoss, "BossHpCanvas");
+        thanhMau.AddComponent<Canvas>();
+        var bossUi = thanhMau.AddComponent<WorldBossFloatingUI>();
+        bossUi.hpSlider = Child(thanhMau, "HpSlider").AddComponent<Slider>();
+        bossUi.txtName = Text(thanhMau, "TxtName");
         var avatar = PlayerLoopStandIn.CreatePrefab("WorldBossPetAvatar");
         avatar.AddComponent<NetworkObject>();
         boss.petAvatarPrefab = avatar.AddComponent<WorldBossPetAvatar>();
@@ -45,7 +55,7 @@ public static partial class Scenes
         canh.AddComponent<BoxCollider2D>();
         canh.AddComponent<WorldBossNPC>();
 
-        // Pet duels: the server's combat manager, the challenge prompt with its two buttons, the fight's player.
+        // Pet duels: the server's combat manager, the challenge prompt with its two buttons.
         new GameObject("PetCombatManager", typeof(NetworkObject)).AddComponent<PetCombatManager>();
         var thachDau = Canvas("ChallengeCanvas");
         var hoi = thachDau.AddComponent<ChallengeRequestUI>();
@@ -54,7 +64,13 @@ public static partial class Scenes
         Button(hoi.panel, "BtnAccept").onClick.AddListener(hoi.OnAcceptClicked);
         Button(hoi.panel, "BtnDecline").onClick.AddListener(hoi.OnDeclineClicked);
         hoi.panel.SetActive(false);
-        new GameObject("PetCombatVisualizer").AddComponent<PetCombatVisualizer>();
+        // The fight's player, with the HP and skill-charge bars it puts over each pet.
+        var thanhDau = PlayerLoopStandIn.CreatePrefab("PetCombatUI");
+        thanhDau.AddComponent<Canvas>();
+        var dauUi = thanhDau.AddComponent<PetCombatUI>();
+        dauUi.hpSlider = Child(thanhDau, "HpSlider").AddComponent<Slider>();
+        dauUi.skillChargeSlider = Child(thanhDau, "SkillChargeSlider").AddComponent<Slider>();
+        new GameObject("PetCombatVisualizer").AddComponent<PetCombatVisualizer>().petCombatUIPrefab = thanhDau;
 
         // Monthly pet arena: the server's schedule, its NPC and its four-tab screen.
         new GameObject("PetArenaManager", typeof(NetworkObject)).AddComponent<PetArenaManager>();

@@ -1,5 +1,5 @@
 // Quests area (host/Scenes.Quests.cs): the quest book panel, the quest givers that PlayerStats.NvDungCanh looks up by component name,
-// the check-in board with its manager, the yearly honours manager and the in-game guide, as Unity's scenes hold them.
+// the check-in board with its manager, the yearly honours manager, the in-game guide and NV6's butterflies, as Unity's scenes hold them.
 using System.Collections.Generic;
 using FishNet.Object;
 using TMPro;
@@ -13,8 +13,9 @@ public static partial class Scenes
 
     static void Quests(string scene)
     {
-        if (scene == "Land") { LandFloor(scene); return; }
+        if (scene == "Land") { LandFloor(scene); Butterflies(scene); return; }
         if (scene != First) return;
+        Butterflies(scene);
         // The quest book / NPC dialog / minigame panel: its Update asks for the state and drives the markers and panels.
         var questCanvas = Canvas("NhiemVuChinhCanvas");
         questCanvas.AddComponent<NhiemVuChinhUI>();
@@ -128,6 +129,20 @@ public static partial class Scenes
 
 public static partial class Scenes
 {
+    // The butterflies of the hub and the Land (NV6's net): one of each species NhiemVu6DuLieu.BUOM names, the object named after its
+    // species (NhiemVu6DuLieu.LoaiCua reads it), in a row a few steps apart across the map's middle.
+    static void Butterflies(string scene)
+    {
+        var c = Center(MapIndex(scene));
+        for (int i = 0; i < NhiemVu6DuLieu.BUOM.Length; i++)
+        {
+            var buom = new GameObject(NhiemVu6DuLieu.BUOM[i].ma);
+            buom.transform.position = c + new Vector2(-15f + 5f * i, -1f);
+            buom.AddComponent<SpriteRenderer>();
+            buom.AddComponent<ButterflyAI>();
+        }
+    }
+
     // The Land's ground ("NenDat" tilemap): where NV12's silver jar is buried (NhiemVu12DuLieu.ChonDiem), a margin off the map's edges.
     static void LandFloor(string scene)
     {

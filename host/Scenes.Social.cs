@@ -1,6 +1,6 @@
 // The social area's scene content: the hub's chat, friends, fam, bug-report and player-info panels, the bug-report HUD button, the fam
 // leaderboard; Ông Tơ and the couples' board in the Đất Kỷ Niệm plaza; a zone of the fam farm; a pitch of the
-// football tournament; on the player prefab, the name line and the fam nameplate.
+// football tournament with its HUD; on the player prefab, the name line and the fam nameplate.
 using UnityEngine;
 
 public static partial class Scenes
@@ -18,7 +18,11 @@ public static partial class Scenes
             bang.chu = bang.gameObject.AddComponent<TMPro.TextMeshPro>();
         }
         if (scene == "NongTraiFam") FamFarmZoneAt(0, Center(MapIndex(scene)));
-        if (scene == "SanBong") FootballPitchAt(0, Center(MapIndex(scene)));
+        if (scene == "SanBong")
+        {
+            FootballPitchAt(0, Center(MapIndex(scene)));
+            Canvas("FootballHudCanvas").AddComponent<FootballHudUI>();   // the score board and the shot button
+        }
         if (scene != First) return;
         // The fam barn's own item-to-animal table: the village BarnManager stays behind in the hub when the farm's scene is loaded.
         var famFarm = new GameObject("FamFarmManager").AddComponent<FamFarmManager>();

@@ -19,7 +19,7 @@ public static partial class Scenes
     // (the server holds several at once); `walk` maps have a portal to and from the hub.
     static readonly (string name, bool walk)[] Maps =
     {
-        ("SampleScene", false), ("City", true), ("KhuVucRung", true), ("Land", true), ("VuonCay", true), ("NhaTu", false), ("Arena", false),
+        ("SampleScene", false), ("City", true), ("KhuVucRung", true), ("Land", true), ("VuonCay", true), ("NhaTu", false), ("Arena", true),
         ("SanBanDem", false), ("NongTraiFam", false), ("WorldBossScene", false), ("DatKyNiem", false), ("SinhTon", false), ("SanBong", false),
     };
     public const string UIScene = "UIScene";

@@ -7,7 +7,7 @@ using TMPro;
 using UnityEngine;
 using Xunit;
 
-public class PetTests : IDisposable
+public partial class PetTests : IDisposable
 {
     readonly TestGame game = Fresh();
 
