@@ -5,7 +5,7 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-public class FarmingTests : IDisposable
+public partial class FarmingTests : IDisposable
 {
     const string Hat = "Hạt Giống Củ Cải Trắng", Cu = "Củ Cải Trắng";
     TestGame game = Fresh();   // replaced by a new boot where a test restarts the server
@@ -473,13 +473,14 @@ public class FarmingTests : IDisposable
         Minutes(500, () => trap.isTriggered.Value);
         Assert.True(trap.isTriggered.Value, "sprung within a game day");
 
-        // Bấm bẫy: bảng Oẳn tù tì; chọn Búa: thắng thì được Thỏ Rừng, thua/hòa thì thú chạy mất; bẫy được dọn.
+        // Bấm bẫy: bảng Oẳn tù tì; chọn Búa: thắng thì được Thỏ Rừng (hay thú cưng bẫy bắt được), thua/hòa thì thú chạy mất; bẫy được dọn.
         var rps = RPSManager.Instance;
+        string thu = trap.trappedPetIndex.Value >= 0 ? trap.catchablePetItems[trap.trappedPetIndex.Value].itemName : "Thỏ Rừng";
         PlayerLoopStandIn.SendMessage(trap.gameObject, "OnMouseDown");
         Assert.True(GameHost.RunUntil(() => rps.rpsPanel.activeSelf, 2f), "the RPS panel opens");
         rps.btnRock.onClick.Invoke();
         Assert.True(GameHost.RunUntil(() => rps.txtStatus.text.StartsWith("THẮNG! ") || rps.txtStatus.text.StartsWith("THUA! "), 2f), rps.txtStatus.text);
-        Assert.Equal(rps.txtStatus.text.StartsWith("THẮNG! ") ? 1 : 0, p.ServerCountItem("Thỏ Rừng"));
+        Assert.Equal(rps.txtStatus.text.StartsWith("THẮNG! ") ? 1 : 0, p.ServerCountItem(thu));
         Assert.True(GameHost.RunUntil(() => !trap.IsSpawned, 2f), "the trap is cleared");
     }
 

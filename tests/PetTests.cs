@@ -1034,19 +1034,20 @@ public partial class PetTests : IDisposable
         var rps = RPSManager.Instance;
         var tm = global::TimeManager.Instance;
 
-        // A trap set with a pet among its catches (the forest's trap, a pet at every spring); played until the player wins.
+        // The forest's trap, a pet among its catches at every spring; played until the player wins.
         bool thang = false;
+        string pet = null;
         for (int lan = 0; lan < 30 && !thang; lan++)
         {
             var bay = UnityEngine.Object.Instantiate(p.GetComponent<PlayerTrapPlacer>().normalTrapPrefab, p.transform.position, Quaternion.identity).GetComponent<AnimalTrap>();
-            bay.catchablePetItems.Add(Resources.Load<ItemData>("Items/Mèo Tam Thể"));
             bay.petCatchChance = 100f;
             bay.debugFastSnap = true;
             UnityEngine.SceneManagement.SceneManager.MoveGameObjectToScene(bay.gameObject, p.gameObject.scene);
             FishNet.InstanceFinder.ServerManager.Spawn(bay.gameObject);
             bay.ownerId.Value = p.accountUsername;
             for (int i = 0; i < 20; i++) tm.AdminSetTime(0, 0, 0, tm.currentHour.Value, (tm.currentMinute.Value + 1) % 60);
-            Assert.Equal((true, 0), (bay.isTriggered.Value, bay.trappedPetIndex.Value));
+            Assert.True(bay.isTriggered.Value && bay.trappedPetIndex.Value >= 0);
+            pet = bay.catchablePetItems[bay.trappedPetIndex.Value].itemName;
             PlayerLoopStandIn.SendMessage(bay.gameObject, "OnMouseDown");
             Assert.True(GameHost.RunUntil(() => rps.rpsPanel.activeSelf, 2f), "the RPS panel opens");
             rps.btnRock.onClick.Invoke();
@@ -1058,10 +1059,10 @@ public partial class PetTests : IDisposable
         Assert.True(thang, "won a round in 30");
 
         // Won: a new 1-star pet, its bag item under the record's id.
-        Assert.True(Shown("Chúc mừng! Bạn đã bắt được Pet: Mèo Tam Thể"));
+        Assert.True(Shown("Chúc mừng! Bạn đã bắt được Pet: " + pet));
         var rec = p.GetComponent<PlayerPetManager>().petSystemData.pets.Single();
-        Assert.Equal(("meo_tam_the", 1), (rec.petId, rec.starLevel));
-        Assert.Equal(rec.id, JsonUtility.FromJson<InventorySaveData>(p.serverInventoryJson).items.Single(i => i.itemName == Meo).instanceId);
+        Assert.Equal((Resources.Load<ItemData>("Items/" + pet).petReference.petId, 1), (rec.petId, rec.starLevel));
+        Assert.Equal(rec.id, JsonUtility.FromJson<InventorySaveData>(p.serverInventoryJson).items.Single(i => i.itemName == pet).instanceId);
         Saved(p, "pets_data", "\"id\":\"" + rec.id + "\"");
     }
 }
