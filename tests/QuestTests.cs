@@ -674,19 +674,29 @@ public class QuestTests : IDisposable
         Finished(p, 5, "Dẫn Người Giúp Việc Về");
     }
 
+    // Nets butterfly `i` of the player's map with the "Vợt" button that shows beside it when the player stands by it.
+    static void Net(PlayerStats p, int i)
+    {
+        var b = UnityEngine.Object.FindObjectsByType<ButterflyAI>(FindObjectsSortMode.None).First(x => x.gameObject.scene == p.gameObject.scene && x.name == NhiemVu6DuLieu.BUOM[i].ma);
+        UnityEngine.UI.Button vot = null;
+        for (int f = 0; f < 150 && vot == null; f++) { p.transform.position = b.transform.position; GameHost.Frame(); vot = ButtonSaying("Vợt"); }
+        Assert.True(vot != null, "net button beside " + b.name);
+        vot.onClick.Invoke();
+    }
+
     [Fact]
     public void OnlyTheDescribedButterfliesCountAndTheFlowerLadyTakesThem()
     {
         var p = Accept(6);
         var can = Saved(p.accountUsername).buom;
         int khac = Enumerable.Range(0, NhiemVu6DuLieu.BUOM.Length).First(i => !can.Contains(i));
-        p.CmdNvVotBuom(NhiemVu6DuLieu.BUOM[khac].ma);
+        Net(p, khac);
         GameHost.Frame(3);
         Assert.Empty(Book.td.daBat);
         foreach (int i in can)
         {
             GameHost.Frame(Wait(NhiemVuChinhConfig.Lay().giayChoTrinhLai));
-            p.CmdNvVotBuom(NhiemVu6DuLieu.BUOM[i].ma);
+            Net(p, i);
             GameHost.Frame(3);
         }
         Eventually(() => Saved(p.accountUsername).buoc == 2, "three netted");
