@@ -1181,24 +1181,29 @@ public class SocialTests : IDisposable
         Assert.True(GameHost.RunUntil(() => b2.gameObject.scene.name == "SanBong"), "back on the pitch");
         Assert.True(Said("Bạn đang có trận dở dang ở sân 1"));
 
-        // a, beside the ball and facing the goal its team attacks (team 1 defends the left one), shoots: a goal for a's fam, a its scorer.
-        b2.transform.position = pitch.ViTriTamSan + new Vector3(0f, 5f, 0f);   // b keeps off the ball's line
-        b2.GetComponent<Rigidbody2D>().position = b2.transform.position;
-        int side = a.GetComponent<PlayerFootball>().side.Value, dir = side == 0 ? 1 : -1;
-        a.transform.position = pitch.ball.ViTri - new Vector3(0.8f * dir, 0f, 0f);
+        // b, beside the ball and facing the goal its team attacks (team 1 defends the left one), holds the HUD's shot button to full power
+        // and lets go: a goal for b's fam, b its scorer.
+        a.transform.position = pitch.ViTriTamSan + new Vector3(0f, 5f, 0f);   // a keeps off the ball's line
         a.GetComponent<Rigidbody2D>().position = a.transform.position;
-        TestGame.Act(a);
-        a.GetComponent<PlayerController>().networkAnimState.Value = dir > 0 ? "Idle_Right" : "Idle_Left";
-        a.GetComponent<PlayerFootball>().CmdSut(1f);
+        int side = b2.GetComponent<PlayerFootball>().side.Value, dir = side == 0 ? 1 : -1;
+        b2.transform.position = pitch.ball.ViTri - new Vector3(0.8f * dir, 0f, 0f);
+        b2.GetComponent<Rigidbody2D>().position = b2.transform.position;
+        TestGame.Act(b2);
+        b2.GetComponent<PlayerController>().networkAnimState.Value = dir > 0 ? "Idle_Right" : "Idle_Left";
+        var sut = Serialized.Get<GameObject>(FootballHudUI.Instance, "nutSutRoot");
+        Assert.True(GameHost.RunUntil(() => sut.activeInHierarchy, 2f), "the shot button shows");
+        sut.GetComponent<UnityEngine.EventSystems.EventTrigger>().OnPointerDown(null);
+        Assert.True(GameHost.RunUntil(() => Serialized.Get<TMPro.TextMeshProUGUI>(FootballHudUI.Instance, "txtNutSut").text == "SÚT\n100%", 3f), "full power");
+        sut.GetComponent<UnityEngine.EventSystems.EventTrigger>().OnPointerUp(null);
         Assert.True(GameHost.RunUntil(() => (side == 0 ? pitch.tiSo1 : pitch.tiSo2).Value == 1, 5f), "goal");
         Assert.True(Said("VÀOOO!"));
-        Assert.True(GameHost.RunUntil(() => TestGame.Scalar($"SELECT goals FROM fb_scorers WHERE tour_id = {tour} AND username = @u", a.accountUsername) == 1));
+        Assert.True(GameHost.RunUntil(() => TestGame.Scalar($"SELECT goals FROM fb_scorers WHERE tour_id = {tour} AND username = @u", ub) == 1));
 
-        // Time is up at 1-0: a's fam is champion; a, the top scorer, gets 500 000 coins and 50 KC.
-        int coins = a.coins.Value, kc = a.diamonds.Value;
+        // Time is up at 1-0: b's fam is champion; b, the top scorer, gets 500 000 coins and 50 KC.
+        int coins = b2.coins.Value, kc = b2.diamonds.Value;
         Assert.True(GameHost.RunUntil(() => TestGame.Scalar($"SELECT state FROM fb_tournaments WHERE tour_id = {tour}") == 2, 400f), "the tournament ends");
-        Assert.Equal(a.GetComponent<PlayerFam>().famId.Value, TestGame.Scalar($"SELECT champion_fam FROM fb_tournaments WHERE tour_id = {tour}"));
-        Assert.True(GameHost.RunUntil(() => a.coins.Value == coins + 500000 && a.diamonds.Value == kc + 50), "top scorer's prize");
+        Assert.Equal(b2.GetComponent<PlayerFam>().famId.Value, TestGame.Scalar($"SELECT champion_fam FROM fb_tournaments WHERE tour_id = {tour}"));
+        Assert.True(GameHost.RunUntil(() => b2.coins.Value == coins + 500000 && b2.diamonds.Value == kc + 50), "top scorer's prize");
         tm.AdminSetTime(5, -1, -1, 8, 0);
     }
 
