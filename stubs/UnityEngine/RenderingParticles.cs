@@ -21,6 +21,7 @@ namespace UnityEngine
         public ParticleSystemRenderSpace alignment { get; set; }
     }
 
+    [RequireComponent(typeof(ParticleSystemRenderer))]   // as in Unity, a particle system comes with its renderer
     public sealed class ParticleSystem : Component
     {
         [Serializable]
