@@ -700,6 +700,7 @@ public class QuestTests : IDisposable
             GameHost.Frame(3);
         }
         Eventually(() => Saved(p.accountUsername).buoc == 2, "three netted");
+        Near(p, NhiemVuChinhDuLieu.NguoiGiao(6));
         p.CmdNvNopBuom();
         GameHost.Frame(3);
         Finished(p, 6, "Bắt Bướm Hiếm");
