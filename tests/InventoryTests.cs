@@ -593,37 +593,30 @@ public class InventoryTests : IDisposable
         PlayerLoopStandIn.SendMessage(npc.gameObject, "OnMouseDown");
         var ui = KhamDaUI.Instance;
         void Pick(Transform list, int row) => list.GetChild(row).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
-        // Here a server call's reply arrives within the call, before the panel starts the forge effect (HieuUngRenDo) that waits for it;
-        // the game's batch-mode path skips that effect, so the reply reaches the panel. The chosen gem is kept in the bag: the panel
-        // reads it again after the call.
-        Application.isBatchMode = true;
-        try
-        {
-            ui.nutTab[KhamDaUI.TAB_GHEP].onClick.Invoke();
-            Pick(ui.ghepDanhSach, 0);
-            Assert.Equal("Máu\nCấp 1", ui.ghepDanhSach.GetChild(0).Find("Ten").GetComponent<TMPro.TextMeshProUGUI>().text);
-            ui.ghepNut.onClick.Invoke();
-            Assert.StartsWith("Ghép thành công!", ui.ghepKetQua.text);
-            Assert.Equal(8500, p.coins.Value);
+        // The chosen gem is kept in the bag: the panel reads it again after the call. Each result shows when the forge effect ends.
+        ui.nutTab[KhamDaUI.TAB_GHEP].onClick.Invoke();
+        Pick(ui.ghepDanhSach, 0);
+        Assert.Equal("Máu\nCấp 1", ui.ghepDanhSach.GetChild(0).Find("Ten").GetComponent<TMPro.TextMeshProUGUI>().text);
+        ui.ghepNut.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => ui.ghepKetQua.text.StartsWith("Ghép thành công!")), ui.ghepKetQua.text);
+        Assert.Equal(8500, p.coins.Value);
 
-            ui.nutTab[KhamDaUI.TAB_KHAM].onClick.Invoke();
-            npc.btnSelectSlots[1].onClick.Invoke();
-            Assert.True(GameHost.RunUntil(() => Enumerable.Range(0, 7).Any(i => Shown(i) == "Đá Máu Cấp 2x2")));
-            GameHost.Frame(15);
-            Pick(ui.khamDanhSach, 1);
-            Assert.StartsWith("<b>Đá Máu Cấp 2</b>  →  CanhThienThan", ui.khamThongTin.text);
-            Assert.True(GameHost.RunUntil(() => ui.khamNutVang.interactable, 8f));
-            ui.khamNutVang.onClick.Invoke();   // 8000 coins, 75%
-            Assert.Matches("^Khảm (thành công|thất bại)", ui.khamKetQua.text);
-            Assert.Equal(500, p.coins.Value);
+        ui.nutTab[KhamDaUI.TAB_KHAM].onClick.Invoke();
+        npc.btnSelectSlots[1].onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Enumerable.Range(0, 7).Any(i => Shown(i) == "Đá Máu Cấp 2x2")));
+        GameHost.Frame(15);
+        Pick(ui.khamDanhSach, 1);
+        Assert.StartsWith("<b>Đá Máu Cấp 2</b>  →  CanhThienThan", ui.khamThongTin.text);
+        Assert.True(GameHost.RunUntil(() => ui.khamNutVang.interactable, 8f));
+        ui.khamNutVang.onClick.Invoke();   // 8000 coins, 75%
+        Assert.True(GameHost.RunUntil(() => ui.khamKetQua.text.StartsWith("Khảm thành công") || ui.khamKetQua.text.StartsWith("Khảm thất bại")), ui.khamKetQua.text);
+        Assert.Equal(500, p.coins.Value);
 
-            ui.nutTab[KhamDaUI.TAB_PHAN_GIAI].onClick.Invoke();
-            ui.pgTuChon.onClick.Invoke();
-            Assert.True(GameHost.RunUntil(() => ui.pgNut.interactable, 8f), ui.pgThongTin.text);
-            ui.pgNut.onClick.Invoke();
-            Assert.StartsWith("Phân giải 5 món", ui.pgKetQua.text);
-        }
-        finally { Application.isBatchMode = false; }
+        ui.nutTab[KhamDaUI.TAB_PHAN_GIAI].onClick.Invoke();
+        ui.pgTuChon.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => ui.pgNut.interactable, 8f), ui.pgThongTin.text);
+        ui.pgNut.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => ui.pgKetQua.text.StartsWith("Phân giải 5 món")), ui.pgKetQua.text);
         Assert.True(GameHost.RunUntil(() => !Row(p).Contains("CanhThienThan") && Row(p).Contains("Đá Máu") && TestGame.Scalar("SELECT coins FROM accounts WHERE username = @u", p.accountUsername) == 0, 5f), Row(p));
 
         ui.nutTab[KhamDaUI.TAB_KHAM].onClick.Invoke();   // no coins left: the socket buttons stay off

@@ -25,8 +25,7 @@ public class LoginTests : IDisposable
 
         // A name with a space is refused by the server's IsValidCharName (a client that skips the screen's own check).
         AuthManager.Instance.CmdRegister(user, pass, "Ten Sai", 0);
-        GameHost.Frame();
-        Assert.StartsWith("Tên nhân vật không được có dấu cách", ui.txtStatus.text);
+        Assert.True(GameHost.RunUntil(() => ui.txtStatus.text.StartsWith("Tên nhân vật không được có dấu cách")), ui.txtStatus.text);
 
         ui.btnSwitchToRegister.onClick.Invoke();
         ui.inputRegUser.text = user;

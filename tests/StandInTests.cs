@@ -1,5 +1,5 @@
 // What the game relies on from the stand-ins: coroutines that wait, destroyed objects equal to null, SyncVar changes seen by the server then
-// the client, and a [ServerRpc]'s `NetworkConnection conn = null` filled in with the caller (CodeGen).
+// the client, and a [ServerRpc] delivered on the next tick with its `NetworkConnection conn = null` filled in with the caller (CodeGen).
 using System.Collections;
 using System.Collections.Generic;
 using FishNet.Connection;
@@ -92,7 +92,8 @@ public class StandInTests : System.IDisposable
         var shop = go.AddComponent<Shop>();
         nm.ServerManager.Spawn(go, nm.ClientManager.Connection);
         shop.Buy();
-        Assert.NotNull(shop.caller);
+        Assert.Null(shop.caller);   // sent: it runs on the network's next tick, never inside the call
+        PlayerLoopStandIn.RunFrame(0.05f);
         Assert.Same(nm.ClientManager.Connection, shop.caller);
     }
 }

@@ -21,6 +21,7 @@ namespace UnityEngine
         public ParticleSystemRenderSpace alignment { get; set; }
     }
 
+    [RequireComponent(typeof(ParticleSystemRenderer))]   // Unity gives every ParticleSystem its renderer
     public sealed class ParticleSystem : Component
     {
         [Serializable]

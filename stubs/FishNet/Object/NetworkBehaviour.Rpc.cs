@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
+using System.Runtime.ExceptionServices;
 using FishNet.Connection;
 using FishNet.Object.Delegating;
 using FishNet.Object.Synchronizing.Internal;
@@ -72,7 +73,7 @@ namespace FishNet.Object
         public bool OwnerMatches(NetworkConnection conn) => Equals(Owner, conn);
 
         // One process: the server's copy and each client's copy of the object are this same object, so sending
-        // an RPC reads the written bytes back at once through the reader registered under the hash.
+        // an RPC queues the written bytes, read on delivery through the reader registered under the hash.
         public void SendServerRpc(uint hash, PooledWriter methodWriter, Channel channel, DataOrderType orderType)
         {
             Delegate del = FindRpc(RpcKind.Server, hash);
@@ -90,7 +91,7 @@ namespace FishNet.Object
             }
             Delegate del = FindRpc(RpcKind.Target, hash);
             if (del == null) return;
-            Deliver(methodWriter, reader => ((ClientRpcDelegate)del)(reader, channel));
+            Deliver(methodWriter, reader => ((ClientRpcDelegate)del)(reader, channel), target);
         }
 
         public void SendObserversRpc(uint hash, PooledWriter methodWriter, Channel channel, DataOrderType orderType, bool bufferLast, bool excludeServer, bool excludeOwner)
@@ -100,13 +101,76 @@ namespace FishNet.Object
             Deliver(methodWriter, reader => ((ClientRpcDelegate)del)(reader, channel));
         }
 
-        private void Deliver(PooledWriter methodWriter, Action<PooledReader> invoke)
+        private void Deliver(PooledWriter methodWriter, Action<PooledReader> invoke, NetworkConnection acting = null)
         {
-            PooledReader reader = ReaderPool.Retrieve(methodWriter.GetArraySegment().ToArray(), NetworkManager);
-            try { invoke(reader); }
-            catch (Exception e) { Debug.LogException(e); }
-            finally { reader.Store(); }
+            byte[] data = methodWriter.GetArraySegment().ToArray();
+            Queue(this, acting, () =>
+            {
+                PooledReader reader = ReaderPool.Retrieve(data, NetworkManager);
+                try { invoke(reader); }
+                finally { reader.Store(); }
+            });
         }
+
+        // Sent RPCs, in the order sent; the network delivers them on its next tick (TimeManager), never inside the call.
+        private static readonly Queue<(NetworkBehaviour behaviour, NetworkConnection acting, Action run)> Sent = new Queue<(NetworkBehaviour, NetworkConnection, Action)>();
+        private static NetworkBehaviour _deliveringBehaviour;
+        private static MethodBase _deliveringMethod;
+
+        private static void Queue(NetworkBehaviour behaviour, NetworkConnection acting, Action run)
+        {
+            lock (Sent) Sent.Enqueue((behaviour, acting ?? behaviour.ClientManager?.Connection, run));
+        }
+
+        // Inserted by CodeGen at the top of each [ServerRpc], [TargetRpc] and [ObserversRpc] method: a call is sent (queued with its
+        // arguments) and the method returns at once; when the queued call is delivered the method runs again and this lets its body run.
+        // A TargetRpc's body runs with its target as the acting client, the others with the client that was acting when sent.
+        public static bool RpcSent(NetworkBehaviour behaviour, MethodBase method, object[] args, NetworkConnection target)
+        {
+            if (ReferenceEquals(_deliveringBehaviour, behaviour) && _deliveringMethod == method)
+            {
+                _deliveringBehaviour = null; _deliveringMethod = null;
+                return false;
+            }
+            if (behaviour.NetworkManager == null || behaviour.NetworkManager.IsOffline)
+            {
+                Debug.LogWarning($"Cannot send {method.Name} because the network is not active.");
+                return true;
+            }
+            Queue(behaviour, target, () =>
+            {
+                _deliveringBehaviour = behaviour; _deliveringMethod = method;
+                try { method.Invoke(behaviour, args); }
+                catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
+                finally { _deliveringBehaviour = null; _deliveringMethod = null; }
+            });
+            return true;
+        }
+
+        // What was sent before this tick arrives now; what its handlers send arrives on a later tick. Calls on despawned or destroyed objects are dropped.
+        internal static void DeliverSent(FishNet.Managing.NetworkManager manager)
+        {
+            int count;
+            lock (Sent) count = Sent.Count;
+            for (int i = 0; i < count; i++)
+            {
+                (NetworkBehaviour behaviour, NetworkConnection acting, Action run) call;
+                lock (Sent) call = Sent.Dequeue();
+                if (call.behaviour == null) continue;
+                NetworkConnection previous = manager.ClientManager.Connection;
+                manager.ClientManager.SetActingClient(call.acting);
+                try { Run(call.run); }
+                finally { manager.ClientManager.SetActingClient(previous); }
+            }
+        }
+
+        private static void Run(Action a)
+        {
+            try { a(); }
+            catch (Exception e) { Debug.LogException(e); }
+        }
+
+        internal static void ClearSent() { lock (Sent) Sent.Clear(); }
 
         private Delegate FindRpc(RpcKind kind, uint hash)
         {

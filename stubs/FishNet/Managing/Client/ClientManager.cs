@@ -1,5 +1,6 @@
 // Stand-in for FishNet's FishNet.Managing.Client.ClientManager (FishNet runtime): the local clients of the in-process host.
 // Several clients can run in one process: the newest started is the acting client (Connection, ServerRpc caller, broadcast sender); SetActingClient chooses another.
+// The first (the one started when no other ran) is this machine's own: OnClientConnectionState is raised for it only, as the others are other machines' clients.
 using System;
 using System.Collections.Generic;
 using FishNet.Broadcast;
@@ -15,7 +16,7 @@ namespace FishNet.Managing.Client
     {
         private readonly List<NetworkConnection> _clients = new List<NetworkConnection>();
         private readonly Dictionary<Type, List<Delegate>> _handlers = new Dictionary<Type, List<Delegate>>();
-        private NetworkConnection _acting;
+        private NetworkConnection _acting, _own;
         private int _nextClientId;
 
         internal ClientManager(NetworkManager manager) => NetworkManager = manager;
@@ -37,19 +38,20 @@ namespace FishNet.Managing.Client
         // Connects a new local client to the in-process server; refused (Starting then Stopped) when the server is not running.
         public bool StartConnection()
         {
-            ServerManager.Raise(OnClientConnectionState, new ClientConnectionStateArgs(LocalConnectionState.Starting, 0));
+            bool first = _clients.Count == 0;
+            if (first) ServerManager.Raise(OnClientConnectionState, new ClientConnectionStateArgs(LocalConnectionState.Starting, 0));
             ServerManager server = NetworkManager.ServerManager;
             if (!server.Started)
             {
-                ServerManager.Raise(OnClientConnectionState, new ClientConnectionStateArgs(LocalConnectionState.Stopped, 0));
+                if (first) ServerManager.Raise(OnClientConnectionState, new ClientConnectionStateArgs(LocalConnectionState.Stopped, 0));
                 return true;
             }
             var conn = new NetworkConnection(NetworkManager, _nextClientId++);
             _clients.Add(conn);
             _acting = conn;
-            bool first = _clients.Count == 1;
+            if (first) _own = conn;
             server.ClientConnected(conn);
-            ServerManager.Raise(OnClientConnectionState, new ClientConnectionStateArgs(LocalConnectionState.Started, 0));
+            if (first) ServerManager.Raise(OnClientConnectionState, new ClientConnectionStateArgs(LocalConnectionState.Started, 0));
             server.ClientAuthenticated(conn);
             _acting = conn;
             if (!conn.IsActive) return true;
@@ -64,19 +66,20 @@ namespace FishNet.Managing.Client
         public bool StopConnection() => _acting != null && StopConnection(_acting);
 
         // Stops one local client: the server sees it leave (its objects despawned), then the last client leaving ends the client side of every
-        // object, then the client's Stopped (acting during its own events).
+        // object, then, for this machine's own client, its Stopped (acting during its own events).
         public bool StopConnection(NetworkConnection connection)
         {
             if (connection == null || !_clients.Contains(connection)) return false;
             NetworkConnection previous = _acting;
             _acting = connection;
-            ServerManager.Raise(OnClientConnectionState, new ClientConnectionStateArgs(LocalConnectionState.Stopping, 0));
+            bool own = connection == _own;
+            if (own) ServerManager.Raise(OnClientConnectionState, new ClientConnectionStateArgs(LocalConnectionState.Stopping, 0));
             NetworkManager.ServerManager.ClientDisconnected(connection);
             _clients.Remove(connection);
             if (_clients.Count == 0)
                 foreach (NetworkObject nob in NetworkManager.ServerManager.Objects.SpawnedSnapshot())
                     if (nob != null) nob.DeinitializeClient();
-            ServerManager.Raise(OnClientConnectionState, new ClientConnectionStateArgs(LocalConnectionState.Stopped, 0));
+            if (own) ServerManager.Raise(OnClientConnectionState, new ClientConnectionStateArgs(LocalConnectionState.Stopped, 0));
             _acting = previous != connection && _clients.Contains(previous) ? previous : (_clients.Count > 0 ? _clients[_clients.Count - 1] : null);
             return true;
         }

@@ -26,9 +26,9 @@ namespace FishNet.Managing.Timing
             return allowNegative || t > 0 ? t : 0;
         }
 
-        internal void ResetTick() { Tick = 0; _elapsed = 0; ServerUptime = 0; }
+        internal void ResetTick() { Tick = 0; _elapsed = 0; ServerUptime = 0; FishNet.Object.NetworkBehaviour.ClearSent(); }
 
-        // Called each frame by the NetworkManager: whole ticks elapsed are run (events raised per tick when someone listens).
+        // Called each frame by the NetworkManager: whole ticks elapsed are run (RPCs delivered, events raised per tick when someone listens).
         internal void AdvanceFrame(float deltaTime)
         {
             if (NetworkManager == null || NetworkManager.IsOffline || deltaTime <= 0f) return;
@@ -37,6 +37,7 @@ namespace FishNet.Managing.Timing
             uint ticks = (uint)(_elapsed / TickDelta);
             if (ticks == 0) return;
             _elapsed -= ticks * TickDelta;
+            FishNet.Object.NetworkBehaviour.DeliverSent(NetworkManager);   // the RPCs sent since the last tick arrive
             if (OnPreTick == null && OnTick == null && OnPostTick == null) { Tick += ticks; return; }
             for (uint i = 0; i < ticks; i++)
             {
