@@ -199,7 +199,7 @@ public static partial class Scenes
             ("thanhMau", Child(root, "ThanhMau").AddComponent<Image>()), ("txtNgheHienTai", Text(root, "TxtNghe")), ("txtKho", Text(root, "TxtKho")),
             ("khoContent", kho.transform), ("mauODo", Row(kho, "MauODo", "TxtCount")), ("ngheContent", nghe.transform), ("mauDongNghe", Row(nghe, "MauDongNghe", "Label")),
             ("btnThuHoach", Button(root, "BtnThuHoach")), ("btnNghiViec", Button(root, "BtnNghiViec")), ("btnMuaMau", Button(root, "BtnMuaMau")),
-            ("btnCapNhatNgoaiHinh", Button(root, "BtnNgoaiHinh")), ("oSoKimCuong", Input(root, "OSoKimCuong")),
+            ("btnCapNhatNgoaiHinh", Button(root, "BtnNgoaiHinh")), ("btnTheoChu", Button(root, "BtnTheoChu")), ("oSoKimCuong", Input(root, "OSoKimCuong")),
             ("khungNapDo", nap), ("btnMoNapDo", Button(root, "BtnMoNapDo")), ("napContent", napContent.transform), ("mauONap", Row(napContent.gameObject, "MauONap", "TxtCount")),
             ("oNapKimCuong", Input(root, "ONapKimCuong")), ("btnNapKimCuong", Button(root, "BtnNapKimCuong")),
             ("oGioiHanRua", Input(root, "OGioiHanRua")), ("btnDatGioiHanRua", Button(root, "BtnDatGioiHanRua")),

@@ -1,6 +1,7 @@
 // Quests area (host/Scenes.Quests.cs): the quest book panel, the quest givers that PlayerStats.NvDungCanh looks up by component name,
 // the check-in board with its manager, the yearly honours manager and the in-game guide, as Unity's scenes hold them.
 using System.Collections.Generic;
+using System.Linq;
 using FishNet.Object;
 using TMPro;
 using UnityEngine;
@@ -82,13 +83,17 @@ public static partial class Scenes
         Serialized.Set(panel, "btnNhan7", Button(o7, "BtnNhan"));
         canvas.SetActive(true);
 
-        // Yearly honours: the server's manager with its top-5 rewards (Inspector) and the client's board that keeps what it is sent.
+        // Yearly honours: the server's manager with its top-5 rewards (Inspector), the client's board (a tab a season and the year, the claim)
+        // that keeps what it is sent, and its HUD button.
         var honor = new GameObject("YearlyHonorManager", typeof(NetworkObject)).AddComponent<YearlyHonorManager>();
         for (int rank = 1; rank <= 5; rank++)
             honor.rewardConfigs.Add(new YearlyRewardConfig { topRank = rank, xuReward = 60000 - rank * 10000, diamondReward = 60 - rank * 10, itemsReward = new List<ItemData>() });
         var board = Canvas("VinhDanhCanvas").AddComponent<YearlyHonorUIManager>();
         board.mainPanel = Panel(board.gameObject, "MainPanel");
+        board.tabButtons = new[] { "TabXuan", "TabHa", "TabThu", "TabDong", "TabCaNam" }.Select(tab => Button(board.mainPanel, tab)).ToArray();
+        board.claimButton = Button(board.mainPanel, "BtnNhanThuong");
         board.mainPanel.SetActive(false);
+        Button(Canvas("VinhDanhHUDCanvas"), "NutVinhDanh").onClick.AddListener(board.TogglePanel);
 
         // The in-game guide: its panel (hidden until opened; the manager sits on it, so it fills the category buttons from their template
         // when first shown), the page's title and text, a close button, and the HUD button that opens it.

@@ -1,4 +1,4 @@
-// The social area's scene content: the hub's chat, friends, fam, bug-report and player-info panels, the bug-report HUD button, the fam
+// The social area's scene content: the hub's chat, friends, fam, bug-report and player-info panels, the friends, couple and bug-report HUD buttons, the fam
 // leaderboard; Ông Tơ and the couples' board in the Đất Kỷ Niệm plaza; a zone of the fam farm; a pitch of the
 // football tournament; on the player prefab, the name line and the fam nameplate.
 using UnityEngine;
@@ -28,6 +28,17 @@ public static partial class Scenes
         social.socialPanel = Panel(social.gameObject, "SocialPanel");
         social.friendsText = Text(social.socialPanel, "FriendsText");
         social.pendingText = Text(social.socialPanel, "PendingText");
+        social.chatText = Text(social.socialPanel, "ChatText");
+        social.inputTen = Input(social.socialPanel, "InputTen");
+        social.inputTinNhan = Input(social.socialPanel, "InputTinNhan");
+        social.btnKetBan = Button(social.socialPanel, "BtnKetBan");
+        social.btnDongY = Button(social.socialPanel, "BtnDongY");
+        social.btnHuyBan = Button(social.socialPanel, "BtnHuyBan");
+        social.btnNhanRieng = Button(social.socialPanel, "BtnNhanRieng");
+        social.socialPanel.SetActive(false);
+        // The HUD's friends button (the tutorial's "HudSocialBtn") and the couple's "Kết Duyên" button.
+        Button(Canvas("SocialHUDCanvas"), "HudSocialBtn").onClick.AddListener(social.TogglePanel);
+        Button(Canvas("KetDuyenHUDCanvas"), "NutKetDuyen").onClick.AddListener(KetDuyenUI.Mo);
         Canvas("FamCanvas").AddComponent<FamPanelUI>();
         var bug = Canvas("BugReportCanvas").AddComponent<BugReportUI>();
         Button(Canvas("BugReportHUDCanvas"), "NutBaoLoi").onClick.AddListener(bug.TogglePanel);

@@ -810,7 +810,7 @@ public class MinigameTests : IDisposable
         Assert.True(GameHost.RunUntil(() => Noticed("Phân Thân được ĐĂNG KÝ đấu trường rùa tối đa 3 lần mỗi ngày"), 1f), string.Join("\n", notices));
         Ui<UnityEngine.UI.Button>("btnCapNhatNgoaiHinh").onClick.Invoke();
         Assert.True(GameHost.RunUntil(() => Noticed("Phân Thân đã mặc bộ đồ hiện tại của bạn."), 1f), string.Join("\n", notices));
-        p.GetComponent<PlayerClone>().CmdBatTatTheoChu();   // the client's own call: no button sends it
+        Ui<UnityEngine.UI.Button>("btnTheoChu").onClick.Invoke();
         Assert.True(GameHost.RunUntil(() => Noticed("Phân Thân thôi đi theo bạn.") && puppet == null, 2f), "it stays home");
 
         // He logs out: the clone is saved and turns up in the city, where it picks up what lies on the ground.

@@ -48,6 +48,9 @@ public class ClonePanelUI : MonoBehaviour
         "Nó giữ bộ đó mãi cho tới lần bấm sau — không bám theo trang bị theo thời gian thực.")]
     [SerializeField] private Button btnCapNhatNgoaiHinh;
 
+    [Tooltip("Bật/tắt cho phân thân đi theo chủ.")]
+    [SerializeField] private Button btnTheoChu;
+
     [SerializeField] private TMP_InputField oSoKimCuong;
 
     [Header("Nạp đồ từ ba lô")]
@@ -107,6 +110,7 @@ public class ClonePanelUI : MonoBehaviour
         });
         Gan(btnMuaMau, DatTranHoiMau);
         Gan(btnCapNhatNgoaiHinh, () => { if (PlayerClone.Local != null) PlayerClone.Local.CmdCapNhatNgoaiHinh(); });
+        Gan(btnTheoChu, () => { if (PlayerClone.Local != null) PlayerClone.Local.CmdBatTatTheoChu(); });
         Gan(btnMoNapDo, BatTatNapDo);
         Gan(btnNapKimCuong, NapKimCuong);
         Gan(btnDatGioiHanRua, DatGioiHanRua);

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.UI;
 
 /// <summary>
 /// [UI][CLIENT] Bảng Vinh Danh cả năm: giữ top Xuân, Hạ, Thu, Đông và Tổng năm mà
@@ -10,6 +11,11 @@ public class YearlyHonorUIManager : MonoBehaviour
     public static YearlyHonorUIManager Instance;
 
     public GameObject mainPanel;
+    [Tooltip("Nút tab: 0 = Mùa Xuân, 1 = Mùa Hè, 2 = Mùa Thu, 3 = Mùa Đông, 4 = Cả Năm")]
+    public Button[] tabButtons;
+    [Tooltip("Nhận thưởng Top 5 cả năm của năm ngoái (chỉ Tháng 1)")]
+    public Button claimButton;
+    private int tabDangXem;
 
     public List<SpringTopData> springTop = new List<SpringTopData>();
     public List<SummerTopData> summerTop = new List<SummerTopData>();
@@ -22,6 +28,32 @@ public class YearlyHonorUIManager : MonoBehaviour
     {
         if (Instance == null) Instance = this;
         else if (Instance != this) Destroy(gameObject);
+    }
+
+    private void Start()
+    {
+        for (int i = 0; tabButtons != null && i < tabButtons.Length; i++)
+        {
+            int tab = i;
+            if (tabButtons[i] != null) tabButtons[i].onClick.AddListener(() => ChonTab(tab));
+        }
+        if (claimButton != null)
+            claimButton.onClick.AddListener(() => YearlyHonorManager.Instance?.RequestClaimYearlyRewardServerRpc());
+    }
+
+    /// <summary>Nút Talnetix Danh trên HUD: mở/đóng bảng; mở thì tải tab đang xem.</summary>
+    public void TogglePanel()
+    {
+        if (mainPanel == null) return;
+        mainPanel.SetActive(!mainPanel.activeSelf);
+        if (mainPanel.activeSelf) ChonTab(tabDangXem);
+    }
+
+    /// <summary>Chọn tab và xin server top của tab đó.</summary>
+    public void ChonTab(int tab)
+    {
+        tabDangXem = tab;
+        YearlyHonorManager.Instance?.RequestTopDataServerRpc(tab);
     }
 
     /// <summary>Đóng bảng (khi qua map).</summary>

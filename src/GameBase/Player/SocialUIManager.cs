@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Text;
 using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 using FriendInfo = PlayerFriendManager.FriendInfo;
 
 /// <summary>
@@ -20,11 +21,63 @@ public class SocialUIManager : MonoBehaviour
     public TextMeshProUGUI friendsText;
     [Tooltip("Chữ danh sách lời mời đang chờ")]
     public TextMeshProUGUI pendingText;
+    [Tooltip("Chữ danh sách người đã nhắn riêng, kèm trạng thái online")]
+    public TextMeshProUGUI chatText;
+
+    [Header("Ô nhập & nút")]
+    [Tooltip("Tên người chơi cho các nút bên dưới")]
+    public TMP_InputField inputTen;
+    [Tooltip("Nội dung tin nhắn riêng (tối đa 300 ký tự)")]
+    public TMP_InputField inputTinNhan;
+    public Button btnKetBan;
+    public Button btnDongY;
+    [Tooltip("Huỷ bạn / từ chối lời mời")]
+    public Button btnHuyBan;
+    public Button btnNhanRieng;
 
     readonly List<FriendInfo> banBe = new List<FriendInfo>();
+    readonly Dictionary<string, bool> nguoiChatOnline = new Dictionary<string, bool>();
 
     void Awake() { Instance = this; }
     void OnDestroy() { if (Instance == this) Instance = null; }
+
+    void Start()
+    {
+        Gan(btnKetBan, (toi, ten) => toi.CmdSendFriendRequest(ten));
+        Gan(btnDongY, (toi, ten) => toi.CmdAcceptFriend(ten));
+        Gan(btnHuyBan, (toi, ten) => toi.CmdRemoveFriend(ten));
+        Gan(btnNhanRieng, (toi, ten) =>
+        {
+            if (inputTinNhan == null) return;
+            toi.CmdSendPrivateMessage(ten, inputTinNhan.text);
+            inputTinNhan.text = "";
+        });
+    }
+
+    /// <summary>Gắn nút: bấm là gọi server với tên trong ô nhập.</summary>
+    void Gan(Button nut, System.Action<PlayerFriendManager, string> lam)
+    {
+        if (nut == null) return;
+        nut.onClick.AddListener(() =>
+        {
+            PlayerFriendManager toi = Toi;
+            string ten = inputTen != null ? inputTen.text.Trim() : "";
+            if (toi != null && ten.Length > 0) lam(toi, ten);
+        });
+    }
+
+    /// <summary>Nút Bạn bè trên HUD: mở/đóng bảng; mở thì xin lại danh sách bạn và trạng thái người đã nhắn riêng.</summary>
+    public void TogglePanel()
+    {
+        if (socialPanel == null) return;
+        bool mo = !socialPanel.activeSelf;
+        socialPanel.SetActive(mo);
+        if (!mo) return;
+        RefreshFriendsTab();
+        RefreshPendingTab();
+        PlayerFriendManager toi = Toi;
+        if (toi != null && toi.activeChatPartners.Count > 0) toi.CmdRequestOnlineStatus(new List<string>(toi.activeChatPartners));
+    }
 
     static PlayerFriendManager Toi
     {
@@ -62,8 +115,13 @@ public class SocialUIManager : MonoBehaviour
     public void OnReceiveOnlineStatus(List<FriendInfo> list)
     {
         if (list == null) return;
-        foreach (FriendInfo f in list) DatOnline(f.name, f.isOnline);
+        foreach (FriendInfo f in list)
+        {
+            DatOnline(f.name, f.isOnline);
+            nguoiChatOnline[f.name] = f.isOnline;
+        }
         VeBanBe();
+        VeNguoiChat();
     }
 
     public void UpdateFriendOnlineStatus(string friendName, bool isOnline)
@@ -83,7 +141,19 @@ public class SocialUIManager : MonoBehaviour
         if (friendsText == null) return;
         var sb = new StringBuilder();
         foreach (FriendInfo f in banBe)
-            sb.Append(f.isOnline ? "<color=#7CFF9A>●</color> " : "<color=#808080>●</color> ").Append(f.name).Append('\n');
+            sb.Append(Cham(f.isOnline)).Append(f.name).Append('\n');
         friendsText.text = banBe.Count == 0 ? "Chưa có bạn bè nào." : sb.ToString();
+    }
+
+    static string Cham(bool online) => online ? "<color=#7CFF9A>●</color> " : "<color=#808080>●</color> ";
+
+    void VeNguoiChat()
+    {
+        PlayerFriendManager toi = Toi;
+        if (chatText == null || toi == null) return;
+        var sb = new StringBuilder();
+        foreach (string ten in toi.activeChatPartners)
+            sb.Append(Cham(nguoiChatOnline.TryGetValue(ten, out bool online) && online)).Append(ten).Append('\n');
+        chatText.text = sb.ToString();
     }
 }

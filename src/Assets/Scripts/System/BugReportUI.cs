@@ -33,6 +33,7 @@ public class BugReportUI : MonoBehaviour
     [SerializeField] private Button detailCloseBtn;
     private TMP_InputField adminReplyInput;
     private Button adminReplyBtn;
+    private Button detailDeleteBtn;
     private Button tabAdminBtn;
     private bool laAdmin;
 
@@ -196,6 +197,18 @@ public class BugReportUI : MonoBehaviour
                 if (BugReportManager.Instance == null) return;
                 BugReportManager.Instance.CmdAdminReply(idDangXem, adminReplyInput.text);
                 adminReplyInput.text = ""; // xóa ô trả lời sau khi gửi
+            });
+        }
+
+        if (detailDeleteBtn != null)
+        {
+            detailDeleteBtn.onClick.RemoveAllListeners();
+            detailDeleteBtn.onClick.AddListener(() =>
+            {
+                if (idDangXem < 0 || BugReportManager.Instance == null) return;
+                BugReportManager.Instance.CmdDeleteReport(idDangXem); // server tải lại danh sách sau khi xoá
+                if (detailView) detailView.SetActive(false);
+                if (listView) listView.SetActive(true);
             });
         }
 
@@ -429,6 +442,10 @@ public class BugReportUI : MonoBehaviour
 
         detailCloseBtn = CreateButton(detailView.transform, "Btn_DetailClose", new Vector2(150, 40), new Vector2(0, -185));
         detailCloseBtn.GetComponentInChildren<TextMeshProUGUI>(true).text = "Quay Lại";
+
+        // Nút xoá báo cáo — server chỉ cho xoá báo cáo admin đã trả lời
+        detailDeleteBtn = CreateButton(detailView.transform, "Btn_DetailDelete", new Vector2(120, 40), new Vector2(-200, -185));
+        detailDeleteBtn.GetComponentInChildren<TextMeshProUGUI>(true).text = "Xoá";
 
         // Ô nhập + nút trả lời — chỉ  admin thấy
         adminReplyInput = CreateInputField(detailView.transform, "Input_AdminReply", new Vector2(400, 40), new Vector2(-95, -185), false);
