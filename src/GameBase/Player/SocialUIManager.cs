@@ -6,7 +6,8 @@ using UnityEngine.UI;
 using FriendInfo = PlayerFriendManager.FriendInfo;
 
 /// <summary>
-/// Bảng Bạn Bè phía client: danh sách bạn kèm trạng thái online, lời mời đang chờ và thông báo.
+/// Bảng Bạn Bè phía client: danh sách bạn kèm trạng thái online, lời mời đang chờ, người đã nhắn riêng và thông báo;
+/// các nút Kết bạn / Đồng ý / Huỷ bạn / Nhắn riêng theo tên trong ô nhập.
 /// PlayerFriendManager (TargetRpc) đẩy số liệu vào đây; làm mới thì xin lại server.
 /// </summary>
 public class SocialUIManager : MonoBehaviour
