@@ -6,7 +6,7 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-public class InventoryTests : IDisposable
+public partial class InventoryTests : IDisposable
 {
     readonly TestGame game = new TestGame();
     readonly List<string> notices = new List<string>();

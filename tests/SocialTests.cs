@@ -6,7 +6,7 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-public class SocialTests : IDisposable
+public partial class SocialTests : IDisposable
 {
     readonly TestGame game = new TestGame();
     readonly List<string> log = new List<string>();
@@ -300,9 +300,8 @@ public class SocialTests : IDisposable
     {
         var b = game.Login();
         var a = game.Login(newClient: true);
-        PlayerInfoManager.Instance.RequestPlayerInfo(b.playerName.Value);
-        GameHost.Frame(2);
-        Assert.Contains(b.playerName.Value, PlayerInfoPanelUI.Instance.titleText.text);
+        Tap(b, "ThongTin");   // b's character tapped, then Thông tin
+        Assert.True(GameHost.RunUntil(() => PlayerInfoPanelUI.Instance.titleText.text.Contains(b.playerName.Value)), PlayerInfoPanelUI.Instance.titleText.text);
         Assert.True(PlayerInfoPanelUI.Instance.panel.activeSelf);
     }
 

@@ -43,6 +43,13 @@ public class PlayerNameUI : NetworkBehaviour
         }
     }
 
+    // Chạm vào nhân vật của người khác: mở bảng Thông tin / Hành Động / Kết Duyên / Tặng quà.
+    void OnMouseDown()
+    {
+        if (UIClickGuard.IsPointerOverUI() || stats == null || stats == PlayerStats.Instance) return;
+        ChamNguoiChoiUI.Mo(stats.playerName.Value);
+    }
+
     // Hàm này sẽ tự chạy khi SyncVar thay đổi giá trị. Code sẽ cực kỳ SẠCH!
     private void OnNameChanged(string prev, string next, bool asServer)
     {

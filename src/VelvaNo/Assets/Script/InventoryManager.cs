@@ -186,6 +186,9 @@ public class InventoryManager : MonoBehaviour
         if (selectedSlot == null || selectedSlot.currentItem == null) { HideActionMenu(); return; }
         ItemData itemToUse = selectedSlot.currentItem;
 
+        // Món có lệnh server riêng (đồ sự kiện, thú cưỡi, đồ nuôi thú, sưu tầm) đi lệnh đó, không qua hồi máu / mặc đồ.
+        if (selectedSlot.DungLenhRieng()) return;
+
         if (itemToUse.petExpProvide > 0 && !itemToUse.isGiftBox)
         {
             // Đồ Pet: dùng trực tiếp nếu không hồi máu, hoặc khi panel Pet đang mở.

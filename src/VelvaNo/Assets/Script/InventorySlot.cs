@@ -171,6 +171,37 @@ public class InventorySlot : MonoBehaviour, IPointerClickHandler, IPointerEnterH
         GameNotice.Show(L.F("{0} không dùng trực tiếp được.", L.Ten(currentItem.itemName)), GameNotice.Kind.Info);
     }
 
+    /// <summary>
+    /// Món có lệnh server riêng (đồ sự kiện, thú cưỡi/bóng bay, kẹo/đồ nuôi thú, đồ sưu tầm): gửi (ô, tên, số lượng) tới lệnh đó.
+    /// Trả về false nếu món không có lệnh riêng.
+    /// </summary>
+    public bool DungLenhRieng()
+    {
+        PlayerStats stats = PlayerStats.Instance;
+        int o = InventoryManager.Instance.GetSlotIndex(this);
+        ItemData mon = currentItem;
+        string ten = mon.itemName;
+        if (stats == null || o < 0) return false;
+
+        if (ThuCuoiChiSo.LaDoDongHanh(mon)) stats.CmdChonThuCuoi(o, ten);
+        else if (mon.LaDoNuoiThu()) stats.CmdDungDoNuoiThu(o, ten, amount);
+        else if (mon.LaSuuTam()) stats.CmdHocSuuTam(o, ten, amount);
+        else if (SuKienTetConfig.LaDoTet(mon)) stats.CmdSkMo(o, ten, amount);
+        else if (TraoCoConfig.LaPhongBao(mon)) stats.CmdTcMo(o, ten, amount);
+        else if (CuaKenhConfig.LaRuong(mon)) stats.CmdCkMo(o, ten, amount);
+        else if (CuaKenhConfig.LaKem(mon)) stats.CmdCkAnKem(o, ten, amount);
+        else if (GiangSinhConfig.LaTat(mon)) stats.CmdGsMoTat(o, ten, amount);
+        else if (GiangSinhConfig.LaTui(mon)) stats.CmdGsMoTui(o, ten, amount);
+        else if (GioToConfig.LaRuong(mon)) stats.CmdGtMo(o, ten, amount);
+        else if (TrungThuConfig.LaBanh(mon)) stats.CmdTtAn(o, ten, amount);
+        else if (HalloweenConfig.LaRuong(mon)) stats.CmdHwMo(o, ten, amount);
+        else if (HalloweenConfig.LaBoDo(mon)) stats.CmdHwMac(o, ten);
+        else if (HalloweenConfig.LaKeo(mon)) stats.CmdHwAnKeo(o, ten, amount);
+        else if (SuKienHoaConfig.SoBiKip(mon.name) >= 0 || SuKienHoaConfig.SoVe(mon.name) > 0) stats.CmdHoaDung(o, ten);
+        else return false;
+        return true;
+    }
+
     // ------------------------------------------------------------------ BẤM / RÊ
 
     public void OnPointerClick(PointerEventData e)
