@@ -100,8 +100,8 @@ public class MinigameTests : IDisposable
         Assert.True(Saved(user, "crime_points", 100), "crime saved");
         Assert.Contains("Củ Cải Trắng", TestGame.Text("SELECT inventory_data FROM accounts WHERE username = @u", user) ?? p.serverInventoryJson);
 
-        // The sentence starts at the next game hour (24 hours, one gone) and is kept in prison_inmates.
-        Assert.Equal("Giờ của ngươi đã hết, đợi chút ta đang làm thủ tục thả tự do...", AskWarden(p));
+        // The sentence starts at the arrest (24 hours), counts down each game hour and is kept in prison_inmates.
+        Assert.Equal("Ngươi còn phải lao động công ích 24 giờ (game) nữa mới được thả!", AskWarden(p));
         NextHour();
         Assert.True(Inmate(user, 23), "sentence saved");
         Assert.Equal("Ngươi còn phải lao động công ích 23 giờ (game) nữa mới được thả!", AskWarden(p));

@@ -89,6 +89,7 @@ public class CrimeSystem : NetworkBehaviour
         if (stats.isImprisoned.Value) return;
         stats.isImprisoned.Value = true;
         stats.SaveToDatabase(); // luu vao DB ngay
+        if (PrisonManager.Instance != null) PrisonManager.Instance.RegisterInmate(stats); // ban an bat dau tu luc bi bat
         Debug.Log($"[CrimeSystem] {stats.playerName.Value} DAY DIEM TOI AC! Dang chuyen vao Nha Tu...");
 
         // Teleport qua Scene Nha Tu bang PlayerTeleport
