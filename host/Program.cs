@@ -1,6 +1,6 @@
 // The game's start program: what Unity does when the build starts. It loads the first scene, takes the Host button's path when there is
-// no -server (the game's NetworkConnectUI starts the dedicated server itself on -server), starts the bot on -bot, then runs the player loop
-// in real time until Ctrl+C or Application.Quit. The game reads the command line itself (Environment.GetCommandLineArgs): -server, -dbconn, -bot...
+// no -server (the game's NetworkConnectUI starts the dedicated server itself on -server, the game's BotDangNhap the bot on -bot), then runs
+// the player loop in real time until Ctrl+C or Application.Quit. The game reads the command line itself (Environment.GetCommandLineArgs): -server, -dbconn, -bot...
 using System;
 using System.Diagnostics;
 using System.Threading;
@@ -15,7 +15,6 @@ public static class Program
 
         GameHost.Boot();
         if (!GameHost.HasArg("-server")) GameHost.PressHostButton();
-        if (BotCauHinh.Bat) GameHost.StartBot();
 
         var clock = Stopwatch.StartNew();
         double last = clock.Elapsed.TotalSeconds;
