@@ -8,7 +8,7 @@ using System.Reflection;
 using UnityEngine;
 using Xunit;
 
-public class QuestTests : IDisposable
+public partial class QuestTests : IDisposable
 {
     readonly TestGame game = new TestGame();
     readonly List<string> notices = new List<string>();
@@ -100,6 +100,12 @@ public class QuestTests : IDisposable
     {
         var p = game.Login(row: "huong_dan = 1001");
         TestGame.Act(p);
+        AcceptTheMayorsQuest(p);
+    }
+
+    // Beside the Mayor: his greet button opens his dialog, its pages lead to its accept button, which takes the first quest.
+    static void AcceptTheMayorsQuest(PlayerStats p)
+    {
         p.transform.position = Mayor(p) + new Vector3(1f, 0f, 0f);
         Assert.True(GameHost.RunUntil(() => ButtonSaying("Nhiệm vụ") != null, 10f), "greet button over the Mayor");
         ButtonSaying("Nhiệm vụ").onClick.Invoke();
@@ -108,8 +114,7 @@ public class QuestTests : IDisposable
         for (int i = 0; i < 5 && ButtonSaying("Nhận nhiệm vụ") == null; i++) { ButtonSaying("Tiếp")?.onClick.Invoke(); GameHost.Frame(); }
         Assert.NotNull(ButtonSaying("Nhận nhiệm vụ"));
         ButtonSaying("Nhận nhiệm vụ").onClick.Invoke();
-        GameHost.Frame(3);
-        Assert.Equal(1, Book.td.buoc);
+        Assert.True(GameHost.RunUntil(() => Book.td.buoc == 1), "the book shows the quest taken");
         Eventually(() => Saved(p.accountUsername).buoc == 1, "quest accepted");
     }
 

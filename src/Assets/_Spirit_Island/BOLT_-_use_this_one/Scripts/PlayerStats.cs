@@ -449,6 +449,7 @@ public partial class PlayerStats : NetworkBehaviour
             int n = Mathf.Min(HuongDanConfig.QUA_CUOI_VAT_PHAM.Length, HuongDanConfig.QUA_CUOI_SO_LUONG.Length);
             for (int i = 0; i < n; i++) HdPhat(HuongDanConfig.QUA_CUOI_VAT_PHAM[i], HuongDanConfig.QUA_CUOI_SO_LUONG[i]);
             Debug.Log($"[Hướng dẫn] {accountUsername} hoàn thành hướng dẫn tân thủ.");
+            NvGuiTrangThai(); // sổ nhiệm vụ biết ngay là đã được nhận nhiệm vụ
         }
     }
 

@@ -299,6 +299,7 @@ public partial class PlayerStats : NetworkBehaviour
             if (!hdDaNap || HuongDanConfig.LaKetThuc(hdBuoc)) return;
             hdBuoc = 1001;
             DatabaseManager.Instance?.HuongDanGhi(accountUsername, hdBuoc);
+            NvGuiTrangThai(); // sổ nhiệm vụ biết ngay là đã được nhận nhiệm vụ
         }
         catch (Exception ex)
         {
