@@ -275,13 +275,11 @@ public class EconomyTests : IDisposable
         var b = Enter("coins = 0", newClient: true);
         TestGame.Act(b);
         b.GetComponent<PlayerWanderer>().CmdAcceptQuest();
-        GameHost.Frame(2);
-        Assert.Equal(b.accountUsername, w.Accepter);
+        Assert.True(GameHost.RunUntil(() => w.Accepter == b.accountUsername), w.Accepter);
         ActOn(a);
         ui.btnAccept.onClick.Invoke();
-        GameHost.Frame(2);
-        Assert.True(Noticed("Người khác nhanh tay hơn rồi!"), string.Join("\n", notices));
-        Assert.Equal("Đã có người nhận", ui.txtQuestTitle.text);
+        Assert.True(GameHost.RunUntil(() => Noticed("Người khác nhanh tay hơn rồi!")), string.Join("\n", notices));
+        Assert.True(GameHost.RunUntil(() => ui.txtQuestTitle.text == "Đã có người nhận"), ui.txtQuestTitle.text);
 
         // B leaves the server: the quest is free again; A takes it and hands it in for the coins.
         TestGame.Act(b);
@@ -290,28 +288,24 @@ public class EconomyTests : IDisposable
         Assert.Equal("", w.Accepter);
         ActOn(a);
         ui.btnAccept.onClick.Invoke();
-        GameHost.Frame(3);
-        Assert.Equal(a.accountUsername, w.Accepter);
-        Assert.Equal("NHIỆM VỤ CỦA BẠN", ui.txtQuestTitle.text);
+        Assert.True(GameHost.RunUntil(() => w.Accepter == a.accountUsername), w.Accepter);
+        Assert.True(GameHost.RunUntil(() => ui.txtQuestTitle.text == "NHIỆM VỤ CỦA BẠN"), ui.txtQuestTitle.text);
         int amount = w.QuestAmount;
         Assert.True(ui.rewardChoiceGroup.activeSelf);
         ui.btnRewardGold.onClick.Invoke();
-        GameHost.Frame(3);
-        Assert.True(Noticed("Hoàn thành nhiệm vụ! nhận 3,000 xu."), string.Join("\n", notices));
-        Assert.Equal(3000, a.coins.Value);
+        Assert.True(GameHost.RunUntil(() => Noticed("Hoàn thành nhiệm vụ! nhận 3,000 xu.")), string.Join("\n", notices));
+        Assert.True(GameHost.RunUntil(() => a.coins.Value == 3000), a.coins.Value.ToString());
         Assert.True(GameHost.RunUntil(() => Col("coins", a.accountUsername) == 3000 && Inventory(a.accountUsername).Contains("\"amount\":" + (9 - amount))), Inventory(a.accountUsername));
 
         // A second hand-in without taking the next quest is refused.
         ui.btnRewardGold.onClick.Invoke();
-        GameHost.Frame(3);
-        Assert.True(Noticed("Bạn không phải người đang làm nhiệm vụ này."));
+        Assert.True(GameHost.RunUntil(() => Noticed("Bạn không phải người đang làm nhiệm vụ này.")));
         Assert.Equal(3000, a.coins.Value);
 
         // The next quest, taken and not brought back in time (3 to 7 minutes): it is dropped and the old man asks again.
         Assert.True(w.HasQuest);
         ui.btnAccept.onClick.Invoke();
-        GameHost.Frame(2);
-        Assert.Equal(a.accountUsername, w.Accepter);
+        Assert.True(GameHost.RunUntil(() => w.Accepter == a.accountUsername), w.Accepter);
         Assert.True(GameHost.RunUntil(() => w.Accepter == "", w.maxQuestSeconds + 10f), "expired");
         Assert.True(w.HasQuest);
     }
@@ -460,10 +454,12 @@ public class EconomyTests : IDisposable
         tm.AdminAdvanceToNextDay();
         TestGame.Act(mayor);
         em.DonateForCandidacyServerRpc(donation);
+        Assert.True(GameHost.RunUntil(() => em.currentBudget.Value == donation), "donated " + em.currentBudget.Value);
         tm.AdminSetTime(30, 1, year, 8, 0);
         tm.AdminAdvanceToNextDay();
         TestGame.Act(voter);
         em.CastVoteServerRpc(0);
+        Assert.True(GameHost.RunUntil(() => em.candidates.Count > 0 && em.candidates[0].votes == 1), "voted");
         tm.AdminSetTime(30, 2, year, 8, 0);
         tm.AdminAdvanceToNextDay();
         GameHost.Frame(2);

@@ -370,8 +370,8 @@ public class MinigameTests : IDisposable
         Assert.True(game.minigamePanel.activeSelf || game.tensionPanel.activeSelf);
         Assert.Equal(2, p.ServerCountItem("BayCa"));
         Assert.True(GameHost.RunUntil(() => !game.DangChoi, 20f), "the time runs out");
+        Assert.True(GameHost.RunUntil(() => Noticed("Cá đã sổng mất, rọ trôi theo dòng nước.") || Noticed("Bắt được CaChepThu!")), string.Join("\n", notices));
         bool lost = Noticed("Cá đã sổng mất, rọ trôi theo dòng nước.");   // the tension bar may hold a fish that stays in the net by itself
-        Assert.True(lost || Noticed("Bắt được CaChepThu!"), string.Join("\n", notices));
         Assert.Equal(lost ? 0 : 1, p.ServerCountItem("CaChepThu"));
         notices.Clear();
 
@@ -536,8 +536,11 @@ public class MinigameTests : IDisposable
         var em = FarmElectionManager.Instance;
         Clock.AdminSetTime(30, 12, year - 1, 8, 0); Clock.AdminAdvanceToNextDay();
         TestGame.Act(mayor); em.DonateForCandidacyServerRpc(200000);
+        Assert.True(GameHost.RunUntil(() => Noticed("Đã góp 200,000 xu vào quỹ tranh cử!")), string.Join("\n", notices));
         Clock.AdminSetTime(30, 1, year, 8, 0); Clock.AdminAdvanceToNextDay();
+        int before = notices.Count;
         TestGame.Act(b); em.CastVoteServerRpc(0);
+        Assert.True(GameHost.RunUntil(() => notices.Count > before), "the vote answered");   // (B, at level 1, is refused: the mayor is the only candidate)
         Clock.AdminSetTime(30, 2, year, 8, 0); Clock.AdminAdvanceToNextDay();
         GameHost.Frame(2);
 
@@ -611,7 +614,7 @@ public class MinigameTests : IDisposable
         var guardian = UnityEngine.Object.FindObjectsByType<TreasureMonsterAI>(FindObjectsSortMode.None).Single(m => m.gameObject.scene == p.gameObject.scene);
         Place(p, guardian.transform.position + new Vector3(2f, 0f));
         Assert.True(GameHost.RunUntil(() => p.CurrentHealth == 85f, 3f), "bitten: " + p.CurrentHealth);
-        Assert.Equal(Color.red, p.GetComponentInChildren<SpriteRenderer>().color);
+        Assert.True(GameHost.RunUntil(() => p.GetComponentInChildren<SpriteRenderer>().color == Color.red, 1f), "flashes red: " + p.GetComponentInChildren<SpriteRenderer>().color);
 
         // In the arena: a turtle left beside the monster, its owner out of leash, is eaten.
         SignUp(p);
@@ -683,7 +686,7 @@ public class MinigameTests : IDisposable
         Field<UnityEngine.UI.Button>(shop, "sellAllBtn").onClick.Invoke();
         Assert.True(GameHost.RunUntil(() => p.coins.Value > 0, 1f), "paid");
         int gold = p.coins.Value;
-        Assert.StartsWith("Đã bán " + souls + " Linh Hồn × ", Field<TMPro.TextMeshProUGUI>(shop, "messageText").text);
+        Assert.True(GameHost.RunUntil(() => Field<TMPro.TextMeshProUGUI>(shop, "messageText").text.StartsWith("Đã bán " + souls + " Linh Hồn × "), 1f), Field<TMPro.TextMeshProUGUI>(shop, "messageText").text);
         Assert.Contains("Hôm nay đã kiếm " + gold.ToString("N0") + " vàng từ Linh Hồn", Field<TMPro.TextMeshProUGUI>(shop, "capText").text);
         Assert.True(Becomes("SELECT COUNT(*) FROM accounts WHERE username = @u AND minigame_data LIKE '%\"soulGoldWonToday\":" + gold + "%'", user, 1), "soul gold counted");
         Assert.True(Saved(user, "coins", gold), "coins saved");
@@ -1208,9 +1211,10 @@ public class MinigameTests : IDisposable
         var luck = UnityEngine.Random.state;
         UnityEngine.Random.InitState(52);
         pc.CmdGhepPhanThan();
+        bool ok = GameHost.RunUntil(() => Noticed("Ghép thành công! Bạn đã có Phân Thân PT_" + p.playerName.Value + "."));   // the seed holds until the server has drawn
         UnityEngine.Random.state = luck;
-        Assert.True(Noticed("Ghép thành công! Bạn đã có Phân Thân PT_" + p.playerName.Value + "."), string.Join("\n", notices));
-        Assert.True(PlayerClone.TrangThaiCuoi.coPhanThan);
+        Assert.True(ok, string.Join("\n", notices));
+        Assert.True(GameHost.RunUntil(() => PlayerClone.TrangThaiCuoi.coPhanThan));
         Assert.Equal(0, CloneConfig.NGOC_CAN_CO.Sum(g => p.ServerCountItem(g)));
         Assert.True(Becomes("SELECT COUNT(*) FROM clone_player WHERE username = @u AND data LIKE '%\"coPhanThan\":true%'", p.accountUsername, 1), "the clone is saved");
         Assert.True(Becomes("SELECT inventory_data NOT LIKE '%Gem_%2%' FROM accounts WHERE username = @u", p.accountUsername, 1), "the gems are gone");

@@ -1622,9 +1622,10 @@ public class QuestTests : IDisposable
         var npc = UnityEngine.Object.FindFirstObjectByType<NPCSummerEventInteraction>();
         UnityEngine.UI.Button OpenTop()
         {
+            var before = summer.topContent.childCount > 0 ? summer.topContent.GetChild(0) : null;   // an earlier reply's button
             npc.Interact();
             summer.navTopButton.onClick.Invoke();
-            Assert.True(GameHost.RunUntil(() => summer.topContent.childCount > 0 && summer.topContent.GetChild(0).name == "NutXemTalnetixDanh"), "top sent");
+            Assert.True(GameHost.RunUntil(() => summer.topContent.childCount > 0 && summer.topContent.GetChild(0) != before && summer.topContent.GetChild(0).name == "NutXemTalnetixDanh"), "top sent");
             return summer.topContent.GetChild(0).GetComponent<UnityEngine.UI.Button>();
         }
 
