@@ -1,4 +1,4 @@
-// The social area's scene content: the hub's chat, friends, fam, bug-report and player-info panels, the bug-report HUD button, the fam
+// The social area's scene content: the hub's chat, friends (with its Teencode button), fam, bug-report and player-info panels, the bug-report HUD button, the fam
 // leaderboard; Ông Tơ and the couples' board in the Đất Kỷ Niệm plaza; a zone of the fam farm; a pitch of the
 // football tournament; on the player prefab, the name line and the fam nameplate.
 using UnityEngine;
@@ -28,6 +28,7 @@ public static partial class Scenes
         social.socialPanel = Panel(social.gameObject, "SocialPanel");
         social.friendsText = Text(social.socialPanel, "FriendsText");
         social.pendingText = Text(social.socialPanel, "PendingText");
+        Button(social.socialPanel, "NutTeencode").onClick.AddListener(TeencodeUI.Mo);   // Bạn Bè ▸ Teencode
         Canvas("FamCanvas").AddComponent<FamPanelUI>();
         var bug = Canvas("BugReportCanvas").AddComponent<BugReportUI>();
         Button(Canvas("BugReportHUDCanvas"), "NutBaoLoi").onClick.AddListener(bug.TogglePanel);

@@ -4,11 +4,11 @@ using UnityEngine;
 /// <summary>
 /// Bảng tổng quan Đất Kỷ Niệm: danh sách mảnh đã bán (tên chủ, đất kỷ niệm), mảnh của mình / người ấy,
 /// giá mua; nút Vào (CmdDkVao), Về (CmdDkVe), Mua bằng xu / kim cương (CmdDkMuaManh).
-/// Dữ liệu về qua PlayerStats.OnDkTongQuan.
+/// Dữ liệu về qua PlayerStats.OnDkTongQuan. Bảng admin (MoAdmin, mở từ Admin Toolkit): đặt lại gạch, khoá xây một mảnh.
 /// </summary>
 public static class DatKyNiemHUD
 {
-    static GameObject bang;
+    static GameObject bang, bangAdmin;
     static RectTransform noiDung;
     static bool daNghe;
 
@@ -66,5 +66,20 @@ public static class DatKyNiemHUD
         for (int id = 0; id < DatKyNiemConfig.SO_MANH_CANH * DatKyNiemConfig.SO_MANH_CANH; id++)
             if (DatKyNiemConfig.MaHopLe(id) && System.Array.IndexOf(tq.ids, id) < 0) return id;
         return -1;
+    }
+
+    /// <summary>Bảng admin: đặt lại gạch một mảnh (đồ trang trí về kho chủ) hoặc khoá xây N ngày (0 = mở khoá).</summary>
+    public static void MoAdmin()
+    {
+        if (bangAdmin != null) Object.Destroy(bangAdmin);
+        RectTransform khung = GiaoDienChung.DungBang(null, "BangAdminDatKyNiem", "Admin · Đất Kỷ Niệm", new Vector2(900f, 520f), 980,
+            () => { if (bangAdmin != null) Object.Destroy(bangAdmin); }, out bangAdmin);
+        TMP_InputField oManh = TcUi.ONhap(khung, "OManh", new Vector2(0f, 110f), new Vector2(560f, 64f), "Số mảnh (như trên biển tên)", 24f, 4);
+        TMP_InputField oNgay = TcUi.ONhap(khung, "ONgay", new Vector2(0f, 20f), new Vector2(560f, 64f), "Số ngày khoá xây (0 = mở khoá)", 24f, 4);
+        int So(TMP_InputField o) => int.TryParse(o.text.Trim(), out int n) ? n : 0;
+        GiaoDienChung.NutVang(khung, "DatLai", "Đặt lại gạch", new Vector2(-200f, -100f), new Vector2(340f, 66f), 24f, out _)
+            .onClick.AddListener(() => PlayerStats.Instance?.CmdDkAdminDatLai(So(oManh) - 1));
+        GiaoDienChung.NutVang(khung, "KhoaXay", "Khoá xây", new Vector2(200f, -100f), new Vector2(340f, 66f), 24f, out _)
+            .onClick.AddListener(() => PlayerStats.Instance?.CmdDkAdminKhoaXay(So(oManh) - 1, So(oNgay)));
     }
 }

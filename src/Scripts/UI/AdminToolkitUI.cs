@@ -469,16 +469,17 @@ public class AdminToolkitUI : MonoBehaviour
             ("Sự Kiện Giáng Sinh",  () => GiangSinhUI.MoAdmin()),
             ("Gỡ kẹt nhiệm vụ",     () => NhiemVuChinhUI.MoAdminGoKet()),
             ("Quét lại sổ thẻ pet", () => Toi?.CmdAdminQuetLaiSoThe()),
+            ("Đất Kỷ Niệm",         () => DatKyNiemHUD.MoAdmin()),
         };
         for (int i = 0; i < nut.Length; i++)
         {
             var cach = nut[i].bam;
             Nut(noiDung, "B" + i, nut[i].nhan,
-                new Vector2(i % 2 == 0 ? -270f : 270f, 205f - (i / 2) * 84f), new Vector2(480f, 70f), 25f, false, cach);
+                new Vector2(i % 2 == 0 ? -270f : 270f, 205f - (i / 2) * 76f), new Vector2(480f, 70f), 25f, false, cach);
         }
 
         GhiChu("Boss Mùa Đông tự biến mất sau vài phút. Quét sổ thẻ quét cả bảng tài khoản nên server khựng một nhịp.",
-            new Vector2(-30f, -272f), 1020);
+            new Vector2(-30f, -322f), 1020);
     }
 
     // ---------------------------------------------------------------------
