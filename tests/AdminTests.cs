@@ -349,7 +349,7 @@ public class AdminTests : IDisposable
 
     // Opens the toolkit as the admin does ("adminchill" in the chat on its own client) on tab `tab`; returns its window.
     // One process holds every client: the screens' own player (PlayerStats.Instance) follows the acting one.
-    static Transform Toolkit(PlayerStats admin, int tab)
+    internal static Transform Toolkit(PlayerStats admin, int tab)
     {
         TestGame.Act(admin);
         PlayerStats.Instance = admin;
@@ -363,14 +363,14 @@ public class AdminTests : IDisposable
         return bang;
     }
 
-    static void Type(Transform t, string name, string text)
+    internal static void Type(Transform t, string name, string text)
     {
         var c = Child(t, name);
         Assert.True(c != null, name);
         c.GetComponent<TMPro.TMP_InputField>().text = text;
     }
 
-    static void Click(Transform t, string name)
+    internal static void Click(Transform t, string name)
     {
         var c = Child(t, name);
         Assert.True(c != null, name);

@@ -5,7 +5,7 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-public class MemorialLandTests : IDisposable
+public partial class MemorialLandTests : IDisposable
 {
     readonly TestGame game = new TestGame();
     public void Dispose() => game.Dispose();
@@ -262,36 +262,6 @@ public class MemorialLandTests : IDisposable
         Use(a);
         a.CmdDkChoPhep(b.playerName.Value, false);
         Assert.True(GameHost.RunUntil(() => !m.choPhep.Contains(b.playerName.Value), 2f), "revoked");
-    }
-
-    [Fact]
-    public void AdminLocksBuildingThenResetsThePlotsBricks()
-    {
-        var p = Owner(out int id);
-        StandOn(p, id, Cell);
-        p.CmdDkXay(id, 1, new[] { Cell }, 1);
-        var m = DatKyNiemServer.ManhCua(p.accountUsername);
-        Assert.True(GameHost.RunUntil(() => m.Gach(1, Cell) == 1, 2f), "laid");
-
-        p.CmdDkAdminKhoaXay(id, 3);   // not an admin: nothing happens
-        GameHost.Frame(5);
-        Assert.Equal(0, m.khoaXayToi);
-
-        var admin = game.Login(row: "is_admin = 1, huong_dan = 1000", newClient: true);
-        Use(admin);
-        admin.CmdDkAdminKhoaXay(id, 3);
-        Assert.True(Shown($"[Admin] Đã khoá xây mảnh {id + 1} trong 3 ngày."), string.Join("|", Notices()));
-        Use(p);
-        p.CmdDkXay(id, 1, new[] { Cell + 1 }, 1);
-        Assert.True(Shown("Mảnh đất này đang bị khoá xây do vi phạm!"), string.Join("|", Notices()));
-        Assert.Equal(0, m.Gach(1, Cell + 1));
-
-        Use(admin);
-        admin.CmdDkAdminKhoaXay(id, 0);
-        admin.CmdDkAdminDatLai(id);
-        Assert.True(Shown($"[Admin] Đã đặt lại gạch mảnh {id + 1} của {p.playerName.Value}"), string.Join("|", Notices()));
-        Assert.Equal(0, m.Gach(1, Cell));
-        Assert.Equal(0, m.khoaXayToi);
     }
 
     [Fact]
