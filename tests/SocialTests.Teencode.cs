@@ -16,11 +16,12 @@ public partial class SocialTests
     // A level-10 player past the newcomers' tutorial (which closes every open panel as it starts).
     PlayerStats Member(string row = null, bool newClient = false) => game.Login(row: "level = 10, huong_dan = 1000" + (row == null ? "" : ", " + row), newClient: newClient);
 
-    // Bạn Bè ▸ Teencode, pressed by `p` once the board has loaded.
+    // Bạn Bè (the HUD's friends button) ▸ Teencode, pressed by `p` once the board has loaded.
     static void OpenBoard(PlayerStats p)
     {
         Use(p);
         Assert.True(GameHost.RunUntil(() => TeencodeServer.DaNap), "the board has loaded");
+        if (!SocialUIManager.Instance.socialPanel.activeSelf) GameObject.Find("HudSocialBtn").GetComponent<Button>().onClick.Invoke();
         GameObject.Find("NutTeencode").GetComponent<Button>().onClick.Invoke();
     }
 
