@@ -86,6 +86,7 @@ public partial class SocialTests
         Type("OSoDoi", "10");
         Press("DoiXu");
         Assert.True(GameHost.RunUntil(() => Said("Hôm nay đã đổi đủ Ruby từ xu")));
+        Type("OSoDoi", "10");
         Press("DoiKc");
         Assert.True(Showing("Vi", "Ruby: <b>31</b>"), Shows("Vi"));
         Assert.Equal(10, a.diamonds.Value);
