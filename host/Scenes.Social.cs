@@ -1,5 +1,5 @@
-// The social area's scene content: the hub's chat, friends, fam, bug-report and player-info panels, the friends, couple and bug-report HUD buttons, the fam
-// leaderboard; Ông Tơ and the couples' board in the Đất Kỷ Niệm plaza; a zone of the fam farm; a pitch of the
+// The social area's scene content: the hub's chat, friends (with its Teencode button), fam, bug-report and player-info panels, the friends,
+// couple and bug-report HUD buttons, the fam leaderboard; Ông Tơ and the couples' board in the Đất Kỷ Niệm plaza; a zone of the fam farm; a pitch of the
 // football tournament; on the player prefab, the name line and the fam nameplate.
 using UnityEngine;
 
@@ -35,6 +35,7 @@ public static partial class Scenes
         social.btnDongY = Button(social.socialPanel, "BtnDongY");
         social.btnHuyBan = Button(social.socialPanel, "BtnHuyBan");
         social.btnNhanRieng = Button(social.socialPanel, "BtnNhanRieng");
+        Button(social.socialPanel, "NutTeencode").onClick.AddListener(TeencodeUI.Mo);   // Bạn Bè ▸ Teencode
         social.socialPanel.SetActive(false);
         // The HUD's friends button (the tutorial's "HudSocialBtn") and the couple's "Kết Duyên" button.
         Button(Canvas("SocialHUDCanvas"), "HudSocialBtn").onClick.AddListener(social.TogglePanel);
