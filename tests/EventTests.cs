@@ -259,7 +259,7 @@ public partial class EventTests : IDisposable
     public void AutumnFishGivePointsThenTheTopClaimsItsRewardOnce()
     {
         Date(3, 9, year);
-        var p = game.Login(Bag(("CaChepThu", 2), ("CaRoThu", 1)) + ", coins = 0, diamonds = 0");
+        var p = game.Login(Bag(("CaChepThu", 2), ("CaRoThu", 1)) + ", coins = 0, diamonds = 0, huong_dan = 1000");   // past the newcomers' tutorial, which would close the panel
         int expected = 2 * AutumnEventCore.GetFishPoint("CaChepThu", year, 9) + AutumnEventCore.GetFishPoint("CaRoThu", year, 9);
         string rival = "r" + TestGame.NewId();
         TestGame.Sql("INSERT INTO accounts (username, password, char_name) VALUES (@u, 'x', @u)", rival);
@@ -465,7 +465,7 @@ public partial class EventTests : IDisposable
         Notice("Đã BẬT sự kiện Tết 3 ngày.");
         Assert.True(GameHost.RunUntil(() => chat.Any(m => m.StartsWith("Tết đến rồi! Ông Đồ đã về"))), string.Join("|", chat));
         Assert.Equal(1, TetRunning);
-        Assert.True(SuKienTetClient.DangChay);
+        Assert.True(GameHost.RunUntil(() => SuKienTetClient.DangChay), "the client sees Tết running");
         Wait();
         admin.CmdSkAdmin(0, 0, "");
         Notice("sự kiện Tết lệnh 0: Tết · còn ");
@@ -1150,7 +1150,7 @@ public partial class EventTests : IDisposable
             if (p.CurrentHealth < 5f) { p.CmdCkAnKem(0, "HE_kem_que", 12); Wait(); }   // each feed costs 3 HP of event stamina: eat to go on
             p.CmdCkChoAn();
         }
-        Assert.False(CuaKenh.CuaSong, "crab HP " + CuaKenh.Mau + " / " + string.Join(" | ", notices.TakeLast(3)));
+        Assert.True(GameHost.RunUntil(() => !CuaKenh.CuaSong), "crab HP " + CuaKenh.Mau + " / " + string.Join(" | ", notices.TakeLast(3)));
         Assert.True(GameHost.RunUntil(() => chat.Any(m => m.StartsWith(p.playerName.Value + " hạ hỏa Cua Kềnh bằng một que kem mát lạnh!"))), string.Join("|", chat));
         Notice("Nhận 1 HE_ruong_cua vì góp sức hạ Cua Kềnh!");
         Saved(p, "HE_ruong_cua", 2);   // the last feed's chest and the one for its share of the calming
@@ -1195,9 +1195,11 @@ public partial class EventTests : IDisposable
             Go(p, Scenes.First, npc.viTriGoc + npc.viTriOngDo);
             Wait();
             p.CmdGsLayTuyet();
+            Assert.True(GameHost.RunUntil(() => p.gsCamTuyet.Value), "a snowball in hand");
             Go(p, pile.map, pile.p);
             Wait();
             p.CmdGsDap(pile.id);
+            Assert.True(GameHost.RunUntil(() => !p.gsCamTuyet.Value), "the snowball packed on");
         }
         Notice("Bạn đắp cục cuối — NGƯỜI TUYẾT HOÀN THÀNH! +1 Túi Quà Noel");
         Assert.True(pile.xong);
