@@ -149,6 +149,7 @@ public class MemorialLandTests : IDisposable
     {
         p.CmdDkVao(id);
         Assert.True(GameHost.RunUntil(() => p.gameObject.scene.name == "DatKyNiem", 3f), "entered: " + p.gameObject.scene.name);
+        GameHost.Frame(5);   // the client's own snap to the entry spot (TargetFinishTeleport) lands before the player steps onto the cell
         p.transform.position = DatKyNiemConfig.TamO(DatKyNiemConfig.OCuaMa(id, o));
         GameHost.Frame();
     }
