@@ -108,7 +108,7 @@ public class AdminTests : IDisposable
 
         Click(bang, "Da");
         Assert.True(GameHost.RunUntil(() => TestGame.Player(user) == null), "kicked");
-        Assert.True(Noticed("[Admin] Đã đá '" + name + "' ra khỏi game"), All);
+        Assert.True(GameHost.RunUntil(() => Noticed("[Admin] Đã đá '" + name + "' ra khỏi game")), All);
         game.Login(user: user, newClient: true);
     }
 
@@ -131,7 +131,7 @@ public class AdminTests : IDisposable
         Type(bang, "OLyDo", "gian lận");
         Click(bang, "Khoa");
         Assert.True(GameHost.RunUntil(() => TestGame.Player(user) == null), "banned player disconnected");
-        Assert.True(Noticed($"[Admin] Đã khoá '{name}' ({user}) 24 giờ."), All);
+        Assert.True(GameHost.RunUntil(() => Noticed($"[Admin] Đã khoá '{name}' ({user}) 24 giờ.")), All);
         Assert.Equal("gian lận", TestGame.Text("SELECT ban_reason FROM accounts WHERE username = @u", user));
         Assert.Equal(1, TestGame.Scalar("SELECT banned_until > NOW() FROM accounts WHERE username = @u", user));
 
