@@ -390,7 +390,7 @@ public class PetTests : IDisposable
         boss.currentHp.Value = 1;
         Assert.True(GameHost.RunUntil(() => !boss.isBossActive.Value, 30), "boss killed");
         Assert.Equal((80, 70000), (p.diamonds.Value, p.coins.Value));
-        Assert.True(Shown("Bạn đã tung đòn kết liễu Rồng Lửa!"));
+        Assert.True(GameHost.RunUntil(() => Shown("Bạn đã tung đòn kết liễu Rồng Lửa!")));
         Assert.Contains(chat, m => m.Contains("Rồng Lửa đã bị đánh bại! Đòn kết liễu: " + p.playerName.Value));
         // The world keeps the boss's state: this year's spawn, no boss left standing.
         WorldBossSaveData luu = null;
