@@ -1093,8 +1093,8 @@ public partial class EventTests : IDisposable
     {
         var admin = StartCuaKenh();
         Wait();
-        admin.CmdCkAdmin(4, 0);
-        Notice("Đã gọi Cua Kềnh ra");
+        admin.CmdCkAdmin(4, 0);   // in its hours (the real clock's) the crab has come out by itself: the call is then refused
+        Assert.True(GameHost.RunUntil(() => Noticed("Đã gọi Cua Kềnh ra") || Noticed("Cua đang ở ngoài rồi")), string.Join(" | ", notices));
         Assert.True(GameHost.RunUntil(() => chat.Any(m => m.Contains("CUA KỀNH nổi giận bò lên"))), string.Join("|", chat));
         return admin;
     }
