@@ -891,19 +891,19 @@ public partial class SocialTests : IDisposable
         Assert.True(GameHost.RunUntil(() => b2.gameObject.scene.name == "SanBong"), "back on the pitch");
         Assert.True(Said("Bạn đang có trận dở dang ở sân 1"));
 
-        // b, beside the ball and facing the goal its team attacks (team 1 defends the left one), holds the HUD's shot button to full power
-        // and lets go: a goal for b's fam, b its scorer.
+        // b holds the HUD's shot button to full power, steps beside the ball facing the goal its team attacks (team 1 defends the left
+        // one) and lets go: a goal for b's fam, b its scorer.
+        TestGame.Act(b2);
+        var sut = Serialized.Get<GameObject>(FootballHudUI.Instance, "nutSutRoot");
+        Assert.True(GameHost.RunUntil(() => sut.activeInHierarchy, 2f), "the shot button shows");
+        sut.GetComponent<UnityEngine.EventSystems.EventTrigger>().OnPointerDown(null);
+        Assert.True(GameHost.RunUntil(() => Serialized.Get<TMPro.TextMeshProUGUI>(FootballHudUI.Instance, "txtNutSut").text == "SÚT\n100%", 3f), "full power");
         a.transform.position = pitch.ViTriTamSan + new Vector3(0f, 5f, 0f);   // a keeps off the ball's line
         a.GetComponent<Rigidbody2D>().position = a.transform.position;
         int side = b2.GetComponent<PlayerFootball>().side.Value, dir = side == 0 ? 1 : -1;
         b2.transform.position = pitch.ball.ViTri - new Vector3(0.8f * dir, 0f, 0f);
         b2.GetComponent<Rigidbody2D>().position = b2.transform.position;
-        TestGame.Act(b2);
         b2.GetComponent<PlayerController>().networkAnimState.Value = dir > 0 ? "Idle_Right" : "Idle_Left";
-        var sut = Serialized.Get<GameObject>(FootballHudUI.Instance, "nutSutRoot");
-        Assert.True(GameHost.RunUntil(() => sut.activeInHierarchy, 2f), "the shot button shows");
-        sut.GetComponent<UnityEngine.EventSystems.EventTrigger>().OnPointerDown(null);
-        Assert.True(GameHost.RunUntil(() => Serialized.Get<TMPro.TextMeshProUGUI>(FootballHudUI.Instance, "txtNutSut").text == "SÚT\n100%", 3f), "full power");
         sut.GetComponent<UnityEngine.EventSystems.EventTrigger>().OnPointerUp(null);
         Assert.True(GameHost.RunUntil(() => (side == 0 ? pitch.tiSo1 : pitch.tiSo2).Value == 1, 5f), "goal");
         Assert.True(Said("VÀOOO!"));
