@@ -700,13 +700,13 @@ public class FarmingTests : IDisposable
         Use(a);
         Place(a, plot.transform.position);
         fi.TillPlotServerRpc();
-        GameHost.Frame();
-        Assert.Equal(FarmPlot.PlotState.Tilled, plot.currentState.Value);
+        Assert.True(GameHost.RunUntil(() => plot.currentState.Value == FarmPlot.PlotState.Tilled), "tilled");
+        Assert.True(GameHost.RunUntil(() => Effects("Effect_Tool_Hoe") > 0), "a sees the hoe");
+        GameHost.Frame(5);   // b's would have arrived too (the effect lasts 0.4 s)
         Assert.Equal(1, Effects("Effect_Tool_Hoe"));
         Place(b, plot.transform.position + new Vector3(3f, 0f));
         fi.WaterPlotServerRpc();
-        GameHost.Frame();
-        Assert.Equal(2, Effects("Effect_Tool_WateringCan"));
+        Assert.True(GameHost.RunUntil(() => Effects("Effect_Tool_WateringCan") == 2), "both see the watering can: " + Effects("Effect_Tool_WateringCan"));
         GameHost.Frame(20);
         Assert.Equal(0, Effects("Effect_Tool_WateringCan"));
     }

@@ -491,7 +491,7 @@ public class InventoryTests : IDisposable
         var other = game.Login("current_health = 40", newClient: true);
         other.transform.position = giver.transform.position + new Vector3(2f, 0f, 0f);
         Assert.True(GameHost.RunUntil(() => other.CurrentHealth == 50f, 3f), other.CurrentHealth.ToString());
-        Assert.True(Noticed(giver.playerName.Value + " hào phóng chia sẻ sinh lực! +10 máu"));
+        Assert.True(GameHost.RunUntil(() => Noticed(giver.playerName.Value + " hào phóng chia sẻ sinh lực! +10 máu")));
         GameHost.Frame(30);
         Assert.Equal(50f, other.CurrentHealth);   // once per 30 game minutes
     }
@@ -729,7 +729,7 @@ public class InventoryTests : IDisposable
         magnet.transform.position = at + new Vector3(1f, 0f, 0f);
         freeloader.transform.position = at + new Vector3(0f, 1f, 0f);
         Assert.True(GameHost.RunUntil(() => magnet.CurrentHealth == 90f, 3f), magnet.CurrentHealth.ToString());
-        Assert.True(Noticed("Mùi hôi nồng nặc từ " + stinky.playerName.Value + "! -10 máu"));
+        Assert.True(GameHost.RunUntil(() => Noticed("Mùi hôi nồng nặc từ " + stinky.playerName.Value + "! -10 máu")));
         Assert.Equal(10f, freeloader.CurrentHealth);   // at the 10% floor: spared
 
         GameObject Drop(Vector3 where)
@@ -744,8 +744,10 @@ public class InventoryTests : IDisposable
         var luck = UnityEngine.Random.state;
         UnityEngine.Random.InitState(70051);   // a seed whose next draws all fall in the freeloader's 10% share
         PlayerLoopStandIn.SendMessage(first, "OnMouseDown");
+        bool picked = GameHost.RunUntil(() => first == null);   // the pickup (and its draws) runs on the server at the next tick
         UnityEngine.Random.state = luck;
-        Assert.True(Noticed("Đá Ăn Ké: " + stinky.playerName.Value + " nhặt Củ Cải Trắng, bạn cũng được x1! (1/20 hôm nay)"));
+        Assert.True(picked, "the first drop is picked up");
+        Assert.True(GameHost.RunUntil(() => Noticed("Đá Ăn Ké: " + stinky.playerName.Value + " nhặt Củ Cải Trắng, bạn cũng được x1! (1/20 hôm nay)")));
         Assert.True(GameHost.RunUntil(() => Row(freeloader) == "Củ Cải Trắngx1" && Row(stinky) == "Củ Cải Trắngx1", 5f), Row(freeloader));
 
         var second = Drop(magnet.transform.position + new Vector3(1f, 0f, 0f));

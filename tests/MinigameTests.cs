@@ -909,7 +909,7 @@ public class MinigameTests : IDisposable
 
         // After the countdown each enters (20 health) and gets a fighter in the survival map.
         Assert.True(GameHost.RunUntil(() => m.Pha == SVPhaTran.ChuanBi, 65f), "the match starts");
-        Assert.True(Noticed("Vào trận Sương Quên! -20 sức khoẻ."));
+        Assert.True(GameHost.RunUntil(() => Noticed("Vào trận Sương Quên! -20 sức khoẻ.")));
         Assert.All(players, p => Assert.Equal(80f, p.CurrentHealth));
         Assert.True(GameHost.RunUntil(() => players.All(p => m.LayHinh(p.accountUsername) != null), 5f), "fighters");
         Assert.Equal("SinhTon", m.LayHinh(players[0].accountUsername).gameObject.scene.name);
@@ -956,6 +956,9 @@ public class MinigameTests : IDisposable
         InstanceFinder.ClientManager.StopConnection(players[1].Owner);
         InstanceFinder.ClientManager.StopConnection(players[2].Owner);
         Assert.True(GameHost.RunUntil(() => m.Pha == SVPhaTran.KetThuc, 3f), "the match ends");
+        Assert.True(m.Lay(players[1].accountUsername).daChet && m.Lay(players[2].accountUsername).daChet, "those who left are out");
+        Assert.False(m.Lay(players[0].accountUsername).daChet, "the one who stayed plays on");
+        Assert.True(players[0] != null && players[0].Owner.IsActive, "his client is still in the game");
         var result = SurvivalResultUI.Instance;
         Assert.True(GameHost.RunUntil(() => Serialized.Get<TMPro.TextMeshProUGUI>(result, "txtTieuDe").text == "KẾT QUẢ TRẬN", 1f));
         Assert.StartsWith("Bạn hạng 1 với ", Serialized.Get<TMPro.TextMeshProUGUI>(result, "txtCuaBan").text);

@@ -406,7 +406,7 @@ public class SocialTests : IDisposable
 
         var b = Online(user: "t" + ib, newClient: true);
         Assert.Contains(na, b.GetComponent<PlayerFriendManager>().friendsList);
-        Assert.Equal("<color=#7CFF9A>●</color> " + nb + "\n", list.text);
+        Assert.True(GameHost.RunUntil(() => list.text == "<color=#7CFF9A>●</color> " + nb + "\n"), "a sees " + nb + " online: " + list.text);
 
         FishNet.InstanceFinder.ClientManager.StopConnection(b.Owner);
         GameHost.Frame(3);
@@ -1089,6 +1089,7 @@ public class SocialTests : IDisposable
         Assert.True(Said("Bạn chưa ở fam nào!"));
         TestGame.Act(a);
         ui.Open();
+        Assert.True(GameHost.RunUntil(() => ui.GetComponentsInChildren<UnityEngine.UI.Button>(true).Any(x => Texts(x).Contains("Nông trại"))), "the panel's farm button");
         ui.GetComponentsInChildren<UnityEngine.UI.Button>(true).First(x => Texts(x).Contains("Nông trại")).onClick.Invoke();
         Assert.True(GameHost.RunUntil(() => a.gameObject.scene.name == "NongTraiFam"), "in the fam farm");
         var zone = UnityEngine.Object.FindObjectsByType<FamFarmZone>(FindObjectsSortMode.None).Single(z => z.famId == id);
