@@ -1176,11 +1176,13 @@ public class SocialTests : IDisposable
         // (One process: the clients share Unity's active scene, and a client that drops out of a map reloads the hub, the server's too.)
         string ub = b.accountUsername;
         UnityEngine.SceneManagement.SceneManager.SetActiveScene(UnityEngine.SceneManagement.SceneManager.GetSceneByName(Scenes.First));
+        int Rejoined() { lock (log) return log.Count(l => l.Contains("[GameNotice] (Warn) Bạn đang có trận dở dang ở sân 1")); }
+        int before = Rejoined();
         FishNet.InstanceFinder.ClientManager.StopConnection(b.Owner);
         GameHost.Frame(3);
         var b2 = game.Login(user: ub, newClient: true);
         Assert.True(GameHost.RunUntil(() => b2.gameObject.scene.name == "SanBong"), "back on the pitch");
-        Assert.True(Said("Bạn đang có trận dở dang ở sân 1"));
+        Assert.True(GameHost.RunUntil(() => Rejoined() > before));   // b2's client told (after its client has snapped onto the pitch)
 
         // a, beside the ball and facing the goal its team attacks (team 1 defends the left one), shoots: a goal for a's fam, a its scorer.
         b2.transform.position = pitch.ViTriTamSan + new Vector3(0f, 5f, 0f);   // b keeps off the ball's line
