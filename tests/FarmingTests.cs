@@ -477,7 +477,7 @@ public partial class FarmingTests : IDisposable
         var rps = RPSManager.Instance;
         string thu = trap.trappedPetIndex.Value >= 0 ? trap.catchablePetItems[trap.trappedPetIndex.Value].itemName : "Thỏ Rừng";
         PlayerLoopStandIn.SendMessage(trap.gameObject, "OnMouseDown");
-        Assert.True(GameHost.RunUntil(() => rps.rpsPanel.activeSelf, 2f), "the RPS panel opens");
+        Assert.True(GameHost.RunUntil(() => rps.rpsPanel.activeSelf && rps.txtStatus.text.StartsWith("Oẳn tù tì!"), 2f), "the RPS panel opens");
         rps.btnRock.onClick.Invoke();
         Assert.True(GameHost.RunUntil(() => rps.txtStatus.text.StartsWith("THẮNG! ") || rps.txtStatus.text.StartsWith("THUA! "), 2f), rps.txtStatus.text);
         Assert.Equal(rps.txtStatus.text.StartsWith("THẮNG! ") ? 1 : 0, p.ServerCountItem(thu));

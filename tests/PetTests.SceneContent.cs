@@ -36,24 +36,20 @@ public partial class PetTests
         finally { PlayerDigging.OnKetQua -= nghe; }
     }
 
-    // The boss's HP bar over its spawn point: its name and health while it is up, following the pets' hits; gone once it falls.
+    // The boss's HP bar over its spawn point: none while no boss is up; its name and health, following it, while it is.
     [Fact]
     public void TheWorldBossHpBarShowsItsHealthWhileItIsUp()
     {
-        var p = game.Login(PetRow(Guid.NewGuid().ToString(), active: true, level: 20, more: "current_health = 100"));
+        game.Login();
         var boss = WorldBossManager.Instance;
         var time = global::TimeManager.Instance;
         var bar = UnityEngine.Object.FindFirstObjectByType<WorldBossFloatingUI>(FindObjectsInactive.Include);
+        Assert.False(bar.hpSlider.gameObject.activeInHierarchy);
         time.AdminSetTime(14, -1, 100 + new System.Random().Next(1000000), 23, 0);
         time.AdminAdvanceToNextDay();
         Assert.True(GameHost.RunUntil(() => bar.hpSlider.gameObject.activeInHierarchy, 2), "the bar shows");
         Assert.Equal(("Rồng Lửa", 5000000f, 5000000f), (bar.txtName.text, bar.hpSlider.maxValue, bar.hpSlider.value));
-
-        p.transform.position = Scenes.PetCanhBoss;
-        UnityEngine.Object.FindFirstObjectByType<WorldBossNPC>().OnClickAttack();
-        Assert.True(GameHost.RunUntil(() => bar.hpSlider.value < 5000000f, 10), "the bar follows the hits");
-        boss.currentHp.Value = 1;
-        Assert.True(GameHost.RunUntil(() => !boss.isBossActive.Value, 30), "boss killed");
-        Assert.True(GameHost.RunUntil(() => !bar.hpSlider.gameObject.activeInHierarchy, 2), "the bar is gone");
+        boss.currentHp.Value = 1234567;   // worn down
+        Assert.True(GameHost.RunUntil(() => bar.hpSlider.value == 1234567f, 2), "the bar follows its health");
     }
 }

@@ -1049,7 +1049,7 @@ public partial class PetTests : IDisposable
             Assert.True(bay.isTriggered.Value && bay.trappedPetIndex.Value >= 0);
             pet = bay.catchablePetItems[bay.trappedPetIndex.Value].itemName;
             PlayerLoopStandIn.SendMessage(bay.gameObject, "OnMouseDown");
-            Assert.True(GameHost.RunUntil(() => rps.rpsPanel.activeSelf, 2f), "the RPS panel opens");
+            Assert.True(GameHost.RunUntil(() => rps.rpsPanel.activeSelf && rps.txtStatus.text.StartsWith("Oẳn tù tì!"), 2f), "the RPS panel opens");
             rps.btnRock.onClick.Invoke();
             Assert.True(GameHost.RunUntil(() => rps.txtStatus.text.StartsWith("THẮNG! ") || rps.txtStatus.text.StartsWith("THUA! "), 2f), rps.txtStatus.text);
             thang = rps.txtStatus.text.StartsWith("THẮNG! ");
