@@ -63,8 +63,8 @@ public static partial class Scenes
         if (traps != null) traps.normalTrapPrefab = TrapPrefab();
     }
 
-    // Cửa hầm mỏ trong rừng và lòng hầm (lệch so với tâm map).
-    public static readonly Vector2 CuaHamMo = new Vector2(-16f, -8f), LongHamMo = new Vector2(0f, -30f);
+    // Cửa hầm mỏ trong rừng (góc xa lối vào map) và lòng hầm (lệch so với tâm map).
+    public static readonly Vector2 CuaHamMo = new Vector2(16f, -10f), LongHamMo = new Vector2(0f, -30f);
 
     // Cổng trong cùng map (TeleportPortal): đứng vào thì tới `toi`, camera trong khung (khungMin, khungMax).
     static void CongTrongMap(string name, Vector2 at, Vector2 toi, bool vaoMo, Vector2 khungMin, Vector2 khungMax)
