@@ -58,7 +58,7 @@ public static partial class Scenes
     static void FarmingPrefab(GameObject player)
     {
         var mining = player.GetComponent<PlayerMiningManager>();
-        if (mining != null) mining.dropTable.Add(new MiningLoot { item = Resources.Load<ItemData>("Items/Chip Hỏng"), dropWeight = 1f });
+        if (mining != null) mining.dropTable.Add(new MiningLoot { item = Resources.Load<ItemData>("Items/Iteam_chiphong"), dropWeight = 1f });
         var traps = player.GetComponent<PlayerTrapPlacer>();
         if (traps != null) traps.normalTrapPrefab = TrapPrefab();
     }
@@ -110,7 +110,7 @@ public static partial class Scenes
         hive.AddComponent<BoxCollider2D>();
         var bees = hive.AddComponent<BeehiveAI>();
         bees.spriteRenderer = hive.AddComponent<SpriteRenderer>();
-        bees.honeyItem = Resources.Load<ItemData>("Items/Lọ Mật Ong");
+        bees.honeyItem = Resources.Load<ItemData>("Items/Iteam_matongu");
         var swarm = new GameObject("BeeSwarm");
         swarm.transform.SetParent(hive.transform, false);
         swarm.AddComponent<BeeSwarm>();
@@ -252,7 +252,7 @@ public static partial class Scenes
         ai.spriteRenderer = s_Chicken.AddComponent<SpriteRenderer>();
         ai.goodHarvestItem = Resources.Load<ItemData>("Items/Trứng Gà");
         ai.poorHarvestItem = Resources.Load<ItemData>("Items/Trứng Gà Lép");
-        ai.finalDropItem = Resources.Load<ItemData>("Items/Thịt Gà");
+        ai.finalDropItem = Resources.Load<ItemData>("Items/Iteam_thitga");
         ai.maxHarvests = 2;
         ai.daysToAdult = 2;
         ai.droppedItemPrefab = DroppedItemPrefab();

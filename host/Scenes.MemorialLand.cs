@@ -30,7 +30,7 @@ public static partial class Scenes
         var ai = ga.AddComponent<AnimalAI>();
         ai.goodHarvestItem = Resources.Load<ItemData>("Items/Trứng Gà");
         ai.poorHarvestItem = Resources.Load<ItemData>("Items/Trứng Gà Lép");
-        ai.finalDropItem = Resources.Load<ItemData>("Items/Thịt Gà");
+        ai.finalDropItem = Resources.Load<ItemData>("Items/Iteam_thitga");
         ai.maxHarvests = 2;
         ai.daysToAdult = 1;
         ai.daysPerProduct = 1;

@@ -70,6 +70,13 @@ public static partial class Scenes
             fishing.tensionProgressSlider = Child(fishing.tensionPanel, "Progress").AddComponent<Slider>();
             fishing.normalTrapDrops = new System.Collections.Generic.List<FishDrop> { new FishDrop { fishItem = Resources.Load<ItemData>("Items/CaChepThu"), dropRate = 100f } };
             fishing.vipTrapDrops = new System.Collections.Generic.List<FishDrop> { new FishDrop { fishItem = Resources.Load<ItemData>("Items/CaRoThu"), dropRate = 100f } };
+            // The fish species (items named "Cá …"): in both traps' tables, the cheaper the more often in the normal trap.
+            foreach (var ca in Resources.LoadAll<ItemData>("Items"))
+                if (ca.itemName.StartsWith("Cá "))
+                {
+                    fishing.normalTrapDrops.Add(new FishDrop { fishItem = ca, dropRate = 1000f / ca.sellPrice });
+                    fishing.vipTrapDrops.Add(new FishDrop { fishItem = ca, dropRate = 10f });
+                }
             // The turtle board's period prize: the top ten get 3,000 gold by mail.
             new GameObject("TurtleLeaderboardManager").AddComponent<TurtleLeaderboardManager>().bangThuong.Add(new MocThuongRua { hangTu = 1, hangDen = 10, xu = 3000 });
         }

@@ -1440,7 +1440,7 @@ public partial class EventTests : IDisposable
 
     // ---------- The festivals' drops with the fishing catch and the harvest ----------
     // The player drops a trap by the village pond and wins the fishing game (as the bot ends it); the catch is saved with the bag.
-    void FishAtThePond(PlayerStats p, string trap, string fish, int caught)
+    void FishAtThePond(PlayerStats p, string trap, int caught)
     {
         var ui = UnityEngine.Object.FindFirstObjectByType<UI_FishingMinigame>(FindObjectsInactive.Include);
         TestGame.Act(p);
@@ -1450,7 +1450,9 @@ public partial class EventTests : IDisposable
         p.GetComponent<PlayerFishing>().BatDauCau(ItemData.FindItem(trap));
         Assert.True(GameHost.RunUntil(() => ui.DangChoi), "the fishing game opens");
         ui.BotKetThuc(true);
-        Saved(p, fish, caught);
+        // The catch: any fish of the trap's table.
+        var table = trap == "BayCaVIP" ? ui.vipTrapDrops : ui.normalTrapDrops;
+        Assert.True(GameHost.RunUntil(() => table.Sum(d => Count(p, d.fishItem.itemName)) == caught, 5), "caught " + caught);
     }
 
     [Fact]
@@ -1462,13 +1464,13 @@ public partial class EventTests : IDisposable
         p.CmdGtChonPhe(2);
         Notice("Bạn đã theo phe Thủy Tinh!");
         // Thủy Tinh's fishers find a Ngọc Sóng with the catch; with a VIP trap for sure (phanTramBayVip: 100 %).
-        FishAtThePond(p, "BayCaVIP", "CaRoThu", 1);
+        FishAtThePond(p, "BayCaVIP", 1);
         Saved(p, "GTO_ngoc_song", 1);
         EndGioTo(admin);
         Saved(p, "GTO_ngoc_song", 0);
 
         // No festival running: the catch alone.
-        FishAtThePond(p, "BayCaVIP", "CaRoThu", 2);
+        FishAtThePond(p, "BayCaVIP", 2);
         Assert.Equal(0, Count(p, "GTO_ngoc_song") + Count(p, "HE_kem_que"));
 
         // Cua Kềnh: an ice cream with the catch, for sure at the config's chance of 100 %; counted in today's row.
@@ -1478,7 +1480,7 @@ public partial class EventTests : IDisposable
         try
         {
             StartCuaKenh(admin);
-            FishAtThePond(p, "BayCaVIP", "CaRoThu", 3);
+            FishAtThePond(p, "BayCaVIP", 3);
             Saved(p, "HE_kem_que", 1);
             RowIs("ck_ngay", "diem", p, 1 << 9);
         }

@@ -371,8 +371,10 @@ public class MinigameTests : IDisposable
         Assert.Equal(2, p.ServerCountItem("BayCa"));
         Assert.True(GameHost.RunUntil(() => !game.DangChoi, 20f), "the time runs out");
         bool lost = Noticed("Cá đã sổng mất, rọ trôi theo dòng nước.");   // the tension bar may hold a fish that stays in the net by itself
-        Assert.True(lost || Noticed("Bắt được CaChepThu!"), string.Join("\n", notices));
-        Assert.Equal(lost ? 0 : 1, p.ServerCountItem("CaChepThu"));
+        // The catch: any fish of the normal trap's table.
+        int Caught() => game.normalTrapDrops.Sum(d => p.ServerCountItem(d.fishItem.itemName));
+        Assert.True(lost || Noticed("Bắt được "), string.Join("\n", notices));
+        Assert.Equal(lost ? 0 : 1, Caught());
         notices.Clear();
 
         // Another trap, the game won (its own finish, as the bot ends it): the catch from the normal trap's table.
@@ -380,9 +382,9 @@ public class MinigameTests : IDisposable
         inv.btnUse.onClick.Invoke();
         Assert.True(GameHost.RunUntil(() => game.DangChoi, 1f), "the fishing game opens");
         game.BotKetThuc(true);
-        Assert.True(GameHost.RunUntil(() => Noticed("Bắt được CaChepThu!"), 1f), string.Join("\n", notices));
-        Assert.Equal(lost ? 1 : 2, p.ServerCountItem("CaChepThu"));
-        Assert.True(Becomes("SELECT inventory_data LIKE '%CaChepThu%' FROM accounts WHERE username = @u", user, 1), "the catch is saved");
+        Assert.True(GameHost.RunUntil(() => Noticed("Bắt được "), 1f), string.Join("\n", notices));
+        Assert.Equal(lost ? 1 : 2, Caught());
+        Assert.True(Becomes("SELECT inventory_data LIKE '%CaChepThu%' OR inventory_data LIKE '%\"Cá %' FROM accounts WHERE username = @u", user, 1), "the catch is saved");
     }
 
     [Fact]
