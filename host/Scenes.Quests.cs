@@ -10,6 +10,8 @@ public static partial class Scenes
 {
     // Where the hub's quest givers stand when no other area has placed them.
     public static readonly Vector3 MayorAt = new Vector3(6f, -4f, 0f), FarmWorkerAt = new Vector3(-6f, -8f, 0f), ElectionAt = new Vector3(-12f, 6f, 0f), DogAt = new Vector3(-4f, 10f, 0f);
+    // The hub's decoration tiles (cells of Tilemap_TrangTri).
+    public static readonly Vector3Int[] Decorations = { new Vector3Int(-17, -3, 0), new Vector3Int(-15, 3, 0), new Vector3Int(-9, -2, 0), new Vector3Int(-2, -7, 0), new Vector3Int(3, 5, 0), new Vector3Int(10, -9, 0) };
 
     static void Quests(string scene)
     {
@@ -44,6 +46,13 @@ public static partial class Scenes
             officer.AddComponent<BoxCollider2D>().size = new Vector2(1f, 1.5f);
             officer.AddComponent<NPCElectionInteraction>();
         }
+
+        // The hub's decorations (trees, rocks, flower pots on their tilemap): NV32's charms (Resources/NhiemVuChinh/Nv32/BoBua) sit on them.
+        var decorGrid = new GameObject("Grid_TrangTri", typeof(Grid));
+        var decor = new GameObject("Tilemap_TrangTri", typeof(UnityEngine.Tilemaps.Tilemap)).GetComponent<UnityEngine.Tilemaps.Tilemap>();
+        decor.transform.SetParent(decorGrid.transform, false);
+        var decorTile = ScriptableObject.CreateInstance<UnityEngine.Tilemaps.Tile>();
+        foreach (var cell in Decorations) decor.SetTile(cell, decorTile);
 
         // The other villagers the quests find by name in the player's map, once every area has laid out the hub.
         new GameObject("NguoiNhiemVuThem").AddComponent<QuestVillagers>();

@@ -138,37 +138,40 @@ public static partial class Scenes
         var canvas = Canvas("AuthCanvas");
         var ui = canvas.AddComponent<AuthUIManager>();
         var login = ui.panelLogin = Panel(canvas, "PanelLogin");
-        ui.inputLoginUser = Input(login, "InputUser");
-        ui.inputLoginPass = Input(login, "InputPass");
-        ui.btnLogin = Button(login, "BtnLogin");
-        ui.btnSwitchToRegister = Button(login, "BtnToRegister");
-        ui.btnSwitchToChangePassword = Button(login, "BtnToChangePassword");
-        ui.toggleRememberMe = Child(login, "ToggleRemember").AddComponent<Toggle>();
+        // The screen's labels, as the scene holds them (the language tables Resources/NgonNgu/<en|zh|ja> translate them).
+        ui.inputLoginUser = Input(login, "InputUser", "Tên đăng nhập");
+        ui.inputLoginPass = Input(login, "InputPass", "Mật khẩu");
+        ui.btnLogin = Button(login, "BtnLogin", "Đăng Nhập");
+        ui.btnSwitchToRegister = Button(login, "BtnToRegister", "Đăng Ký");
+        ui.btnSwitchToChangePassword = Button(login, "BtnToChangePassword", "Đổi Mật Khẩu");
+        var remember = Child(login, "ToggleRemember");
+        Text(remember, "Label").text = "Nhớ tài khoản";
+        ui.toggleRememberMe = remember.AddComponent<Toggle>();
 
         var reg = ui.panelRegister = Panel(canvas, "PanelRegister");
-        ui.inputRegUser = Input(reg, "InputUser");
-        ui.inputRegPass = Input(reg, "InputPass");
-        ui.inputRegConfirmPass = Input(reg, "InputConfirmPass");
+        ui.inputRegUser = Input(reg, "InputUser", "Tên đăng nhập");
+        ui.inputRegPass = Input(reg, "InputPass", "Mật khẩu");
+        ui.inputRegConfirmPass = Input(reg, "InputConfirmPass", "Nhập lại mật khẩu");
         ui.inputCharName = Input(reg, "InputCharName");
         ui.dropdownGender = Child(reg, "DropdownGender").AddComponent<TMP_Dropdown>();
         ui.dropdownGender.options.Add(new TMP_Dropdown.OptionData("Nam"));
         ui.dropdownGender.options.Add(new TMP_Dropdown.OptionData("Nữ"));
-        ui.btnRegister = Button(reg, "BtnRegister");
-        ui.btnSwitchToLogin = Button(reg, "BtnToLogin");
+        ui.btnRegister = Button(reg, "BtnRegister", "Đăng Ký");
+        ui.btnSwitchToLogin = Button(reg, "BtnToLogin", "Quay lại Đăng Nhập");
 
         var change = ui.panelChangePassword = Panel(canvas, "PanelChangePassword");
-        ui.inputChangeUser = Input(change, "InputUser");
-        ui.inputChangeOldPass = Input(change, "InputOldPass");
-        ui.inputChangeNewPass = Input(change, "InputNewPass");
-        ui.inputChangeConfirmPass = Input(change, "InputConfirmPass");
-        ui.btnSubmitChangePassword = Button(change, "BtnSubmit");
-        ui.btnCancelChangePassword = Button(change, "BtnCancel");
+        ui.inputChangeUser = Input(change, "InputUser", "Tên đăng nhập");
+        ui.inputChangeOldPass = Input(change, "InputOldPass", "Mật khẩu cũ");
+        ui.inputChangeNewPass = Input(change, "InputNewPass", "Mật khẩu mới");
+        ui.inputChangeConfirmPass = Input(change, "InputConfirmPass", "Nhập lại mật khẩu mới");
+        ui.btnSubmitChangePassword = Button(change, "BtnSubmit", "Xác Nhận");
+        ui.btnCancelChangePassword = Button(change, "BtnCancel", "Hủy");
         ui.txtChangePasswordStatus = Text(change, "TxtStatus");
 
         ui.txtStatus = Text(canvas, "TxtStatus");
         var note = ui.panelNotification = Panel(canvas, "PanelNotification");
         ui.txtNotificationMsg = Text(note, "TxtMessage");
-        ui.btnCloseNotification = Button(note, "BtnClose");
+        ui.btnCloseNotification = Button(note, "BtnClose", "Đóng");
     }
 
     static void BuildLoading()
@@ -277,20 +280,22 @@ public static partial class Scenes
         go.AddComponent<Image>();
         return go;
     }
-    static Button Button(GameObject parent, string name)
+    static Button Button(GameObject parent, string name, string label = "")
     {
         var go = Child(parent, name);
         go.AddComponent<Image>();
-        Text(go, "Text (TMP)");
+        Text(go, "Text (TMP)").text = label;
         return go.AddComponent<Button>();
     }
     static TextMeshProUGUI Text(GameObject parent, string name) => Child(parent, name).AddComponent<TextMeshProUGUI>();
-    static TMP_InputField Input(GameObject parent, string name)
+    static TMP_InputField Input(GameObject parent, string name, string hint = "")
     {
         var go = Child(parent, name);
         var field = go.AddComponent<TMP_InputField>();
         field.textComponent = Text(go, "Text");
-        field.placeholder = Text(go, "Placeholder");
+        var placeholder = Text(go, "Placeholder");
+        placeholder.text = hint;
+        field.placeholder = placeholder;
         return field;
     }
 }

@@ -1452,7 +1452,7 @@ public partial class EventTests : IDisposable
         ui.BotKetThuc(true);
         // The catch: any fish of the trap's table.
         var table = trap == "BayCaVIP" ? ui.vipTrapDrops : ui.normalTrapDrops;
-        Assert.True(GameHost.RunUntil(() => table.Sum(d => Count(p, d.fishItem.itemName)) == caught, 5), "caught " + caught);
+        Assert.True(GameHost.RunUntil(() => table.Sum(d => p.ServerCountItem(d.fishItem.itemName)) == caught, 5), "caught " + caught);
     }
 
     [Fact]

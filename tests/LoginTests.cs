@@ -12,7 +12,7 @@ using FishNet;
 using UnityEngine;
 using Xunit;
 
-public class LoginTests : IDisposable
+public partial class LoginTests : IDisposable
 {
     readonly TestGame game = new TestGame();
     public void Dispose() => game.Dispose();

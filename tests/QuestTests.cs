@@ -8,7 +8,7 @@ using System.Reflection;
 using UnityEngine;
 using Xunit;
 
-public class QuestTests : IDisposable
+public partial class QuestTests : IDisposable
 {
     readonly TestGame game = new TestGame();
     readonly List<string> notices = new List<string>();

@@ -6,7 +6,7 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-public class SocialTests : IDisposable
+public partial class SocialTests : IDisposable
 {
     readonly TestGame game = new TestGame();
     readonly List<string> log = new List<string>();

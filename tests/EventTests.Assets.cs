@@ -1,0 +1,62 @@
+// The festivals' jobs that stood for want of an item asset: the Tết bánh dày wrapped and given to Ông Đồ, a counter row traded,
+// a gold bouquet wrapped from the flowers of the festivals' prize lists.
+using Xunit;
+
+public partial class EventTests
+{
+    [Fact]
+    public void TetBanhDayIsWrappedWithCoinsAndGivenToOngDoForPoints()
+    {
+        var admin = StartTet();
+        var p = game.Login("coins = 20000, " + Bag(("TET_gao_nep", 4), ("TET_la_chuoi", 2), ("TET_dau_xanh", 2)), newClient: true);
+        TestGame.Act(p);
+        p.CmdSkGoi(1, 2);
+        Notice("Đã gói 2 TET_banh_day!");
+        Saved(p, "TET_banh_day", 2);
+        Assert.True(GameHost.RunUntil(() => TestGame.Scalar("SELECT coins FROM accounts WHERE username = @u", p.accountUsername) == 0, 5), "coins paid");
+        Wait();
+        p.CmdSkGop(1, 2);
+        Notice("Đã góp 2 TET_banh_day: +12 điểm (đang có 12).");
+        RowIs("tet", "diem", p, 12);
+        Saved(p, "TET_banh_day", 0);
+        CancelTet(admin);
+    }
+
+    [Fact]
+    public void TetCounterTradesTheGoldFrameWhichIsACollectible()
+    {
+        var admin = StartTet();
+        // The player's Tết points of this round, as cakes given would have left them.
+        string user = "t" + TestGame.NewId();
+        TestGame.Sql("INSERT INTO su_kien_nguoi (ma, dot, username, diem) SELECT 'tet', dot, @u, 50 FROM su_kien WHERE ma = 'tet'", user);
+        var p = game.Login(newClient: true, user: user);
+        TestGame.Act(p);
+        p.CmdSkDoi(4, 1);   // the counter's 5th row: ST_khung_vang, 50 points
+        Notice("Đã đổi 1 ST_khung_vang (-50 điểm, còn 0).");
+        Saved(p, "ST_khung_vang", 1);
+        RowIs("tet", "diem", p, 0);
+        Assert.True(ItemData.FindItem("ST_khung_vang").LaSuuTam());
+        CancelTet(admin);
+    }
+
+    [Fact]
+    public void FlowerDayGoldBouquetIsWrappedFromTheFestivalsFlowersForDiamonds()
+    {
+        var admin = game.Login("is_admin = 1");
+        admin.CmdHoaAdmin(3, 0, 0);   // a day left running by an earlier run is closed first
+        Wait();
+        admin.CmdHoaAdmin(1, 1, 3);
+        Notice("Đã BẬT sự kiện Quốc Tế Phụ Nữ 8/3 3 ngày.");
+        var p = game.Login("diamonds = 2, " + Bag(("Hoa_Sen", 3), ("Hoa_Nhai", 2)), newClient: true);
+        TestGame.Act(p);
+        p.CmdHoaGoi(1, 1);
+        Notice("Đã gói 1 BOHOA_vang (dùng ");
+        Saved(p, "BOHOA_vang", 1);
+        Assert.Equal(0, Count(p, "Hoa_Sen") + Count(p, "Hoa_Nhai"));
+        Assert.True(GameHost.RunUntil(() => TestGame.Scalar("SELECT diamonds FROM accounts WHERE username = @u", p.accountUsername) == 0, 5), "diamonds paid");
+        TestGame.Act(admin);
+        Wait();
+        admin.CmdHoaAdmin(3, 0, 0);
+        Notice("Đã KẾT THÚC sự kiện Hoa.");
+    }
+}
