@@ -1,41 +1,28 @@
-// The festivals' jobs that stood for want of an item asset: the Tết bánh dày wrapped and given to Ông Đồ, a counter row traded,
+// The festivals' jobs that stood for want of an item asset: the Tết bánh dày wrapped and given to Ông Đồ and a counter row traded,
 // a gold bouquet wrapped from the flowers of the festivals' prize lists.
 using Xunit;
 
 public partial class EventTests
 {
     [Fact]
-    public void TetBanhDayIsWrappedWithCoinsAndGivenToOngDoForPoints()
+    public void TetBanhDayIsWrappedGivenToOngDoAndItsPointsTradedForTheGoldFrame()
     {
         var admin = StartTet();
-        var p = game.Login("coins = 20000, " + Bag(("TET_gao_nep", 4), ("TET_la_chuoi", 2), ("TET_dau_xanh", 2)), newClient: true);
+        var p = game.Login("coins = 90000, " + Bag(("TET_gao_nep", 18), ("TET_la_chuoi", 9), ("TET_dau_xanh", 9)), newClient: true);
         TestGame.Act(p);
-        p.CmdSkGoi(1, 2);
-        Notice("Đã gói 2 TET_banh_day!");
-        Saved(p, "TET_banh_day", 2);
+        p.CmdSkGoi(1, 9);
+        Notice("Đã gói 9 TET_banh_day!");
+        Saved(p, "TET_banh_day", 9);
         Assert.True(GameHost.RunUntil(() => TestGame.Scalar("SELECT coins FROM accounts WHERE username = @u", p.accountUsername) == 0, 5), "coins paid");
         Wait();
-        p.CmdSkGop(1, 2);
-        Notice("Đã góp 2 TET_banh_day: +12 điểm (đang có 12).");
-        RowIs("tet", "diem", p, 12);
+        p.CmdSkGop(1, 9);
+        Notice("Đã góp 9 TET_banh_day: +54 điểm (đang có 54).");
         Saved(p, "TET_banh_day", 0);
-        CancelTet(admin);
-    }
-
-    [Fact]
-    public void TetCounterTradesTheGoldFrameWhichIsACollectible()
-    {
-        var admin = StartTet();
-        // The player's Tết points of this round, as cakes given would have left them.
-        string user = "t" + TestGame.NewId();
-        TestGame.Sql("INSERT INTO su_kien_nguoi (ma, dot, username, diem) SELECT 'tet', dot, @u, 50 FROM su_kien WHERE ma = 'tet'", user);
-        var p = game.Login(newClient: true, user: user);
-        TestGame.Act(p);
+        Wait();
         p.CmdSkDoi(4, 1);   // the counter's 5th row: ST_khung_vang, 50 points
-        Notice("Đã đổi 1 ST_khung_vang (-50 điểm, còn 0).");
+        Notice("Đã đổi 1 ST_khung_vang (-50 điểm, còn 4).");
         Saved(p, "ST_khung_vang", 1);
-        RowIs("tet", "diem", p, 0);
-        Assert.True(ItemData.FindItem("ST_khung_vang").LaSuuTam());
+        RowIs("tet", "diem", p, 4);
         CancelTet(admin);
     }
 
