@@ -370,10 +370,10 @@ public class MinigameTests : IDisposable
         Assert.True(game.minigamePanel.activeSelf || game.tensionPanel.activeSelf);
         Assert.Equal(2, p.ServerCountItem("BayCa"));
         Assert.True(GameHost.RunUntil(() => !game.DangChoi, 20f), "the time runs out");
+        Assert.True(GameHost.RunUntil(() => Noticed("Cá đã sổng mất, rọ trôi theo dòng nước.") || Noticed("Bắt được ")), string.Join("\n", notices));
         bool lost = Noticed("Cá đã sổng mất, rọ trôi theo dòng nước.");   // the tension bar may hold a fish that stays in the net by itself
         // The catch: any fish of the normal trap's table.
         int Caught() => game.normalTrapDrops.Sum(d => p.ServerCountItem(d.fishItem.itemName));
-        Assert.True(lost || Noticed("Bắt được "), string.Join("\n", notices));
         Assert.Equal(lost ? 0 : 1, Caught());
         notices.Clear();
 
