@@ -852,7 +852,8 @@ public partial class EventTests : IDisposable
     public void TrungThuMooncakesAreBakedNearChiHangFromTodaysRecipeAndTurnedIntoPoints()
     {
         var admin = StartTrungThu();
-        var recipe = TrungThuConfig.Lay().CongThucNgay(TrungThu.Dot, TrungThuConfig.HomNay())[0];
+        // Today's ingredients (crops, named by their assets) in the bag under their item names.
+        var recipe = TrungThuConfig.Lay().CongThucNgay(TrungThu.Dot, TrungThuConfig.HomNay())[0].Select(r => (ten: ItemData.FindItem(r.ten).itemName, r.so)).ToList();
         var p = game.Login(Bag(recipe.Select(r => (r.ten, r.so * 3)).ToArray()), newClient: true);
         TestGame.Act(p);
 
