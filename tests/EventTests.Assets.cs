@@ -1,5 +1,6 @@
 // The festivals' jobs that stood for want of an item asset: the Tết bánh dày wrapped and given to Ông Đồ and a counter row traded,
 // a gold bouquet wrapped from the flowers of the festivals' prize lists.
+using System;
 using Xunit;
 
 public partial class EventTests
@@ -29,11 +30,8 @@ public partial class EventTests
     [Fact]
     public void FlowerDayGoldBouquetIsWrappedFromTheFestivalsFlowersForDiamonds()
     {
-        var admin = game.Login("is_admin = 1");
-        admin.CmdHoaAdmin(3, 0, 0);   // a day left running by an earlier run is closed first
-        Wait();
-        admin.CmdHoaAdmin(1, 1, 3);
-        Notice("Đã BẬT sự kiện Quốc Tế Phụ Nữ 8/3 3 ngày.");
+        Action<PlayerStats, int, int> lenh = (a, l, n) => a.CmdHoaAdmin(l, 1, n);   // the 8/3 day
+        var admin = Start(lenh, "Quốc Tế Phụ Nữ 8/3");
         var p = game.Login("diamonds = 2, " + Bag(("Hoa_Sen", 3), ("Hoa_Nhai", 2)), newClient: true);
         TestGame.Act(p);
         p.CmdHoaGoi(1, 1);
@@ -41,9 +39,6 @@ public partial class EventTests
         Saved(p, "BOHOA_vang", 1);
         Assert.Equal(0, Count(p, "Hoa_Sen") + Count(p, "Hoa_Nhai"));
         Assert.True(GameHost.RunUntil(() => TestGame.Scalar("SELECT diamonds FROM accounts WHERE username = @u", p.accountUsername) == 0, 5), "diamonds paid");
-        TestGame.Act(admin);
-        Wait();
-        admin.CmdHoaAdmin(3, 0, 0);
-        Notice("Đã KẾT THÚC sự kiện Hoa.");
+        End(admin, lenh, "Hoa.");
     }
 }
