@@ -22,6 +22,8 @@ public partial class SocialTests
 
         Mo(a);
         Assert.True(ui.socialPanel.activeSelf);
+        Bam(ui.btnKetBan, "KhongCoAi" + TestGame.NewId());
+        Assert.True(GameHost.RunUntil(() => Said("không tồn tại")), "no such player");
         Bam(ui.btnKetBan, nb);
         Assert.True(GameHost.RunUntil(() => b.GetComponent<PlayerFriendManager>().pendingList.Contains(na)), "request sent");
 

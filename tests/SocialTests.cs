@@ -63,44 +63,6 @@ public partial class SocialTests : IDisposable
         Assert.Equal(2, a.diamonds.Value);
     }
 
-    [Fact]
-    public void FriendsRequestAcceptListMessageRemove()
-    {
-        var a = Online();
-        var b = Online(newClient: true);
-        var fa = a.GetComponent<PlayerFriendManager>(); var fb = b.GetComponent<PlayerFriendManager>();
-        string na = a.playerName.Value, nb = b.playerName.Value;
-
-        TestGame.Act(a);
-        fa.CmdSendFriendRequest("KhongCoAi" + TestGame.NewId());
-        GameHost.Frame(2);
-        Assert.True(Said("không tồn tại"));
-        fa.CmdSendFriendRequest(nb);
-        GameHost.Frame(3);
-        Assert.Contains(na, fb.pendingList);
-        Assert.True(Said(na + " gửi lời mời kết bạn!"));
-        Assert.Equal(0, TestGame.Scalar($"SELECT COUNT(*) FROM friendships WHERE status = 1 AND (player1_name = '{na}' OR player2_name = '{na}')"));
-
-        TestGame.Act(b);
-        fb.CmdAcceptFriend(na);
-        GameHost.Frame(3);
-        Assert.Contains(nb, fa.friendsList);
-        Assert.Equal(1, TestGame.Scalar($"SELECT COUNT(*) FROM friendships WHERE status = 1 AND (player1_name = '{na}' OR player2_name = '{na}')"));
-        fb.CmdRequestFriendList();
-        GameHost.Frame(3);
-        Assert.Contains(na, SocialUIManager.Instance.friendsText.text);
-        Assert.Contains("7CFF9A", SocialUIManager.Instance.friendsText.text);
-
-        fb.CmdSendPrivateMessage(na, "chao ban");
-        GameHost.Frame(3);
-        Assert.Equal("chao ban", fa.privateChats[nb].Last().message);
-
-        fb.CmdRemoveFriend(na);
-        GameHost.Frame(3);
-        Assert.DoesNotContain(nb, fa.friendsList);
-        Assert.Equal(0, TestGame.Scalar($"SELECT COUNT(*) FROM friendships WHERE player1_name = '{na}' OR player2_name = '{na}'"));
-    }
-
     static T F<T>(object o, string field) =>
         (T)o.GetType().GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance).GetValue(o);
 
