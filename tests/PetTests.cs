@@ -7,9 +7,9 @@ using TMPro;
 using UnityEngine;
 using Xunit;
 
-public class PetTests : IDisposable
+public partial class PetTests : IDisposable
 {
-    readonly TestGame game = Fresh();
+    TestGame game = Fresh();   // replaced by a new boot where a test restarts the server
 
     // The world's saved clock and boss (server_state) outlive a run, as on a real server: these tests start a fresh world (day 1, no boss),
     // else a world left on day 15 would raise the boss at boot.

@@ -317,6 +317,7 @@ public class WorldBossManager : NetworkBehaviour
     private void DespawnBoss()
     {
         isBossActive.Value = false;
+        currentHp.Value    = 0;     // boss đã rời đi: không để lại máu, kẻo lần khởi động sau tưởng boss còn sống
         goiBangBua         = false; // BC-15: reset flag về mặc định cho lần spawn sau
         
         if (combatLoop != null) StopCoroutine(combatLoop);
