@@ -77,7 +77,8 @@ public static partial class Scenes
         summer.popupTitleText = Text(summer.popupPanel, "TxtTitle");
         summer.popupMessageText = Text(summer.popupPanel, "TxtMessage");
         summer.closePopupButton = Button(summer.popupPanel, "BtnClose");
-        summer.gameObject.SetActive(false);
+        summer.mainPanel.SetActive(false);
+        summer.popupPanel.SetActive(false);
 
         // Autumn: the manager (phase announcements), the NPC with the trap prices and the top rewards, the panel.
         new GameObject("AutumnEventManager", typeof(NetworkObject)).AddComponent<AutumnEventManager>();

@@ -1265,9 +1265,16 @@ public class QuestTests : IDisposable
             : v == 2 ? NhiemVu36De.Tao(Seed(v)).loiGiai
             : v == 4 ? new[] { NhiemVu39De.Tao(Seed(v)).goc, NhiemVu39De.Tao(Seed(v)).batDau }
             : new[] { -1 };   // round 3 (the warehouse) answered wrong
+        // Round 1 from the quest book: its "Vào thi" pressed twice (the second confirms) opens its board; a seat is picked and the
+        // paper handed in (pressed twice too).
+        Assert.True(GameHost.RunUntil(() => Book?.td.nv == 40 && Book.td.buoc == 1 && GameObject.Find("Btn_NhiemVu") != null, 10f), "state and HUD button");
+        GameObject.Find("Btn_NhiemVu").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        GameHost.Frame();
+        for (int lan = 0; lan < 2; lan++) ButtonNamed(GameObject.Find("VienVong0"), "Vao").onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => GameObject.Find("BangQuaCau") != null, 10f), "round 1's board open");
         for (int v = 0; v < 5; v++)
         {
-            p.CmdNvThiVao(v);
+            if (v > 0) p.CmdNvThiVao(v);
             Eventually(() => Saved(p.accountUsername).thiSeed[v] != 0, "round " + v + " opened");
             if (v == 0)
             {
@@ -1275,8 +1282,11 @@ public class QuestTests : IDisposable
                 p.CmdNvThiVao(1);   // one round at a time
                 GameHost.Frame(3);
                 Assert.True(Noticed("Đang thi vòng 1, nộp bài vòng đó trước đã!"), All);
+                ButtonNamed(GameObject.Find("BangQuaCau"), "ChonThi" + Answer(0)[0]).onClick.Invoke();
+                GameHost.Frame();
+                for (int lan = 0; lan < 2; lan++) ButtonNamed(GameObject.Find("BangQuaCau"), "NopBaiThi").onClick.Invoke();
             }
-            p.CmdNvThiNop(v, Answer(v));
+            else p.CmdNvThiNop(v, Answer(v));
             GameHost.Frame(Wait(0.6f));
             Assert.Equal(v == 3 ? 2 : 1, Saved(p.accountUsername).thiKq[v]);
         }

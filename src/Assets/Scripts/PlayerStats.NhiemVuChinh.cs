@@ -399,8 +399,8 @@ public partial class PlayerStats : NetworkBehaviour
     void NvThiGuiMo(int vong)
     {
         long con = nvChinh.thiBatDau[vong] + NvThiGiay() - NvGiayNay();
-        TargetNvThiMo(Owner, vong, (int)Math.Max(1L, con));
         NvGuiTrangThai();
+        TargetNvThiMo(Owner, vong, (int)Math.Max(1L, con));
     }
 
     /// <summary>Bốc đề vòng thi trên luồng phụ (sinh đề có thể lâu), xong thì mở vòng.</summary>
