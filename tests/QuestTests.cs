@@ -8,12 +8,17 @@ using System.Reflection;
 using UnityEngine;
 using Xunit;
 
-public class QuestTests : IDisposable
+public partial class QuestTests : IDisposable
 {
     readonly TestGame game = new TestGame();
     readonly List<string> notices = new List<string>();
 
-    public QuestTests() => Application.logMessageReceived += Log;
+    public QuestTests()
+    {
+        Application.logMessageReceived += Log;
+        // Each game here is a new start of the program, but the quest UI's "just finished" flags are static: cleared, as at a start.
+        foreach (var f in typeof(NhiemVuChinhUI).GetFields(BindingFlags.NonPublic | BindingFlags.Static).Where(f => f.Name.StartsWith("vuaXongNv"))) f.SetValue(null, false);
+    }
     public void Dispose() { Application.logMessageReceived -= Log; game.Dispose(); }
     // Logs come from the database thread too.
     void Log(string text, string stack, LogType type) { if (text.StartsWith("[GameNotice]")) lock (notices) notices.Add(text); }
@@ -614,13 +619,14 @@ public class QuestTests : IDisposable
     }
 
     // A player on quest `nv` who takes it from its giver (in `map` when the giver stands in another map).
-    PlayerStats Accept(int nv, string row = null, string map = null, bool newClient = false)
+    PlayerStats Accept(int nv, string row = null, string map = null, bool newClient = false, string nut = null)
     {
         var p = game.Login(row: "huong_dan = 1001, coins = 0, " + (row != null ? row + ", " : "") + Progress("\"nv\":" + nv + ",\"buoc\":0"), newClient: newClient);
         TestGame.Act(p);
         if (map != null) Goto(p, map);
         Near(p, NhiemVuChinhDuLieu.NguoiGiao(nv));
-        p.CmdNvNhan();
+        if (nut != null) Dialog(nut);   // through the giver's button and dialog
+        else p.CmdNvNhan();
         GameHost.Frame(3);
         Eventually(() => Saved(p.accountUsername).buoc == 1, "NV" + nv + " accepted");
         return p;
@@ -973,7 +979,7 @@ public class QuestTests : IDisposable
     [Fact]
     public void BarterChainTradesEachVillagerWhatTheyWantUpToTheCow()
     {
-        var p = Accept(15);
+        var p = Accept(15, nut: "Nhận kẹp tóc");
         var td = Saved(p.accountUsername);
         var doi = Enumerable.Range(0, NhiemVu15DuLieu.NGUOI.Length).Where(i => 2 * i < td.dcNpc.Count && td.dcNpc[2 * i] >= 0).ToList();
         foreach (int i in doi)
@@ -1005,7 +1011,7 @@ public class QuestTests : IDisposable
         }
         Assert.Equal(2, td.buoc);
         Visit(p, "NPC_Wanderer");
-        p.CmdNvNopBo();
+        Dialog("Dắt bò tới");
         GameHost.Frame(3);
         Finished(p, 15, "Từ Kẹp Tóc Tới Con Bò");
     }
@@ -1384,12 +1390,12 @@ public class QuestTests : IDisposable
     [Fact]
     public void AnimalsAreFerriedAcrossOnlyByTripsThatLeaveNoPairAloneToFight()
     {
-        var p = Accept(26);
+        var p = Accept(26, nut: "Nhận lời");
         var td = Saved(p.accountUsername);
         p.CmdNvQuaSong(new[] { td.qsDo });   // everyone at once: the boat is too small
         GameHost.Frame(Wait(NhiemVuChinhConfig.Lay().giayChoTrinhLai));
         Assert.Equal(26, Book.td.nv);
-        p.CmdNvQuaSong(Crossings(td.qsDo, td.qsHai, td.qsCho, td.qsBo == 1));
+        Ferry(Crossings(td.qsDo, td.qsHai, td.qsCho, td.qsBo == 1));
         GameHost.Frame(3);
         Finished(p, 26, "Chở Thú Qua Sông");
     }

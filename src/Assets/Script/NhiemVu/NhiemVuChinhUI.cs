@@ -105,6 +105,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         if (TAT_CA_MA.Count == 0)
         {
             TAT_CA_MA.Add("NPCMayorInteraction");
+            TAT_CA_MA.Add("NPC_Wanderer");   // Ông Lão Lang Thang: giao NV15, NV26, là chặng của NV29, NV31, NV38
             foreach (NhiemVuChinhDuLieu.NpcGioiThieu npc in NhiemVuChinhDuLieu.NPC) TAT_CA_MA.Add(npc.ma);
             foreach (NhiemVu2DuLieu.NhanChung nc in NhiemVu2DuLieu.NHAN_CHUNG)
                 if (!TAT_CA_MA.Contains(nc.ma)) TAT_CA_MA.Add(nc.ma);
