@@ -108,7 +108,7 @@ public class AdminTests : IDisposable
 
         Click(bang, "Da");
         Assert.True(GameHost.RunUntil(() => TestGame.Player(user) == null), "kicked");
-        Assert.True(Noticed("[Admin] Đã đá '" + name + "' ra khỏi game"), All);
+        Assert.True(GameHost.RunUntil(() => Noticed("[Admin] Đã đá '" + name + "' ra khỏi game")), All);
         game.Login(user: user, newClient: true);
     }
 
@@ -131,7 +131,7 @@ public class AdminTests : IDisposable
         Type(bang, "OLyDo", "gian lận");
         Click(bang, "Khoa");
         Assert.True(GameHost.RunUntil(() => TestGame.Player(user) == null), "banned player disconnected");
-        Assert.True(Noticed($"[Admin] Đã khoá '{name}' ({user}) 24 giờ."), All);
+        Assert.True(GameHost.RunUntil(() => Noticed($"[Admin] Đã khoá '{name}' ({user}) 24 giờ.")), All);
         Assert.Equal("gian lận", TestGame.Text("SELECT ban_reason FROM accounts WHERE username = @u", user));
         Assert.Equal(1, TestGame.Scalar("SELECT banned_until > NOW() FROM accounts WHERE username = @u", user));
 
@@ -349,7 +349,7 @@ public class AdminTests : IDisposable
 
     // Opens the toolkit as the admin does ("adminchill" in the chat on its own client) on tab `tab`; returns its window.
     // One process holds every client: the screens' own player (PlayerStats.Instance) follows the acting one.
-    static Transform Toolkit(PlayerStats admin, int tab)
+    internal static Transform Toolkit(PlayerStats admin, int tab)
     {
         TestGame.Act(admin);
         PlayerStats.Instance = admin;
@@ -363,14 +363,14 @@ public class AdminTests : IDisposable
         return bang;
     }
 
-    static void Type(Transform t, string name, string text)
+    internal static void Type(Transform t, string name, string text)
     {
         var c = Child(t, name);
         Assert.True(c != null, name);
         c.GetComponent<TMPro.TMP_InputField>().text = text;
     }
 
-    static void Click(Transform t, string name)
+    internal static void Click(Transform t, string name)
     {
         var c = Child(t, name);
         Assert.True(c != null, name);

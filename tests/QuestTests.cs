@@ -105,6 +105,12 @@ public partial class QuestTests : IDisposable
     {
         var p = game.Login(row: "huong_dan = 1001");
         TestGame.Act(p);
+        AcceptTheMayorsQuest(p);
+    }
+
+    // Beside the Mayor: his greet button opens his dialog, its pages lead to its accept button, which takes the first quest.
+    static void AcceptTheMayorsQuest(PlayerStats p)
+    {
         p.transform.position = Mayor(p) + new Vector3(1f, 0f, 0f);
         Assert.True(GameHost.RunUntil(() => ButtonSaying("Nhiệm vụ") != null, 10f), "greet button over the Mayor");
         ButtonSaying("Nhiệm vụ").onClick.Invoke();
@@ -113,8 +119,7 @@ public partial class QuestTests : IDisposable
         for (int i = 0; i < 5 && ButtonSaying("Nhận nhiệm vụ") == null; i++) { ButtonSaying("Tiếp")?.onClick.Invoke(); GameHost.Frame(); }
         Assert.NotNull(ButtonSaying("Nhận nhiệm vụ"));
         ButtonSaying("Nhận nhiệm vụ").onClick.Invoke();
-        GameHost.Frame(3);
-        Assert.Equal(1, Book.td.buoc);
+        Assert.True(GameHost.RunUntil(() => Book.td.buoc == 1), "the book shows the quest taken");
         Eventually(() => Saved(p.accountUsername).buoc == 1, "quest accepted");
     }
 
@@ -1638,9 +1643,10 @@ public partial class QuestTests : IDisposable
         var npc = UnityEngine.Object.FindFirstObjectByType<NPCSummerEventInteraction>();
         UnityEngine.UI.Button OpenTop()
         {
+            var before = summer.topContent.childCount > 0 ? summer.topContent.GetChild(0) : null;   // an earlier reply's button
             npc.Interact();
             summer.navTopButton.onClick.Invoke();
-            Assert.True(GameHost.RunUntil(() => summer.topContent.childCount > 0 && summer.topContent.GetChild(0).name == "NutXemTalnetixDanh"), "top sent");
+            Assert.True(GameHost.RunUntil(() => summer.topContent.childCount > 0 && summer.topContent.GetChild(0) != before && summer.topContent.GetChild(0).name == "NutXemTalnetixDanh"), "top sent");
             return summer.topContent.GetChild(0).GetComponent<UnityEngine.UI.Button>();
         }
 
