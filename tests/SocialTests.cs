@@ -358,7 +358,7 @@ public partial class SocialTests : IDisposable
 
         var b = Online(user: "t" + ib, newClient: true);
         Assert.Contains(na, b.GetComponent<PlayerFriendManager>().friendsList);
-        Assert.Equal("<color=#7CFF9A>●</color> " + nb + "\n", list.text);
+        Assert.True(GameHost.RunUntil(() => list.text == "<color=#7CFF9A>●</color> " + nb + "\n"), "a sees " + nb + " online: " + list.text);
 
         FishNet.InstanceFinder.ClientManager.StopConnection(b.Owner);
         GameHost.Frame(3);
@@ -799,6 +799,7 @@ public partial class SocialTests : IDisposable
         Assert.True(Said("Bạn chưa ở fam nào!"));
         TestGame.Act(a);
         ui.Open();
+        Assert.True(GameHost.RunUntil(() => ui.GetComponentsInChildren<UnityEngine.UI.Button>(true).Any(x => Texts(x).Contains("Nông trại"))), "the panel's farm button");
         ui.GetComponentsInChildren<UnityEngine.UI.Button>(true).First(x => Texts(x).Contains("Nông trại")).onClick.Invoke();
         Assert.True(GameHost.RunUntil(() => a.gameObject.scene.name == "NongTraiFam"), "in the fam farm");
         var zone = UnityEngine.Object.FindObjectsByType<FamFarmZone>(FindObjectsSortMode.None).Single(z => z.famId == id);
@@ -885,11 +886,13 @@ public partial class SocialTests : IDisposable
         // (One process: the clients share Unity's active scene, and a client that drops out of a map reloads the hub, the server's too.)
         string ub = b.accountUsername;
         UnityEngine.SceneManagement.SceneManager.SetActiveScene(UnityEngine.SceneManagement.SceneManager.GetSceneByName(Scenes.First));
+        int Rejoined() { lock (log) return log.Count(l => l.Contains("[GameNotice] (Warn) Bạn đang có trận dở dang ở sân 1")); }
+        int before = Rejoined();
         FishNet.InstanceFinder.ClientManager.StopConnection(b.Owner);
         GameHost.Frame(3);
         var b2 = game.Login(user: ub, newClient: true);
         Assert.True(GameHost.RunUntil(() => b2.gameObject.scene.name == "SanBong"), "back on the pitch");
-        Assert.True(Said("Bạn đang có trận dở dang ở sân 1"));
+        Assert.True(GameHost.RunUntil(() => Rejoined() > before));   // b2's client told (after its client has snapped onto the pitch)
 
         // a, beside the ball and facing the goal its team attacks (team 1 defends the left one), shoots: a goal for a's fam, a its scorer.
         b2.transform.position = pitch.ViTriTamSan + new Vector3(0f, 5f, 0f);   // b keeps off the ball's line
