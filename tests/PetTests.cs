@@ -1048,7 +1048,7 @@ public partial class PetTests : IDisposable
             for (int i = 0; i < 20; i++) tm.AdminSetTime(0, 0, 0, tm.currentHour.Value, (tm.currentMinute.Value + 1) % 60);
             Assert.Equal((true, 0), (bay.isTriggered.Value, bay.trappedPetIndex.Value));
             PlayerLoopStandIn.SendMessage(bay.gameObject, "OnMouseDown");
-            Assert.True(GameHost.RunUntil(() => rps.rpsPanel.activeSelf, 2f), "the RPS panel opens");
+            Assert.True(GameHost.RunUntil(() => rps.rpsPanel.activeSelf && rps.txtStatus.text.StartsWith("Oẳn tù tì!"), 2f), "the RPS panel opens");
             rps.btnRock.onClick.Invoke();
             Assert.True(GameHost.RunUntil(() => rps.txtStatus.text.StartsWith("THẮNG! ") || rps.txtStatus.text.StartsWith("THUA! "), 2f), rps.txtStatus.text);
             thang = rps.txtStatus.text.StartsWith("THẮNG! ");
