@@ -852,7 +852,8 @@ public partial class EventTests : IDisposable
     public void TrungThuMooncakesAreBakedNearChiHangFromTodaysRecipeAndTurnedIntoPoints()
     {
         var admin = StartTrungThu();
-        var recipe = TrungThuConfig.Lay().CongThucNgay(TrungThu.Dot, TrungThuConfig.HomNay())[0];
+        // Today's ingredients (crops, named by their assets) in the bag under their item names.
+        var recipe = TrungThuConfig.Lay().CongThucNgay(TrungThu.Dot, TrungThuConfig.HomNay())[0].Select(r => (ten: ItemData.FindItem(r.ten).itemName, r.so)).ToList();
         var p = game.Login(Bag(recipe.Select(r => (r.ten, r.so * 3)).ToArray()), newClient: true);
         TestGame.Act(p);
 
@@ -1165,7 +1166,7 @@ public partial class EventTests : IDisposable
         Wait();
         p.CmdCkBatCuaCon(baby.id);
         Notice("Cua Con chạy mất rồi!");
-        Wait();
+        GameHost.Frame(90);   // the baby crab's prize saved with the bag (2.5 s), where Slot finds the chest
         p.CmdCkMo(Slot(p, "HE_ruong_cua"), "HE_ruong_cua", 1);   // a chest opened
         Revealed();
         Saved(p, "HE_ruong_cua", 1);
@@ -1442,7 +1443,7 @@ public partial class EventTests : IDisposable
 
     // ---------- The festivals' drops with the fishing catch and the harvest ----------
     // The player drops a trap by the village pond and wins the fishing game (as the bot ends it); the catch is saved with the bag.
-    void FishAtThePond(PlayerStats p, string trap, string fish, int caught)
+    void FishAtThePond(PlayerStats p, string trap, int caught)
     {
         var ui = UnityEngine.Object.FindFirstObjectByType<UI_FishingMinigame>(FindObjectsInactive.Include);
         TestGame.Act(p);
@@ -1452,7 +1453,9 @@ public partial class EventTests : IDisposable
         p.GetComponent<PlayerFishing>().BatDauCau(ItemData.FindItem(trap));
         Assert.True(GameHost.RunUntil(() => ui.DangChoi), "the fishing game opens");
         ui.BotKetThuc(true);
-        Saved(p, fish, caught);
+        // The catch: any fish of the trap's table.
+        var table = trap == "BayCaVIP" ? ui.vipTrapDrops : ui.normalTrapDrops;
+        Assert.True(GameHost.RunUntil(() => table.Sum(d => p.ServerCountItem(d.fishItem.itemName)) == caught, 5), "caught " + caught);
     }
 
     [Fact]
@@ -1464,13 +1467,13 @@ public partial class EventTests : IDisposable
         p.CmdGtChonPhe(2);
         Notice("Bạn đã theo phe Thủy Tinh!");
         // Thủy Tinh's fishers find a Ngọc Sóng with the catch; with a VIP trap for sure (phanTramBayVip: 100 %).
-        FishAtThePond(p, "BayCaVIP", "CaRoThu", 1);
+        FishAtThePond(p, "BayCaVIP", 1);
         Saved(p, "GTO_ngoc_song", 1);
         EndGioTo(admin);
         Saved(p, "GTO_ngoc_song", 0);
 
         // No festival running: the catch alone.
-        FishAtThePond(p, "BayCaVIP", "CaRoThu", 2);
+        FishAtThePond(p, "BayCaVIP", 2);
         Assert.Equal(0, Count(p, "GTO_ngoc_song") + Count(p, "HE_kem_que"));
 
         // Cua Kềnh: an ice cream with the catch, for sure at the config's chance of 100 %; counted in today's row.
@@ -1480,7 +1483,7 @@ public partial class EventTests : IDisposable
         try
         {
             StartCuaKenh(admin);
-            FishAtThePond(p, "BayCaVIP", "CaRoThu", 3);
+            FishAtThePond(p, "BayCaVIP", 3);
             Saved(p, "HE_kem_que", 1);
             RowIs("ck_ngay", "diem", p, 1 << 9);
         }

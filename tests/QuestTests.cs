@@ -13,7 +13,12 @@ public partial class QuestTests : IDisposable
     readonly TestGame game = new TestGame();
     readonly List<string> notices = new List<string>();
 
-    public QuestTests() => Application.logMessageReceived += Log;
+    public QuestTests()
+    {
+        Application.logMessageReceived += Log;
+        // Each game here is a new start of the program, but the quest UI's "just finished" flags are static: cleared, as at a start.
+        foreach (var f in typeof(NhiemVuChinhUI).GetFields(BindingFlags.NonPublic | BindingFlags.Static).Where(f => f.Name.StartsWith("vuaXongNv"))) f.SetValue(null, false);
+    }
     public void Dispose() { Application.logMessageReceived -= Log; game.Dispose(); }
     // Logs come from the database thread too.
     void Log(string text, string stack, LogType type) { if (text.StartsWith("[GameNotice]")) lock (notices) notices.Add(text); }
@@ -619,13 +624,14 @@ public partial class QuestTests : IDisposable
     }
 
     // A player on quest `nv` who takes it from its giver (in `map` when the giver stands in another map).
-    PlayerStats Accept(int nv, string row = null, string map = null, bool newClient = false)
+    PlayerStats Accept(int nv, string row = null, string map = null, bool newClient = false, string nut = null)
     {
         var p = game.Login(row: "huong_dan = 1001, coins = 0, " + (row != null ? row + ", " : "") + Progress("\"nv\":" + nv + ",\"buoc\":0"), newClient: newClient);
         TestGame.Act(p);
         if (map != null) Goto(p, map);
         Near(p, NhiemVuChinhDuLieu.NguoiGiao(nv));
-        p.CmdNvNhan();
+        if (nut != null) Dialog(nut);   // through the giver's button and dialog
+        else p.CmdNvNhan();
         GameHost.Frame(3);
         Eventually(() => Saved(p.accountUsername).buoc == 1, "NV" + nv + " accepted");
         return p;
@@ -989,7 +995,7 @@ public partial class QuestTests : IDisposable
     [Fact]
     public void BarterChainTradesEachVillagerWhatTheyWantUpToTheCow()
     {
-        var p = Accept(15);
+        var p = Accept(15, nut: "Nhận kẹp tóc");
         var td = Saved(p.accountUsername);
         var doi = Enumerable.Range(0, NhiemVu15DuLieu.NGUOI.Length).Where(i => 2 * i < td.dcNpc.Count && td.dcNpc[2 * i] >= 0).ToList();
         foreach (int i in doi)
@@ -1021,7 +1027,7 @@ public partial class QuestTests : IDisposable
         }
         Assert.Equal(2, td.buoc);
         Visit(p, "NPC_Wanderer");
-        p.CmdNvNopBo();
+        Dialog("Dắt bò tới");
         GameHost.Frame(3);
         Finished(p, 15, "Từ Kẹp Tóc Tới Con Bò");
     }
@@ -1281,9 +1287,16 @@ public partial class QuestTests : IDisposable
             : v == 2 ? NhiemVu36De.Tao(Seed(v)).loiGiai
             : v == 4 ? new[] { NhiemVu39De.Tao(Seed(v)).goc, NhiemVu39De.Tao(Seed(v)).batDau }
             : new[] { -1 };   // round 3 (the warehouse) answered wrong
+        // Round 1 from the quest book: its "Vào thi" pressed twice (the second confirms) opens its board; a seat is picked and the
+        // paper handed in (pressed twice too).
+        Assert.True(GameHost.RunUntil(() => Book?.td.nv == 40 && Book.td.buoc == 1 && GameObject.Find("Btn_NhiemVu") != null, 10f), "state and HUD button");
+        GameObject.Find("Btn_NhiemVu").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        GameHost.Frame();
+        for (int lan = 0; lan < 2; lan++) ButtonNamed(GameObject.Find("VienVong0"), "Vao").onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => GameObject.Find("BangQuaCau") != null, 10f), "round 1's board open");
         for (int v = 0; v < 5; v++)
         {
-            p.CmdNvThiVao(v);
+            if (v > 0) p.CmdNvThiVao(v);
             Eventually(() => Saved(p.accountUsername).thiSeed[v] != 0, "round " + v + " opened");
             if (v == 0)
             {
@@ -1291,8 +1304,11 @@ public partial class QuestTests : IDisposable
                 p.CmdNvThiVao(1);   // one round at a time
                 GameHost.Frame(3);
                 Assert.True(Noticed("Đang thi vòng 1, nộp bài vòng đó trước đã!"), All);
+                ButtonNamed(GameObject.Find("BangQuaCau"), "ChonThi" + Answer(0)[0]).onClick.Invoke();
+                GameHost.Frame();
+                for (int lan = 0; lan < 2; lan++) ButtonNamed(GameObject.Find("BangQuaCau"), "NopBaiThi").onClick.Invoke();
             }
-            p.CmdNvThiNop(v, Answer(v));
+            else p.CmdNvThiNop(v, Answer(v));
             GameHost.Frame(Wait(0.6f));
             Assert.Equal(v == 3 ? 2 : 1, Saved(p.accountUsername).thiKq[v]);
         }
@@ -1390,12 +1406,12 @@ public partial class QuestTests : IDisposable
     [Fact]
     public void AnimalsAreFerriedAcrossOnlyByTripsThatLeaveNoPairAloneToFight()
     {
-        var p = Accept(26);
+        var p = Accept(26, nut: "Nhận lời");
         var td = Saved(p.accountUsername);
         p.CmdNvQuaSong(new[] { td.qsDo });   // everyone at once: the boat is too small
         GameHost.Frame(Wait(NhiemVuChinhConfig.Lay().giayChoTrinhLai));
         Assert.Equal(26, Book.td.nv);
-        p.CmdNvQuaSong(Crossings(td.qsDo, td.qsHai, td.qsCho, td.qsBo == 1));
+        Ferry(Crossings(td.qsDo, td.qsHai, td.qsCho, td.qsBo == 1));
         GameHost.Frame(3);
         Finished(p, 26, "Chở Thú Qua Sông");
     }
