@@ -8,7 +8,7 @@ using Xunit;
 public partial class EventTests
 {
     // The player's own bag on screen (PlayerStats.Instance follows the acting client): the slot holding `item` chosen, Use pressed.
-    static void UseFromBag(PlayerStats p, string item)
+    internal static void UseFromBag(PlayerStats p, string item)
     {
         TestGame.Act(p);
         PlayerStats.Instance = p;

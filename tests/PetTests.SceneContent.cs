@@ -27,7 +27,7 @@ public partial class PetTests
         try
         {
             p.transform.position = new Vector3(6f, -9f, 0f);
-            p.GetComponent<PlayerDigging>().CmdBatDauDao("hub_1");
+            EventTests.UseFromBag(p, "Máy Đào");
             Assert.True(GameHost.RunUntil(() => dig.text.StartsWith("Đang đào... ") && dig.text.EndsWith("s — đứng yên!"), 3), dig.text);
             Assert.True(GameHost.RunUntil(() => ketQua != null, 35), "dig result");
             Assert.Equal("", dig.text);

@@ -272,12 +272,11 @@ public partial class PetTests : IDisposable
             Assert.True(GameHost.RunUntil(() => DigState().Contains("Đang có nhiệm vụ: còn <b>5</b> điểm."), 3), DigState());
             Assert.True(GameHost.RunUntil(() => DigRow(p).Contains("\"maMoc\":\"hub_1\""), 5), DigRow(p));
 
-            // Away from the point: refused. On it: a dig of 1-30 s on the server's clock, then the pity card.
-            dig.CmdBatDauDao("hub_1");
-            GameHost.Frame(3);
-            Assert.True(Shown("Bạn chưa đứng đúng chỗ."));
+            // The bag's Máy Đào away from the points: refused. On one: a dig of 1-30 s on the server's clock, then the pity card.
+            EventTests.UseFromBag(p, "Máy Đào");
+            Assert.True(GameHost.RunUntil(() => Shown("Điểm này không thuộc nhiệm vụ của bạn."), 3), "refused");
             p.transform.position = new Vector3(6f, -9f, 0f);
-            dig.CmdBatDauDao("hub_1");
+            EventTests.UseFromBag(p, "Máy Đào");
             Assert.True(GameHost.RunUntil(() => ketQua != null, 35), "dig result");
             Assert.Equal(("Thẻ Mèo Tam Thể", "hub_1"), (ketQua.Value.tenVatPham, ketQua.Value.maMocVuaDao));
             Assert.Equal("Cuối cùng cũng có! (mốc an ủi)", ketQua.Value.ghiChu);
@@ -602,7 +601,7 @@ public partial class PetTests : IDisposable
     {
         string user = "t" + TestGame.NewId();
         TestGame.Sql("REPLACE INTO dig_player (username, data) VALUES (@u, '{\"coMayDao\":true,\"doBenConLai\":10}')", user);
-        string inv = "{\"unlockedSlots\":30,\"items\":[{\"itemName\":\"Bản Đồ Kho Báu\",\"amount\":1},{\"itemName\":\"Thẻ Mèo Tam Thể\",\"amount\":1}]}";
+        string inv = "{\"unlockedSlots\":30,\"items\":[{\"itemName\":\"Bản Đồ Kho Báu\",\"amount\":1},{\"itemName\":\"Thẻ Mèo Tam Thể\",\"amount\":1}" + Item("Máy Đào", 1) + "]}";
         var p = game.Login("current_health = 100, inventory_data = '" + inv + "'", user: user);
         var dig = p.GetComponent<PlayerDigging>();
 
@@ -621,28 +620,25 @@ public partial class PetTests : IDisposable
         // A dig under way is dropped when the player leaves the map; the machine keeps its use.
         var moc = DigMarkerRegistry.TimTheoMa(dig.DuLieu.diem[0].maMoc);
         p.transform.position = moc.viTri;
-        dig.CmdBatDauDao(moc.maMoc);
-        GameHost.Frame(2);
-        Assert.True(DigQuestManager.Instance.DangDaoDo(dig));
+        EventTests.UseFromBag(p, "Máy Đào");
+        Assert.True(GameHost.RunUntil(() => DigQuestManager.Instance.DangDaoDo(dig), 2), "digging");
         p.GetComponent<PlayerTeleport>().ServerTeleportTo("City", Scenes.Arrival(Scenes.MapIndex("City")));
         GameHost.Frame(3);
         Assert.False(DigQuestManager.Instance.DangDaoDo(dig));
         Assert.False(dig.DuLieu.diem[0].daDao);
 
-        // Show off the card to everyone; again at once: wait 30 s; a card not held: refused.
+        // The card used from the bag is shown off to everyone; again at once: wait 30 s.
         string khoe = null;
         Action<PlayerDigging, string, int> nghe = (ai, the, bac) => khoe = the;
         PlayerDigging.OnKhoeThe += nghe;
         try
         {
-            dig.CmdKhoeThe("TheMeoTamThe");
-            GameHost.Frame(3);
-            Assert.Equal("TheMeoTamThe", khoe);
+            EventTests.UseFromBag(p, "Thẻ Mèo Tam Thể");
+            Assert.True(GameHost.RunUntil(() => khoe == "TheMeoTamThe", 2), "shown off");
             khoe = null;
-            dig.CmdKhoeThe("TheMeoTamThe");
-            GameHost.Frame(3);
+            EventTests.UseFromBag(p, "Thẻ Mèo Tam Thể");
+            Assert.True(GameHost.RunUntil(() => Shown("Chờ 30 giây nữa mới khoe tiếp được."), 2), "wait");
             Assert.Null(khoe);
-            Assert.True(Shown("Chờ 30 giây nữa mới khoe tiếp được."));
         }
         finally { PlayerDigging.OnKhoeThe -= nghe; }
     }
@@ -902,14 +898,16 @@ public partial class PetTests : IDisposable
         string user = "t" + TestGame.NewId();
         TestGame.Sql("REPLACE INTO dig_player (username, data) VALUES (@u, '{\"coMayDao\":true,\"doBenConLai\":10,\"demKhongRaThe\":4," +
             "\"diem\":[{\"maMoc\":\"hub_1\",\"tenScene\":\"SampleScene\"}]}')", user);
-        var p = game.Login("coins = 0, diamonds = 0, current_health = 100", user: user);
+        var p = game.Login("coins = 0, diamonds = 0, current_health = 100, inventory_data = '{\"items\":[{\"itemName\":\"Máy Đào\",\"amount\":1}]}'", user: user);
         var time = global::TimeManager.Instance;
         time.AdminSetTime(3, 2, 100 + new System.Random().Next(1000000), 8, 0);
         GameHost.Frame(2);
 
-        // The sure (pity) card, dug at the marker, scores on the month's board.
+        // The sure (pity) card, dug at the marker with the bag's Máy Đào (the point known from the Digger's panel), scores on the month's board.
+        Click(p, Scenes.PetThoDao, typeof(NPC_Digger));
+        Assert.True(GameHost.RunUntil(() => DigState().Contains("còn <b>1</b> điểm."), 3), DigState());
         p.transform.position = new Vector3(6f, -9f, 0f);
-        p.GetComponent<PlayerDigging>().CmdBatDauDao("hub_1");
+        EventTests.UseFromBag(p, "Máy Đào");
         Assert.True(GameHost.RunUntil(() => Count(p, "Thẻ Mèo Tam Thể") == 1, 35), "the card dug");
 
         // The Digger's "Xếp hạng" tab: first, with the prizes of the top five.

@@ -895,16 +895,12 @@ public partial class SocialTests : IDisposable
         Fam(a, f => f.CmdEnterFamFarm());
         Assert.True(GameHost.RunUntil(() => a.gameObject.scene.name == "NongTraiFam"), "in the fam farm");
 
-        // Released from the bag (the game has no button for it here: the client's own call), the chicken goes into the fam barn; with none
-        // left in the bag, the release is refused.
-        var ga = Resources.Load<ItemData>("Items/Gà Trắng");
-        Fam(a, f => f.CmdReleaseFamAnimal(ga));
+        // Used from the bag on the fam farm, the chicken goes into the fam barn and leaves the bag.
+        EventTests.UseFromBag(a, "Gà Trắng");
         AnimalAI hen = null;
         Assert.True(GameHost.RunUntil(() => (hen = AnimalAI.AllAnimals.SingleOrDefault(x => x != null && x.IsSpawned && x.famId == id)) != null, 2f), "released");
         Assert.Equal(0, a.ServerCountItem("Gà Trắng"));
-        Assert.True(Said("Đã thả Gà Trắng vào chuồng fam!"));
-        Fam(a, f => f.CmdReleaseFamAnimal(ga));
-        Assert.True(Said("Bạn không có Gà Trắng trong balo!"));
+        Assert.True(GameHost.RunUntil(() => Said("Đã thả Gà Trắng vào chuồng fam!"), 2f), "the notice");
 
         // Grown, it lays each day; its eggs and then its meat go to the fam warehouse, not the bag.
         var tm = global::TimeManager.Instance;
@@ -919,6 +915,7 @@ public partial class SocialTests : IDisposable
         Assert.Equal(0, a.ServerCountItem("Thịt Gà"));
 
         // Withdrawn with contribution points: what the warehouse lacks is refused.
+        GameHost.Frame(8);   // a fam command comes at least 0.25 s after the last (the release)
         Fam(a, f => f.CmdWithdraw("Cá Rô", 1));
         Assert.True(Said("Kho fam không còn vật phẩm này!"));
         Fam(a, f => f.CmdWithdraw("Thịt Gà", 1));

@@ -144,6 +144,14 @@ public class InventorySlot : MonoBehaviour, IPointerClickHandler, IPointerEnterH
             if (bay != null) { bay.UseTrapFromInventory(currentItem); return; }
         }
 
+        // Vật nuôi ở nông trại fam: thả vào chuồng fam (PlayerFam → FamFarmManager).
+        if (FamFarmManager.Instance != null && FamConfig.IsFamFarmScene(stats.gameObject.scene.name)
+            && FamFarmManager.Instance.GetAnimalPrefabForItem(currentItem.itemName) != null)
+        {
+            PlayerFam fam = stats.GetComponent<PlayerFam>();
+            if (fam != null) { fam.CmdReleaseFamAnimal(currentItem); return; }
+        }
+
         // Vật nuôi: thả vào chuồng trại của làng (BarnManager).
         if (BarnManager.Instance != null && BarnManager.Instance.animalMappings.Exists(m => m.animalItem == currentItem))
         {
@@ -172,7 +180,8 @@ public class InventorySlot : MonoBehaviour, IPointerClickHandler, IPointerEnterH
     }
 
     /// <summary>
-    /// Món có lệnh server riêng (đồ sự kiện, thú cưỡi/bóng bay, kẹo/đồ nuôi thú, đồ sưu tầm): gửi (ô, tên, số lượng) tới lệnh đó.
+    /// Món có lệnh server riêng (đồ sự kiện, thú cưỡi/bóng bay, kẹo/đồ nuôi thú, đồ sưu tầm): gửi (ô, tên, số lượng) tới lệnh đó;
+    /// máy đào thì đào ở mốc đang đứng, thẻ pet thì khoe cho mọi người (PlayerDigging).
     /// Trả về false nếu món không có lệnh riêng.
     /// </summary>
     public bool DungLenhRieng()
@@ -198,6 +207,8 @@ public class InventorySlot : MonoBehaviour, IPointerClickHandler, IPointerEnterH
         else if (HalloweenConfig.LaBoDo(mon)) stats.CmdHwMac(o, ten);
         else if (HalloweenConfig.LaKeo(mon)) stats.CmdHwAnKeo(o, ten, amount);
         else if (SuKienHoaConfig.SoBiKip(mon.name) >= 0 || SuKienHoaConfig.SoVe(mon.name) > 0) stats.CmdHoaDung(o, ten);
+        else if (mon.laMayDao && PlayerDigging.Local != null) PlayerDigging.Local.CmdBatDauDao(PlayerDigging.MaMocGanNhatDangDung());
+        else if (mon.LaThePet() && PlayerDigging.Local != null) PlayerDigging.Local.CmdKhoeThe(mon.name);
         else return false;
         return true;
     }
