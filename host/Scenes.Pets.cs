@@ -137,13 +137,14 @@ public static partial class Scenes
         nang.thanhTayDiamondButton = Button(nang.thanhTayPanel, "BtnThanhTayDiamond");
         nang.thanhTayInfoText = Text(nang.thanhTayPanel, "TxtThanhTayInfo");
 
-        // The active pet's stats panel on the HUD, with its button.
+        // The active pet's stats panel on the HUD, with its button and its "Thu hồi" (recall) button.
         var petHud = Canvas("PetCanvas");
         var bangPet = petHud.AddComponent<PetUIManager>();
         bangPet.btnOpenPetPanel = Button(petHud, "BtnPet");
         bangPet.petPanel = Panel(petHud, "PetPanel");
         bangPet.noPetTextObj = Text(bangPet.petPanel, "TxtNoPet").gameObject;
         bangPet.petInfoContainer = Child(bangPet.petPanel, "PetInfo");
+        bangPet.btnRecallPet = Button(bangPet.petInfoContainer, "BtnRecall", "Thu hồi");
         bangPet.txtPetName = Text(bangPet.petInfoContainer, "TxtName");
         bangPet.txtPetLevel = Text(bangPet.petInfoContainer, "TxtLevel");
         bangPet.txtPetStar = Text(bangPet.petInfoContainer, "TxtStar");

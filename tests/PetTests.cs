@@ -52,7 +52,7 @@ public partial class PetTests : IDisposable
     public void ActivePetComesBackAtLoginFollowsAndIsRecalledAndSummoned()
     {
         string guid = Guid.NewGuid().ToString();
-        var p = game.Login(PetRow(guid, active: true));
+        var p = game.Login(PetRow(guid, active: true, extraItems: ",{\"itemName\":\"" + Meo + "\",\"amount\":1,\"instanceId\":\"khong-co\"}"));
         var pm = p.GetComponent<PlayerPetManager>();
 
         // Restored at login, the list synced to the client, the follower shows.
@@ -61,23 +61,27 @@ public partial class PetTests : IDisposable
         Assert.NotNull(pm.currentVisualPet);
         Assert.NotNull(pm.currentVisualPet.GetComponent<PetFollower>());
 
-        // Recall: the same GUID again sends it home.
-        pm.CmdActivatePetByGuid(guid);
-        GameHost.Frame(3);
+        // Recall: the bag's Use on the following pet sends it home.
+        UsePet(guid);
+        Assert.True(GameHost.RunUntil(() => Shown("Thu công đã về nhà!")), "recalled");
         Assert.Equal("", pm.networkActivePetId.Value);
         Assert.True(pm.currentVisualPet == null);
-        Assert.True(Shown("Thu công đã về nhà!"));
         Saved(p, "pets_data", "\"activePetId\":\"\"");
 
-        // Summon again; an unknown GUID is refused.
-        pm.CmdActivatePetByGuid(guid);
-        GameHost.Frame(3);
-        Assert.Equal("meo_tam_the", pm.networkActivePetId.Value);
+        // Summoned again from the bag; a bag pet with no record is refused.
+        UsePet(guid);
+        Assert.True(GameHost.RunUntil(() => pm.networkActivePetId.Value == "meo_tam_the"), "summoned");
         Saved(p, "pets_data", "\"activePetId\":\"" + guid + "\"");
-        pm.CmdActivatePetByGuid("khong-co");
-        GameHost.Frame(3);
-        Assert.True(Shown("Không tìm thấy dữ liệu thu công này!"));
+        UsePet("khong-co");
+        Assert.True(GameHost.RunUntil(() => Shown("Không tìm thấy dữ liệu thu công này!")), "refused");
         Assert.Equal("meo_tam_the", pm.networkActivePetId.Value);
+    }
+
+    // The bag's action menu: Use on the pet item with this GUID.
+    static void UsePet(string guid)
+    {
+        InventoryManager.Instance.ShowActionMenu(BagSlot(s => s.instanceId == guid));
+        InventoryManager.Instance.btnUse.onClick.Invoke();
     }
 
     static string Item(string name, int n) => ",{\"itemName\":\"" + name + "\",\"amount\":" + n + "}";
@@ -438,16 +442,14 @@ public partial class PetTests : IDisposable
 
         // Without a pet of one's own: refused.
         AsClient(c);
-        c.CmdSendPetChallenge(a.playerName.Value);
-        GameHost.Frame(3);
-        Assert.True(Shown("Bạn chưa trang bị Thú Cưng để thách đấu!"));
+        SocialTests.Tap(a, "ThachDau");
+        Assert.True(GameHost.RunUntil(() => Shown("Bạn chưa trang bị Thú Cưng để thách đấu!")), "refused");
         Assert.False(ui.panel.activeSelf);
 
-        // A challenges B: B's prompt shows; B accepts; the fight is simulated and both pets count the match.
+        // A taps B, Thách Đấu: B's prompt shows; B accepts; the fight is simulated and both pets count the match.
         AsClient(a);
-        a.CmdSendPetChallenge(b.playerName.Value);
-        GameHost.Frame(3);
-        Assert.True(ui.panel.activeSelf);
+        SocialTests.Tap(b, "ThachDau");
+        Assert.True(GameHost.RunUntil(() => ui.panel.activeSelf), "prompt");
         Assert.Contains(a.playerName.Value + "</color> muốn thách đấu Pet với bạn!", ui.messageText.text);
         AsClient(b);
         Btn("ChallengeCanvas", "BtnAccept").onClick.Invoke();
@@ -460,8 +462,8 @@ public partial class PetTests : IDisposable
 
         // Again, declined: A is told, nothing is fought.
         AsClient(a);
-        a.CmdSendPetChallenge(b.playerName.Value);
-        GameHost.Frame(3);
+        SocialTests.Tap(b, "ThachDau");
+        Assert.True(GameHost.RunUntil(() => ui.panel.activeSelf), "prompt again");
         AsClient(b);
         Btn("ChallengeCanvas", "BtnDecline").onClick.Invoke();
         GameHost.Frame(3);
@@ -790,9 +792,10 @@ public partial class PetTests : IDisposable
         var cs = PetConfig.TinhChiSo(Resources.Load<PetBaseData>("Pets/meo_tam_the"), pm.petSystemData.pets.Single(), 0f);
         Assert.Equal((cs.hp.ToString(), cs.atk.ToString(), cs.def.ToString()), (ui.txtPetHp.text, ui.txtPetAtk.text, ui.txtPetDef.text));
 
-        // The pet sent home: closed and opened again, the panel says there is none.
-        pm.CmdActivatePetByGuid(guid);
-        GameHost.Frame(4);
+        // The panel's "Thu hồi" sends the pet home: closed and opened again, the panel says there is none.
+        ui.btnRecallPet.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => pm.networkActivePetId.Value == ""), "recalled");
+        Saved(p, "pets_data", "\"activePetId\":\"\"");
         ui.btnOpenPetPanel.onClick.Invoke();
         Assert.False(ui.IsPanelActive());
         GameHost.Frame(4);
@@ -835,9 +838,9 @@ public partial class PetTests : IDisposable
         Assert.True(Shown("Hãy cho một thú cưng đi theo rồi mới dùng huy chương!"));
         Assert.Equal(2, Count(p, "Huy Chương Hầm Ngục Thủ"));
 
-        // With the pet following: one medal, +1 defence for good.
-        p.GetComponent<PlayerPetManager>().CmdActivatePetByGuid(guid);
-        GameHost.Frame(3);
+        // With the pet summoned from the bag: one medal, +1 defence for good.
+        UsePet(guid);
+        Assert.True(GameHost.RunUntil(() => p.GetComponent<PlayerPetManager>().petSystemData.activePetId == guid), "summoned");
         inv.ShowActionMenu(BagSlot(s => s.currentItem.itemName == "Huy Chương Hầm Ngục Thủ"));
         inv.btnUse.onClick.Invoke();
         GameHost.Frame(3);

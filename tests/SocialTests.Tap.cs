@@ -7,7 +7,7 @@ using Xunit;
 
 public partial class SocialTests
 {
-    static void Tap(PlayerStats target, string entry)
+    internal static void Tap(PlayerStats target, string entry)
     {
         PlayerLoopStandIn.SendMessage(target.gameObject, "OnMouseDown");
         Press(GameObject.Find("BangChamNguoiChoi"), entry);

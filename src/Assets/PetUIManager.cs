@@ -19,6 +19,9 @@ public class PetUIManager : MonoBehaviour
     [Header("Nút mở Panel Pet")]
     public Button btnOpenPetPanel;
 
+    [Header("Nút thu hồi Pet đang đi theo")]
+    public Button btnRecallPet;
+
     // === [2. TEXT HIỂN THỊ CHỈ SỐ] ===
     [Header("Pet Info Texts")]
     public TextMeshProUGUI txtPetName;
@@ -59,6 +62,11 @@ public class PetUIManager : MonoBehaviour
         if (btnOpenPetPanel != null)
         {
             btnOpenPetPanel.onClick.AddListener(TogglePetPanel);
+        }
+
+        if (btnRecallPet != null)
+        {
+            btnRecallPet.onClick.AddListener(RecallPet);
         }
 
         CanvasGroup cg = petPanel.GetComponent<CanvasGroup>();
@@ -102,6 +110,14 @@ public class PetUIManager : MonoBehaviour
             cg.blocksRaycasts = true;
             RefreshPetInfo();
         }
+    }
+
+    // Thu hồi Pet đang đi theo về nhà (server: PlayerPetManager.UnequipPetServer)
+    public void RecallPet()
+    {
+        if (PlayerStats.Instance == null) return;
+        PlayerPetManager petManager = PlayerStats.Instance.GetComponent<PlayerPetManager>();
+        if (petManager != null) petManager.CmdUnequipPet();
     }
 
     // THÊM MỚI: Hàm cho Manager thẻ bên ngoài hỏi biến cố xem UI này còn sống hay đã chết

@@ -43,7 +43,7 @@ public class PlayerNameUI : NetworkBehaviour
         }
     }
 
-    // Chạm vào nhân vật của người khác: mở bảng Thông tin / Hành Động / Kết Duyên / Tặng quà.
+    // Chạm vào nhân vật của người khác: mở bảng Thông tin / Hành Động / Kết Duyên / Tặng quà / Thách Đấu.
     void OnMouseDown()
     {
         if (UIClickGuard.IsPointerOverUI() || stats == null || stats == PlayerStats.Instance) return;

@@ -4,7 +4,7 @@ using UnityEngine;
 
 /// <summary>
 /// Chạm vào nhân vật của người chơi khác (PlayerNameUI.OnMouseDown): bảng nhỏ Thông tin / Hành Động / Kết Duyên /
-/// Tặng quà (món đang chọn trong ba lô). Bảng tự đứng một mình, dựng lúc mở lần đầu.
+/// Tặng quà (món đang chọn trong ba lô) / Thách Đấu (đấu Thú Cưng). Bảng tự đứng một mình, dựng lúc mở lần đầu.
 /// </summary>
 public class ChamNguoiChoiUI : MonoBehaviour
 {
@@ -38,12 +38,13 @@ public class ChamNguoiChoiUI : MonoBehaviour
     void Dung()
     {
         var bangT = GiaoDienChung.DungBang(transform, "BangChamNguoiChoi", L.T("Người chơi"),
-            new Vector2(520f, 560f), THU_TU_VE, Dong, out bang);
+            new Vector2(520f, 640f), THU_TU_VE, Dong, out bang);
         chuTen = GiaoDienChung.Chu(bangT, "Ten", "", new Vector2(0f, 160f), new Vector2(440f, 40f), 28f, GiaoDienChung.C_CHU);
         Nut(bangT, "ThongTin", L.T("Thông tin"), 80f, () => PlayerInfoManager.Instance?.RequestPlayerInfo(tenDich));
         Nut(bangT, "HanhDong", L.T("Hành Động"), 0f, () => HanhDongVuiUI.Mo(tenDich));
         Nut(bangT, "KetDuyen", L.T("Kết Duyên"), -80f, () => KetDuyenUI.MoVoi(tenDich));
         Nut(bangT, "TangQua", L.T("Tặng quà"), -160f, TangQua);
+        Nut(bangT, "ThachDau", L.T("Thách Đấu"), -240f, () => PlayerStats.Instance?.CmdSendPetChallenge(tenDich));
     }
 
     void Nut(Transform cha, string ten, string chu, float y, Action lam)

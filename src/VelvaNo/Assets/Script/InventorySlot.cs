@@ -101,7 +101,7 @@ public class InventorySlot : MonoBehaviour, IPointerClickHandler, IPointerEnterH
 
     /// <summary>
     /// "Dùng" món trong ô: ô trang bị thì tháo ra; đồ trang bị thì mặc vào ô hợp loại;
-    /// đồ ăn của thú cưng thì cho thú đang theo ăn.
+    /// thú cưng thì gọi ra đi theo (bấm lại con đang theo là thu về); đồ ăn của thú cưng thì cho thú đang theo ăn.
     /// </summary>
     public void UseItemAction()
     {
@@ -121,6 +121,14 @@ public class InventorySlot : MonoBehaviour, IPointerClickHandler, IPointerEnterH
             if (oMac < 0) { GameNotice.Show(L.T("Món này không mặc được."), GameNotice.Kind.Warn); return; }
             stats.CmdEquipItem(oBaLo, oMac, currentItem.itemName);
             GameAudioManager.Play("equip", 0.8f, 1f);
+            return;
+        }
+
+        // Thú cưng: gọi đúng con này (theo GUID của món) ra đi theo; con đang theo thì thu về (PlayerPetManager.CmdActivatePetByGuid).
+        if (currentItem.type == ItemData.ItemType.Pet)
+        {
+            PlayerPetManager pet = stats.GetComponent<PlayerPetManager>();
+            if (pet != null) pet.CmdActivatePetByGuid(instanceId);
             return;
         }
 
