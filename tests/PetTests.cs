@@ -603,21 +603,22 @@ public partial class PetTests : IDisposable
     {
         string user = "t" + TestGame.NewId();
         TestGame.Sql("REPLACE INTO dig_player (username, data) VALUES (@u, '{\"coMayDao\":true,\"doBenConLai\":10}')", user);
-        string inv = "{\"unlockedSlots\":30,\"items\":[{\"itemName\":\"Bản Đồ Kho Báu\",\"amount\":1},{\"itemName\":\"Thẻ Mèo Tam Thể\",\"amount\":1}" + Item("Máy Đào", 1) + "]}";
+        string inv = "{\"unlockedSlots\":30,\"items\":[{\"itemName\":\"Bản Đồ Kho Báu\",\"amount\":2},{\"itemName\":\"Thẻ Mèo Tam Thể\",\"amount\":1}" + Item("Máy Đào", 1) + "]}";
         var p = game.Login("current_health = 100, inventory_data = '" + inv + "'", user: user);
         var dig = p.GetComponent<PlayerDigging>();
 
-        // The map (from the Digger's panel): 1-2 new points, the map used up.
+        // A map (from the Digger's panel): 1-2 new points, the map used up; another from the bag is refused and kept.
         Click(p, Scenes.PetThoDao, typeof(NPC_Digger));
         Btn("DiggerCanvas", "BtnBanDo").onClick.Invoke();
         GameHost.Frame(3);
         Assert.True(Shown("Bản đồ chỉ ra "));
-        Assert.Equal(0, Count(p, "Bản Đồ Kho Báu"));
+        Assert.Equal(1, Count(p, "Bản Đồ Kho Báu"));
         Assert.InRange(dig.DuLieu.diem.Count, 1, 2);
         Assert.Contains("Đang có nhiệm vụ: còn <b>" + dig.DuLieu.diem.Count + "</b> điểm.", DigState());
-        Btn("DiggerCanvas", "BtnBanDo").onClick.Invoke();
-        GameHost.Frame(3);
-        Assert.True(Shown("Làm xong nhiệm vụ đang có rồi hãy dùng bản đồ."));
+        EventTests.UseFromBag(p, "Bản Đồ Kho Báu");
+        Assert.True(GameHost.RunUntil(() => Shown("Làm xong nhiệm vụ đang có rồi hãy dùng bản đồ."), 2), "refused");
+        GameHost.Frame(5);
+        Assert.Equal(1, Count(p, "Bản Đồ Kho Báu"));
 
         // A dig under way is dropped when the player leaves the map; the machine keeps its use.
         var moc = DigMarkerRegistry.TimTheoMa(dig.DuLieu.diem[0].maMoc);

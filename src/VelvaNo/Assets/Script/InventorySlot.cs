@@ -217,6 +217,7 @@ public class InventorySlot : MonoBehaviour, IPointerClickHandler, IPointerEnterH
         else if (SuKienHoaConfig.SoBiKip(mon.name) >= 0 || SuKienHoaConfig.SoVe(mon.name) > 0) stats.CmdHoaDung(o, ten);
         else if (mon.laMayDao && PlayerDigging.Local != null) PlayerDigging.Local.CmdBatDauDao(PlayerDigging.MaMocGanNhatDangDung());
         else if (mon.LaThePet() && PlayerDigging.Local != null) PlayerDigging.Local.CmdKhoeThe(mon.name);
+        else if (mon.laBanDoKhoBau && PlayerDigging.Local != null) PlayerDigging.Local.CmdDungBanDo();
         else return false;
         return true;
     }
