@@ -26,7 +26,7 @@ public static partial class Scenes
 
     static GameObject GaTrang()
     {
-        var ga = PlayerLoopStandIn.CreatePrefab("GaTrang");
+        var ga = PlayerLoopStandIn.CreatePrefab("GaTrang", typeof(SpriteRenderer));   // its picture: a tap on it finds it
         var ai = ga.AddComponent<AnimalAI>();
         ai.goodHarvestItem = Resources.Load<ItemData>("Items/Trứng Gà");
         ai.poorHarvestItem = Resources.Load<ItemData>("Items/Trứng Gà Lép");

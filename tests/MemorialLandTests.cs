@@ -1,5 +1,5 @@
-// Đất Kỷ Niệm (memorial land): the jobs run from the client's own server calls (the land has no screen that calls them),
-// against the shared dat_manh table (one plot per account: every test buys with a fresh account).
+// Đất Kỷ Niệm (memorial land): the jobs run from the land's board and, inside the land, from its tool bar and taps on the ground
+// (DatKyNiemHUD), against the shared dat_manh table (one plot per account: every test buys with a fresh account).
 using System;
 using System.Linq;
 using UnityEngine;
@@ -154,18 +154,40 @@ public partial class MemorialLandTests : IDisposable
         GameHost.Frame();
     }
 
+    // The land's tool bar (DatKyNiemHUD, shown inside the land): its buttons and fields, a tap on the ground (what the renderer reads
+    // from a click) at a world point, and a tool taken from the bar (pressing it again would put it down) then used on cells.
+    static Transform Bar(string ten)
+    {
+        Transform t = null;
+        Assert.True(GameHost.RunUntil(() => (t = GameObject.Find("DatKyNiemCongCu")?.GetComponentsInChildren<Transform>(true).FirstOrDefault(x => x.name == ten)) != null, 2f), ten);
+        return t;
+    }
+    static void Press(string ten) => Bar(ten).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+    static void Type(string ten, string chu) => Bar(ten).GetComponent<TMPro.TMP_InputField>().text = chu;
+    static void Tap(Vector3 world) => DatKyNiemHUD.Cham(Camera.main.WorldToScreenPoint(world));
+    Transform bar; string held;
+    void Tool(string tool, int id, params int[] cells)
+    {
+        if (Bar(tool).parent != bar) { bar = Bar(tool).parent; held = null; }
+        if (held != tool) { Press(tool); held = tool; }
+        foreach (int o in cells) Tap(DatKyNiemConfig.TamO(DatKyNiemConfig.OCuaMa(id, o)));
+    }
+    // An account's bag at login (the client's bag shows it), e.g. Bag(("Phân Bón", 1)).
+    static string Bag(params (string ten, int so)[] mon) => ", inventory_data = '{\"unlockedSlots\":30,\"items\":["
+        + string.Join(",", mon.Select(m => $"{{\"itemName\":\"{m.ten}\",\"amount\":{m.so}}}")) + "]}'";
+    // The bag's slot holding the item, selected as a tap on it does.
+    static void Pick(string item)
+    {
+        var inv = InventoryManager.Instance;
+        InventorySlot s = null;
+        Assert.True(GameHost.RunUntil(() => (s = inv.allBackpackSlots.Select(g => g.GetComponent<InventorySlot>()).FirstOrDefault(x => x.currentItem?.itemName == item && x.amount > 0)) != null, 2f), item);
+        inv.ShowActionMenu(s);
+    }
+
     [Fact]
     public void OpenAPieceLayBricksThenHoeSowWaterFertiliseAndHarvestACell()
     {
-        var p = Owner(out int id, row: "level = 50, coins = 200000000, diamonds = 5");
-        long coins = p.coins.Value;
-        p.CmdDkMoMieng(45, false);
-        Assert.True(Shown("Mảnh của bạn giờ có 2/100 miếng"), string.Join("|", Notices()));
-        Assert.Equal(coins - DatKyNiemConfig.GiaMiengXu(1), p.coins.Value);
-        p.CmdDkMoMieng(99, false);
-        Assert.True(Shown("Chỉ mở được miếng nằm sát miếng đã có!"), string.Join("|", Notices()));
-        p.CmdDkCuoc(Cell);                                                  // still in the village
-        Assert.True(Shown("Hãy lại gần ô đất hơn!"), string.Join("|", Notices()));
+        var p = Owner(out int id, row: "level = 50, coins = 200000000, diamonds = 5" + Bag(("Hạt Giống Củ Cải Trắng", 1), ("Phân Bón", 1)));
 
         // Inside, the map's renderer asks for the plots around the player and draws them; a change is pushed to it.
         StandOn(p, id, Cell);
@@ -175,57 +197,64 @@ public partial class MemorialLandTests : IDisposable
         Assert.Equal(p.playerName.Value, canh.LayManh(id).chuTen);
         int ke = new[] { id + 1, id - 1 }.First(k => k / DatKyNiemConfig.SO_MANH_CANH == id / DatKyNiemConfig.SO_MANH_CANH && DatKyNiemConfig.MaHopLe(k));
         Assert.NotNull(canh.LayManh(ke));                                  // the 3×3 around (a neighbour on the island, not the plaza)
+        long coins = p.coins.Value;
+        Tool("MoMieng", id, Cell + 5, Cell + 5);                            // the first tap shows piece 45, the second opens it
+        Assert.True(Shown("Mảnh của bạn giờ có 2/100 miếng"), string.Join("|", Notices()));
+        Assert.Equal(coins - DatKyNiemConfig.GiaMiengXu(1), p.coins.Value);
+        Tool("MoMieng", id, 47 + 47 * 50, 47 + 47 * 50);                    // piece 99
+        Assert.True(Shown("Chỉ mở được miếng nằm sát miếng đã có!"), string.Join("|", Notices()));
+        Tool("Cuoc", id, Cell + 5);                                         // five cells away
+        Assert.True(Shown("Hãy lại gần ô đất hơn!"), string.Join("|", Notices()));
         coins = p.coins.Value;
-        p.CmdDkXay(id, 1, new[] { Cell - 2, Cell - 1 }, 1);
+        Type("OLop", "1");
+        Type("OGach", "1");
+        Tool("Xay", id, Cell - 2, Cell - 1);
         Assert.True(GameHost.RunUntil(() => canh.LayManh(id).d.Gach(1, Cell - 1) == 1, 2f), "the change reaches the watcher");
         Assert.Equal(coins - 100, p.coins.Value);
-        p.CmdDkXay(id, 1, new[] { Cell - 3 }, 7);
+        Type("OGach", "7");
+        Tool("Xay", id, Cell - 3);
         Assert.True(Shown("Viên gạch không hợp lệ!"), string.Join("|", Notices()));
 
         var m = DatKyNiemServer.ManhCua(p.accountUsername);
-        p.CmdDkCuoc(Cell);
-        Assert.True(GameHost.RunUntil(() => m.cay.ContainsKey(Cell), 2f), "hoed");
-        p.CmdDkGieo(Cell, "Hạt Giống Củ Cải Trắng");
+        Tool("Cuoc", id, Cell, Cell + 1);
+        Assert.True(GameHost.RunUntil(() => m.cay.ContainsKey(Cell) && m.cay.ContainsKey(Cell + 1), 2f), "hoed");
+        Pick("Hạt Giống Củ Cải Trắng");
+        Tool("Gieo", id, Cell, Cell + 1);                                   // the second tap before the bag shows the seed gone
         Assert.True(Shown("Bạn không có hạt giống này!"), string.Join("|", Notices()));
-        p.ServerAddItem(ItemData.FindItem("Hạt Giống Củ Cải Trắng"), 1);
-        p.ServerAddItem(ItemData.FindItem("Phân Bón"), 1);
-        p.CmdDkGieo(Cell, "Hạt Giống Củ Cải Trắng");
         Assert.True(GameHost.RunUntil(() => m.cay[Cell].trangThai == 2, 2f), "sown");
         Assert.Equal(0, p.ServerCountItem("Hạt Giống Củ Cải Trắng"));
-        p.CmdDkTuoi(id, Cell);
+        Tool("Tuoi", id, Cell);
         Assert.True(GameHost.RunUntil(() => m.cay[Cell].tuoi, 2f), "watered");
 
-        p.CmdDkBonPhan(id, Cell);
+        Tool("Bon", id, Cell);
         Assert.True(Shown("Đã dùng 1 Phân Bón"), string.Join("|", Notices()));
-        p.CmdDkBonPhan(id, Cell);
+        Tool("Bon", id, Cell);
         Assert.True(Shown("Không có Phân Bón, đã dùng 5 kim cương để bón."), string.Join("|", Notices()));
         Assert.Equal(0, p.diamonds.Value);
-        p.CmdDkThu(id, Cell);
+        Tool("Thu", id, Cell);
         Assert.True(GameHost.RunUntil(() => m.cay[Cell].trangThai == 1, 2f), "harvested");
         Assert.True(p.ServerCountItem("Củ Cải Trắng") >= 3, "yield " + p.ServerCountItem("Củ Cải Trắng"));
-        p.CmdDkBoOTrong(Cell);
+        Tool("BoO", id, Cell);
         Assert.True(GameHost.RunUntil(() => !m.cay.ContainsKey(Cell), 2f), "cleared");
     }
 
     // Two sown cells (two pieces open), quick-watered and fertilised until ripe.
-    static DatKyNiemManh TwoRipeCells(PlayerStats a, int id)
+    DatKyNiemManh TwoRipeCells(PlayerStats a, int id)
     {
-        a.CmdDkMoMieng(45, false);
         StandOn(a, id, Cell);
+        Tool("MoMieng", id, Cell + 5, Cell + 5);
         var m = DatKyNiemServer.ManhCua(a.accountUsername);
-        a.CmdDkCuoc(Cell);
-        a.CmdDkCuoc(Cell + 1);
+        Tool("Cuoc", id, Cell, Cell + 1);
         Assert.True(GameHost.RunUntil(() => m.cay.Count == 2, 2f), "hoed");
-        a.CmdDkCuoc(Cell + 2);
+        Tool("Cuoc", id, Cell + 2);
         Assert.True(Shown("Đã đủ 2 ô trồng!"), string.Join("|", Notices()));
-        a.ServerAddItem(ItemData.FindItem("Hạt Giống Củ Cải Trắng"), 5);
-        a.ServerAddItem(ItemData.FindItem("Phân Bón"), 4);
-        a.CmdDkGieoNhanh("Hạt Giống Củ Cải Trắng");
+        Pick("Hạt Giống Củ Cải Trắng");
+        Press("GieoNhanh");
         Assert.True(Shown("Đã gieo 2 ô Hạt Giống Củ Cải Trắng."), string.Join("|", Notices()));
         Assert.Equal(3, a.ServerCountItem("Hạt Giống Củ Cải Trắng"));
-        a.CmdDkTuoiNhanh(id);
+        Press("TuoiNhanh");
         Assert.True(Shown("Đã tưới 2 cây."), string.Join("|", Notices()));
-        for (int i = 0; i < 2; i++) { a.CmdDkBonPhan(id, Cell); a.CmdDkBonPhan(id, Cell + 1); }
+        for (int i = 0; i < 2; i++) Tool("Bon", id, Cell, Cell + 1);
         Assert.True(GameHost.RunUntil(() => DatKyNiemManh.CayChin(m.cay[Cell]) && DatKyNiemManh.CayChin(m.cay[Cell + 1]), 2f), "ripe");
         return m;
     }
@@ -233,17 +262,17 @@ public partial class MemorialLandTests : IDisposable
     [Fact]
     public void QuickSowWaterThenAStrangerStealsAndAHelperQuickHarvests()
     {
-        var a = Owner(out int id);
+        var a = Owner(out int id, row: "level = 50, coins = 200000000" + Bag(("Hạt Giống Củ Cải Trắng", 5), ("Phân Bón", 4)));
         var m = TwoRipeCells(a, id);
 
         var b = game.Login(newClient: true);
         Use(b);
         StandOn(b, id, Cell);
-        b.CmdDkThuNhanh(id);
+        Press("ThuNhanh");
         Assert.True(Shown("Thu nhanh chỉ dùng trên đất của bạn"), string.Join("|", Notices()));
-        b.CmdDkTuoi(id, Cell);
+        Tool("Tuoi", id, Cell);
         Assert.True(Shown("Chỉ chủ đất và người được chủ cho phép mới tưới được!"), string.Join("|", Notices()));
-        b.CmdDkThu(id, Cell);
+        Tool("Thu", id, Cell);
         Assert.True(Shown($"Bạn vừa thu trộm trên đất của {a.playerName.Value}! +20 điểm tội ác."), string.Join("|", Notices()));
         Assert.True(Shown($"{b.playerName.Value} vừa thu trộm Củ Cải Trắng trên Đất Kỷ Niệm của bạn!"), string.Join("|", Notices()));
         Assert.Equal(20, b.crimePoints.Value);
@@ -251,17 +280,18 @@ public partial class MemorialLandTests : IDisposable
         Assert.Contains(m.nhatKy, l => l.Contains(b.playerName.Value + " thu trộm Củ Cải Trắng"));
 
         Use(a);
-        a.CmdDkChoPhep(b.playerName.Value, true);
+        Type("OTen", b.playerName.Value);
+        Press("ChoPhep");
         Assert.True(Shown($"{b.playerName.Value} giờ được thu hoạch và tưới trên đất của bạn."), string.Join("|", Notices()));
         Use(b);
         int truoc = b.ServerCountItem("Củ Cải Trắng");
-        b.CmdDkThuNhanh(id);
+        Press("ThuNhanh");
         Assert.True(Shown("Đã thu 1 ô, được"), string.Join("|", Notices()));
         Assert.True(b.ServerCountItem("Củ Cải Trắng") >= truoc + 2);
         Assert.Equal(20, b.crimePoints.Value);
 
         Use(a);
-        a.CmdDkChoPhep(b.playerName.Value, false);
+        Press("ThuHoi");
         Assert.True(GameHost.RunUntil(() => !m.choPhep.Contains(b.playerName.Value), 2f), "revoked");
     }
 
@@ -274,16 +304,17 @@ public partial class MemorialLandTests : IDisposable
         StandOn(p, id, Cell);
         var m = DatKyNiemServer.ManhCua(p.accountUsername);
 
-        p.CmdDkDatDo(id, 1, Cell);
+        Type("ODo", "1");
+        Tool("DatDo", id, Cell);
         Assert.True(GameHost.RunUntil(() => m.doVat.Count == 1, 2f), "placed");
         Assert.True(GameHost.RunUntil(() => PlayerStats.TcKhoIds.Length == 0, 2f), "storage sent");
         Assert.True(GameHost.RunUntil(() => TestGame.Scalar("SELECT COALESCE(SUM(so),0) FROM tc_kho WHERE tk = @u", p.accountUsername) == 0, 5f), "storage saved");
-        p.CmdDkCuoc(Cell);
+        Tool("Cuoc", id, Cell);
         Assert.True(Shown("Ô này đang có vật cản hoặc đồ trang trí!"), string.Join("|", Notices()));
-        p.CmdDkDatDo(id, 1, Cell + 1);
+        Tool("DatDo", id, Cell + 1);
         Assert.True(Shown("Bạn không còn Ghế Gỗ trong kho trang trí!"), string.Join("|", Notices()));
 
-        p.CmdDkGoDo(id, Cell);
+        Tool("GoDo", id, Cell);
         Assert.True(GameHost.RunUntil(() => m.doVat.Count == 0 && PlayerStats.TcKhoIds.Length == 1 && PlayerStats.TcKhoSo[0] == 1, 2f), "back in storage");
         Assert.True(GameHost.RunUntil(() => TestGame.Scalar("SELECT so FROM tc_kho WHERE tk = @u AND do_id = 1", p.accountUsername) == 1, 5f), "storage saved");
     }
@@ -291,37 +322,43 @@ public partial class MemorialLandTests : IDisposable
     [Fact]
     public void ReleaseAChickenFillTheTroughPetItAndCollectItsDailyProducts()
     {
-        var p = Owner(out int id);
+        var p = Owner(out int id, row: "level = 50, coins = 200000000" + Bag(("Gà Trắng", 1), ("Thức ăn gia súc", 3)));
         var m = DatKyNiemServer.ManhCua(p.accountUsername);
-        p.CmdDkThaThu("Gà Trắng");
-        Assert.True(Shown("Bạn không có Gà Trắng trong ba lô!"), string.Join("|", Notices()));
-        p.ServerAddItem(ItemData.FindItem("Gà Trắng"), 1);
-        p.ServerAddItem(ItemData.FindItem("Thức ăn gia súc"), 3);
-        p.CmdDkThaThu("Gà Trắng");
+        StandOn(p, id, Cell);
+        Pick("Gà Trắng");
+        Press("ThaThu");
+        Press("ThaThu");                        // again, before the bag shows the chicken gone
         Assert.True(Shown("Đã thả Gà Trắng lên đất của bạn!"), string.Join("|", Notices()));
+        Assert.True(Shown("Bạn không có Gà Trắng trong ba lô!"), string.Join("|", Notices()));
         Assert.Single(m.vat);
         Assert.Equal(0, p.ServerCountItem("Gà Trắng"));
-        p.CmdDkChoAn(3);
+        Type("OChoAn", "3");
+        Press("ChoAn");
         Assert.True(Shown("Đã bỏ 3 Thức ăn gia súc vào máng. Máng còn 2 phần."), string.Join("|", Notices()));
         Assert.Equal(0, p.ServerCountItem("Thức ăn gia súc"));
 
         var ga = m.vat[0];
-        StandOn(p, id, Cell);
         var tm = global::TimeManager.Instance;
         void Day() { tm.AdminAdvanceToNextDay(); GameHost.Frame(3); }
-        p.CmdDkVatNuoi(id, ga.id);
+        void TapTheChicken()                    // where its picture is now, on the client
+        {
+            VatNuoiNheHinh hinh = null;
+            Assert.True(GameHost.RunUntil(() => (hinh = VatNuoiNheHinh.TatCa.FirstOrDefault(h => h != null && h.idManh == id && h.idVat == ga.id)) != null, 2f), "the chicken shown");
+            Tap(hinh.transform.position);
+        }
+        TapTheChicken();
         Assert.True(GameHost.RunUntil(() => ga.vuotVe, 2f), "petted");
         Day();                                  // grown up, fed from the trough
         Assert.True(ga.lon && ga.an && !ga.vuotVe && !ga.coSanPham);
-        p.CmdDkVatNuoi(id, ga.id);
+        TapTheChicken();
         Assert.True(GameHost.RunUntil(() => ga.vuotVe, 2f), "petted");
         Day();                                  // fed and petted: a good egg
         Assert.True(ga.coSanPham && !ga.cui);
-        p.CmdDkVatNuoi(id, ga.id);
+        TapTheChicken();
         Assert.True(GameHost.RunUntil(() => p.ServerCountItem("Trứng Gà") == 1, 2f), "egg");
         Day();                                  // not petted: a poor egg, its last: the chicken leaves its meat
         Assert.True(ga.coSanPham && ga.cui);
-        p.CmdDkVatNuoi(id, ga.id);
+        TapTheChicken();
         Assert.True(Shown("Gà Trắng đã hết tuổi thọ."), string.Join("|", Notices()));
         Assert.Equal(1, p.ServerCountItem("Trứng Gà Lép"));
         Assert.Equal(1, p.ServerCountItem("Thịt Gà"));
@@ -344,7 +381,8 @@ public partial class MemorialLandTests : IDisposable
 
         b.CmdKdDichChuyen();                     // to the partner, standing in her plot
         Assert.True(GameHost.RunUntil(() => b.gameObject.scene.name == "DatKyNiem", 3f), "went to the partner: " + string.Join("|", Notices()));
-        b.CmdDkDatDo(id, 1, Cell + 1);
+        Type("ODo", "1");
+        Tool("DatDo", id, Cell + 1);
         var m = DatKyNiemServer.ManhCua(ua);
         Assert.True(GameHost.RunUntil(() => m.doVat.Count == 1, 2f), "placed: " + string.Join("|", Notices()));
         Assert.Equal(0, TeencodeServer.KhoSo(ub, 1));
@@ -385,7 +423,9 @@ public partial class MemorialLandTests : IDisposable
         string Blob() => TestGame.Text("SELECT HEX(du_lieu) FROM dat_manh WHERE manh_id = " + id);
         string truoc = Blob();
         StandOn(p, id, Cell);
-        p.CmdDkXay(id, 1, new[] { Cell - 1 }, 1);
+        Type("OLop", "1");
+        Type("OGach", "1");
+        Tool("Xay", id, Cell - 1);
         Assert.True(GameHost.RunUntil(() => DatKyNiemServer.ManhCua(p.accountUsername).Gach(1, Cell - 1) == 1, 2f), "laid");
         Application.Quit();
         Assert.True(GameHost.RunUntil(() => Blob() != truoc, 5f), "saved on quit");

@@ -48,6 +48,7 @@ public class DatKyNiemCanh : MonoBehaviour
         PlayerStats.OnDkManh -= NhanManh;
         if (Instance == this) Instance = null;   // reset singleton khi map bien mat
         PlayerInput.ChanDiBangCham = false;      // huy chan di bang cham cung luc voi map
+        DatKyNiemHUD.ThanhCongCu(false);
     }
 
     void TimTilemap()
@@ -105,7 +106,9 @@ public class DatKyNiemCanh : MonoBehaviour
 
     void Update()
     {
+        DatKyNiemHUD.ThanhCongCu(DangOTrongMap());
         if (!DangOTrongMap()) return;
+        if (Input.GetMouseButtonDown(0) && !UIClickGuard.IsPointerOverUI()) DatKyNiemHUD.Cham(Input.mousePosition);
         float now = Time.unscaledTime;
         if (now >= hanXet) { hanXet = now + 0.4f; XetVung(); }
         if (canVe.Count > 0)
