@@ -10,7 +10,9 @@ public partial class MemorialLandTests
         var admin = game.Login(row: "is_admin = 1, huong_dan = 1000");   // the chat screen speaks for the first local player
         var p = Owner(out int id, newClient: true);
         StandOn(p, id, Cell);
-        p.CmdDkXay(id, 1, new[] { Cell }, 1);
+        Type("OLop", "1");
+        Type("OGach", "1");
+        Tool("Xay", id, Cell);
         var m = DatKyNiemServer.ManhCua(p.accountUsername);
         Assert.True(GameHost.RunUntil(() => m.Gach(1, Cell) == 1, 2f), "laid");
 
@@ -34,7 +36,9 @@ public partial class MemorialLandTests
         AdminTests.Click(bang, "KhoaXay");
         Assert.True(Shown($"[Admin] Đã khoá xây mảnh {id + 1} trong 3 ngày."), string.Join("|", Notices()));
         Use(p);
-        p.CmdDkXay(id, 1, new[] { Cell + 1 }, 1);
+        Type("OLop", "1");
+        Type("OGach", "1");
+        Tool("Xay", id, Cell + 1);
         Assert.True(Shown("Mảnh đất này đang bị khoá xây do vi phạm!"), string.Join("|", Notices()));
         Assert.Equal(0, m.Gach(1, Cell + 1));
 

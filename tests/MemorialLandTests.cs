@@ -127,7 +127,9 @@ public partial class MemorialLandTests : IDisposable
         int id = FreePlot(Overview(low));
         low.CmdDkMuaManh(id, false);
         Assert.True(Shown("Cần đạt cấp 50 mới mua được đất!"), string.Join("|", Notices()));
-        low.CmdDkCuoc(Cell);
+        low.isImprisoned.Value = false;
+        StandOn(low, id, Cell);                                             // on the free plot, hoeing
+        Tool("Cuoc", id, Cell);
         Assert.True(Shown("Bạn chưa có mảnh đất nào ở Đất Kỷ Niệm!"), string.Join("|", Notices()));
 
         var poor = game.Login(row: "level = 50, coins = 100, diamonds = 10", newClient: true);
