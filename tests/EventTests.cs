@@ -1166,10 +1166,10 @@ public partial class EventTests : IDisposable
         Wait();
         p.CmdCkBatCuaCon(baby.id);
         Notice("Cua Con chạy mất rồi!");
-        GameHost.Frame(90);   // the baby crab's prize saved with the bag (2.5 s), where Slot finds the chest
-        p.CmdCkMo(Slot(p, "HE_ruong_cua"), "HE_ruong_cua", 1);   // a chest opened
+        Wait();
+        UseFromBag(p, "HE_ruong_cua");   // the chests opened from the bag
         Revealed();
-        Saved(p, "HE_ruong_cua", 1);
+        Saved(p, "HE_ruong_cua", 0);
         EndCuaKenh(admin);
     }
 
