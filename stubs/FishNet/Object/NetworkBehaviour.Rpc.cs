@@ -147,7 +147,7 @@ namespace FishNet.Object
             return true;
         }
 
-        // What was sent before this tick arrives now; what its handlers send arrives on a later tick. Calls on despawned or destroyed objects are dropped.
+        // What was sent before this tick arrives now; what its handlers send arrives on a later tick. Calls on destroyed objects are dropped.
         internal static void DeliverSent(FishNet.Managing.NetworkManager manager)
         {
             int count;
