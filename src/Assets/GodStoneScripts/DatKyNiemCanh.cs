@@ -106,8 +106,9 @@ public class DatKyNiemCanh : MonoBehaviour
 
     void Update()
     {
-        DatKyNiemHUD.ThanhCongCu(DangOTrongMap());
-        if (!DangOTrongMap()) return;
+        bool trongMap = DangOTrongMap();
+        DatKyNiemHUD.ThanhCongCu(trongMap);
+        if (!trongMap) return;
         if (Input.GetMouseButtonDown(0) && !UIClickGuard.IsPointerOverUI()) DatKyNiemHUD.Cham(Input.mousePosition);
         float now = Time.unscaledTime;
         if (now >= hanXet) { hanXet = now + 0.4f; XetVung(); }

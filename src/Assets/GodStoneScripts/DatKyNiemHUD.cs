@@ -78,7 +78,6 @@ public static class DatKyNiemHUD
             () => { if (bangAdmin != null) Object.Destroy(bangAdmin); }, out bangAdmin);
         TMP_InputField oManh = TcUi.ONhap(khung, "OManh", new Vector2(0f, 110f), new Vector2(560f, 64f), "Số mảnh (như trên biển tên)", 24f, 4);
         TMP_InputField oNgay = TcUi.ONhap(khung, "ONgay", new Vector2(0f, 20f), new Vector2(560f, 64f), "Số ngày khoá xây (0 = mở khoá)", 24f, 4);
-        int So(TMP_InputField o) => int.TryParse(o.text.Trim(), out int n) ? n : 0;
         GiaoDienChung.NutVang(khung, "DatLai", "Đặt lại gạch", new Vector2(-200f, -100f), new Vector2(340f, 66f), 24f, out _)
             .onClick.AddListener(() => PlayerStats.Instance?.CmdDkAdminDatLai(So(oManh) - 1));
         GiaoDienChung.NutVang(khung, "KhoaXay", "Khoá xây", new Vector2(200f, -100f), new Vector2(340f, 66f), 24f, out _)
@@ -180,7 +179,7 @@ public static class DatKyNiemHUD
             case "DatDo": ps.CmdDkDatDo(id, DoDangChon(), o); break;
             case "GoDo": ps.CmdDkGoDo(id, o); break;
             case "MoMieng":
-                int mieng = o % 50 / 5 + o / 50 / 5 * 10;
+                int mieng = DatKyNiemConfig.MiengCuaO(o);
                 DatKyNiemCanh canh = DatKyNiemCanh.Instance;
                 if (id == manhXem && mieng == miengXem) { ps.CmdDkMoMieng(mieng, false); CamCongCu(congCu); break; }
                 manhXem = id; miengXem = mieng;     // lần đầu: tô miếng để xem trước
