@@ -1,15 +1,24 @@
-// Ông Lão Lang Thang's quests (NV15, NV26) through the "Nhiệm vụ" button under him and his dialog (issue 25).
+// The quests' people through the button under them ("Nhiệm vụ", "Hỏi chuyện"...) and their dialog; Ông Lão Lang Thang's NV26 board.
 using UnityEngine;
 using Xunit;
 
 public partial class QuestTests
 {
-    // The "Nhiệm vụ" button under the NPC the player stands by opens their dialog, paged on ("Tiếp") to the button saying `nut`, pressed.
-    static void Dialog(string nut)
+    // The button under the NPC the player stands by, saying `world`, opens their dialog (the one still open is closed with its X first).
+    static GameObject Open(string world)
     {
-        Assert.True(GameHost.RunUntil(() => ButtonSaying("Nhiệm vụ") != null, 10f), "quest button");
-        ButtonSaying("Nhiệm vụ").onClick.Invoke();
+        var open = GameObject.Find("HoiThoaiNhiemVu");
+        if (open != null) { ButtonNamed(open, "NutDong").onClick.Invoke(); GameHost.Frame(); }
+        Assert.True(GameHost.RunUntil(() => ButtonSaying(world) != null, 10f), "\"" + world + "\" button");
+        ButtonSaying(world).onClick.Invoke();
         GameHost.Frame();
+        return GameObject.Find("HoiThoaiNhiemVu");
+    }
+
+    // ... and its pages, turned on ("Tiếp") to the button saying `nut`, pressed.
+    static void Dialog(string nut, string world = "Nhiệm vụ")
+    {
+        Open(world);
         for (int i = 0; i < 8 && ButtonSaying(nut) == null; i++) { ButtonSaying("Tiếp")?.onClick.Invoke(); GameHost.Frame(); }
         Assert.NotNull(ButtonSaying(nut));
         ButtonSaying(nut).onClick.Invoke();

@@ -637,8 +637,13 @@ public partial class QuestTests : IDisposable
         return p;
     }
 
-    static void Near(PlayerStats p, string npc) =>
-        p.transform.position = NhiemVuChinhDuLieu.TimNPCTrongScene(npc, p.gameObject.scene).position + new Vector3(1f, 0f, 0f);
+    // Beside an NPC of the player's map, once the map holds it (the player's map and its people settle over a few frames).
+    static void Near(PlayerStats p, string npc)
+    {
+        Transform at = null;
+        Assert.True(GameHost.RunUntil(() => (at = NhiemVuChinhDuLieu.TimNPCTrongScene(npc, p.gameObject.scene)) != null), npc + " in " + p.gameObject.scene.name);
+        p.transform.position = at.position + new Vector3(1f, 0f, 0f);
+    }
 
     // Travel as the game's teleport does it.
     static void Goto(PlayerStats p, string map)
@@ -662,7 +667,7 @@ public partial class QuestTests : IDisposable
     [Fact]
     public void HelperIsFetchedFromThePrisonAndOnlyTheRightSickleSendsHerHome()
     {
-        var p = Accept(5);
+        var p = Accept(5, nut: "Đi đón cô ấy");
         Goto(p, "NhaTu");
         Near(p, "PrisonWardenNPC");
         p.CmdNvDanGiupViec();
@@ -672,14 +677,14 @@ public partial class QuestTests : IDisposable
         Goto(p, Scenes.First);
         Near(p, "NPC_UpgradeEquipment");
         int dung = Saved(p.accountUsername).monDung;
-        p.CmdNvLayLiem((dung + 1) % NhiemVu5DuLieu.LIEM.Length);
-        GameHost.Frame(3);
+        // The smith's "Lấy liềm" opens his three sickles; a card tapped is the one taken.
+        void Take(int liem) { ButtonNamed(Open("Lấy liềm"), "Liem" + liem).onClick.Invoke(); GameHost.Frame(3); }
+        Take((dung + 1) % NhiemVu5DuLieu.LIEM.Length);
         p.CmdNvDuaLiem();
         GameHost.Frame(3);
         Assert.Equal(0, Book.td.monCam);   // the wrong one is taken back
         Assert.Equal(5, Book.td.nv);
-        p.CmdNvLayLiem(dung);
-        GameHost.Frame(3);
+        Take(dung);
         p.CmdNvDuaLiem();
         GameHost.Frame(3);
         Finished(p, 5, "Dẫn Người Giúp Việc Về");
@@ -821,6 +826,23 @@ public partial class QuestTests : IDisposable
         c.CmdNvThuGomGiao();
         GameHost.Frame(3);
         Finished(c, 41, "Kho Lúa Cho Mùa Đông");
+
+        // NV44's fish rows are named by their groups in the quest book.
+        var d = game.Login(row: "huong_dan = 1001, " + Progress("\"nv\":44,\"buoc\":1"), newClient: true);
+        TestGame.Act(d);
+        Assert.True(GameHost.RunUntil(() => Book?.td.nv == 44 && GameObject.Find("Btn_NhiemVu") != null, 15f), "NV44 state");
+        GameObject.Find("Btn_NhiemVu").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        GameHost.Frame();
+        Assert.Equal(new[] { "Cá thường", "Cá vừa", "Cá quý", "Cá rất hiếm" }, GameObject.Find("BangNhiemVu").GetComponentsInChildren<TMPro.TMP_Text>(true)
+            .Where(t => t.name == "Ten" && t.transform.parent.name.StartsWith("Dong")).Select(t => t.text));
+
+        // The last one, NV50, handed in from the Mayor's page: the page turns to his closing words.
+        var e = game.Login(row: "huong_dan = 1001, " + Progress("\"nv\":50,\"buoc\":2"), newClient: true);
+        TestGame.Act(e);
+        Near(e, "NPCMayorInteraction");
+        Dialog("Giao hàng");
+        Assert.True(GameHost.RunUntil(() => Book?.td.nv == 51 && GameObject.Find("HoiThoaiNhiemVu") != null && GameObject.Find("HoiThoaiNhiemVu")
+            .GetComponentsInChildren<TMPro.TMP_Text>(true).Any(t => t.text.Contains("Lễ hội thành công rực rỡ!"))), "NV50's closing words");
     }
 
     [Fact]
@@ -858,7 +880,7 @@ public partial class QuestTests : IDisposable
     [Fact]
     public void RumourIsTracedToItsEyewitnessAndOnlyTheTrueVersionIsAccepted()
     {
-        var p = Accept(19);
+        var p = Accept(19, nut: "Nhận lời");
         var td = Saved(p.accountUsername);
         p.CmdNvKhaiTinDon(td.tdGoc.ToArray());
         GameHost.Frame(3);
@@ -866,7 +888,7 @@ public partial class QuestTests : IDisposable
         foreach (int ng in td.tdNguoi)
         {
             Near(p, NhiemVu19DuLieu.NGUOI[ng].ma);
-            p.CmdNvNghe(NhiemVu19DuLieu.NGUOI[ng].ma);
+            Dialog("Hỏi chuyện", "Hỏi chuyện");
             GameHost.Frame(3);
         }
         Eventually(() => Saved(p.accountUsername).nghe.Count == td.tdNguoi.Count, "every teller heard");
@@ -921,28 +943,36 @@ public partial class QuestTests : IDisposable
     [Fact]
     public void AnonymousLettersReachTheirReadersOnlyInTheirFreeHourThenTheEchoGoesBack()
     {
-        var p = Accept(7);
+        var p = Accept(7, nut: "Nhận năm lá thư");
         var td = Saved(p.accountUsername);
         var time = global::TimeManager.Instance;
         void Hour(int h) { time.AdminSetTime(time.currentDay.Value, time.currentMonth.Value, time.currentYear.Value, h, 0); GameHost.Frame(2); }
         float cho = NhiemVuChinhConfig.Lay().giayChoTrinhLai;
-        // Land's manager last: the others stand in the hub.
+        // The letter with this wax, picked on the reader's page and handed over.
+        void Give(int sap)
+        {
+            ButtonNamed(GameObject.Find("HoiThoaiNhiemVu"), "Chon" + sap).onClick.Invoke();
+            GameHost.Frame();
+            ButtonSaying("Đưa lá sáp " + NhiemVu7DuLieu.SAP[sap]).onClick.Invoke();
+            GameHost.Frame(Wait(cho));
+        }
+        // Land's manager last: the others stand in the hub. Each reader is asked first ("Hỏi chuyện" ▸ "Ghi vào sổ"); the page then offers the letters.
         foreach (int nhan in Enumerable.Range(0, 5).OrderBy(n => NhiemVu7DuLieu.NHAN[n].ma == "NPC_LandLord"))
         {
             string ma = NhiemVu7DuLieu.NHAN[nhan].ma;
             if (ma == "NPC_LandLord") Goto(p, "Land");
             Near(p, ma);
+            Dialog("Ghi vào sổ", "Hỏi chuyện");
+            Assert.True(GameHost.RunUntil(() => Book.td.nghe.Contains(ma)), "heard " + ma);
             int gio = NhiemVu7DuLieu.GioBatDau(td.thuGio[nhan]);
             if (nhan == 0)
             {
                 Hour((gio + NhiemVu7DuLieu.SoGio) % 24);   // a busy hour: the letter stays in hand
-                p.CmdNvDuaThu(ma, td.thuSap[nhan]);
-                GameHost.Frame(Wait(cho));
+                Give(td.thuSap[nhan]);
                 Assert.Empty(Book.td.daGiao);
             }
             Hour(gio);
-            p.CmdNvDuaThu(ma, td.thuSap[nhan]);
-            GameHost.Frame(Wait(cho));
+            Give(td.thuSap[nhan]);
         }
         Eventually(() => Saved(p.accountUsername).buoc == 2, "five letters delivered");
         Goto(p, Scenes.First);
@@ -955,7 +985,7 @@ public partial class QuestTests : IDisposable
     [Fact]
     public void FiveRockPaperScissorsMastersEachFallAfterAWinningStreakAndALossResetsIt()
     {
-        var p = Accept(11);
+        var p = Accept(11, nut: "Nhận lời thách");
         var luat = Saved(p.accountUsername).kbbLuat;
         float cho = NhiemVuChinhConfig.Lay().giayChoKbbNv11;
         int lien = NhiemVuChinhConfig.Lay().soThangLienNv11;
@@ -964,13 +994,14 @@ public partial class QuestTests : IDisposable
         {
             int npc = NhiemVu11DuLieu.NuocCua(master, luat, ls);
             int nuoc = thang ? NhiemVu11DuLieu.Thang(npc) : NhiemVu11DuLieu.Thua(npc);
-            p.CmdNvKbb(nuoc);
+            ButtonNamed(GameObject.Find("BangKeoBuaBao"), "Nuoc" + nuoc).onClick.Invoke();
             ls.Add(nuoc);
             GameHost.Frame(Wait(cho));
         }
         for (int m = 0; m < NhiemVu11DuLieu.CAO_THU.Length; m++)
         {
             Near(p, NhiemVu11DuLieu.CAO_THU[m].ma);
+            Dialog("Vào trận", "Kéo Búa Bao");   // the master's page, then the match board
             if (m == 0)
             {
                 for (int i = 0; i < lien - 1; i++) Play(m, true);
@@ -1001,7 +1032,7 @@ public partial class QuestTests : IDisposable
         foreach (int i in doi)
         {
             Visit(p, NhiemVu15DuLieu.NGUOI[i].ma);
-            p.CmdNvNghe(NhiemVu15DuLieu.NGUOI[i].ma);
+            Dialog("Hỏi chuyện", "Đổi đồ");
             GameHost.Frame(3);
         }
         Eventually(() => Saved(p.accountUsername).nghe.Count == doi.Count, "every trader heard");
@@ -1148,12 +1179,12 @@ public partial class QuestTests : IDisposable
     [Fact]
     public void MusicBoxIsTunedFromTheThreeHummedPartsAndWrongNotesAreRefused()
     {
-        var p = Accept(8);
+        var p = Accept(8, nut: "Nhận lời");
         var td = Saved(p.accountUsername);
         foreach (var n in NhiemVu8DuLieu.NGUOI_NHO)
         {
             Visit(p, n.ma);
-            p.CmdNvNghe(n.ma);
+            Dialog("Lắng nghe", "Nghe ngân");
             GameHost.Frame(3);
         }
         Eventually(() => Saved(p.accountUsername).nghe.Count == NhiemVu8DuLieu.NGUOI_NHO.Length, "three parts heard");
@@ -1175,11 +1206,11 @@ public partial class QuestTests : IDisposable
     [Fact]
     public void FogImpostorIsUnmaskedAfterHearingEveryoneAndReportedToTheWarden()
     {
-        var p = Accept(13, map: "NhaTu");
+        var p = Accept(13, map: "NhaTu", nut: "Nhận lời");
         Goto(p, Scenes.First);
         void HearAll()
         {
-            foreach (var n in NhiemVu13DuLieu.NGHI_PHAM) { Near(p, n.ma); p.CmdNvNghe(n.ma); GameHost.Frame(3); }
+            foreach (var n in NhiemVu13DuLieu.NGHI_PHAM) { Near(p, n.ma); Dialog("Hỏi chuyện", "Hỏi chuyện"); GameHost.Frame(3); }
             Eventually(() => Saved(p.accountUsername).nghe.Count == NhiemVu13DuLieu.NGHI_PHAM.Length, "everyone heard");
         }
         HearAll();
@@ -1205,9 +1236,9 @@ public partial class QuestTests : IDisposable
     [Fact]
     public void ReconciliationMessagesCarriedKindlyCalmBothSides()
     {
-        var p = Accept(17);
+        var p = Accept(17, nut: "Nhận lời");
         Near(p, NhiemVu17DuLieu.BEN[0]);
-        p.CmdNvHgNhan(NhiemVu17DuLieu.BEN[0]);
+        Dialog("Nghe lời nhắn", "Hỏi chuyện");
         GameHost.Frame(3);
         DatabaseManager.Instance.ChoGhiXong();
         var td = Saved(p.accountUsername);
@@ -1530,16 +1561,17 @@ public partial class QuestTests : IDisposable
     {
         var mon = NhiemVu29DuLieu.MON;
         string bag = "inventory_data = '{\"unlockedSlots\":30,\"items\":[" + string.Join(",", mon.Select(m => "{\"itemName\":\"" + m.mon + "\",\"amount\":1}")) + "]}'";
-        var p = Accept(29, bag);
+        var p = Accept(29, bag, nut: "Nhận lời");
         float cho = NhiemVuChinhConfig.Lay().giayChoTangNv29;
         p.transform.position = NhiemVuChinhDuLieu.TimNPCTrongScene(mon[0].ma, p.gameObject.scene).position + new Vector3(30f, 0f, 0f);
         p.CmdNvTangMon(mon[0].ma);
         GameHost.Frame(3);
         Assert.True(Noticed("Hãy lại gần " + mon[0].ten + " hơn!"), All);
+        // Each one asked ("Hỏi món": the head cook, who gave the quest, under "Nhiệm vụ"), then given the dish from their page.
         foreach (var m in mon)
         {
             Visit(p, m.ma);
-            p.CmdNvTangMon(m.ma);
+            Dialog("Tặng món", m.ma == "NPCSummerEventInteraction" ? "Nhiệm vụ" : "Hỏi món");
             GameHost.Frame(Wait(cho));
         }
         Finished(p, 29, "Món Ruột Cả Làng");

@@ -845,7 +845,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
                 return vuaXongNv39 ? Viec.GapTruongLang : Viec.Khong;
             }
         }
-        if (NhiemVuThuGom.La(td.nv))
+        if (NhiemVuThuGom.La(td.nv) || NhiemVuThuGom.La(td.nv - 1))
         {
             return ViecThuGom(td, ma);
         }

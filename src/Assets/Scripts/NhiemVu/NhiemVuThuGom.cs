@@ -49,6 +49,11 @@ public static class NhiemVuThuGom
     // ---- Món nhận của một dòng ----
     static readonly string[] NHOM_CA = { "#ca_thuong", "#ca_vua", "#ca_quy", "#ca_hiem", "#ca_huyen_thoai" };
     static readonly int[] SO_CA_NHOM = { 24, 38, 30, 16 };   // số loài mỗi bậc giá (bậc cuối lấy phần còn lại)
+    static readonly Dictionary<string, string> TEN_NHOM = new Dictionary<string, string>
+    {
+        { "#ca", "Cá" }, { "#ca_thuong", "Cá thường" }, { "#ca_vua", "Cá vừa" }, { "#ca_quy", "Cá quý" }, { "#ca_hiem", "Cá rất hiếm" },
+        { "#ca_huyen_thoai", "Cá huyền thoại" }, { "#nong_san", "Nông sản" }, { "#mon_nau", "Món nấu" }
+    };
     static readonly Dictionary<string, List<ItemData>> boNho = new Dictionary<string, List<ItemData>>();
 
     static List<ItemData> TatCa(string thuMuc)
@@ -103,7 +108,8 @@ public static class NhiemVuThuGom
         if (dong == null) return "";
         if (!string.IsNullOrEmpty(dong.nhan)) return dong.nhan;
         var ds = MonCua(dong.mon);
-        return ds.Count == 1 ? ds[0].itemName : dong.mon;
+        if (ds.Count == 1) return ds[0].itemName;
+        return TEN_NHOM.TryGetValue(dong.mon ?? "", out var ten) ? ten : dong.mon;   // nhóm không nhãn: tên nhóm
     }
 }
 

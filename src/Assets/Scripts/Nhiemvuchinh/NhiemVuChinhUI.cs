@@ -240,7 +240,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         {
             if (td.nv == 40 || (td.nv == 41 && vuaXongNv40)) { VeTruongLang40(td); return; }
             if (LaNguoiThuGom(td, maHoiThoai)) { VeThuGom(td); return; }
-            if ((td.nv == 29 || (tangKetQua == 1 && tangMa == maHoiThoai)) && (tangKetQua != 0 || ViecCua(maHoiThoai) != Viec.ChaoHoi)) { VeMon29(td); return; }
+            if (td.nv == 29 || (tangKetQua == 1 && tangMa == maHoiThoai)) { VeMon29(td); return; }
             if ((td.nv == 31 || (traKetQua == 1 && traMa == maHoiThoai)) && (traKetQua != 0 || ViecCua(maHoiThoai) != Viec.ChaoHoi)) { VeTraDo31(td); return; }
             if (LaNguoiDich33(td, maHoiThoai)) { VeDich33(td); return; }
             if (LaNguoiTin38(td, maHoiThoai)) { VeTinDon38(td); return; }
@@ -266,9 +266,9 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         if ((td.nv == 30 || (td.nv == 31 && vuaXongNv30)) && maHoiThoai == "NPCElectionInteraction" && ViecCua(maHoiThoai) != Viec.ChaoHoi) { VeBauCu30(td); return; }
         if ((td.nv == 31 || (traKetQua == 1 && traMa == maHoiThoai)) && NhiemVu31DuLieu.NhanDuoc(maHoiThoai) && (traKetQua != 0 || ViecCua(maHoiThoai) != Viec.ChaoHoi)) { VeTraDo31(td); return; }
         if ((td.nv == 14 || (td.nv == 15 && vuaXongNv14)) && maHoiThoai == "NPC_UpgradeEquipment" && ViecCua(maHoiThoai) != Viec.ChaoHoi) { VeThoRen14(td); return; }
-        if ((td.nv == 29 || (td.nv == 30 && vuaXongNv29)) && maHoiThoai == "NPCSummerEventInteraction" && (tangKetQua != 0 || ViecCua(maHoiThoai) != Viec.ChaoHoi)) { VeBep29(td); return; }
+        if ((td.nv == 29 || (td.nv == 30 && vuaXongNv29)) && maHoiThoai == "NPCSummerEventInteraction") { VeBep29(td); return; }
         if ((td.nv == 28 || (td.nv == 29 && vuaXongNv28)) && maHoiThoai == "NPCLuckyWheelInteraction" && ViecCua(maHoiThoai) != Viec.ChaoHoi) { VeThayBoi28(td); return; }
-        if ((td.nv == 29 || (tangKetQua == 1 && tangMa == maHoiThoai)) && NhiemVu29DuLieu.ChiSo(maHoiThoai) >= 0 && (tangKetQua != 0 || ViecCua(maHoiThoai) != Viec.ChaoHoi)) { VeMon29(td); return; }
+        if ((td.nv == 29 || (tangKetQua == 1 && tangMa == maHoiThoai)) && NhiemVu29DuLieu.ChiSo(maHoiThoai) >= 0) { VeMon29(td); return; }
         if ((td.nv == 27 || (td.nv == 28 && vuaXongNv27)) && maHoiThoai == "NPC_EquipmentShop" && ViecCua(maHoiThoai) != Viec.ChaoHoi) { VeThoTrangBi27(td); return; }
         if ((td.nv == 26 || (td.nv == 27 && vuaXongNv26)) && maHoiThoai == "NPC_Wanderer" && ViecCua(maHoiThoai) != Viec.ChaoHoi) { VeLaoLang26(td); return; }
         if ((td.nv == 25 || (td.nv == 26 && vuaXongNv25)) && maHoiThoai == "SurvivalRegisterNPC" && ViecCua(maHoiThoai) != Viec.ChaoHoi) { VeGacSuong25(td); return; }
@@ -278,21 +278,21 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         if ((td.nv == 21 || (td.nv == 22 && vuaXongNv21)) && maHoiThoai == "NPC_LandLord" && ViecCua(maHoiThoai) != Viec.ChaoHoi) { VeKho21(td); return; }
         if ((td.nv == 20 || (td.nv == 21 && vuaXongNv20)) && maHoiThoai == "WorldBossNPC" && ViecCua(maHoiThoai) != Viec.ChaoHoi) { VeGac20(td); return; }
         if ((td.nv == 19 || (td.nv == 20 && vuaXongNv19)) && maHoiThoai == "NPCSummerEventInteraction" && ViecCua(maHoiThoai) != Viec.ChaoHoi) { VeBep19(td); return; }
-        if (td.nv == 19 && KeTinDon(td, maHoiThoai) >= 0 && ViecCua(maHoiThoai) != Viec.ChaoHoi) { VeNguoiKe19(td); return; }
+        if (td.nv == 19 && KeTinDon(td, maHoiThoai) >= 0) { VeNguoiKe19(td); return; }
         if ((td.nv == 18 || (td.nv == 19 && vuaXongNv18)) && maHoiThoai == "NPCElectionInteraction" && ViecCua(maHoiThoai) != Viec.ChaoHoi) { VeCanBo18(td); return; }
         if ((td.nv == 17 || (td.nv == 18 && vuaXongNv17)) && maHoiThoai == "NPCSpringEventInteraction" && ViecCua(maHoiThoai) != Viec.ChaoHoi) { VeCoHoa17(td); return; }
-        if (td.nv == 17 && NhiemVu17DuLieu.ChiSoBen(maHoiThoai) >= 0 && (hgPhanUng != null || ViecCua(maHoiThoai) != Viec.ChaoHoi)) { VeBen17(td); return; }
+        if (td.nv == 17 && NhiemVu17DuLieu.ChiSoBen(maHoiThoai) >= 0) { VeBen17(td); return; }
         if ((td.nv == 16 || (td.nv == 17 && vuaXongNv16)) && maHoiThoai == "NPCPetUpgradeInteraction" && ViecCua(maHoiThoai) != Viec.ChaoHoi) { VeChuyenGia16(td); return; }
         if ((td.nv == 15 || (td.nv == 16 && vuaXongNv15)) && maHoiThoai == "NPC_Wanderer" && ViecCua(maHoiThoai) != Viec.ChaoHoi) { VeOngLao15(td); return; }
-        if (td.nv == 15 && NhiemVu15DuLieu.ChiSo(maHoiThoai) >= 0 && ViecCua(maHoiThoai) != Viec.ChaoHoi) { VeDoiDo15(td); return; }
+        if (td.nv == 15 && NhiemVu15DuLieu.ChiSo(maHoiThoai) >= 0) { VeDoiDo15(td); return; }
         if ((td.nv == 10 || (td.nv == 11 && vuaXongNv10)) && maHoiThoai == "NPC_WinterEvent" && ViecCua(maHoiThoai) != Viec.ChaoHoi) { VeBaTuyet10(td); return; }
         if ((td.nv == 12 || (td.nv == 13 && vuaXongNv12)) && maHoiThoai == "NPC_Digger" && ViecCua(maHoiThoai) != Viec.ChaoHoi) { VeThoDao12(td); return; }
         if ((td.nv == 13 || (td.nv == 14 && vuaXongNv13)) && maHoiThoai == "PrisonWardenNPC" && ViecCua(maHoiThoai) != Viec.ChaoHoi) { VeQuanGiao13(td); return; }
-        if (td.nv == 13 && NhiemVu13DuLieu.ChiSo(maHoiThoai) >= 0 && (vachKetQua != 0 || ViecCua(maHoiThoai) != Viec.ChaoHoi)) { VeNghiPham13(td); return; }
-        if ((td.nv == 11 || (td.nv == 12 && vuaXongNv11 && maHoiThoai == "NPCLuckyWheelInteraction")) && NhiemVu11DuLieu.ChiSo(maHoiThoai) >= 0 && ViecCua(maHoiThoai) != Viec.ChaoHoi) { VeCaoThu11(td); return; }
+        if (td.nv == 13 && NhiemVu13DuLieu.ChiSo(maHoiThoai) >= 0) { VeNghiPham13(td); return; }
+        if ((td.nv == 11 || (td.nv == 12 && vuaXongNv11 && maHoiThoai == "NPCLuckyWheelInteraction")) && NhiemVu11DuLieu.ChiSo(maHoiThoai) >= 0) { VeCaoThu11(td); return; }
         if (td.nv == 4 && maHoiThoai == "NPC_FarmWorkerShop" && ViecCua(maHoiThoai) != Viec.ChaoHoi) { VeNguoiGiao4(td); return; }
         if (td.nv == 5 && maHoiThoai == "NPC_FarmWorkerShop" && ViecCua(maHoiThoai) != Viec.ChaoHoi) { VeNguoiGiao5(td); return; }
-        if (td.nv == 5 && maHoiThoai == "NPC_UpgradeEquipment" && ViecCua(maHoiThoai) != Viec.ChaoHoi) { VeThoRen5(td); return; }
+        if (td.nv == 5 && maHoiThoai == "NPC_UpgradeEquipment") { VeThoRen5(td); return; }
         if (td.nv == 6 || td.nv == 7)
         {
             if (maHoiThoai == "NPCSpringEventInteraction" && ViecCua(maHoiThoai) != Viec.ChaoHoi) { VeNguoiGiao6(td); return; }
@@ -309,12 +309,12 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         {
             if (maHoiThoai == "NPC_GemUpgrade" && ViecCua(maHoiThoai) != Viec.ChaoHoi) { VeThoGhep9(td); return; }
         }
-        if (td.nv == 8 && NhiemVu8DuLieu.ChiSoNguoi(maHoiThoai) >= 0 && ViecCua(maHoiThoai) != Viec.ChaoHoi)
+        if (td.nv == 8 && NhiemVu8DuLieu.ChiSoNguoi(maHoiThoai) >= 0)
         {
             VeNguoiNho8(td);
             return;
         }
-        if (td.nv == 7 && NhiemVu7DuLieu.ChiSoGiu(maHoiThoai) >= 0 && ViecCua(maHoiThoai) != Viec.ChaoHoi)
+        if (td.nv == 7 && NhiemVu7DuLieu.ChiSoGiu(maHoiThoai) >= 0)
         {
             VeNguoiGiu7(td);
             return;

@@ -177,8 +177,8 @@ public partial class NhiemVuChinhUI : MonoBehaviour
 
     private static bool LaNguoiThuGom(NvChinhTienDo td, string ma)
     {
-        if (td == null || !NhiemVuThuGom.La(td.nv)) return false;
-        if (ma == NhiemVuChinhDuLieu.NguoiGiao(td.nv)) return true;
+        if (td == null || !NhiemVuThuGom.La(td.nv) && !NhiemVuThuGom.La(td.nv - 1)) return false;
+        if (NhiemVuThuGom.Cua(td.nv)?.nguoiGiao == ma) return true;
         // Vừa xong nhiệm vụ trước thì người giao nhiệm vụ đó vẫn còn lời để nói.
         return td.nv > 41 && vuaXongThuGom == td.nv - 1 && ma == NhiemVuChinhDuLieu.NguoiGiao(td.nv - 1);
     }
@@ -189,7 +189,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
             return Viec.GapTruongLang;
         if (td.nv > 41 && vuaXongThuGom == td.nv - 1 && ma == NhiemVuChinhDuLieu.NguoiGiao(td.nv - 1))
             return Viec.GapTruongLang;
-        if (ma != NhiemVuChinhDuLieu.NguoiGiao(td.nv)) return Viec.Khong;
+        if (NhiemVuThuGom.Cua(td.nv)?.nguoiGiao != ma) return Viec.Khong;
         switch (td.buoc)
         {
             case 0: return Viec.NhanNhiemVu;
@@ -202,7 +202,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
     private void VeThuGom(NvChinhTienDo td)
     {
         // Gặp lại người giao nhiệm vụ vừa xong thì nghe lời cảm ơn của nhiệm vụ đó.
-        if (td.nv > 41 && vuaXongThuGom == td.nv - 1 && maHoiThoai == NhiemVuChinhDuLieu.NguoiGiao(td.nv - 1) && maHoiThoai != NhiemVuChinhDuLieu.NguoiGiao(td.nv))
+        if (td.nv > 41 && vuaXongThuGom == td.nv - 1 && maHoiThoai == NhiemVuChinhDuLieu.NguoiGiao(td.nv - 1) && NhiemVuThuGom.Cua(td.nv)?.nguoiGiao != maHoiThoai)
         {
             var truoc = NhiemVuThuGom.Cua(td.nv - 1);
             TrangNhieu(truoc.loiKet, L.T("Cảm ơn!"), () => { vuaXongThuGom = 0; DongHoiThoai(); });
