@@ -16,9 +16,10 @@ public static partial class Scenes
         if (scene != First) return;
         var canvas = Canvas("EventCanvas");
 
-        // Spring: the manager (phase announcements), the NPC with the shop stock, the panel with its shop-row prefab.
+        // Spring: the manager (phase announcements), the NPC with the shop stock (each festival host stands at its own place), the panel with its shop-row prefab.
         new GameObject("SpringEventManager", typeof(NetworkObject)).AddComponent<SpringEventManager>();
         var springNpc = new GameObject("NPC_SpringEvent").AddComponent<NPCSpringEventInteraction>();
+        springNpc.transform.position = new Vector3(-8f, 4f, 0f);
         springNpc.allShopItems = new List<SpringShopItem>
         {
             new SpringShopItem { itemData = Resources.Load<ItemData>("Items/HatCaRot"), pricePoints = 100, quantity = 15 },
@@ -49,6 +50,7 @@ public static partial class Scenes
 
         // Summer: the NPC with the top-cook reward table, the panel (top 10, hand-in, reward) with its top-row prefab.
         var summerNpc = new GameObject("NPC_SummerEvent").AddComponent<NPCSummerEventInteraction>();
+        summerNpc.transform.position = new Vector3(-4f, 4f, 0f);
         summerNpc.topRewards = new List<SummerTopReward>
         {
             new SummerTopReward { topFrom = 1, topTo = 1, xuReward = 1000, diamondReward = 5, itemReward = Resources.Load<ItemData>("Items/HatCaRot"), itemQuantity = 5, minFoods = 2 },
@@ -83,6 +85,7 @@ public static partial class Scenes
         // Autumn: the manager (phase announcements), the NPC with the trap prices and the top rewards, the panel.
         new GameObject("AutumnEventManager", typeof(NetworkObject)).AddComponent<AutumnEventManager>();
         var autumnNpc = new GameObject("NPC_AutumnEvent").AddComponent<NPC_AutumnEvent>();
+        autumnNpc.transform.position = new Vector3(12f, 3f, 0f);
         autumnNpc.normalTrapItem = Resources.Load<ItemData>("Items/BayCa");
         autumnNpc.normalTrapPriceXu = 50;
         autumnNpc.vipTrapItem = Resources.Load<ItemData>("Items/BayCaVIP");

@@ -1,7 +1,7 @@
 // The inventory area's part of the hub (SampleScene), as the scene file would hold it: the backpack window (InventoryManager with its
-// 100 slots, 5 equipment slots, action menu and split panel), the HUD bars and currency, the chest, mailbox, sell, gift-box and
-// gift-code panels, and the chest, mailbox, smith (NPC_UpgradeEquipment, with its gem tabs) and gem merger that players click;
-// the player prefab's skill list.
+// 100 slots, 5 equipment slots, action menu and split panel), the HUD bars and currency with the skill window's and gift code's buttons,
+// the skill window, the chest, mailbox, sell, gift-box and gift-code panels, and the chest, mailbox, smith (NPC_UpgradeEquipment, whose
+// panel holds the gem tabs) and gem merger that players click; the player prefab's skill list.
 // Panels whose Awake reads their fields are built inactive, then switched on, as Unity sets serialized fields before Awake.
 using UnityEngine;
 using UnityEngine.UI;
@@ -46,7 +46,19 @@ public static partial class Scenes
         bars.txtLevel = Text(hud, "TxtLevel");
         bars.skillWindow = Panel(canvas, "SkillWindow");
         bars.txtSkillPoints = Text(bars.skillWindow, "TxtSkillPoints");
-        bars.skillUIElements = new PlayerUIManager.SkillUIElement[0];
+        // A row a skill of the player prefab's SkillManager: name, level bar, description, upgrade button; the HUD's button opens the window.
+        var skills = s_Male.GetComponent<SkillManager>().skills;
+        bars.skillUIElements = new PlayerUIManager.SkillUIElement[skills.Count];
+        for (int i = 0; i < skills.Count; i++)
+        {
+            var skillRow = Child(bars.skillWindow, "Skill_" + skills[i].skillName);
+            bars.skillUIElements[i] = new PlayerUIManager.SkillUIElement
+            {
+                skillCode = skills[i].skillName, txtName = Text(skillRow, "TxtName"), skillProgressSlider = Child(skillRow, "LevelBar").AddComponent<Slider>(),
+                txtDesc = Text(skillRow, "TxtDesc"), btnUpgrade = Button(skillRow, "BtnUpgrade", "+"),
+            };
+        }
+        Button(hud, "Btn_KyNang").onClick.AddListener(bars.ToggleSkillWindow);
         var money = hud.AddComponent<CurrencyUIManager>();
         money.txtCoins = Text(hud, "TxtCoins");
         money.txtDiamonds = Text(hud, "TxtDiamonds");
@@ -144,6 +156,7 @@ public static partial class Scenes
         npc.chatBubble = Child(smith, "ChatBubble");
         npc.txtChat = Text(npc.chatBubble, "TxtChat");
         var up = npc.upgradePanel = Panel(canvas, "Panel_NangCap");
+        up.SetActive(false);
         npc.txtItemInfo = Text(up, "Text_NangCap_ThongTin");
         npc.txtCost = Text(up, "Text_ChiPhi");
         npc.txtSuccessRate = Text(up, "Text_tile");
@@ -154,13 +167,11 @@ public static partial class Scenes
         string[] slotButtons = { "Btn_DanhHieu", "Btn_Canh", "Btn_HaoRaldavex", "Btn_TrangPhuc", "Btn_DacBiet" };
         for (int i = 0; i < 5; i++) npc.btnSelectSlots[i] = Button(up, slotButtons[i]);
 
-        // The smith panel's gem tabs (KhamDaUI: Nâng Cấp, Khảm Đá, Ghép Đá, Phân Giải), built off and then switched on, as its Awake wires the buttons.
-        var khamGo = Child(up, "KhamDa");
-        khamGo.SetActive(false);
-        var kham = khamGo.AddComponent<KhamDaUI>();
-        for (int i = 0; i < 4; i++) { kham.nutTab[i] = Button(khamGo, "Tab" + i); kham.noiDungTab[i] = Child(khamGo, "NoiDung" + i); }
-        kham.nhomTrangBi = Child(khamGo, "NhomTrangBi");
-        var oMau = kham.oMau = Child(khamGo, "OMau");
+        // The upgrade panel is the smith's window, KhamDaUI (tabs Nâng Cấp, Khảm Đá, Ghép Đá, Phân Giải): built off and then switched on, as its Awake wires the buttons.
+        var kham = up.AddComponent<KhamDaUI>();
+        for (int i = 0; i < 4; i++) { kham.nutTab[i] = Button(up, "Tab" + i); kham.noiDungTab[i] = Child(up, "NoiDung" + i); }
+        kham.nhomTrangBi = Child(up, "NhomTrangBi");
+        var oMau = kham.oMau = Child(up, "OMau");
         oMau.AddComponent<Image>();
         oMau.AddComponent<Button>();
         Child(oMau, "Icon").AddComponent<Image>();
@@ -185,7 +196,7 @@ public static partial class Scenes
         kham.pgNut = Button(tab, "Btn_PhanGiai");
         Button(tab, "Btn_PhanGiai_TuChon");
         Button(tab, "Btn_PhanGiai_BoChon");
-        khamGo.SetActive(true);
+        up.SetActive(true);
 
         // The gem merger (NPC_GemUpgrade) and its panel (GemUpgradeUI: rows built by the script's own default row).
         var gemUi = Child(canvas, "GemUpgradeUI").AddComponent<GemUpgradeUI>();
@@ -208,18 +219,21 @@ public static partial class Scenes
         code.popupTitleText = Text(code.popupPanel, "TxtTitle");
         code.popupMessageText = Text(code.popupPanel, "TxtMessage");
         code.popupCloseButton = Button(code.popupPanel, "BtnClose");
+        Button(hud, "Btn_Giftcode").onClick.AddListener(code.OpenPanel);
     }
 
-    // The player prefab's skill list (SkillManager, Inspector): the skills the game's code asks for by name, 5 levels of 5% each.
+    // The player prefab's skill list (SkillManager, Inspector): the skills the game's code asks for by name, 5 levels of 5% each, with what each does.
     static void InventorySkills()
     {
         foreach (var prefab in new[] { s_Male, s_Female })
         {
             var sm = prefab != null ? prefab.GetComponent<SkillManager>() : null;
             if (sm == null || sm.skills.Count > 0) continue;
-            foreach (var (ma, ten) in new[] { ("Bargaining", "Mặc Cả"), ("LuckyHarvest", "Thu Hoạch May Mắn"), ("Swiftness", "Nhanh Nhẹn"),
-                         ("ChefMastery", "Bếp Trưởng"), ("EcoProtector", "Bảo Vệ Môi Trường"), ("TrueFarmer", "Nông Dân Thực Thụ") })
-                sm.skills.Add(new SkillManager.Skill { skillName = ma, displayName = ten, maxLevel = 5, effectPerLevel = 0.05f });
+            foreach (var (ma, ten, moTa) in new[] { ("Bargaining", "Mặc Cả", "Bán đắt hơn, mua của thương nhân rẻ hơn 5% mỗi cấp."),
+                         ("LuckyHarvest", "Thu Hoạch May Mắn", "5% mỗi cấp cơ hội thu hoạch gấp đôi."), ("Swiftness", "Nhanh Nhẹn", "Đi nhanh hơn 5% mỗi cấp."),
+                         ("ChefMastery", "Bếp Trưởng", "5% mỗi cấp cơ hội nấu được gấp đôi món."), ("EcoProtector", "Bảo Vệ Môi Trường", "5% mỗi cấp cơ hội nhặt được gấp đôi đồ rơi."),
+                         ("TrueFarmer", "Nông Dân Thực Thụ", "5% mỗi cấp cơ hội hồi đầy máu khi sang ngày mới.") })
+                sm.skills.Add(new SkillManager.Skill { skillName = ma, displayName = ten, description = moTa, maxLevel = 5, effectPerLevel = 0.05f });
         }
     }
 

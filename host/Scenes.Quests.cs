@@ -24,7 +24,8 @@ public static partial class Scenes
         questCanvas.AddComponent<NhiemVuChinhUI>();
         // The HUD's scrolling button bar, where the quest book puts its button.
         var bar = Child(questCanvas, "ThanhNutCuonVong");
-        bar.AddComponent<ThanhNutCuonVong>().khungNut = (RectTransform)Child(bar, "KhungNut").transform;
+        var barButtons = Child(bar, "KhungNut");
+        bar.AddComponent<ThanhNutCuonVong>().khungNut = (RectTransform)barButtons.transform;
         // The quest givers that PlayerStats.NvDungCanh finds by component name (unless another area placed them): the Mayor (NV1-3, NV40)...
         if (Object.FindObjectsByType<NPCMayorInteraction>(FindObjectsSortMode.None).Length == 0)
         {
@@ -92,6 +93,7 @@ public static partial class Scenes
         Serialized.Set(panel, "txtNut7", Text(o7, "TxtNut"));
         Serialized.Set(panel, "btnNhan7", Button(o7, "BtnNhan"));
         canvas.SetActive(true);
+        Button(barButtons, "Btn_DiemDanh").onClick.AddListener(panel.Open);   // reopens the board from the HUD's button bar
 
         // Yearly honours: the server's manager with its top-5 rewards (Inspector), the client's board (a tab a season and the year, the claim)
         // that keeps what it is sent, and its HUD button.

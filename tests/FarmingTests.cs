@@ -128,10 +128,10 @@ public partial class FarmingTests : IDisposable
         Assert.True(GameHost.RunUntil(() => plot.currentState.Value == FarmPlot.PlotState.Raw, 15f), "dead plot turns raw");
     }
 
-    // Đi qua cổng của hub sang map khác (như LoginTests: bước lên cổng từ bên cạnh).
-    static void WalkTo(PlayerStats p, string map)
+    // Đi qua cổng của map đang đứng sang map khác (như LoginTests: bước lên cổng từ bên cạnh).
+    internal static void WalkTo(PlayerStats p, string map)
     {
-        var portal = MapPortal.TatCa.Single(c => c.gameObject.scene.name == Scenes.First && c.targetSceneName == map);
+        var portal = MapPortal.TatCa.Single(c => c.gameObject.scene == p.gameObject.scene && c.targetSceneName == map);
         Place(p, portal.transform.position + new Vector3(-3f, 0f));
         GameHost.Frame(2);
         Place(p, portal.transform.position);

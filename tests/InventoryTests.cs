@@ -213,13 +213,14 @@ public partial class InventoryTests : IDisposable
     }
 
     [Fact]
-    public void GiftCodeGivesItsRewardsOnceAndLevelsUp()
+    public void GiftCodeFromTheHudButtonGivesItsRewardsOnceAndLevelsUp()
     {
         string code = "GC" + TestGame.NewId();
         TestGame.Sql($"INSERT INTO giftcodes (code, max_uses, coins, diamonds, xp, message) VALUES ('{code}', 0, 300, 4, 1000, 'Chúc mừng')");
         var p = game.Login("coins = 0, level = 1, current_xp = 0");
         var ui = GiftcodeUIManager.Instance;
-        ui.OpenPanel();
+        GameObject.Find("Btn_Giftcode").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();   // the HUD's gift code button
+        Assert.True(ui.mainPanel.activeSelf);
         ui.codeInputField.text = code;
         ui.confirmButton.onClick.Invoke();
         Assert.True(GameHost.RunUntil(() => ui.popupPanel.activeSelf && ui.popupTitleText.text == "Nhận Quà Thành Công"), ui.popupMessageText.text);
@@ -404,22 +405,30 @@ public partial class InventoryTests : IDisposable
     }
 
     [Fact]
-    public void SpendingASkillPointRaisesTheSkillAndItsSellBonus()
+    public void SpendingASkillPointFromTheSkillWindowRaisesTheSkillAndItsSellBonus()
     {
         var p = game.Login(Bag(("Củ Cải Trắng", 10)) + ", coins = 0, skill_data = '{\"skillPoints\":1,\"skills\":[{\"skillName\":\"Bargaining\",\"level\":4}]}'");
         var skills = p.GetComponent<SkillManager>();
         Assert.True(GameHost.RunUntil(() => skills.GetSkill("Bargaining").currentLevel == 4 && p.SkillPoints == 1));
-        skills.UpgradeSkill("Bargaining");
+        // The HUD's skill button opens the window: a row a skill (name, level bar, description, upgrade button).
+        GameObject.Find("Btn_KyNang").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        var window = PlayerUIManager.Instance.skillWindow;
+        Assert.True(window.activeSelf);
+        var row = window.transform.Find("Skill_Bargaining");
+        Assert.Equal("Mặc Cả", row.Find("TxtName").GetComponent<TMPro.TextMeshProUGUI>().text);
+        Assert.Equal(4f, row.Find("LevelBar").GetComponent<UnityEngine.UI.Slider>().value);
+        var upgrade = row.Find("BtnUpgrade").GetComponent<UnityEngine.UI.Button>();
+        upgrade.onClick.Invoke();
         Assert.True(GameHost.RunUntil(() => skills.GetSkill("Bargaining").currentLevel == 5 && p.SkillPoints == 0));
         Assert.True(GameHost.RunUntil(() => (TestGame.Text("SELECT skill_data FROM accounts WHERE username = @u", p.accountUsername) ?? "").Contains("\"level\":5"), 5f));
 
         p.SellItemServerRpc(0, 10, "Củ Cải Trắng");   // 10 × 8 coins, +25% from Bargaining 5
         Assert.True(GameHost.RunUntil(() => p.coins.Value == 100), p.coins.Value.ToString());
 
-        skills.UpgradeSkill("Bargaining");
+        upgrade.onClick.Invoke();
         Assert.True(GameHost.RunUntil(() => Noticed("Bạn không còn điểm kỹ năng!")));
         p.SkillPoints = 1;
-        skills.UpgradeSkill("Bargaining");
+        upgrade.onClick.Invoke();
         Assert.True(GameHost.RunUntil(() => Noticed("Kỹ năng này đã đạt cấp tối đa (5)!")));
         Assert.Equal(1, p.SkillPoints);
     }
@@ -581,13 +590,17 @@ public partial class InventoryTests : IDisposable
     }
 
     [Fact]
-    public void GemTabsAtTheSmithMergeSocketAndDismantle()
+    public void GemTabsAtTheSmithMergeSocketAndDismantleAfterAMapChange()
     {
         string wing = "{\"itemName\":\"CanhThienThan\",\"amount\":1,\"useRandomStatsOnly\":true}";
         var p = game.Login("coins = 10500, huong_dan = 1000, inventory_data = '{\"unlockedSlots\":30,\"items\":[{\"itemName\":\"Đá Máu Cấp 1\",\"amount\":6},"
             + "{\"itemName\":\"Đá Máu Cấp 2\",\"amount\":1},"
             + string.Join(",", Enumerable.Repeat(wing, 5)) + "],\"equippedItems\":[\"\",\"CanhThienThan\",\"\",\"\",\"\"]}'");
         Assert.True(GameHost.RunUntil(() => Shown(0) == "Đá Máu Cấp 1x6" && Inv.equipmentSlots[1].currentItem != null), Shown(0));
+        // To the City and back first: each map change closes the open panels (DongPanelKhiQuaMap), the smith's tabs must come back.
+        FarmingTests.WalkTo(p, "City");
+        GameHost.Frame(100);   // past the portal cooldown
+        FarmingTests.WalkTo(p, Scenes.First);
         p.transform.position = Scenes.SmithAt;
         var npc = UnityEngine.Object.FindFirstObjectByType<NPC_UpgradeEquipment>();
         PlayerLoopStandIn.SendMessage(npc.gameObject, "OnMouseDown");

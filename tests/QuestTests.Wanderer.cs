@@ -4,11 +4,11 @@ using Xunit;
 
 public partial class QuestTests
 {
-    // The "Nhiệm vụ" button under the NPC the player stands by opens their dialog, paged on ("Tiếp") to the button saying `nut`, pressed.
-    static void Dialog(string nut)
+    // The button under the NPC the player stands by ("Nhiệm vụ", or `chao`) opens their dialog, paged on ("Tiếp") to the button saying `nut`, pressed.
+    static void Dialog(string nut, string chao = "Nhiệm vụ")
     {
-        Assert.True(GameHost.RunUntil(() => ButtonSaying("Nhiệm vụ") != null, 10f), "quest button");
-        ButtonSaying("Nhiệm vụ").onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => ButtonSaying(chao) != null, 10f), "quest button");
+        ButtonSaying(chao).onClick.Invoke();
         GameHost.Frame();
         for (int i = 0; i < 8 && ButtonSaying(nut) == null; i++) { ButtonSaying("Tiếp")?.onClick.Invoke(); GameHost.Frame(); }
         Assert.NotNull(ButtonSaying(nut));

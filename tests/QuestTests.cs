@@ -124,10 +124,11 @@ public partial class QuestTests : IDisposable
     }
 
     [Fact]
-    public void FirstQuestGreetsTheLastVillagerUpCloseThenTheMayorsQuizRefusesAWrongAnswerAndPays()
+    public void FirstQuestGreetsTheLastVillagersUpCloseThenTheMayorsQuizRefusesAWrongAnswerAndPays()
     {
-        // Every villager greeted but the farm-hands' manager of the hub.
-        var chao = NhiemVuChinhDuLieu.DanhSachCanChao().Where(n => n.ma != "NPC_FarmWorkerShop").Select(n => "\"" + n.ma + "\"");
+        // Every villager greeted but the hub's flower lady (Cô Hoa) and summer chef (Bếp Trưởng).
+        string[] last = { "NPCSummerEventInteraction", "NPCSpringEventInteraction" };
+        var chao = NhiemVuChinhDuLieu.DanhSachCanChao().Where(n => !last.Contains(n.ma)).Select(n => "\"" + n.ma + "\"");
         var p = game.Login(row: "huong_dan = 1001, coins = 100, " + Progress("\"nv\":1,\"buoc\":1,\"gap\":[" + string.Join(",", chao) + "]"));
         TestGame.Act(p);
         p.transform.position = Mayor(p) + new Vector3(0f, 1f, 0f);
@@ -135,16 +136,20 @@ public partial class QuestTests : IDisposable
         GameHost.Frame(3);
         Eventually(() => Saved(p.accountUsername).buoc == 1, "quest accepted");
 
-        var worker = NhiemVuChinhDuLieu.TimNPCTrongScene("NPC_FarmWorkerShop", p.gameObject.scene);
-        p.transform.position = worker.position + new Vector3(20f, 0f, 0f);
-        p.CmdNvChao("NPC_FarmWorkerShop");
+        var chef = NhiemVuChinhDuLieu.TimNPCTrongScene(last[0], p.gameObject.scene);
+        p.transform.position = chef.position + new Vector3(20f, 0f, 0f);
+        p.CmdNvChao(last[0]);
         GameHost.Frame(3);
-        Assert.True(Noticed("Hãy lại gần Người Quản Lý Nhân Công hơn!"), All);
-        p.transform.position = worker.position + new Vector3(1f, 0f, 0f);
-        p.CmdNvChao("NPC_FarmWorkerShop");
-        GameHost.Frame(3);
-        Eventually(() => Saved(p.accountUsername).gap.Contains("NPC_FarmWorkerShop"), "greeted");
-        Assert.Contains("NPC_FarmWorkerShop", Book.td.gap);
+        Assert.True(Noticed("Hãy lại gần Bếp Trưởng Mùa Hè hơn!"), All);
+        // Beside each, the greet button greets that one and nobody else.
+        for (int i = 0; i < last.Length; i++)
+        {
+            Near(p, last[i]);
+            GameHost.Frame();   // the button follows the player on the next frame
+            Dialog("Đã hiểu", "Chào hỏi");
+            Eventually(() => Saved(p.accountUsername).gap.Count(ma => last.Contains(ma)) == i + 1, "greeted " + last[i]);
+            Assert.Contains(last[i], Saved(p.accountUsername).gap);
+        }
 
         p.transform.position = Mayor(p) + new Vector3(0f, 1f, 0f);
         p.CmdNvBatDauHoi();
@@ -407,17 +412,20 @@ public partial class QuestTests : IDisposable
     }
 
     [Fact]
-    public void CheckInBoardShowsTodaysSlotAndPaysItOnce()
+    public void CheckInBoardReopenedFromItsHudButtonShowsTodaysSlotAndPaysItOnce()
     {
         var p = game.Login(row: "huong_dan = 1001, coins = 0");
         TestGame.Act(p);
         var board = LoginRewardPanelUI.Instance;
-        board.Open();
+        UnityEngine.UI.Button Named(string ten) => board.transform.GetComponentsInChildren<UnityEngine.UI.Button>(true).First(b => b.name == ten);
+        // Closed (it may have opened by itself at login), then reopened from the HUD's check-in button.
+        Assert.True(GameHost.RunUntil(() => PlayerLoginReward.CoDuLieu), "check-in state");
+        Named("BtnDong").onClick.Invoke();
+        GameObject.Find("Btn_DiemDanh").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
         GameHost.Frame(3);
-        Assert.True(PlayerLoginReward.CoDuLieu);
         Assert.Equal(1, PlayerLoginReward.TrangThaiCuoi.mocKeTiep);
-        var slot = board.transform.GetComponentsInChildren<UnityEngine.UI.Button>(true).First(b => b.name == "Ngay_1");
-        Assert.True(slot.interactable);
+        var slot = Named("Ngay_1");
+        Assert.True(slot.interactable && slot.gameObject.activeInHierarchy);
 
         int vang = LoginRewardManager.Instance.QuaCuaNgay(1).vang;
         slot.onClick.Invoke();
