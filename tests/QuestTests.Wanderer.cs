@@ -8,7 +8,8 @@ public partial class QuestTests
     static GameObject Open(string world)
     {
         var open = GameObject.Find("HoiThoaiNhiemVu");
-        if (open != null) { ButtonNamed(open, "NutDong").onClick.Invoke(); GameHost.Frame(); }
+        if (open != null) ButtonNamed(open, "NutDong").onClick.Invoke();
+        GameHost.Frame();   // the button follows the player on the next frame
         Assert.True(GameHost.RunUntil(() => ButtonSaying(world) != null, 10f), "\"" + world + "\" button");
         ButtonSaying(world).onClick.Invoke();
         GameHost.Frame();

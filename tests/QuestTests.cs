@@ -145,7 +145,6 @@ public partial class QuestTests : IDisposable
         for (int i = 0; i < last.Length; i++)
         {
             Near(p, last[i]);
-            GameHost.Frame();   // the button follows the player on the next frame
             Dialog("Đã hiểu", "Chào hỏi");
             Eventually(() => Saved(p.accountUsername).gap.Count(ma => last.Contains(ma)) == i + 1, "greeted " + last[i]);
             Assert.Contains(last[i], Saved(p.accountUsername).gap);
