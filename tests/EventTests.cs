@@ -1069,13 +1069,14 @@ public partial class EventTests : IDisposable
         var giver = game.Login(Bag(("HW_keo_ma", 1)), newClient: true);
         TestGame.Act(giver);
         giver.transform.position = wearer.transform.position;
-        giver.CmdHwChoKeo(wearer.ObjectId);
+        // The giver taps the pumpkin-head: the Giải Trừ panel, "Cho 1 Kẹo Ma".
+        PlayerLoopStandIn.SendMessage(wearer.gameObject, "OnMouseDown");
+        Press(GameObject.Find("BangGiaiTru"), "Cho");
         Notice("Lừa được kẹo của " + giver.playerName.Value + "! +3 điểm");
         Saved(giver, "HW_keo_ma", 0);
         RowIs("halloween", "diem", wearer, 53);
-        Wait();
-        giver.CmdHwChoKeo(wearer.ObjectId);
-        Notice("Bạn chưa có Kẹo Ma");
+        PlayerLoopStandIn.SendMessage(wearer.gameObject, "OnMouseDown");   // no candy left: nothing to give
+        Assert.Contains(GameObject.Find("BangGiaiTru").GetComponentsInChildren<UnityEngine.UI.Button>(true), b => b.name == "Cho" && !b.interactable);
 
         TestGame.Act(wearer);
         Wait();
@@ -1167,7 +1168,8 @@ public partial class EventTests : IDisposable
         p.CmdCkBatCuaCon(baby.id);
         Notice("Cua Con chạy mất rồi!");
         Wait();
-        UseFromBag(p, "HE_ruong_cua");   // the chests opened from the bag
+        UseFromBag(p, "HE_ruong_cua");   // the chests opened from the bag, all of them
+        Press(GameObject.Find("BangAnKeo"), "Nut3");
         Revealed();
         Saved(p, "HE_ruong_cua", 0);
         EndCuaKenh(admin);

@@ -1,5 +1,7 @@
 // The bag's Use on items that have their own server call (InventorySlot.DungLenhRieng): a festival item, a mount, a mount's candy and a
-// collectible each reach their own call (with the slot's whole stack, which the server bounds) instead of the potion's heal.
+// collectible each reach their own call instead of the potion's heal; a stack asks how many first (the shared quantity box).
+using System.Linq;
+using UnityEngine;
 using Xunit;
 
 public partial class InventoryTests
@@ -43,12 +45,15 @@ public partial class InventoryTests
     }
 
     [Fact]
-    public void ACollectibleUsedFromTheBagIsLearntWithTheWholeStack()
+    public void ACollectibleStackUsedFromTheBagIsLearntForTheChosenCount()
     {
         var p = game.Login(Bag(("Dấu Chân Hoa", 6)));
         Assert.True(GameHost.RunUntil(() => Shows("Dấu Chân Hoax6")), Shown(0));
         Use(0);
-        Assert.True(GameHost.RunUntil(() => Noticed("Đã học Dấu Chân Hoa!") && Shows()), Shown(0));
-        Assert.True(GameHost.RunUntil(() => Row(p) == "" && Saved(p).dauChanBat == 1 && Saved(p).suuTamDaHoc.Contains("6"), 5f), Saved(p).suuTamDaHoc);
+        var hop = GameObject.Find("BangAnKeo");   // the quantity box: 1 / Tất cả; 1 taken
+        Assert.Equal("Dùng bao nhiêu Dấu Chân Hoa? (đang có 6)", hop.GetComponentsInChildren<TMPro.TextMeshProUGUI>().First(t => t.name == "Hoi").text);
+        hop.GetComponentsInChildren<UnityEngine.UI.Button>().First(b => b.name == "Nut0").onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Noticed("Đã học Dấu Chân Hoa!") && Shows("Dấu Chân Hoax5")), Shown(0));
+        Assert.True(GameHost.RunUntil(() => Row(p) == "Dấu Chân Hoax5" && Saved(p).dauChanBat == 1, 5f), Row(p));
     }
 }

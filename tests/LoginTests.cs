@@ -380,4 +380,15 @@ public partial class LoginTests : IDisposable
         Assert.Contains("[DatabaseManager] Thiếu file này thì KHÔNG AI ĐĂNG NHẬP ĐƯỢC.", console);
         Assert.Contains(started, console);
     }
+
+    // The bot started with its gift code (-botcode): once logged in it redeems the code through the gift code panel.
+    [Fact]
+    public void TheBotRedeemsItsGiftCodeThroughThePanel()
+    {
+        string bot = "bot" + TestGame.NewId(), code = "GC" + TestGame.NewId();
+        TestGame.Sql($"INSERT INTO giftcodes (code, max_uses, coins) VALUES ('{code}', 0, 300)");
+        string console = RunServer($"-dbconn \"{TestGame.Db}\" -bot -bottk {bot} -botmk {TestGame.Pass} -botcode {code}", $"[Bot] Mã quà '{code}'");
+        Assert.Contains($"[Bot] Mã quà '{code}': Thành công! Bạn nhận được:", console);
+        Assert.Equal(1, TestGame.Scalar($"SELECT COUNT(*) FROM user_giftcodes WHERE username = @u AND code = '{code}'", bot));
+    }
 }

@@ -128,8 +128,8 @@ public partial class MemorialLandTests : IDisposable
         low.CmdDkMuaManh(id, false);
         Assert.True(Shown("Cần đạt cấp 50 mới mua được đất!"), string.Join("|", Notices()));
         low.isImprisoned.Value = false;
-        StandOn(low, id, Cell);                                             // on the free plot, hoeing
-        Tool("Cuoc", id, Cell);
+        StandOn(low, id, Cell);                                             // on the free plot, filling a trough
+        Press("ChoAn");
         Assert.True(Shown("Bạn chưa có mảnh đất nào ở Đất Kỷ Niệm!"), string.Join("|", Notices()));
 
         var poor = game.Login(row: "level = 50, coins = 100, diamonds = 10", newClient: true);
@@ -154,6 +154,7 @@ public partial class MemorialLandTests : IDisposable
         GameHost.Frame(5);   // the client's own snap to the entry spot (TargetFinishTeleport) lands before the player steps onto the cell
         p.transform.position = DatKyNiemConfig.TamO(DatKyNiemConfig.OCuaMa(id, o));
         GameHost.Frame();
+        Assert.True(GameHost.RunUntil(() => DatKyNiemCanh.Instance.LayManh(id)?.coDuLieu == true, 2f), "the plot loaded");
     }
 
     // The land's tool bar (DatKyNiemHUD, shown inside the land): its buttons and fields, a tap on the ground (what the renderer reads
@@ -236,6 +237,9 @@ public partial class MemorialLandTests : IDisposable
         Tool("Thu", id, Cell);
         Assert.True(GameHost.RunUntil(() => m.cay[Cell].trangThai == 1, 2f), "harvested");
         Assert.True(p.ServerCountItem("Củ Cải Trắng") >= 3, "yield " + p.ServerCountItem("Củ Cải Trắng"));
+        Tool("BoO", ke, Cell);                                              // the same cell of the plot next door, not mine: mine stays
+        GameHost.Frame(3);
+        Assert.True(m.cay.ContainsKey(Cell));
         Tool("BoO", id, Cell);
         Assert.True(GameHost.RunUntil(() => !m.cay.ContainsKey(Cell), 2f), "cleared");
     }

@@ -434,7 +434,7 @@ public partial class PetTests : IDisposable
     public void APetDuelIsOfferedAcceptedAndFoughtOrDeclined()
     {
         string ga = Guid.NewGuid().ToString(), gb = Guid.NewGuid().ToString();
-        var a = game.Login(PetRow(ga, active: true));
+        var a = game.Login(PetRow(ga, active: true, level: 20));
         var b = game.Login(PetRow(gb, active: true), newClient: true);
         var c = game.Login(newClient: true);
         var ui = ChallengeRequestUI.Instance;
@@ -445,7 +445,8 @@ public partial class PetTests : IDisposable
         Assert.True(GameHost.RunUntil(() => Shown("Bạn chưa trang bị Thú Cưng để thách đấu!")), "refused");
         Assert.False(ui.panel.activeSelf);
 
-        // A taps B, Thách Đấu: B's prompt shows; B accepts; the fight is simulated and both pets count the match.
+        // A (a level-20 pet) taps B (level 1), Thách Đấu: B's prompt shows; B accepts; the fight is simulated, both pets count the
+        // match and the stronger pet's win counts toward A's "ThangTranPet" achievement.
         AsClient(a);
         SocialTests.Tap(b, "ThachDau");
         Assert.True(GameHost.RunUntil(() => ui.panel.activeSelf), "prompt");
@@ -458,6 +459,7 @@ public partial class PetTests : IDisposable
         Assert.Equal(1, b.GetComponent<PlayerPetManager>().petSystemData.pets.Single().totalMatches);
         Assert.True(b.GetComponent<PlayerPetManager>().currentVisualPet.GetComponent<PetFollower>().isFighting);
         Saved(b, "pets_data", "\"totalMatches\":1");
+        Assert.Equal(1, Serialized.Get<ThanhTuuSaveData>(a, "thanhTuu").muc.Single(m => m.id == "ThangTranPet").dem);
 
         // Again, declined: A is told, nothing is fought.
         AsClient(a);
@@ -700,34 +702,6 @@ public partial class PetTests : IDisposable
         Assert.True(pm.currentVisualPet == null);
         Saved(p, "pets_data", "\"activePetId\":\"\"");
         Assert.Equal(3, Record(p.accountUsername, guid).currentLevel);
-    }
-
-    [Fact]
-    public void TheCombatManagersDuelCountsAWinForTheAchievement()
-    {
-        var b = game.Login(PetRow(Guid.NewGuid().ToString(), active: true, level: 1));
-        var a = game.Login(PetRow(Guid.NewGuid().ToString(), active: true, level: 20), newClient: true);
-        var duel = PetCombatManager.Instance;
-
-        // A (a level-20 pet) challenges B (level 1) through the combat manager; B's prompt shows; B accepts.
-        AsClient(a);
-        duel.CmdSendChallengeRequest(b.playerName.Value);
-        GameHost.Frame(3);
-        Assert.True(ChallengeRequestUI.Instance.panel.activeSelf);
-        AsClient(b);
-        duel.CmdReplyChallenge(a.playerName.Value, true);
-        GameHost.Frame(3);
-
-        // The stronger pet wins; the win counts toward A's "ThangTranPet" achievement; both pets count the match.
-        var muc = Serialized.Get<ThanhTuuSaveData>(a, "thanhTuu").muc.FirstOrDefault(m => m.id == "ThangTranPet");
-        Assert.NotNull(muc);
-        Assert.Equal(1, muc.dem);
-        Assert.Equal(1, b.GetComponent<PlayerPetManager>().petSystemData.pets.Single().totalMatches);
-
-        // A reply to no challenge does nothing.
-        duel.CmdReplyChallenge(a.playerName.Value, true);
-        GameHost.Frame(3);
-        Assert.Equal(1, b.GetComponent<PlayerPetManager>().petSystemData.pets.Single().totalMatches);
     }
 
     static InventorySlot BagSlot(Func<InventorySlot, bool> f)

@@ -35,18 +35,18 @@ public class ChallengeRequestUI : MonoBehaviour
 
     public void OnAcceptClicked()
     {
-        if (PlayerStats.Instance != null && !string.IsNullOrEmpty(currentChallengerName))
+        if (PetCombatManager.Instance != null && !string.IsNullOrEmpty(currentChallengerName))
         {
-            PlayerStats.Instance.CmdReplyPetChallenge(currentChallengerName, true);
+            PetCombatManager.Instance.CmdReplyChallenge(currentChallengerName, true);
         }
         HidePanel();
     }
 
     public void OnDeclineClicked()
     {
-        if (PlayerStats.Instance != null && !string.IsNullOrEmpty(currentChallengerName))
+        if (PetCombatManager.Instance != null && !string.IsNullOrEmpty(currentChallengerName))
         {
-            PlayerStats.Instance.CmdReplyPetChallenge(currentChallengerName, false);
+            PetCombatManager.Instance.CmdReplyChallenge(currentChallengerName, false);
         }
         HidePanel();
     }

@@ -167,6 +167,9 @@ public static class DatKyNiemHUD
         if (congCu == null || !DatKyNiemCanh.OTaiManHinh(man, out Vector2Int oTheGioi)) return;
         int id = DatKyNiemConfig.ManhCuaO(oTheGioi, out int o);
         if (id < 0 || o < 0) return;
+        DatKyNiemCanh canh = DatKyNiemCanh.Instance;
+        // cuốc, gieo, bỏ ô, mở miếng: máy chủ làm trên mảnh của mình, nên chỉ khi mảnh được chạm là của mình
+        if ((congCu == "Cuoc" || congCu == "Gieo" || congCu == "BoO" || congCu == "MoMieng") && (canh == null || canh.LayManh(id)?.laChu != true)) return;
         switch (congCu)
         {
             case "Cuoc": ps.CmdDkCuoc(o); break;
@@ -180,7 +183,6 @@ public static class DatKyNiemHUD
             case "GoDo": ps.CmdDkGoDo(id, o); break;
             case "MoMieng":
                 int mieng = DatKyNiemConfig.MiengCuaO(o);
-                DatKyNiemCanh canh = DatKyNiemCanh.Instance;
                 if (id == manhXem && mieng == miengXem) { ps.CmdDkMoMieng(mieng, false); CamCongCu(congCu); break; }
                 manhXem = id; miengXem = mieng;     // lần đầu: tô miếng để xem trước
                 if (canh != null) { canh.XoaXemTruoc(); canh.ToMieng(id, mieng, new Color(1f, 0.85f, 0.3f, 0.8f)); }

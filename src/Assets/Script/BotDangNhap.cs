@@ -1,8 +1,9 @@
 using System.Collections;
 using UnityEngine;
 
-// The bot (-bot -bottk NAME -botmk PASS -botten NAME): registers its account if needed and logs in through the login screen's own
-// fields and buttons, then walks in a new direction every BotCauHinh.Nhip seconds (BotDieuKhien.Huong, read by PlayerController).
+// The bot (-bot -bottk NAME -botmk PASS -botten NAME -botcode CODE): registers its account if needed and logs in through the login
+// screen's own fields and buttons, redeems its gift code through the gift code panel, then walks in a new direction every
+// BotCauHinh.Nhip seconds (BotDieuKhien.Huong, read by PlayerController), using the "OpenBot" hooks on what is within its reach.
 public sealed class BotDangNhap : MonoBehaviour
 {
     int ketQua;
@@ -54,10 +55,34 @@ public sealed class BotDangNhap : MonoBehaviour
         Debug.Log("[Bot] Đăng nhập '" + BotCauHinh.TaiKhoan + "': " + tin);
         if (ketQua < 0) yield break;
 
+        GiftcodeUIManager qua = null;
+        while ((qua = GiftcodeUIManager.Instance) == null || PlayerGiftcodeManager.Instance == null) yield return null;
+        qua.OpenPanel();
+        qua.codeInputField.text = BotCauHinh.MaQua;
+        qua.confirmButton.onClick.Invoke();
+        while (!qua.confirmButton.interactable) yield return null;   // máy chủ trả lời thì nút bấm lại được
+        Debug.Log("[Bot] Mã quà '" + BotCauHinh.MaQua + "': " + qua.popupMessageText.text);
+        qua.popupCloseButton.onClick.Invoke();
+        qua.ClosePanel();
+
         while (true)
         {
+            ChamQuanh();
             BotDieuKhien.Huong = UnityEngine.Random.insideUnitCircle.normalized;
             yield return new WaitForSeconds(BotCauHinh.Nhip);
         }
+    }
+
+    // Các móc "OpenBot" thay cho bấm chuột: nhặt đồ rơi, xem bẫy đã sập, chạm vật nuôi trong tầm tay.
+    static void ChamQuanh()
+    {
+        if (PlayerStats.Instance == null) return;
+        Vector2 o = PlayerStats.Instance.transform.position;
+        foreach (DroppedItem d in DroppedItem.TatCa)
+            if (d != null && Vector2.Distance(d.transform.position, o) <= 3f) d.BotNhat();
+        foreach (AnimalTrap b in FindObjectsByType<AnimalTrap>(FindObjectsSortMode.None))
+            if (b.isTriggered.Value && Vector2.Distance(b.transform.position, o) <= b.interactRange) b.BotKiemTraBay();
+        foreach (AnimalAI a in FindObjectsByType<AnimalAI>(FindObjectsSortMode.None))
+            if (Vector2.Distance(a.transform.position, o) <= a.interactRange) a.BotTuongTac();
     }
 }

@@ -43,10 +43,12 @@ public class PlayerNameUI : NetworkBehaviour
         }
     }
 
-    // Chạm vào nhân vật của người khác: mở bảng Thông tin / Hành Động / Kết Duyên / Tặng quà / Thách Đấu.
+    // Chạm vào nhân vật của người khác: mở bảng Thông tin / Hành Động / Kết Duyên / Tặng quà / Thách Đấu;
+    // người đang đội bí ngô trong dịp Halloween: bảng Giải Trừ (cho kẹo).
     void OnMouseDown()
     {
         if (UIClickGuard.IsPointerOverUI() || stats == null || stats == PlayerStats.Instance) return;
+        if (stats.hwBiNgo.Value && HalloweenClient.DangChay) { HalloweenUI.MoGiaiTru(stats); return; }
         ChamNguoiChoiUI.Mo(stats.playerName.Value);
     }
 

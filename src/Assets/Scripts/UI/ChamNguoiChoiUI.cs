@@ -44,7 +44,7 @@ public class ChamNguoiChoiUI : MonoBehaviour
         Nut(bangT, "HanhDong", L.T("Hành Động"), 0f, () => HanhDongVuiUI.Mo(tenDich));
         Nut(bangT, "KetDuyen", L.T("Kết Duyên"), -80f, () => KetDuyenUI.MoVoi(tenDich));
         Nut(bangT, "TangQua", L.T("Tặng quà"), -160f, TangQua);
-        Nut(bangT, "ThachDau", L.T("Thách Đấu"), -240f, () => PlayerStats.Instance?.CmdSendPetChallenge(tenDich));
+        Nut(bangT, "ThachDau", L.T("Thách Đấu"), -240f, () => PetCombatManager.Instance?.CmdSendChallengeRequest(tenDich));
     }
 
     void Nut(Transform cha, string ten, string chu, float y, Action lam)

@@ -199,21 +199,24 @@ public class InventorySlot : MonoBehaviour, IPointerClickHandler, IPointerEnterH
         ItemData mon = currentItem;
         string ten = mon.itemName;
         if (stats == null || o < 0) return false;
+        // Cả chồng: hỏi dùng bao nhiêu qua hộp số lượng dùng chung (1 món thì gửi luôn); đồ nuôi thú giữ câu "Cho ăn" của hộp.
+        void Hoi(System.Action<int> gui, bool choAn = false) => ThuCuoiUI.HoiSoLuong(ten, mon.icon, amount, gui,
+            choAn ? null : L.T("Dùng"), choAn ? null : L.F("Dùng bao nhiêu {0}? (đang có {1})", L.Ten(ten), amount));
 
         if (ThuCuoiChiSo.LaDoDongHanh(mon)) stats.CmdChonThuCuoi(o, ten);
-        else if (mon.LaDoNuoiThu()) stats.CmdDungDoNuoiThu(o, ten, amount);
-        else if (mon.LaSuuTam()) stats.CmdHocSuuTam(o, ten, amount);
-        else if (SuKienTetConfig.LaDoTet(mon)) stats.CmdSkMo(o, ten, amount);
-        else if (TraoCoConfig.LaPhongBao(mon)) stats.CmdTcMo(o, ten, amount);
-        else if (CuaKenhConfig.LaRuong(mon)) stats.CmdCkMo(o, ten, amount);
-        else if (CuaKenhConfig.LaKem(mon)) stats.CmdCkAnKem(o, ten, amount);
-        else if (GiangSinhConfig.LaTat(mon)) stats.CmdGsMoTat(o, ten, amount);
-        else if (GiangSinhConfig.LaTui(mon)) stats.CmdGsMoTui(o, ten, amount);
-        else if (GioToConfig.LaRuong(mon)) stats.CmdGtMo(o, ten, amount);
-        else if (TrungThuConfig.LaBanh(mon)) stats.CmdTtAn(o, ten, amount);
-        else if (HalloweenConfig.LaRuong(mon)) stats.CmdHwMo(o, ten, amount);
+        else if (mon.LaDoNuoiThu()) Hoi(n => stats.CmdDungDoNuoiThu(o, ten, n), true);
+        else if (mon.LaSuuTam()) Hoi(n => stats.CmdHocSuuTam(o, ten, n));
+        else if (SuKienTetConfig.LaDoTet(mon)) Hoi(n => stats.CmdSkMo(o, ten, n));
+        else if (TraoCoConfig.LaPhongBao(mon)) Hoi(n => stats.CmdTcMo(o, ten, n));
+        else if (CuaKenhConfig.LaRuong(mon)) Hoi(n => stats.CmdCkMo(o, ten, n));
+        else if (CuaKenhConfig.LaKem(mon)) Hoi(n => stats.CmdCkAnKem(o, ten, n));
+        else if (GiangSinhConfig.LaTat(mon)) Hoi(n => stats.CmdGsMoTat(o, ten, n));
+        else if (GiangSinhConfig.LaTui(mon)) Hoi(n => stats.CmdGsMoTui(o, ten, n));
+        else if (GioToConfig.LaRuong(mon)) Hoi(n => stats.CmdGtMo(o, ten, n));
+        else if (TrungThuConfig.LaBanh(mon)) Hoi(n => stats.CmdTtAn(o, ten, n));
+        else if (HalloweenConfig.LaRuong(mon)) Hoi(n => stats.CmdHwMo(o, ten, n));
         else if (HalloweenConfig.LaBoDo(mon)) stats.CmdHwMac(o, ten);
-        else if (HalloweenConfig.LaKeo(mon)) stats.CmdHwAnKeo(o, ten, amount);
+        else if (HalloweenConfig.LaKeo(mon)) Hoi(n => stats.CmdHwAnKeo(o, ten, n));
         else if (SuKienHoaConfig.SoBiKip(mon.name) >= 0 || SuKienHoaConfig.SoVe(mon.name) > 0) stats.CmdHoaDung(o, ten);
         else if (mon.laMayDao && PlayerDigging.Local != null) PlayerDigging.Local.CmdBatDauDao(PlayerDigging.MaMocGanNhatDangDung());
         else if (mon.LaThePet() && PlayerDigging.Local != null) PlayerDigging.Local.CmdKhoeThe(mon.name);
