@@ -1,7 +1,8 @@
 // The minigames area's scene content, as the scene files would hold them: the village pond, fishing screen and turtle board in the hub,
 // with the night hunt's gate, Watchman and managers, the clone and survival managers and their screens; the prison's manager, warden
 // and game tables in "NhaTu"; the orchard's guard in "VuonCay"; the treasure ground, gate and guardian in "KhuVucRung"; the arena's
-// NPCs, HUD and monster in "Arena"; the survival registrar and a clone work spot in "City"; the hunt's exit, haunt and nest point in "SanBanDem".
+// NPCs, HUD and monster in "Arena"; the survival registrar and a clone work spot in "City"; the hunt's exit, haunt, nest point and HUD in "SanBanDem";
+// the match's HUD, bag and chests in "SinhTon".
 using System;
 using System.Reflection;
 using FishNet.Object;
@@ -101,6 +102,12 @@ public static partial class Scenes
             zone.ghostWanderRadius = 1.5f;
             zone.maxGhosts = 1;
             new GameObject("DiemOMa").AddComponent<NightNestPoint>().transform.position = c + OMa;
+            Canvas("NightHunterCanvas").AddComponent<NightHunterHUD>();   // builds its bars and buttons at Awake
+        }
+        else if (scene == "SinhTon")
+        {
+            SurvivalHud();
+            new GameObject("SurvivalWorldView").AddComponent<SurvivalWorldView>();   // the map's chests, laid out from the match's seed
         }
         else if (scene == "KhuVucRung")
         {
@@ -216,28 +223,74 @@ public static partial class Scenes
         go.SetActive(true);
     }
 
-    // The survival NPC's panel (SurvivalNpcUI) and the result/board panel (SurvivalResultUI), fields set before they wake.
+    // A screen as its scene holds it: `name` under the canvas with T on it, asleep until the fields (made on its "Root") are set.
+    static void ScreenPanel<T>(GameObject canvas, string name, Func<GameObject, (string, object)[]> fields) where T : MonoBehaviour
+    {
+        var go = Child(canvas, name);
+        go.SetActive(false);
+        var ui = go.AddComponent<T>();
+        foreach (var (field, value) in fields(Panel(go, "Root"))) Serialized.Set(ui, field, value);
+        go.SetActive(true);
+    }
+
+    // The survival NPC's panel (SurvivalNpcUI) and the result/board panel (SurvivalResultUI), named as SurvivalUIHider keeps them in sight
+    // during a match.
     static void SurvivalScreens()
     {
         var canvas = Canvas("SurvivalCanvas");
-        var go = Child(canvas, "SurvivalNpcUI");
-        go.SetActive(false);
-        var npc = go.AddComponent<SurvivalNpcUI>();
-        var root = Panel(go, "Root");
-        var dangKy = Button(root, "BtnDangKy");
-        foreach (var (name, value) in new (string, object)[] { ("root", root), ("btnDong", Button(root, "BtnDong")), ("txtTrangThai", Text(root, "TxtTrangThai")),
-            ("txtLuat", Text(root, "TxtLuat")), ("btnDangKy", dangKy), ("txtNutDangKy", dangKy.GetComponentInChildren<TextMeshProUGUI>(true)), ("btnBangNgay", Button(root, "BtnBangNgay")) })
-            Serialized.Set(npc, name, value);
-        go.SetActive(true);
+        ScreenPanel<SurvivalNpcUI>(canvas, "SurvivalNpcPanel", root =>
+        {
+            var dangKy = Button(root, "BtnDangKy");
+            return new (string, object)[] { ("root", root), ("btnDong", Button(root, "BtnDong")), ("txtTrangThai", Text(root, "TxtTrangThai")),
+                ("txtLuat", Text(root, "TxtLuat")), ("btnDangKy", dangKy), ("txtNutDangKy", dangKy.GetComponentInChildren<TextMeshProUGUI>(true)), ("btnBangNgay", Button(root, "BtnBangNgay")) };
+        });
+        ScreenPanel<SurvivalResultUI>(canvas, "SurvivalResultPanel", root => new (string, object)[] { ("root", root), ("btnDong", Button(root, "BtnDong")),
+            ("txtTieuDe", Text(root, "TxtTieuDe")), ("txtBang", Text(root, "TxtBang")), ("txtCuaBan", Text(root, "TxtCuaBan")) });
+    }
 
-        go = Child(canvas, "SurvivalResultUI");
-        go.SetActive(false);
-        var result = go.AddComponent<SurvivalResultUI>();
-        root = Panel(go, "Root");
-        foreach (var (name, value) in new (string, object)[] { ("root", root), ("btnDong", Button(root, "BtnDong")), ("txtTieuDe", Text(root, "TxtTieuDe")),
-            ("txtBang", Text(root, "TxtBang")), ("txtCuaBan", Text(root, "TxtCuaBan")) })
-            Serialized.Set(result, name, value);
-        go.SetActive(true);
+    // The match's HUD (SurvivalHUD; the ultimate's button and cards build themselves in its frame) and bag (SurvivalBagUI), under the names
+    // SurvivalUIHider keeps. Slots hold "Icon", "TxtSo" and "Vien"; skill buttons their "Icon" and cooldown cover.
+    static void SurvivalHud()
+    {
+        var canvas = Canvas("SurvivalHUDCanvas");
+        GameObject O(GameObject parent, string name)
+        {
+            var o = Panel(parent, name);
+            Child(o, "Icon").AddComponent<Image>();
+            Text(o, "TxtSo");
+            Child(o, "Vien").AddComponent<Image>();
+            return o;
+        }
+        Image Icon(Component c, string name = "Icon") => Child(c.gameObject, name).AddComponent<Image>();
+        ScreenPanel<SurvivalHUD>(canvas, "SurvivalHUD", root =>
+        {
+            var can = Child(root, "CanDiChuyen").AddComponent<SVCanDiChuyen>();
+            can.num = Child(can.gameObject, "Num").GetComponent<RectTransform>();
+            var danh = Panel(root, "NutDanh").AddComponent<SVNutNham>();
+            Icon(danh);
+            Button kn1 = Button(root, "BtnKyNang1"), kn2 = Button(root, "BtnKyNang2"), nhat = Button(root, "BtnNhat"), bom = Button(Panel(root, "KhungHon"), "BtnDatBom");
+            Icon(kn1);
+            Icon(kn2);
+            var mau = O(Child(root, "LuoiONhanh"), "MauONhanh");
+            mau.AddComponent<Button>();
+            return new (string, object)[] { ("root", root), ("txtDongHo", Text(root, "TxtDongHo")), ("txtConSong", Text(root, "TxtConSong")),
+                ("txtDiem", Text(root, "TxtDiem")), ("txtBaoSuong", Text(root, "TxtBaoSuong")), ("thanhMau", Icon(root.transform, "ThanhMau")),
+                ("thanhNoi", Icon(root.transform, "ThanhNoi")), ("txtMau", Text(root, "TxtMau")), ("can", can), ("nutDanh", danh), ("btnKyNang1", kn1), ("btnKyNang2", kn2),
+                ("moKyNang1", Icon(kn1, "MoKyNang1")), ("moKyNang2", Icon(kn2, "MoKyNang2")), ("txtTenVuKhi", Text(root, "TxtTenVuKhi")),
+                ("luoiONhanh", mau.transform.parent), ("mauONhanh", mau), ("btnBaLo", Button(root, "BtnBaLo")), ("btnNhat", nhat), ("btnMoRuong", Button(root, "BtnMoRuong")),
+                ("btnDoiVuKhi", Button(root, "BtnDoiVuKhi")), ("txtNhat", nhat.GetComponentInChildren<TextMeshProUGUI>()), ("khungHon", bom.transform.parent.gameObject),
+                ("btnDatBom", bom), ("moBom", Icon(bom, "MoHoi")) };
+        });
+        ScreenPanel<SurvivalBagUI>(canvas, "SurvivalBagPanel", root =>
+        {
+            var dung = Button(root, "BtnDung");
+            var trangBi = new Transform[7];
+            for (int i = 0; i < trangBi.Length; i++) trangBi[i] = O(root, "OTrangBi" + i).transform;
+            return new (string, object)[] { ("root", root), ("btnDong", Button(root, "BtnDong")), ("luoiBaLo", Child(root, "LuoiBaLo").transform),
+                ("mauO", O(root, "MauO")), ("oTrangBi", trangBi), ("txtTen", Text(root, "TxtTen")), ("txtMoTa", Text(root, "TxtMoTa")), ("btnVut", Button(root, "BtnVut")),
+                ("btnThao", Button(root, "BtnThao")), ("btnDung", dung), ("txtNutDung", dung.GetComponentInChildren<TextMeshProUGUI>()),
+                ("luoiOCam", Child(root, "LuoiOCam").transform), ("anhKeo", Icon(root.transform, "AnhKeo")) };
+        });
     }
 
     // A network prefab made of a body (sprite, animator, collider) and the given component (the survival fighter and monster).

@@ -93,8 +93,8 @@ public static partial class Scenes
         Serialized.Set(panel, "btnNhan7", Button(o7, "BtnNhan"));
         canvas.SetActive(true);
 
-        // Yearly honours: the server's manager with its top-5 rewards (Inspector), the client's board (a tab a season and the year, the claim)
-        // that keeps what it is sent, and its HUD button.
+        // Yearly honours: the server's manager with its top-5 rewards (Inspector), the client's board (a tab a season and the year, the claim,
+        // the content its rows are drawn in), and its HUD button.
         var honor = new GameObject("YearlyHonorManager", typeof(NetworkObject)).AddComponent<YearlyHonorManager>();
         for (int rank = 1; rank <= 5; rank++)
             honor.rewardConfigs.Add(new YearlyRewardConfig { topRank = rank, xuReward = 60000 - rank * 10000, diamondReward = 60 - rank * 10, itemsReward = new List<ItemData>() });
@@ -102,6 +102,7 @@ public static partial class Scenes
         board.mainPanel = Panel(board.gameObject, "MainPanel");
         board.tabButtons = new[] { "TabXuan", "TabHa", "TabThu", "TabDong", "TabCaNam" }.Select(tab => Button(board.mainPanel, tab)).ToArray();
         board.claimButton = Button(board.mainPanel, "BtnNhanThuong");
+        board.noiDung = Child(board.mainPanel, "NoiDung").transform;
         board.mainPanel.SetActive(false);
         Button(Canvas("VinhDanhHUDCanvas"), "NutVinhDanh").onClick.AddListener(board.TogglePanel);
 

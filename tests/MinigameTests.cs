@@ -654,16 +654,28 @@ public class MinigameTests : IDisposable
         Assert.True(Noticed("Bạn bước vào màn đêm. Giữ đèn sáng, đừng để Tinh Thần cạn!"));
         Assert.True(h.lanternOn.Value);
 
-        // The lantern, switched off and on again, costs 5 health.
-        h.ToggleLantern();
-        GameHost.Frame(2);
-        h.ToggleLantern();
+        // The hunt's HUD shows his nerve and oil; its lantern button, pressed off and on again, costs 5 health.
+        var hud = NightHunterHUD.Instance;
+        Assert.True(GameHost.RunUntil(() => Field<GameObject>(hud, "hudRoot").activeSelf, 1f), "the hunt's HUD");
+        Assert.Equal(h.maxOil.Value, Field<UnityEngine.UI.Slider>(hud, "oilBar").maxValue);
+        Assert.Equal(h.maxDread.Value, Field<UnityEngine.UI.Slider>(hud, "dreadBar").maxValue);
+        var lantern = Field<TMPro.TextMeshProUGUI>(hud, "lanternLabel");
+        Assert.Equal("TẮT ĐÈN", lantern.text);
+        Field<UnityEngine.UI.Button>(hud, "lanternBtn").onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => !h.lanternOn.Value && lantern.text == "BẬT ĐÈN", 1f), "off");
+        Field<UnityEngine.UI.Button>(hud, "lanternBtn").onClick.Invoke();
         Assert.True(GameHost.RunUntil(() => h.lanternOn.Value, 1f));
         Assert.Equal(95f, p.CurrentHealth);
 
-        // A wisp rises in the haunt and shows in his light; he clicks it and channels the light until it dies: its souls go in the pouch.
+        // A wisp rises in the haunt and shows in his light; he clicks it and channels the light (the HUD's "stop" ends it) until it dies:
+        // its souls go in the pouch.
         NightGhostAI ghost = null;
         Assert.True(GameHost.RunUntil(() => (ghost = NightGhostAI.All.FirstOrDefault()) != null && ghost.revealed.Value, 20f), "a ghost in the light");
+        var stop = Field<UnityEngine.UI.Button>(hud, "stopChannelBtn");
+        PlayerLoopStandIn.SendMessage(ghost.gameObject, "OnMouseDown");
+        Assert.True(GameHost.RunUntil(() => h.channeling.Value && stop.gameObject.activeSelf, 1f), "channeling");
+        stop.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => !h.channeling.Value && !stop.gameObject.activeSelf, 1f), "stopped");
         PlayerLoopStandIn.SendMessage(ghost.gameObject, "OnMouseDown");
         Assert.True(GameHost.RunUntil(() => h.channeling.Value, 1f), "channeling");
         Assert.True(GameHost.RunUntil(() => h.soulPouch.Value > 0, 15f), "the ghost dies");
@@ -740,7 +752,7 @@ public class MinigameTests : IDisposable
         Clock.AdminSetTime(0, 0, 0, 18, 0);
         WalkOnto(p, gate.transform.position);
         Assert.True(GameHost.RunUntil(() => h.IsInHunterMap && p.gameObject.scene.name == "SanBanDem", 3f), "into the hunt");
-        h.ToggleLantern();
+        Field<UnityEngine.UI.Button>(NightHunterHUD.Instance, "lanternBtn").onClick.Invoke();   // the lantern off, from the hunt's HUD
         Assert.True(GameHost.RunUntil(() => h.dread.Value < 90f, 3f), "the dark drains him");
         Assert.True(GameHost.RunUntil(() => Noticed("Tinh thần sụp đổ! Bạn bị màn đêm hất về nông trại. Đêm mai hãy quay lại."), 20f), string.Join("\n", notices));
         Assert.True(GameHost.RunUntil(() => p.gameObject.scene.name == "SampleScene", 3f), "thrown home");
@@ -905,72 +917,100 @@ public class MinigameTests : IDisposable
     }
 
     [Fact]
-    public void ThreeSignUpForSurvivalTheMatchTakesItsFeeOnePicksAnUltimateStrikesOpensAChestPicksUpLootThoseWhoLeaveAreOutAndTheLastStandingWinsPoints()
+    public void ThreeSignUpForSurvivalTheMatchTakesItsFeeOneFromItsHudPicksAnUltimateWalksStrikesOpensAChestPicksUpLootThoseWhoLeaveAreOutAndTheLastStandingWinsPoints()
     {
         var players = new[] { Enter("current_health = 100", newClient: true), Enter("current_health = 100", newClient: true), Enter("current_health = 100", newClient: true) };
         var m = SurvivalMatchManager.Instance;
         foreach (var p in players) { TestGame.Act(p); p.GetComponent<PlayerSurvival>().CmdDangKy(); GameHost.Frame(2); }
         Assert.True(Noticed("Đủ người! Trận bắt đầu sau 60 giây."), string.Join("\n", notices));
 
-        // After the countdown each enters (20 health) and gets a fighter in the survival map.
+        // After the countdown each enters (20 health) and gets a fighter in the survival map; the match's HUD opens.
         Assert.True(GameHost.RunUntil(() => m.Pha == SVPhaTran.ChuanBi, 65f), "the match starts");
         Assert.True(GameHost.RunUntil(() => Noticed("Vào trận Sương Quên! -20 sức khoẻ.")));
         Assert.All(players, p => Assert.Equal(80f, p.CurrentHealth));
         Assert.True(GameHost.RunUntil(() => players.All(p => m.LayHinh(p.accountUsername) != null), 5f), "fighters");
         Assert.Equal("SinhTon", m.LayHinh(players[0].accountUsername).gameObject.scene.name);
         Assert.Equal(25 + 3, UnityEngine.Object.FindObjectsByType<SurvivalMonster>(FindObjectsSortMode.None).Count(q => q.IsSpawned && q.gameObject.scene.name == "SinhTon"));   // its monsters and bosses
+        var hud = SurvivalHUD.Instance;
+        T Ui<T>(string name) => Serialized.Get<T>(hud, name);
+        Assert.True(SurvivalHUD.DangTrongTran, "the HUD");
+        // The HUD plays the last one's fighter (this machine's, in one process); the others are his foes.
+        var me = players[2];
+        var fa = m.LayHinh(me.accountUsername);
+        Assert.Same(fa, SurvivalFighter.Local);
+        TestGame.Act(me);
 
-        // While they get ready, the first picks the second of the three ultimate cards drawn for him.
-        var me = m.Lay(players[0].accountUsername);
-        Assert.Equal(3, me.tkLuaChon.Length);
-        TestGame.Act(players[0]);
-        players[0].GetComponent<PlayerSurvival>().CmdChonTK(1);
-        Assert.True(GameHost.RunUntil(() => Noticed("Tuyệt Kỹ trận này: " + SurvivalTuyetKy.Tra(me.tkLuaChon[1]).ten + "."), 1f), string.Join("\n", notices));
-        Assert.Equal(me.tkLuaChon[1], me.tuyetKy);
+        // While they get ready, the three ultimate cards drawn for him are dealt on the HUD; he picks the second.
+        var n = m.Lay(me.accountUsername);
+        Transform card = null;
+        Assert.True(GameHost.RunUntil(() => (card = Ui<GameObject>("root").transform.Find("TK_BangThe/The_1")) != null, 25f), "the cards");
+        card.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Noticed("Tuyệt Kỹ trận này: " + SurvivalTuyetKy.Tra(n.tkLuaChon[1]).ten + "."), 1f), string.Join("\n", notices));
+        Assert.Equal(n.tkLuaChon[1], n.tuyetKy);
 
-        // The fight begins; two leave the game: they are out, and the last one standing wins (+100 points for the day).
+        // The fight begins. He walks right with the pad (his fighter moves) and drags the attack button right: it strikes the foe beside him.
         Assert.True(GameHost.RunUntil(() => m.Pha == SVPhaTran.DangDau, 25f), "the fight");
-        // In the fight the first walks (his fighter moves) and strikes the second, who stands beside him.
-        var fa = m.LayHinh(players[0].accountUsername);
-        var fb = m.LayHinh(players[1].accountUsername);
+        var pad = Ui<SVCanDiChuyen>("can");
+        var tap = new UnityEngine.EventSystems.PointerEventData(null) { position = pad.transform.position + Vector3.right * 70f };
         Vector3 from = fa.transform.position;
-        TestGame.Act(players[0]);
-        fa.CmdDiChuyen(Vector2.right);
+        pad.OnPointerDown(tap);
         Assert.True(GameHost.RunUntil(() => fa.transform.position.x > from.x + 0.3f, 2f), "walking");
-        fa.CmdDiChuyen(Vector2.zero);
+        pad.OnPointerUp(tap);
         GameHost.Frame(2);
-        fb.transform.position = fa.transform.position + Vector3.right;
+        var foe = m.LayHinh(players[1].accountUsername);
+        foe.transform.position = fa.transform.position + Vector3.right;
         float mau = m.Lay(players[1].accountUsername).mau;
-        fa.CmdDanh(Vector2.right);
+        StrikeRight();
         Assert.True(GameHost.RunUntil(() => m.Lay(players[1].accountUsername).mau < mau, 2f), "struck");
 
-        // He opens a chest of the map (refused from afar; standing by it, after a moment it spills its loot) and picks up what came out.
-        var chest = ((System.Collections.IList)typeof(SurvivalMatchManager).GetField("ruong", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(m))[0];
-        Vector2 at = (Vector2)chest.GetType().GetField("viTri").GetValue(chest);
+        // A chest of the map (the others stand a few steps off): its button shows only beside it; pressed, after a moment the chest spills
+        // its loot, and the pick-up button beside the loot takes it into his bag, which its button opens.
+        var chests = new List<Vector2>();
+        SurvivalWorldView.Instance.LayRuongChuaMo(chests);
+        Vector2 at = chests[0];
+        foe.transform.position = at + new Vector2(4f, 0f);
+        m.LayHinh(players[0].accountUsername).transform.position = at + new Vector2(-4f, 0f);
         fa.transform.position = at + new Vector2(5f, 0f);
-        fa.CmdMoRuong(0);
-        Assert.True(GameHost.RunUntil(() => Noticed("Lại gần rương đã!"), 1f), string.Join("\n", notices));
+        GameHost.Frame(3);
+        Assert.False(Ui<UnityEngine.UI.Button>("btnMoRuong").gameObject.activeSelf, "no chest in reach");
         fa.transform.position = at;
-        fa.CmdMoRuong(0);
+        Assert.True(GameHost.RunUntil(() => Ui<UnityEngine.UI.Button>("btnMoRuong").gameObject.activeSelf, 1f), "the chest's button");
+        Ui<UnityEngine.UI.Button>("btnMoRuong").onClick.Invoke();
         Assert.True(GameHost.RunUntil(() => m.DoRoiGan(at).Any(d => Vector2.Distance(d.viTri, at) < 1.5f), 8f), "the chest spills its loot");
         var loot = m.DoRoiGan(at).First(d => Vector2.Distance(d.viTri, at) < 1.5f);
         fa.transform.position = loot.viTri;
-        fa.CmdNhat(loot.id);
+        Assert.True(GameHost.RunUntil(() => Ui<UnityEngine.UI.Button>("btnNhat").gameObject.activeSelf, 1f), "the pick-up button");
+        Ui<UnityEngine.UI.Button>("btnNhat").onClick.Invoke();
         Assert.True(GameHost.RunUntil(() => Noticed("Nhặt được "), 1f), string.Join("\n", notices));
         Assert.DoesNotContain(m.DoRoiGan(loot.viTri), d => d.id == loot.id);
+        Ui<UnityEngine.UI.Button>("btnBaLo").onClick.Invoke();
+        Assert.True(SurvivalBagUI.Instance.DangMo, "the bag opens");
+        Assert.True(GameHost.RunUntil(() => SurvivalBagUI.Instance.GetComponentsInChildren<SVO>().Any(o => o.mon.maRieng == loot.mon.maRieng), 1f), "in the bag");
+
+        InstanceFinder.ClientManager.StopConnection(players[0].Owner);
         InstanceFinder.ClientManager.StopConnection(players[1].Owner);
-        InstanceFinder.ClientManager.StopConnection(players[2].Owner);
         Assert.True(GameHost.RunUntil(() => m.Pha == SVPhaTran.KetThuc, 3f), "the match ends");
-        Assert.True(m.Lay(players[1].accountUsername).daChet && m.Lay(players[2].accountUsername).daChet, "those who left are out");
-        Assert.False(m.Lay(players[0].accountUsername).daChet, "the one who stayed plays on");
-        Assert.True(players[0] != null && players[0].Owner.IsActive, "his client is still in the game");
+        Assert.True(m.Lay(players[0].accountUsername).daChet && m.Lay(players[1].accountUsername).daChet, "those who left are out");
+        Assert.False(n.daChet, "the one who stayed plays on");
+        Assert.True(me != null && me.Owner.IsActive, "his client is still in the game");
         var result = SurvivalResultUI.Instance;
         Assert.True(GameHost.RunUntil(() => Serialized.Get<TMPro.TextMeshProUGUI>(result, "txtTieuDe").text == "KẾT QUẢ TRẬN", 1f));
+        Assert.Equal(1f, result.GetComponent<CanvasGroup>()?.alpha ?? 1f);   // shown over the match's HUD
         Assert.StartsWith("Bạn hạng 1 với ", Serialized.Get<TMPro.TextMeshProUGUI>(result, "txtCuaBan").text);
-        Assert.True(Becomes("SELECT COUNT(*) FROM survival_daily WHERE username = @u AND diem >= 100", players[0].accountUsername, 1), "points saved");
+        Assert.True(Becomes("SELECT COUNT(*) FROM survival_daily WHERE username = @u AND diem >= 100", me.accountUsername, 1), "points saved");
 
-        // The map is cleared and the winner sent back to the village.
-        Assert.True(GameHost.RunUntil(() => m.LayHinh(players[0].accountUsername) == null, 25f), "cleared");
+        // The map is cleared and the winner sent back to the village; the HUD closes.
+        Assert.True(GameHost.RunUntil(() => m.LayHinh(me.accountUsername) == null, 25f), "cleared");
+        Assert.True(GameHost.RunUntil(() => !SurvivalHUD.DangTrongTran, 5f), "the HUD closes");
+    }
+
+    // The match HUD's attack button dragged right (aimed at who stands there) and let go.
+    static void StrikeRight()
+    {
+        var attack = Serialized.Get<SVNutNham>(SurvivalHUD.Instance, "nutDanh");
+        var e = new UnityEngine.EventSystems.PointerEventData(null) { position = attack.transform.position + Vector3.right * 80f };
+        attack.OnPointerDown(e);
+        attack.OnPointerUp(e);
     }
 
     // Three sign up and the match runs to its fight; returns them (each with a fighter in the survival map).
@@ -989,8 +1029,9 @@ public class MinigameTests : IDisposable
     {
         var players = SurvivalFight();
         var m = SurvivalMatchManager.Instance;
-        var me = m.Lay(players[0].accountUsername);
-        var fa = m.LayHinh(players[0].accountUsername);
+        // He plays from the match's HUD (the last one's fighter is this machine's, in one process).
+        var me = m.Lay(players[2].accountUsername);
+        var fa = m.LayHinh(players[2].accountUsername);
         // What he picked up on the way: a bandage, a stone hammer, a sword (Khá: one socket) and four Blood Stones; he is hurt (30 health).
         var bang = SurvivalCatalog.Tao("th_bang", SVBac.Thuong);
         var bua = SurvivalCatalog.Tao("th_buathaoda", SVBac.Thuong);
@@ -998,17 +1039,21 @@ public class MinigameTests : IDisposable
         var da = Enumerable.Range(0, 4).Select(_ => SurvivalCatalog.Tao("da_mau", SVBac.Thuong)).ToArray();
         foreach (var v in new[] { bang, bua, kiem }.Concat(da)) me.Nhet(v);
         me.mau = 30f;
+        m.GuiTui(players[2].accountUsername);   // his bag as the server sends it on a pick-up
         // The three stand beyond the map's edge, where no monster roams.
         for (int i = 0; i < 3; i++) m.LayHinh(players[i].accountUsername).transform.position = (Vector3)(SurvivalConfig.TAM_BAN_DO + new Vector2(150f, 5f * i));
         SVTuiMsg Tui() => PlayerSurvival.TuiCuoi;   // the bag the client was sent (SurvivalBagUI.Ve)
-        TestGame.Act(players[0]);
+        TestGame.Act(players[2]);
 
-        // The bandage heals 40 and is used up; the hammer cannot be used on its own.
-        fa.CmdDung(bang.maRieng);
+        // The bandage, tapped in the HUD's quick slots, heals 40 and is used up; the hammer cannot be used on its own.
+        void QuickSlot(int maRieng) => Serialized.Get<Transform>(SurvivalHUD.Instance, "luoiONhanh").Find("ONhanh_" + Array.FindIndex(Tui().baLo, x => x.maRieng == maRieng))
+            .GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Tui().baLo.Any(x => x.maRieng == bang.maRieng), 1f), "his bag");
+        QuickSlot(bang.maRieng);
         Assert.True(GameHost.RunUntil(() => Noticed("Hồi 40 máu."), 1f), string.Join("\n", notices));
         Assert.Equal(Mathf.Min(me.mauToiDa, 70f), Tui().mau);
         Assert.DoesNotContain(Tui().baLo, x => x.ma == "th_bang");
-        fa.CmdDung(bua.maRieng);
+        QuickSlot(bua.maRieng);
         Assert.True(GameHost.RunUntil(() => Noticed("Kéo Búa Tháo Đá thả vào viên đá muốn rút ra."), 1f), string.Join("\n", notices));
         Assert.Contains(Tui().baLo, x => x.ma == "th_buathaoda");
 
@@ -1033,12 +1078,12 @@ public class MinigameTests : IDisposable
         Assert.Equal(2, Tui().baLo.Count(x => x.ma == "da_mau"));
         Assert.DoesNotContain(Tui().baLo, x => x.ma == "th_buathaoda");
 
-        // The second falls to his sword (1 health left) and becomes a ghost; his bomb goes off 3 s later under the first.
+        // The second falls to his sword (1 health left) and becomes a ghost; his bomb (from his own client) goes off 3 s later under him.
         var b = m.Lay(players[1].accountUsername);
         var fb = m.LayHinh(players[1].accountUsername);
         fb.transform.position = fa.transform.position + Vector3.right;
         b.mau = 1f;
-        fa.CmdDanh(Vector2.right);
+        StrikeRight();
         Assert.True(GameHost.RunUntil(() => b.laHon && fb.laHon.Value, 2f), "a ghost");
         TestGame.Act(players[1]);
         fb.transform.position = fa.transform.position;
@@ -1049,12 +1094,12 @@ public class MinigameTests : IDisposable
         Assert.True(GameHost.RunUntil(() => me.mau < mau, 2f), "the bomb hurts");
 
         // Refused: the ghost's next bomb before 12 s, and a bomb from the living, who is no ghost.
-        var c = m.Lay(players[2].accountUsername);
-        m.LayHinh(players[2].accountUsername).transform.position = fa.transform.position;
+        var c = m.Lay(players[0].accountUsername);
+        m.LayHinh(players[0].accountUsername).transform.position = fa.transform.position;
         mau = me.mau;
         float mauC = c.mau;
         fb.CmdHonDatBom(fb.transform.position);
-        TestGame.Act(players[0]);
+        TestGame.Act(players[2]);
         fa.CmdHonDatBom(fa.transform.position);
         GameHost.Frame(120);
         Assert.Equal(mau, me.mau);

@@ -1,4 +1,6 @@
-// The yearly honour board from its HUD button: the tab shown at opening, another tab, and last year's top-5 reward claimed in January.
+// The yearly honour board from its HUD button: the rows (rank, name, score) of the tab shown at opening and of another tab, and last
+// year's top-5 reward claimed in January.
+using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -20,12 +22,14 @@ public partial class QuestTests
         GameHost.Frame(2);
         var board = YearlyHonorUIManager.Instance;
 
-        // Opened on its first tab (spring); the year's tab shows last year's top in January.
+        // Opened on its first tab (spring), its rows; the year's tab shows last year's top in January.
+        string Rows() => string.Join("\n", board.noiDung.Cast<Transform>().Select(row => string.Join(" ", row.GetComponentsInChildren<TMPro.TextMeshProUGUI>().Select(t => t.text))));
+        string name = p.playerName.Value;
         GameObject.Find("NutVinhDanh").GetComponent<Button>().onClick.Invoke();
         Assert.True(board.mainPanel.activeSelf);
-        Eventually(() => board.springTop.Count == 1 && board.springTop[0].username == p.accountUsername, "spring top");
+        Eventually(() => Rows() == "#1 " + name + " 300 điểm", "spring rows");
         board.tabButtons[4].onClick.Invoke();
-        Eventually(() => board.displayedYear == nam - 1 && board.yearlyTop.Count > 0 && board.yearlyTop[0].username == p.accountUsername, "year top");
+        Eventually(() => board.displayedYear == nam - 1 && Rows().StartsWith("#1 " + name + " "), "year rows");
 
         // Top 1 of last year: the reward once, then refused.
         board.claimButton.onClick.Invoke();

@@ -599,25 +599,24 @@ public partial class QuestTests : IDisposable
         time.AdminSetTime(10, 3, 4, 8, 0);
         GameHost.Frame(2);
         var board = YearlyHonorUIManager.Instance;
-        var honor = YearlyHonorManager.Instance;
-        honor.RequestTopDataServerRpc(4);
+        board.tabButtons[4].onClick.Invoke();
         GameHost.Frame(3);
         Assert.Equal(p.accountUsername, board.yearlyTop[0].username);
 
-        honor.RequestClaimYearlyRewardServerRpc();
+        board.claimButton.onClick.Invoke();
         GameHost.Frame(3);
         Assert.True(Noticed("Chỉ có thể nhận phần thưởng Talnetix Danh vào Tháng 1 hàng năm!"), All);
         Assert.Equal(0, p.coins.Value);
 
         time.AdminSetTime(1, 1, 5, 8, 0);
         GameHost.Frame(2);
-        honor.RequestClaimYearlyRewardServerRpc();
+        board.claimButton.onClick.Invoke();
         GameHost.Frame(3);
         Assert.True(Noticed("Chúc mừng bạn đã nhận thưởng Top 1 Talnetix Danh Cả Năm!"), All);
         Assert.Equal(50000, p.coins.Value);
         Assert.Equal(1, TestGame.Scalar("SELECT reward_claimed FROM yearly_event_rewards WHERE username = @u AND year = 4", p.accountUsername));
         Assert.True(board.yearlyTop[0].rewardClaimed);
-        honor.RequestClaimYearlyRewardServerRpc();
+        board.claimButton.onClick.Invoke();
         GameHost.Frame(3);
         Assert.True(Noticed("Bạn đã nhận phần thưởng Talnetix Danh này rồi!"), All);
         Assert.Equal(50000, p.coins.Value);
