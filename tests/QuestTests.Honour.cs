@@ -1,5 +1,5 @@
 // The yearly honour board from its HUD button: the rows (rank, name, score) of the tab shown at opening and of another tab, and last
-// year's top-5 reward claimed in January.
+// year's top-5 reward claimed in January, once, and refused in another month.
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
@@ -38,5 +38,11 @@ public partial class QuestTests
         board.claimButton.onClick.Invoke();
         Eventually(() => Noticed("Bạn đã nhận phần thưởng Talnetix Danh này rồi!"), All);
         Assert.Equal(50000, p.coins.Value);
+
+        // Outside January the claim is refused.
+        global::TimeManager.Instance.AdminSetTime(10, 3, nam, 8, 0);
+        GameHost.Frame(2);
+        board.claimButton.onClick.Invoke();
+        Eventually(() => Noticed("Chỉ có thể nhận phần thưởng Talnetix Danh vào Tháng 1 hàng năm!"), All);
     }
 }

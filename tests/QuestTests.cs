@@ -591,44 +591,6 @@ public partial class QuestTests : IDisposable
         Assert.Empty(box.mailbox);
     }
 
-    [Fact]
-    public void YearlyHonourBoardListsTheTopAndLastYearsRewardIsClaimedOnlyInJanuaryAndOnce()
-    {
-        var p = game.Login(row: "coins = 0, diamonds = 0");
-        TestGame.Act(p);
-        // Honour points earned from the seasonal events (the table is made on first use); enough to lead everyone so far.
-        DatabaseManager.Instance.AddLifetimeHonorPoints(p.accountUsername, 1);
-        Eventually(() => TestGame.Scalar("SELECT COUNT(*) FROM lifetime_honor_points WHERE username = @u", p.accountUsername) == 1, "row written");
-        long top = TestGame.Scalar("SELECT MAX(total_points) FROM lifetime_honor_points");
-        DatabaseManager.Instance.AddLifetimeHonorPoints(p.accountUsername, (int)Math.Min(int.MaxValue / 4, top + 1000));
-        Eventually(() => TestGame.Scalar("SELECT total_points FROM lifetime_honor_points WHERE username = @u", p.accountUsername) > top, "row written");
-        var time = global::TimeManager.Instance;
-        time.AdminSetTime(10, 3, 4, 8, 0);
-        GameHost.Frame(2);
-        var board = YearlyHonorUIManager.Instance;
-        board.tabButtons[4].onClick.Invoke();
-        GameHost.Frame(3);
-        Assert.Equal(p.accountUsername, board.yearlyTop[0].username);
-
-        board.claimButton.onClick.Invoke();
-        GameHost.Frame(3);
-        Assert.True(Noticed("Chỉ có thể nhận phần thưởng Talnetix Danh vào Tháng 1 hàng năm!"), All);
-        Assert.Equal(0, p.coins.Value);
-
-        time.AdminSetTime(1, 1, 5, 8, 0);
-        GameHost.Frame(2);
-        board.claimButton.onClick.Invoke();
-        GameHost.Frame(3);
-        Assert.True(Noticed("Chúc mừng bạn đã nhận thưởng Top 1 Talnetix Danh Cả Năm!"), All);
-        Assert.Equal(50000, p.coins.Value);
-        Assert.Equal(1, TestGame.Scalar("SELECT reward_claimed FROM yearly_event_rewards WHERE username = @u AND year = 4", p.accountUsername));
-        Assert.True(board.yearlyTop[0].rewardClaimed);
-        board.claimButton.onClick.Invoke();
-        GameHost.Frame(3);
-        Assert.True(Noticed("Bạn đã nhận phần thưởng Talnetix Danh này rồi!"), All);
-        Assert.Equal(50000, p.coins.Value);
-    }
-
     // A player on quest `nv` who takes it from its giver (in `map` when the giver stands in another map).
     PlayerStats Accept(int nv, string row = null, string map = null, bool newClient = false, string nut = null)
     {
