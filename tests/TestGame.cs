@@ -26,6 +26,9 @@ public sealed class TestGame : IDisposable
         GameHost.Boot();
         GameHost.PressHostButton();
         Assert.True(GameHost.RunUntil(() => AuthManager.Instance != null && AuthManager.Instance.IsSpawned), "AuthManager spawned");
+        // The world's saved state (the boss, the drops, the shop) comes from the database thread: the tests start once it is in.
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        while (WorldSaveManager.Instance != null && !WorldSaveManager.Instance.DaNapTheGioi && clock.ElapsedMilliseconds < 10000) { GameHost.Frame(); System.Threading.Thread.Sleep(5); }
     }
 
     public void Dispose()
