@@ -222,7 +222,7 @@ public static partial class Scenes
         var wing = new GameObject("Wing");
         wing.transform.SetParent(go.transform, false);
         var body = go.AddComponent<SpriteRenderer>();
-        go.AddComponent<Animator>();
+        go.AddComponent<Animator>().runtimeAnimatorController = Resources.Load<RuntimeAnimatorController>("Art/" + name);   // the body (ThanhTuuConfig's hinhNam/hinhNu)
         go.AddComponent<Rigidbody2D>().gravityScale = 0f;
         go.AddComponent<BoxCollider2D>().size = new Vector2(0.6f, 0.9f);
         go.AddComponent<NetworkObject>();

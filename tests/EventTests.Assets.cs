@@ -24,6 +24,10 @@ public partial class EventTests
         Notice("Đã đổi 1 ST_khung_vang (-50 điểm, còn 4).");
         Saved(p, "ST_khung_vang", 1);
         RowIs("tet", "diem", p, 4);
+        UseFromBag(p, "ST_khung_vang");   // a chat frame, learnt from the bag and switched on
+        Notice("Đã học ST_khung_vang!");
+        Assert.True(GameHost.RunUntil(() => p.khungChatId.Value == 2), "the frame on");
+        Saved(p, "ST_khung_vang", 0);
         CancelTet(admin);
     }
 

@@ -55,31 +55,23 @@ public partial class EventTests
         Wait();
         admin.CmdHoaAdmin(1, 1, 3);
         Notice("Đã BẬT sự kiện Quốc Tế Phụ Nữ 8/3 3 ngày.");
-        // A girl is a player whose body is the config's girl body (ThanhTuuConfig.hinhNu), as the female prefab's art would have it.
-        var cfg = ThanhTuuConfig.Lay();
-        var hinhNu = cfg.hinhNu;
-        try
-        {
-            cfg.hinhNu = new RuntimeAnimatorController();
-            var girl = game.Login(Bag(), newClient: true);
-            girl.GetComponent<OutfitVisualController>().baseAnimator = cfg.hinhNu;
-            girl.transform.position = admin.transform.position + new Vector3(10f, 0f, 0f);
-            var boy = game.Login(Bag(("BOHOA_hong", 2)), newClient: true);
-            TestGame.Act(boy);
-            boy.transform.position = girl.transform.position + new Vector3(1f, 0f, 0f);
+        // A girl: a player registered as one (the female prefab's body).
+        var girl = game.Login("gender = 1, " + Bag(), newClient: true);
+        girl.transform.position = admin.transform.position + new Vector3(10f, 0f, 0f);
+        var boy = game.Login(Bag(("BOHOA_hong", 2)), newClient: true);
+        TestGame.Act(boy);
+        boy.transform.position = girl.transform.position + new Vector3(1f, 0f, 0f);
 
-            // The client's own server call (the guide's "tap a girl → Tặng quà" menu is not in the game). To a boy: refused.
-            boy.CmdGiftItem(0, 1, admin.playerName.Value, "BOHOA_hong");
-            Notice("Bó hoa chỉ tặng được cho bạn nữ thôi!");
-            Saved(boy, "BOHOA_hong", 2);
-            Wait();
-            boy.CmdGiftItem(0, 1, girl.playerName.Value, "BOHOA_hong");
-            Notice("Đã tặng BOHOA_hong cho " + girl.playerName.Value + "! Bạn nhận được ");
-            Notice(boy.playerName.Value + " tặng bạn BOHOA_hong! Bạn nhận được ");
-            Saved(boy, "BOHOA_hong", 1);
-            Assert.True(GameHost.RunUntil(() => TestGame.Scalar("SELECT tong_loc FROM su_kien WHERE ma = 'hoa'") == 1, 10), "the bouquets given");
-        }
-        finally { cfg.hinhNu = hinhNu; }
+        // The client's own server call (the guide's "tap a girl → Tặng quà" menu is not in the game). To a boy: refused.
+        boy.CmdGiftItem(0, 1, admin.playerName.Value, "BOHOA_hong");
+        Notice("Bó hoa chỉ tặng được cho bạn nữ thôi!");
+        Saved(boy, "BOHOA_hong", 2);
+        Wait();
+        boy.CmdGiftItem(0, 1, girl.playerName.Value, "BOHOA_hong");
+        Notice("Đã tặng BOHOA_hong cho " + girl.playerName.Value + "! Bạn nhận được ");
+        Notice(boy.playerName.Value + " tặng bạn BOHOA_hong! Bạn nhận được ");
+        Saved(boy, "BOHOA_hong", 1);
+        Assert.True(GameHost.RunUntil(() => TestGame.Scalar("SELECT tong_loc FROM su_kien WHERE ma = 'hoa'") == 1, 10), "the bouquets given");
     }
 
     [Fact]

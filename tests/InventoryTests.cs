@@ -556,7 +556,7 @@ public partial class InventoryTests : IDisposable
 
         Inv.UnequipSlot(1);
         Inv.UnequipSlot(3);
-        Assert.True(GameHost.RunUntil(() => !wing.wingRenderer.enabled && body.runtimeAnimatorController == null));
+        Assert.True(GameHost.RunUntil(() => !wing.wingRenderer.enabled && body.runtimeAnimatorController?.name == "Player"));   // back to the body
     }
 
     [Fact]

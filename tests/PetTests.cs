@@ -852,8 +852,11 @@ public partial class PetTests : IDisposable
     [Fact]
     public void TheMountIsFedAndDyedAndACollectibleLearntToTheTopBringsTheSuperAura()
     {
+        // Every other collectible (the festival counters' frames, name styles and footprints) already learnt to the top level.
+        var loai = new[] { ItemData.LoaiSuuTam.DauChan, ItemData.LoaiSuuTam.KhungChat, ItemData.LoaiSuuTam.Ten };
+        string hoc = string.Join(",", loai.SelectMany(SuuTamBang.Ma).Where(m => m != "D1").Select(m => m + ":50"));
         string inv = "{\"unlockedSlots\":30,\"items\":[{\"itemName\":\"Kẹo Ngũ Sắc\",\"amount\":1},{\"itemName\":\"Thuốc Nhuộm Hồng\",\"amount\":1}," +
-            "{\"itemName\":\"Ngựa Trắng\",\"amount\":1},{\"itemName\":\"Dấu Chân Hoa\",\"amount\":50}]}";
+            "{\"itemName\":\"Ngựa Trắng\",\"amount\":1},{\"itemName\":\"Dấu Chân Hoa\",\"amount\":50}],\"suuTamDaHoc\":\"" + hoc + "\"}";
         var p = game.Login("inventory_data = '" + inv + "'");
 
         // Candy with no mount chosen: refused.
@@ -875,20 +878,20 @@ public partial class PetTests : IDisposable
         Assert.Equal(1, p.thuCuoiMau.Value);
         Saved(p, "inventory_data", "\"mauNhuom\":1");
 
-        // Fifty "Dấu Chân Hoa" learn the footprints to the top level: the only collectible, so the Siêu Cấp aura comes on.
+        // Fifty "Dấu Chân Hoa" learn the footprints to the top level: the last collectible, so the Siêu Cấp aura comes on.
         p.CmdHocSuuTam(Index(p, "Dấu Chân Hoa"), "Dấu Chân Hoa", 50);
         GameHost.Frame(20);
         Assert.True(Shown("Đã học Dấu Chân Hoa!"));
         Assert.Equal(0, Count(p, "Dấu Chân Hoa"));
         Assert.True(p.CoSieuCap);
-        Saved(p, "inventory_data", "\"suuTamDaHoc\":\"D1:50\"");
+        Saved(p, "inventory_data", ",D1:50\"");
 
         // Standing still, the aura plays for everyone; the quick bar's cabinet turns the footprints off ("Tắt"), then the aura.
         Assert.True(GameHost.RunUntil(() => p.GetComponent<SieuCapVisual>().dangDien, 15), "the Siêu Cấp show");
         GameHost.Frame(20);
         Tap("Btn_SuuTam");
         GameHost.Frame(2);
-        Tap("O0_1");
+        Tap("O0_" + SuuTamBang.Ma(ItemData.LoaiSuuTam.DauChan).Length);   // "Tắt", after the footprints
         GameHost.Frame(20);
         Assert.Equal(1000, p.suuTamCap.Value);
         Tap("NutSieuCap");

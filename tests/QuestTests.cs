@@ -172,6 +172,7 @@ public partial class QuestTests : IDisposable
         int xu = NhiemVuChinhConfig.Lay().quaXu;
         Assert.True(Noticed("Hoàn thành nhiệm vụ \"Làm Quen Buôn Làng\"!"), All);
         Eventually(() => Col("coins", p.accountUsername) == 100 + xu, "reward saved");
+        Eventually(() => TestGame.Text("SELECT inventory_data FROM accounts WHERE username = @u", p.accountUsername)?.Contains("Ngọc Lam Bảo Cấp 1") == true, "the gem in the bag");
     }
 
     [Fact]
@@ -469,7 +470,7 @@ public partial class QuestTests : IDisposable
         Assert.Empty(Saved(other.accountUsername).gap);
     }
     [Fact]
-    public void AchievementProgressKeptOfflineIsAddedAtLoginAndATierIsClaimedOnce()
+    public void AchievementProgressKeptOfflineIsAddedAtLoginAndItsTiersAreClaimedOnceWithTheirBoxesAndTitle()
     {
         var p = game.Login(row: "huong_dan = 1001, coins = 0, diamonds = 0");
         string user = p.accountUsername;
@@ -477,7 +478,7 @@ public partial class QuestTests : IDisposable
         p.Owner.Disconnect(true);
         GameHost.Frame(10);
         // Harvests counted while the player is away wait in achievement_pending.
-        ThanhTuu.CongTheoTaiKhoan(user, LoaiThanhTuu.ThuHoachCay, 35);
+        ThanhTuu.CongTheoTaiKhoan(user, LoaiThanhTuu.ThuHoachCay, 99980);
         Eventually(() => TestGame.Scalar("SELECT COUNT(*) FROM achievement_pending WHERE username = @u", user) > 0, "kept aside");
 
         p = game.Login(user: user, newClient: true);
@@ -491,19 +492,21 @@ public partial class QuestTests : IDisposable
             Assert.True(GameHost.RunUntil(() => book != null, 5f), "book sent");
         }
         finally { PlayerStats.OnThanhTuu -= seen; }
-        Assert.Equal(55, book.dem[LoaiThanhTuu.ThuHoachCay]);
+        Assert.Equal(100000, book.dem[LoaiThanhTuu.ThuHoachCay]);
         Assert.Equal(0, book.daNhan[LoaiThanhTuu.ThuHoachCay]);
 
+        // All five tiers: the seed boxes from the second on, the precious-stone box at the fourth, the title at the fifth.
         p.CmdNhanThanhTuu((int)LoaiThanhTuu.ThuHoachCay);
         GameHost.Frame(3);
-        Assert.True(Noticed("Nhận quà 1 bậc thành tựu: +10,000 xu"), All);
-        Assert.Equal(10000, p.coins.Value);
-        Assert.Equal(2, p.diamonds.Value);
-        Eventually(() => Col("coins", user) == 10000, "reward saved");
+        Assert.True(Noticed("Nhận quà 5 bậc thành tựu: +1,240,000 xu · +162 kim cương · 11 HOP_HatGiong · 1 DK_Hop_Quy · 1 DH_TT_ThuHoachCay"), All);
+        Assert.Equal(1240000, p.coins.Value);
+        Assert.Equal(162, p.diamonds.Value);
+        Eventually(() => Col("coins", user) == 1240000, "reward saved");
+        Eventually(() => TestGame.Text("SELECT inventory_data FROM accounts WHERE username = @u", user)?.Contains("DH_TT_ThuHoachCay") == true, "title in the bag");
         p.CmdNhanThanhTuu(-1);
         GameHost.Frame(3);
         Assert.True(Noticed("Chưa có quà nào để nhận"), All);
-        Assert.Equal(10000, p.coins.Value);
+        Assert.Equal(1240000, p.coins.Value);
     }
 
     [Fact]

@@ -33,7 +33,11 @@ namespace UnityEngine
                 if (Directory.Exists(Path.Combine(d.FullName, "Resources"))) return d.FullName;
             return null;
         }
-        internal static void ClearCache() => s_Cache.Clear();
+        // Art stays one object for the whole process, as a Unity asset does (the game's static caches and the scenes share it); prefabs go with the scenes.
+        internal static void ClearCache()
+        {
+            foreach (var k in s_Cache.Where(e => !e.Key.StartsWith("art:") || e.Value is GameObject).Select(e => e.Key).ToList()) s_Cache.Remove(k);
+        }
 
         public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
         public static Object Load(string path) => Load(path, typeof(Object));
