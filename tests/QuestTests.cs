@@ -490,27 +490,32 @@ public partial class QuestTests : IDisposable
 
         p = game.Login(user: user, newClient: true);
         TestGame.Act(p);
+        // The book: Ông Lão Lang Thang tapped, his window's Thành Tựu tab.
         ThanhTuuGoiTin book = null;
         Action<ThanhTuuGoiTin> seen = g => book = g;
         PlayerStats.OnThanhTuu += seen;
+        var window = WandererUI.Instance.mainPanel;
         try
         {
-            p.CmdXinThanhTuu();
-            Assert.True(GameHost.RunUntil(() => book != null, 5f), "book sent");
+            p.transform.position = Scenes.ThuyHuu;
+            PlayerLoopStandIn.SendMessage(UnityEngine.Object.FindObjectOfType<NPC_Wanderer>().gameObject, "OnMouseDown");
+            GameHost.Frame(2);
+            ButtonNamed(window, "The_1").onClick.Invoke();
+            Assert.True(GameHost.RunUntil(() => book != null && book.dem[LoaiThanhTuu.ThuHoachCay] > 0, 5f), "book sent");
         }
         finally { PlayerStats.OnThanhTuu -= seen; }
         Assert.Equal(100000, book.dem[LoaiThanhTuu.ThuHoachCay]);
         Assert.Equal(0, book.daNhan[LoaiThanhTuu.ThuHoachCay]);
 
-        // All five tiers: the seed boxes from the second on, the precious-stone box at the fourth, the title at the fifth.
-        p.CmdNhanThanhTuu((int)LoaiThanhTuu.ThuHoachCay);
+        // All five tiers from the harvest row's button: the seed boxes from the second on, the precious-stone box at the fourth, the title at the fifth.
+        ButtonNamed(window.transform.GetComponentsInChildren<Transform>(true).First(t => t.name == "TT_" + LoaiThanhTuu.ThuHoachCay).gameObject, "Nhan").onClick.Invoke();
         GameHost.Frame(3);
         Assert.True(Noticed("Nhận quà 5 bậc thành tựu: +1,240,000 xu · +162 kim cương · 11 HOP_HatGiong · 1 DK_Hop_Quy · 1 DH_TT_ThuHoachCay"), All);
         Assert.Equal(1240000, p.coins.Value);
         Assert.Equal(162, p.diamonds.Value);
         Eventually(() => Col("coins", user) == 1240000, "reward saved");
         Eventually(() => TestGame.Text("SELECT inventory_data FROM accounts WHERE username = @u", user)?.Contains("DH_TT_ThuHoachCay") == true, "title in the bag");
-        p.CmdNhanThanhTuu(-1);
+        ButtonNamed(window, "NhanHet").onClick.Invoke();
         GameHost.Frame(3);
         Assert.True(Noticed("Chưa có quà nào để nhận"), All);
         Assert.Equal(1240000, p.coins.Value);
