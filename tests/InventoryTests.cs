@@ -419,7 +419,7 @@ public partial class InventoryTests : IDisposable
         Assert.Equal(4f, row.Find("LevelBar").GetComponent<UnityEngine.UI.Slider>().value);
         var upgrade = row.Find("BtnUpgrade").GetComponent<UnityEngine.UI.Button>();
         upgrade.onClick.Invoke();
-        Assert.True(GameHost.RunUntil(() => skills.GetSkill("Bargaining").currentLevel == 5 && p.SkillPoints == 0));
+        Assert.True(GameHost.RunUntil(() => row.Find("LevelBar").GetComponent<UnityEngine.UI.Slider>().value == 5f && p.SkillPoints == 0));
         Assert.True(GameHost.RunUntil(() => (TestGame.Text("SELECT skill_data FROM accounts WHERE username = @u", p.accountUsername) ?? "").Contains("\"level\":5"), 5f));
 
         p.SellItemServerRpc(0, 10, "Củ Cải Trắng");   // 10 × 8 coins, +25% from Bargaining 5

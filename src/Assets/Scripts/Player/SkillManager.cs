@@ -77,8 +77,7 @@ public class SkillManager : NetworkBehaviour
                 GameSave.SkillLevelSaveData luu = data.skills.Find(x => x != null && x.skillName == s.skillName);
                 if (luu != null) cap = Mathf.Max(0, luu.level);
             }
-            if (cap == s.currentLevel) continue;
-            s.currentLevel = cap;
+            s.currentLevel = cap;   // máy chủ kiêm client (host) đã tự nâng cấp rồi: vẫn báo để bảng kỹ năng vẽ lại
             OnSkillUpgraded?.Invoke(s.skillName, cap);
         }
 
