@@ -211,14 +211,16 @@ public static partial class Scenes
         ghep.txtChat = Text(ghep.chatBubble, "TxtChat");
 
         var code = Child(canvas, "GiftcodeUI").AddComponent<GiftcodeUIManager>();
-        code.mainPanel = Panel(canvas, "GiftcodePanel");
+        code.mainPanel = Panel(code.gameObject, "GiftcodePanel");
         code.codeInputField = Input(code.mainPanel, "InputCode");
         code.confirmButton = Button(code.mainPanel, "BtnConfirm");
         code.closeButton = Button(code.mainPanel, "BtnClose");
-        code.popupPanel = Panel(canvas, "GiftcodePopup");
+        code.popupPanel = Panel(code.gameObject, "GiftcodePopup");
         code.popupTitleText = Text(code.popupPanel, "TxtTitle");
         code.popupMessageText = Text(code.popupPanel, "TxtMessage");
         code.popupCloseButton = Button(code.popupPanel, "BtnClose");
+        code.mainPanel.SetActive(false);
+        code.popupPanel.SetActive(false);
         Button(hud, "Btn_Giftcode").onClick.AddListener(code.OpenPanel);
     }
 

@@ -219,6 +219,7 @@ public partial class InventoryTests : IDisposable
         TestGame.Sql($"INSERT INTO giftcodes (code, max_uses, coins, diamonds, xp, message) VALUES ('{code}', 0, 300, 4, 1000, 'Chúc mừng')");
         var p = game.Login("coins = 0, level = 1, current_xp = 0");
         var ui = GiftcodeUIManager.Instance;
+        Assert.False(ui.mainPanel.activeInHierarchy || ui.popupPanel.activeInHierarchy);   // nothing of it on screen from the login
         GameObject.Find("Btn_Giftcode").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();   // the HUD's gift code button
         Assert.True(ui.mainPanel.activeSelf);
         ui.codeInputField.text = code;
@@ -242,6 +243,8 @@ public partial class InventoryTests : IDisposable
         ui.confirmButton.onClick.Invoke();
         Assert.True(GameHost.RunUntil(() => ui.popupPanel.activeSelf && ui.popupTitleText.text == "Thất Bại"));
         Assert.Equal(300, p.coins.Value);
+        ui.closeButton.onClick.Invoke();   // the panel's X
+        Assert.False(ui.mainPanel.activeInHierarchy || ui.popupPanel.activeInHierarchy);
     }
 
     [Fact]
