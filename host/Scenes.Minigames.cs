@@ -278,7 +278,7 @@ public static partial class Scenes
                 ("thanhNoi", Icon(root.transform, "ThanhNoi")), ("txtMau", Text(root, "TxtMau")), ("can", can), ("nutDanh", danh), ("btnKyNang1", kn1), ("btnKyNang2", kn2),
                 ("moKyNang1", Icon(kn1, "MoKyNang1")), ("moKyNang2", Icon(kn2, "MoKyNang2")), ("txtTenVuKhi", Text(root, "TxtTenVuKhi")),
                 ("luoiONhanh", mau.transform.parent), ("mauONhanh", mau), ("btnBaLo", Button(root, "BtnBaLo")), ("btnNhat", nhat), ("btnMoRuong", Button(root, "BtnMoRuong")),
-                ("btnDoiVuKhi", Button(root, "BtnDoiVuKhi")), ("txtNhat", nhat.GetComponentInChildren<TextMeshProUGUI>()), ("khungHon", bom.transform.parent.gameObject),
+                ("btnDoiVuKhi", Button(root, "BtnDoiVuKhi")), ("txtNhat", nhat.GetComponentInChildren<TextMeshProUGUI>(true)), ("khungHon", bom.transform.parent.gameObject),
                 ("btnDatBom", bom), ("moBom", Icon(bom, "MoHoi")) };
         });
         ScreenPanel<SurvivalBagUI>(canvas, "SurvivalBagPanel", root =>
@@ -288,7 +288,7 @@ public static partial class Scenes
             for (int i = 0; i < trangBi.Length; i++) trangBi[i] = O(root, "OTrangBi" + i).transform;
             return new (string, object)[] { ("root", root), ("btnDong", Button(root, "BtnDong")), ("luoiBaLo", Child(root, "LuoiBaLo").transform),
                 ("mauO", O(root, "MauO")), ("oTrangBi", trangBi), ("txtTen", Text(root, "TxtTen")), ("txtMoTa", Text(root, "TxtMoTa")), ("btnVut", Button(root, "BtnVut")),
-                ("btnThao", Button(root, "BtnThao")), ("btnDung", dung), ("txtNutDung", dung.GetComponentInChildren<TextMeshProUGUI>()),
+                ("btnThao", Button(root, "BtnThao")), ("btnDung", dung), ("txtNutDung", dung.GetComponentInChildren<TextMeshProUGUI>(true)),
                 ("luoiOCam", Child(root, "LuoiOCam").transform), ("anhKeo", Icon(root.transform, "AnhKeo")) };
         });
     }

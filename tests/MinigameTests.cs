@@ -980,6 +980,7 @@ public class MinigameTests : IDisposable
         var loot = m.DoRoiGan(at).First(d => Vector2.Distance(d.viTri, at) < 1.5f);
         fa.transform.position = loot.viTri;
         Assert.True(GameHost.RunUntil(() => Ui<UnityEngine.UI.Button>("btnNhat").gameObject.activeSelf, 1f), "the pick-up button");
+        Assert.True(GameHost.RunUntil(() => Ui<TMPro.TextMeshProUGUI>("txtNhat")?.text == "Nhặt " + SurvivalCatalog.Tra(loot.mon.ma).ten, 1f), "its label names the loot");
         Ui<UnityEngine.UI.Button>("btnNhat").onClick.Invoke();
         Assert.True(GameHost.RunUntil(() => Noticed("Nhặt được "), 1f), string.Join("\n", notices));
         Assert.DoesNotContain(m.DoRoiGan(loot.viTri), d => d.id == loot.id);
