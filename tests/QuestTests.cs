@@ -519,6 +519,11 @@ public partial class QuestTests : IDisposable
         GameHost.Frame(3);
         Assert.True(Noticed("Chưa có quà nào để nhận"), All);
         Assert.Equal(1240000, p.coins.Value);
+
+        // The precious-stone box opened from the bag: an inlay stone (Đá Máu Cấp 2) takes its place.
+        EventTests.UseFromBag(p, "DK_Hop_Quy");
+        Eventually(() => p.ServerCountItem("DK_Hop_Quy") == 0 && p.ServerCountItem("Đá Máu Cấp 2") == 1, "the box opened");
+        Eventually(() => TestGame.Text("SELECT inventory_data FROM accounts WHERE username = @u", user)?.Contains("Đá Máu Cấp 2") == true, "stone saved");
     }
 
     [Fact]
