@@ -212,7 +212,7 @@ public partial class FarmingTests : IDisposable
     [Fact]
     public void CookAtTheStoveBurnAMismatchAndGetThePotBackOnClose()
     {
-        var p = game.Login(row: Items((Cu, 3), ("Phân Bón", 1)));
+        var p = game.Login(row: Items((Cu, 3), ("Phân Bón", 1), ("Trứng Gà", 1)));
         var ui = CookingUI.Instance;
         var stove = GameObject.Find("BepLo");
         Place(p, stove.transform.position + new Vector3(5f, 0f));
@@ -232,6 +232,17 @@ public partial class FarmingTests : IDisposable
         var cook = p.GetComponent<PlayerCookingManager>();
         Assert.Contains("ComRang", cook.unlockedRecipes);
         Assert.True(GameHost.RunUntil(() => (TestGame.Text("SELECT cooking_data FROM accounts WHERE username = @u", p.accountUsername) ?? "").Contains("ComRang"), 6f), "cooking_data saved");
+
+        // Món thứ hai trong sổ: 1 Trứng Gà thành Trứng Luộc, "Món ăn khác nhau" lên 2.
+        long MonKhacNhau() => Serialized.Get<ThanhTuuSaveData>(p, "thanhTuu").muc.Single(m => m.id == "MonKhacNhau").dem;
+        Assert.Equal(1, MonKhacNhau());
+        GameHost.Frame(120);
+        ui.potSlots[0].AddItem(ItemData.FindItem("Trứng Gà"), 1);
+        ui.btnCook.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => ui.outcomePanel.activeSelf, 6f), "outcome shown");
+        Assert.Equal("Nấu thành công x1 Trứng Luộc!", ui.outcomeText.text);
+        Assert.Equal(1, p.ServerCountItem("Trứng Luộc"));
+        Assert.Equal(2, MonKhacNhau());
 
         // Không khớp công thức: món hỏng (Rác Thải).
         GameHost.Frame(120);
@@ -623,8 +634,8 @@ public partial class FarmingTests : IDisposable
         GameObject.Find("BtnSoCongThuc").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
         var book = CookbookUI.Instance;
         Assert.True(book.cookbookPanel.activeSelf, "the cookbook opens");
-        Assert.Equal("Trang 1/1", book.txtPageInfo.text);
-        Assert.Equal(new[] { "???", "CanhChua" }, book.gridTransform.GetComponentsInChildren<TMPro.TextMeshProUGUI>().Select(t => t.text).ToArray());
+        Assert.Equal("Trang 1/3", book.txtPageInfo.text);
+        Assert.Equal(new[] { "???", "CanhChua" }.Concat(Enumerable.Repeat("???", 7)), book.gridTransform.GetComponentsInChildren<TMPro.TextMeshProUGUI>().Select(t => t.text).ToArray());
 
         // Công thức chưa mở: không có chi tiết; đã mở: tên, mô tả và nguyên liệu gộp (2 Củ Cải Trắng).
         book.gridTransform.GetChild(0).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
