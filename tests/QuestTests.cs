@@ -523,6 +523,7 @@ public partial class QuestTests : IDisposable
         // The precious-stone box opened from the bag: an inlay stone (Đá Máu Cấp 2) takes its place.
         EventTests.UseFromBag(p, "DK_Hop_Quy");
         Eventually(() => p.ServerCountItem("DK_Hop_Quy") == 0 && p.ServerCountItem("Đá Máu Cấp 2") == 1, "the box opened");
+        Assert.True(GameHost.RunUntil(() => !GiftBoxOpenFx.DangChay && InventoryManager.Instance.allBackpackSlots.Any(g => g.GetComponent<InventorySlot>().currentItem?.itemName == "Đá Máu Cấp 2"), 15f), "the stone in the bag once the box's reveal is over");
         Eventually(() => TestGame.Text("SELECT inventory_data FROM accounts WHERE username = @u", user)?.Contains("Đá Máu Cấp 2") == true, "stone saved");
     }
 

@@ -33,6 +33,8 @@ public sealed class TestGame : IDisposable
 
     public void Dispose()
     {
+        // A box's reveal under way plays out first: the bag refresh it holds back (PlayerStats' hold) is static and counts on this game's clock.
+        if (GameHost.RunUntil(() => !GiftBoxOpenFx.DangChay && !MoBanhTetFx.DangChay, 40f)) GameHost.Frame();
         if (DatabaseManager.Instance != null) DatabaseManager.Instance.ChoGhiXong();   // queued writes land before the next test's game
         PlayerLoopStandIn.Reset();
         try { Directory.Delete(Folder, true); } catch (IOException) { }
