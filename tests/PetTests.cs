@@ -720,7 +720,6 @@ public partial class PetTests : IDisposable
         var pm = p.GetComponent<PlayerPetManager>();
         pm.petSystemData.pets.Add(new PlayerPetData { id = other, petId = "meo_tam_the", starLevel = 1, currentLevel = 3 });
         var ui = PetUpgradeUIManager.Instance;
-        BagSlot(s => s.instanceId == other);   // the bag has come in from the server
 
         // Too far from the pet expert: nothing opens.
         Click(p, Scenes.PetChuyenGia + new Vector2(6f, 0f), typeof(NPCPetUpgradeInteraction));
