@@ -207,8 +207,9 @@ public static partial class Scenes
         Area("BepLo", at, new Vector2(3f, 3f)).gameObject.AddComponent<CookingStation>();
 
         var canvas = Canvas("CookingCanvas");
-        var ui = canvas.AddComponent<CookingUI>();
-        ui.cookingPanel = Panel(canvas, "CookingPanel");
+        // CookingUI sits on its panel: hiding the panel (the bag's X) gives the pot back (OnDisable); its Start hides the panel.
+        var ui = Panel(canvas, "CookingPanel").AddComponent<CookingUI>();
+        ui.cookingPanel = ui.gameObject;
         for (int i = 0; i < ui.potSlots.Length; i++) ui.potSlots[i] = Slot(ui.cookingPanel, "PotSlot_" + i);
         ui.btnCook = Button(ui.cookingPanel, "BtnCook");
         ui.potCenterTransform = Child(ui.cookingPanel, "PotCenter").transform;

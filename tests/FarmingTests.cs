@@ -212,7 +212,7 @@ public partial class FarmingTests : IDisposable
     [Fact]
     public void CookAtTheStoveBurnAMismatchAndGetThePotBackOnClose()
     {
-        var p = game.Login(row: Items((Cu, 3), ("Phân Bón", 1), ("Trứng Gà", 1)));
+        var p = game.Login(row: Items((Cu, 3), ("Phân Bón", 1), ("Trứng Gà", 1)) + ", huong_dan = 1000");   // past the tutorial, which closes open panels
         var ui = CookingUI.Instance;
         var stove = GameObject.Find("BepLo");
         Place(p, stove.transform.position + new Vector3(5f, 0f));
@@ -264,6 +264,22 @@ public partial class FarmingTests : IDisposable
         ui.CloseCookingUI();
         Assert.False(ui.cookingPanel.activeSelf);
         Assert.Null(ui.potSlots[0].currentItem);
+
+        // Mở lại bếp, kéo món từ ba lô vào nồi rồi đóng bằng nút X của ba lô: bảng nấu đóng theo, món về lại ba lô.
+        var inv = InventoryManager.Instance;
+        Assert.True(GameHost.RunUntil(() => inv.GetItemCount("ComRang") == 2, 2f), "the bag shows the dishes");
+        PlayerLoopStandIn.SendMessage(stove, "OnMouseDown");
+        Assert.True(ui.cookingPanel.activeSelf, "the cooking panel opens again");
+        InventorySlot.slotBeingDragged = inv.allBackpackSlots.Select(s => s.GetComponent<InventorySlot>()).First(s => s.currentItem != null && s.currentItem.itemName == "ComRang");
+        ui.potSlots[0].OnDrop(null);
+        InventorySlot.slotBeingDragged = null;
+        Assert.Equal(0, inv.GetItemCount("ComRang"));
+        inv.btnCloseInventory.onClick.Invoke();
+        Assert.False(ui.cookingPanel.activeSelf);
+        Assert.Null(ui.potSlots[0].currentItem);
+        GameHost.Frame(30);
+        Assert.Equal(2, inv.GetItemCount("ComRang"));
+        Assert.Equal(2, p.ServerCountItem("ComRang"));
     }
 
     [Fact]
