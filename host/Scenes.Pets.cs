@@ -109,8 +109,10 @@ public static partial class Scenes
         chuyenGia.AddComponent<BoxCollider2D>();
         chuyenGia.AddComponent<NPCPetUpgradeInteraction>();
         var nangCanvas = Canvas("PetUpgradeCanvas");
-        var nang = nangCanvas.AddComponent<PetUpgradeUIManager>();
-        var man = nang.mainPanel = Panel(nangCanvas, "MainPanel");
+        var man = Panel(nangCanvas, "MainPanel");
+        var nang = man.AddComponent<PetUpgradeUIManager>();   // on its window: Start hides it and wires the window's X ("CloseButton")
+        nang.mainPanel = man;
+        Button(man, "CloseButton");
         var ds = Child(man, "PetList");
         nang.petListContainer = ds.transform;
         var dong = nang.petListItemPrefab = Panel(ds, "PetRow");

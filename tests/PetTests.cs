@@ -746,6 +746,10 @@ public partial class PetTests : IDisposable
         Assert.Equal(5, Count(p, PetConfig.TEN_ITEM_MANH));
         Assert.Equal(active, pm.petSystemData.pets.Single().id);
         Saved(p, "pets_data", "\"pets\":[{\"id\":\"" + active + "\"");
+
+        // The screen's X (the "CloseButton" the screen finds on itself) closes it.
+        ui.transform.Find("CloseButton").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        Assert.False(ui.mainPanel.activeSelf);
     }
 
     [Fact]
