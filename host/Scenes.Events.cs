@@ -17,6 +17,8 @@ public static partial class Scenes
         var canvas = Canvas("EventCanvas");
 
         // Spring: the manager (phase announcements), the NPC with the shop stock (each festival host stands at its own place), the panel with its shop-row prefab.
+        // Each event panel: a plain holder, up from the start (its Start hooks the popup's X), its window hidden until opened; the popup beside it,
+        // since the NPCs' notices show it with no window open and closing the window hides the holder.
         new GameObject("SpringEventManager", typeof(NetworkObject)).AddComponent<SpringEventManager>();
         var springNpc = new GameObject("NPC_SpringEvent").AddComponent<NPCSpringEventInteraction>();
         springNpc.transform.position = new Vector3(-8f, 4f, 0f);
@@ -25,7 +27,7 @@ public static partial class Scenes
             new SpringShopItem { itemData = Resources.Load<ItemData>("Items/HatCaRot"), pricePoints = 100, quantity = 15 },
             new SpringShopItem { itemData = Resources.Load<ItemData>("Items/HatBi"), pricePoints = 200, quantity = 10 },
         };
-        var spring = Panel(canvas, "SpringEventPanel").AddComponent<SpringEventUIManager>();
+        var spring = Child(canvas, "SpringEventPanel").AddComponent<SpringEventUIManager>();
         spring.mainPanel = Panel(spring.gameObject, "MainPanel");
         spring.collectPanel = Panel(spring.mainPanel, "CollectPanel");
         spring.collectInfoText = Text(spring.collectPanel, "TxtInfo");
@@ -41,12 +43,13 @@ public static partial class Scenes
         row.priceText = Text(springRow, "TxtPrice");
         row.buyButton = Button(springRow, "BtnBuy");
         spring.shopItemPrefab = springRow;
-        spring.popupPanel = Panel(spring.gameObject, "Popup");
+        spring.popupPanel = Panel(canvas, "Popup");
         spring.popupTitleText = Text(spring.popupPanel, "TxtTitle");
         spring.popupMessageText = Text(spring.popupPanel, "TxtMessage");
         spring.closePopupButton = Button(spring.popupPanel, "BtnClose");
         spring.closeMainButton = Button(spring.mainPanel, "BtnClose");
-        spring.gameObject.SetActive(false);
+        spring.mainPanel.SetActive(false);
+        spring.popupPanel.SetActive(false);
 
         // Summer: the NPC with the top-cook reward table, the panel (top 10, hand-in, reward) with its top-row prefab.
         var summerNpc = new GameObject("NPC_SummerEvent").AddComponent<NPCSummerEventInteraction>();
@@ -56,7 +59,7 @@ public static partial class Scenes
             new SummerTopReward { topFrom = 1, topTo = 1, xuReward = 1000, diamondReward = 5, itemReward = Resources.Load<ItemData>("Items/HatCaRot"), itemQuantity = 5, minFoods = 2 },
             new SummerTopReward { topFrom = 2, topTo = 10, xuReward = 300, diamondReward = 1, minFoods = 5 },
         };
-        var summer = Panel(canvas, "SummerEventPanel").AddComponent<SummerEventUIManager>();
+        var summer = Child(canvas, "SummerEventPanel").AddComponent<SummerEventUIManager>();
         summer.mainPanel = Panel(summer.gameObject, "MainPanel");
         summer.topPanel = Panel(summer.mainPanel, "TopPanel");
         summer.topContent = Child(summer.topPanel, "Content").transform;
@@ -75,7 +78,7 @@ public static partial class Scenes
         summer.navTopButton = Button(summer.mainPanel, "BtnTop");
         summer.navSubmitButton = Button(summer.mainPanel, "BtnSubmitTab");
         summer.closeMainButton = Button(summer.mainPanel, "BtnClose");
-        summer.popupPanel = Panel(summer.gameObject, "Popup");
+        summer.popupPanel = Panel(canvas, "Popup");
         summer.popupTitleText = Text(summer.popupPanel, "TxtTitle");
         summer.popupMessageText = Text(summer.popupPanel, "TxtMessage");
         summer.closePopupButton = Button(summer.popupPanel, "BtnClose");
@@ -95,7 +98,7 @@ public static partial class Scenes
             new AutumnRewardConfig { rank = 1, rankTo = 1, xuReward = 2000, diamondReward = 10, itemsReward = new List<ItemData> { Resources.Load<ItemData>("Items/BayCaVIP") }, soLuongMoiMon = 3, minPoints = 30 },
             new AutumnRewardConfig { rank = 2, rankTo = 2, xuReward = 1000, diamondReward = 5, minPoints = 100 },
         };
-        var autumn = Panel(canvas, "AutumnEventPanel").AddComponent<AutumnEventUIManager>();
+        var autumn = Child(canvas, "AutumnEventPanel").AddComponent<AutumnEventUIManager>();
         autumn.mainPanel = Panel(autumn.gameObject, "MainPanel");
         autumn.shopPanel = Panel(autumn.mainPanel, "ShopPanel");
         autumn.shopNormalTrapText = Text(autumn.shopPanel, "TxtNormal");
@@ -119,11 +122,12 @@ public static partial class Scenes
         autumn.rewardInfoText = Text(autumn.rewardPanel, "TxtReward");
         autumn.claimRewardBtn = Button(autumn.rewardPanel, "BtnClaim");
         autumn.closeMainBtn = Button(autumn.mainPanel, "BtnClose");
-        autumn.popupPanel = Panel(autumn.gameObject, "Popup");
+        autumn.popupPanel = Panel(canvas, "Popup");
         autumn.popupTitleText = Text(autumn.popupPanel, "TxtTitle");
         autumn.popupMessageText = Text(autumn.popupPanel, "TxtMessage");
         autumn.closePopupBtn = Button(autumn.popupPanel, "BtnClose");
-        autumn.gameObject.SetActive(false);
+        autumn.mainPanel.SetActive(false);
+        autumn.popupPanel.SetActive(false);
 
         // Winter: the NPC with the shop stock and the gift box it takes, the shop panel with its row prefab.
         var winterNpc = new GameObject("NPC_WinterEvent").AddComponent<NPC_WinterEvent>();
@@ -134,7 +138,7 @@ public static partial class Scenes
             new WinterShopItem { item = Resources.Load<ItemData>("Items/HatCaRot"), pointCost = 100 },
             new WinterShopItem { item = Resources.Load<ItemData>("Items/HatBi"), pointCost = 5000 },
         };
-        var winter = Panel(canvas, "WinterShop").AddComponent<WinterShopUIManager>();
+        var winter = Child(canvas, "WinterShop").AddComponent<WinterShopUIManager>();
         winter.shopPanel = Panel(winter.gameObject, "ShopPanel");
         winter.itemsContainer = Child(winter.shopPanel, "Items").transform;
         winter.myPointsText = Text(winter.shopPanel, "TxtPoints");

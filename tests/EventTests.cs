@@ -120,9 +120,11 @@ public partial class EventTests : IDisposable
         Assert.Equal(150, Points("spring_event_points", p));
         Assert.Equal(0, Count(p, "HatBi"));
 
-        // April: the NPC says spring is over.
+        // April, the window closed by its X: the NPC says spring is over, on screen.
+        Spring.closeMainButton.onClick.Invoke();
         Date(2, 4, year);
         SpringNpc.Interact();
+        Assert.True(Spring.popupPanel.activeInHierarchy, "notice shown");
         Assert.StartsWith("Sự kiện Lễ Hội Mùa Xuân chưa diễn ra", Spring.popupMessageText.text);
     }
 
