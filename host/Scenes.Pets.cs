@@ -152,9 +152,6 @@ public static partial class Scenes
         bangPet.txtPetAtk = Text(bangPet.petInfoContainer, "TxtAtk");
         bangPet.txtPetDef = Text(bangPet.petInfoContainer, "TxtDef");
 
-        // The HUD's photo-mode button ("Ẩn UI"): the mounts' quick bar (ThuCuoiUI, built by itself) lines its buttons up beside it.
-        Child(Canvas("HudCanvas"), "PhotoMode").AddComponent<PhotoModeManager>();
-
         // The Digger's monthly leaderboard and its card exchange (one recipe set in the Inspector: two cards for five pet shards).
         new GameObject("DigLeaderboardManager").AddComponent<DigLeaderboardManager>();
         var doi = new GameObject("PetCardExchangeManager").AddComponent<PetCardExchangeManager>();

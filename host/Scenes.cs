@@ -186,7 +186,7 @@ public static partial class Scenes
         loading.anhNgauNhien = new[] { Resources.Load<Sprite>("Loading/AnhCho1"), Resources.Load<Sprite>("Loading/AnhCho2") };
     }
 
-    // The HUD scene that UISceneLoader adds to every scene: the settings panel and the arrival banner.
+    // The HUD scene that UISceneLoader adds to every scene: the settings panel, the arrival banner, photo mode and the on-screen controls.
     static void BuildUIScene()
     {
         var canvas = Canvas("HUDCanvas");
@@ -210,6 +210,17 @@ public static partial class Scenes
         Serialized.Set(b, "txtTen", Text(banner, "TxtTen"));
         Serialized.Set(b, "txtNguoi", Text(banner, "TxtNguoi"));
         Serialized.Set(b, "vach", Child(banner, "Vach").AddComponent<Image>());
+
+        // The HUD's photo-mode button ("Ẩn UI"), which fades the canvas's other children: the mounts' quick bar (ThuCuoiUI, built by
+        // itself) lines its buttons up beside it.
+        Child(canvas, "PhotoMode").AddComponent<PhotoModeManager>();
+        // The on-screen controls that PlayerInput finds at its Start and shows by the control mode: the four-button pad (each button
+        // tells the pad above it) and the analog stick (on its background, dragging its handle).
+        var pad = Child(canvas, "OnScreenDpad").AddComponent<OnScreenDpad>();
+        foreach (var (name, dir) in new[] { ("BtnUp", Vector2.up), ("BtnDown", Vector2.down), ("BtnLeft", Vector2.left), ("BtnRight", Vector2.right) })
+            Panel(pad.gameObject, name).AddComponent<DpadButton>().direction = dir;
+        var stick = Panel(canvas, "OnScreenJoystick").AddComponent<OnScreenJoystick>();
+        stick.handle = Panel(stick.gameObject, "Handle").GetComponent<RectTransform>();
     }
 
     // The player prefab: NetworkObject, its network transform and body, and every component that src/ gets from the player object.

@@ -320,6 +320,17 @@ public partial class LoginTests : IDisposable
             Assert.Equal((int)PlayerInput.ControlMode.Touch, PlayerPrefs.GetInt("control_mode", 0));
             Assert.Equal(s.modeSelectedColor, s.btnModeTouch.GetComponent<UnityEngine.UI.Image>().color);
             Assert.Equal(s.modeNormalColor, s.btnModeDefault.GetComponent<UnityEngine.UI.Image>().color);
+
+            // Four buttons: the HUD's pad shows, and holding its right button walks the player right.
+            s.btnModeFourButton.onClick.Invoke();
+            var pad = UnityEngine.Object.FindFirstObjectByType<OnScreenDpad>(FindObjectsInactive.Include);
+            Assert.True(pad.gameObject.activeInHierarchy);
+            var right = pad.GetComponentsInChildren<DpadButton>().Single(b => b.direction == Vector2.right);
+            float x = p.transform.position.x;
+            right.OnPointerDown(new UnityEngine.EventSystems.PointerEventData(null));
+            GameHost.Frame(10);
+            right.OnPointerUp(new UnityEngine.EventSystems.PointerEventData(null));
+            Assert.True(p.transform.position.x > x + 0.3f, "walked right");
         }
         finally
         {
@@ -337,6 +348,21 @@ public partial class LoginTests : IDisposable
         Assert.False(s.panelSettings.activeSelf);
         var ui = Ui;
         Assert.True(GameHost.RunUntil(() => ui.gameObject.activeInHierarchy && ui.panelLogin.activeSelf, 3f), "the login screen");
+    }
+
+    [Fact]
+    public void PhotoModeHidesTheHudAndBringsItBack()
+    {
+        game.Login();
+        var hud = UnityEngine.Object.FindFirstObjectByType<SettingsUIManager>(FindObjectsInactive.Include).btnOpenSettings;
+        var photo = GameObject.Find("Btn_AnGiaoDien").GetComponent<UnityEngine.UI.Button>();   // "Ẩn UI"
+        photo.onClick.Invoke();
+        var group = hud.GetComponent<CanvasGroup>();
+        Assert.Equal(0f, group.alpha);
+        Assert.False(group.interactable);
+        photo.onClick.Invoke();
+        Assert.Equal(1f, group.alpha);
+        Assert.True(group.interactable);
     }
 
     // The dedicated server as the program is started: `Host -server -dbconn "..."` (the game reads its command line itself), read from its
