@@ -416,13 +416,15 @@ public static partial class Scenes
     }
 
     // A warden game's "how to play" button on its table (HuongDanTheBaiUI reading the game manager), with its rules panel and row template.
+    // The table is the game's first GameObject field (the panel Wire made, shown when the game opens and hidden when it closes).
     static void RulesButton(MonoBehaviour game)
     {
         if (!(game is IHuongDanTheBai)) return;
-        var button = Button(game.gameObject, "BtnHuongDan");
+        var table = (GameObject)Array.Find(game.GetType().GetFields(), f => f.FieldType == typeof(GameObject)).GetValue(game);
+        var button = Button(table, "BtnHuongDan");
         var rules = button.gameObject.AddComponent<HuongDanTheBaiUI>();
         rules.nguon = game;
-        rules.bang = Panel(game.gameObject, "BangHuongDan");
+        rules.bang = Panel(table, "BangHuongDan");
         rules.txtTieuDe = Text(rules.bang, "TxtTieuDe");
         rules.txtLuat = Text(rules.bang, "TxtLuat");
         rules.noiDung = Child(rules.bang, "NoiDung").transform;
