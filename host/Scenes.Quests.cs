@@ -108,12 +108,12 @@ public static partial class Scenes
         board.mainPanel.SetActive(false);
         Button(Canvas("VinhDanhHUDCanvas"), "NutVinhDanh").onClick.AddListener(board.TogglePanel);
 
-        // The in-game guide: its panel (hidden until opened; the manager sits on it, so it fills the category buttons from their template
-        // when first shown), the page's title and text, a close button, and the HUD button that opens it.
+        // The in-game guide: its panel (hidden until opened; the manager sits on the canvas, so it fills the category buttons as the scene
+        // starts and the first opening shows the first page), the page's title and text, a close button, and the HUD button that opens it.
         var guideCanvas = Canvas("HuongDanCanvas");
         var guidePanel = Panel(guideCanvas, "PanelHuongDan");
         guidePanel.SetActive(false);
-        var guide = guidePanel.AddComponent<GuideUIManager>();
+        var guide = guideCanvas.AddComponent<GuideUIManager>();
         guide.panelGuide = guidePanel;
         guide.sidebarContent = Child(guidePanel, "DanhMuc").transform;
         guide.btnCategoryPrefab = Button(guideCanvas, "MauNutDanhMuc").gameObject;

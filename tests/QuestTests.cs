@@ -1729,6 +1729,9 @@ public partial class QuestTests : IDisposable
         hud.onClick.Invoke();
         GameHost.Frame();
         Assert.True(guide.panelGuide.activeSelf);
+        // The first opening shows the first page, before any category is pressed.
+        Assert.Equal("1. Trồng trọt", guide.txtGuideTitle.text);
+        Assert.StartsWith("<color=#FFFF00><b>HƯỚNG DẪN TRỒNG TRỌT (FARMING)</b></color>", guide.txtGuideContent.text);
 
         // One button a category down the side; the last turns to its page; the close button puts the guide away.
         var nut = guide.sidebarContent.GetComponentsInChildren<UnityEngine.UI.Button>();

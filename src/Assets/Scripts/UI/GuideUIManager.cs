@@ -55,7 +55,7 @@ public class GuideUIManager : MonoBehaviour
             GameObject newBtn = Instantiate(btnCategoryPrefab, sidebarContent);
             newBtn.SetActive(true);
             
-            TextMeshProUGUI txt = newBtn.GetComponentInChildren<TextMeshProUGUI>();
+            TextMeshProUGUI txt = newBtn.GetComponentInChildren<TextMeshProUGUI>(true);
             if (txt != null) txt.text = entry.categoryName;
 
             Button btn = newBtn.GetComponent<Button>();
