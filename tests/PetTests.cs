@@ -395,10 +395,12 @@ public partial class PetTests : IDisposable
         Assert.Equal((80, 70000), (p.diamonds.Value, p.coins.Value));
         Assert.True(GameHost.RunUntil(() => Shown("Bạn đã tung đòn kết liễu Rồng Lửa!")));
         Assert.Contains(chat, m => m.Contains("Rồng Lửa đã bị đánh bại! Đòn kết liễu: " + p.playerName.Value));
-        // The world keeps the boss's state: this year's spawn, no boss left standing.
-        WorldBossSaveData luu = null;
-        Assert.True(GameHost.RunUntil(() => (luu = JsonUtility.FromJson<WorldBossSaveData>(TestGame.Text("SELECT boss_data FROM server_state LIMIT 1") ?? "{}")) != null && luu.lastSpawnYear == nam, 5));
-        Assert.Equal((15, time.currentMonth.Value), (luu.lastSpawnDay, luu.lastSpawnMonth));
+        // The world keeps the boss's state: this year's spawn, no boss left standing. The save after the kill (a world save made during the
+        // fight holds the boss still up) is made 3 s of game time later, then written by the database thread: both are waited for.
+        Assert.True(GameHost.RunUntil(() => WorldSaveManager.Instance.cachedBossData == boss.GetBossStateJson(), 5), "the world saved the boss's end");
+        DatabaseManager.Instance.ChoGhiXong();
+        var luu = JsonUtility.FromJson<WorldBossSaveData>(TestGame.Text("SELECT boss_data FROM server_state LIMIT 1"));
+        Assert.Equal((nam, 15, time.currentMonth.Value), (luu.lastSpawnYear, luu.lastSpawnDay, luu.lastSpawnMonth));
         Assert.True(luu.currentHp <= 0);
     }
 
@@ -894,9 +896,8 @@ public partial class PetTests : IDisposable
         // The Digger's "Xếp hạng" tab: first, with the prizes of the top five.
         Click(p, Scenes.PetThoDao, typeof(NPC_Digger));
         Btn("DiggerCanvas", "TabHang").onClick.Invoke();
-        GameHost.Frame(3);
-        Assert.True(BangTalnetixDanhUI.DangMo);
-        Assert.True(AnyText(t => t.Contains("Hạng của bạn: <b>#1</b>")), "my rank");
+        Assert.True(GameHost.RunUntil(() => BangTalnetixDanhUI.DangMo && AnyText(t => t.Contains("Hạng của bạn: <b>#1</b>")), 3),
+            "my rank: " + Serialized.Get<TextMeshProUGUI>(DiggerNpcUI.Instance, "txtBXH").text);
         Assert.True(AnyText(t => t.Contains("Thưởng: #1 ") && t.Contains(" + 25 KC")), "the prizes");
 
         // The month ends on the game's clock: the first's prize waits for him and is paid when he opens the Digger again.
@@ -907,7 +908,10 @@ public partial class PetTests : IDisposable
         Click(p, Scenes.PetThoDao, typeof(NPC_Digger));
         GameHost.Frame(3);
         Assert.Equal((500000, 25), (p.coins.Value, p.diamonds.Value));
-        Assert.True(GameHost.RunUntil(() => TestGame.Scalar("SELECT coins FROM accounts WHERE username = @u", user) == 500000, 6));
+        // His account's save is made 2.5 s of game time later, then written by the database thread.
+        GameHost.Frame(90);
+        DatabaseManager.Instance.ChoGhiXong();
+        Assert.Equal(500000, TestGame.Scalar("SELECT coins FROM accounts WHERE username = @u", user));
     }
 
     [Fact]
