@@ -912,10 +912,9 @@ public partial class PetTests : IDisposable
         Click(p, Scenes.PetThoDao, typeof(NPC_Digger));
         GameHost.Frame(3);
         Assert.Equal((500000, 25), (p.coins.Value, p.diamonds.Value));
-        // His account's save is made 2.5 s of game time later, then written by the database thread.
-        GameHost.Frame(90);
+        // His account's save comes 2.5 s of game time later: with the database thread's queue written out and closed, it is written at once.
         DatabaseManager.Instance.ChoGhiXong();
-        Assert.Equal(500000, TestGame.Scalar("SELECT coins FROM accounts WHERE username = @u", user));
+        Assert.True(GameHost.RunUntil(() => TestGame.Scalar("SELECT coins FROM accounts WHERE username = @u", user) == 500000, 6));
     }
 
     [Fact]
