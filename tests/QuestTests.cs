@@ -904,7 +904,9 @@ public partial class QuestTests : IDisposable
             var bell = new Vector3(td.cgX[k], td.cgY[k], 0f);
             if (k == 0)
             {
-                p.transform.position = bell + new Vector3(20f, 0f, 0f);
+                // Out of the bell's reach and on no portal: a portal there would take the player to another map.
+                p.transform.position = new[] { 6f, -6f }.SelectMany(x => new[] { new Vector3(x, 0f, 0f), new Vector3(0f, x, 0f) })
+                    .Select(o => bell + o).First(o => Physics2D.OverlapCircleAll(o, 1.5f).Length == 0);
                 p.CmdNvNhatChuong();
                 GameHost.Frame(Wait(1f));
                 Assert.True(Noticed("Chưa thấy chuông đâu cả"), All);
