@@ -18,7 +18,8 @@ public static partial class Scenes
         inv.inventoryWindow = Panel(canvas, "InventoryWindow");
         inv.equipmentPanel = Panel(inv.inventoryWindow, "EquipmentPanel");
         inv.characterPreviewImage = Child(inv.equipmentPanel, "CharacterPreview").AddComponent<Image>();
-        inv.openBackpackBtn = Button(canvas, "BtnBackpack");
+        var hudCanvas = Hud("InventoryHUDCanvas");   // the HUD's bag button and bars
+        inv.openBackpackBtn = Button(hudCanvas, "BtnBackpack");
         var grid = Child(inv.inventoryWindow, "Grid");
         for (int i = 0; i < 100; i++) inv.allBackpackSlots.Add(Slot(grid, "Slot" + i).gameObject);
         for (int i = 0; i < 5; i++) inv.equipmentSlots[i] = Slot(inv.equipmentPanel, "EquipSlot" + i);
@@ -37,7 +38,7 @@ public static partial class Scenes
         inv.btnSplitOK = Button(inv.splitPanel, "BtnOK");
         inv.btnSplitCancel = Button(inv.splitPanel, "BtnCancel");
 
-        var hud = Child(canvas, "HUD");
+        var hud = Child(hudCanvas, "HUD");
         var bars = hud.AddComponent<PlayerUIManager>();
         bars.healthSlider = Child(hud, "HealthSlider").AddComponent<Slider>();
         bars.txtHealth = Text(hud, "TxtHealth");

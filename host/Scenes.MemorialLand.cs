@@ -18,7 +18,7 @@ public static partial class Scenes
         }
         if (scene != First) return;
         // The HUD button that opens the land's overview board (DatKyNiemHUD: sold plots, buy, enter, go back).
-        Button(Canvas("DatKyNiemHUDCanvas"), "NutDatKyNiem").onClick.AddListener(DatKyNiemHUD.MoBang);
+        Button(Hud("DatKyNiemHUDCanvas"), "NutDatKyNiem").onClick.AddListener(DatKyNiemHUD.MoBang);
         // The table is kept by the game (a static cache) from one start to the next, the prefab is not: give it a live one.
         foreach (var a in BangVatNuoiNhe.Lay().danhSach)
             if (a.prefab == null || a.prefab.GetComponent<AnimalAI>() == null) a.prefab = GaTrang();

@@ -142,7 +142,7 @@ public static partial class Scenes
         // The active pet's stats panel on the HUD, with its button and its "Thu hồi" (recall) button.
         var petHud = Canvas("PetCanvas");
         var bangPet = petHud.AddComponent<PetUIManager>();
-        bangPet.btnOpenPetPanel = Button(petHud, "BtnPet");
+        bangPet.btnOpenPetPanel = Button(Hud("PetHUDCanvas"), "BtnPet");
         bangPet.petPanel = Panel(petHud, "PetPanel");
         bangPet.noPetTextObj = Text(bangPet.petPanel, "TxtNoPet").gameObject;
         bangPet.petInfoContainer = Child(bangPet.petPanel, "PetInfo");

@@ -23,7 +23,7 @@ public static partial class Scenes
         var questCanvas = Canvas("NhiemVuChinhCanvas");
         questCanvas.AddComponent<NhiemVuChinhUI>();
         // The HUD's scrolling button bar, where the quest book puts its button.
-        var bar = Child(questCanvas, "ThanhNutCuonVong");
+        var bar = Child(Hud("NhiemVuChinhHUDCanvas"), "ThanhNutCuonVong");
         var barButtons = Child(bar, "KhungNut");
         bar.AddComponent<ThanhNutCuonVong>().khungNut = (RectTransform)barButtons.transform;
         // The quest givers that PlayerStats.NvDungCanh finds by component name (unless another area placed them): the Mayor (NV1-3, NV40)...
@@ -106,7 +106,7 @@ public static partial class Scenes
         board.claimButton = Button(board.mainPanel, "BtnNhanThuong");
         board.noiDung = Child(board.mainPanel, "NoiDung").transform;
         board.mainPanel.SetActive(false);
-        Button(Canvas("VinhDanhHUDCanvas"), "NutVinhDanh").onClick.AddListener(board.TogglePanel);
+        Button(Hud("VinhDanhHUDCanvas"), "NutVinhDanh").onClick.AddListener(board.TogglePanel);
 
         // The in-game guide: its panel (hidden until opened; the manager sits on the canvas, so it fills the category buttons as the scene
         // starts and the first opening shows the first page), the page's title and text, a close button, and the HUD button that opens it.
@@ -121,7 +121,7 @@ public static partial class Scenes
         guide.txtGuideTitle = Text(guidePanel, "TxtTieuDe");
         guide.txtGuideContent = Text(guidePanel, "TxtNoiDung");
         guide.btnCloseGuide = Button(guidePanel, "BtnDong");
-        Button(guideCanvas, "NutHuongDan").onClick.AddListener(guide.ShowGuide);
+        Button(Hud("HuongDanHUDCanvas"), "NutHuongDan").onClick.AddListener(guide.ShowGuide);
 
         // The HUD's countdown to the next online-time gift and its unclaimed-mail badge.
         var hud = Canvas("PlaytimeCanvas").AddComponent<PlaytimeUIManager>();

@@ -1,4 +1,4 @@
-// The social area's scene content: the hub's chat, friends (with its Teencode button), fam, bug-report and player-info panels, the friends,
+// The social area's scene content: the hub's chat, friends (with its Teencode button), bug-report and player-info panels, the friends,
 // couple and bug-report HUD buttons, the fam leaderboard; Ông Tơ and the couples' board in the Đất Kỷ Niệm plaza; a zone of the fam farm; a pitch of the
 // football tournament with its HUD; on the player prefab, the name line and the fam nameplate.
 using UnityEngine;
@@ -27,7 +27,7 @@ public static partial class Scenes
         // The fam barn's own item-to-animal table: the village BarnManager stays behind in the hub when the farm's scene is loaded.
         var famFarm = new GameObject("FamFarmManager").AddComponent<FamFarmManager>();
         famFarm.animalMappings.Add(new AnimalMapping { animalItem = Resources.Load<ItemData>("Items/Gà Trắng"), animalPrefab = ChickenPrefab() });
-        Canvas("ChatCanvas").AddComponent<ChatUIManager>();
+        Hud("ChatCanvas").AddComponent<ChatUIManager>();
         var social = Canvas("SocialCanvas").AddComponent<SocialUIManager>();
         social.socialPanel = Panel(social.gameObject, "SocialPanel");
         social.friendsText = Text(social.socialPanel, "FriendsText");
@@ -42,11 +42,10 @@ public static partial class Scenes
         Button(social.socialPanel, "NutTeencode").onClick.AddListener(TeencodeUI.Mo);   // Bạn Bè ▸ Teencode
         social.socialPanel.SetActive(false);
         // The HUD's friends button (the tutorial's "HudSocialBtn") and the couple's "Kết Duyên" button.
-        Button(Canvas("SocialHUDCanvas"), "HudSocialBtn").onClick.AddListener(social.TogglePanel);
-        Button(Canvas("KetDuyenHUDCanvas"), "NutKetDuyen").onClick.AddListener(KetDuyenUI.Mo);
-        Canvas("FamCanvas").AddComponent<FamPanelUI>();
+        Button(Hud("SocialHUDCanvas"), "HudSocialBtn").onClick.AddListener(social.TogglePanel);
+        Button(Hud("KetDuyenHUDCanvas"), "NutKetDuyen").onClick.AddListener(KetDuyenUI.Mo);
         var bug = Canvas("BugReportCanvas").AddComponent<BugReportUI>();
-        Button(Canvas("BugReportHUDCanvas"), "NutBaoLoi").onClick.AddListener(bug.TogglePanel);
+        Button(Hud("BugReportHUDCanvas"), "NutBaoLoi").onClick.AddListener(bug.TogglePanel);
         new GameObject("PlayerInfoManager").AddComponent<PlayerInfoManager>();
         Canvas("PlayerInfoCanvas").AddComponent<PlayerInfoPanelUI>();
         // The fam leaderboard in the main house.

@@ -49,7 +49,7 @@ public static partial class Scenes
             int index = i;
             SceneBuilders.Register(Maps[i].name, scene => BuildMap(scene, index));
         }
-        SceneBuilders.Register(UIScene, _ => BuildUIScene());
+        SceneBuilders.Register(UIScene, BuildUIScene);
     }
 
     static Vector2 Center(int mapIndex) => new Vector2(mapIndex * MapSpacing, 0f);
@@ -186,10 +186,12 @@ public static partial class Scenes
         loading.anhNgauNhien = new[] { Resources.Load<Sprite>("Loading/AnhCho1"), Resources.Load<Sprite>("Loading/AnhCho2") };
     }
 
-    // The HUD scene that UISceneLoader adds to every scene: the settings panel, the arrival banner, photo mode and the on-screen controls.
-    static void BuildUIScene()
+    // The HUD scene that UISceneLoader adds to every scene: the HUD canvas (with the hub's HUD pieces), the settings panel, the fam panels,
+    // the arrival banner, photo mode and the on-screen controls.
+    static void BuildUIScene(Scene scene)
     {
-        var canvas = Canvas("HUDCanvas");
+        var canvas = HudCanvas();
+        SceneManager.MoveGameObjectToScene(canvas, scene);
         var settings = canvas.AddComponent<SettingsUIManager>();
         var panel = settings.panelSettings = Panel(canvas, "Panel_Settings");
         panel.SetActive(false);
@@ -203,6 +205,9 @@ public static partial class Scenes
         settings.btnModeAnalog = Button(panel, "BtnModeAnalog");
         settings.toggleEffects = Child(panel, "ToggleEffects").AddComponent<Toggle>();
 
+        // The fam panels and the HUD's fam button, which FamPanelUI builds on the canvas at its Awake.
+        canvas.AddComponent<FamPanelUI>();
+
         var banner = Child(canvas, "MapArrivalBanner");
         var b = banner.AddComponent<MapArrivalBanner>();
         Serialized.Set(b, "khung", Child(banner, "Khung").AddComponent<RectTransform>());
@@ -211,8 +216,8 @@ public static partial class Scenes
         Serialized.Set(b, "txtNguoi", Text(banner, "TxtNguoi"));
         Serialized.Set(b, "vach", Child(banner, "Vach").AddComponent<Image>());
 
-        // The HUD's photo-mode button ("Ẩn UI"), which fades the canvas's other children: the mounts' quick bar (ThuCuoiUI, built by
-        // itself) lines its buttons up beside it.
+        // The HUD's photo-mode button ("Ẩn UI"), which fades the canvas's other children (the HUD's pieces): the mounts' quick bar
+        // (ThuCuoiUI, built by itself) lines its buttons up beside it.
         Child(canvas, "PhotoMode").AddComponent<PhotoModeManager>();
         // The on-screen controls that PlayerInput finds at its Start and shows by the control mode: the four-button pad (each button
         // tells the pad above it) and the analog stick (on its background, dragging its handle).
@@ -267,6 +272,19 @@ public static partial class Scenes
         go.AddComponent<RectTransform>();
         go.AddComponent<Canvas>();
         go.AddComponent<CanvasGroup>();
+        return go;
+    }
+    // The HUD canvas where photo mode sits. The hub is built before UIScene at the start: the first to ask makes it, and UIScene takes it in.
+    static GameObject HudCanvas() => GameObject.Find("HUDCanvas") ?? Canvas("HUDCanvas");
+    // A piece of the HUD (a button or bar with its own canvas) under the HUD canvas, so that photo mode hides it with the rest. A hub built
+    // again (the first scene loaded anew after a logout on another map) puts its pieces in place of the last hub's.
+    static GameObject Hud(string name)
+    {
+        var canvas = HudCanvas();
+        var old = canvas.transform.Find(name);
+        if (old != null) UnityEngine.Object.DestroyImmediate(old.gameObject);
+        var go = Canvas(name);
+        go.transform.SetParent(canvas.transform, false);
         return go;
     }
     // A trigger area of the world at `at`: the player stands in it, or a spawner reads its bounds.

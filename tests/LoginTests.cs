@@ -357,12 +357,12 @@ public partial class LoginTests : IDisposable
         var hud = UnityEngine.Object.FindFirstObjectByType<SettingsUIManager>(FindObjectsInactive.Include).btnOpenSettings;
         var photo = GameObject.Find("Btn_AnGiaoDien").GetComponent<UnityEngine.UI.Button>();   // "Ẩn UI"
         photo.onClick.Invoke();
-        var group = hud.GetComponent<CanvasGroup>();
-        Assert.Equal(0f, group.alpha);
-        Assert.False(group.interactable);
+        // The settings button, the bag button and the quest button bar: each piece of the HUD canvas that holds them.
+        static Transform Piece(Transform t) => t.parent.name == "HUDCanvas" ? t : Piece(t.parent);
+        var groups = new[] { hud.transform, GameObject.Find("BtnBackpack").transform, GameObject.Find("ThanhNutCuonVong").transform }.Select(t => Piece(t).GetComponent<CanvasGroup>()).ToArray();
+        Assert.All(groups, g => { Assert.Equal(0f, g.alpha); Assert.False(g.interactable); });
         photo.onClick.Invoke();
-        Assert.Equal(1f, group.alpha);
-        Assert.True(group.interactable);
+        Assert.All(groups, g => { Assert.Equal(1f, g.alpha); Assert.True(g.interactable); });
     }
 
     // The dedicated server as the program is started: `Host -server -dbconn "..."` (the game reads its command line itself), read from its

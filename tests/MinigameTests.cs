@@ -578,9 +578,9 @@ public class MinigameTests : IDisposable
         Goto(p, "VuonCay", Scenes.Arrival(Scenes.MapIndex("VuonCay")));
         var guard = UnityEngine.Object.FindObjectsByType<GuardNPC>(FindObjectsSortMode.None).Single(g => g.gameObject.scene == p.gameObject.scene);
 
-        // He walks his round.
+        // He walks his round (a guard who has just reached a point stands there first).
         Vector3 from = guard.transform.position;
-        Assert.True(GameHost.RunUntil(() => guard.CurrentAnim.Value.StartsWith("Walk_") && guard.transform.position != from, 2f), "patrolling");
+        Assert.True(GameHost.RunUntil(() => guard.CurrentAnim.Value.StartsWith("Walk_") && guard.transform.position != from, guard.waitTimeAtTarget + 2f), "patrolling");
 
         // Caught picking up fruit three steps from him: +2 crime, he runs up and punches (−15).
         void Steal()
