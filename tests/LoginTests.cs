@@ -353,16 +353,25 @@ public partial class LoginTests : IDisposable
     [Fact]
     public void PhotoModeHidesTheHudAndBringsItBack()
     {
-        game.Login();
-        var hud = UnityEngine.Object.FindFirstObjectByType<SettingsUIManager>(FindObjectsInactive.Include).btnOpenSettings;
-        var photo = GameObject.Find("Btn_AnGiaoDien").GetComponent<UnityEngine.UI.Button>();   // "Ẩn UI"
-        photo.onClick.Invoke();
-        // The settings button, the bag button and the quest button bar: each piece of the HUD canvas that holds them.
-        static Transform Piece(Transform t) => t.parent.name == "HUDCanvas" ? t : Piece(t.parent);
-        var groups = new[] { hud.transform, GameObject.Find("BtnBackpack").transform, GameObject.Find("ThanhNutCuonVong").transform }.Select(t => Piece(t).GetComponent<CanvasGroup>()).ToArray();
-        Assert.All(groups, g => { Assert.Equal(0f, g.alpha); Assert.False(g.interactable); });
-        photo.onClick.Invoke();
-        Assert.All(groups, g => { Assert.Equal(1f, g.alpha); Assert.True(g.interactable); });
+        var p = game.Login();
+        // In the hub, then on another map: one press hides, a second brings each back.
+        foreach (string map in new[] { "SampleScene", "City" })
+        {
+            if (map != "SampleScene")
+            {
+                p.GetComponent<PlayerTeleport>().ServerTeleportTo(map, Scenes.Arrival(Scenes.MapIndex(map)));
+                Assert.True(GameHost.RunUntil(() => p.gameObject.scene.name == map), "in " + map);
+            }
+            var hud = UnityEngine.Object.FindFirstObjectByType<SettingsUIManager>(FindObjectsInactive.Include).btnOpenSettings;
+            var photo = GameObject.Find("Btn_AnGiaoDien").GetComponent<UnityEngine.UI.Button>();   // "Ẩn UI"
+            photo.onClick.Invoke();
+            // The settings button, the bag button and the quest button bar: each piece of the HUD canvas that holds them.
+            static Transform Piece(Transform t) => t.parent.name == "HUDCanvas" ? t : Piece(t.parent);
+            var groups = new[] { hud.transform, GameObject.Find("BtnBackpack").transform, GameObject.Find("ThanhNutCuonVong").transform }.Select(t => Piece(t).GetComponent<CanvasGroup>()).ToArray();
+            Assert.All(groups, g => { Assert.Equal(0f, g.alpha); Assert.False(g.interactable); });
+            photo.onClick.Invoke();
+            Assert.All(groups, g => { Assert.Equal(1f, g.alpha); Assert.True(g.interactable); });
+        }
     }
 
     // The dedicated server as the program is started: `Host -server -dbconn "..."` (the game reads its command line itself), read from its
