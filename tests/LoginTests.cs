@@ -354,14 +354,9 @@ public partial class LoginTests : IDisposable
     public void PhotoModeHidesTheHudAndBringsItBack()
     {
         var p = game.Login();
-        // In the hub, then on another map: one press hides, a second brings each back.
-        foreach (string map in new[] { "SampleScene", "City" })
+        // One press hides, a second brings each back: in the hub, then on another map.
+        static void HidesAndBringsBack()
         {
-            if (map != "SampleScene")
-            {
-                p.GetComponent<PlayerTeleport>().ServerTeleportTo(map, Scenes.Arrival(Scenes.MapIndex(map)));
-                Assert.True(GameHost.RunUntil(() => p.gameObject.scene.name == map), "in " + map);
-            }
             var hud = UnityEngine.Object.FindFirstObjectByType<SettingsUIManager>(FindObjectsInactive.Include).btnOpenSettings;
             var photo = GameObject.Find("Btn_AnGiaoDien").GetComponent<UnityEngine.UI.Button>();   // "Ẩn UI"
             photo.onClick.Invoke();
@@ -372,6 +367,10 @@ public partial class LoginTests : IDisposable
             photo.onClick.Invoke();
             Assert.All(groups, g => { Assert.Equal(1f, g.alpha); Assert.True(g.interactable); });
         }
+        HidesAndBringsBack();
+        p.GetComponent<PlayerTeleport>().ServerTeleportTo("City", Scenes.Arrival(Scenes.MapIndex("City")));
+        Assert.True(GameHost.RunUntil(() => p.gameObject.scene.name == "City"), "in City");
+        HidesAndBringsBack();
     }
 
     // The dedicated server as the program is started: `Host -server -dbconn "..."` (the game reads its command line itself), read from its
