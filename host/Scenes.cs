@@ -210,7 +210,7 @@ public static partial class Scenes
 
         var banner = Child(canvas, "MapArrivalBanner");
         var b = banner.AddComponent<MapArrivalBanner>();
-        Serialized.Set(b, "khung", Child(banner, "Khung").AddComponent<RectTransform>());
+        Serialized.Set(b, "khung", Child(banner, "Khung").GetComponent<RectTransform>());
         Serialized.Set(b, "nhom", banner.AddComponent<CanvasGroup>());
         Serialized.Set(b, "txtTen", Text(banner, "TxtTen"));
         Serialized.Set(b, "txtNguoi", Text(banner, "TxtNguoi"));
