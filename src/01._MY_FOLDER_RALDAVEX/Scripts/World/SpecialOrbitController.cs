@@ -304,7 +304,7 @@ public class SpecialOrbitController : NetworkBehaviour
         if (gocGoc > 90f || gocGoc < -90f)
         {
             latNgang = true;
-            gocGoc = 180f - gocGoc;
+            gocGoc = Mathf.DeltaAngle(0f, gocGoc + 2f * huongAnhGoc - 180f);
         }
         return gocGoc;
     }
