@@ -107,7 +107,7 @@ public static class SurvivalLoot
         }
 
         // Không có món nào dùng được ngoài đồ tiêu hao thì thêm một vũ khí.
-        if (!CoMonDungDuoc(ra))
+        if (nguon != SVNguon.Quai && !CoMonDungDuoc(ra))
         {
             SVMon vk = SurvivalCatalog.Boc(SurvivalCatalog.VuKhi());
             if (vk != null) ra.Add(SurvivalCatalog.Tao(vk, SurvivalConfig.BocBac(san)));
