@@ -235,6 +235,27 @@ public class MinigameTests : IDisposable
     }
 
     [Fact]
+    public void LeavingTheDiceTableOnTheWardensTurnEndsThatGame()
+    {
+        var p = Enter("level = 1, coins = 5000, current_xp = 0");
+        Goto(p, "NhaTu", Vector3.zero);
+        var dice = DiceGameManager.Instance;
+        var menu = OpenWarden(p);
+        menu.betSlider.value = 200;
+        menu.btnPlayDiceGame.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => dice.diceGamePanel.activeSelf, 1f));
+        dice.btnRollStart.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => dice.btnStop.gameObject.activeSelf, 3f), "the first roll lands");
+        dice.btnStop.onClick.Invoke();   // the warden's turn: he rolls and guesses for a while
+        GameHost.Frame(5);
+
+        notices.Clear();
+        dice.btnCloseGame.onClick.Invoke();   // leaving the table counts as a loss, and the warden plays no more
+        Assert.True(GameHost.RunUntil(() => Noticed("Bạn đã THUA và mất 200 Xu cược!"), 1f), string.Join("\n", notices));
+        Assert.False(GameHost.RunUntil(() => Noticed("Chơi vui"), 30f), string.Join("\n", notices));   // no second result
+    }
+
+    [Fact]
     public void WardenBetsAreRefusedWhenPoorOrFarTheSixthPlayIsFreeAndTheWinPaysTheStoredBet()
     {
         string today = DateTime.Now.ToString("yyyy-MM-dd");

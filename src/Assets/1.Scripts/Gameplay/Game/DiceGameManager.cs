@@ -29,6 +29,7 @@ public class DiceGameManager : MonoBehaviour
     public Sprite[] resultSprites;
     public RectTransform diceTransform;
     private bool isAnimating = false;
+    private Vector2 diceStartPos;
 
     private int playerScore = 0;
     private int npcScore = 0;
@@ -93,7 +94,7 @@ public class DiceGameManager : MonoBehaviour
         if (imgDice != null && diceTransform != null)
         {
             txtDiceResult.text = "";
-            Vector2 startPos = diceTransform.anchoredPosition;
+            Vector2 startPos = diceStartPos = diceTransform.anchoredPosition;
             float duration = 1.0f;
             float elapsed = 0f;
 
@@ -292,7 +293,7 @@ public class DiceGameManager : MonoBehaviour
         btnCloseGame.gameObject.SetActive(true); 
 
         // Báo cho server trả thưởng hoặc khấu trừ tiền (ServerRpc)
-        if (currentWarden != null)
+        if (currentWarden != null && !quitReported)
         {
             currentWarden.ClaimCardGameRewardServerRpc(currentBetAmount, playerWin, null);
             quitReported = true;
@@ -325,6 +326,15 @@ public class DiceGameManager : MonoBehaviour
     private void ForceQuitGame()
     {
         if (diceGamePanel != null) diceGamePanel.SetActive(false);
+        StopAllCoroutines();
+        if (isAnimating && imgDice != null && diceTransform != null)
+        {
+            // Dừng giữa lúc xúc xắc đang nảy: đặt lại chỗ cũ để ván sau không bị lệch
+            diceTransform.anchoredPosition = diceStartPos;
+            diceTransform.rotation = Quaternion.identity;
+        }
+        isAnimating = false;
+        isGameActive = false;
 
         // Nếu game vẫn đang diễn ra (hoặc chưa bắt đầu) mà đóng UI => tính là thua bỏ cuộc (chỉ gửi 1 lần)
         if (!quitReported && currentWarden != null && PlayerStats.Instance != null)
