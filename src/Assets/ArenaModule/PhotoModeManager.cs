@@ -64,6 +64,7 @@ public class PhotoModeManager : MonoBehaviour
             buttonGroup = buttonObj.GetComponent<CanvasGroup>();
             if (buttonGroup == null) buttonGroup = buttonObj.AddComponent<CanvasGroup>();
             buttonGroup.blocksRaycasts = true;
+            buttonGroup.ignoreParentGroups = true;   // nút nằm trong panel vẫn hiện và bấm được
             buttonLabel = buttonObj.GetComponentInChildren<Text>();
         }
 
