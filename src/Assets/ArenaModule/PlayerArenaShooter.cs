@@ -44,6 +44,8 @@ public class PlayerArenaShooter : NetworkBehaviour
     SpriteRenderer bodyRenderer;
     Transform hpFillPivot;
     GameObject hpBarRoot;
+    int flashCount;
+    Color flashOrig;
 
     public override void Awake()
     {
@@ -263,7 +265,8 @@ public class PlayerArenaShooter : NetworkBehaviour
 
     IEnumerator FlashRed()
     {
-        Color orig = bodyRenderer.color;
+        if (flashCount++ == 0) flashOrig = bodyRenderer.color;
+        Color orig = flashOrig;
         for (int i = 0; i < 3; i++)
         {
             bodyRenderer.color = Color.red;
@@ -272,6 +275,7 @@ public class PlayerArenaShooter : NetworkBehaviour
             yield return new WaitForSeconds(0.06f);
         }
         bodyRenderer.color = orig;
+        flashCount--;
     }
 
     // ================= VISUAL =================
