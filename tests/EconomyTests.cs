@@ -535,6 +535,37 @@ public class EconomyTests : IDisposable
     }
 
     [Fact]
+    public void GiveawayPaysNothingOnceTheMayorSpentItsBudget()
+    {
+        var a = Enter("level = 10, coins = 300000");
+        var b = Enter("level = 10, coins = 0", newClient: true);
+        var em = FarmElectionManager.Instance;
+        int year = ElectMayor(a, b, 145000);
+        Assert.Equal(101500, em.currentBudget.Value);
+
+        // Month 4 from day 15: the mayor opens 20 shares of 5,075, then buys the EXP day for 100,000 of the budget.
+        var tm = global::TimeManager.Instance;
+        tm.AdminSetTime(14, 4, year, 8, 0);
+        tm.AdminAdvanceToNextDay();
+        TestGame.Act(a);
+        em.SetGiveawayServerRpc(20);
+        GameHost.Frame(2);
+        Assert.Equal(5075, em.giveawayAmountPerPerson.Value);
+        em.BuyBuffServerRpc(4);
+        GameHost.Frame(2);
+        Assert.Equal(1500, em.currentBudget.Value);
+
+        // What is left cannot pay a share: the claim is refused and no coins are made.
+        TestGame.Act(b);
+        int coins = b.coins.Value;
+        em.ClaimGiveawayServerRpc();
+        GameHost.Frame(2);
+        Assert.True(Noticed("Ngân Sách đã cạn!"), string.Join("\n", notices));
+        Assert.Equal(coins, b.coins.Value);
+        Assert.Equal(1500, em.currentBudget.Value);
+    }
+
+    [Fact]
     public void DeliveryBoardReplacesATornOrderOnceItsWaitIsOver()
     {
         // Two orders torn up before logging out: one wait is over, the other has 20 minutes left.

@@ -712,6 +712,12 @@ public class FarmElectionManager : NetworkBehaviour
             return;
         }
 
+        if (currentBudget.Value < giveawayAmountPerPerson.Value)
+        {
+            stats.TargetNotifyClient(conn, "Ngân Sách đã cạn!");
+            return;
+        }
+
         giveawayClaimedNames.Add(charName);
         giveawayClaimed.Value++;
         currentBudget.Value = Math.Max(0, currentBudget.Value - giveawayAmountPerPerson.Value);
