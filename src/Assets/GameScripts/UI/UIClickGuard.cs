@@ -43,7 +43,7 @@ public static class UIClickGuard
     {
         EventSystem es = EventSystem.current;
         if (es == null) return false;
-        return CoUITai(es, viTriManHinh) || IsPointerOverUI();  // IsPointerOverUI đã có cache theo khung hình
+        return CoUITai(es, viTriManHinh);
     }
 
     private static bool TinhNgay(EventSystem es)
