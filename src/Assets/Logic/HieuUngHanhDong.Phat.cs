@@ -21,6 +21,8 @@ public partial class HieuUngHanhDong : MonoBehaviour
         anhRuoi, anhBom, anhKem, anhTiaUFO, anhBongXP;
 
     readonly List<Hat> dang = new List<Hat>();
+    static readonly Dictionary<SpriteRenderer, Color> gocNhuom = new Dictionary<SpriteRenderer, Color>();
+    static readonly Dictionary<SpriteRenderer, int> soNhuom = new Dictionary<SpriteRenderer, int>();
 
     static float t => Time.time;
 
@@ -234,11 +236,18 @@ public partial class HieuUngHanhDong : MonoBehaviour
     void Nhuom(Moc nhan, Color mau, float manh, float giay)
     {
         SpriteRenderer than = nhan.Than;
-        if (than == null) return;
-        Color goc = than.color;
+        if (than == null || dangXoa) return;
+        if (!gocNhuom.TryGetValue(than, out Color goc)) { goc = than.color; gocNhuom[than] = goc; }
+        soNhuom[than] = (soNhuom.TryGetValue(than, out int so) ? so : 0) + 1;
         var h = Moi(null, false, giay);
         h.ve = (x, k) => { if (than != null) than.color = Color.Lerp(goc, new Color(mau.r, mau.g, mau.b, goc.a), manh * (1f - k * k)); };
-        h.xong = _ => { if (than != null) than.color = goc; };
+        h.xong = _ =>
+        {
+            int con = soNhuom[than] - 1;
+            if (con > 0) { soNhuom[than] = con; return; }
+            soNhuom.Remove(than); gocNhuom.Remove(than);
+            if (than != null) than.color = goc;
+        };
     }
 
     /// <summary>Vết dính trên mặt người nhận (lệch px từ mặt); <c>chay</c> = nhỏ giọt xuống.</summary>
