@@ -185,7 +185,7 @@ public class HieuUngKhoe : MonoBehaviour
         if (the != null && !daVo) DatAlpha(the, mo);
 
         float mocVo = tong - giayVoTan;
-        if (manhVo != null && !daVo && troi >= mocVo)
+        if (manhVo != null && manhVo.Length != 0 && !daVo && troi >= mocVo)
         {
             daVo = true;
             NoTungManh();
