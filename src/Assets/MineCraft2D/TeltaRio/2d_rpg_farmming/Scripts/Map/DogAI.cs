@@ -484,6 +484,7 @@ public class DogAI : NetworkBehaviour
         behavior = Behavior.Wander;
         moveTarget = RandomPoint();
         behaviorTimer = 6f; // thời gian tối đa đi, chống bí
+        pendingLickSpot = false;
     }
 
     private void EnterSniff()
@@ -499,6 +500,7 @@ public class DogAI : NetworkBehaviour
         if (spot == null) { EnterWander(); return; }
         behavior = Behavior.Wander;
         moveTarget = spot.position;
+        behaviorTimer = 6f; // thời gian tối đa đi, chống bí
         pendingLickSpot = true;
     }
 
