@@ -174,6 +174,7 @@ public class PetalLeafFallEffect : MonoBehaviour
         goChua.hideFlags = HideFlags.HideAndDontSave;
         goChua.transform.SetParent(transform, false);
         hoChua = goChua.transform;
+        dangBat = true;
 
         int n = Mathf.Clamp(soLuong, 0, 200);
         for (int i = 0; i < n; i++) danhSach.Add(TaoMot(i, true));
