@@ -251,7 +251,7 @@ public static class HamNgucTrangTri
         var vol = ps.velocityOverLifetime; vol.enabled = true; vol.space = ParticleSystemSimulationSpace.World;
         vol.x = new ParticleSystem.MinMaxCurve(0.12f, 0.35f);
         vol.y = new ParticleSystem.MinMaxCurve(-0.05f, 0.08f);
-        vol.z = 0f;
+        vol.z = new ParticleSystem.MinMaxCurve(0f, 0f);
         var rot = ps.rotationOverLifetime; rot.enabled = true;
         rot.z = new ParticleSystem.MinMaxCurve(-0.15f, 0.15f);
         MoDan(ps, 0.20f, 0.25f);
@@ -268,7 +268,7 @@ public static class HamNgucTrangTri
         var em = ps.emission;
         var sh = ps.shape;
         var vol = ps.velocityOverLifetime;
-        vol.enabled = true; vol.space = ParticleSystemSimulationSpace.World; vol.z = 0f;
+        vol.enabled = true; vol.space = ParticleSystemSimulationSpace.World; vol.z = new ParticleSystem.MinMaxCurve(0f, 0f);
         Color mau = (trum && cd.kieuHat != 3) ? new Color(1f, 0.45f, 0.35f, cd.hat.a) : cd.hat;
         main.startColor = mau;
         sh.shapeType = ParticleSystemShapeType.Box;
