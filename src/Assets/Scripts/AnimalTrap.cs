@@ -500,6 +500,13 @@ public class AnimalTrap : NetworkBehaviour
                     ThanhTuu.Cong(interactingPlayer, LoaiThanhTuu.BatPet, 1);
                     interactingPlayer.SaveToDatabase();
                 }
+                else
+                {
+                    // Không nhận được Pet (balo đầy): thú sổng mất, không báo bắt thành công
+                    interactingPlayer.TargetRPSOutcome(conn, false, monsterChoice, clientChoice, "Bạn để sổng mất " + earnedPetFrag.itemName + "!");
+                    Despawn(gameObject);
+                    return;
+                }
             }
         }
 
