@@ -733,12 +733,23 @@ public class CardGameManager : MonoBehaviour, IHuongDanTheBai
             if (currentWarden != null)
             {
                 currentWarden.ClaimCardGameRewardServerRpc(currentBetAmount, false, null);
+                quitReported = true; // Đánh dấu đã báo kết quả để ForceQuitGame không báo lại
             }
         }
     }
 
     private void ForceQuitGame()
     {
+        StopAllCoroutines();
+        // Dừng giữa animation: bỏ lá bài đang bay, hiện lại ô bài đang ẩn chờ lá bốc bù
+        if (isAnimating)
+        {
+            foreach (Transform t in cardGamePanel.transform)
+                if (t.name.StartsWith("FlyingCard")) Destroy(t.gameObject);
+            Image o = deckArea == null ? null : isPlayerTurn ? btnHandCards[playerHand.Count - 1].GetComponent<Image>() : npcHandSlots[npcHand.Count - 1].GetComponent<Image>();
+            if (o != null) o.color = Color.white;
+        }
+        isAnimating = false;
         if (cardGamePanel != null) cardGamePanel.SetActive(false);
 
         // Nếu đóng bàn khi chưa báo kết quả thì báo thua
