@@ -180,6 +180,22 @@ public partial class QuestTests : IDisposable
     }
 
     [Fact]
+    public void FirstQuestsQuizEndsWhenItsLastQuestionIsNoLongerInTheTable()
+    {
+        // A quiz drawn from a longer table: its last question is gone and is skipped, which ends the quiz.
+        var p = game.Login(row: "huong_dan = 1001, " + Progress("\"nv\":1,\"buoc\":2,\"cau\":[0," + NhiemVuChinhDuLieu.CAU_HOI.Length + "],\"cauDang\":0"));
+        TestGame.Act(p);
+        p.transform.position = Mayor(p) + new Vector3(0f, 1f, 0f);
+        p.CmdNvTraLoi(0, NhiemVuChinhDuLieu.CAU_HOI[0].dung);
+        GameHost.Frame(2);
+        p.CmdNvTraLoi(1, 0);
+        GameHost.Frame(2);
+        Eventually(() => Saved(p.accountUsername).nv == 2, "quest 1 done");
+        Assert.Equal(2, Book.td.nv);
+        Assert.True(Noticed("Hoàn thành nhiệm vụ \"Làm Quen Buôn Làng\"!"), All);
+    }
+
+    [Fact]
     public void SeedTheftCaseNeedsEveryWitnessAndTheRightOrderOfEvidence()
     {
         // The four witnesses in the City already heard; the hub's own one is left.

@@ -226,7 +226,7 @@ public partial class PlayerStats : NetworkBehaviour {
             if (thuTu != nvChinh.cauDang || nvChinh.cauDang < 0 || nvChinh.cauDang >= nvChinh.cau.Count) { NvGuiTrangThai(); return; }
             if (!NvDungCanh("NPCMayorInteraction")) { TargetNotifyClient(Owner, "Hãy lại gần Trưởng Làng hơn!"); return; }
             int cs = nvChinh.cau[nvChinh.cauDang];
-            if (cs < 0 || cs >= NhiemVuChinhDuLieu.CAU_HOI.Length) { nvChinh.cauDang++; NvGhi(); NvGuiTrangThai(); return; }   // bỏ qua câu mồ côi, không kẹt
+            if (cs < 0 || cs >= NhiemVuChinhDuLieu.CAU_HOI.Length) { nvChinh.cauDang++; if (nvChinh.cauDang >= nvChinh.cau.Count) NvHoanThanh1(); NvGhi(); NvGuiTrangThai(); return; }   // bỏ qua câu mồ côi, không kẹt
             NhiemVuChinhDuLieu.CauHoi q = NhiemVuChinhDuLieu.CAU_HOI[cs];
             bool dung = chon == q.dung;
             TargetNvKetQua(Owner, dung, q.npc);
