@@ -304,6 +304,30 @@ public partial class EventTests : IDisposable
         Assert.Equal(2000, p.coins.Value);
     }
 
+    [Fact]
+    public void AutumnTopWhoClaimedLastYearClaimsAgainAfterANewYearsFish()
+    {
+        Date(3, 9, year);
+        var p = game.Login(Bag(("CaChepThu", 1)) + ", coins = 0, diamonds = 0, huong_dan = 1000");
+        TestGame.Sql($"INSERT INTO autumn_event_points (username, points, last_year_participated, reward_claimed) VALUES (@u, 50, {year - 1}, TRUE)", p.accountUsername);
+        Assert.True(GameHost.RunUntil(() => InventoryManager.Instance.allBackpackSlots.Any(s => s.GetComponent<InventorySlot>().currentItem?.itemName == "CaChepThu")));
+
+        AutumnNpc.Interact();
+        GameHost.Frame();
+        Autumn.submitAllFishBtn.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Autumn.popupMessageText.text.StartsWith("Nộp cá thành công!")), Autumn.popupMessageText.text);
+
+        // This year's reward is still to take.
+        Date(16, 9, year);
+        AutumnNpc.Interact();
+        Assert.True(GameHost.RunUntil(() => Autumn.rewardInfoText.text == "Bạn đạt Top 1! Phần thưởng: 2000 Xu, 10 KC"), Autumn.rewardInfoText.text);
+        GameHost.Frame();
+        Autumn.claimRewardBtn.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Autumn.popupMessageText.text == "Đã nhận quà thành công!"), Autumn.popupMessageText.text);
+        Assert.Equal(2000, p.coins.Value);
+        Assert.Equal(1, TestGame.Scalar($"SELECT reward_claimed FROM autumn_event_points WHERE username = @u AND last_year_participated = {year}", p.accountUsername));
+    }
+
     // ---------- Winter (season "Đông": the asked gift box on days 1-24, the shop on days 25-30) ----------
     static WinterShopUIManager Winter => WinterShopUIManager.Instance;
     static NPC_WinterEvent WinterNpc => UnityEngine.Object.FindFirstObjectByType<NPC_WinterEvent>();

@@ -446,7 +446,7 @@ public partial class DatabaseManager : MonoBehaviour
 
                 if (userExists)
                 {
-                    string up = "UPDATE summer_event_foods SET food_list = @flist, food_count = @count, last_submit_time = @time, year = @yr, reward_claimed = FALSE WHERE username = @user";
+                    string up = "UPDATE summer_event_foods SET food_list = @flist, food_count = @count, last_submit_time = @time, reward_claimed = IF(year < @yr, FALSE, reward_claimed), year = @yr WHERE username = @user";
                     using (MySqlCommand cmd = new MySqlCommand(up, conn))
                     {
                         cmd.Parameters.AddWithValue("@flist", newFoodList);
@@ -700,8 +700,8 @@ public partial class DatabaseManager : MonoBehaviour
                     VALUES (@user, @points, @year)
                     ON DUPLICATE KEY UPDATE 
                         points = IF(last_year_participated < @year, @points, points + @points),
-                        last_year_participated = @year,
-                        reward_claimed = IF(last_year_participated < @year, FALSE, reward_claimed)
+                        reward_claimed = IF(last_year_participated < @year, FALSE, reward_claimed),
+                        last_year_participated = @year
                 ";
                 using (MySqlCommand cmd = new MySqlCommand(up, conn))
                 {
