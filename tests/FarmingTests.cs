@@ -711,6 +711,32 @@ public partial class FarmingTests : IDisposable
         Assert.Equal(FarmPlot.PlotState.Raw, Group("Dat1").farmPlots[0].currentState.Value);
     }
 
+    [Fact]
+    public void AWorkerReadBackWithAFullBackpackLeavesARipeCropOfANewKindAlone()
+    {
+        var p = game.Login(row: Items((Hat, 1)) + ", diamonds = 4, is_admin = 1");
+        string user = p.accountUsername, name = p.playerName.Value;
+        FarmWorkerManager.Instance.HireWorkerServerRpc(1, 2, true);
+        Assert.True(GameHost.RunUntil(() => FarmWorkerNPC.AllWorkers.Any(w => w != null && w.OwnerCharname.Value == name), 2f), "worker hired");
+        // Ba lô của thợ đã đủ 10 ô, toàn món khác củ cải.
+        string[] mon = { "Bí Ngô", "Bắp Cải", "Bắp Ngô", "Cà Rốt", "Cà Tím", "Dâu Tây", "Dưa Hấu", "Dưa Leo", "Khoai Lang", "Khoai Tây" };
+        TestGame.Sql("UPDATE farm_workers SET backpack_json = '{\"slots\":[" + string.Join(",", mon.Select(m => "{\"itemName\":\"" + m + "\",\"count\":5}")) +
+            "]}' WHERE owner_username = @u AND is_active = 1", user);
+
+        game.Dispose();
+        game = new TestGame();
+        FarmWorkerNPC worker = null;
+        Assert.True(GameHost.RunUntil(() => (worker = FarmWorkerNPC.AllWorkers.FirstOrDefault(w => w != null && w.IsSpawned && w.OwnerCharname.Value == name)) != null, 2f), "the worker is back");
+        p = game.Login(user: user);
+        PlantAt(p, Plot(2));
+        p.CmdAdminTimeSpace(1, "");
+        Assert.True(GameHost.RunUntil(() => Plot(2).currentStage.Value == 2, 2f), "ripe");
+
+        // Thợ không còn chỗ cho củ cải: để ô chín lại cho chủ, không thu rồi đánh rơi.
+        Assert.False(GameHost.RunUntil(() => Plot(2).currentState.Value != FarmPlot.PlotState.Planted, 15f), "harvested into a full backpack: " + worker.SyncBackpackJson.Value);
+        Assert.True(worker.IsBackpackFull.Value);
+    }
+
     static int Effects(string name) => UnityEngine.Object.FindObjectsByType<SpriteRenderer>(FindObjectsSortMode.None).Count(r => r.name == name);
 
     [Fact]

@@ -108,6 +108,7 @@ public class FarmWorkerNPC : NetworkBehaviour
 
         if (FarmWorkerManager.Instance != null)
             maxSlots = FarmWorkerManager.Instance.workerBackpackSlots;
+        CheckBackpackFull();
     }
 
     public override void OnStartServer()
