@@ -130,7 +130,7 @@ public class CloneJobRunner : MonoBehaviour
             if (!DiToi(mucTieu.transform.position)) return;
             LamVaoMucTieu();
             mucTieu = null;
-            hanNghi = Time.time + giayNghiSauMoiViec;
+            hanNghi = Mathf.Max(hanNghi, Time.time + giayNghiSauMoiViec);
             return;
         }
         if (coDiemDung)
@@ -583,6 +583,8 @@ public class CloneJobRunner : MonoBehaviour
             if (!DiToi(dichGiaoRua)) return;
             if (CloneManager.Instance.ServerTruMauHanhDong(taiKhoan, 1))
                 rua.ServerPhanThanGiaoRua();
+            else
+                DepRua();
             rua = null;
             hanNghi = Time.time + giayNghiSauMoiViec;
             return;
