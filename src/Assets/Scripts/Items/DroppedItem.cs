@@ -194,6 +194,13 @@ if (added <= 0)
         // Broadcast the FX to every observer.
         RpcBayVeNguoi(picker.NetworkObject);
 
+        int conLai = amount.Value - added;
+        if (conLai > 0)
+        {
+            amount.Value = conLai;
+            return true;
+        }
+
         Despawn();
         return true;
     }
