@@ -495,6 +495,22 @@ public partial class SocialTests : IDisposable
         Assert.Equal(0, TestGame.Scalar("SELECT trang_thai FROM ket_duyen WHERE tk_a = @u", "t" + ia));
     }
 
+    [Fact]
+    public void MarriageRequestToPartComesDueWhileTheCoupleIsOnline()
+    {
+        string ia = TestGame.NewId(), ib = TestGame.NewId(), na = "Tn" + ia, nb = "Tn" + ib;
+        var a = Online(user: "t" + ia);
+        // a asked to part three days ago, less a few seconds: the thread is still tied at login and is cut by the minute tick.
+        TestGame.Sql($"INSERT INTO ket_duyen (tk_a, tk_b, ten_a, ten_b, loai, ngay_ket, ngay_ben_nhau, xin_chia_tay, ngay_xin) VALUES ('t{ia}', 't{ib}', '{na}', '{nb}', 1, NOW() - INTERVAL 40 DAY, 40, 't{ia}', NOW() - INTERVAL 3 DAY + INTERVAL 8 SECOND)");
+        var b = Online(user: "t" + ib, newClient: true);
+        Assert.Equal(na, b.kdNguoiAy.Value);
+        System.Threading.Thread.Sleep(8000);
+
+        Assert.True(GameHost.RunUntil(() => b.kdNguoiAy.Value == "", 61f), "the thread is cut");
+        Assert.Equal(0, TestGame.Scalar("SELECT trang_thai FROM ket_duyen WHERE tk_a = @u", "t" + ia));
+        Assert.False(Said("Collection was modified"));
+    }
+
     static object Static(Type t, string field) =>
         t.GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static).GetValue(null);
 

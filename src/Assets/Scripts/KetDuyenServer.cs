@@ -420,7 +420,7 @@ public class KetDuyenServer : MonoBehaviour
         var daXet = new HashSet<KdCap>();
         tam.Clear();
         tam.AddRange(capTheoTk.Keys);
-        foreach (string tk in tam)
+        foreach (string tk in tam.ToArray())
         {
             if (!capTheoTk.TryGetValue(tk, out var c) || !daXet.Add(c)) continue;
             if (XuLyChiaTayDenHan(c)) continue;
@@ -566,7 +566,13 @@ public class KetDuyenServer : MonoBehaviour
             ngayKet = DateTime.Now,
         };
         cap.id = Db.KdThem(cap);
-        if (cap.id <= 0) { Bao(nguoiNgo, L.S("Máy chủ đang bận, thử lại sau!")); return; }
+        if (cap.id <= 0)
+        {
+            var dn = ItemData.FindItem(m.nhan == 1 ? "Nhan_Ngoc" : "Nhan_Bac");
+            int tra = dn != null ? nguoiNgo.ServerAddItem(dn, 1) : 0;
+            if (tra > 0) { nguoiNgo.TargetAddItemToBackpack(nguoiNgo.Owner, dn, tra); nguoiNgo.SaveToDatabase(); }
+            Bao(nguoiNgo, L.S("Máy chủ đang bận, thử lại sau!")); return;
+        }
 
         capTheoTk[cap.tkA] = cap;
         capTheoTk[cap.tkB] = cap;
