@@ -539,8 +539,8 @@ public class ElementalGameManager : MonoBehaviour, IHuongDanTheBai
             btnCloseGame.gameObject.SetActive(true);
             UpdateUI();
 
-            // Luôn báo kết quả lên Server dù thắng hay thua.
-            if (currentWarden != null)
+            // Báo kết quả lên Server dù thắng hay thua, nếu chưa báo lúc bỏ cuộc.
+            if (!quitReported && currentWarden != null)
             {
                 currentWarden.ClaimCardGameRewardServerRpc(currentBetAmount, playerWon);
                 quitReported = true;
