@@ -132,6 +132,7 @@ public class AuthUIManager : MonoBehaviour
             // Nếu không thể kết nối lại -> quay về màn hình đăng nhập
             gameObject.SetActive(true);
             ShowLoginPanel();
+            SetInteractionEnabled(true);
         }
     }
 
