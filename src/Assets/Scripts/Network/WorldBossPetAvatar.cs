@@ -53,6 +53,8 @@ public class WorldBossPetAvatar : NetworkBehaviour
     private float moveSpeed = 3f;
     private SpriteRenderer anhThanPet;
     private bool reachedBoss;
+    private int soLanNhayDo;
+    private Color mauGocNhayDo;
 
     // ---------------------------------------------------------
     // Khởi tạo
@@ -238,9 +240,9 @@ public class WorldBossPetAvatar : NetworkBehaviour
 
     IEnumerator NhayDo(SpriteRenderer sr)
     {
-        Color goc = sr.color;
+        if (soLanNhayDo++ == 0) mauGocNhayDo = sr.color;
         sr.color = Color.red;
         yield return new WaitForSeconds(0.15f);
-        if (sr != null) sr.color = goc;
+        if (--soLanNhayDo == 0 && sr != null) sr.color = mauGocNhayDo;
     }
 }
