@@ -10,6 +10,14 @@ public class BuaLangNv32 : MonoBehaviour
 {
     readonly Dictionary<int, int> hieu = new Dictionary<int, int>();     // vật đang yểm → hiệu ứng
     readonly Dictionary<int, GameObject> lop = new Dictionary<int, GameObject>();
+    static Sprite nen;
+
+    static Sprite Nen()
+    {
+        var t = Texture2D.whiteTexture;
+        if (nen == null) nen = Sprite.Create(t, new Rect(0f, 0f, t.width, t.height), new Vector2(0.5f, 0.5f), t.width);
+        return nen;
+    }
 
     public static BuaLangNv32 Tao(Transform cha)
     {
@@ -55,6 +63,7 @@ public class BuaLangNv32 : MonoBehaviour
             int h = hieuUng[i];
             go.transform.rotation = Quaternion.Euler(0f, 0f, h == NhiemVu32DuLieu.HU_LON_NGUOC ? 180f : h == NhiemVu32DuLieu.HU_NAM_NGANG ? 90f : 0f);
             var sr = go.AddComponent<SpriteRenderer>();
+            sr.sprite = Nen();
             sr.color = h == NhiemVu32DuLieu.HU_MO ? NhiemVu32DuLieu.MAU_MO : NhiemVu32DuLieu.MauNhuom(vat[i]);
             lop[vat[i]] = go;
         }
