@@ -72,6 +72,7 @@ public class SurvivalTuyetKyUI : MonoBehaviour
         ui.kn1 = kn1;
         ui.kn2 = kn2;
         ui.DungMoi();
+        ui.NhanTK(PlayerSurvival.TuyetKyCuoi, PlayerSurvival.TkDaDungCuoi);
         return ui;
     }
 
