@@ -65,7 +65,7 @@ public partial class PlayerStats : NetworkBehaviour
 
         // Trang bị trong kho SẮM VỀ LÀ có độ bền (để client hiện đúng +N ngay)
         if (data.equippedItemsData == null || data.equippedItemsData.Length < 5)
-            data.equippedItemsData = new InventoryItemData[5];
+            Array.Resize(ref data.equippedItemsData, 5);
 
         // KHÔNG SAO CHÉP hệ số từ kho (Kho lưu hệ số *100 để chống lỗi thập phân, mặc vào phải chia 100 để về lại 1.0).
         // Đổi lại: Để hệ số tự tính là 1.0 mặc định, COPY CHÍNH XÁC upgradeLevel, tierLevel và growthStat để áp dụng các tính năng cường hóa của Server.
@@ -139,7 +139,7 @@ public partial class PlayerStats : NetworkBehaviour
         // sinh khoảng trống -- lấp lại bằng bản sao tạm chỉ trong phiên này, không ghi, nên
         // mở lại game là lại thấy đúng độ bền bị tước.
         if (data.equippedItemsData == null || data.equippedItemsData.Length < 5)
-            data.equippedItemsData = new InventoryItemData[5];
+            Array.Resize(ref data.equippedItemsData, 5);
         if (data.equippedItemsData[slotIndex] == null)
             data.equippedItemsData[slotIndex] = new InventoryItemData { itemName = ten };
         InventoryItemData dur = data.equippedItemsData[slotIndex];
