@@ -117,7 +117,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
     /// <summary>Số vòng phải đỗ để đỗ cả kỳ — lấy từ Admin, nên đổi luật thì đổi ở đó.</summary>
     static int SoVongDo => Mathf.Clamp(NhiemVuChinhConfig.Lay().soVongDoNv40, 1, 5);
     /// <summary>Giây mỗi vòng, đổi thành phút hiện cho người chơi.</summary>
-    static int PhutMoiVong => Mathf.Max(1, NhiemVuChinhConfig.Lay().giayMoiVongNv40 / THU_TU_NUT_NOI);
+    static int PhutMoiVong => Mathf.Max(1, NhiemVuChinhConfig.Lay().giayMoiVongNv40 / 60);
 
     int ConMoPhongCh() => Mathf.Max(0, NhiemVuChinhConfig.Lay().soLanMoPhongNv40 - moPhongThiCh);
     /// <summary>Tên vòng đang thi — cùng một chỗ cho bài kiểm và kết quả để khỏi chênh chữ.</summary>

@@ -34,7 +34,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
 
         string ghi = xong && nguon != null
             ? L.F("Mặt sau ghi: \"{0}\"", L.T(nguon.tieuDe)) + "\n\n" + L.T(nguon.ke)
-            : L.F("Tấm ảnh rách thành {0} mảnh. Ghép xong trong {1} phút {2} giây, quá giờ keo khô là mảnh lại bung ra, phải ghép lại.", cau.soCotNv9 * cau.soCotNv9, cau.giayGhepNv9 / THU_TU_NUT_NOI, cau.giayGhepNv9 % THU_TU_NUT_NOI);
+            : L.F("Tấm ảnh rách thành {0} mảnh. Ghép xong trong {1} phút {2} giây, quá giờ keo khô là mảnh lại bung ra, phải ghép lại.", cau.soCotNv9 * cau.soCotNv9, cau.giayGhepNv9 / 60, cau.giayGhepNv9 % 60);
         TextMeshProUGUI giuaGhe = GiaoDienChung.Chu(p, "Ghi", ghi, new Vector2(195, 20), new Vector2(CO_KHUNG_GHEP, 200), 23f, GiaoDienChung.KEM, TextAlignmentOptions.TopLeft, false);
         giuaGhe.enableAutoSizing = true;
         giuaGhe.fontSizeMin = 15f;
