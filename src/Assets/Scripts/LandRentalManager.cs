@@ -37,6 +37,9 @@ public class LandRentalManager : NetworkBehaviour
     [Tooltip("Tat ca LandPlotGroup trong scene Land")]
     public List<LandPlotGroup> allPlotGroups = new List<LandPlotGroup>();
 
+    // Chưa nạp được hợp đồng từ DB thì chưa cho thuê (tránh cho thuê lại mảnh đang có người thuê)
+    private bool daNapHopDong;
+
     // ═══════════════════════════════════════════════════════════
     // LIFECYCLE
     // ═══════════════════════════════════════════════════════════
@@ -95,6 +98,8 @@ public class LandRentalManager : NetworkBehaviour
         if (DatabaseManager.Instance == null) return;
 
         var rentals = DatabaseManager.Instance.LoadAllActiveRentals();
+        if (rentals == null) return;
+        daNapHopDong = true;
         foreach (var rental in rentals)
         {
             // Tìm LandPlotGroup theo ID
@@ -188,6 +193,8 @@ public class LandRentalManager : NetworkBehaviour
 
         LandPlotGroup group = FindGroupById(plotGroupId);
         if (group == null) { TargetRentResult(conn, false, "Khong tim thay manh dat nay!"); return; }
+        if (!daNapHopDong) LoadAllRentalsFromDB(); // lúc khởi động nạp lỗi: nạp lại
+        if (!daNapHopDong) { TargetRentResult(conn, false, "Lỗi hệ thống, vui lòng thử lại!"); return; }
         if (group.isRented.Value) { TargetRentResult(conn, false, "Mảnh đất này đã có người thuê rồi!"); return; }
 
         // Mỗi người chỉ được 1 mảnh

@@ -220,7 +220,7 @@ public partial class DatabaseManager : MonoBehaviour
                     }
                 }
             }
-            catch (Exception ex) { Debug.LogError("[LandRental DB] LoadAllActiveRentals: " + ex.Message); }
+            catch (Exception ex) { Debug.LogError("[LandRental DB] LoadAllActiveRentals: " + ex.Message); return null; }
         }
         return records;
     }
