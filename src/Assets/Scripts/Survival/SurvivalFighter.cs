@@ -132,7 +132,6 @@ public class SurvivalFighter : NetworkBehaviour
             if (Time.time >= keoBatDau)
             {
                 den = Vector2.MoveTowards(tu, keoDen, keoToc * buoc);
-                if ((den - keoDen).sqrMagnitude < 1e-4f) dangKeo = false;
             }
         }
         else if (dayCon.sqrMagnitude > 1e-4f)
@@ -148,6 +147,11 @@ public class SurvivalFighter : NetworkBehaviour
             diChuyen = true;
         }
         if (den != tu) transform.position = xuyen ? den : SurvivalVaCham.Truot(tu, den, BAN_KINH_THAN);
+        if (dangKeo && Time.time >= keoBatDau)
+        {
+            Vector2 thuc = transform.position;
+            if ((thuc - keoDen).sqrMagnitude < 1e-4f || (thuc - den).sqrMagnitude > 1e-4f) dangKeo = false;
+        }
 
         // Đồng bộ những gì máy khách cần vẽ
         if (laHon.Value != n.laHon) laHon.Value = n.laHon;
