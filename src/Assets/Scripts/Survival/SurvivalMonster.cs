@@ -358,8 +358,10 @@ public class SurvivalMonster : NetworkBehaviour
         }
         else
         {
-            transform.position = Vector3.MoveTowards(
-                transform.position, dich, Toc * 0.6f * buoc);
+            Vector2 truoc = transform.position;
+            DiToi(dich, Toc * 0.6f * buoc);
+            // Vướng vật cản thì coi như tới nơi, lát sau chọn đích khác.
+            if ((Vector2)transform.position == truoc) dich = truoc;
         }
     }
 }
