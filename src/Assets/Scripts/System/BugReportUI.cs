@@ -31,10 +31,10 @@ public class BugReportUI : MonoBehaviour
     [SerializeField] private TextMeshProUGUI detailAdminReplyTxt;
     [SerializeField] private TextMeshProUGUI detailDateTxt;
     [SerializeField] private Button detailCloseBtn;
-    private TMP_InputField adminReplyInput;
-    private Button adminReplyBtn;
-    private Button detailDeleteBtn;
-    private Button tabAdminBtn;
+    [SerializeField] private TMP_InputField adminReplyInput;
+    [SerializeField] private Button adminReplyBtn;
+    [SerializeField] private Button detailDeleteBtn;
+    [SerializeField] private Button tabAdminBtn;
     private bool laAdmin;
 
     [Header("Tab & Header References")]
@@ -88,6 +88,7 @@ public class BugReportUI : MonoBehaviour
         else
         {
             isInitialized = true;
+            DatQuyenAdmin(laAdmin);
             WireEvents();
         }
 
