@@ -74,6 +74,12 @@ public class EquipmentShopUI : MonoBehaviour
 
     private List<GameObject> spawnedRows = new List<GameObject>();
 
+    // Cau hinh goc cua GridLayoutGroup, de tra lai khi tab de 0.
+    private bool daLuuLuoiGoc;
+    private Vector2 coOGoc;
+    private GridLayoutGroup.Constraint constraintGoc;
+    private int soCotGoc;
+
     private void Awake()
     {
         if (Instance == null)
@@ -203,20 +209,29 @@ public class EquipmentShopUI : MonoBehaviour
         if (contentParent == null) return;
         GridLayoutGroup grid = contentParent.GetComponent<GridLayoutGroup>();
         if (grid == null) return;
+        if (!daLuuLuoiGoc)
+        {
+            daLuuLuoiGoc = true;
+            coOGoc = grid.cellSize;
+            constraintGoc = grid.constraint;
+            soCotGoc = grid.constraintCount;
+        }
 
         Vector2 o = showingGeneral
             ? (coTheVatPham.sqrMagnitude > 0.01f ? coTheVatPham : coTheTrangBi)
             : coTheTrangBi;
-        if (o.sqrMagnitude > 0.01f)
-        {
-            grid.cellSize = o;
-        }
+        grid.cellSize = o.sqrMagnitude > 0.01f ? o : coOGoc;
 
         int socot = showingGeneral ? soCotVatPham : soCotTrangBi;
         if (socot > 0)
         {
             grid.constraint = GridLayoutGroup.Constraint.FixedColumnCount;
             grid.constraintCount = socot;
+        }
+        else
+        {
+            grid.constraint = constraintGoc;
+            grid.constraintCount = soCotGoc;
         }
     }
 
