@@ -327,7 +327,7 @@ public class WorldSaveManager : MonoBehaviour
                 GameSave.FarmPlotSaveData existing = null;
                 foreach (var s in cachedPlots)
                 {
-                    if (Vector2.Distance(plot.transform.position, new Vector2(s.posX, s.posY)) < 0.1f)
+                    if ((string.IsNullOrEmpty(s.sceneName) || s.sceneName == scene) && Vector2.Distance(plot.transform.position, new Vector2(s.posX, s.posY)) < 0.1f)
                     {
                         existing = s;
                         break;
@@ -367,7 +367,7 @@ public class WorldSaveManager : MonoBehaviour
                 GameSave.TroughSaveData existing = null;
                 foreach (var s in cachedTroughs)
                 {
-                    if (Vector2.Distance(trough.transform.position, new Vector2(s.posX, s.posY)) < 0.1f)
+                    if ((string.IsNullOrEmpty(s.sceneName) || s.sceneName == trough.gameObject.scene.name) && Vector2.Distance(trough.transform.position, new Vector2(s.posX, s.posY)) < 0.1f)
                     {
                         existing = s;
                         break;
@@ -424,9 +424,10 @@ public class WorldSaveManager : MonoBehaviour
         }
 
         // 3. Quét và cập nhật cache Chợ & Sức chứa Thú (Town Projects)
-        List<GameSave.ProjectContributionSaveData> contributionsSerializable = new List<GameSave.ProjectContributionSaveData>();
+        List<GameSave.ProjectContributionSaveData> contributionsSerializable = TownManager.Instance != null ? new List<GameSave.ProjectContributionSaveData>() : cachedContributions;
         if (TownManager.Instance != null)
         {
+            cachedContributions = contributionsSerializable;
             cachedMaxAnimalCapacity = TownManager.Instance.maxAnimalCapacity.Value;
             cachedProjects.Clear();
             foreach (var proj in TownManager.Instance.projects)
