@@ -176,6 +176,7 @@ public class BeeSwarm : MonoBehaviour
         }
 
         PlayerStats prey = aggro ? NearestPlayer(diveDetectRadius) : null;
+        PlayerStats chasePrey = aggro ? NearestPlayer(Mathf.Max(diveDetectRadius, giveUpRadius)) : null;
 
         for (int i = 0; i < bees.Count; i++)
         {
@@ -209,10 +210,10 @@ public class BeeSwarm : MonoBehaviour
                     TickFlyHome(b);
                     break;
                 case BeeState.Dive:
-                    TickDive(b, prey);
+                    TickDive(b, chasePrey);
                     break;
                 case BeeState.HoverPlayer:
-                    TickHoverPlayer(b, prey);
+                    TickHoverPlayer(b, chasePrey);
                     break;
                 case BeeState.ReturnHome:
                     TickFlyHome(b);
