@@ -30,7 +30,7 @@ public class ChiMotEventSystem : MonoBehaviour
     static void DonDep()
     {
         var all = FindObjectsByType<EventSystem>(FindObjectsSortMode.None);
-        if (all.Length <= 1) return;
+        if (all.Length == 0) return;
 
         // Giữ bản trong scene giao diện nếu có, không thì giữ bản đầu tiên.
         EventSystem keep = null;
@@ -39,6 +39,7 @@ public class ChiMotEventSystem : MonoBehaviour
             if (e != null && e.gameObject.scene.name == "UIScene") { keep = e; break; }
         }
         if (keep == null) keep = all[0];
+        keep.enabled = true;
 
         foreach (var e in all)
         {
