@@ -376,7 +376,8 @@ public class NPCMerchantManager : NetworkBehaviour
             int maxStack = itemBluep.maxStack > 0 ? itemBluep.maxStack : 99;
             foreach (var item in inv.items)
             {
-                if (item != null && item.itemName.Equals(itemBluep.itemName, System.StringComparison.OrdinalIgnoreCase) && item.amount < maxStack)
+                if (item != null && item.itemName.Equals(itemBluep.itemName, System.StringComparison.OrdinalIgnoreCase) && item.amount < maxStack
+                    && string.IsNullOrEmpty(item.instanceId) && !item.CoHeSoRieng() && item.upgradeLevel == 0 && !item.CoDaNao && item.expireAbsDay == 0)
                 {
                     coForAnGop = true;
                     break;
@@ -398,7 +399,8 @@ public class NPCMerchantManager : NetworkBehaviour
             int maxStack = itemBluep.maxStack > 0 ? itemBluep.maxStack : 99;
             foreach (var item in inv.items)
             {
-                if (item != null && item.itemName.Equals(itemBluep.itemName, System.StringComparison.OrdinalIgnoreCase) && item.amount < maxStack)
+                if (item != null && item.itemName.Equals(itemBluep.itemName, System.StringComparison.OrdinalIgnoreCase) && item.amount < maxStack
+                    && string.IsNullOrEmpty(item.instanceId) && !item.CoHeSoRieng() && item.upgradeLevel == 0 && !item.CoDaNao && item.expireAbsDay == 0)
                 {
                     item.amount += 1;
                     daGopVaoODoSan = true;

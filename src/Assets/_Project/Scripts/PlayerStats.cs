@@ -88,11 +88,13 @@ public partial class PlayerStats : NetworkBehaviour
         int remaining = amount;
 
         // 1) Ưu tiên xếp thêm vào ô cùng loại chưa đầy.
-        if (itemData.isStackable)
+        if (itemData.isStackable && itemData.type != ItemData.ItemType.Pet)
         {
             foreach (var exist in inv.items)
             {
-                if (exist != null && ItemNameMatches(exist.itemName, itemData.itemName) && exist.amount < sizeLimit)
+                if (exist != null && ItemNameMatches(exist.itemName, itemData.itemName) && exist.amount < sizeLimit
+                    && string.IsNullOrEmpty(exist.instanceId) && !exist.CoHeSoRieng() && exist.upgradeLevel == 0
+                    && !exist.CoDaNao && exist.expireAbsDay == 0)
                 {
                     int space = Mathf.Min(sizeLimit - exist.amount, remaining);
                     exist.amount += space;
@@ -138,7 +140,9 @@ public partial class PlayerStats : NetworkBehaviour
         if (itemData.isStackable && !isPet)
             foreach (var exist in inv.items)
             {
-                if (exist != null && ItemNameMatches(exist.itemName, itemData.itemName) && exist.amount < sizeLimit)
+                if (exist != null && ItemNameMatches(exist.itemName, itemData.itemName) && exist.amount < sizeLimit
+                    && string.IsNullOrEmpty(exist.instanceId) && !exist.CoHeSoRieng() && exist.upgradeLevel == 0
+                    && !exist.CoDaNao && exist.expireAbsDay == 0)
                 {
                     remaining -= Mathf.Min(sizeLimit - exist.amount, remaining);
                     if (remaining <= 0) return amount;
@@ -426,7 +430,7 @@ public partial class PlayerStats : NetworkBehaviour
             {
                 if (remaining <= 0) break;
                 if (exist == null || !exist.itemName.Equals(mon.itemName, StringComparison.OrdinalIgnoreCase)) continue;
-                if (!string.IsNullOrEmpty(exist.instanceId) || exist.CoHeSoRieng() || exist.upgradeLevel != 0 || exist.CoDaNao) continue;
+                if (!string.IsNullOrEmpty(exist.instanceId) || exist.CoHeSoRieng() || exist.upgradeLevel != 0 || exist.CoDaNao || exist.expireAbsDay != mon.expireAbsDay) continue;
                 int space = Mathf.Min(remaining, sizeLimit - exist.amount);
                 if (space > 0) { exist.amount += space; remaining -= space; }
             }
