@@ -664,6 +664,27 @@ public partial class InventoryTests : IDisposable
     }
 
     [Fact]
+    public void TwoQuickMergesAtTheGemMergersPanelLeaveNoDimOverTheScreen()
+    {
+        var p = game.Login(Bag(("Ngọc Lục Bảo Cấp 1", 2), ("Ngọc Hồng Ngọc Cấp 1", 2), ("Ngọc Lam Bảo Cấp 1", 2), ("Ngọc Hoàng Ngọc Cấp 1", 2)) + ", huong_dan = 1000");
+        Assert.True(GameHost.RunUntil(() => Shown(3) == "Ngọc Hoàng Ngọc Cấp 1x2"), Shown(3));
+        string rainbow = GemUpgradeManager.Instance.GetRecipes().Single(r => r.ma == "CAUVONG_1").displayName;
+        p.transform.position = Scenes.GemNpcAt;
+        PlayerLoopStandIn.SendMessage(GameObject.Find("NPC_ThoGhepNgoc"), "OnMouseDown");
+        var ui = GemUpgradeUI.Instance;
+        var row = ui.contentParent.GetComponentsInChildren<UnityEngine.UI.Button>()
+            .First(b => b.GetComponentInChildren<TMPro.TextMeshProUGUI>().text.StartsWith(rainbow));
+
+        // Pressed twice before the first result is back: both merges are made, one effect after the other.
+        row.onClick.Invoke();
+        row.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => !ui.mainPanel.activeSelf));
+        Assert.True(GameHost.RunUntil(() => p.ServerCountItem("Ngọc Thất Sắc Cấp 1") == 2, 5f), Row(p));
+        Assert.True(GameHost.RunUntil(() => ui.mainPanel.activeSelf, 15f), "the panel opens again");
+        Assert.Null(GameObject.Find("GemMergeOverlay"));
+    }
+
+    [Fact]
     public void LoginDropsItemsNoLongerInTheGameAndUnequipsWrongSlots()
     {
         var p = game.Login("inventory_data = '{\"unlockedSlots\":30,\"items\":[{\"itemName\":\"MonDaBo\",\"amount\":2},{\"itemName\":\"Củ Cải Trắng\",\"amount\":1}],"

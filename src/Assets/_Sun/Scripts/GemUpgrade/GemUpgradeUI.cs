@@ -72,6 +72,7 @@ public class GemUpgradeUI : MonoBehaviour
 
     Canvas parentCanvas;
     Coroutine animCoroutine;
+    GameObject mergeOverlay;
     readonly List<GameObject> spawnedRows = new List<GameObject>();
     // Viên đang ghép. Dùng để biết cần bao nhiêu viên sẽ chụm vào giữa.
     GemUpgradeManager.GemRecipe dangGhep;
@@ -494,6 +495,7 @@ public class GemUpgradeUI : MonoBehaviour
         CloseUI();
 
         if (animCoroutine != null) StopCoroutine(animCoroutine);
+        if (mergeOverlay != null) Destroy(mergeOverlay);
         animCoroutine = StartCoroutine(RoutineMergeEffect(success, sourceName, resultName));
     }
 
@@ -507,6 +509,7 @@ public class GemUpgradeUI : MonoBehaviour
         Sprite srcSprite = srcData != null ? srcData.icon : null;
 
         GameObject overlay = new GameObject("GemMergeOverlay");
+        mergeOverlay = overlay;
         overlay.transform.SetParent(cv.transform, false);     // cha phải là Canvas
         overlay.transform.SetAsLastSibling();        // vẽ sau cùng cho che được bảng đang mở
 
@@ -594,13 +597,13 @@ public class GemUpgradeUI : MonoBehaviour
             {
                 if (gem != null) gem.gameObject.SetActive(false);
             }
-            yield return StartCoroutine(RoutineShowReward(cRt, resultName));
+            yield return RoutineShowReward(cRt, resultName);
         }
         else
         {
             // Thất bại thì hỏng mất bao nhiêu viên, từng đó văng ra
             int lost = cauVong ? N : 2;
-            yield return StartCoroutine(RoutineFailScatter(gems, lost));
+            yield return RoutineFailScatter(gems, lost);
         }
 
         Destroy(overlay);
