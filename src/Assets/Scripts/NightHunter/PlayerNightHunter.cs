@@ -123,8 +123,9 @@ public class PlayerNightHunter : NetworkBehaviour
         record = new NightHunterRecord();
         if (DatabaseManager.Instance != null)
         {
-            DatabaseManager.Instance.LoadNightHunter(
-                stats.accountUsername, out long souls, out string json, out int locked);
+            if (!DatabaseManager.Instance.LoadNightHunter(
+                stats.accountUsername, out long souls, out string json, out int locked))
+            { record = null; return false; } // lỗi đọc DB: không coi như hồ sơ mới, kẻo lưu đè mất tiến độ
             record.souls = souls;
             record.lastLockedNight = locked;
             if (!string.IsNullOrEmpty(json))

@@ -51,7 +51,7 @@ public partial class DatabaseManager : MonoBehaviour
                         }
                 }
             }
-            catch (Exception ex) { Debug.LogError("[Market DB] LoadWallet: " + ex.Message); }
+            catch (Exception ex) { Debug.LogError("[Market DB] LoadWallet: " + ex.Message); return null; }
         }
         return w;
     }
@@ -166,12 +166,12 @@ public partial class DatabaseManager : MonoBehaviour
         xong_EnsureNightHunterTable = true;
     }
 
-    /// <summary> Đọc linh hồn / upgrades / lock của 1 account. Không có: trả về mặc định. </summary>
-    public void LoadNightHunter(string username, out long souls, out string upgradesJson,
+    /// <summary> Đọc linh hồn / upgrades / lock của 1 account. Không có: trả về mặc định. Lỗi DB: trả về false. </summary>
+    public bool LoadNightHunter(string username, out long souls, out string upgradesJson,
                                 out int lastLockedNight)
     {
         souls = 0; upgradesJson = ""; lastLockedNight = -1;
-        if (string.IsNullOrEmpty(username)) return;
+        if (string.IsNullOrEmpty(username)) return true;
         using (var conn = new MySqlConnection(connectionString))
         {
             try
@@ -193,8 +193,9 @@ public partial class DatabaseManager : MonoBehaviour
                     }
                 }
             }
-            catch (Exception ex) { Debug.LogError("[NightHunter DB] LoadNightHunter: " + ex.Message); }
+            catch (Exception ex) { Debug.LogError("[NightHunter DB] LoadNightHunter: " + ex.Message); return false; }
         }
+        return true;
     }
 
     /// <summary> Ghi (upsert) linh hồn / upgrades / lock. </summary>
