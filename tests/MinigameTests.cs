@@ -1129,6 +1129,40 @@ public class MinigameTests : IDisposable
     }
 
     [Fact]
+    public void InHisBagHeTapsTheSwordAndDragsTheHammerOntoTheStoneInItsSocket()
+    {
+        var players = SurvivalFight();
+        var m = SurvivalMatchManager.Instance;
+        // He carries a sword with a Blood Stone in it and a stone hammer.
+        var me = m.Lay(players[2].accountUsername);
+        var kiem = SurvivalCatalog.Tao("vk_kiem", SVBac.Kha);
+        var da = SurvivalCatalog.Tao("da_mau", SVBac.Thuong);
+        kiem.CamDa(da);
+        var bua = SurvivalCatalog.Tao("th_buathaoda", SVBac.Thuong);
+        me.Nhet(kiem);
+        me.Nhet(bua);
+        m.GuiTui(players[2].accountUsername);
+        TestGame.Act(players[2]);
+
+        // The bag's button opens it; he taps the sword (its socket shows the stone), drags the hammer and lets it go on that socket.
+        Assert.True(GameHost.RunUntil(() => PlayerSurvival.CoDuLieuTui && PlayerSurvival.TuiCuoi.baLo.Any(x => x.maRieng == bua.maRieng), 1f), "his bag");
+        Serialized.Get<UnityEngine.UI.Button>(SurvivalHUD.Instance, "btnBaLo").onClick.Invoke();
+        var bag = SurvivalBagUI.Instance;
+        SVO Cell(int maRieng, bool socket) => bag.GetComponentsInChildren<SVO>().FirstOrDefault(o => o.mon.maRieng == maRieng && o.laOCam == socket);
+        var e = new UnityEngine.EventSystems.PointerEventData(null) { clickCount = 1 };
+        Cell(kiem.maRieng, false).GetComponent<SVKeoTha>().OnPointerClick(e);
+        Assert.NotNull(Cell(da.maRieng, true));
+        var hammer = Cell(bua.maRieng, false).GetComponent<SVKeoTha>();
+        hammer.OnBeginDrag(e);
+        var socket = Cell(da.maRieng, true);
+        Assert.NotNull(socket);
+        socket.GetComponent<SVKeoTha>().OnDrop(e);
+        Assert.True(GameHost.RunUntil(() => Noticed("Đã rút Đá Máu ra nguyên vẹn."), 1f), string.Join("\n", notices));
+        Assert.Contains(PlayerSurvival.TuiCuoi.baLo, x => x.ma == "da_mau");
+        Assert.DoesNotContain(PlayerSurvival.TuiCuoi.baLo, x => x.ma == "th_buathaoda");
+    }
+
+    [Fact]
     public void TheFogClosesInAndStripsAStoneFromWhoStaysOutSuppliesFallInTheSafeZoneAndTheBossesRiseAgain()
     {
         var players = SurvivalFight();

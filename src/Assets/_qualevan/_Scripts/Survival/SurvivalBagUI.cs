@@ -492,14 +492,14 @@ public class SurvivalBagUI : MonoBehaviour
         s.bang = this;
     }
 
-    /// <summary>Bắt đầu kéo: nhớ món đang kéo, chọn luôn món đó để hiện chi
-    /// tiết, rồi bật ảnh bám theo ngón tay.</summary>
+    /// <summary>Bắt đầu kéo: nhớ món đang kéo, chọn món đó để hiện chi tiết
+    /// nếu chưa chọn món nào, rồi bật ảnh bám theo ngón tay.</summary>
     public void BatDauKeo(SVO o)
     {
         if (o == null || o.mon.Rong) return;
         maRiengDangKeo = o.mon.maRieng;
 
-        ChonMon(o);
+        if (maRiengDangChon < 0) ChonMon(o);
 
         if (anhKeo == null) return;
         Sprite ha = SurvivalIcon.Lay(o.mon);
