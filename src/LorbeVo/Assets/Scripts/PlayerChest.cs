@@ -508,8 +508,8 @@ public class PlayerChest : NetworkBehaviour
         int conCan = soLuong;
 
         ItemData itemInfo = ItemData.FindItem(mon.itemName);
-        int mucToi = itemInfo != null && itemInfo.isStackable && itemInfo.maxStack > 0
-            ? itemInfo.maxStack : 1;
+        int mucToi = itemInfo != null && itemInfo.isStackable
+            ? (itemInfo.maxStack > 0 ? itemInfo.maxStack : 99) : 1;
 
         foreach (InventoryItemData o in ruong.items)
         {
