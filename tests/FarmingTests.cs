@@ -642,6 +642,21 @@ public partial class FarmingTests : IDisposable
     }
 
     [Fact]
+    public void AHarvestThatDoesNotFitInTheFullBagIsSentByMail()
+    {
+        var p = game.Login(row: Items(Enumerable.Repeat(("ComRang", 99), 29).Append((Hat, 2)).ToArray()) + ", is_admin = 1");
+        var plot = Plot(0);
+        PlantAt(p, plot);
+        p.CmdAdminTimeSpace(1, "");
+        Assert.True(GameHost.RunUntil(() => plot.currentStage.Value == 2, 2f), "ripe");
+
+        Click(p, plot);   // ba lô đầy (30 ô): củ cải thu được đi qua thư
+        Assert.True(GameHost.RunUntil(() => plot.currentState.Value == FarmPlot.PlotState.Dead, 2f), "harvested");
+        Assert.Equal(0, p.ServerCountItem(Cu));
+        Assert.Contains(p.GetComponent<PlayerMailbox>().mailbox, m => m.itemName == Cu && m.itemAmount == 3 && !m.isClaimed);
+    }
+
+    [Fact]
     public void TheCookbookShowsTheAccountsUnlockedRecipesWithTheirIngredients()
     {
         var p = game.Login(row: "cooking_data = '{\"unlockedRecipes\":[\"CanhChua\"]}'");

@@ -420,6 +420,14 @@ public class FarmInteraction : MonoBehaviour
             int ownerLeft = ownerQty > 0 ? stats.ServerAddItem(plant.harvestItem, ownerQty) : 0;
             if (ownerLeft > 0)
                 stats.TargetAddItemToBackpack(conn, plant.harvestItem, ownerLeft);
+            int harvestOverflow = ownerQty - ownerLeft;
+            if (harvestOverflow > 0)
+            {
+                PlayerMailbox harvestMb = stats.GetComponent<PlayerMailbox>();
+                if (harvestMb != null)
+                    harvestMb.SendMail("Nông sản thu hoạch", "Ba lô đầy nên nông sản được gửi qua thư.",
+                        0, 0, plant.harvestItem.itemName, harvestOverflow);
+            }
             
             if (compensation > 0)
             {
