@@ -13,6 +13,17 @@ public class HieuUngNongTrai : MonoBehaviour
     private SpriteRenderer[] giot;
     private Vector3[] batDau;
     private float tuoi;
+    private static Sprite spriteGiot;
+
+    private static Sprite LaySpriteGiot()
+    {
+        if (spriteGiot == null)
+        {
+            var tex = Texture2D.whiteTexture;
+            spriteGiot = Sprite.Create(tex, new Rect(0, 0, tex.width, tex.height), new Vector2(0.5f, 0.5f), tex.width);
+        }
+        return spriteGiot;
+    }
 
     /// <summary>Giọt nước rơi xuống ô đất vừa tưới.</summary>
     public static void Tuoi(FarmPlot p)
@@ -35,6 +46,7 @@ public class HieuUngNongTrai : MonoBehaviour
             g.transform.localPosition = batDau[i];
             g.transform.localScale = Vector3.one * 0.08f;
             giot[i] = g.AddComponent<SpriteRenderer>();
+            giot[i].sprite = LaySpriteGiot();
             giot[i].color = MAU_NUOC;
             giot[i].sortingOrder = 5;
         }
