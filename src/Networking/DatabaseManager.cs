@@ -65,7 +65,7 @@ public partial class DatabaseManager : MonoBehaviour
                     tx.Commit();
                 }
             }
-            catch (Exception e) { Debug.LogError("[Lottery DB] BuyLotteryTickets error: " + e.Message); }
+            catch (Exception e) { Debug.LogError("[Lottery DB] BuyLotteryTickets error: " + e.Message); inserted = 0; }
         }
         return inserted;
     }
