@@ -36,7 +36,7 @@ public class ThuCuoiUI : MonoBehaviour
 
     void Update()
     {
-        if (nutThu != null && (nutThu.rt == null || nutChup == null)) { nutThu = nutBong = nutTu = null; nutChup = null; bang = null; chuBang = null; bangTu = null; }
+        if (nutThu != null && (nutThu.rt == null || nutChup == null)) { nutThu = nutBong = nutTu = null; nutChup = null; bang = null; chuBang = null; if (bangTu != null) UnityEngine.Object.Destroy(bangTu); bangTu = null; }
         var me = PlayerStats.Instance;
         string idT = me != null ? me.thuCuoiId.Value ?? "" : "";
         string idB = me != null ? me.bongBayId.Value ?? "" : "";
