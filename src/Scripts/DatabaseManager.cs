@@ -278,7 +278,7 @@ public partial class DatabaseManager : MonoBehaviour
                     using (MySqlCommand c = new MySqlCommand(
                         "INSERT INTO su_kien_nguoi (ma, dot, username, ten, diem, loc, ngay_hai, cap_nhat) " +
                         "VALUES (@m, @d, @u, @t, @di, @l, @n, @c) " +
-                        "ON DUPLICATE KEY UPDATE ten=@t, diem=@di, loc=@l, ngay_hai=@n, cap_nhat=IF(loc<>@l, @c, cap_nhat);", conn))
+                        "ON DUPLICATE KEY UPDATE cap_nhat=IF(loc<>@l, @c, cap_nhat), ten=@t, diem=@di, loc=@l, ngay_hai=@n;", conn))
                     {
                         c.Parameters.AddWithValue("@m", ma);
                         c.Parameters.AddWithValue("@d", dot);
