@@ -549,6 +549,23 @@ public partial class FarmingTests : IDisposable
             "mining_data: " + TestGame.Text("SELECT mining_data FROM accounts WHERE username = @u", p.accountUsername));
     }
 
+    [Fact]
+    public void TheLastChipsOfTheRepairTakeOnlyWhatTheRefineryStillNeeds()
+    {
+        var p = game.Login(row: Items(("Chip Hỏng", 15)) + ", mining_data = '{\"contributedChips\":295}'");
+        var ui = RefineryUIManager.Instance;
+        var machine = p.GetComponent<PlayerRefineryMachine>();
+        ClickRefinery(p);
+        GameHost.Frame(2);
+        Assert.True(ui.panelRepair.activeSelf, "broken: the repair panel");
+
+        // Nạp 10 khi máy chỉ còn thiếu 5: máy lấy 5, ba lô giữ 10.
+        ui.btnContribute10.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => machine.isRepaired.Value, 2f), "repaired");
+        Assert.Equal(300, machine.contributedChips.Value);
+        Assert.Equal(10, p.ServerCountItem("Chip Hỏng"));
+    }
+
     // Đồng hồ game sang từng giờ (lệnh đặt giờ của admin, phát sự kiện qua giờ như lúc đồng hồ tự sang).
     static void Hours(int count)
     {

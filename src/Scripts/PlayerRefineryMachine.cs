@@ -659,6 +659,7 @@ public class PlayerRefineryMachine : NetworkBehaviour
             return;
         }
 
+        amount = Mathf.Min(amount, Mathf.Max(0, requiredChipsCount - contributedChips.Value));
         int remainingToDeduct = amount;
         for (int i = inv.items.Count - 1; i >= 0; i--)
         {
