@@ -56,6 +56,20 @@ public partial class InventoryTests : IDisposable
     }
 
     [Fact]
+    public void SplittingATimedStackKeepsItsExpiryOnBothStacks()
+    {
+        var p = game.Login("inventory_data = '{\"unlockedSlots\":30,\"items\":[{\"itemName\":\"ThuocHoiMau\",\"amount\":3,\"expireAbsDay\":2000000000}]}'");
+        Assert.True(GameHost.RunUntil(() => Shows("ThuocHoiMaux3")), Shown(0));
+        Inv.openBackpackBtn.onClick.Invoke();
+        Inv.ShowActionMenu(Slot(0));
+        Inv.btnSplit.onClick.Invoke();
+        Inv.splitSlider.value = 1;
+        Inv.btnSplitOK.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Row(p) == "ThuocHoiMaux2,ThuocHoiMaux1", 5f), Row(p));
+        Assert.All(Saved(p).items, i => Assert.Equal(2000000000, i.expireAbsDay));
+    }
+
+    [Fact]
     public void UnlockingBagSlotsCostsDiamondsAndIsRefusedWhenTooPoor()
     {
         var p = game.Login("diamonds = 40");

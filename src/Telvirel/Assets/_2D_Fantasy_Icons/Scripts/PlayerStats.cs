@@ -218,7 +218,9 @@ public partial class PlayerStats : NetworkBehaviour
         }
 
         mon.amount -= splitAmount;
-        inv.items.Insert(slotIndex + 1, new InventoryItemData { itemName = mon.itemName, amount = splitAmount });
+        InventoryItemData moi = new InventoryItemData { itemName = mon.itemName, amount = splitAmount };
+        moi.CopyStatsFrom(mon);
+        inv.items.Insert(slotIndex + 1, moi);
         SaveAndPushInventory(inv);
     }
 
