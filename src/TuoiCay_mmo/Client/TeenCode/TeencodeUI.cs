@@ -36,6 +36,7 @@ public class TeencodeUI : MonoBehaviour
     readonly List<byte> nhap = new List<byte>();   // bài / bình luận đang soạn: dãy mã icon
     byte loaiNhap;
     bool kemDat;
+    string dapAnNhap = "", traLoiPk = "";   // chữ đang gõ ở ô đáp án câu đố / ô trả lời PK
 
     void Awake()
     {
@@ -94,11 +95,11 @@ public class TeencodeUI : MonoBehaviour
     void NhanBinhLuan(long id, TcBlDong[] ds) { if (id == baiMo) { binhLuan = ds; Ve(); } }
     void NhanHoSo(TcHoSoDong h) { hoSo = h; Ve(); }
     void NhanShop(TcShopDong[] ds) { shop = ds; Ve(); }
-    void NhanPk(TcPkDong d) { pk = d; Ve(); }
+    void NhanPk(TcPkDong d) { if (pk == null || d == null || pk.cau != d.cau || pk.trangThai != d.trangThai) traLoiPk = ""; pk = d; Ve(); }
     void NhanBxh(TcBxhDong[] ds) { bxh = ds; Ve(); }
     void NhanGiaoDien(TcGiaoDienDong g) { giaoDien = g; Ve(); }
     void NhanKho(int[] ids, int[] so) { khoId = ids; khoSo = so; Ve(); }
-    void NhanDaDang() { nhap.Clear(); kemDat = false; if (bang != null && gameObject.activeSelf) DoiThe(0); }
+    void NhanDaDang() { nhap.Clear(); kemDat = false; dapAnNhap = ""; if (bang != null && gameObject.activeSelf) DoiThe(0); }
 
     void Ve() { if (bang != null && gameObject.activeSelf) VeNoiDung(); }
 
@@ -275,6 +276,8 @@ public class TeencodeUI : MonoBehaviour
                 () => { loaiNhap = loai; VeNoiDung(); }).GetComponent<Image>(), l == loaiNhap);
         }
         TMP_InputField oDapAn = TcUi.ONhap(noiDung, "ODapAn", new Vector2(220f, 320f), new Vector2(420f, 52f), L.T("Đáp án câu đố (2–24 ký tự)"), 18f, 24);
+        oDapAn.text = dapAnNhap;
+        oDapAn.onValueChanged.AddListener(s => dapAnNhap = s);
         oDapAn.gameObject.SetActive(loaiNhap == 1);
         Nut(noiDung, "KemDat", kemDat ? L.T("Kèm Đất Kỷ Niệm: có") : L.T("Kèm Đất Kỷ Niệm: không"), new Vector2(570f, 320f), new Vector2(260f, 52f),
             () => { kemDat = !kemDat; VeNoiDung(); });
@@ -359,6 +362,8 @@ public class TeencodeUI : MonoBehaviour
         {
             VeIcon(noiDung, "CauPk", pk.icon, new Vector2(-600f, 130f), 40f);
             TMP_InputField oTraLoi = TcUi.ONhap(noiDung, "OTraLoi", new Vector2(-200f, 60f), new Vector2(500f, 56f), L.T("Đáp án"), 20f, 24);
+            oTraLoi.text = traLoiPk;
+            oTraLoi.onValueChanged.AddListener(s => traLoiPk = s);
             Nut(noiDung, "TraLoi", L.T("Trả lời"), new Vector2(200f, 60f), new Vector2(220f, 56f), () => Ps?.CmdTcPkTraLoi(oTraLoi.text));
         }
         RectTransform ruot = TcUi.Cuon(noiDung, "Bxh", new Vector2(0f, -180f), new Vector2(1000f, 300f), 4f, out _);
