@@ -1214,6 +1214,42 @@ public class MinigameTests : IDisposable
     }
 
     [Fact]
+    public void HisSwordRingCutsDownAFoesFrostTowerAndTheMatchTicksOn()
+    {
+        var players = SurvivalFight();
+        var m = SurvivalMatchManager.Instance;
+        var errors = new List<string>();
+        Application.LogCallback onLog = (text, stack, type) => { if (type == LogType.Exception) errors.Add(text); };
+        Application.logMessageReceived += onLog;
+        // Beyond the map's edge, where no monster roams: the first raises his Frost Tower (his ultimate, his Nộ full) and steps away.
+        var at = SurvivalConfig.TAM_BAN_DO + new Vector2(150f, 0f);
+        var a = m.Lay(players[0].accountUsername);
+        var fa = m.LayHinh(players[0].accountUsername);
+        m.LayHinh(players[1].accountUsername).transform.position = (Vector3)(at + new Vector2(0f, 20f));
+        fa.transform.position = at;
+        a.tuyetKy = "tk_trusuong";
+        m.NapNo(a, SurvivalConfig.NO_TOI_DA);
+        TestGame.Act(players[0]);
+        fa.CmdTuyetKy(Vector2.right);
+        var trieuHoi = (System.Collections.IList)typeof(SurvivalMatchManager).GetField("trieuHoi", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(m);
+        Assert.True(GameHost.RunUntil(() => trieuHoi.Count == 1, 1f), "the tower");
+        fa.transform.position = (Vector3)(at + new Vector2(-20f, 0f));
+
+        // He stands by the tower and turns his Sword Ring on: it cuts the tower down, and the match's tick goes on.
+        var me = m.Lay(players[2].accountUsername);
+        var fme = m.LayHinh(players[2].accountUsername);
+        fme.transform.position = (Vector3)(at + new Vector2(1f, 0f));
+        me.tuyetKy = "tk_lockiem";
+        m.NapNo(me, SurvivalConfig.NO_TOI_DA);
+        TestGame.Act(players[2]);
+        fme.CmdTuyetKy(Vector2.left);
+        Assert.True(GameHost.RunUntil(() => trieuHoi.Count == 0, 3f), "the tower falls");
+        GameHost.Frame(30);
+        Application.logMessageReceived -= onLog;
+        Assert.Empty(errors);
+    }
+
+    [Fact]
     public void AHunterOfflineWhenTheWeeksPrizesArePaidIsOwedHisTitleAndGetsItWhenHeLogsInAndCallsOnTheWatchman()
     {
         // A hunter banked 100 souls this week (what a ghost's death records) and is offline when the week ends.

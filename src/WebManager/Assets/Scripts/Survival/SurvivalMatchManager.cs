@@ -860,8 +860,9 @@ public class SurvivalMatchManager : MonoBehaviour
             if (z.satThuong > 0f) DanhQuai(chu, z.vuKhi, m, z.satThuong, false);
             if (z.choang > 0f) QuaiChoang(m, z.choang, "choang");
         }
-        foreach (var t in trieuHoi)
+        for (int i = trieuHoi.Count - 1; i >= 0; i--)
         {
+            var t = trieuHoi[i];
             if (t.chet || t.chu == z.chu) continue;
             if (TrongVung(z, t.viTri, t.banKinh) && QuaHanKe(z, t) && z.satThuong > 0f)
                 TrieuHoiAnDon(t, z.satThuong, false);
