@@ -571,6 +571,17 @@ public class PlayerPetManager : NetworkBehaviour
         // Tương thích ngược và Hỗ trợ đoán ghép mã bằng tên
         if (petEntry == null)
         {
+            // Chỉ tạo dữ liệu khi Ba lô thật sự có món đồ pet đúng loại chưa gán GUID
+            PlayerStats stats = GetComponent<PlayerStats>();
+            InventorySaveData inv = (stats != null && !string.IsNullOrEmpty(stats.serverInventoryJson)) ? JsonUtility.FromJson<InventorySaveData>(stats.serverInventoryJson) : null;
+            InventoryItemData legacyItem = inv?.items?.Find(item => item != null && (item.itemName == itemName || item.itemName == itemName + "(Clone)") && string.IsNullOrEmpty(item.instanceId));
+            ItemData legacyData = legacyItem != null ? ItemData.FindItem(legacyItem.itemName.Replace("(Clone)", "")) : null;
+            if (legacyData == null || legacyData.petReference == null || legacyData.petReference.petId != petId)
+            {
+                TargetNotifyPetResult(Owner, "Không tìm thấy thu công này trong ba lô!");
+                return;
+            }
+
             petEntry = new PlayerPetData
             {
                 id = Guid.NewGuid().ToString(),
@@ -582,24 +593,9 @@ public class PlayerPetManager : NetworkBehaviour
             petSystemData.pets.Add(petEntry);
 
             // Tự động gán GUID lại cho món đồ pet trong Ba lô
-            PlayerStats stats = GetComponent<PlayerStats>();
-            if (stats != null && !string.IsNullOrEmpty(stats.serverInventoryJson))
-            {
-                InventorySaveData inv = JsonUtility.FromJson<InventorySaveData>(stats.serverInventoryJson);
-                if (inv?.items != null)
-                {
-                    foreach (var item in inv.items)
-                    {
-                        if ((item.itemName == itemName || item.itemName == itemName + "(Clone)") && string.IsNullOrEmpty(item.instanceId))
-                        {
-                            item.instanceId = petEntry.id;
-                            break;
-                        }
-                    }
-                    stats.serverInventoryJson = JsonUtility.ToJson(inv);
-                    stats.TargetLoadInventory(Owner, stats.serverInventoryJson);
-                }
-            }
+            legacyItem.instanceId = petEntry.id;
+            stats.serverInventoryJson = JsonUtility.ToJson(inv);
+            stats.TargetLoadInventory(Owner, stats.serverInventoryJson);
         }
 
         // Nếu đang mang đúng con đó → Thu về
