@@ -549,6 +549,23 @@ public partial class FarmingTests : IDisposable
             "mining_data: " + TestGame.Text("SELECT mining_data FROM accounts WHERE username = @u", p.accountUsername));
     }
 
+    [Fact]
+    public void TheLastChipsOfTheRepairTakeOnlyWhatTheRefineryStillNeeds()
+    {
+        var p = game.Login(row: Items(("Chip Hỏng", 15)) + ", mining_data = '{\"contributedChips\":295}'");
+        var ui = RefineryUIManager.Instance;
+        var machine = p.GetComponent<PlayerRefineryMachine>();
+        ClickRefinery(p);
+        GameHost.Frame(2);
+        Assert.True(ui.panelRepair.activeSelf, "broken: the repair panel");
+
+        // Nạp 10 khi máy chỉ còn thiếu 5: máy lấy 5, ba lô giữ 10.
+        ui.btnContribute10.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => machine.isRepaired.Value, 2f), "repaired");
+        Assert.Equal(300, machine.contributedChips.Value);
+        Assert.Equal(10, p.ServerCountItem("Chip Hỏng"));
+    }
+
     // Đồng hồ game sang từng giờ (lệnh đặt giờ của admin, phát sự kiện qua giờ như lúc đồng hồ tự sang).
     static void Hours(int count)
     {
@@ -642,6 +659,21 @@ public partial class FarmingTests : IDisposable
     }
 
     [Fact]
+    public void AHarvestThatDoesNotFitInTheFullBagIsSentByMail()
+    {
+        var p = game.Login(row: Items(Enumerable.Repeat(("ComRang", 99), 29).Append((Hat, 2)).ToArray()) + ", is_admin = 1");
+        var plot = Plot(0);
+        PlantAt(p, plot);
+        p.CmdAdminTimeSpace(1, "");
+        Assert.True(GameHost.RunUntil(() => plot.currentStage.Value == 2, 2f), "ripe");
+
+        Click(p, plot);   // ba lô đầy (30 ô): củ cải thu được đi qua thư
+        Assert.True(GameHost.RunUntil(() => plot.currentState.Value == FarmPlot.PlotState.Dead, 2f), "harvested");
+        Assert.Equal(0, p.ServerCountItem(Cu));
+        Assert.Contains(p.GetComponent<PlayerMailbox>().mailbox, m => m.itemName == Cu && m.itemAmount == 3 && !m.isClaimed);
+    }
+
+    [Fact]
     public void TheCookbookShowsTheAccountsUnlockedRecipesWithTheirIngredients()
     {
         var p = game.Login(row: "cooking_data = '{\"unlockedRecipes\":[\"CanhChua\"]}'");
@@ -709,6 +741,32 @@ public partial class FarmingTests : IDisposable
         WalkTo(p, "Land");
         Assert.True(Group("Dat1").isRented.Value && Group("Dat1").tenantUsername.Value == user, "the rental is back");
         Assert.Equal(FarmPlot.PlotState.Raw, Group("Dat1").farmPlots[0].currentState.Value);
+    }
+
+    [Fact]
+    public void AWorkerReadBackWithAFullBackpackLeavesARipeCropOfANewKindAlone()
+    {
+        var p = game.Login(row: Items((Hat, 1)) + ", diamonds = 4, is_admin = 1");
+        string user = p.accountUsername, name = p.playerName.Value;
+        FarmWorkerManager.Instance.HireWorkerServerRpc(1, 2, true);
+        Assert.True(GameHost.RunUntil(() => FarmWorkerNPC.AllWorkers.Any(w => w != null && w.OwnerCharname.Value == name), 2f), "worker hired");
+        // Ba lô của thợ đã đủ 10 ô, toàn món khác củ cải.
+        string[] mon = { "Bí Ngô", "Bắp Cải", "Bắp Ngô", "Cà Rốt", "Cà Tím", "Dâu Tây", "Dưa Hấu", "Dưa Leo", "Khoai Lang", "Khoai Tây" };
+        TestGame.Sql("UPDATE farm_workers SET backpack_json = '{\"slots\":[" + string.Join(",", mon.Select(m => "{\"itemName\":\"" + m + "\",\"count\":5}")) +
+            "]}' WHERE owner_username = @u AND is_active = 1", user);
+
+        game.Dispose();
+        game = new TestGame();
+        FarmWorkerNPC worker = null;
+        Assert.True(GameHost.RunUntil(() => (worker = FarmWorkerNPC.AllWorkers.FirstOrDefault(w => w != null && w.IsSpawned && w.OwnerCharname.Value == name)) != null, 2f), "the worker is back");
+        p = game.Login(user: user);
+        PlantAt(p, Plot(2));
+        p.CmdAdminTimeSpace(1, "");
+        Assert.True(GameHost.RunUntil(() => Plot(2).currentStage.Value == 2, 2f), "ripe");
+
+        // Thợ không còn chỗ cho củ cải: để ô chín lại cho chủ, không thu rồi đánh rơi.
+        Assert.False(GameHost.RunUntil(() => Plot(2).currentState.Value != FarmPlot.PlotState.Planted, 15f), "harvested into a full backpack: " + worker.SyncBackpackJson.Value);
+        Assert.True(worker.IsBackpackFull.Value);
     }
 
     static int Effects(string name) => UnityEngine.Object.FindObjectsByType<SpriteRenderer>(FindObjectsSortMode.None).Count(r => r.name == name);

@@ -56,6 +56,20 @@ public partial class InventoryTests : IDisposable
     }
 
     [Fact]
+    public void SplittingATimedStackKeepsItsExpiryOnBothStacks()
+    {
+        var p = game.Login("inventory_data = '{\"unlockedSlots\":30,\"items\":[{\"itemName\":\"ThuocHoiMau\",\"amount\":3,\"expireAbsDay\":2000000000}]}'");
+        Assert.True(GameHost.RunUntil(() => Shows("ThuocHoiMaux3")), Shown(0));
+        Inv.openBackpackBtn.onClick.Invoke();
+        Inv.ShowActionMenu(Slot(0));
+        Inv.btnSplit.onClick.Invoke();
+        Inv.splitSlider.value = 1;
+        Inv.btnSplitOK.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => Row(p) == "ThuocHoiMaux2,ThuocHoiMaux1", 5f), Row(p));
+        Assert.All(Saved(p).items, i => Assert.Equal(2000000000, i.expireAbsDay));
+    }
+
+    [Fact]
     public void UnlockingBagSlotsCostsDiamondsAndIsRefusedWhenTooPoor()
     {
         var p = game.Login("diamonds = 40");
@@ -661,6 +675,27 @@ public partial class InventoryTests : IDisposable
         Assert.True(GameHost.RunUntil(() => ui.mainPanel.activeSelf && Shows("Ngọc Lục Bảo Cấp 1x1", "Ngọc Thất Sắc Cấp 1x1"), 15f), Shown(0) + " " + Shown(1));
         Assert.False(Rainbow().interactable);   // one colour left
         Assert.True(GameHost.RunUntil(() => Row(p) == "Ngọc Lục Bảo Cấp 1x1,Ngọc Thất Sắc Cấp 1x1", 5f), Row(p));
+    }
+
+    [Fact]
+    public void TwoQuickMergesAtTheGemMergersPanelLeaveNoDimOverTheScreen()
+    {
+        var p = game.Login(Bag(("Ngọc Lục Bảo Cấp 1", 2), ("Ngọc Hồng Ngọc Cấp 1", 2), ("Ngọc Lam Bảo Cấp 1", 2), ("Ngọc Hoàng Ngọc Cấp 1", 2)) + ", huong_dan = 1000");
+        Assert.True(GameHost.RunUntil(() => Shown(3) == "Ngọc Hoàng Ngọc Cấp 1x2"), Shown(3));
+        string rainbow = GemUpgradeManager.Instance.GetRecipes().Single(r => r.ma == "CAUVONG_1").displayName;
+        p.transform.position = Scenes.GemNpcAt;
+        PlayerLoopStandIn.SendMessage(GameObject.Find("NPC_ThoGhepNgoc"), "OnMouseDown");
+        var ui = GemUpgradeUI.Instance;
+        var row = ui.contentParent.GetComponentsInChildren<UnityEngine.UI.Button>()
+            .First(b => b.GetComponentInChildren<TMPro.TextMeshProUGUI>().text.StartsWith(rainbow));
+
+        // Pressed twice before the first result is back: both merges are made, one effect after the other.
+        row.onClick.Invoke();
+        row.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => !ui.mainPanel.activeSelf));
+        Assert.True(GameHost.RunUntil(() => p.ServerCountItem("Ngọc Thất Sắc Cấp 1") == 2, 5f), Row(p));
+        Assert.True(GameHost.RunUntil(() => ui.mainPanel.activeSelf, 15f), "the panel opens again");
+        Assert.Null(GameObject.Find("GemMergeOverlay"));
     }
 
     [Fact]

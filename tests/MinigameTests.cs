@@ -235,6 +235,27 @@ public class MinigameTests : IDisposable
     }
 
     [Fact]
+    public void LeavingTheDiceTableOnTheWardensTurnEndsThatGame()
+    {
+        var p = Enter("level = 1, coins = 5000, current_xp = 0");
+        Goto(p, "NhaTu", Vector3.zero);
+        var dice = DiceGameManager.Instance;
+        var menu = OpenWarden(p);
+        menu.betSlider.value = 200;
+        menu.btnPlayDiceGame.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => dice.diceGamePanel.activeSelf, 1f));
+        dice.btnRollStart.onClick.Invoke();
+        Assert.True(GameHost.RunUntil(() => dice.btnStop.gameObject.activeSelf, 3f), "the first roll lands");
+        dice.btnStop.onClick.Invoke();   // the warden's turn: he rolls and guesses for a while
+        GameHost.Frame(5);
+
+        notices.Clear();
+        dice.btnCloseGame.onClick.Invoke();   // leaving the table counts as a loss, and the warden plays no more
+        Assert.True(GameHost.RunUntil(() => Noticed("Bạn đã THUA và mất 200 Xu cược!"), 1f), string.Join("\n", notices));
+        Assert.False(GameHost.RunUntil(() => Noticed("Chơi vui"), 30f), string.Join("\n", notices));   // no second result
+    }
+
+    [Fact]
     public void WardenBetsAreRefusedWhenPoorOrFarTheSixthPlayIsFreeAndTheWinPaysTheStoredBet()
     {
         string today = DateTime.Now.ToString("yyyy-MM-dd");
@@ -1108,6 +1129,40 @@ public class MinigameTests : IDisposable
     }
 
     [Fact]
+    public void InHisBagHeTapsTheSwordAndDragsTheHammerOntoTheStoneInItsSocket()
+    {
+        var players = SurvivalFight();
+        var m = SurvivalMatchManager.Instance;
+        // He carries a sword with a Blood Stone in it and a stone hammer.
+        var me = m.Lay(players[2].accountUsername);
+        var kiem = SurvivalCatalog.Tao("vk_kiem", SVBac.Kha);
+        var da = SurvivalCatalog.Tao("da_mau", SVBac.Thuong);
+        kiem.CamDa(da);
+        var bua = SurvivalCatalog.Tao("th_buathaoda", SVBac.Thuong);
+        me.Nhet(kiem);
+        me.Nhet(bua);
+        m.GuiTui(players[2].accountUsername);
+        TestGame.Act(players[2]);
+
+        // The bag's button opens it; he taps the sword (its socket shows the stone), drags the hammer and lets it go on that socket.
+        Assert.True(GameHost.RunUntil(() => PlayerSurvival.CoDuLieuTui && PlayerSurvival.TuiCuoi.baLo.Any(x => x.maRieng == bua.maRieng), 1f), "his bag");
+        Serialized.Get<UnityEngine.UI.Button>(SurvivalHUD.Instance, "btnBaLo").onClick.Invoke();
+        var bag = SurvivalBagUI.Instance;
+        SVO Cell(int maRieng, bool socket) => bag.GetComponentsInChildren<SVO>().FirstOrDefault(o => o.mon.maRieng == maRieng && o.laOCam == socket);
+        var e = new UnityEngine.EventSystems.PointerEventData(null) { clickCount = 1 };
+        Cell(kiem.maRieng, false).GetComponent<SVKeoTha>().OnPointerClick(e);
+        Assert.NotNull(Cell(da.maRieng, true));
+        var hammer = Cell(bua.maRieng, false).GetComponent<SVKeoTha>();
+        hammer.OnBeginDrag(e);
+        var socket = Cell(da.maRieng, true);
+        Assert.NotNull(socket);
+        socket.GetComponent<SVKeoTha>().OnDrop(e);
+        Assert.True(GameHost.RunUntil(() => Noticed("Đã rút Đá Máu ra nguyên vẹn."), 1f), string.Join("\n", notices));
+        Assert.Contains(PlayerSurvival.TuiCuoi.baLo, x => x.ma == "da_mau");
+        Assert.DoesNotContain(PlayerSurvival.TuiCuoi.baLo, x => x.ma == "th_buathaoda");
+    }
+
+    [Fact]
     public void TheFogClosesInAndStripsAStoneFromWhoStaysOutSuppliesFallInTheSafeZoneAndTheBossesRiseAgain()
     {
         var players = SurvivalFight();
@@ -1156,6 +1211,42 @@ public class MinigameTests : IDisposable
         Assert.True(GameHost.RunUntil(() => Noticed("Ba trùm khu đã sống lại, đồ rơi tốt hơn trước!"), 1f), string.Join("\n", notices));
         Assert.False(boss.DaChet);
         Assert.Equal(boss.mauToiDa.Value, boss.mau.Value);
+    }
+
+    [Fact]
+    public void HisSwordRingCutsDownAFoesFrostTowerAndTheMatchTicksOn()
+    {
+        var players = SurvivalFight();
+        var m = SurvivalMatchManager.Instance;
+        var errors = new List<string>();
+        Application.LogCallback onLog = (text, stack, type) => { if (type == LogType.Exception) errors.Add(text); };
+        Application.logMessageReceived += onLog;
+        // Beyond the map's edge, where no monster roams: the first raises his Frost Tower (his ultimate, his Nộ full) and steps away.
+        var at = SurvivalConfig.TAM_BAN_DO + new Vector2(150f, 0f);
+        var a = m.Lay(players[0].accountUsername);
+        var fa = m.LayHinh(players[0].accountUsername);
+        m.LayHinh(players[1].accountUsername).transform.position = (Vector3)(at + new Vector2(0f, 20f));
+        fa.transform.position = at;
+        a.tuyetKy = "tk_trusuong";
+        m.NapNo(a, SurvivalConfig.NO_TOI_DA);
+        TestGame.Act(players[0]);
+        fa.CmdTuyetKy(Vector2.right);
+        var trieuHoi = (System.Collections.IList)typeof(SurvivalMatchManager).GetField("trieuHoi", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(m);
+        Assert.True(GameHost.RunUntil(() => trieuHoi.Count == 1, 1f), "the tower");
+        fa.transform.position = (Vector3)(at + new Vector2(-20f, 0f));
+
+        // He stands by the tower and turns his Sword Ring on: it cuts the tower down, and the match's tick goes on.
+        var me = m.Lay(players[2].accountUsername);
+        var fme = m.LayHinh(players[2].accountUsername);
+        fme.transform.position = (Vector3)(at + new Vector2(1f, 0f));
+        me.tuyetKy = "tk_lockiem";
+        m.NapNo(me, SurvivalConfig.NO_TOI_DA);
+        TestGame.Act(players[2]);
+        fme.CmdTuyetKy(Vector2.left);
+        Assert.True(GameHost.RunUntil(() => trieuHoi.Count == 0, 3f), "the tower falls");
+        GameHost.Frame(30);
+        Application.logMessageReceived -= onLog;
+        Assert.Empty(errors);
     }
 
     [Fact]
