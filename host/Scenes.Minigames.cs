@@ -156,7 +156,9 @@ public static partial class Scenes
 
             var menu = Canvas("WardenCanvas").AddComponent<WardenInteractionUI>();
             Wire(menu, menu.gameObject, 6);
-            RulesButton(Wire(Canvas("CardGameCanvas").AddComponent<CardGameManager>(), null, 5));
+            var cards = (CardGameManager)Wire(Canvas("CardGameCanvas").AddComponent<CardGameManager>(), null, 5);
+            foreach (var slot in cards.npcHandSlots) slot.gameObject.AddComponent<Image>();   // the warden's hand: card backs
+            RulesButton(cards);
             RulesButton(Wire(Canvas("BombGameCanvas").AddComponent<BombGameManager>(), null, 3));
             RulesButton(Wire(Canvas("DiceGameCanvas").AddComponent<DiceGameManager>(), null, 6));
             RulesButton(Wire(Canvas("ElementalGameCanvas").AddComponent<ElementalGameManager>(), null, 5));
