@@ -125,7 +125,7 @@ CREATE TABLE IF NOT EXISTS `pet_arena_matches` (
     KEY `idx_month_round` (`year`, `month`, `round_number`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
 
--- Pet arena table per month, one row per entry (upserted on month+year+reg_id): src/Assets/Scripts/DatabaseManager.cs (ArenaNetworkManager, PlayerStats.6)
+-- Pet arena table per month, one row per entry (upserted on month+year+reg_id): src/Assets/Scripts/DatabaseManager.cs (ArenaNetworkManager, PlayerStats.TrangBiVaDauTruong.cs)
 CREATE TABLE IF NOT EXISTS `pet_arena_standings` (
     `id`          INT         NOT NULL AUTO_INCREMENT,
     `month`       INT         NOT NULL,

@@ -1,7 +1,7 @@
 using System;
 using FishNet.Object;
 
-// Teencode: các sự kiện phía client, do các TargetTc* (PlayerStats.4.cs) phát cho giao diện.
+// Teencode: các sự kiện phía client, do các TargetTc* (PlayerStats.TeencodeVaSuuTam.cs) phát cho giao diện.
 public partial class PlayerStats : NetworkBehaviour
 {
     public static event Action<TcViDong> OnTcVi;
