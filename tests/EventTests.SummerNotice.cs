@@ -1,4 +1,4 @@
-// The summer NPC outside its months (issue 24): its notice shows.
+// The summer NPC outside its months: its notice shows.
 using Xunit;
 
 public partial class EventTests

@@ -1,4 +1,4 @@
-// The world boss across restarts of the server on one database (issue 23).
+// The world boss across restarts of the server on one database.
 using UnityEngine;
 using Xunit;
 

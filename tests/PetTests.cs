@@ -1,4 +1,4 @@
-// Pets, pet arena and duels, pet dungeon, world boss, digging and pet cards, mounts (issue 9): each job started where its user starts it,
+// Pets, pet arena and duels, pet dungeon, world boss, digging and pet cards, mounts: each job started where its user starts it,
 // with what the client was sent or shows and the rows in the database.
 using System;
 using System.Linq;
