@@ -59,16 +59,16 @@ public class ItemData : ScriptableObject
         Material,
         Seed,
         Product,
-        Trap_Normal,      // [THÊM MỚI] Bẫy Thường (Mồi trần bẫy thú)
-        Trap_VIP,         // [THÊM MỚI] Bẫy VIP (Mồi bẫy thú)
-        AnimalCage,       // [THÊM MỚI] Lồng Thú
-        Gem_Green,        // [THÊM MỚI] Ngọc Lục Bảo
-        Gem_Red,          // [THÊM MỚI] Ngọc Hồng Ngọc
-        Gem_Yellow,       // [THÊM MỚI] Ngọc Hoàng Ngọc
-        Gem_Rainbow,      // [THÊM MỚI] Ngọc Thất Sắc
-        Gem_Blue,         // [THÊM MỚI] Ngọc Lam Bảo
-        FishTrap_Normal,  // [THÊM MỚI] Rọ Cá Thường
-        FishTrap_VIP      // [THÊM MỚI] Rọ Cá VIP (88s)
+        Trap_Normal,      // Bẫy Thường (Mồi trần bẫy thú)
+        Trap_VIP,         // Bẫy VIP (Mồi bẫy thú)
+        AnimalCage,       // Lồng Thú
+        Gem_Green,        // Ngọc Lục Bảo
+        Gem_Red,          // Ngọc Hồng Ngọc
+        Gem_Yellow,       // Ngọc Hoàng Ngọc
+        Gem_Rainbow,      // Ngọc Thất Sắc
+        Gem_Blue,         // Ngọc Lam Bảo
+        FishTrap_Normal,  // Rọ Cá Thường
+        FishTrap_VIP      // Rọ Cá VIP (88s)
     }
 
     public enum EquipType
@@ -78,7 +78,7 @@ public class ItemData : ScriptableObject
         Wing,   // Cánh (Animator Controller)
         Aura,   // Hào raldavex/Aura (Animator Controller)
         Outfit,  // Bộ từ (Animator Controller)
-        Special, // [THÊM MỚI] Trang bị Đặc biệt (Vòng tròn phép thuật)
+        Special, // Trang bị Đặc biệt (Vòng tròn phép thuật)
     }
 
     // Loại vật phẩm lên Bảng sự kiện.
@@ -95,10 +95,10 @@ public class ItemData : ScriptableObject
         Material,
         Consumable,
         Seed,
-        Equipment, // [THÊM MỚI] Trang bị
-        Pet,       // [THÊM MỚI] Pet
-        Title,     // [THÊM MỚI] Danh hiệu
-        PetCard    // [THÊM MỚI - G3] Thẻ sưu tầm pet
+        Equipment, // Trang bị
+        Pet,       // Pet
+        Title,     // Danh hiệu
+        PetCard    // Thẻ sưu tầm pet
     }
 
     // Kiểu xoay của vật bay quanh người (ô Special).
