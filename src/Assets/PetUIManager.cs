@@ -13,7 +13,7 @@ public class PetUIManager : MonoBehaviour
     public GameObject noPetTextObj;
     public GameObject petInfoContainer;
 
-    // THÊM MỚI: Biến chống bấm nút 2 lần liên tục gây nháy (Flicker)
+    // Biến chống bấm nút 2 lần liên tục gây nháy (Flicker)
     private float lastToggleTime = 0f;
 
     [Header("Nút mở Panel Pet")]
@@ -84,7 +84,7 @@ public class PetUIManager : MonoBehaviour
     // === KHU VỰC GIAO TIẾP BÊN NGOÀI (PUBLIC) ===
     public void TogglePetPanel()
     {
-        // [SỬA LỖI 3 LẦN CLICK]: Bỏ qua click nếu bấm liên tục trong vòng 0.1 giây
+        // Bỏ qua click nếu bấm liên tục trong vòng 0.1 giây
         if (Time.unscaledTime - lastToggleTime < 0.1f) return;
         lastToggleTime = Time.unscaledTime;
 
@@ -120,7 +120,7 @@ public class PetUIManager : MonoBehaviour
         if (petManager != null) petManager.CmdUnequipPet();
     }
 
-    // THÊM MỚI: Hàm cho Manager thẻ bên ngoài hỏi biến cố xem UI này còn sống hay đã chết
+    // Hàm cho Manager thẻ bên ngoài hỏi biến cố xem UI này còn sống hay đã chết
     public bool IsPanelActive()
     {
         if (petPanel == null) return false;
@@ -141,7 +141,6 @@ public class PetUIManager : MonoBehaviour
         {
             if (noPetTextObj != null) noPetTextObj.SetActive(true);
 
-            // [SỬA LỖI HỆ THỐNG VÔ DUYÊN] 
             // Nếu bạn không gắn vùng petInfoContainer trong Inspector, hoặc gán đè lên chính Panel 
             // thì KHÔNG ĐƯỢC TẮT Panel, chỉ tắt các phần tử chữ/ảnh con.
             if (petInfoContainer != null && petInfoContainer != petPanel && petInfoContainer != this.gameObject)
@@ -178,7 +177,7 @@ public class PetUIManager : MonoBehaviour
 
         // TRƯỜNG HỢP 2: Đã có Pet 
         if (noPetTextObj != null) noPetTextObj.SetActive(false);
-        // [SỬA LỖI] Đảm bảo không tắt nhầm Panel gốc
+        // Đảm bảo không tắt nhầm Panel gốc
         if (petInfoContainer != null && petInfoContainer != petPanel && petInfoContainer != this.gameObject)
         {
             petInfoContainer.SetActive(true);
@@ -188,7 +187,7 @@ public class PetUIManager : MonoBehaviour
         // 1. Lôi data Pet đang mặc ra
         GameSave.PlayerPetData activePetData = petManager.petSystemData.pets.Find(p => p.id == petManager.petSystemData.activePetId);
 
-        // [SỬA LỖI FATAL ERROR]: Chống crash game nếu Pet vừa bị xóa nhưng ID còn kẹt lại
+        // Chống crash game nếu Pet vừa bị xóa nhưng ID còn kẹt lại
         if (activePetData == null) return;
 
         string basePetId = activePetData.petId;
