@@ -18,7 +18,7 @@ public partial class PlayerStats : NetworkBehaviour
         if (string.IsNullOrEmpty(serverInventoryJson)) return;
         if (slotIndex < 0 || slotIndex >= 5) return;
 
-        // FIX LỖI: Không cho mặc trang bị/hủy nhận diện màu/gắn nốt nổi khi đang Đăng Ký Đấu Trường
+        // Không cho mặc trang bị/hủy nhận diện màu/gắn nốt nổi khi đang Đăng Ký Đấu Trường
         var arenaCheck = GetComponent<PlayerArenaShooter>();
         if (arenaCheck != null && arenaCheck.registered.Value)
         {

@@ -4,13 +4,13 @@ using FishNet.Object; // Thư viện lõi của FishNet
 using FishNet.Object.Synchronizing;
 using FishNet.Connection;
 using System;
-using System.IO; // [MỚI] Cho MemoryStream + StreamReader (giải nén gzip)
-using System.IO.Compression; // [MỚI] Cho GZipStream — nén kho đồ trước khi gửi để tránh RPC quá lớn bị drop
+using System.IO; // Cho MemoryStream + StreamReader (giải nén gzip)
+using System.IO.Compression; // Cho GZipStream — nén kho đồ trước khi gửi để tránh RPC quá lớn bị drop
 
 public partial class PlayerStats : NetworkBehaviour
 {
     // ================================================================
-    // ==== [MỚI] ĐỔI BÁN (Bước 3) ====
+    // ==== ĐỔI BÁN ====
     // ================================================================
     // Ai bán đồ cũng là client tác động, nhưng SERVER phải tự kiểm tra và tự đếm —
     // tin client mới tẹo là bị chích (bán số lượng ảo, bán đồ đang mặc, ăn xu dương).
@@ -131,7 +131,7 @@ public partial class PlayerStats : NetworkBehaviour
     }
 
     // ================================================================
-    // ==== [MỚI] RPC SERVER -> CLIENT: CÔNG BỐ BÁN THÀNH CÔNG ====
+    // ==== RPC SERVER -> CLIENT: CÔNG BỐ BÁN THÀNH CÔNG ====
     // ================================================================
     [TargetRpc]
     // Được gọi khi Server xác nhận bán thành công -> client phát tiếng xu và cập nhật UI cửa hàng
@@ -195,7 +195,7 @@ public partial class PlayerStats : NetworkBehaviour
         Debug.LogWarning($"[PlayerStats Notification] {message}");
         GameNotice.Show(message, GameNotice.Kind.Warn);
 
-        // [MỚI] Nếu thông báo đá văng vì login song song, lưu thông báo vào AuthUIManager để hiển thị ở Login!
+        // Nếu thông báo đá văng vì login song song, lưu thông báo vào AuthUIManager để hiển thị ở Login!
         if (message.Contains("Tài khoản của bạn đang có người khác muốn vào!"))
         {
             AuthUIManager.PendingDisconnectMessage = message;
@@ -331,7 +331,7 @@ public partial class PlayerStats : NetworkBehaviour
         }
     }
 
-    // === [MỚI] RPC SERVER -> CLIENT: CẬP NHẬT SỐ GIỜ CÒN LẠI TRONG TÙ ===
+    // === RPC SERVER -> CLIENT: CẬP NHẬT SỐ GIỜ CÒN LẠI TRONG TÙ ===
     [TargetRpc]
     // Client nhận số giờ hiện tại từ server và phát sự kiện để Minigame cập nhật dòng chữ
     public void TargetUpdatePrisonTimer(NetworkConnection conn, int hoursLeft)

@@ -12,7 +12,7 @@ using System.Linq; // NẠP THƯ VIỆN THÊM ĐỂ SẮP XẾP BẢNG XẾP H�
 public partial class PlayerStats : NetworkBehaviour
 {
     // ==========================================
-    // [THÊM MỚI] — NHIỆM VỤ CHÍNH: LUỒNG CLIENT -> SERVER
+    // NHIỆM VỤ CHÍNH: LUỒNG CLIENT -> SERVER
     // ==========================================
 
     [ServerRpc]
@@ -246,7 +246,7 @@ public partial class PlayerStats : NetworkBehaviour
     // ==========================================
 
     // ==========================================
-    // [CẬP NHẬT] ADMIN RESET DỮ LIỆU BANG (CÓ TẮT SERVER TỰ ĐỘNG)
+    // ADMIN RESET DỮ LIỆU BANG (CÓ TẮT SERVER TỰ ĐỘNG)
     // ==========================================
     [ServerRpc]
     public void CmdAdminResetFam(NetworkConnection conn = null)
@@ -281,7 +281,7 @@ public partial class PlayerStats : NetworkBehaviour
         TatMayDeReset.BatDau("Server sẽ khởi động lại sau {0} giây để làm mới toàn bộ dữ liệu Bang. Vui lòng thoát game.");
     }
 
-    // [THÊM MỚI] XOÁ SẠCH TOÀN BỘ dữ liệu game — khởi lại từ số 0. Giữ giftcodes.
+    // XOÁ SẠCH TOÀN BỘ dữ liệu game — khởi lại từ số 0. Giữ giftcodes.
     // Server chỉ GHI FILE LỆNH rồi tự tắt; lần khởi động tiếp theo sẽ sao lưu DB ra thư mục
     // rồi xoá trắng mọi bảng.
     [ServerRpc]
@@ -289,7 +289,7 @@ public partial class PlayerStats : NetworkBehaviour
     {
         if (IsAdmin <= 0) return;
 
-        // [Sửa] Bấm nhầm là mất sạch: ép phải gõ đúng cụm XÁC NHẬN vào ô Target Player mới chạy.
+        // Bấm nhầm là mất sạch: ép phải gõ đúng cụm XÁC NHẬN vào ô Target Player mới chạy.
         if (!string.Equals((xacNhan ?? "").Trim(), "XOA TAT CA", StringComparison.OrdinalIgnoreCase))
         {
             TargetNotifyClient(conn, "[Admin] Gõ đúng \"XOA TAT CA\" vào ô Target Player rồi mới bấm.");
@@ -341,7 +341,7 @@ public partial class PlayerStats : NetworkBehaviour
         }
         TargetLoadSkillData(Owner, skillJson);
 
-        // [THÊM MỚI] Chỉ bật chữ nói khi đã có tài khoản đăng nhập.
+        // Chỉ bật chữ nói khi đã có tài khoản đăng nhập.
         if (!string.IsNullOrEmpty(accountUsername))
             TargetBatChuNoi(Owner);
     }
