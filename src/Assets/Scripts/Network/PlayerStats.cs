@@ -72,7 +72,7 @@ private void RpcWriter___Server_CmdBatSieuCap___1140765316(bool bat)
     }
 }
 
-/// <summary>Bật/tắt hào raldavex Siêu Cấp (2026-11-04).</summary>
+/// <summary>Bật/tắt hào raldavex Siêu Cấp.</summary>
 public void RpcLogic___CmdBatSieuCap___1140765316(bool bat)
 {
     if (UnityEngine.Time.unscaledTime < _hanBamSuuTam) return;
@@ -112,7 +112,7 @@ private void RpcReader___Server_CmdBatSieuCap___1140765316(PooledReader PooledRe
     public void RpcLogic___CmdSieuCap___2166136261()
     {
         if (!CoSieuCap) return;
-        if (DaKham.TatThuCuoi(this)) return; // Map thi đấu: không hào raldavex Siêu Cấp (2026-11-05)
+        if (DaKham.TatThuCuoi(this)) return; // Map thi đấu: không hào raldavex Siêu Cấp
         if (hwBiNgo.Value) return;
         // Cooldown siêu cấp lấy từ ThuCuoiConfig, tối thiểu 3s.
         if (UnityEngine.Time.unscaledTime < _hanSieuCap) return;
@@ -196,7 +196,7 @@ private void RpcReader___Server_CmdBatSieuCap___1140765316(PooledReader PooledRe
 
         public void RpcLogic___CmdChonThuCuoi___2801973956(int viTri, string tenMon)
         {
-            // Kiểm vật phẩm THẬT trong kho server (client gửi viTri+tên, không tin máy chủ nhân) — 2026-09-16
+            // Kiểm vật phẩm THẬT trong kho server (client gửi viTri+tên, không tin máy chủ nhân)
             InventorySaveData inv = ParseServerInventory();
             if (!KhopMonTaiO(inv, viTri, tenMon)) return;
             InventoryItemData mon = inv.items[viTri];
@@ -206,7 +206,7 @@ private void RpcReader___Server_CmdBatSieuCap___1140765316(PooledReader PooledRe
             // Con thú cũ chưa từng cưỡi thì quay chỉ số lần đầu
             ThuCuoiChiSo.QuayNeuChuaCo(mon, nguon);
             string ten = nguon.itemName;
-            // Chọn + cưỡi luôn: bấm "Dùng" là cưỡi luôn — 2026-09-16
+            // Chọn + cưỡi luôn: bấm "Dùng" là cưỡi luôn
             // Tách cưỡi / cầm bóng: cùng chọn lại con đang chọn là CẤT (bỏ chọn)
             if ((isBong ? inv.bongBayChon : inv.thuCuoiChon) == mon.maThuCuoi)
             {
@@ -228,7 +228,7 @@ private void RpcReader___Server_CmdBatSieuCap___1140765316(PooledReader PooledRe
             }
             SaveAndPushInventory(inv);
             RecalculateEquipmentStats(serverInventoryJson);
-            // Map thi đấu: chọn thì thôi chứ không bay (2026-11-05)
+            // Map thi đấu: chọn thì thôi chứ không bay
             if (!DaKham.TatThuCuoi(this) && !hwBiNgo.Value)
             {
                 if (isBong && !string.IsNullOrEmpty(bongBayId.Value)) dangCamBong.Value = true;
@@ -268,18 +268,18 @@ private void RpcReader___Server_CmdBatSieuCap___1140765316(PooledReader PooledRe
 
     public void RpcLogic___CmdCuoiThu___1140765316(bool cuoi)
     {
-        // Idempotent (2026-09-16): SyncVar đổi thì OnChange tự chạy trên mọi máy
+        // Idempotent: SyncVar đổi thì OnChange tự chạy trên mọi máy
         if (UnityEngine.Time.unscaledTime < _hanBamCuoi) return;
         _hanBamCuoi = UnityEngine.Time.unscaledTime + ThuCuoiConfig.Lay().giayChoBamCuoi;
         if (!cuoi) { dangCuoi.Value = false; return; }
-        // Đang đội bí ngô thì server từ chối cưỡi (2026-09-17)
+        // Đang đội bí ngô thì server từ chối cưỡi
         if (hwBiNgo.Value) { TargetNotifyClient(base.Owner, L.S("Đang đội bí ngô thì không cưỡi thú được.")); return; }
         if (string.IsNullOrEmpty(thuCuoiId.Value))
         {
             TargetNotifyClient(base.Owner, "Bạn chưa chọn thú cưỡi — mở ba lô, bấm Dùng một con thú.");
             return;
         }
-        // Map thi đấu: không cưỡi thú (2026-11-05)
+        // Map thi đấu: không cưỡi thú
         if (DaKham.TatThuCuoi(this)) { TargetNotifyClient(base.Owner, "Map này không cưỡi thú được."); return; }
         dangCuoi.Value = true;
     }
@@ -315,7 +315,7 @@ private void RpcReader___Server_CmdBatSieuCap___1140765316(PooledReader PooledRe
 
     public void RpcLogic___CmdCamBong___1140765316(bool cam)
     {
-        // Hạn bấm riêng cho bóng bay, KHÔNG dùng chung với thú cưỡi — 2026-09-16
+        // Hạn bấm riêng cho bóng bay, KHÔNG dùng chung với thú cưỡi
         if (UnityEngine.Time.unscaledTime < _hanBamBong) return;
         _hanBamBong = UnityEngine.Time.unscaledTime + ThuCuoiConfig.Lay().giayChoBamCuoi;
         if (!cam) { dangCamBong.Value = false; return; }
@@ -325,7 +325,7 @@ private void RpcReader___Server_CmdBatSieuCap___1140765316(PooledReader PooledRe
             TargetNotifyClient(base.Owner, "Bạn chưa chọn bóng bay — mở ba lô, bấm Dùng một quả bóng hoặc diều.");
             return;
         }
-        // Map thi đấu: không cầm dây bay (2026-11-05)
+        // Map thi đấu: không cầm dây bay
         if (DaKham.TatThuCuoi(this)) { TargetNotifyClient(base.Owner, "Map này không cầm bóng bay được."); return; }
         dangCamBong.Value = true; // đồng bộ để mọi máy thấy chùm bóng của mình
     }
@@ -336,7 +336,7 @@ private void RpcReader___Server_CmdBatSieuCap___1140765316(PooledReader PooledRe
         if (base.IsServerInitialized && base.OwnerMatches(conn)) RpcLogic___CmdCamBong___1140765316(cam);
     }
 
-    // ---------- ĐỒ NUÔI THÚ CƯỠI (2026-09-16) ----------
+    // ---------- ĐỒ NUÔI THÚ CƯỠI ----------
 
     private void RpcWriter___Server_CmdDungDoNuoiThu___987676289(int viTri, string tenMon, int soLuong)
     {
