@@ -750,7 +750,7 @@ public class PlayerNightHunter : NetworkBehaviour
         if ((t as MonoBehaviour) == null || !t.ServerIsAlive()) return false;
         if (t.TargetScene != gameObject.scene) return false;
         float r = lanternRadius.Value;
-        var d = (Vector3)t.TargetPosition - transform.position;
+        var d = t.TargetPosition - transform.position;
         return d.sqrMagnitude <= r * r;
     }
 

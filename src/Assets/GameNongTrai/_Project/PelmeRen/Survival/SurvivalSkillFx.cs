@@ -8,7 +8,7 @@ public partial class SurvivalSkillFx : MonoBehaviour
     {
         for (var i = 0; i < 16; i++)
         {
-            var r = ((Vector2)Random.insideUnitCircle).normalized;
+            var r = Random.insideUnitCircle.normalized;
             heVet.Emit(new ParticleSystem.EmitParams
             {
                 position = p + r * 0.3f, velocity = r * Random.Range(3f, 5f),
@@ -46,7 +46,7 @@ public partial class SurvivalSkillFx : MonoBehaviour
     {
         for (var i = 0; i < 18; i++)
         {
-            var r = (Vector2)Random.insideUnitCircle;
+            var r = Random.insideUnitCircle;
             heKhoi.Emit(new ParticleSystem.EmitParams
             {
                 position = p + r * 0.4f, velocity = r * Random.Range(0.6f, 1.4f) + Vector2.up * 0.4f,
@@ -135,7 +135,7 @@ public partial class SurvivalSkillFx : MonoBehaviour
             cau.transform.position = p;
             heSang.Emit(new ParticleSystem.EmitParams
             {
-                position = p + (Vector2)Random.insideUnitCircle * 0.05f,
+                position = p + Random.insideUnitCircle * 0.05f,
                 velocity = Random.insideUnitCircle * 0.3f, startLifetime = 0.22f,
                 startSize = Random.Range(0.12f, 0.2f), startColor = mau
             }, 1);
@@ -439,7 +439,7 @@ public partial class SurvivalSkillFx : MonoBehaviour
     {
         for (var i = 0; i < so; i++)
         {
-            var r = ((Vector2)Random.insideUnitCircle).normalized;
+            var r = Random.insideUnitCircle.normalized;
             heSang.Emit(new ParticleSystem.EmitParams
             {
                 position = p + r * 0.1f, velocity = r * tocDo * Random.Range(0.6f, 1.2f),
@@ -453,7 +453,7 @@ public partial class SurvivalSkillFx : MonoBehaviour
     {
         for (var i = 0; i < so; i++)
         {
-            var r = (Vector2)Random.insideUnitCircle;
+            var r = Random.insideUnitCircle;
             heKhoi.Emit(new ParticleSystem.EmitParams
             {
                 position = p + r * 0.2f, velocity = new Vector2(r.x, r.y * 0.5f) * loang * 2.5f,
