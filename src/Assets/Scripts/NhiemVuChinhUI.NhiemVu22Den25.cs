@@ -260,7 +260,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
             }
             else GiaoDienChung.Anh(cay.transform, "Tro", new Vector2(0, -4), new Vector2(26, 18), HinhTron(), new Color(0.30f, 0.27f, 0.25f));
             cay.raycastTarget = true;
-            var nb = cay.gameObject.AddComponent<Button>() as Button;
+            var nb = cay.gameObject.AddComponent<Button>();
             nb.onClick.AddListener(() => ChamDuoc(oo));
         }
         GiaoDienChung.NutVang(p, "BayLai", L.T("Bày lại như cũ"), new Vector2(-300, -330), new Vector2(330, 64), 24f, out _).onClick.AddListener(() =>

@@ -83,9 +83,9 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         switch (vong)
         {
             case 0: return new int[] { chonThiCau };
-            case 1: return (int[])loXe.ToArray();
+            case 1: return loXe.ToArray();
             case 2: return datBr != null ? (int[])datBr.Clone() : new int[0];
-            case 3: return (int[])buocLk.ToArray();
+            case 3: return buocLk.ToArray();
             case 4: return new int[] { oCh, gioCh };
             default: return new int[0];
         }
