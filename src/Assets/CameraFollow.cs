@@ -322,7 +322,7 @@ public class CameraFollow : MonoBehaviour
         if (active && !isDragging && UIClickGuard.IsPointerOverUI()) return false;
 
         Vector2 pointerScreen = pinchInput
-            ? (Vector2)(Input.GetTouch(0).position + Input.GetTouch(1).position) * 0.5f
+            ? (Input.GetTouch(0).position + Input.GetTouch(1).position) * 0.5f
             : (Vector2)Input.mousePosition;
 
         if (active)

@@ -267,7 +267,7 @@ public class HieuUngRenDo : MonoBehaviour {
         // băng kết quả mở rộng ngang
         float inSize = Mathf.Min(u / 0.3f, 1f) * 760f;
         bangKetQua.gameObject.SetActive(true);
-        ((RectTransform)bangKetQua).anchoredPosition = new Vector2(0, -230);
+        bangKetQua.anchoredPosition = new Vector2(0, -230);
         bangKetQua.sizeDelta = new Vector2(inSize, 104);
         bangNen.color = new Color32(184, 50, 42, 255);
         bangVienTren.color = bangVienDuoi.color = GiaoDienChung.TD;
@@ -435,7 +435,7 @@ public class HieuUngRenDo : MonoBehaviour {
 
         phu_ = PhuKin("Phu", canvasGo.transform, null);
         rung = PhuKin("Rung", canvasGo.transform, null).transform as RectTransform;
-        ((RectTransform)rung).GetComponent<Image>().enabled = false;
+        rung.GetComponent<Image>().enabled = false;
         toiGoc = PhuKin("ToiGoc", canvasGo.transform, spToiGoc);
 
         // lớp bắt chạm toàn màn, trong suốt, nằm dưới cùng
