@@ -7,8 +7,7 @@ public static class SpringEventCore
 {
     public static int GetFlowerPoint(string flowerName, int currentYear, int currentMonth)
     {
-        System.Random r = new System.Random(currentYear * 100 + currentMonth + GetStringHash(flowerName));
-        return r.Next(10, 101);
+        return new System.Random(currentYear * 100 + currentMonth + GetStringHash(flowerName)).Next(10, 101);
     }
 
     public static List<SpringShopItem> GetRandomShopItems(List<SpringShopItem> allItems, int currentYear, int currentMonth)

@@ -381,8 +381,7 @@ public static class GioTo
 
     private static string NgayChu(int ngay)
     {
-        var d = new DateTime(1970, 1, 1).AddDays(ngay);
-        return d.ToString("dd/MM");
+        return new DateTime(1970, 1, 1).AddDays(ngay).ToString("dd/MM");
     }
 
     public static void ChotSuKien()

@@ -47,8 +47,7 @@ public static class AutumnEventCore
     public static int GetFishPoint(string fishName, int currentYear, int currentMonth)
     {
         int seed = (currentYear * 100 + currentMonth) + GetStringHash(fishName);
-        System.Random rnd = new System.Random(seed);
-        return rnd.Next(10, 101);
+        return new System.Random(seed).Next(10, 101);
     }
 
     private static int GetStringHash(string text)
