@@ -193,8 +193,7 @@ public class SurvivalMiniMap : MonoBehaviour
         int n = Time.unscaledTime < hetMatThan ? nguoiMatThan.Length : 0;
         while (chamNguoi.Count < n)
         {
-            var c = TaoAnh("MatThan", AnhCham(), new Color(1f, 0.72f, 0.18f));
-            chamNguoi.Add(c);
+            chamNguoi.Add(TaoAnh("MatThan", AnhCham(), new Color(1f, 0.72f, 0.18f)));
             minh.transform.SetAsLastSibling();
         }
         for (int i = 0; i < chamNguoi.Count; i++)

@@ -85,8 +85,7 @@ public static class FishCatchEffect
     {
         if (nguoiChoi == null || anhCa == null) return;
 
-        var go = new GameObject("FishCatchFX");
-        go.AddComponent<FishCatchRunner>().Batdau(nguoiChoi, anhCa);
+        new GameObject("FishCatchFX").AddComponent<FishCatchRunner>().Batdau(nguoiChoi, anhCa);
     }
 
     internal static Sprite AnhBot()

@@ -273,8 +273,7 @@ public class ArenaUIManager : MonoBehaviour
                 }
                 else
                 {
-                    string r = $"#{i+1}  {s.ownerName}  ({s.petBaseId})  {s.points} điểm";
-                    SpawnTextRow(prevMonthRankingList, r, i == 0 ? Color.yellow : Color.white);
+                    SpawnTextRow(prevMonthRankingList, $"#{i+1}  {s.ownerName}  ({s.petBaseId})  {s.points} điểm", i == 0 ? Color.yellow : Color.white);
                 }
             }
         }
