@@ -905,8 +905,7 @@ public class FarmElectionManager : NetworkBehaviour
     private void SendNotif(NetworkConnection conn, string msg)
     {
         if (conn == null || conn.FirstObject == null) return;
-        PlayerStats s = conn.FirstObject.GetComponent<PlayerStats>();
-        s?.TargetNotifyClient(conn, msg);
+        conn.FirstObject.GetComponent<PlayerStats>()?.TargetNotifyClient(conn, msg);
     }
 
     private void LoadCandidatesToSyncList(int electionId, bool byVotes)

@@ -651,8 +651,7 @@ public partial class DatabaseManager : MonoBehaviour
                         while (reader.Read())
                         {
                             string ip = reader["ip_address"].ToString();
-                            DateTime t = Convert.ToDateTime(reader["login_time"]);
-                            list.Add(string.Format("{0} — {1:HH:mm dd/MM/yyyy}", ip, t));
+                            list.Add(string.Format("{0} — {1:HH:mm dd/MM/yyyy}", ip, Convert.ToDateTime(reader["login_time"])));
                         }
                     }
                 }
