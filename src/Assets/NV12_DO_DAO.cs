@@ -22,9 +22,9 @@ using MySql.Data.MySqlClient;
 public partial class PlayerStats
 {
 
-    [TargetRpc] private void TargetNvKbbKetQua(NetworkConnection conn, int luaChon, int mayChon, int ketQua, int thang, int thua, bool xong)
+    [TargetRpc] private void TargetNvKbbKetQua(NetworkConnection conn, int luaChon, int mayChon, int ketQua, int thang, int caoThu, bool xong)
     {
-        try { NhiemVuChinhUI.NhanKetQuaKbb(luaChon, mayChon, ketQua, thang, thua, xong); }
+        try { NhiemVuChinhUI.NhanKetQuaKbb(luaChon, mayChon, ketQua, thang, caoThu, xong); }
         catch (Exception e) { Debug.LogError($"[Nhiệm vụ chính] Nhận kết quả kéo búa bao: {e}"); }
     }
 

@@ -201,11 +201,11 @@ public partial class PlayerStats
         // Gom theo bậc, trong bậc theo số lượng giảm dần.
         var ten = new List<string>(gop.Keys);
         ten.Sort((d, z) => bac[d] != bac[z] ? bac[d].CompareTo(bac[z]) : gop[z].CompareTo(gop[d]));
-        var a2 = new List<string>();
+        var ten2 = new List<string>();
         var so2 = new List<int>();
         var bac2 = new List<int>();
-        foreach (string t in ten) { a2.Add(t); so2.Add(gop[t]); bac2.Add(bac[t]); }
-        TargetGtMo(Owner, lao ? 4 : 5, so, a2.ToArray(), so2.ToArray(), bac2.ToArray());
+        foreach (string t in ten) { ten2.Add(t); so2.Add(gop[t]); bac2.Add(bac[t]); }
+        TargetGtMo(Owner, lao ? 4 : 5, so, ten2.ToArray(), so2.ToArray(), bac2.ToArray());
 
         if (!ServerTryConsumeItem(dd.itemName, so)) return;
         TargetRemoveItemFromBackpack(Owner, dd.itemName, so);

@@ -270,16 +270,16 @@ public partial class PlayerStats : NetworkBehaviour
             if (tl != null && tl.Length > 64) tl = null;
 
             bool quaGio = NvGiayNay() > nvChinh.thiBatDau[vong] + NvThiGiay() + 20;
-            bool diung = !quaGio && NhiemVu40De.Cham(vong, nvChinh.thiSeed[vong], tl);
+            bool dung = !quaGio && NhiemVu40De.Cham(vong, nvChinh.thiSeed[vong], tl);
             int dapAn = -1;
             if (vong == 0)
             {
                 var dt = NhiemVu34De.Tao(nvChinh.thiSeed[0]);
                 if (dt != null) dapAn = dt.trom;
             }
-            nvChinh.thiKq[vong] = diung ? 1 : 2;
+            nvChinh.thiKq[vong] = dung ? 1 : 2;
             int tong = NvThiTongKet();
-            TargetNvThiKetQua(Owner, vong, diung, quaGio, tong, NvThiDem(1), NvThiDem(2), dapAn);
+            TargetNvThiKetQua(Owner, vong, dung, quaGio, tong, NvThiDem(1), NvThiDem(2), dapAn);
             NvThiApDung(tong);
         }
         catch (System.Exception e)

@@ -297,13 +297,13 @@ public class DatKyNiemServer : MonoBehaviour
         return Vector2.Distance((Vector2)p.transform.position, (Vector2)t) <= tam;
     }
 
-    static bool DungTrongManh(PlayerStats p, int idManh, float nori = 4f)
+    static bool DungTrongManh(PlayerStats p, int idManh, float noi = 4f)
     {
         if (!DangOTrongMap(p)) return false;
         var g = DatKyNiemConfig.GocManh(idManh);
-        Vector3 lo = DatKyNiemConfig.GOC_GRID + new Vector3(g.x - nori, g.y - nori, 0f);
-        Vector3 hi = DatKyNiemConfig.GOC_GRID + new Vector3(g.x + 54 + nori,
-                                                            g.y + 54 + nori, 0f);
+        Vector3 lo = DatKyNiemConfig.GOC_GRID + new Vector3(g.x - noi, g.y - noi, 0f);
+        Vector3 hi = DatKyNiemConfig.GOC_GRID + new Vector3(g.x + 54 + noi,
+                                                            g.y + 54 + noi, 0f);
         Vector3 v = p.transform.position;
         return v.x >= lo.x && v.x <= hi.x && v.y >= lo.y && v.y <= hi.y;
     }

@@ -434,14 +434,14 @@ public class TeencodeServer : MonoBehaviour
 
         var pack = new List<TcBaiDong>();
         int bo = trang * 20, bi = 0;
-        bool conTiep = true;
+        bool het = true;
         foreach (var b in nguon)
         {
             if (bi++ < bo) continue;
-            if (pack.Count >= 20) { conTiep = false; break; }
+            if (pack.Count >= 20) { het = false; break; }
             pack.Add(Dong(b, tk, bayGio));
         }
-        p.TargetTcBai(p.Owner, loai, trang, pack.ToArray(), conTiep);
+        p.TargetTcBai(p.Owner, loai, trang, pack.ToArray(), het);
     }
 
     /// <summary>Một bài vừa đổi ⇒ đẩy dòng đó xuống client.</summary>
