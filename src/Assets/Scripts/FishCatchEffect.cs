@@ -129,13 +129,13 @@ internal class FishCatchRunner : MonoBehaviour
     {
         if (nguoi == null) return;
 
-        Vector3 doanh = nguoi.position + Vector3.down * FishCatchEffect._SauDuoiChan;
+        Vector3 matNuoc = nguoi.position + Vector3.down * FishCatchEffect._SauDuoiChan;
 
         for (int i = 0; i < FishCatchEffect._SoBotNuoc; i++)
         {
             var go = new GameObject("Bot" + i);
             go.transform.SetParent(transform, false);
-            go.transform.position = doanh;
+            go.transform.position = matNuoc;
 
             var sr = go.AddComponent<SpriteRenderer>();
             sr.sprite = FishCatchEffect.AnhBot();
@@ -190,16 +190,16 @@ internal class FishCatchRunner : MonoBehaviour
             if (nguoi == null) { Destroy(gameObject); yield break; }
             t0 += Time.deltaTime;
             float a = Mathf.Clamp01(t0 / FishCatchEffect._GiayVotLen);
-            float luop = 1f - (1f - a) * (1f - a);           // ease-out
+            float chamDan = 1f - (1f - a) * (1f - a);           // ease-out
 
             Vector3 d = ViTriNguoi() + Vector3.down * FishCatchEffect._SauDuoiChan;   // bám theo người câu
             Vector3 c = ViTriNguoi() + new Vector3(ben * FishCatchEffect._LechNgang, FishCatchEffect._CaoDinh, 0f);
             dinh = c;
-            srCa.transform.position = Vector3.Lerp(d, c, luop);
+            srCa.transform.position = Vector3.Lerp(d, c, chamDan);
             // Lúc vừa vọt lên cá nhỏ, to dần
-            srCa.transform.localScale = Vector3.one * FishCatchEffect._CoCa * Mathf.Lerp(0.5f, 1f, luop);
+            srCa.transform.localScale = Vector3.one * FishCatchEffect._CoCa * Mathf.Lerp(0.5f, 1f, chamDan);
             // Nghiêng cá theo hướng vọt
-            srCa.transform.rotation = Quaternion.Euler(0f, 0f, ben * -55f * (1f - luop) + ben * -15f);
+            srCa.transform.rotation = Quaternion.Euler(0f, 0f, ben * -55f * (1f - chamDan) + ben * -15f);
             yield return null;
         }
 
@@ -224,8 +224,8 @@ internal class FishCatchRunner : MonoBehaviour
         {
             if (nguoi == null) { Destroy(gameObject); yield break; }
             t0 += Time.deltaTime;
-            float chap = Mathf.Clamp(t0 / FishCatchEffect._GiayLaoVao, 0f, 1f);
-            float quanTinh = chap * chap;        // ease-in: nhanh dần vào tâm
+            float tienDo = Mathf.Clamp(t0 / FishCatchEffect._GiayLaoVao, 0f, 1f);
+            float quanTinh = tienDo * tienDo;        // ease-in: nhanh dần vào tâm
 
             Vector3 m = ViTriNguoi() + Vector3.up * 0.15f;
             srCa.transform.position = Vector3.Lerp(tuDinh, m, quanTinh);

@@ -127,8 +127,8 @@ public class SurvivalFx : MonoBehaviour
 
     private bool VeAnhTay(string ten, Vector2 tu, Vector2 den, float banKinh)
     {
-        bool quayTrai = ten.EndsWith("_x");
-        if (quayTrai) ten = ten.Substring(0, ten.Length - 2);
+        bool xuyen = ten.EndsWith("_x");
+        if (xuyen) ten = ten.Substring(0, ten.Length - 2);
         Vector2 huong = den - tu;
         float xa = huong.magnitude;
         Vector2 chieu = xa > 0.001f ? huong / xa : Vector2.right;
@@ -154,7 +154,7 @@ public class SurvivalFx : MonoBehaviour
             case "phitieu":
             case "phitieu_co":
             {
-                var dich = SurvivalSkillFx.DiemCam(tu, den, quayTrai, out _);
+                var dich = SurvivalSkillFx.DiemCam(tu, den, xuyen, out _);
                 float nga = Vector2.Distance(tu, dich), giay = Mathf.Max(0.04f, nga / 16f);
                 if (ten == "phitieu_co" && SurvivalSpriteFx.Co("tieumanh")) { SurvivalSkillFx.PhiTieuCo(tu, dich, giay); return true; }
                 if (!SurvivalSpriteFx.Co("phitieuxoay")) return false;
@@ -164,7 +164,7 @@ public class SurvivalFx : MonoBehaviour
             case "cao_su":
             {
                 if (!SurvivalSpriteFx.Co("sungcaosu")) return false;
-                var dich = SurvivalSkillFx.DiemCam(tu, den, quayTrai, out _);
+                var dich = SurvivalSkillFx.DiemCam(tu, den, xuyen, out _);
                 float nga = Vector2.Distance(tu, dich);
                 SurvivalSpriteFx.Bay("sungcaosu", tu, dich, Mathf.Max(0.04f, nga / 15f), 0.6f, 20f, Color.white, goc, 0f, 0f);
                 return true;

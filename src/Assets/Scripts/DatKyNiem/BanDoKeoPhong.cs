@@ -45,11 +45,11 @@ public class BanDoKeoPhong : MonoBehaviour, IPointerDownHandler, IDragHandler, I
     {
         moi = Mathf.Clamp(moi, PHONG_MIN, PHONG_MAX);
         if (Mathf.Approximately(moi, Phong)) return;
-        Vector2 prong = noiDung.anchoredPosition;
-        prong = tamKhung - (tamKhung - prong) * (moi / Phong);
+        Vector2 viTri = noiDung.anchoredPosition;
+        viTri = tamKhung - (tamKhung - viTri) * (moi / Phong);
         Phong = moi;
         noiDung.sizeDelta = CoKhung * Phong;
-        noiDung.anchoredPosition = KepPan(prong);
+        noiDung.anchoredPosition = KepPan(viTri);
         khiDoi?.Invoke();
     }
 

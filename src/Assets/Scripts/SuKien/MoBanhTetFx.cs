@@ -354,10 +354,10 @@ public class MoBanhTetFx : MonoBehaviour
                 float moa = 1f - tan;
                 float goc2 = danh != null && danh.Length > 1 ? 0f : xoay[i] * (1f - Mathf.Exp(-tg * 3f)) / 3f;
                 Dat(phun[i], sp, pos, ban, new Color(1, 1, 1, moa), goc2);
-                Color trien = MAU_BAC[Mathf.Clamp(phunBac[i], 0, 4)];
-                Color bong = trien; bong.a = moa * 0.5f;
+                Color mauBac = MAU_BAC[Mathf.Clamp(phunBac[i], 0, 4)];
+                Color bong = mauBac; bong.a = moa * 0.5f;
                 Dat(haoPhun[i], sp, pos, ban * 1.18f, bong, goc2, true);
-                Color tia0 = Color.Lerp(trien, Color.white, 0.45f);
+                Color tia0 = Color.Lerp(mauBac, Color.white, 0.45f);
                 if (tg < 0.55f && Random.value < tiLeVet) Lap(pos, new Vector2(-Mathf.Cos(gocNem), -Mathf.Sin(gocNem)) * 70f + Random.insideUnitCircle * 40f, 0.35f, tia0, 8f);
                 if (!daTan[i] && tan > 0.55f)
                 {

@@ -192,20 +192,20 @@ public class CanhDongFx : MonoBehaviour
     void Update()
     {
         var ps = PlayerStats.Instance;
-        var hanhDong = ps != null ? ps.GetComponent<SpriteRenderer>() : null;
-        bool xa = ps != null && hanhDong != null && Vector2.Distance(ps.transform.position, Goc) < XA_NGUNG;
-        if (xa != dangHien)
+        var spToi = ps != null ? ps.GetComponent<SpriteRenderer>() : null;
+        bool gan = ps != null && spToi != null && Vector2.Distance(ps.transform.position, Goc) < XA_NGUNG;
+        if (gan != dangHien)
         {   // ở xa: ẩn mọi hiệu ứng con + điểm sáng, lại gần mới hiện
-            dangHien = xa;
-            for (int i = 0; i < transform.childCount; i++) transform.GetChild(i).gameObject.SetActive(xa);
-            foreach (var rd in diemSang) if (rd != null) rd.gameObject.SetActive(xa);
+            dangHien = gan;
+            for (int i = 0; i < transform.childCount; i++) transform.GetChild(i).gameObject.SetActive(gan);
+            foreach (var rd in diemSang) if (rd != null) rd.gameObject.SetActive(gan);
         }
-        if (!xa) return;
+        if (!gan) return;
 
         float dt = Mathf.Min(Time.deltaTime, 0.05f);
         float t = Time.time;
         bool dem = PlayerNightHunter.IsNightNow();
-        int lop = hanhDong.sortingLayerID, order = hanhDong.sortingOrder + 25;
+        int lop = spToi.sortingLayerID, order = spToi.sortingOrder + 25;
         int thanDao = (cheDo == 6 ? srDao : srMai) != null ? (cheDo == 6 ? srDao : srMai).sortingOrder + 1 : order;
 
         // Điểm sáng nhấp nháy; sáng mạnh buổi tối, nhẹ ban ngày.

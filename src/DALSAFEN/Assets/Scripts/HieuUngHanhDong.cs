@@ -316,10 +316,10 @@ public partial class HieuUngHanhDong : MonoBehaviour
     }
     private static bool TrongDaGiac(float x, float y, Vector2[] d)
     {
-        bool trongf = false;
+        bool trong = false;
         for (int i = 0, j = d.Length - 1; i < d.Length; j = i++)
-            if (d[i].y > y != d[j].y > y && x < (d[j].x - d[i].x) * (y - d[i].y) / (d[j].y - d[i].y) + d[i].x) trongf = !trongf;
-        return trongf;
+            if (d[i].y > y != d[j].y > y && x < (d[j].x - d[i].x) * (y - d[i].y) / (d[j].y - d[i].y) + d[i].x) trong = !trong;
+        return trong;
     }
     private static float KhoangCachDaGiac(float x, float y, Vector2[] d)
     {

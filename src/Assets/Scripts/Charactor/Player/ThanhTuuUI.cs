@@ -836,11 +836,11 @@ public class ThanhTuuUI : MonoBehaviour
             {
                 byte ma = o.so == 0 ? (byte)0 : VienDanhVong.Ma(o.so, o.kieu[k]);
                 bool duNh = PlayerStats.DaMoVien(moKhoa, ma);
-                bool duang = dangDeo == ma;
-                o.daMo |= duNh; o.dangDeo |= duang;
-                o.nut[k].interactable = duNh && !duang;   // đang đeo thì không bấm nữa
+                bool dang = dangDeo == ma;
+                o.daMo |= duNh; o.dangDeo |= dang;
+                o.nut[k].interactable = duNh && !dang;   // đang đeo thì không bấm nữa
                 string ten = o.so == 0 ? "Bỏ viền" : VienDanhVong.TEN_KIEU[o.kieu[k]];
-                o.chuNut[k].text = duang ? (o.so == 0 ? "Đang để trống" : "Đang đeo")
+                o.chuNut[k].text = dang ? (o.so == 0 ? "Đang để trống" : "Đang đeo")
                                  : duNh ? ten : string.Format("{0} {1}%", ten, Moc(cfg, o.kieu[k]));
             }
 

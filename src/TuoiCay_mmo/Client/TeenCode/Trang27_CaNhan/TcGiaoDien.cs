@@ -183,8 +183,8 @@ public static class TcGiaoDien
         var khungAnh = HinhKhung(idKhung);
         if (khungAnh != null) return AvatarKhungAnh(cha, ten, co, khungAnh, canTen, nen);
         var vien = TcUi.O(cha, "Avatar", Vector2.zero, new Vector2(co, co), MauKhung(idKhung));
-        var hest = Tim(idKhung);
-        if (hest != null && hest.kieu != K_TINH) vien.gameObject.AddComponent<TcKhungDong>().Dat(hest.kieu, hest.mau);
+        var khung = Tim(idKhung);
+        if (khung != null && khung.kieu != K_TINH) vien.gameObject.AddComponent<TcKhungDong>().Dat(khung.kieu, khung.mau);
         float d = idKhung > 0 ? Mathf.Max(4f, co * 0.07f) : 3f;   // có khung → VIỀN DÀY chính là khung
         var trong = TcUi.O(vien.transform, "Long", Vector2.zero, new Vector2(co - d * 2, co - d * 2), nen ?? new Color32(44, 31, 20, 255));
         GiaoDienChung.Anh(trong.transform, "Sang", new Vector2(0, co * 0.05f), new Vector2(co * 0.9f, co * 0.9f), HatSang(), new Color(1f, 0.92f, 0.7f, 0.22f), cuon9: false);
