@@ -119,7 +119,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
 
         // Sổ cân ghi từng phép cân.
         RectTransform sach = GiaoDienChung.Khung(bang, "SoCan", new Vector2(-370, -300), new Vector2(800, 260));
-        GiaoDienChung.Chu(sach, "TieuDe", L.T("Sổ cân"), new Vector2(0, CAO_THE_QUA),
+        GiaoDienChung.Chu(sach, "TieuDe", L.T("Sổ cân"), new Vector2(0, 100),
             new Vector2(760, 36), 24, GiaoDienChung.TD, TextAlignmentOptions.Left, true);
         if (luot == 0)
             GiaoDienChung.Chu(sach, "Trong", L.T("Chưa cân lần nào. Chạm vào bao để đặt lên đĩa: chạm 1 lần = đĩa trái, 2 lần = đĩa phải, 3 lần = bỏ xuống."), new Vector2(0, 10),
@@ -135,7 +135,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
 
         // Chỉ ra bao bị tráo.
         RectTransform chi = GiaoDienChung.Khung(bang, "Chi", new Vector2(420, -300), new Vector2(680, 260));
-        GiaoDienChung.Chu(chi, "TieuDe", L.T("Bao bị tráo là..."), new Vector2(0, CAO_THE_QUA),
+        GiaoDienChung.Chu(chi, "TieuDe", L.T("Bao bị tráo là..."), new Vector2(0, 100),
             new Vector2(640, 36), 24, GiaoDienChung.TD, TextAlignmentOptions.Left, true);
         GiaoDienChung.NutVang(chi, "Lui", "<", new Vector2(-200, 40), new Vector2(80, 64), 34,
             out TextMeshProUGUI _).onClick.AddListener(() =>
@@ -286,7 +286,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
 
         int tren = soHop > 20 ? 6 : soHop > 12 ? 5 : 4;
         int hang = Mathf.CeilToInt(soHop / (float)tren);
-        float hop = Mathf.Min(CO_GHE, 620f / hang - 12f), o = hop + 14f;
+        float hop = Mathf.Min(150f, 620f / hang - 12f), o = hop + 14f;
 
         RectTransform bang = GiaoDienChung.DungBang(transform, "BangLatHop", L.T("Thú Cưng Trốn Hộp"),
             new Vector2(1300, 900), THU_TU_SO, DongBangLat, out bangLat);

@@ -30,7 +30,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
             : td.nv < 37 ? L.T("Xong nhiệm vụ 36 để mở.")
             : td.buoc == 0 ? L.T("Xuống NHÀ TÙ gặp THƯƠNG NHÂN CHỢ ĐEN, ông có việc kín cần nhờ.")
             : L.T("Lẻn vào kho lấy cuốn sổ nợ rồi ra lại cửa mà không để chó thấy.");
-        GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0f, 235f), new Vector2(1040f, CAO_THE_QUA)), "Chu", phu,
+        GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0f, 235f), new Vector2(1040f, 100f)), "Chu", phu,
             Vector2.zero, new Vector2(1000f, 90f), 24f, GiaoDienChung.KEM, TextAlignmentOptions.Center, false);
 
         var luat = GiaoDienChung.Chu(GiaoDienChung.Khung(p, "Luat", new Vector2(0f, 60f), new Vector2(1040f, 210f)), "Chu",
@@ -202,10 +202,10 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         nem.interactable = !st.daNem && st.ketQua == 0 && !choLk;
         nem.onClick.AddListener(() => { nemLk = !nemLk; VeBangLk(); });
 
-        var lui = GiaoDienChung.NutVang(phai, "Lui", L.T("Lùi 1 bước"), new Vector2(-80f, -150f), new Vector2(CO_GHE, 56f), 20f, out nt);
+        var lui = GiaoDienChung.NutVang(phai, "Lui", L.T("Lùi 1 bước"), new Vector2(-80f, -150f), new Vector2(150f, 56f), 20f, out nt);
         lui.interactable = buocLk.Count > 0 && !choLk;
         lui.onClick.AddListener(() => { if (buocLk.Count > 0 && !choLk) { buocLk.RemoveAt(buocLk.Count - 1); nemLk = false; VeBangLk(); } });
-        var moi = GiaoDienChung.NutVang(phai, "LamLai", L.T("Làm lại"), new Vector2(80f, -150f), new Vector2(CO_GHE, 56f), 20f, out nt);
+        var moi = GiaoDienChung.NutVang(phai, "LamLai", L.T("Làm lại"), new Vector2(80f, -150f), new Vector2(150f, 56f), 20f, out nt);
         moi.interactable = !choLk;
         moi.onClick.AddListener(() => { if (choLk) return; buocLk.Clear(); nemLk = false; VeBangLk(); });
         if (phong)

@@ -325,7 +325,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
             td.buoc == 0 ? L.T("Lên THÀNH PHỐ gặp THẦY BÓI VÒNG QUAY, thầy bấm quẻ thấy điềm lạ.") :
             td.buoc == 2 ? L.T("Giải hết bùa rồi! Về kể cho Thầy Bói Vòng Quay nghe.") :
             L.F("Tới các map bên dưới, tìm đồ vật KHÁC THƯỜNG (lộn ngược, nằm ngang, đổi màu, mờ như ma...), lại gần rồi CHẠM vào nó · đã giải {0}/{1}.", daGiai, tong);
-        GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0f, 235f), new Vector2(1040f, CAO_THE_QUA)), "Chu", muc,
+        GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0f, 235f), new Vector2(1040f, 100f)), "Chu", muc,
             Vector2.zero, new Vector2(1000f, 90f), 24f, GiaoDienChung.KEM, TextAlignmentOptions.Center);
 
         if ((dangLam || xong) && tong > 0)

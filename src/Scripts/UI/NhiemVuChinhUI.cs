@@ -238,7 +238,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
             : (td.nv < 36 ? L.T("Xong nhiệm vụ 35 để mở.")
             : (td.buoc == 0 ? L.T("Lên THÀNH PHỐ gặp THỢ RÈN, đồng hồ Đình Làng đang chạy loạn.")
             : L.T("Lắp bánh răng sao cho kim phút quay 12 vòng thì kim giờ quay đúng 1 vòng, xuôi chiều.")));
-        GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0f, 235f), new Vector2(1040f, CAO_THE_QUA)),
+        GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0f, 235f), new Vector2(1040f, 100f)),
             "Chu", mt, Vector2.zero, new Vector2(1000f, 90f), 24f, GiaoDienChung.KEM, TextAlignmentOptions.Center, false);
         var luat = GiaoDienChung.Chu(GiaoDienChung.Khung(p, "Luat", new Vector2(0f, 60f), new Vector2(1040f, 210f)),
             "Chu", L.T("Kim phút 12 vòng → kim giờ đúng 1 vòng, xuôi chiều · hai bánh cùng trục quay cùng nhau · bánh chỉ khớp với bánh CÙNG TẦNG ở trục bên cạnh, tổng số răng phải bằng khoảng cách hai trục.")
@@ -278,7 +278,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
                 pix[y * px + x] = new Color32(255, 255, 255, (byte)(Mathf.Clamp01(lo) * 255));
             }
         tex.SetPixels32(pix); tex.Apply(false, true);
-        da = Sprite.Create(tex, new Rect(0, 0, px, px), new Vector2(0.5f, 0.5f), CAO_THE_QUA);
+        da = Sprite.Create(tex, new Rect(0, 0, px, px), new Vector2(0.5f, 0.5f), 100f);
         anhBanhRang[z] = da;
         return da;
     }

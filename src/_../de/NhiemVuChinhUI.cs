@@ -54,7 +54,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
                 TextAlignmentOptions.Center, i == 0 || NhiemVu34De.DEN[i]).raycastTarget = false;
         }
         // Chuông kho reo ngay trên Kho Làng.
-        chuChuongCau = GiaoDienChung.Chu(soDo, "Chuong", L.T("CHUÔNG KHO REO!"), DiemCau(0) + new Vector2(0f, O_LK), new Vector2(260f, 32f), 22f, new Color(1f, 0.45f, 0.4f, 1f), TextAlignmentOptions.Center, true);
+        chuChuongCau = GiaoDienChung.Chu(soDo, "Chuong", L.T("CHUÔNG KHO REO!"), DiemCau(0) + new Vector2(0f, 64f), new Vector2(260f, 32f), 22f, new Color(1f, 0.45f, 0.4f, 1f), TextAlignmentOptions.Center, true);
 
         // Tám bóng — vẽ trước, mặt vẽ sau nên đè lên.
         cauBong = new RectTransform[8]; cauMat = new RectTransform[8];
@@ -62,10 +62,10 @@ public partial class NhiemVuChinhUI : MonoBehaviour
             cauBong[i] = GiaoDienChung.Anh(soDo, "Bong", Vector2.zero, new Vector2(30f, 30f), HinhTron(), MAU_BONG).rectTransform;
         for (int k = 0; k < 8; k++)
         {
-            var mat = GiaoDienChung.Hop(soDo, "Mat" + k, Vector2.zero, new Vector2(CO_GHE, 90f));
+            var mat = GiaoDienChung.Hop(soDo, "Mat" + k, Vector2.zero, new Vector2(150f, 90f));
             GiaoDienChung.Anh(mat, "Nen", new Vector2(0f, 8f), new Vector2(66f, 66f), HinhTron(), new Color(1f, 0.92f, 0.65f, 0.95f));
             GiaoDienChung.Anh(mat, "Anh", new Vector2(0f, 8f), new Vector2(58f, 58f), NhiemVu3DuLieu.Anh(NhiemVu34De.HINH_NGUOI[k]), Color.white).preserveAspect = true;
-            GiaoDienChung.Chu(mat, "Ten", L.T(NhiemVu34De.TEN_NGUOI[k]), new Vector2(0f, -36f), new Vector2(CO_GHE, 24f), 15f, new Color(1f, 0.92f, 0.7f, 1f), TextAlignmentOptions.Center, true).raycastTarget = false;
+            GiaoDienChung.Chu(mat, "Ten", L.T(NhiemVu34De.TEN_NGUOI[k]), new Vector2(0f, -36f), new Vector2(150f, 24f), 15f, new Color(1f, 0.92f, 0.7f, 1f), TextAlignmentOptions.Center, true).raycastTarget = false;
             mat.gameObject.SetActive(false);
             cauMat[k] = mat;
         }
@@ -75,12 +75,12 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         GiaoDienChung.Chu(phai, "GioChuong", L.F("Chuông kho reo lúc {0}", NhiemVu34De.Gio(de.tChuong)), new Vector2(0f, 222f), new Vector2(300f, 32f), 21f, new Color(1f, 0.55f, 0.48f, 1f), TextAlignmentOptions.Center, true);
         var goi = GiaoDienChung.Chu(phai, "GoiY", L.T("Ai cũng chỉ là cái bóng · đứng dưới ĐÈN (một mình) mới lộ mặt · hai bóng chụm nhau thì lẫn, không phân biệt được."), new Vector2(0f, 140f), new Vector2(300f, 120f), 18f, GiaoDienChung.KEM, TextAlignmentOptions.TopLeft, false);
         goi.enableAutoSizing = true; goi.fontSizeMin = 13; goi.fontSizeMax = 18;
-        GiaoDienChung.Chu(phai, "DanLang", L.T("Dân làng trong quả cầu:"), new Vector2(0f, O_LK), new Vector2(300f, 28f), 19f, GiaoDienChung.TD, TextAlignmentOptions.Left, true);
+        GiaoDienChung.Chu(phai, "DanLang", L.T("Dân làng trong quả cầu:"), new Vector2(0f, 64f), new Vector2(300f, 28f), 19f, GiaoDienChung.TD, TextAlignmentOptions.Left, true);
         for (int i = 0; i < 8; i++)
         {
             var vienTam = new Vector2(i % 2 == 0 ? -78f : 78f, 18f - (i / 2) * 72f);
             GiaoDienChung.Anh(phai, "Huy" + i, vienTam + new Vector2(0f, 8f), new Vector2(44f, 44f), NhiemVu3DuLieu.Anh(NhiemVu34De.HINH_NGUOI[i]), Color.white).preserveAspect = true;
-            var tk = GiaoDienChung.Chu(phai, "TenHuy" + i, L.T(NhiemVu34De.TEN_NGUOI[i]), vienTam + new Vector2(0f, -26f), new Vector2(CO_GHE, 22f), 13f, GiaoDienChung.KEM, TextAlignmentOptions.Center, false);
+            var tk = GiaoDienChung.Chu(phai, "TenHuy" + i, L.T(NhiemVu34De.TEN_NGUOI[i]), vienTam + new Vector2(0f, -26f), new Vector2(150f, 22f), 13f, GiaoDienChung.KEM, TextAlignmentOptions.Center, false);
             tk.enableAutoSizing = true; tk.fontSizeMin = 9; tk.fontSizeMax = 13;
         }
         if (thi) VeChonThiCau(phai, de);
@@ -112,7 +112,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
 
     Button NutCau(RectTransform cha, string ten, string chu, Vector2 tam, UnityEngine.Events.UnityAction khiBam)
     {
-        var nut = GiaoDienChung.NutVang(cha, ten, chu, tam, new Vector2(CO_GHE, 52f), 21f, out _);
+        var nut = GiaoDienChung.NutVang(cha, ten, chu, tam, new Vector2(150f, 52f), 21f, out _);
         nut.onClick.AddListener(khiBam);
         return nut;
     }
@@ -232,7 +232,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
                 : td.buoc == 0
                     ? L.T("Lên THÀNH PHỐ gặp THƯƠNG NHÂN BÁN ĐỒ, ông đang cần người giao hàng chiều nay.")
                     : L.T("Xếp lộ trình cho xe bò giao đủ 6 kiện hàng, không trễ hẹn, xong trước 18:00.");
-        var muc = GiaoDienChung.Khung(p, "MucTieu", new Vector2(0f, 235f), new Vector2(1040f, CAO_THE_QUA));
+        var muc = GiaoDienChung.Khung(p, "MucTieu", new Vector2(0f, 235f), new Vector2(1040f, 100f));
         GiaoDienChung.Chu(muc, "Chu", mucTieu, Vector2.zero, new Vector2(1000f, 90f), 24f, GiaoDienChung.KEM, TextAlignmentOptions.Center);
 
         var de = dangLam && td.ghSeed != 0 ? NhiemVu35De.Tao(td.ghSeed) : null;
@@ -240,7 +240,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         {
             for (int k = 0; k < 6; k++)
             {
-                var dong = GiaoDienChung.Khung(p, "Kien" + k, new Vector2(0f, CO_GHE - k * 58f), new Vector2(1040f, 52f));
+                var dong = GiaoDienChung.Khung(p, "Kien" + k, new Vector2(0f, 150f - k * 58f), new Vector2(1040f, 52f));
                 var anh = AnhKien(de, k);
                 if (anh != null) GiaoDienChung.Anh(dong, "Anh", new Vector2(-480f, 0f), new Vector2(42f, 42f), anh, Color.white).preserveAspect = true;
                 GiaoDienChung.Chu(dong, "Ten", L.T(NhiemVu35De.HANG[de.hang[k]].ten) + L.F(" ({0} ô) → {1}", de.Nang(k), L.T(NhiemVu34De.TEN_NOI[de.noi[k]])),

@@ -120,7 +120,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
             var o = GiaoDienChung.Anh(hop, $"O{h}", tam,
                 new Vector2(buoc - 6f, 104f), HinhTron(),
                 dangChon ? new Color(1f, 0.92f, 0.62f, 1f) : new Color(0.30f, 0.23f, 0.16f, daDung[h] ? 0.35f : 1f), true);
-            var banh = GiaoDienChung.Anh(o.transform, "Banh", new Vector2(0f, 10f), new Vector2(O_LK, O_LK),
+            var banh = GiaoDienChung.Anh(o.transform, "Banh", new Vector2(0f, 10f), new Vector2(64f, 64f),
                 AnhBanhRang(deBr.hop[h]), new Color(MAU_TRUOC.r, MAU_TRUOC.g, MAU_TRUOC.b, daDung[h] ? 0.25f : 1f));
             banh.raycastTarget = false;
             var chu = GiaoDienChung.Chu(o.transform, "Z", daDung[h] ? L.T("đã lắp") : L.F("{0} răng", deBr.hop[h]), new Vector2(0f, -36f), new Vector2(buoc - 6f, 26f), 15f,
@@ -149,9 +149,9 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         // Cột bên phải.
         var phai = GiaoDienChung.Khung(ruotBr, "Phai", new Vector2(560f, -20f), new Vector2(340f, 760f));
         GiaoDienChung.Chu(phai, "Dang", L.T("Đang lắp ở:"), new Vector2(0f, 340f), new Vector2(300f, 30f), 20f, GiaoDienChung.TD, TextAlignmentOptions.Left, true);
-        GiaoDienChung.NutVang(phai, "Truoc", (tangBr == 0 ? ">> " : "") + L.T("Tầng trước"), new Vector2(-80f, 292f), new Vector2(156f, O_CH), 18f, out _)
+        GiaoDienChung.NutVang(phai, "Truoc", (tangBr == 0 ? ">> " : "") + L.T("Tầng trước"), new Vector2(-80f, 292f), new Vector2(156f, 54f), 18f, out _)
             .onClick.AddListener(() => { tangBr = 0; VeBangBr(); });
-        GiaoDienChung.NutVang(phai, "Sau", (tangBr == 1 ? ">> " : "") + L.T("Tầng sau"), new Vector2(80f, 292f), new Vector2(156f, O_CH), 18f, out _)
+        GiaoDienChung.NutVang(phai, "Sau", (tangBr == 1 ? ">> " : "") + L.T("Tầng sau"), new Vector2(80f, 292f), new Vector2(156f, 54f), 18f, out _)
             .onClick.AddListener(() => { tangBr = 1; VeBangBr(); });
         var camBr = GiaoDienChung.Chu(phai, "Cam",
             chonBr >= 0 ? L.F("Đang cầm bánh {0} răng: chạm một trục để lắp vào tầng này.", deBr.hop[chonBr])
@@ -169,7 +169,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         var mauKq = kqBr.Dat ? TcUi.XANH : kqBr.trangThai == 2 || kqBr.trangThai == 3 ? TcUi.RUBY : GiaoDienChung.KEM;
         if (thi) mauKq = GiaoDienChung.VANG;
         var kqChu = GiaoDienChung.Chu(phai, "KetQua",
-            thi ? L.T("PHÒNG THI: bảng không báo đúng sai. Tự kiểm thật kỹ rồi bấm \"Nộp bài\", mỗi vòng chỉ nộp được một lần.") : ChuKetQuaBr(deBr, kqBr, datBr), new Vector2(0f, -66f), new Vector2(310f, CO_GHE), 19f, mauKq, TextAlignmentOptions.Center, !thi && kqBr.Dat);
+            thi ? L.T("PHÒNG THI: bảng không báo đúng sai. Tự kiểm thật kỹ rồi bấm \"Nộp bài\", mỗi vòng chỉ nộp được một lần.") : ChuKetQuaBr(deBr, kqBr, datBr), new Vector2(0f, -66f), new Vector2(310f, 150f), 19f, mauKq, TextAlignmentOptions.Center, !thi && kqBr.Dat);
         kqChu.enableAutoSizing = true; kqChu.fontSizeMin = 12; kqChu.fontSizeMax = 19;
 
         // Phòng thi không có "Quay thử".
@@ -187,7 +187,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
             else { vongBr = 0f; quayBr = true; chuQuay.text = L.T("Dừng"); }
         });
         if (thi) nutQuay.gameObject.SetActive(false);
-        GiaoDienChung.NutVang(phai, "ThaoHet", L.T("Tháo hết"), new Vector2(0f, -244f), new Vector2(300f, O_CH), 22f, out _)
+        GiaoDienChung.NutVang(phai, "ThaoHet", L.T("Tháo hết"), new Vector2(0f, -244f), new Vector2(300f, 54f), 22f, out _)
             .onClick.AddListener(() => { if (choBr) return; for (int d = 0; d < datBr.Length; d++) datBr[d] = -1; chonBr = -1; quayBr = false; vongBr = 0f; VeBangBr(); });
         var nutLap = GiaoDienChung.NutVang(phai, "Lap", choBr ? "..." : L.T("Lắp vào tháp"), new Vector2(0f, -318f), new Vector2(300f, 66f), 26f, out _);
         nutLap.interactable = kqBr.Dat && !choBr;

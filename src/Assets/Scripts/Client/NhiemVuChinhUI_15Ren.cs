@@ -51,14 +51,14 @@ public partial class NhiemVuChinhUI
         chuRen = GiaoDienChung.Chu(khung, "TrangThai", "", new Vector2(0f, -140f), new Vector2(1100f, 60f),
             26f, GiaoDienChung.KEM, TextAlignmentOptions.Center, true);
         nutNghe = GiaoDienChung.NutVang(khung, "Nghe", L.T("Nghe Thợ Rèn gõ"), new Vector2(-260f, -260f),
-            new Vector2(400f, CAO_THE_QUA), 28f, out chuNghe);
+            new Vector2(400f, 100f), 28f, out chuNghe);
         nutNghe.onClick.AddListener(() =>
         {
             if (NhietDo() <= 0f) NungLai();
             else StartCoroutine(NgheMau());
         });
         nutGo = GiaoDienChung.NutVang(khung, "Go", L.T("GÕ!"), new Vector2(260f, -260f),
-            new Vector2(400f, CAO_THE_QUA), 44f, out _);
+            new Vector2(400f, 100f), 44f, out _);
         nutGo.onClick.AddListener(GoBua);
         if (goi != null && goi.laAdmin)
             GiaoDienChung.NutVang(khung, "Admin", "[Admin] Gõ hộ", new Vector2(0f, -355f),
@@ -359,7 +359,7 @@ public partial class NhiemVuChinhUI
             new Vector2(900f, 44f), 28f, GiaoDienChung.KEM, TextAlignmentOptions.Center, true);
         GiaoDienChung.Chu(khung, "NhanLS", L.T("Ba ván gần nhất"), new Vector2(0f, -40f), new Vector2(1000f, 32f),
             20f, TcUi.MO, TextAlignmentOptions.Center, false);
-        chuLichSu = GiaoDienChung.Chu(khung, "LichSu", "", new Vector2(0f, -110f), new Vector2(1000f, CAO_THE_QUA),
+        chuLichSu = GiaoDienChung.Chu(khung, "LichSu", "", new Vector2(0f, -110f), new Vector2(1000f, 100f),
             21f, GiaoDienChung.KEM, TextAlignmentOptions.Top, false);
 
         nutNuoc = new Button[3];
@@ -368,7 +368,7 @@ public partial class NhiemVuChinhUI
             int n = i;
             nutNuoc[i] = GiaoDienChung.NutVang(khung, "Nuoc" + i, L.T(NhiemVu11DuLieu.TEN_NUOC[i]),
                 new Vector2(-330f + i * 330f, -245f),
-                new Vector2(BAN_KINH_GHE, CAO_THE_QUA), 38f, out _);
+                new Vector2(280f, 100f), 38f, out _);
             nutNuoc[i].onClick.AddListener(() => RaNuoc(n));
         }
         TextMeshProUGUI goiY = GiaoDienChung.Chu(khung, "GoiY", "\"" + L.T("Cái tay nào cũng có thói quen của nó...") + "\"",

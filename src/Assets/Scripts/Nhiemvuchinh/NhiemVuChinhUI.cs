@@ -176,7 +176,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
                    ?? NhiemVuChinhDuLieu.Tim(ma)?.ten
                    ?? "";
         RectTransform hopNgoai = GiaoDienChung.DungBang(transform, "HoiThoaiNhiemVu", L.T(ten),
-            new Vector2(1180f, CO_KHUNG_GHEP), THU_TU_HOI_THOAI, DongHoiThoai, out hoiThoai);
+            new Vector2(1180f, 640f), THU_TU_HOI_THOAI, DongHoiThoai, out hoiThoai);
         maHoiThoai = ma;
         trang = 0;
         choKetQua = false;
@@ -200,7 +200,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         RectTransform khungAnh = GiaoDienChung.Khung(hopNgoai, "ChanDung", new Vector2(-400f, -20f), new Vector2(280f, 360f));
         anhChanDung = GiaoDienChung.Anh(khungAnh, "Anh", Vector2.zero, new Vector2(240f, 320f), null, Color.white, false);
         anhChanDung.preserveAspect = true;
-        ruotHoiThoai = GiaoDienChung.Hop(hopNgoai, "Ruot", new Vector2(CO_GHE, -20f), new Vector2(760f, 500f));
+        ruotHoiThoai = GiaoDienChung.Hop(hopNgoai, "Ruot", new Vector2(150f, -20f), new Vector2(760f, 500f));
         VeHoiThoai();
     }
 

@@ -17,7 +17,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
 
         GiaoDienChung.Chu(p, "Ten", L.T("Ai Trộm Hạt Giống?"),
             new Vector2(0, 320), new Vector2(1040, 50), 34, GiaoDienChung.TD, TMPro.TextAlignmentOptions.Left);
-        GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0, 235), new Vector2(1040, CAO_THE_QUA)), "Chu",
+        GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0, 235), new Vector2(1040, 100)), "Chu",
             MucTieu2(td), Vector2.zero, new Vector2(1000, 90), 25, GiaoDienChung.KEM, TMPro.TextAlignmentOptions.Center, false);
 
         // Năm danh thiếp nhân chứng.
@@ -76,7 +76,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
 
         GiaoDienChung.Chu(p, "Ten", L.T("Tiệc Mùa Gặt"),
             new Vector2(0, 320), new Vector2(1040, 50), 34, GiaoDienChung.TD, TMPro.TextAlignmentOptions.Left);
-        GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0, 235), new Vector2(1040, CAO_THE_QUA)), "Chu",
+        GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0, 235), new Vector2(1040, 100)), "Chu",
             MucTieu3(td), Vector2.zero, new Vector2(1000, 90), 25, GiaoDienChung.KEM, TMPro.TextAlignmentOptions.Center, false);
 
         // Các khách đã mời.
@@ -112,7 +112,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
 
         GiaoDienChung.Chu(p, "Ten", L.T("Lũ Chó Tha Chìa Khoá"),
             new Vector2(0, 320), new Vector2(1040, 50), 34, GiaoDienChung.TD, TMPro.TextAlignmentOptions.Left);
-        GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0, 235), new Vector2(1040, CAO_THE_QUA)), "Chu",
+        GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0, 235), new Vector2(1040, 100)), "Chu",
             MucTieu4(td), Vector2.zero, new Vector2(1000, 90), 25, GiaoDienChung.KEM, TMPro.TextAlignmentOptions.Center, false);
 
         // Đồ đang cầm
@@ -121,7 +121,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         RectTransform dang = GiaoDienChung.Khung(p, "DangCam", new Vector2(0, 45), new Vector2(1040, 230));
         GiaoDienChung.Chu(dang, "Nhan", L.T("Đang cầm"), new Vector2(-370, 85), new Vector2(260, 40), 24,
             GiaoDienChung.TD, TMPro.TextAlignmentOptions.Center);
-        RectTransform o = GiaoDienChung.Khung(dang, "O", new Vector2(-370, -20), new Vector2(CO_GHE, CO_GHE));
+        RectTransform o = GiaoDienChung.Khung(dang, "O", new Vector2(-370, -20), new Vector2(150, 150));
         if (cam || camXuong)
         {
             // Ảnh chìa khoá hoặc xương.
@@ -145,7 +145,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         string[] noi = { "SampleScene", "City", "KhuVucRung", "NhaTu", "VuonCay" };
         var sb = new System.Text.StringBuilder();
         foreach (string s in noi) { if (sb.Length > 0) sb.Append("  ·  "); sb.Append(L.T(TenMap.Hien(s))); }
-        RectTransform noiCho = GiaoDienChung.Khung(p, "NoiCho", new Vector2(0, -170), new Vector2(1040, CO_GHE));
+        RectTransform noiCho = GiaoDienChung.Khung(p, "NoiCho", new Vector2(0, -170), new Vector2(1040, 150));
         GiaoDienChung.Chu(noiCho, "Nhan", L.T("Chó có ở:"), new Vector2(0, 40), new Vector2(1000, 40), 24,
             GiaoDienChung.TD, TMPro.TextAlignmentOptions.Left);
         GiaoDienChung.Chu(noiCho, "DS", sb.ToString(), new Vector2(0, -2), new Vector2(1000, 40), 23, GiaoDienChung.KEM, TMPro.TextAlignmentOptions.Left, false);
@@ -162,7 +162,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
 
         GiaoDienChung.Chu(p, "Ten", L.T("Dẫn Người Giúp Việc Về"),
             new Vector2(0, 320), new Vector2(1040, 50), 34, GiaoDienChung.TD, TMPro.TextAlignmentOptions.Left);
-        GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0, 235), new Vector2(1040, CAO_THE_QUA)), "Chu",
+        GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0, 235), new Vector2(1040, 100)), "Chu",
             MucTieu5(td), Vector2.zero, new Vector2(1000, 90), 25, GiaoDienChung.KEM, TMPro.TextAlignmentOptions.Center, false);
 
         // Đồ đang cầm: liềm (hoặc liềm sai)
@@ -170,7 +170,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         RectTransform dang = GiaoDienChung.Khung(p, "DangCam", new Vector2(0, 45), new Vector2(1040, 230));
         GiaoDienChung.Chu(dang, "Nhan", L.T("Đang cầm"), new Vector2(-370, 85), new Vector2(260, 40), 24,
             GiaoDienChung.TD, TMPro.TextAlignmentOptions.Center);
-        RectTransform o = GiaoDienChung.Khung(dang, "O", new Vector2(-370, -20), new Vector2(CO_GHE, CO_GHE));
+        RectTransform o = GiaoDienChung.Khung(dang, "O", new Vector2(-370, -20), new Vector2(150, 150));
         if (lie != null)
         {
             // Hình cây liềm đang cầm.
@@ -186,7 +186,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         moCam.enableAutoSizing = true; moCam.fontSizeMin = 15f; moCam.fontSizeMax = 22f;
 
         // Lưu ý: thoát giữa chừng là lạc mất cô ấy.
-        RectTransform luy = GiaoDienChung.Khung(p, "LuuY", new Vector2(0, -170), new Vector2(1040, CO_GHE));
+        RectTransform luy = GiaoDienChung.Khung(p, "LuuY", new Vector2(0, -170), new Vector2(1040, 150));
         GiaoDienChung.Chu(luy, "Nhan", L.T("Lưu ý"), new Vector2(0, 42), new Vector2(1000, 40), 24, GiaoDienChung.TD, TMPro.TextAlignmentOptions.Left);
         GiaoDienChung.Chu(luy, "Mot", L.T("• Đi đường, cô giúp việc kể cây liềm của cô trông thế nào trong bong bóng chat. Nghe kỹ!"),
             new Vector2(0, 0), new Vector2(1000, 36), 21, GiaoDienChung.KEM, TMPro.TextAlignmentOptions.Left, false);
@@ -203,7 +203,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
 
         GiaoDienChung.Chu(p, "Ten", L.T("Bắt Bướm Hiếm"),
             new Vector2(0, 320), new Vector2(1040, 50), 34, GiaoDienChung.TD, TMPro.TextAlignmentOptions.Left);
-        GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0, 235), new Vector2(1040, CAO_THE_QUA)), "Chu",
+        GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0, 235), new Vector2(1040, 100)), "Chu",
             MucTieu6(td), Vector2.zero, new Vector2(1000, 90), 25, GiaoDienChung.KEM, TMPro.TextAlignmentOptions.Center, false);
 
         // Ba con bướm trong phiên này: ô ảnh/dấu hỏi + mô tả + trạng thái đã vợt chưa.
@@ -219,7 +219,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
             if (daBatCon && bm != null)
                 GiaoDienChung.Anh(o, "Anh", Vector2.zero, new Vector2(90, 90), NhiemVu6DuLieu.Anh(bm.anh), Color.white, false).preserveAspect = true;
             else
-                GiaoDienChung.Chu(o, "Hoi", "?", Vector2.zero, new Vector2(100, 100), O_CH, TcUi.MO, TMPro.TextAlignmentOptions.Center);
+                GiaoDienChung.Chu(o, "Hoi", "?", Vector2.zero, new Vector2(100, 100), 54, TcUi.MO, TMPro.TextAlignmentOptions.Center);
 
             string moTa = bm != null ? "\"" + L.T(bm.ta) + "\"" : L.T("Nhận lời Cô Hoa rồi cô sẽ tả.");
             var moTaChu = GiaoDienChung.Chu(h, "Ta", moTa, new Vector2(70, 14), new Vector2(860, 90), 22, GiaoDienChung.KEM, TMPro.TextAlignmentOptions.TopLeft, false);
@@ -243,7 +243,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
 
         GiaoDienChung.Chu(p, "Ten", L.T("Năm Lá Thư Không Tên"),
             new Vector2(0, 320), new Vector2(1040, 50), 34, GiaoDienChung.TD, TMPro.TextAlignmentOptions.Left);
-        GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0, 235), new Vector2(1040, CAO_THE_QUA)), "Chu",
+        GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0, 235), new Vector2(1040, 100)), "Chu",
             MucTieu7(td), Vector2.zero, new Vector2(1000, 90), 24, GiaoDienChung.KEM, TMPro.TextAlignmentOptions.Center, false);
 
         // Năm người giữ thư, rồi hai người phụ chỉ buôn chuyện, không giữ thư.
@@ -311,7 +311,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
 
         GiaoDienChung.Chu(p, "Ten", L.T("Hộp Nhạc Phương Xa"),
             new Vector2(0, 320), new Vector2(1040, 50), 34, GiaoDienChung.TD, TMPro.TextAlignmentOptions.Left);
-        GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0, 235), new Vector2(1040, CAO_THE_QUA)), "Chu",
+        GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0, 235), new Vector2(1040, 100)), "Chu",
             MucTieu8(td), Vector2.zero, new Vector2(1000, 90), 24, GiaoDienChung.KEM, TMPro.TextAlignmentOptions.Center, false);
 
         for (int i = 0; i < NhiemVu8DuLieu.NGUOI_NHO.Length; i++)

@@ -138,7 +138,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
             : td.nv < 40 ? L.T("Xong nhiệm vụ 39 để mở.")
             : td.buoc == 0 ? L.T("Về gặp TRƯỞNG LÀNG, ông có chuyện lớn muốn bàn.")
             : L.F("Thi đủ năm vòng ở phòng thi bên dưới, đỗ {0}/5 vòng là đỗ Trạng Nguyên.", SoVongDo);
-        GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0, 235), new Vector2(1040, CAO_THE_QUA)),
+        GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0, 235), new Vector2(1040, 100)),
             "Chu", muc, Vector2.zero, new Vector2(1000, 90), 24f, GiaoDienChung.KEM, TextAlignmentOptions.Center);
 
         if (choMo)

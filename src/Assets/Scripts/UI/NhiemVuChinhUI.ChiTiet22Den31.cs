@@ -11,9 +11,9 @@ public partial class NhiemVuChinhUI : MonoBehaviour
     {
         TcUi.Chu(p, "Ten", L.T(ten), new Vector2(0, 320f), new Vector2(1040, 50), 34,
             TcUi.TD, TextAlignmentOptions.Left, true);
-        TcUi.Chu(TcUi.Khung(p, "MucTieu", new Vector2(0, 235f), new Vector2(1040, CAO_THE_QUA)), "Chu", mucTieu,
+        TcUi.Chu(TcUi.Khung(p, "MucTieu", new Vector2(0, 235f), new Vector2(1040, 100)), "Chu", mucTieu,
             Vector2.zero, new Vector2(1000, 90), 24, TcUi.KEM, TextAlignmentOptions.Center, false);
-        var tl = TcUi.Chu(p, "Luat", luat, new Vector2(0, 75f), new Vector2(1000, CO_GHE), 23,
+        var tl = TcUi.Chu(p, "Luat", luat, new Vector2(0, 75f), new Vector2(1000, 150), 23,
             TcUi.KEM, TextAlignmentOptions.TopLeft, false);
         tl.enableAutoSizing = true; tl.fontSizeMin = 15; tl.fontSizeMax = 23;
         if (meo != null)
@@ -180,7 +180,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
             : td.nv < 29 ? L.T("Xong nhiệm vụ 28 để mở.")
             : td.buoc == 0 ? L.T("Đến THÀNH PHỐ gặp BẾP TRƯỞNG MÙA HÈ, ông đang chép sổ món ruột của cả làng.")
             : L.F("Hỏi từng người món họ thích, tự nấu đúng món rồi bấm \"Tặng món\" dưới chân họ · đã tặng {0}/{1}.", xong, tong);
-        TcUi.Chu(TcUi.Khung(p, "MucTieu", new Vector2(0, 235f), new Vector2(1040, CAO_THE_QUA)), "Chu", mt,
+        TcUi.Chu(TcUi.Khung(p, "MucTieu", new Vector2(0, 235f), new Vector2(1040, 100)), "Chu", mt,
             Vector2.zero, new Vector2(1000, 90), 24, TcUi.KEM, TextAlignmentOptions.Center, false);
 
         // Bảng ghi chép: cuộn, thứ tự sổ chép
@@ -229,7 +229,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
             : td.nv < 30 ? L.T("Xong nhiệm vụ 29 để mở.")
             : td.buoc == 0 ? L.T("Về LÀNG gặp CÁN BỘ BẦU CỬ, anh ấy cần người đi điều tra dân số.")
             : L.F("Tới từng map đếm cho kỹ, bấm - / + điền số rồi bấm \"Nộp\" · đã đúng {0}/{1} câu.", soDung, soCau);
-        TcUi.Chu(TcUi.Khung(p, "MucTieu", new Vector2(0, 235f), new Vector2(1040, CAO_THE_QUA)), "Chu", mt,
+        TcUi.Chu(TcUi.Khung(p, "MucTieu", new Vector2(0, 235f), new Vector2(1040, 100)), "Chu", mt,
             Vector2.zero, new Vector2(1000, 90), 24, TcUi.KEM, TextAlignmentOptions.Center, false);
 
         if (hien)
@@ -312,7 +312,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
             : td.nv < 31 ? L.T("Xong nhiệm vụ 30 để mở.")
             : td.buoc == 0 ? L.T("Lên THÀNH PHỐ gặp NPC ĐẤU TRƯỜNG, khán giả bỏ quên cả đống đồ trên khán đài.")
             : L.F("Xem dấu vết từng món, đoán của ai rồi tới gặp người đó bấm \"Trả đồ\" · đã trả {0}/{1}.", da, tong);
-        TcUi.Chu(TcUi.Khung(p, "MucTieu", new Vector2(0, 235f), new Vector2(1040, CAO_THE_QUA)), "Chu", mt,
+        TcUi.Chu(TcUi.Khung(p, "MucTieu", new Vector2(0, 235f), new Vector2(1040, 100)), "Chu", mt,
             Vector2.zero, new Vector2(1000, 90), 24, TcUi.KEM, TextAlignmentOptions.Center, false);
 
         if ((dang || xong) && tong > 0)

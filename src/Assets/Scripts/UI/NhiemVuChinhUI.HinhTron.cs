@@ -39,7 +39,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
             texture,
             new Rect(0f, 0f, kichThuoc, kichThuoc),
             new Vector2(0.5f, 0.5f),
-            CAO_THE_QUA,
+            100f,
             0u,
             SpriteMeshType.FullRect,
             new Vector4(63f, 63f, 63f, 63f));

@@ -21,7 +21,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
 
         for (int i = 0; i < nc.vat.Length; i++)
             TheVat(ruotHoiThoai, nc.vat[i],
-                new Vector2(0, CO_GHE - i * 105), new Vector2(760, 96), 24, 19);
+                new Vector2(0, 150f - i * 105), new Vector2(760, 96), 24, 19);
 
         GiaoDienChung.Chu(ruotHoiThoai, "Trang",
             string.Format("{0}/{1}", tong, tong), new Vector2(-260, -195), new Vector2(200, 40), 24,
@@ -45,13 +45,13 @@ public partial class NhiemVuChinhUI : MonoBehaviour
             new Vector2(740, 40), 27, GiaoDienChung.TD, TMPro.TextAlignmentOptions.Left, true);
 
         RectTransform hinh = GiaoDienChung.Khung(ruotHoiThoai, "Hinh",
-            new Vector2(-300, CAO_THE_QUA), new Vector2(CO_GHE, CO_GHE));
+            new Vector2(-300, 100), new Vector2(150, 150));
         Image anh = GiaoDienChung.Anh(hinh, "Anh", Vector2.zero, new Vector2(120, 120),
             NhiemVu3DuLieu.Anh(k.hinh), Color.white);
         anh.preserveAspect = true;
 
         RectTransform khung = GiaoDienChung.Khung(ruotHoiThoai, "Dan",
-            new Vector2(85, CAO_THE_QUA), new Vector2(590, CO_GHE));
+            new Vector2(85, 100), new Vector2(590, 150));
         TMPro.TextMeshProUGUI chu = GiaoDienChung.Chu(khung, "Chu", DongDan(k), Vector2.zero,
             new Vector2(550, 130), 27, GiaoDienChung.KEM, TMPro.TextAlignmentOptions.MidlineLeft);
         chu.enableAutoSizing = true;
@@ -490,7 +490,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         int ma = NhiemVu7DuLieu.ChiSoNhan(giu.ma);
         bool dana = ma >= 0 && td.daGiao.Contains(ma);
         TMPro.TextMeshProUGUI dong = GiaoDienChung.Chu(
-            GiaoDienChung.Khung(ruotHoiThoai, "Loi", new Vector2(0, CO_GHE), new Vector2(760, 190)),
+            GiaoDienChung.Khung(ruotHoiThoai, "Loi", new Vector2(0, 150), new Vector2(760, 190)),
             "Chu", L.T("Tôi biết thế này:") + "\n" + DongManh(td, i, true), Vector2.zero,
             new Vector2(720, 170), 24, GiaoDienChung.KEM, TMPro.TextAlignmentOptions.TopLeft);
         dong.enableAutoSizing = true;
@@ -530,7 +530,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         for (int k = 0; k < cam.Count; k++)
         {
             int sap = cam[k];
-            Image nen = GiaoDienChung.Anh(ruotHoiThoai, "Chon" + sap, new Vector2(x0 + k * CO_GHE, -62), new Vector2(136, 112),
+            Image nen = GiaoDienChung.Anh(ruotHoiThoai, "Chon" + sap, new Vector2(x0 + k * 150f, -62), new Vector2(136, 112),
                 TcUi.The, thuChon == sap ? GiaoDienChung.TD : GiaoDienChung.VANG, true);
             GiaoDienChung.Anh(nen.transform, "Long", Vector2.zero, new Vector2(126, 102), TcUi.The,
                 thuChon == sap ? (Color)new Color32(90, 58, 16, 255) : GiaoDienChung.LONG, true);

@@ -551,7 +551,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         {
             int cach = i;
             GiaoDienChung.NutVang(ruotHoiThoai, "Cach" + i, L.T(NhiemVu17DuLieu.CACH[i]),
-                new Vector2(0f, -i * 72f), new Vector2(620f, O_LK), 25f, out _).onClick.AddListener(() =>
+                new Vector2(0f, -i * 72f), new Vector2(620f, 64f), 25f, out _).onClick.AddListener(() =>
             {
                 if (choKetQua) return; choKetQua = true;
                 PlayerStats.Instance?.CmdNvHgDua(cach);

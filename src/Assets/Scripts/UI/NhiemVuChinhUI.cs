@@ -14,7 +14,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         bool xong = TinhTrang(9) == 2;
         bool dangGhep = td.nv == 9 && td.buoc != 0;
         GiaoDienChung.Chu(p, "Ten", L.T("Tấm Ảnh Kỷ Niệm"), new Vector2(0, 320), new Vector2(1040, 50), 34f, GiaoDienChung.TD, TextAlignmentOptions.Left, true);
-        GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0, 235), new Vector2(1040, CAO_THE_QUA)), "Chu", MucTieu9(td), Vector2.zero, new Vector2(1000, 90), 24f, GiaoDienChung.KEM, TextAlignmentOptions.Center, false);
+        GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0, 235), new Vector2(1040, 100)), "Chu", MucTieu9(td), Vector2.zero, new Vector2(1000, 90), 24f, GiaoDienChung.KEM, TextAlignmentOptions.Center, false);
         NhiemVuChinhConfig cau = NhiemVuChinhConfig.Lay();
         RectTransform khung = GiaoDienChung.Khung(p, "Anh", new Vector2(-330, -45), new Vector2(330, 330));
 
@@ -35,11 +35,11 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         string ghi = xong && nguon != null
             ? L.F("Mặt sau ghi: \"{0}\"", L.T(nguon.tieuDe)) + "\n\n" + L.T(nguon.ke)
             : L.F("Tấm ảnh rách thành {0} mảnh. Ghép xong trong {1} phút {2} giây, quá giờ keo khô là mảnh lại bung ra, phải ghép lại.", cau.soCotNv9 * cau.soCotNv9, cau.giayGhepNv9 / 60, cau.giayGhepNv9 % 60);
-        TextMeshProUGUI giuaGhe = GiaoDienChung.Chu(p, "Ghi", ghi, new Vector2(195, 20), new Vector2(CO_KHUNG_GHEP, 200), 23f, GiaoDienChung.KEM, TextAlignmentOptions.TopLeft, false);
+        TextMeshProUGUI giuaGhe = GiaoDienChung.Chu(p, "Ghi", ghi, new Vector2(195, 20), new Vector2(640, 200), 23f, GiaoDienChung.KEM, TextAlignmentOptions.TopLeft, false);
         giuaGhe.enableAutoSizing = true;
         giuaGhe.fontSizeMin = 15f;
         giuaGhe.fontSizeMax = 23f;
-        GiaoDienChung.Chu(p, "Meo", L.T("Kéo mảnh vào khung; đặt gần đúng chỗ thì mảnh tự hít vào và khoá lại. Nhìn kỹ mép mảnh: màu trời, mái nhà, chân người..."), new Vector2(195, -150), new Vector2(CO_KHUNG_GHEP, 80), 20f, TcUi.MO, TextAlignmentOptions.TopLeft, false);
+        GiaoDienChung.Chu(p, "Meo", L.T("Kéo mảnh vào khung; đặt gần đúng chỗ thì mảnh tự hít vào và khoá lại. Nhìn kỹ mép mảnh: màu trời, mái nhà, chân người..."), new Vector2(195, -150), new Vector2(640, 80), 20f, TcUi.MO, TextAlignmentOptions.TopLeft, false);
 
         if (xong)
         {
@@ -53,10 +53,10 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         NvChinhTienDo td = TD;
         bool daTrao = TinhTrang(10) == 2;
         GiaoDienChung.Chu(p, "Ten", L.T("Chiếc Khăn Truyền Tay"), new Vector2(0, 320), new Vector2(1040, 50), 34f, GiaoDienChung.TD, TextAlignmentOptions.Left, true);
-        GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0, 235), new Vector2(1040, CAO_THE_QUA)), "Chu", MucTieu10(td), Vector2.zero, new Vector2(1000, 90), 24f, GiaoDienChung.KEM, TextAlignmentOptions.Center, false);
+        GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0, 235), new Vector2(1040, 100)), "Chu", MucTieu10(td), Vector2.zero, new Vector2(1000, 90), 24f, GiaoDienChung.KEM, TextAlignmentOptions.Center, false);
 
         RectTransform khan = GiaoDienChung.Khung(p, "Khan", new Vector2(0, 75), new Vector2(1040, 190));
-        GiaoDienChung.Chu(khan, "Nhan", L.T("Khăn của bạn"), new Vector2(-330, O_LK), new Vector2(340, 40), 24f, GiaoDienChung.TD, TextAlignmentOptions.Left, true);
+        GiaoDienChung.Chu(khan, "Nhan", L.T("Khăn của bạn"), new Vector2(-330, 64), new Vector2(340, 40), 24f, GiaoDienChung.TD, TextAlignmentOptions.Left, true);
         string tinhTrang = daTrao && !string.IsNullOrEmpty(td.khanTraoCho)
             ? L.F("Đã trao cho {0}. Người ấy nhận được {1} xu may mắn.", td.khanTraoCho, td.khanTraoXu.ToString("N0"))
             : (daTrao ? L.T("Đã trao khăn.") : (td.nv == 10 && td.buoc == 1 ? L.F("Đang cầm {0}. Hãy trao cho một người chơi chưa từng nhận khăn.", L.T("Chiếc Khăn Len May Mắn")) : L.T("Nhận khăn ở Bà Tuyết Mùa Đông (Thành Phố).")));
@@ -82,7 +82,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         }
 
         RectTransform qua = GiaoDienChung.Khung(p, "Qua", new Vector2(0, -140), new Vector2(1040, 200));
-        GiaoDienChung.Chu(qua, "Nhan", L.T("Người nhận khăn được ngẫu nhiên"), new Vector2(0, O_LK), new Vector2(1000, 40), 24f, GiaoDienChung.TD, TextAlignmentOptions.Left, true);
+        GiaoDienChung.Chu(qua, "Nhan", L.T("Người nhận khăn được ngẫu nhiên"), new Vector2(0, 64), new Vector2(1000, 40), 24f, GiaoDienChung.TD, TextAlignmentOptions.Left, true);
         GiaoDienChung.Chu(qua, "Muc", mucXu.ToString() + "  " + L.T("xu"), new Vector2(0, 16), new Vector2(1000, 40), 25f, GiaoDienChung.VANG, TextAlignmentOptions.Left, true);
         GiaoDienChung.Chu(qua, "Meo", L.T("Số càng to càng hiếm. Ai trúng mức cao nhất thì cả server thấy trên kênh thế giới. Nút \"Trao khăn\" chỉ hiện dưới chân người chưa từng nhận khăn."), new Vector2(0, -45), new Vector2(1000, 70), 20f, TcUi.MO, TextAlignmentOptions.TopLeft, false);
     }
@@ -93,7 +93,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         bool xong = TinhTrang(11) == 2;
         bool dangDau = td.nv == 11 && td.buoc == 1;
         GiaoDienChung.Chu(p, "Ten", L.T("Năm Cao Thủ Kéo Búa Bao"), new Vector2(0, 320), new Vector2(1040, 50), 34f, GiaoDienChung.TD, TextAlignmentOptions.Left, true);
-        GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0, 235), new Vector2(1040, CAO_THE_QUA)), "Chu", MucTieu11(td), Vector2.zero, new Vector2(1000, 90), 24f, GiaoDienChung.KEM, TextAlignmentOptions.Center, false);
+        GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0, 235), new Vector2(1040, 100)), "Chu", MucTieu11(td), Vector2.zero, new Vector2(1000, 90), 24f, GiaoDienChung.KEM, TextAlignmentOptions.Center, false);
 
         for (int i = 0; i < NhiemVu11DuLieu.CAO_THU.Length; i++)
         {
@@ -125,7 +125,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         bool dangDo = td.nv == 12 && td.buoc == 1;
         NhiemVuChinhConfig cau = NhiemVuChinhConfig.Lay();
         GiaoDienChung.Chu(p, "Ten", L.T("Que Dò Của Thợ Đào"), new Vector2(0, 320), new Vector2(1040, 50), 34f, GiaoDienChung.TD, TextAlignmentOptions.Left, true);
-        GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0, 235), new Vector2(1040, CAO_THE_QUA)), "Chu", MucTieu12(td), Vector2.zero, new Vector2(1000, 90), 24f, GiaoDienChung.KEM, TextAlignmentOptions.Center, false);
+        GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0, 235), new Vector2(1040, 100)), "Chu", MucTieu12(td), Vector2.zero, new Vector2(1000, 90), 24f, GiaoDienChung.KEM, TextAlignmentOptions.Center, false);
 
         RectTransform que = GiaoDienChung.Khung(p, "Que", new Vector2(-270, 30), new Vector2(500, 280));
         GiaoDienChung.Chu(que, "Nhan", L.T("Que dò"), new Vector2(0, 105), new Vector2(460, 40), 26f, GiaoDienChung.TD, TextAlignmentOptions.Center, true);
@@ -170,7 +170,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         bool xong = TinhTrang(13) == 2;
         bool tra = td.nv == 13 && td.buoc == 1;
         GiaoDienChung.Chu(p, "Ten", L.T("Bóng Sương Đội Lốt"), new Vector2(0, 320), new Vector2(1040, 50), 34f, GiaoDienChung.TD, TextAlignmentOptions.Left, true);
-        GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0, 235), new Vector2(1040, CAO_THE_QUA)), "Chu", MucTieu13(td), Vector2.zero, new Vector2(1000, 90), 24f, GiaoDienChung.KEM, TextAlignmentOptions.Center, false);
+        GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0, 235), new Vector2(1040, 100)), "Chu", MucTieu13(td), Vector2.zero, new Vector2(1000, 90), 24f, GiaoDienChung.KEM, TextAlignmentOptions.Center, false);
 
         RectTransform ds = TcUi.Cuon(GiaoDienChung.Khung(p, "DanhSach", new Vector2(0, -60), new Vector2(1040, 470)), "Cuon", Vector2.zero, new Vector2(1020, 450), 4f, out ScrollRect _);
         for (int i = 0; i < NhiemVu13DuLieu.NGHI_PHAM.Length; i++)
@@ -210,7 +210,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         bool xong = TinhTrang(14) == 2;
         NhiemVuChinhConfig cau = NhiemVuChinhConfig.Lay();
         GiaoDienChung.Chu(p, "Ten", L.T("Nhịp Búa Thợ Rèn"), new Vector2(0, 320), new Vector2(1040, 50), 34f, GiaoDienChung.TD, TextAlignmentOptions.Left, true);
-        GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0, 235), new Vector2(1040, CAO_THE_QUA)), "Chu", MucTieu14(td), Vector2.zero, new Vector2(1000, 90), 24f, GiaoDienChung.KEM, TextAlignmentOptions.Center, false);
+        GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0, 235), new Vector2(1040, 100)), "Chu", MucTieu14(td), Vector2.zero, new Vector2(1000, 90), 24f, GiaoDienChung.KEM, TextAlignmentOptions.Center, false);
 
         for (int i = 0; i < NhiemVu14DuLieu.CONG_DOAN.Length; i++)
         {
@@ -232,11 +232,11 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         bool xong = TinhTrang(15) == 2;
         bool dangGiu = td.nv == 15 && td.buoc == 1;
         GiaoDienChung.Chu(p, "Ten", L.T("Từ Kẹp Tóc Tới Con Bò"), new Vector2(0, 320), new Vector2(1040, 50), 34f, GiaoDienChung.TD, TextAlignmentOptions.Left, true);
-        GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0, 235), new Vector2(1040, CAO_THE_QUA)), "Chu", MucTieu15(td), Vector2.zero, new Vector2(1000, 90), 24f, GiaoDienChung.KEM, TextAlignmentOptions.Center, false);
+        GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0, 235), new Vector2(1040, 100)), "Chu", MucTieu15(td), Vector2.zero, new Vector2(1000, 90), 24f, GiaoDienChung.KEM, TextAlignmentOptions.Center, false);
 
         string hienTai = xong ? L.T("Đã dắt Con Bò Sữa về cho Ông Lão") : (td.nv == 15 && td.buoc != 0 ? L.T(NhiemVu15DuLieu.TenDo(td.dcCam)) : L.T("Chưa nhận"));
-        GiaoDienChung.Chu(p, "NhanCam", L.T("Đang cầm:"), new Vector2(-380, CO_GHE), new Vector2(260, 44), 24f, GiaoDienChung.KEM, TextAlignmentOptions.Right, false);
-        GiaoDienChung.Chu(p, "Cam", hienTai, new Vector2(130, CO_GHE), new Vector2(740, 44), 30f, GiaoDienChung.VANG, TextAlignmentOptions.Left, true);
+        GiaoDienChung.Chu(p, "NhanCam", L.T("Đang cầm:"), new Vector2(-380, 150), new Vector2(260, 44), 24f, GiaoDienChung.KEM, TextAlignmentOptions.Right, false);
+        GiaoDienChung.Chu(p, "Cam", hienTai, new Vector2(130, 150), new Vector2(740, 44), 30f, GiaoDienChung.VANG, TextAlignmentOptions.Left, true);
 
         RectTransform ds = GiaoDienChung.Khung(p, "DanhSach", new Vector2(0, -95), new Vector2(1040, 420));
 
@@ -252,7 +252,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
 
             RectTransform dong = TcUi.Hang(ngoai, "Nguoi" + i, 46, 8, TextAnchor.MiddleLeft);
             TcUi.ChuHang(dong, L.T(n.ten), 22f, GiaoDienChung.TD, 250, 0, TextAlignmentOptions.Left, true);
-            TcUi.ChuHang(dong, L.T(TenMap.Hien(n.scene)), 19f, TcUi.MO, CO_GHE, 0, TextAlignmentOptions.Left, false);
+            TcUi.ChuHang(dong, L.T(TenMap.Hien(n.scene)), 19f, TcUi.MO, 150, 0, TextAlignmentOptions.Left, false);
             string bo = tr < 0 ? L.T("Chưa hỏi chuyện") : L.F("có {0}  ·  thèm {1}", L.T(NhiemVu15DuLieu.TenDo(tr)), L.T(NhiemVu15DuLieu.TenDo(mucTieu)));
             TextMeshProUGUI cuBo = TcUi.ChuHang(dong, bo, 20f, tr < 0 ? TcUi.RUBY : (mucTieu == td.dcCam ? TcUi.XANH : GiaoDienChung.KEM), -1, 1, TextAlignmentOptions.Left, false);
             cuBo.enableAutoSizing = true;

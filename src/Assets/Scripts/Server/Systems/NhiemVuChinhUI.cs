@@ -76,7 +76,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         int n = td.khCau.Count;
         int xong = NhiemVu33DuLieu.SoXong(td.khBuoc);
 
-        GiaoDienChung.Chu(p, "Ten", L.T("Vị Khách Không Nói Được"), new Vector2(0, CAO_THE_QUA * 3.2f), new Vector2(1040, 50), 34, GiaoDienChung.TD, TextAlignmentOptions.Left, true);
+        GiaoDienChung.Chu(p, "Ten", L.T("Vị Khách Không Nói Được"), new Vector2(0, 320), new Vector2(1040, 50), 34, GiaoDienChung.TD, TextAlignmentOptions.Left, true);
 
         string mucTieu = trongKy ? L.T("Vị khách đã về nước, còn hẹn mùa sau quay lại thăm.")
             : td.nv < 33 ? L.T("Xong nhiệm vụ 32 để mở.")
@@ -84,7 +84,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
             : !td.khQuen ? L.T("Vị khách đứng cạnh Thương Nhân Phương Xa đang vẫy chào. Đứng gần ông ấy, mở ô chat gửi biểu cảm CHÀO.")
             : td.buoc == 2 ? L.T("Phiên dịch xong rồi! Đưa khách về cho Thương Nhân Phương Xa.")
             : L.F("Dẫn khách đi gặp từng người, bấm \"Phiên dịch\" dưới chân họ · đã xong {0}/{1}.", xong, n);
-        GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0, CAO_THE_QUA * 2.35f), new Vector2(1040, CAO_THE_QUA)), "Chu", mucTieu,
+        GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0, CAO_THE_QUA * 2.35f), new Vector2(1040, 100)), "Chu", mucTieu,
             Vector2.zero, new Vector2(1000, 90), 24, GiaoDienChung.KEM, TextAlignmentOptions.Center);
 
         // ---- Bảng người cần gặp + biểu cảm đã gửi ----
@@ -98,7 +98,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
                 if (idx < 0 || idx >= NhiemVu33DuLieu.CAU.Length) continue;
                 var cauTraLoi = NhiemVu33DuLieu.CAU[idx];
                 int buoc = trongKy ? 2 : td.khBuoc[i];
-                var hang = GiaoDienChung.Khung(p, "Nguoi" + i, new Vector2(0, CAO_THE_QUA * 1.35f - i * cao), new Vector2(1040, cao - 8));
+                var hang = GiaoDienChung.Khung(p, "Nguoi" + i, new Vector2(0, 135f - i * cao), new Vector2(1040, cao - 8));
                 GiaoDienChung.Chu(hang, "Ten", L.T(NhiemVu33DuLieu.TenNguoi(cauTraLoi.ma)), new Vector2(-300, 12), new Vector2(400, 36), 24,
                     buoc >= 2 ? TcUi.XANH : GiaoDienChung.TD, TextAlignmentOptions.Left, true);
                 string mapHien = L.T(TenMap.Hien(NhiemVu33DuLieu.MapNguoi(cauTraLoi.ma)));
@@ -115,11 +115,11 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         }
 
         var meo = GiaoDienChung.Chu(p, "Meo", L.T("Mẹo: biểu cảm gửi trong ô chat công cộng (ai đứng gần cũng thấy). Gửi lúc đứng cạnh người cần dịch. Gửi sai mặt thì khách ngơ ngác, đợi vài giây rồi gửi lại."),
-            new Vector2(0, -CAO_THE_QUA * 3.2f), new Vector2(1040, 50), 19, TcUi.MO, TextAlignmentOptions.TopLeft);
+            new Vector2(0, -320), new Vector2(1040, 50), 19, TcUi.MO, TextAlignmentOptions.TopLeft);
         meo.enableAutoSizing = true; meo.fontSizeMin = 13; meo.fontSizeMax = 19;
 
         if (goi.laAdmin && choPhienDich && td.buoc == 1)
-            GiaoDienChung.NutVang(p, "AdminDich", "[Admin] Dịch xong trừ 1", new Vector2(380, CAO_THE_QUA * 3.2f), new Vector2(260, 44), 18,
+            GiaoDienChung.NutVang(p, "AdminDich", "[Admin] Dịch xong trừ 1", new Vector2(380, 320), new Vector2(260, 44), 18,
                 out _).onClick.AddListener(() => { var me = PlayerStats.Instance; me?.CmdNvAdmin(71); });
     }
 
@@ -317,18 +317,18 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         bool trongKy = TinhTrang(34) == 2;
         bool cho = td.nv == 34 && td.buoc == 1;
 
-        GiaoDienChung.Chu(p, "Ten", L.T("Quả Cầu Tua Lại"), new Vector2(0, CAO_THE_QUA * 3.2f), new Vector2(1040, 50), 34, GiaoDienChung.TD, TextAlignmentOptions.Left, true);
+        GiaoDienChung.Chu(p, "Ten", L.T("Quả Cầu Tua Lại"), new Vector2(0, 320), new Vector2(1040, 50), 34, GiaoDienChung.TD, TextAlignmentOptions.Left, true);
         string mucTieu = trongKy ? L.T("Đã lật tẩy Bóng Sương, kho làng yên ổn rồi.")
             : td.nv < 34 ? L.T("Xong nhiệm vụ 33 để mở.")
             : td.buoc == 0 ? L.T("Xuống NHÀ TÙ gặp QUẢN GIÁO, kho làng đêm nào cũng mất trộm.")
             : L.T("Soi quả cầu, tìm xem đêm qua Bóng Sương đội lốt ai, rồi về Nhà Tù chỉ mặt ở Quản Giáo.");
-        GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0, CAO_THE_QUA * 2.35f), new Vector2(1040, CAO_THE_QUA)), "Chu", mucTieu,
+        GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0, CAO_THE_QUA * 2.35f), new Vector2(1040, 100)), "Chu", mucTieu,
             Vector2.zero, new Vector2(1000, 90), 24, GiaoDienChung.KEM, TextAlignmentOptions.Center);
 
         string coi = cho ? ConLai(td.qcHen) : "";
         if (cho && coi.Length > 0)
         {
-            var ruot = GiaoDienChung.Khung(p, "Cho", new Vector2(0, CAO_THE_QUA * 0.7f), new Vector2(1040, CAO_THE_QUA * 1.4f));
+            var ruot = GiaoDienChung.Khung(p, "Cho", new Vector2(0, 70), new Vector2(1040, 140));
             GiaoDienChung.Chu(ruot, "Chu", L.F("Quả cầu còn mờ. Còn {0} nữa mới soi lại được (tính từ lúc trượt).", coi)
                 + (td.qcLanSai > 0 ? "\n" + L.F("Đã trượt {0} lượt.", td.qcLanSai) : ""),
                 Vector2.zero, new Vector2(1000, 120), 24, GiaoDienChung.KEM, TextAlignmentOptions.Center);
@@ -336,7 +336,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         else if (cho && td.qcSeed != 0)
         {
             var de = NhiemVu34De.Tao(td.qcSeed);
-            var ruot = GiaoDienChung.Khung(p, "Dem", new Vector2(0, CAO_THE_QUA * 0.7f), new Vector2(1040, CAO_THE_QUA * 2));
+            var ruot = GiaoDienChung.Khung(p, "Dem", new Vector2(0, 70), new Vector2(1040, 200));
             string noiDung = TienDoLuot(td) + "\n"
                 + (de != null ? L.F("Chuông kho reo lúc {0}.", NhiemVu34De.Gio(de.tChuong)) + "\n" : "")
                 + L.T("Ai cũng chỉ là cái bóng · đứng dưới ĐÈN (một mình) mới lộ mặt · hai bóng chụm nhau thì lẫn, không phân biệt được.");
@@ -344,7 +344,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
             if (goi.laAdmin && de != null)
                 noiDung += "\n<color=#E0607A>[Admin] Đáp án: " + NhiemVu34De.TEN_NGUOI[de.trom] + "</color>";
             var chu = GiaoDienChung.Chu(ruot, "Chu", noiDung,
-                Vector2.zero, new Vector2(1000, CAO_THE_QUA * 1.86f), 24, GiaoDienChung.KEM, TextAlignmentOptions.TopLeft);
+                Vector2.zero, new Vector2(1000, 186), 24, GiaoDienChung.KEM, TextAlignmentOptions.TopLeft);
             chu.enableAutoSizing = true; chu.fontSizeMin = 15; chu.fontSizeMax = 24;
 
             GiaoDienChung.NutVang(p, "XemCau", L.T("Xem quả cầu"), new Vector2(0, CAO_THE_QUA * -1.2f), new Vector2(420, 90), 30, out _).onClick.AddListener(delegate
@@ -354,7 +354,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
             });
         }
         var meo = GiaoDienChung.Chu(p, "Meo", L.T("Mẹo: mỗi đêm chỉ được chỉ mặt một lần, đúng 2 trong 3 đêm là xong — sai 2 đêm thì phải chờ sang ngày hôm sau. Tua tới đúng giờ chuông reo, thấy bóng trong kho rồi bấm \"<\" \">\" từng nấc mà lần theo nó. Hai bóng đứng chụm vào nhau thì quả cầu không phân biệt nổi ai với ai — phải tìm đoạn nó đi một mình qua ngọn đèn."),
-            new Vector2(0, -CAO_THE_QUA * 3.1f), new Vector2(1040, CAO_THE_QUA * 0.7f), 19, TcUi.MO, TextAlignmentOptions.TopLeft);
+            new Vector2(0, -310), new Vector2(1040, 70), 19, TcUi.MO, TextAlignmentOptions.TopLeft);
         meo.enableAutoSizing = true; meo.fontSizeMin = 13; meo.fontSizeMax = 19;
     }
 }

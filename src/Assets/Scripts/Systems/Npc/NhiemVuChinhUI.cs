@@ -149,7 +149,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
                 : nv == 26 ? new[] { 53, 54 }
                 : nv == 27 ? new[] { 55, 56 }
                 : nv == 28 ? new[] { 57, 58 }
-                : nv == 29 ? new[] { 59, THU_TU_NUT_NOI }
+                : nv == 29 ? new[] { 59, 60 }
                 : nv == 30 ? new[] { 62, 63 }
                 : nv == 31 ? new[] { 64, 65 }
                 : nv == 32 ? new[] { 67, 68 }
@@ -166,7 +166,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
             for (int l = 0; l < nhan.Length; l++)
             {
                 int ma = lenh[l];
-                GiaoDienChung.NutVang(d, $"Admin{l}", nhan[l], new Vector2(-545, -252 - l * O_CH), new Vector2(320, 48), 20, out var nhanAn)
+                GiaoDienChung.NutVang(d, $"Admin{l}", nhan[l], new Vector2(-545, -252 - l * 54f), new Vector2(320, 48), 20, out var nhanAn)
                     .onClick.AddListener(() => { PlayerStats.Instance?.CmdNvAdmin(ma); DongBang(); });
             }
         }
@@ -330,7 +330,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
     {
         var t = TD;
         GiaoDienChung.Chu(p, "Ten", L.T("Làm quen Buôn Làng"), new Vector2(0, 320), new Vector2(1040, 50), 34, GiaoDienChung.TD, TextAlignmentOptions.Left, true);
-        GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0, 235), new Vector2(1040, CAO_THE_QUA)), "Chu", MucTieu1(t),
+        GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0, 235), new Vector2(1040, 100)), "Chu", MucTieu1(t),
             Vector2.zero, new Vector2(1000, 90), 25, GiaoDienChung.KEM, TextAlignmentOptions.Center);
         var khung = GiaoDienChung.Khung(p, "DanhSach", new Vector2(0, -70), new Vector2(1040, 490));
         var c = TcUi.Cuon(khung, "Cuon", Vector2.zero, new Vector2(1020, 470), 4, out _);

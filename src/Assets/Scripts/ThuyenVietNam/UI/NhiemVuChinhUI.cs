@@ -101,8 +101,8 @@ public partial class NhiemVuChinhUI : MonoBehaviour
             GiaoDienChung.NutVang(goc, "Tru" + i, "<", new Vector2(-130f, y), new Vector2(90f, 80f), 40f,
                 out _).onClick.AddListener(() => DoiKhai(ii, -1));
             RectTransform o = GiaoDienChung.Khung(goc, "O" + i, new Vector2(80f, y), new Vector2(300f, 80f));
-            chuKhaiO[i] = GiaoDienChung.Chu(o, "Chu", "", Vector2.zero, new Vector2(BAN_KINH_GHE, 70f), 32f, GiaoDienChung.VANG);
-            GiaoDienChung.NutVang(goc, "Cong" + i, ">", new Vector2(BAN_KINH_GHE, y), new Vector2(90f, 80f), 40f,
+            chuKhaiO[i] = GiaoDienChung.Chu(o, "Chu", "", Vector2.zero, new Vector2(280f, 70f), 32f, GiaoDienChung.VANG);
+            GiaoDienChung.NutVang(goc, "Cong" + i, ">", new Vector2(280f, y), new Vector2(90f, 80f), 40f,
                 out _).onClick.AddListener(() => DoiKhai(ii, 1));
         }
         RectTransform cau = GiaoDienChung.Khung(goc, "Cau", new Vector2(0f, -200f), new Vector2(1060f, 90f));
@@ -244,7 +244,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
                 if (NhiemVu20DuLieu.TraLoi(m, td.gcHoi[j]) != (td.gcTra[j] == 1)) { biet = false; break; }
             Vector2 pos = new Vector2(80f + (m % cot) * 160f, 330f - (m / cot) * 84f);
             Image o = GiaoDienChung.Anh(goc, "Mon" + m, pos,
-                new Vector2(CO_GHE, 74f), TcUi.The, m == monChon ? GiaoDienChung.VANG
+                new Vector2(150f, 74f), TcUi.The, m == monChon ? GiaoDienChung.VANG
                     : biet ? GiaoDienChung.LONG : new Color(0.12f, 0.09f, 0.06f, 0.6f), true);
             GiaoDienChung.Chu(o.transform, "Ten", L.T(NhiemVu20DuLieu.MON[m].ten), Vector2.zero,
                 new Vector2(140f, 68f), 19f,
@@ -354,7 +354,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
             new Vector2(620f, 44f), 28f, con <= 2 ? TcUi.RUBY : GiaoDienChung.TD, TextAlignmentOptions.Left);
 
         // Khe gắn (chạm khe để gỡ hạt)
-        RectTransform khung = GiaoDienChung.Khung(goc, "OKhoa", new Vector2(-330f, 260f), new Vector2(CO_KHUNG_GHEP, 170f));
+        RectTransform khung = GiaoDienChung.Khung(goc, "OKhoa", new Vector2(-330f, 260f), new Vector2(640f, 170f));
         for (int i = 0; i < 4; i++)
         {
             int ii = i;
@@ -378,7 +378,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
                 MoBangKhoa();
             });
             GiaoDienChung.Chu(goc, "TenNgoc" + m, L.T(NhiemVu22DuLieu.MAU[m]), pos + new Vector2(0f, -62f),
-                new Vector2(CAO_THE_QUA, 28f), 19f, GiaoDienChung.KEM, TextAlignmentOptions.Center, false);
+                new Vector2(100f, 28f), 19f, GiaoDienChung.KEM, TextAlignmentOptions.Center, false);
         }
 
         // Nút [Thử] chỉ sáng khi 4 khe đã gắn đủ và còn lượt.
@@ -395,15 +395,15 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         });
         GiaoDienChung.NutVang(goc, "Go", L.T("Gỡ hết hạt"), new Vector2(-170f, -60f), new Vector2(260f, 66f), 24f,
             out _).onClick.AddListener(() => { for (int i = 0; i < khoaThu.Length; i++) khoaThu[i] = -1; MoBangKhoa(); });
-        GiaoDienChung.Chu(goc, "Kq", khoaKqCuoi, new Vector2(-330f, -150f), new Vector2(CO_KHUNG_GHEP, 60f), 25f, GiaoDienChung.VANG);
+        GiaoDienChung.Chu(goc, "Kq", khoaKqCuoi, new Vector2(-330f, -150f), new Vector2(640f, 60f), 25f, GiaoDienChung.VANG);
 
         // Dòng mẹo dài — cho tự co chữ.
         TextMeshProUGUI meo = GiaoDienChung.Chu(goc, "Meo", L.T("Mẹo: lần đầu thử 2 màu (ví dụ đỏ đỏ vàng vàng). Đếm tổng \"cạch\" + \"tách\" là biết mã có bao nhiêu hạt của các màu đó."),
-            new Vector2(-330f, -300f), new Vector2(CO_KHUNG_GHEP, 180f), 20f, TcUi.MO, TextAlignmentOptions.TopLeft, false);
+            new Vector2(-330f, -300f), new Vector2(640f, 180f), 20f, TcUi.MO, TextAlignmentOptions.TopLeft, false);
         meo.enableAutoSizing = true; meo.fontSizeMin = 13f; meo.fontSizeMax = 20f;
 
         // Bảng các lần đã thử: mỗi lần lưu 4 hạt ở okThu và 2 số (cạch, tách) ở okKq.
-        RectTransform dem = GiaoDienChung.Khung(goc, "SoThu", new Vector2(390f, -20f), new Vector2(CO_KHUNG_GHEP, 830f));
+        RectTransform dem = GiaoDienChung.Khung(goc, "SoThu", new Vector2(390f, -20f), new Vector2(640f, 830f));
         GiaoDienChung.Chu(dem, "TieuDe", L.T("Các lần đã thử"), new Vector2(0f, 380f), new Vector2(600f, 40f), 25f, GiaoDienChung.TD, TextAlignmentOptions.Left);
         // Co chiều cao hàng để vừa đủ số lần thử.
         float yHang = Mathf.Min(66f, 720f / Mathf.Max(1, cfg.soLanThuNv22));

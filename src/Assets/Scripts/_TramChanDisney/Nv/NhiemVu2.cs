@@ -172,7 +172,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
                 var loi = new GameObject("Loi", typeof(RectTransform));
                 loi.transform.SetParent(cuon, false);
                 var t = GiaoDienChung.Chu(loi.transform, "Chu", "\"" + L.T(string.Join(" ", nc.loi)) + "\"", Vector2.zero,
-                    new Vector2(1240, CAO_THE_QUA), 22, GiaoDienChung.KEM, TextAlignmentOptions.TopLeft, false);
+                    new Vector2(1240, 100), 22, GiaoDienChung.KEM, TextAlignmentOptions.TopLeft, false);
                 t.fontStyle = FontStyles.Italic;
                 // Tự đo chiều cao chữ ở bề ngang 1240 rồi khoá cứng kích thước.
                 float hThe = t.GetPreferredValues(t.text, 1240, 0).y + 8;
@@ -229,7 +229,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
                 var loi = new GameObject("Loi", typeof(RectTransform));
                 loi.transform.SetParent(cuon, false);
                 var t = GiaoDienChung.Chu(loi.transform, "Chu", "\"" + L.T(string.Join(" ", k.loi)) + "\"", Vector2.zero,
-                    new Vector2(1240, CAO_THE_QUA), 22, GiaoDienChung.KEM, TextAlignmentOptions.TopLeft, false);
+                    new Vector2(1240, 100), 22, GiaoDienChung.KEM, TextAlignmentOptions.TopLeft, false);
                 t.fontStyle = FontStyles.Italic;
                 // Tự đo chiều cao chữ ở bề ngang 1240 rồi khoá cứng kích thước.
                 float hThe = t.GetPreferredValues(t.text, 1240, 0).y + 8;

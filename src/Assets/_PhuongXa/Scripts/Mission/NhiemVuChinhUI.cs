@@ -81,7 +81,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         for (int i = 0; i < NhiemVu8DuLieu.TEN_NOT.Length; i++)
         {
             int not = i;
-            var phim = GiaoDienChung.Anh(goc, "Phim" + i, new Vector2(-495f + i * 165f, -145f), new Vector2(CO_GHE, 170f - i * 6f), TcUi.The, MAU_PHIM[i], true);
+            var phim = GiaoDienChung.Anh(goc, "Phim" + i, new Vector2(-495f + i * 165f, -145f), new Vector2(150f, 170f - i * 6f), TcUi.The, MAU_PHIM[i], true);
             GiaoDienChung.Chu(phim.transform, "Ten", L.T(NhiemVu8DuLieu.TEN_NOT[i]), new Vector2(0, -50f), new Vector2(140, 40), 28f, Color.white, TextAlignmentOptions.Center, true);
             GiaoDienChung.Anh(phim.transform, "Dinh1", new Vector2(0, 55f), new Vector2(14f, 14f), HinhTron(), new Color(1f, 1f, 1f, 0.55f), false);
             phim.raycastTarget = true;
@@ -329,7 +329,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
             var theKhach = GiaoDienChung.Anh(ruotXep, "Khach" + k, viTri, new Vector2(360, 86), TcUi.The, khachChon == k ? GiaoDienChung.TD : GiaoDienChung.VANG, true);
             var long2 = GiaoDienChung.Anh(theKhach.transform, "Long", Vector2.zero, new Vector2(352f, 78f), TcUi.The,
                 khachChon == k ? (Color)new Color32(0x5A, 0x3A, 0x10, 0xFF) : GiaoDienChung.LONG, true);
-            var hinh = GiaoDienChung.Anh(long2.transform, "Hinh", new Vector2(-138, 0), new Vector2(O_LK, O_LK), NhiemVu3DuLieu.Anh(kh.hinh), Color.white, false);
+            var hinh = GiaoDienChung.Anh(long2.transform, "Hinh", new Vector2(-138, 0), new Vector2(64, 64), NhiemVu3DuLieu.Anh(kh.hinh), Color.white, false);
             hinh.preserveAspect = true;
             if (ghe > 0) hinh.color = new Color(1f, 1f, 1f, 0.45f);
             var ten = GiaoDienChung.Chu(long2.transform, "Ten", L.T(kh.ten), new Vector2(35, 12), new Vector2(262, 36), 22f, ghe > 0 ? TcUi.MO : GiaoDienChung.KEM, TextAlignmentOptions.Left, true);

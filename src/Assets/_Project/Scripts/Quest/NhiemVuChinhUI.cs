@@ -170,7 +170,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         GiaoDienChung.Chu(pn, "It", L.F("Khéo thì {0} chuyến", td.qsIt),
             new Vector2(480f, 410f), new Vector2(560f, 44f), 22f, TcUi.MO, TMPro.TextAlignmentOptions.Right, false);
         // Luật nằm trong khung riêng ở hàng trên.
-        var luatKhung = GiaoDienChung.Khung(pn, "Luat", new Vector2(0f, BAN_KINH_GHE),
+        var luatKhung = GiaoDienChung.Khung(pn, "Luat", new Vector2(0f, 280f),
             new Vector2(1500f, 170f));
         var luat = GiaoDienChung.Chu(luatKhung, "Chu",
             L.T("Bờ nào VẮNG BẠN mà có:") + "\n" + LuatSong(td),
@@ -218,7 +218,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         GiaoDienChung.Anh(pn, "Thuyen", new Vector2(phiaBen, giua - 130f),
             new Vector2(330f, 64f), null, MAU_THUYEN);
         GiaoDienChung.Chu(pn, "Ban", L.T("Bạn"), new Vector2(phiaBen + (songOPhai ? 120f : -120f), giua - 70f),
-            new Vector2(CAO_THE_QUA, 40f), 24f, GiaoDienChung.VANG);
+            new Vector2(100f, 40f), 24f, GiaoDienChung.VANG);
         int k = 0;
         for (int i = 0; i < NhiemVu26DuLieu.THU.Length; i++)
         {
@@ -243,7 +243,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         cheo.interactable = !choKetQua;
         cheo.onClick.AddListener(CheoSong);
         var reset = GiaoDienChung.NutVang(pn, "LamLai", L.T("Làm lại từ đầu"),
-            new Vector2(-520f, -330f), new Vector2(300f, O_LK), 23f, out _);
+            new Vector2(-520f, -330f), new Vector2(300f, 64f), 23f, out _);
         reset.onClick.AddListener(() =>
         {
             if (choKetQua) return;
@@ -251,7 +251,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
             MoBangSong();
         });
         var lui = GiaoDienChung.NutVang(pn, "Lui", L.T("Lùi 1 chuyến"),
-            new Vector2(520f, -330f), new Vector2(300f, O_LK), 23f, out _);
+            new Vector2(520f, -330f), new Vector2(300f, 64f), 23f, out _);
         lui.interactable = songChuyen.Count > 0 && !choKetQua;
         lui.onClick.AddListener(() =>
         {

@@ -91,7 +91,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
     private void MoQuaKhan(string nguoiTrao, int xu)
     {
         DongBangKhan();
-        var khung = GiaoDienChung.DungBang(transform, "QuaKhan", L.T("Quà Từ Người Lạ"), new Vector2(920f, CO_KHUNG_GHEP),
+        var khung = GiaoDienChung.DungBang(transform, "QuaKhan", L.T("Quà Từ Người Lạ"), new Vector2(920f, 640f),
             3170, DongBangKhan, out bangKhan);
 
         var chu = GiaoDienChung.Chu(GiaoDienChung.Khung(khung, "Loi", new Vector2(0f, 90f), new Vector2(820f, 220f)),
@@ -183,7 +183,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         float lechX = (tex.width - canh) / 2f, lechY = (tex.height - canh) / 2f;
         float coManh = (float)canh / soCot;
         float xMin = 70f + o / 2f, xMax = 680f - o / 2f;
-        float yMin = -400f + o / 2f, yMax = BAN_KINH_GHE - o / 2f;
+        float yMin = -400f + o / 2f, yMax = 280f - o / 2f;
 
         var thuTu = new List<int>();
         for (int i = 0; i < soCot * soCot; i++) thuTu.Add(i);
@@ -197,7 +197,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         {
             int hang = dung / soCot, cot = dung % soCot;
             var sp = Sprite.Create(tex, new Rect(lechX + cot * coManh, lechY + (soCot - 1 - hang) * coManh, coManh, coManh),
-                new Vector2(0.5f, 0.5f), CAO_THE_QUA, 0u, SpriteMeshType.FullRect);
+                new Vector2(0.5f, 0.5f), 100f, 0u, SpriteMeshType.FullRect);
             var viTri = new Vector2(Random.Range(xMin, xMax), Random.Range(yMin, yMax));
             var img = GiaoDienChung.Anh(ruot, "Manh" + dung, viTri, new Vector2(o, o), sp, Color.white, false);
             img.raycastTarget = true;

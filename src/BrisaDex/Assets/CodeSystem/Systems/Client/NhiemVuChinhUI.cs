@@ -105,12 +105,12 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         {
             int k = moC;
             var vtC = new Vector2(moC % 2 == 0 ? -78f : 78f, 18f - (moC / 2) * 72f);
-            var anh = GiaoDienChung.Anh(phai, "ChonThi" + moC, vtC, new Vector2(CO_GHE, 68f), HinhTron(),
+            var anh = GiaoDienChung.Anh(phai, "ChonThi" + moC, vtC, new Vector2(150f, 68f), HinhTron(),
                 k == chonThiCau ? new Color(1f, 0.85f, 0.35f, 0.45f) : new Color(1f, 1f, 1f, 0.001f), true);
             anh.raycastTarget = true;
             anh.gameObject.AddComponent<Button>().onClick.AddListener(() => { if (thiDaNop) return; chonThiCau = k; MoBangCau(); });
         }
-        NutNopThi(phai, 0, new Vector2(0, -272), new Vector2(BAN_KINH_GHE, 56f), chonThiCau >= 0);
+        NutNopThi(phai, 0, new Vector2(0, -272), new Vector2(280f, 56f), chonThiCau >= 0);
 
         if (goi != null && goi.laAdmin && de != null)
         {
