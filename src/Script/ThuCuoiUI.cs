@@ -128,7 +128,7 @@ public class ThuCuoiUI : MonoBehaviour
         n.anh.preserveAspect = true;
         n.chu = GiaoDienChung.Chu(n.rt, "Chu", "", new Vector2(0f, -s.y * 0.34f),
             new Vector2(s.x * 0.9f, s.y * 0.26f), s.y * 0.2f, GiaoDienChung.NAU, TextAlignmentOptions.Center, false);
-        n.chu.enableAutoSizing = true; n.chu.fontSizeMin = KHOANG_CACH; n.chu.fontSizeMax = s.y * 0.2f;
+        n.chu.enableAutoSizing = true; n.chu.fontSizeMin = 10f; n.chu.fontSizeMax = s.y * 0.2f;
         // Chạm = cưỡi/cầm; giữ = xem chỉ số, nhả ra thì hẹn tắt bảng.
         var bam = go.AddComponent<NutGiu>();
         bam.khiCham = () => Bam(n);

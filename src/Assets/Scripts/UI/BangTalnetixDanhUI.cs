@@ -336,7 +336,7 @@ public class BangTalnetixDanhUI : MonoBehaviour
             coC ? GiaoDienChung.C_PHU : new Color(0.93f, 0.84f, 0.62f),
             TextAlignmentOptions.Center, fThuong, false);
         TheTalnetixDanh.DatTL(txtPhuDe.rectTransform, 60f,
-                          coC ? 68 : 62, 1200f, LE);
+                          coC ? 68 : 62, 1200f, 30f);
 
         // Nút đóng ở góc trên-phải.
         Button xBang;
@@ -349,7 +349,7 @@ public class BangTalnetixDanhUI : MonoBehaviour
             xBang.targetGraphic = anhX;
         }
         else
-            xBang = TaoNut(khung, "X", 1246f, 18f, 56f, 56f, LE,
+            xBang = TaoNut(khung, "X", 1246f, 18f, 56f, 56f, 30f,
                            new Color(0.75f, 0.2f, 0.16f));
         xBang.onClick.AddListener(Dong);
 

@@ -171,7 +171,7 @@ public static class TheTalnetixDanh
         if (huy != null)
         {
             bool mo = d.hang <= 3;   // đồng, bạc, vàng: huy chương vuông, chỉ ghi số hạng
-            float hw = mo ? (lon ? 58f : 46f) : (lon ? GIAY_NHO : 48f), hh = mo ? hw : (lon ? 34 : 28);
+            float hw = mo ? (lon ? 58f : 46f) : (lon ? 60f : 48f), hh = mo ? hw : (lon ? 34 : 28);
             RectTransform huyRt = TaoKhung(rt2, "Hang", 2, 2, hw, hh);
             TaoAnh(huyRt, huy, false);
             TextMeshProUGUI so = TaoChu(huyRt, mo ? d.hang.ToString() : "#" + d.hang, mo ? (lon ? 22f : 18f) : (lon ? 19f : 16f), GiaoDienChung.C_CHU, TextAlignmentOptions.Center, dam, true);

@@ -267,7 +267,7 @@ public class ThanhTuuUI : MonoBehaviour
         TaoNen(go.transform as RectTransform, NEN_TOI);
 
         Transform t = go.transform;
-        RectTransform huy = TaoKhung(t, "HuyChuong", 14f, 14f, THE_X, THE_X);
+        RectTransform huy = TaoKhung(t, "HuyChuong", 14f, 14f, 72f, 72f);
         d.huyChuong = TaoNen(huy, XAM);
         d.txtHuy = TaoChu(huy, "0/5", 22f, Color.white, TextAlignmentOptions.Center, fontDam, true);
         Phu(d.txtHuy.rectTransform);
@@ -275,13 +275,13 @@ public class ThanhTuuUI : MonoBehaviour
         // ---- có ảnh huy chương: dùng ảnh khóa, chữ bậc chuyển xuống dưới ----
         if (CoHuy)
         {
-            DatTL(huy, 18f, 4f, OV_Y0, OV_Y0);
+            DatTL(huy, 18f, 4f, 64f, 64f);
             d.huyChuong.sprite = GD.huyKhoa;
             d.huyChuong.type = Image.Type.Simple;
             d.huyChuong.preserveAspect = true;
             d.huyChuong.color = Color.white;   // ảnh tự có màu
             d.txtHuy.transform.SetParent(t, false);
-            DatTL(d.txtHuy.rectTransform, OV_CACH, 70f, THE_CACH, 24f);
+            DatTL(d.txtHuy.rectTransform, 10f, 70f, 80f, 24f);
             d.txtHuy.fontSize = 17f;
             d.txtHuy.color = GiaoDienChung.C_CHU;
         }
@@ -291,7 +291,7 @@ public class ThanhTuuUI : MonoBehaviour
         d.txtMoTa = TaoChu(t, dn.moTa, 15, CHU_MO, TextAlignmentOptions.MidlineLeft, fontThuong, false);
         DatTL(d.txtMoTa.rectTransform, 100f, 36f, 430f, 24f);
 
-        RectTransform ct = TaoKhung(t, "Thanh", 100f, THE_H, 430f, 24f);
+        RectTransform ct = TaoKhung(t, "Thanh", 100f, 66f, 430f, 24f);
         Image nenThanh = TaoNen(ct, new Color(0f, 0f, 0f, 0.55f));
         RectTransform ft = TaoKhung(ct, "Fill", 0, 0, 430f, 24f);
         Phu(ft);
@@ -761,11 +761,11 @@ public class ThanhTuuUI : MonoBehaviour
         o.txtTen = TaoChu(khung, VienDanhVong.TEN[so], 20, CHU_SANG, TextAlignmentOptions.MidlineLeft, fontDam, true);
         o.txtTen.enableAutoSizing = true;         // tên dài tự thu
         o.txtTen.fontSizeMin = 13f; o.txtTen.fontSizeMax = 20f;
-        DatTL(o.txtTen.rectTransform, 100f, OV_CACH, 134f, 28f);
+        DatTL(o.txtTen.rectTransform, 100f, 10f, 134f, 28f);
 
         o.txtTienDo = TaoChu(khung, "", 15, CHU_MO, TextAlignmentOptions.MidlineLeft, fontThuong, false);
         o.txtTienDo.enableWordWrapping = true;
-        DatTL(o.txtTienDo.rectTransform, 100f, NUT_H, 134f, so >= 1 && so <= 6 ? 24 : 50);
+        DatTL(o.txtTienDo.rectTransform, 100f, 38f, 134f, so >= 1 && so <= 6 ? 24 : 50);
 
         // Thanh tiến độ cho 6 nhóm
         if (so >= 1 && so <= 6)
@@ -969,7 +969,7 @@ public class ThanhTuuUI : MonoBehaviour
         chu.rectTransform.offsetMin = new Vector2(bID, 2f);
         chu.rectTransform.offsetMax = new Vector2(-bID, -2f);
         chu.enableAutoSizing = true;
-        chu.fontSizeMin = OV_CACH; chu.fontSizeMax = co;
+        chu.fontSizeMin = 10f; chu.fontSizeMax = co;
         return nut;
     }
 }
