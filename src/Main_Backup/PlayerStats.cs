@@ -36,7 +36,7 @@ public partial class PlayerStats
         if (string.IsNullOrEmpty(ten)) { GtBao("Thiếu dữ liệu lễ vật trên máy chủ."); return; }
         int coSan = ServerCountItem(ten);
         if (coSan <= 0) { GtBao(L.S("Bạn chưa có {0} nào để dâng.", ten)); return; }
-        a = Mathf.Clamp(a, 1, Mathf.Min(coSan, Mathf.Max(1, cfg.toiDaMotLan) * BAG_UNLOCK_STEP));
+        a = Mathf.Clamp(a, 1, Mathf.Min(coSan, Mathf.Max(1, cfg.toiDaMotLan) * 10));
 
         // Sức khỏe sự kiện: mỗi lượt dâng tiêu tốn lễ vật và điểm Sức khỏe sự kiện.
         SucKhoeSuKienConfig skk = SucKhoeSuKienConfig.Lay();

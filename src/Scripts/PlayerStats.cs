@@ -609,7 +609,7 @@ public partial class PlayerStats : NetworkBehaviour
     {
         global::TimeManager timeManager = global::TimeManager.Instance;
         if (timeManager == null) return -1;
-        return ((timeManager.currentYear.Value - 1) * 12 + (timeManager.currentMonth.Value - 1)) * BAG_UNLOCK_COST_DIAMOND + (timeManager.currentDay.Value - 1);
+        return ((timeManager.currentYear.Value - 1) * global::TimeManager.THANG_MOI_NAM + (timeManager.currentMonth.Value - 1)) * global::TimeManager.NGAY_MOI_THANG + (timeManager.currentDay.Value - 1);
     }
 
     // Mã ngày lưu CSDL: ngày game * 2 + (đã phạm tội trong ngày ? 1 : 0)

@@ -91,7 +91,7 @@ public partial class PlayerStats : NetworkBehaviour
         InventorySaveData inv = ParseServerInventory();
         if (inv == null || inv.items == null) return 0;
         int chong = mon.maxStack > 0 ? mon.maxStack : 99;
-        int soO = inv.unlockedSlots > 0 ? inv.unlockedSlots : BAG_UNLOCK_COST_DIAMOND;
+        int soO = inv.unlockedSlots > 0 ? inv.unlockedSlots : 30;
         int oTrong = Mathf.Max(0, soO - inv.items.Count);
         if (!mon.isStackable || mon.type == ItemData.ItemType.Pet) return Mathf.Min(so, oTrong);
         long cho = (long)oTrong * chong;

@@ -386,8 +386,8 @@ public partial class PlayerStats : NetworkBehaviour
         }
         else
         {
-            pet.hnHp += soDung * BAG_UNLOCK_STEP;
-            moTa = string.Format("+{0} máu", soDung * BAG_UNLOCK_STEP);
+            pet.hnHp += soDung * 10;
+            moTa = string.Format("+{0} máu", soDung * 10);
         }
         SaveToDatabase();
         quanLyPet.SyncPetDataToClient();

@@ -107,7 +107,7 @@ public partial class PlayerStats : NetworkBehaviour
         // 2) Phần còn thừa → tạo ô mới. Trần bằng số ô đã mở.
         bool isPet = itemData.type == ItemData.ItemType.Pet;
         PlayerPetManager pm = isPet ? GetComponent<PlayerPetManager>() : null;
-        int maxSlotCount = inv.unlockedSlots > 0 ? inv.unlockedSlots : BAG_UNLOCK_COST_DIAMOND;
+        int maxSlotCount = inv.unlockedSlots > 0 ? inv.unlockedSlots : 30;
         while (remaining > 0 && inv.items.Count < maxSlotCount)
         {
             // Thú cưng phải định danh ngay tại đây — mọi nguồn thưởng đều đi qua đường này.
@@ -148,7 +148,7 @@ public partial class PlayerStats : NetworkBehaviour
                     if (remaining <= 0) return amount;
                 }
             }
-        int cap = inv.unlockedSlots > 0 ? inv.unlockedSlots : BAG_UNLOCK_COST_DIAMOND;
+        int cap = inv.unlockedSlots > 0 ? inv.unlockedSlots : 30;
         int freeSlots = Mathf.Max(0, cap - inv.items.Count);
         int soPhanMotO = (itemData.isStackable && !isPet) ? sizeLimit : 1;
         remaining -= Mathf.Min(freeSlots * soPhanMotO, remaining);
@@ -164,7 +164,7 @@ public partial class PlayerStats : NetworkBehaviour
     {
         if (!IsServerInitialized) return false;
         InventorySaveData inv = ParseServerInventory();
-        int cap = inv.unlockedSlots > 0 ? inv.unlockedSlots : BAG_UNLOCK_COST_DIAMOND;
+        int cap = inv.unlockedSlots > 0 ? inv.unlockedSlots : 30;
         return inv.items.Count < cap;
     }
 
@@ -185,7 +185,7 @@ public partial class PlayerStats : NetworkBehaviour
     {
         if (!IsServerInitialized || newItem == null || string.IsNullOrEmpty(newItem.itemName)) return false;
         InventorySaveData inv = ParseServerInventory();
-        int maxSlotCount = inv.unlockedSlots > 0 ? inv.unlockedSlots : BAG_UNLOCK_COST_DIAMOND;
+        int maxSlotCount = inv.unlockedSlots > 0 ? inv.unlockedSlots : 30;
         if (inv.items.Count >= maxSlotCount) return false;
         if (newItem.amount <= 0) newItem.amount = 1;
         ThuCuoiChiSo.QuayNeuChuaCo(newItem, ItemData.FindItem(newItem.itemName)); // có sẵn thì giữ
@@ -199,7 +199,7 @@ public partial class PlayerStats : NetworkBehaviour
     {
         var tm = global::TimeManager.Instance;
         if (tm == null) return 0;
-        return (tm.currentYear.Value * 12 + (tm.currentMonth.Value - 1)) * BAG_UNLOCK_COST_DIAMOND + tm.currentDay.Value;
+        return (tm.currentYear.Value * global::TimeManager.THANG_MOI_NAM + (tm.currentMonth.Value - 1)) * global::TimeManager.NGAY_MOI_THANG + tm.currentDay.Value;
     }
 
     public static int CalcExpireAbsDay(int durationDays)
@@ -435,7 +435,7 @@ public partial class PlayerStats : NetworkBehaviour
                 if (space > 0) { exist.amount += space; remaining -= space; }
             }
 
-        int maxSlotCount = inv.unlockedSlots > 0 ? inv.unlockedSlots : BAG_UNLOCK_COST_DIAMOND;
+        int maxSlotCount = inv.unlockedSlots > 0 ? inv.unlockedSlots : 30;
         while (remaining > 0 && inv.items.Count < maxSlotCount)
         {
             int chunk = stackable ? Mathf.Min(remaining, sizeLimit) : 1;

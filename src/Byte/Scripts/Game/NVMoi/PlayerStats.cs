@@ -313,7 +313,7 @@ public partial class PlayerStats : NetworkBehaviour
             NhiemVuChinhConfig cfg = NhiemVuChinhConfig.Lay();
             int tinh = Mathf.Clamp(nvChinh.hgTinh[ben], 0, 3);
             int doi = NhiemVu17DuLieu.HIEU_UNG[tinh, cach];
-            nvChinh.hgGian[ben] = Mathf.Clamp(nvChinh.hgGian[ben] + doi, 0, BAG_MAX_SLOTS);
+            nvChinh.hgGian[ben] = Mathf.Clamp(nvChinh.hgGian[ben] + doi, 0, 100);
 
             nvChinh.hgLog.Add(ben);
             nvChinh.hgLog.Add(cach);
@@ -323,7 +323,7 @@ public partial class PlayerStats : NetworkBehaviour
 
             // 0 = tiếp tục, 1 = cạch mặt (làm lại), 2 = đã hoà
             int ketQua;
-            if (nvChinh.hgGian[ben] >= BAG_MAX_SLOTS)
+            if (nvChinh.hgGian[ben] >= 100)
             {
                 ketQua = 1;
                 nvChinh.hgGian[0] = nvChinh.hgGian[1] = cfg.gianDauNv17;

@@ -80,7 +80,7 @@ public partial class PlayerStats : NetworkBehaviour
             listBac.Add(2);
         }
 
-        TargetTtMo(Owner, BAG_UNLOCK_STEP, 1, listTen.ToArray(), listSo.ToArray(), listBac.ToArray());
+        TargetTtMo(Owner, 10, 1, listTen.ToArray(), listSo.ToArray(), listBac.ToArray());
 
         foreach (var ten in listMon)
             SkThemDo(ItemData.FindItem(ten), gom[ten],
