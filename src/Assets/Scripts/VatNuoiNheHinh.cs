@@ -46,7 +46,7 @@ public class VatNuoiNheHinh : MonoBehaviour
         Animator hoatHoa = ai != null && ai.animator != null ? ai.animator : vat.GetComponentInChildren<Animator>(true);
         GameObject dau = ai != null ? ai.productIndicator : null;
         SpriteRenderer dauSr = ai != null ? ai.productIndicatorRenderer : null;
-        float tocDoDi = ai != null ? Mathf.Max(NOI_RONG, ai.moveSpeed) : 1f;
+        float tocDoDi = ai != null ? Mathf.Max(0.3f, ai.moveSpeed) : 1f;
         float coBieuTuong = ai != null ? ai.kichThuocBieuTuong : 0.5f;
         if (dauSr == null && dau != null)
             dauSr = dau.GetComponentInChildren<SpriteRenderer>(true);

@@ -101,7 +101,7 @@ public partial class SurvivalSkillFx : MonoBehaviour
         f.heSang.Emit(new ParticleSystem.EmitParams
         {
             position = p + lech,
-            velocity = new Vector2(UnityEngine.Random.Range(-0.25f, DC_THU),
+            velocity = new Vector2(UnityEngine.Random.Range(-0.25f, 0.25f),
                                    UnityEngine.Random.Range(0.35f, 0.9f)),
             startLifetime = UnityEngine.Random.Range(0.35f, 0.6f),
             startSize = UnityEngine.Random.Range(0.05f, 0.11f),

@@ -71,7 +71,7 @@ public static class NightHunterConfig
         switch (type)
         {
             case NightGhostType.Shadow:
-                hp = 280; soulMin = 35; soulMax = 60; wanderSpeed = 1.4f; chaseSpeed = VISION_RADIUS; return;
+                hp = 280; soulMin = 35; soulMax = 60; wanderSpeed = 1.4f; chaseSpeed = 2.2f; return;
             case NightGhostType.Ancient:
                 hp = 480; soulMin = 110; soulMax = 180; wanderSpeed = 0.85f; chaseSpeed = 1.4f; return;
             default:
