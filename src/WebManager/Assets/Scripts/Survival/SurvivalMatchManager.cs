@@ -466,7 +466,7 @@ public class SurvivalMatchManager : MonoBehaviour
     public void NapNo(SVNguoiChoi n, float so)
     {
         if (n == null || so <= 0f) return;
-        if (bienCo == SVBienCo.CuongNo) so *= 1.5f;
+        if (bienCo == SVBienCo.CuongNo) so *= SurvivalTuyetKy.CUONG_NO_HE_SO;
         n.CongNo(so);
     }
 
@@ -483,8 +483,8 @@ public class SurvivalMatchManager : MonoBehaviour
         }
         float hut = 0f;
         bool huyetQuy = Time.time < nd.hetHuyetQuy;
-        if (huyetQuy) hut += 0.4f;
-        if (bienCo == SVBienCo.TrangMau) hut += 0.1f;
+        if (huyetQuy) hut += SurvivalTuyetKy.HUYET_QUY_HUT;
+        if (bienCo == SVBienCo.TrangMau) hut += SurvivalTuyetKy.TRANG_MAU_HUT;
         if (hut > 0f) nd.mau = Mathf.Min(nd.mauToiDa, nd.mau + st * hut);
         if (huyetQuy && viTriNan != default)
         {
@@ -504,7 +504,7 @@ public class SurvivalMatchManager : MonoBehaviour
         var g = mon.Goc();
         float nguong = SurvivalConfig.NguongLuyen(g, mon.bac);
         if (nguong <= 0f) return;
-        if (bienCo == SVBienCo.DemLuyen) diem *= 1.5f;
+        if (bienCo == SVBienCo.DemLuyen) diem *= SurvivalTuyetKy.DEM_LUYEN_HE_SO;
         mon.luyen += diem;
         bool lenBac = false;
         while (nguong > 0f && mon.luyen >= nguong)
@@ -1236,7 +1236,7 @@ public class SurvivalMatchManager : MonoBehaviour
         if (bienCo == SVBienCo.QuaiCuong)
         {
             foreach (var m in quai)
-                if (m != null) m.SrvTangSuc(1.5f);
+                if (m != null) m.SrvTangSuc(SurvivalTuyetKy.QUAI_CUONG_HE_SO);
         }
         // Mỗi thẻ Truyền Thuyết chỉ được chia tối đa cho hai người
         var demTT = new Dictionary<string, int>();
@@ -1248,7 +1248,7 @@ public class SurvivalMatchManager : MonoBehaviour
                 var t = SurvivalTuyetKy.Tra(ma);
                 if (t == null || t.doHiem != SVDoHiemTK.TruyenThuyet) return true;
                 demTT.TryGetValue(ma, out var dem);
-                return dem < 2;
+                return dem < SurvivalTuyetKy.TRUYEN_THUYET_TOI_DA;
             });
             foreach (var ma in n.tkLuaChon)
             {
@@ -1335,30 +1335,30 @@ public class SurvivalMatchManager : MonoBehaviour
             case "tk_khonglo":
                 {
                     float mauCu = n.mauToiDa;
-                    n.hetKhongLo = Time.time + 10f;
+                    n.hetKhongLo = Time.time + SurvivalTuyetKy.KHONG_LO_GIAY;
                     n.TinhLaiChiSo();
                     n.mau = Mathf.Min(n.mauToiDa, n.mau + (n.mauToiDa - mauCu));
-                    f.RpcHieuUng("tk_khonglo", vt, vt, 10f);
+                    f.RpcHieuUng("tk_khonglo", vt, vt, SurvivalTuyetKy.KHONG_LO_GIAY);
                     return true;
                 }
             case "tk_bongma":
-                n.hetBongMa = Time.time + 3f;
+                n.hetBongMa = Time.time + SurvivalTuyetKy.BONG_MA_GIAY;
                 n.hetMienThuong = Mathf.Max(n.hetMienThuong, n.hetBongMa);
                 n.hetTroi = n.hetChoang = 0f;
-                f.RpcHieuUng("tk_bongma", vt, vt, 3f);
+                f.RpcHieuUng("tk_bongma", vt, vt, SurvivalTuyetKy.BONG_MA_GIAY);
                 return true;
             case "tk_huyetquy":
-                n.hetHuyetQuy = Time.time + 8f;
-                f.RpcHieuUng("tk_huyetquy", vt, vt, 8f);
+                n.hetHuyetQuy = Time.time + SurvivalTuyetKy.HUYET_QUY_GIAY;
+                f.RpcHieuUng("tk_huyetquy", vt, vt, SurvivalTuyetKy.HUYET_QUY_GIAY);
                 return true;
             case "tk_thepnguoi":
-                n.hetThep = Time.time + 5f;
-                f.RpcHieuUng("tk_thep", vt, vt, 5f);
+                n.hetThep = Time.time + SurvivalTuyetKy.THEP_GIAY;
+                f.RpcHieuUng("tk_thep", vt, vt, SurvivalTuyetKy.THEP_GIAY);
                 return true;
             case "tk_phanthan":
                 {
                     var vk = n.VuKhiDangCam();
-                    float st = SurvivalCombat.SatThuongGoc(n, vk) * 0.3f;
+                    float st = SurvivalCombat.SatThuongGoc(n, vk) * SurvivalTuyetKy.PHAN_THAN_CONG;
                     float tam = PhanThanTam(vk);
                     float nhip = PhanThanNhip(vk);
                     float[] cacGoc = { 60f, -60f };
@@ -1366,33 +1366,33 @@ public class SurvivalMatchManager : MonoBehaviour
                     {
                         var huong = SurvivalCombat.Xoay(h, cacGoc[i]);
                         var dich = SurvivalVaCham.DiemChan(vt, vt + huong * 4.5f);
-                        TaoTrieuHoi(tk, SVKieuTrieuHoi.PhanThan, vt, 1f, 10f, n.TocChay(), st, tam, nhip, dich, 1.1f);
+                        TaoTrieuHoi(tk, SVKieuTrieuHoi.PhanThan, vt, 1f, SurvivalTuyetKy.PHAN_THAN_GIAY, n.TocChay(), st, tam, nhip, dich, 1.1f);
                     }
                     f.RpcHieuUng("tk_phanthan", vt, vt);
                     return true;
                 }
             case "tk_soilinh":
-                TaoTrieuHoi(tk, SVKieuTrieuHoi.Soi, vt + new Vector2(0.8f, 0f), 70f, 15f, 4.4f, 14f, 1.1f, 0.9f, Vector2.zero, 0f);
+                TaoTrieuHoi(tk, SVKieuTrieuHoi.Soi, vt + new Vector2(0.8f, 0f), SurvivalTuyetKy.SOI_MAU, SurvivalTuyetKy.SOI_GIAY, SurvivalTuyetKy.SOI_TOC, SurvivalTuyetKy.SOI_CAN, 1.1f, SurvivalTuyetKy.SOI_NHIP, Vector2.zero, 0f);
                 f.RpcHieuUng("tk_soilinh", vt, vt);
                 return true;
             case "tk_trusuong":
-                TaoTrieuHoi(tk, SVKieuTrieuHoi.Tru, vt, 90f, 12f, 0f, 11f, 6f, 0.8f, Vector2.zero, 0f);
+                TaoTrieuHoi(tk, SVKieuTrieuHoi.Tru, vt, SurvivalTuyetKy.TRU_MAU, SurvivalTuyetKy.TRU_GIAY, 0f, SurvivalTuyetKy.TRU_BAN, SurvivalTuyetKy.TRU_TAM, SurvivalTuyetKy.TRU_NHIP, Vector2.zero, 0f);
                 f.RpcHieuUng("tk_trusuong", vt, vt);
                 return true;
             case "tk_muasaobang":
                 {
-                    var tam = SurvivalVaCham.DiemChan(vt, vt + h * (8f * phan));
-                    for (int i = 0; i < 8; i++)
+                    var tam = SurvivalVaCham.DiemChan(vt, vt + h * (SurvivalTuyetKy.SAO_BANG_TAM * phan));
+                    for (int i = 0; i < SurvivalTuyetKy.SAO_BANG_SO; i++)
                     {
-                        var p = tam + Random.insideUnitCircle * 4f;
+                        var p = tam + Random.insideUnitCircle * SurvivalTuyetKy.SAO_BANG_VUNG;
                         float tre = 0.35f + i * 0.375f + 0.75f;
                         var vet = new SVVetDanh
                         {
                             hinh = SVHinh.Tron,
                             goc = p,
                             huong = Vector2.down,
-                            banKinh = 1.4f,
-                            satThuong = 42f,
+                            banKinh = SurvivalTuyetKy.SAO_BANG_BK,
+                            satThuong = SurvivalTuyetKy.SAO_BANG_ST,
                             tre = tre,
                             xuyenTuong = true,
                             fx = ""
@@ -1403,23 +1403,23 @@ public class SurvivalMatchManager : MonoBehaviour
                     return true;
                 }
             case "tk_lockiem":
-                TaoVung(tk, null, new SVVung { kieu = "vung_lockiem", bamChu = true, banKinh = 2.1f, giay = 3f, nhip = 0.25f, satThuong = 12f });
+                TaoVung(tk, null, new SVVung { kieu = "vung_lockiem", bamChu = true, banKinh = SurvivalTuyetKy.LOC_KIEM_BK, giay = SurvivalTuyetKy.LOC_KIEM_GIAY, nhip = SurvivalTuyetKy.LOC_KIEM_NHIP, satThuong = SurvivalTuyetKy.LOC_KIEM_ST });
                 return true;
             case "tk_ronglua":
-                TaoVung(tk, null, new SVVung { kieu = "vung_ronglua", bamChu = true, banKinh = 7f, gocNon = 50f, huongNon = h, giay = 2f, nhip = 0.2f, satThuong = 9f, chay = 2f });
+                TaoVung(tk, null, new SVVung { kieu = "vung_ronglua", bamChu = true, banKinh = SurvivalTuyetKy.RONG_LUA_TAM, gocNon = SurvivalTuyetKy.RONG_LUA_GOC, huongNon = h, giay = SurvivalTuyetKy.RONG_LUA_GIAY, nhip = SurvivalTuyetKy.RONG_LUA_NHIP, satThuong = SurvivalTuyetKy.RONG_LUA_ST, chay = 2f });
                 return true;
             case "tk_daibocpha":
                 {
-                    n.hetGong = Time.time + 1f;
+                    n.hetGong = Time.time + SurvivalTuyetKy.DAI_BP_GONG;
                     var vet = new SVVetDanh
                     {
                         hinh = SVHinh.Tron,
                         goc = vt,
                         huong = Vector2.down,
-                        banKinh = 5f,
-                        satThuong = 60f,
-                        tre = 1f,
-                        dayRa = 4.5f,
+                        banKinh = SurvivalTuyetKy.DAI_BP_BK,
+                        satThuong = SurvivalTuyetKy.DAI_BP_ST,
+                        tre = SurvivalTuyetKy.DAI_BP_GONG,
+                        dayRa = SurvivalTuyetKy.DAI_BP_DAY,
                         fx = ""
                     };
                     donCho.Add(new DonCho { thoiDiem = Time.time + vet.tre, vet = vet, nguoiDanh = tk, vuKhi = null });
@@ -1428,7 +1428,7 @@ public class SurvivalMatchManager : MonoBehaviour
                 }
             case "tk_ngungdong":
                 {
-                    float ban = 7f;
+                    float ban = SurvivalTuyetKy.NGUNG_BK;
                     foreach (var kv in dangDau)
                     {
                         if (kv.Key == tk) continue;
@@ -1436,27 +1436,27 @@ public class SurvivalMatchManager : MonoBehaviour
                         if (mt.daChet || Time.time < mt.hetMienNgung) continue;
                         var fk = LayHinh(kv.Key);
                         if (fk == null || Vector2.Distance((Vector2)fk.transform.position, vt) > ban) continue;
-                        DatChoang(mt, fk, 2f, "ngung");
-                        mt.hetMienNgung = Time.time + 2f + 10f;
+                        DatChoang(mt, fk, SurvivalTuyetKy.NGUNG_GIAY, "ngung");
+                        mt.hetMienNgung = Time.time + SurvivalTuyetKy.NGUNG_GIAY + SurvivalTuyetKy.NGUNG_MIEN;
                     }
                     foreach (var m in quai)
                         if (m != null && !m.DaChet && Vector2.Distance((Vector2)m.transform.position, vt) <= ban)
-                            QuaiChoang(m, 2f, "ngung");
+                            QuaiChoang(m, SurvivalTuyetKy.NGUNG_GIAY, "ngung");
                     foreach (var th in trieuHoi)
                         if (!th.chet && th.chu != tk && Vector2.Distance(th.viTri, vt) <= ban)
-                            th.hanDanh = Time.time + 2f;
+                            th.hanDanh = Time.time + SurvivalTuyetKy.NGUNG_GIAY;
                     f.RpcHieuUng("tk_ngungdong", vt, vt, ban);
                     return true;
                 }
             case "tk_hoden":
                 {
-                    var tam = SurvivalVaCham.DiemChan(vt, vt + h * (8f * phan));
-                    TaoVung(tk, null, new SVVung { kieu = "vung_hoden", tam = tam, banKinh = 5f, giay = 3f, nhip = 0.25f, satThuong = 2.5f, keoVeTam = 4.5f });
+                    var tam = SurvivalVaCham.DiemChan(vt, vt + h * (SurvivalTuyetKy.HO_DEN_TAM * phan));
+                    TaoVung(tk, null, new SVVung { kieu = "vung_hoden", tam = tam, banKinh = SurvivalTuyetKy.HO_DEN_BK, giay = SurvivalTuyetKy.HO_DEN_GIAY, nhip = 0.25f, satThuong = 2.5f, keoVeTam = 4.5f });
                     return true;
                 }
             case "tk_doicho":
                 {
-                    var fk = TimNguoiTheoHuong(tk, vt, h, 8f, 35f);
+                    var fk = TimNguoiTheoHuong(tk, vt, h, SurvivalTuyetKy.DOI_CHO_TAM, 35f);
                     if (fk == null)
                     {
                         ps?.ServerBao("Không có ai trong tầm để đổi chỗ.");
@@ -1471,13 +1471,13 @@ public class SurvivalMatchManager : MonoBehaviour
                     return true;
                 }
             case "tk_phuonghoang":
-                n.hetPhuongHoang = Time.time + 20f;
-                f.RpcHieuUng("tk_phuonghoang_bat", vt, vt, 20f);
+                n.hetPhuongHoang = Time.time + SurvivalTuyetKy.PHUONG_GIAY;
+                f.RpcHieuUng("tk_phuonghoang_bat", vt, vt, SurvivalTuyetKy.PHUONG_GIAY);
                 return true;
             case "tk_tuanguoc":
                 {
                     // Tìm mốc gần nhất với 4 giây trước (bỏ qua nửa giây vừa rồi)
-                    float moc = Time.time - 4f;
+                    float moc = Time.time - SurvivalTuyetKy.TUA_GIAY;
                     int chon = -1;
                     float lech = float.MaxValue;
                     for (int i = 0; i < n.tuaLuc.Length; i++)
@@ -1505,19 +1505,19 @@ public class SurvivalMatchManager : MonoBehaviour
                     return true;
                 }
             case "tk_matthan":
-                n.hetMatThan = Time.time + 6f;
+                n.hetMatThan = Time.time + SurvivalTuyetKy.MAT_THAN_GIAY;
                 n.hetGuiMatThan = 0f;
-                ps?.ServerTamNhin(2f, 6f);
-                f.RpcHieuUng("tk_matthan", vt, vt, 6f);
+                ps?.ServerTamNhin(2f, SurvivalTuyetKy.MAT_THAN_GIAY);
+                f.RpcHieuUng("tk_matthan", vt, vt, SurvivalTuyetKy.MAT_THAN_GIAY);
                 return true;
             case "tk_chunhansuong":
-                n.hetChuSuong = Time.time + 15f;
-                f.RpcHieuUng("tk_chusuong", vt, vt, 15f);
+                n.hetChuSuong = Time.time + SurvivalTuyetKy.CHU_SUONG_GIAY;
+                f.RpcHieuUng("tk_chusuong", vt, vt, SurvivalTuyetKy.CHU_SUONG_GIAY);
                 return true;
             case "tk_daotac":
                 return DaoTac(tk, n, f, vt);
             case "tk_ketgioi":
-                TaoVung(tk, null, new SVVung { kieu = "vung_ketgioi", tam = vt, banKinh = 3f, giay = 6f, nhip = 0.5f, hoiPhanTram = 0.015f, moiNguoiTrong = true });
+                TaoVung(tk, null, new SVVung { kieu = "vung_ketgioi", tam = vt, banKinh = SurvivalTuyetKy.KET_GIOI_BK, giay = SurvivalTuyetKy.KET_GIOI_GIAY, nhip = 0.5f, hoiPhanTram = 0.015f, moiNguoiTrong = true });
                 return true;
             default:
                 return false;
@@ -1570,7 +1570,7 @@ public class SurvivalMatchManager : MonoBehaviour
             var fk = LayHinh(kv.Key);
             if (fk == null) continue;
             float d = Vector2.Distance((Vector2)fk.transform.position, vt);
-            if (d > 4f || d >= gan) continue;
+            if (d > SurvivalTuyetKy.DAO_TAC_TAM || d >= gan) continue;
             gan = d;
             nan = o;
             tkNan = kv.Key;
@@ -1606,7 +1606,7 @@ public class SurvivalMatchManager : MonoBehaviour
             // Chưa dùng: đổi sang một Tuyệt Kỹ khác
             var boQua = new List<string> { n.tuyetKy };
             string moi = SurvivalTuyetKy.RutMot(boQua, ma =>
-                DemNguoiCam(ma) < 2 || SurvivalTuyetKy.Tra(ma).doHiem != SVDoHiemTK.TruyenThuyet);
+                DemNguoiCam(ma) < SurvivalTuyetKy.TRUYEN_THUYET_TOI_DA || SurvivalTuyetKy.Tra(ma).doHiem != SVDoHiemTK.TruyenThuyet);
             if (string.IsNullOrEmpty(moi)) return "";
             n.tuyetKy = moi;
             GuiTK(tk, n);
@@ -2776,7 +2776,7 @@ public class SurvivalMatchManager : MonoBehaviour
         if (Time.time < n.hetPhuongHoang)
         {
             n.hetPhuongHoang = 0f;
-            n.mau = Mathf.Max(1f, n.mauToiDa * 0.4f);
+            n.mau = Mathf.Max(1f, n.mauToiDa * SurvivalTuyetKy.PHUONG_MAU);
             n.hetMienThuong = Time.time + 1.5f;
             n.hetTroi = n.hetChoang = n.hetChay = n.hetDoc = 0f;
             var f = LayHinh(n.taiKhoan);
