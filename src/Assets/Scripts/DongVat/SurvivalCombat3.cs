@@ -141,20 +141,20 @@ public static class SurvivalCombat
                     chinh.fx = "chemvong";
                     kq.dienRieng = "chemvong";
                 }
-                float xa = 5f * heSoTam;
+                float xa = SurvivalConfig.KIEM_KHI_TAM * heSoTam;
                 float[] cacGoc = vong ? new[] { -25f, 0f, 25f } : new float[1];
                 float rong = vong ? 0.7f : 0.45f;
                 foreach (float o in cacGoc)
-                    kq.vet.Add(new SVVetDanh { hinh = SVHinh.Duong, goc = vt, huong = Xoay(h, o), tam = xa, banKinh = rong, satThuong = st * 0.6f, xuyen = 99, nuaRong = rong, tre = xa * 0.5f / 18f, fx = "kiemkhi", phu = true });
+                    kq.vet.Add(new SVVetDanh { hinh = SVHinh.Duong, goc = vt, huong = Xoay(h, o), tam = xa, banKinh = rong, satThuong = st * 0.6f, xuyen = 99, nuaRong = rong, tre = xa * 0.5f / SurvivalConfig.KIEM_KHI_TOC_BAY, fx = "kiemkhi", phu = true });
                 break;
             }
             case "vk_daidao":
             {
                 float rong = thucTinh ? 1f : 0.55f;
-                float xa = 6f * heSoTam;
+                float xa = SurvivalConfig.DAI_DAO_TAM_BAY * heSoTam;
                 Vector2 diem = SurvivalVaCham.DiemChan(vt, vt + h * xa);
                 xa = Mathf.Max(0.5f, Vector2.Distance(vt, diem));
-                float bay = xa / 14f;
+                float bay = xa / SurvivalConfig.DAI_DAO_TOC_BAY;
                 kq.vet.Add(new SVVetDanh { hinh = SVHinh.Duong, goc = vt, huong = h, tam = xa, banKinh = rong, satThuong = st * 0.6f, xuyen = 99, nuaRong = rong, tre = bay * 0.5f, fx = "daidaobay", phu = true });
                 kq.vet.Add(new SVVetDanh { hinh = SVHinh.Duong, goc = diem, huong = -h, tam = xa, satThuong = st * 0.6f, xuyen = 99, nuaRong = rong, tre = bay + 0.12f + bay * 0.5f, veChu = true, keo = thucTinh ? 2f : 0f, fx = "", phu = true });
                 break;
@@ -168,10 +168,10 @@ public static class SurvivalCombat
                 float xa = tam * 2.5f;
                 Vector2 diem = SurvivalVaCham.DiemChan(vt, vt + h * xa);
                 xa = Mathf.Max(0.5f, Vector2.Distance(vt, diem));
-                float bay = xa / 18f;
+                float bay = xa / SurvivalConfig.THUONG_TOC_BAY;
                 kq.vet.Add(new SVVetDanh { hinh = SVHinh.Duong, goc = vt, huong = h, tam = xa, satThuong = st * 1.2f, xuyen = 99, nuaRong = 0.35f, tre = bay * 0.5f, fx = "phongthuong" });
                 kq.vet.Add(new SVVetDanh { hinh = SVHinh.Tron, goc = diem, huong = h, banKinh = 1.2f, satThuong = 0f, troi = 0.6f, tre = bay, khongDoi = true, fx = "", phu = true });
-                kq.vet.Add(new SVVetDanh { hinh = SVHinh.Duong, goc = diem, huong = -h, tam = xa, satThuong = st * 0.6f, xuyen = 99, nuaRong = 0.35f, tre = bay + 1f + bay * 0.5f, veChu = true, fx = "", phu = true });
+                kq.vet.Add(new SVVetDanh { hinh = SVHinh.Duong, goc = diem, huong = -h, tam = xa, satThuong = st * 0.6f, xuyen = 99, nuaRong = 0.35f, tre = bay + SurvivalConfig.THUONG_GIAY_CAM + bay * 0.5f, veChu = true, fx = "", phu = true });
                 break;
             }
             case "vk_bua":
@@ -182,11 +182,11 @@ public static class SurvivalCombat
                 for (int i = 0; i < 3; i++)
                     kq.vet.Add(new SVVetDanh { hinh = SVHinh.Tron, goc = tamNo, huong = h, banKinhTrong = trong[i], banKinh = ngoai[i], satThuong = st * 0.45f, tre = 0.57f + 0.16f * i, fx = "chandat_vong", phu = true });
                 if (!thucTinh) break;
-                float xa = 5f * heSoTam;
+                float xa = SurvivalConfig.BUA_TAM_BAY * heSoTam;
                 Vector2 diem = SurvivalVaCham.DiemChan(tamNo, tamNo + h * xa);
                 xa = Mathf.Max(0.5f, Vector2.Distance(tamNo, diem));
                 float cho = 0.6f;
-                float bay = xa / 16f;
+                float bay = xa / SurvivalConfig.BUA_TOC_BAY;
                 kq.vet.Add(new SVVetDanh { hinh = SVHinh.Duong, goc = tamNo, huong = h, tam = xa, banKinh = 0.5f, satThuong = st * 0.7f, xuyen = 99, nuaRong = 0.5f, tre = cho + bay * 0.5f, fx = "loithan", phu = true });
                 kq.vet.Add(new SVVetDanh { hinh = SVHinh.Duong, goc = diem, huong = -h, tam = xa, satThuong = st * 0.7f, xuyen = 99, nuaRong = 0.5f, tre = cho + bay + 0.1f + bay * 0.5f, veChu = true, fx = "", phu = true });
                 break;

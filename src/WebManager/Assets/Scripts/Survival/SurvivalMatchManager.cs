@@ -122,12 +122,12 @@ public class SurvivalMatchManager : MonoBehaviour
         if (string.IsNullOrEmpty(taiKhoan)) return "";
         if (dangDau.ContainsKey(taiKhoan)) return "Bạn đang ở trong trận rồi!";
         if (hangCho.Contains(taiKhoan)) return $"Bạn đã đăng ký rồi. Đang chờ: {hangCho.Count}/3 người.";
-        if (hangCho.Count >= 24) return "Hàng chờ đã đầy, thử lại sau vài phút.";
+        if (hangCho.Count >= SurvivalConfig.NGUOI_TOI_DA) return "Hàng chờ đã đầy, thử lại sau vài phút.";
         hangCho.Add(taiKhoan);
         // Đủ người thì đếm ngược luôn
-        if (Pha == SVPhaTran.Cho && hangCho.Count >= 3)
+        if (Pha == SVPhaTran.Cho && hangCho.Count >= SurvivalConfig.NGUOI_TOI_THIEU)
         {
-            DoiPha(SVPhaTran.DemNguoc, 60f);
+            DoiPha(SVPhaTran.DemNguoc, SurvivalConfig.GIAY_DEM_NGUOC);
             return "Đủ người! Trận bắt đầu sau 60 giây.";
         }
         if (Pha != SVPhaTran.Cho) return $"Đang có trận chạy — bạn được xếp cho trận sau. Đang chờ: {hangCho.Count} người.";
@@ -140,7 +140,7 @@ public class SurvivalMatchManager : MonoBehaviour
         if (string.IsNullOrEmpty(taiKhoan)) return "";
         if (!hangCho.Remove(taiKhoan)) return "Bạn chưa đăng ký.";
         // Rớt về dưới ngưỡng thì huỷ đếm, chờ thêm người
-        if (Pha == SVPhaTran.DemNguoc && hangCho.Count < 3)
+        if (Pha == SVPhaTran.DemNguoc && hangCho.Count < SurvivalConfig.NGUOI_TOI_THIEU)
         {
             DoiPha(SVPhaTran.Cho, 0f);
             return "Đã huỷ đăng ký. Không đủ người nên trận bị hoãn.";
@@ -188,15 +188,15 @@ public class SurvivalMatchManager : MonoBehaviour
 
     private void NhipCho()
     {
-        if (hangCho.Count >= 3)
+        if (hangCho.Count >= SurvivalConfig.NGUOI_TOI_THIEU)
         {
-            DoiPha(SVPhaTran.DemNguoc, 60f);
+            DoiPha(SVPhaTran.DemNguoc, SurvivalConfig.GIAY_DEM_NGUOC);
         }
     }
 
     private void NhipDemNguoc()
     {
-        if (hangCho.Count < 3)
+        if (hangCho.Count < SurvivalConfig.NGUOI_TOI_THIEU)
         {
             DoiPha(SVPhaTran.Cho, 0f);
             return;
@@ -210,7 +210,7 @@ public class SurvivalMatchManager : MonoBehaviour
         NhipGuiTheTK();
         if (GiayConLai() > 0f) return;
         batDauTran = Time.time;
-        DoiPha(SVPhaTran.DangDau, 900f);
+        DoiPha(SVPhaTran.DangDau, SurvivalConfig.GIAY_MOT_TRAN);
         BaoChoMoiNguoi("Trận bắt đầu! Đi nhặt đồ đi.");
         ChotTheTuyetKy();
     }
@@ -237,7 +237,7 @@ public class SurvivalMatchManager : MonoBehaviour
     private void NhipKetThuc()
     {
         if (GiayConLai() > 0f) return;
-        DoiPha(SVPhaTran.DonDep, 5f);
+        DoiPha(SVPhaTran.DonDep, SurvivalConfig.GIAY_DON_DEP);
     }
 
     private void NhipDonDep()
@@ -257,7 +257,7 @@ public class SurvivalMatchManager : MonoBehaviour
         dangDau.Clear();
         hinh.Clear();
 
-        int co = Mathf.Min(hangCho.Count, 24);
+        int co = Mathf.Min(hangCho.Count, SurvivalConfig.NGUOI_TOI_DA);
         var duDieuKien = new List<(string taiKhoan, PlayerSurvival ps)>();
         for (int i = 0; i < co; i++)
         {
@@ -273,7 +273,7 @@ public class SurvivalMatchManager : MonoBehaviour
         }
         hangCho.RemoveRange(0, co);
         // Không đủ người thì trả lại hàng chờ theo đúng thứ tự
-        if (duDieuKien.Count < 3)
+        if (duDieuKien.Count < SurvivalConfig.NGUOI_TOI_THIEU)
         {
             for (int i = duDieuKien.Count - 1; i >= 0; i--)
                 hangCho.Insert(0, duDieuKien[i].taiKhoan);
@@ -298,7 +298,7 @@ public class SurvivalMatchManager : MonoBehaviour
             ps.ServerBao($"Vào trận Sương Quên! -{20f:0} sức khoẻ.");
         }
         ChiaTheTuyetKy();
-        DoiPha(SVPhaTran.ChuanBi, 20f);
+        DoiPha(SVPhaTran.ChuanBi, SurvivalConfig.GIAY_CHUAN_BI);
     }
 
     private void KetThucTran()
@@ -321,7 +321,7 @@ public class SurvivalMatchManager : MonoBehaviour
             ThanhTuu.CongTheoTaiKhoan(kv.Key, LoaiThanhTuu.DiemSuongQuen, kv.Value.diem);
         }
         GuiKetQua();
-        DoiPha(SVPhaTran.KetThuc, 15f);
+        DoiPha(SVPhaTran.KetThuc, SurvivalConfig.GIAY_KET_THUC);
     }
 
     private void DonSachTran()
@@ -473,8 +473,8 @@ public class SurvivalMatchManager : MonoBehaviour
     private void GhiDonDanh(SVNguoiChoi nd, SVVatPham vk, float st, bool laNguoi, Vector2 viTriNan = default)
     {
         if (nd == null || nd.daChet || st <= 0f) return;
-        nd.hetGiaoTranh = Time.time + 6f;
-        NapNo(nd, st * (laNguoi ? 0.25f : 0.125f));
+        nd.hetGiaoTranh = Time.time + SurvivalConfig.GIAY_GIAO_TRANH;
+        NapNo(nd, st * (laNguoi ? SurvivalConfig.NO_MOI_ST_NGUOI : SurvivalConfig.NO_MOI_ST_QUAI));
         if (vk != null && nd.DangGiu(vk))
         {
             var g = vk.Goc();
@@ -650,9 +650,9 @@ public class SurvivalMatchManager : MonoBehaviour
         if (chet && nd != null && !ReferenceEquals(nd, mt))
         {
             var dau = NguoiDanDau();
-            nd.diem += ReferenceEquals(dau, mt) ? 55 : 40;
+            nd.diem += ReferenceEquals(dau, mt) ? SurvivalConfig.DIEM_HA_DAN_DAU : SurvivalConfig.DIEM_HA_NGUOI;
             nd.soLanHa++;
-            NapNo(nd, 25f);
+            NapNo(nd, SurvivalConfig.NO_HA_NGUOI);
             BaoChoMoiNguoi(nd.tenNhanVat + " đã hạ " + mt.tenNhanVat + "!");
         }
         return chet;
@@ -1796,7 +1796,7 @@ public class SurvivalMatchManager : MonoBehaviour
             if (vet.hinh == SVHinh.Duong & laDay)
             {
                 float xa = TamXichCham(th.chu, vet);
-                vet.tre += xa / (vet.fx.StartsWith("xich") ? 22f : 12f);
+                vet.tre += xa / (vet.fx.StartsWith("xich") ? SurvivalConfig.XICH_TOC_BAY : SurvivalConfig.LUOI_TOC_BAY);
                 vet.tam = Mathf.Min(vet.tam, xa + 0.3f);
             }
             if (vet.tre <= 0f) ApVet(th.chu, vk, vet);
@@ -1888,9 +1888,9 @@ public class SurvivalMatchManager : MonoBehaviour
         var cu = Random.state;
         Random.InitState(hat);
         float nua = 48f;
-        for (int i = 0; i < 70; i++) ruong.Add(new Ruong { viTri = DiemNgauNhien(nua * 0.95f), loai = SVNguon.RuongGo });
-        for (int i = 0; i < 12; i++) ruong.Add(new Ruong { viTri = DiemNgauNhien(nua * 0.75f), loai = SVNguon.RuongSat });
-        for (int i = 0; i < 4; i++) ruong.Add(new Ruong { viTri = DiemNgauNhien(nua * 0.28f), loai = SVNguon.KetCo });
+        for (int i = 0; i < SurvivalConfig.SO_RUONG_GO; i++) ruong.Add(new Ruong { viTri = DiemNgauNhien(nua * 0.95f), loai = SVNguon.RuongGo });
+        for (int i = 0; i < SurvivalConfig.SO_RUONG_SAT; i++) ruong.Add(new Ruong { viTri = DiemNgauNhien(nua * 0.75f), loai = SVNguon.RuongSat });
+        for (int i = 0; i < SurvivalConfig.SO_KET_CO; i++) ruong.Add(new Ruong { viTri = DiemNgauNhien(nua * 0.28f), loai = SVNguon.KetCo });
         Random.state = cu;
         SinhQuai(hat);
     }
@@ -1909,9 +1909,9 @@ public class SurvivalMatchManager : MonoBehaviour
         var cu = Random.state;
         Random.InitState(hat + 13);
         float nua = 48f;
-        for (int i = 0; i < 25; i++)
+        for (int i = 0; i < SurvivalConfig.SO_QUAI; i++)
         {
-            var kieu = Random.value < 0.35f ? SVKieuQuai.Ban : SVKieuQuai.Chem;
+            var kieu = Random.value < SurvivalConfig.TI_LE_QUAI_BAN ? SVKieuQuai.Ban : SVKieuQuai.Chem;
             TaoQuai(quaiPrefab, DiemNgauNhien(nua * 0.9f), scene, false, kieu);
         }
         var tam = SurvivalConfig.TAM_BAN_DO;
@@ -1921,7 +1921,7 @@ public class SurvivalMatchManager : MonoBehaviour
             tam + new Vector2(nua * 0.62f, -nua * 0.55f),
             tam + new Vector2(0f, nua * 0.66f)
         };
-        for (int i = 0; i < 3 && i < choTrum.Length; i++)
+        for (int i = 0; i < SurvivalConfig.SO_TRUM && i < choTrum.Length; i++)
             TaoQuai(trumPrefab, choTrum[i], scene, true, i == 2 ? SVKieuQuai.Ban : SVKieuQuai.Chem);
         Random.state = cu;
     }
@@ -2047,7 +2047,7 @@ public class SurvivalMatchManager : MonoBehaviour
 
     private void NhipTrumHoiSinh(float troi)
     {
-        if (daHoiSinhTrum || troi < 570f) return;
+        if (daHoiSinhTrum || troi < SurvivalConfig.GIAY_TRUM_HOI_SINH) return;
         daHoiSinhTrum = true;
         foreach (var m in quai)
             if (m != null && m.LaTrum) m.SrvHoiSinh();
@@ -2188,9 +2188,9 @@ public class SurvivalMatchManager : MonoBehaviour
         if (vk != null && vk.ma == "vk_dao" && huong.sqrMagnitude > 1e-4f)
         {
             var h = huong.normalized;
-            var den = tuVT + h * 1.3f;
+            var den = tuVT + h * SurvivalConfig.DAO_LAO;
             float toc = 7.222222f;
-            if (SurvivalThucTinh.BienChieu(vk.bac) && TimDichPhiaTruoc(taiKhoan, tuVT, h, 4f, 60f, out var dich))
+            if (SurvivalThucTinh.BienChieu(vk.bac) && TimDichPhiaTruoc(taiKhoan, tuVT, h, SurvivalConfig.DAO_BO_TAM_TIM, 60f, out var dich))
             {
                 var v = dich - tuVT;
                 float kc = v.magnitude;
@@ -2198,7 +2198,7 @@ public class SurvivalMatchManager : MonoBehaviour
                 huong = h * Mathf.Clamp01(huong.magnitude);
                 float tamDao = SurvivalCombat.Tam(vk) * 0.6f;
                 den = tuVT + h * Mathf.Max(0f, kc - tamDao);
-                toc = 14f;
+                toc = SurvivalConfig.DAO_BO_TOC;
             }
             den = SurvivalVaCham.Truot(tuVT, den, 0.34f);
             float xa = Vector2.Distance(tuVT, den);
@@ -2251,7 +2251,7 @@ public class SurvivalMatchManager : MonoBehaviour
             if (x.hinh == SVHinh.Duong && (laXich | laLuoi))
             {
                 float xa = TamXichCham(taiKhoan, x, out bool cham);
-                float bay = xa / (laLuoi ? 12f : 22f);
+                float bay = xa / (laLuoi ? SurvivalConfig.LUOI_TOC_BAY : SurvivalConfig.XICH_TOC_BAY);
                 var cuoi = x.goc + x.huong * xa;
                 // Xích Biến Chiêu móc vào vách thì kéo chủ tới
                 if ((laXich & xichBienChieu) && !cham && xa < x.tam - 0.3f)
@@ -2717,10 +2717,10 @@ public class SurvivalMatchManager : MonoBehaviour
         if (vet.fx == "dao_bo") NoiLienSat(nd, vk);
         if (!chet || nd == null) return;
         var dau = NguoiDanDau();
-        nd.diem += ReferenceEquals(dau, mt) ? 55 : 40;
+        nd.diem += ReferenceEquals(dau, mt) ? SurvivalConfig.DIEM_HA_DAN_DAU : SurvivalConfig.DIEM_HA_NGUOI;
         nd.soLanHa++;
-        if (vk != null && nd.DangGiu(vk)) CongLuyen(maNguoiDanh, nd, vk, 80f);
-        NapNo(nd, 25f);
+        if (vk != null && nd.DangGiu(vk)) CongLuyen(maNguoiDanh, nd, vk, SurvivalConfig.LUYEN_HA_NGUOI);
+        NapNo(nd, SurvivalConfig.NO_HA_NGUOI);
         BaoChoMoiNguoi(nd.tenNhanVat + " đã hạ " + mt.tenNhanVat + "!");
     }
 
@@ -3001,14 +3001,14 @@ public class SurvivalMatchManager : MonoBehaviour
                         break;
                     var cho = SurvivalVaCham.DiemChan(tuVT, tuVT + huong * tam);
                     float dai = Vector2.Distance(tuVT, cho);
-                    float giayNem = dai / 24f;
+                    float giayNem = dai / SurvivalConfig.MOC_TOC_BAY;
                     var hut = cho - huong * Mathf.Min(0.5f, dai);
-                    f.SrvKeoToi(hut, 13f, giayNem);
+                    f.SrvKeoToi(hut, SurvivalConfig.MOC_TOC_KEO, giayNem);
                     f.RpcHieuUng("moccau", tuVT, cho);
                     // Thức Tỉnh: dậm chân khi tới nơi
                     if (thucTinh)
                     {
-                        float den = giayNem + Mathf.Max(0f, Vector2.Distance(tuVT, hut)) / 13f;
+                        float den = giayNem + Mathf.Max(0f, Vector2.Distance(tuVT, hut)) / SurvivalConfig.MOC_TOC_KEO;
                         DapChanMoc(taiKhoan, f, hut, huong, den, he, 2.5f);
                     }
                     break;
@@ -3096,7 +3096,7 @@ public class SurvivalMatchManager : MonoBehaviour
         float xa = TamXichCham(taiKhoan, vet, out bool cham);
         if (!cham) return false;       // không trúng ai → móc thường
         var cho = vt + h * xa;
-        float giay = xa / 24f;
+        float giay = xa / SurvivalConfig.MOC_TOC_BAY;
         f.RpcHieuUng("xich", vt, cho);
         foreach (var kv in dangDau)
         {
@@ -3107,10 +3107,10 @@ public class SurvivalMatchManager : MonoBehaviour
             var sau = vt - (Vector2)fk.transform.position;
             float vuSauDa = Mathf.Max(0f, sau.magnitude - 1f);
             var den = (Vector2)fk.transform.position + sau.normalized * vuSauDa;
-            if (vuSauDa > 0.05f) fk.SrvKeoToi(den, 13f, giay);
+            if (vuSauDa > 0.05f) fk.SrvKeoToi(den, SurvivalConfig.MOC_TOC_KEO, giay);
             CongLuyen(taiKhoan, n, kn, 2f);
             if (co)
-                DapChanMoc(taiKhoan, f, den, h, giay + vuSauDa / 13f, he, 0f);
+                DapChanMoc(taiKhoan, f, den, h, giay + vuSauDa / SurvivalConfig.MOC_TOC_KEO, he, 0f);
             return true;
         }
         foreach (var m in quai)
@@ -3444,7 +3444,7 @@ public class SurvivalMatchManager : MonoBehaviour
             foreach (var da in cung[i].daCam)
                 if (da != null) soDa++;
         }
-        int choTrong = 24 - n.baLo.Count + can - 1;
+        int choTrong = SurvivalConfig.SO_O_BA_LO - n.baLo.Count + can - 1;
         if (soDa > choTrong)
             return $"Ba lô không đủ chỗ cho {soDa} viên đá rơi ra khi ghép. Dọn bớt {soDa - choTrong} ô rồi ghép lại.";
 

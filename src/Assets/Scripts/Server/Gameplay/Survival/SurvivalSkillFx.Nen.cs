@@ -420,16 +420,16 @@ public partial class SurvivalSkillFx : MonoBehaviour
         Sang(den, 8, mau, 1.4f, 0.25f);
     }
 
-    private IEnumerator KiemKhi(Vector2 tu, Vector2 den, float co) => BayTheoDuong("kiemkhi", tu, den, 18f, co, new Color(0.75f, 0.95f, 1f));
-    private IEnumerator PhongThuong(Transform chu, Vector2 tu, Vector2 den) => BayTheoDuong("phongthuong", tu, den, 18f, 2.4f, new Color(1f, 0.9f, 0.6f));
-    private IEnumerator LoiThan(Transform chu, Vector2 tu, Vector2 den) => BayTheoDuong("loithan", tu, den, 16f, 2.2f, new Color(1f, 0.95f, 0.5f));
+    private IEnumerator KiemKhi(Vector2 tu, Vector2 den, float co) => BayTheoDuong("kiemkhi", tu, den, SurvivalConfig.KIEM_KHI_TOC_BAY, co, new Color(0.75f, 0.95f, 1f));
+    private IEnumerator PhongThuong(Transform chu, Vector2 tu, Vector2 den) => BayTheoDuong("phongthuong", tu, den, SurvivalConfig.THUONG_TOC_BAY, 2.4f, new Color(1f, 0.9f, 0.6f));
+    private IEnumerator LoiThan(Transform chu, Vector2 tu, Vector2 den) => BayTheoDuong("loithan", tu, den, SurvivalConfig.BUA_TOC_BAY, 2.2f, new Color(1f, 0.95f, 0.5f));
 
     /// Đại đao bay đi rồi quay về tay chủ.
     private IEnumerator DaiDaoBay(Transform chu, Vector2 tu, Vector2 den, float rong)
     {
-        yield return BayTheoDuong("daidaobay", tu, den, 14f, Mathf.Max(1f, rong * 3f), new Color(1f, 0.8f, 0.5f));
+        yield return BayTheoDuong("daidaobay", tu, den, SurvivalConfig.DAI_DAO_TOC_BAY, Mathf.Max(1f, rong * 3f), new Color(1f, 0.8f, 0.5f));
         yield return new WaitForSeconds(0.12f);
-        yield return BayTheoDuong("daidaobay", den, chu != null ? (Vector2)chu.position : tu, 14f, Mathf.Max(1f, rong * 3f), new Color(1f, 0.8f, 0.5f));
+        yield return BayTheoDuong("daidaobay", den, chu != null ? (Vector2)chu.position : tu, SurvivalConfig.DAI_DAO_TOC_BAY, Mathf.Max(1f, rong * 3f), new Color(1f, 0.8f, 0.5f));
     }
 
     /// Chân dậm đất: vòng sóng toả ra + bụi, rung nhẹ theo độ mạnh.
