@@ -289,7 +289,7 @@ public class KetDuyenServer : MonoBehaviour
             p.kdNgay.Value = c.ngayBenNhau;
             p.kdDaLe.Value = c.daLe;
             // Rớt mốc thì danh hiệu đôi tắt theo luôn, không để lơ lửng ở mốc thấp
-            if (KetDuyenConfig.Moc(c.ngayBenNhau) < 2) p.kdDeoDanhHieu.Value = false;
+            if (KetDuyenConfig.Moc(c.ngayBenNhau) < KetDuyenConfig.MOC_DANH_HIEU) p.kdDeoDanhHieu.Value = false;
             p.kdNguoiAyOnline.Value = online.ContainsKey(c.TkKia(tk));
         }
     }
@@ -437,8 +437,8 @@ public class KetDuyenServer : MonoBehaviour
                     GopLong(c, 1);
                 if (pa.gameObject.scene.name == "DatKyNiem"
                     && pb.gameObject.scene.name == "DatKyNiem"
-                    && Vector2.Distance(pa.transform.position, pb.transform.position) <= 8f)
-                    GopLong(c, 1);
+                    && Vector2.Distance(pa.transform.position, pb.transform.position) <= KetDuyenConfig.TAM_TO_AM)
+                    GopLong(c, KetDuyenConfig.LONG_TO_AM_MOI_PHUT);
             }
 
             if (c.ban) Db?.KdGhi(c);
@@ -470,7 +470,7 @@ public class KetDuyenServer : MonoBehaviour
         { Bao(p, L.S("{0} không còn online.", tenDich)); return; }
 
         if (ps.gameObject.scene != p.gameObject.scene
-            || Vector2.Distance(ps.transform.position, p.transform.position) > 3.5f)
+            || Vector2.Distance(ps.transform.position, p.transform.position) > KetDuyenConfig.TAM_CAU_HON)
         { Bao(p, L.S("Hãy đứng thật gần {0} rồi hãy ngỏ lời.", tenDich)); return; }
 
         if (CapCua(Tk(ps)) != null) { Bao(p, L.S("{0} đang gắn bó với người khác rồi.", tenDich)); return; }
@@ -482,7 +482,7 @@ public class KetDuyenServer : MonoBehaviour
 
         string hn = KetDuyenConfig.HomNay();
         int soHom = soLanCau.TryGetValue(tk, out var kv) && kv.Key == hn ? kv.Value : 0;
-        if (soHom >= 3)
+        if (soHom >= KetDuyenConfig.SO_LAN_CAU_HON_MOI_NGAY)
         { Bao(p, L.S("Hôm nay bạn đã ngỏ lời {0} lần rồi, mai thử lại nhé.", soHom)); return; }
 
         // Người mới chia tay phải chờ
@@ -490,11 +490,11 @@ public class KetDuyenServer : MonoBehaviour
         {
             var lanChia = Db.KdLanChiaTayCuoi(aiDo);
             if (lanChia != DateTime.MinValue
-                && (DateTime.Now - lanChia).TotalDays < 7)
+                && (DateTime.Now - lanChia).TotalDays < KetDuyenConfig.NGAY_CHO_SAU_CHIA_TAY)
             {
                 Bao(p, aiDo == tk
-                    ? L.S("Bạn vừa chia tay chưa đủ {0} ngày.", 7)
-                    : L.S("{0} vừa chia tay chưa đủ {1} ngày.", tenDich, 7));
+                    ? L.S("Bạn vừa chia tay chưa đủ {0} ngày.", KetDuyenConfig.NGAY_CHO_SAU_CHIA_TAY)
+                    : L.S("{0} vừa chia tay chưa đủ {1} ngày.", tenDich, KetDuyenConfig.NGAY_CHO_SAU_CHIA_TAY));
                 return;
             }
         }
@@ -508,7 +508,7 @@ public class KetDuyenServer : MonoBehaviour
         }
 
         soLanCau[tk] = new KeyValuePair<string, int>(hn, soHom + 1);
-        loiMoi[Tk(ps)] = new LoiMoi { tkGui = tk, loai = loai, nhan = nhan, het = Time.unscaledTime + 30f };
+        loiMoi[Tk(ps)] = new LoiMoi { tkGui = tk, loai = loai, nhan = nhan, het = Time.unscaledTime + KetDuyenConfig.GIAY_CHO_TRA_LOI };
 
         ps.TargetKdLoiMoi(ps.Owner, p.playerName.Value, loai, nhan);
         Bao(p, L.S("Đã ngỏ lời với {0}, chờ người ấy trả lời…", tenDich));
@@ -615,18 +615,18 @@ public class KetDuyenServer : MonoBehaviour
 
     public static void GiatChi(PlayerStats p)
     {
-        var ps = NguoiAyOnline(p, out var c); if (ps == null || !Cho(choGiat, Tk(p), 10f, p)) return;
+        var ps = NguoiAyOnline(p, out var c); if (ps == null || !Cho(choGiat, Tk(p), KetDuyenConfig.GIAY_CHO_GIAT_CHI, p)) return;
         ps.RpcKdHieuUng(1, p.playerName.Value);
         if (ps.gameObject.scene != p.gameObject.scene)
             Bao(ps, L.S("{0} vừa giật nhẹ sợi chỉ của hai bạn.", p.playerName.Value));
-        GopLong(c, 1);
+        GopLong(c, KetDuyenConfig.LONG_GIAT_CHI);
     }
 
     public static void DichChuyen(PlayerStats p)
     {
         var ps = NguoiAyOnline(p, out var c); if (ps == null) return;
-        if (KetDuyenConfig.Moc(c.ngayBenNhau) < 2)
-        { Bao(p, L.S("Bên nhau đủ {0} ngày mới dịch chuyển tới người ấy được.", KetDuyenConfig.MOC_NGAY[2])); return; }
+        if (KetDuyenConfig.Moc(c.ngayBenNhau) < KetDuyenConfig.MOC_DICH_CHUYEN)
+        { Bao(p, L.S("Bên nhau đủ {0} ngày mới dịch chuyển tới người ấy được.", KetDuyenConfig.MOC_NGAY[KetDuyenConfig.MOC_DICH_CHUYEN])); return; }
 
         string map = ps.gameObject.scene.name;
         if (KetDuyenConfig.MAP_CAM.Contains(map)) { Bao(p, L.S("Người ấy đang ở nơi không dịch chuyển tới được.")); return; }
@@ -636,7 +636,7 @@ public class KetDuyenServer : MonoBehaviour
         var pf = p.GetComponent<PlayerFootball>();
         if (pf != null && pf.pitchIndex.Value >= 0) { Bao(p, L.S("Bạn đang thi đấu!")); return; }
 
-        if (!Cho(choDichChuyen, Tk(p), 900f, p)) return;
+        if (!Cho(choDichChuyen, Tk(p), KetDuyenConfig.GIAY_CHO_DICH_CHUYEN, p)) return;
 
         // Tự dịch chuyển thì thôi đi theo người khác
         KetThucDiTheoCua(Tk(p), bao: true);
@@ -647,8 +647,8 @@ public class KetDuyenServer : MonoBehaviour
     public static void DeoDanhHieu(PlayerStats p, bool deo)
     {
         var c = CapCua(Tk(p)); if (c == null) return;
-        if (deo && KetDuyenConfig.Moc(c.ngayBenNhau) < 2)
-        { Bao(p, L.S("Bên nhau đủ {0} ngày mới có danh hiệu đôi.", KetDuyenConfig.MOC_NGAY[2])); return; }
+        if (deo && KetDuyenConfig.Moc(c.ngayBenNhau) < KetDuyenConfig.MOC_DANH_HIEU)
+        { Bao(p, L.S("Bên nhau đủ {0} ngày mới có danh hiệu đôi.", KetDuyenConfig.MOC_NGAY[KetDuyenConfig.MOC_DANH_HIEU])); return; }
         p.kdDeoDanhHieu.Value = deo;
     }
 
@@ -656,22 +656,22 @@ public class KetDuyenServer : MonoBehaviour
     {
         var ps = NguoiAyOnline(p, out var c); if (ps == null) return;
         if (ps.gameObject.scene != p.gameObject.scene
-            || Vector2.Distance(ps.transform.position, p.transform.position) > 12f)
+            || Vector2.Distance(ps.transform.position, p.transform.position) > KetDuyenConfig.TAM_HANH_DONG)
         { Bao(p, L.S("Phải đứng gần {0} mới làm được.", ps.playerName.Value)); return; }
-        if (!Cho(choHanhDong, Tk(p), 3f, p)) return;
+        if (!Cho(choHanhDong, Tk(p), KetDuyenConfig.GIAY_CHO_HANH_DONG, p)) return;
 
         switch (loai)
         {
-            case 2:
+            case KetDuyenConfig.HD_OM:
                 ps.RpcKdHieuUng(2, p.playerName.Value);
-                GopLong(c, 1);
+                GopLong(c, KetDuyenConfig.LONG_OM);
                 break;
-            case 3:
+            case KetDuyenConfig.HD_HON_GIO:
                 ps.RpcKdHieuUng(3, p.playerName.Value);
-                GopLong(c, 1);
+                GopLong(c, KetDuyenConfig.LONG_HON_GIO);
                 break;
-            case 1:
-            case 4:
+            case KetDuyenConfig.HD_NAM_TAY:
+            case KetDuyenConfig.HD_CONG:
                 if (KetDuyenConfig.MAP_CAM.Contains(p.gameObject.scene.name)) { Bao(p, L.S("Ở đây không dắt tay được.")); return; }
                 moiDiCung[Tk(ps)] = new MoiDiCung
                 {
@@ -701,7 +701,7 @@ public class KetDuyenServer : MonoBehaviour
         {
             tkDan = m.tkMoi,
             kieu = m.kieu,
-            het = m.kieu == 4 ? Time.unscaledTime + 30f : 0
+            het = m.kieu == KetDuyenConfig.HD_CONG ? Time.unscaledTime + KetDuyenConfig.GIAY_CONG : 0
         };
         p.kdTheoSau.Value = nguoiMoi.playerName.Value;
         p.kdKieuTheo.Value = m.kieu;
@@ -757,16 +757,16 @@ public class KetDuyenServer : MonoBehaviour
 
             case 1:
                 if (!string.IsNullOrEmpty(c.xinChiaTay)) { Bao(p, L.S("Đã có đơn chia tay đang chờ.")); return; }
-                if (p.coins.Value < 100000)
-                { Bao(p, L.S("Không đủ xu! Cần {0:N0} xu.", 100000)); return; }
-                p.SpendCoins(100000);
+                if (p.coins.Value < KetDuyenConfig.PHI_CHIA_TAY_MOT_PHIA)
+                { Bao(p, L.S("Không đủ xu! Cần {0:N0} xu.", KetDuyenConfig.PHI_CHIA_TAY_MOT_PHIA)); return; }
+                p.SpendCoins(KetDuyenConfig.PHI_CHIA_TAY_MOT_PHIA);
                 p.SaveToDatabase();
                 c.xinChiaTay = tk;
                 c.ngayXin = DateTime.Now;
                 c.ban = true;
                 Db?.KdGhi(c);
-                GuiThu(tkKia, L.S("Đơn chia tay"), L.S("{0} đã gửi đơn chia tay. Sau {1} ngày sợi chỉ sẽ được gỡ, trừ khi người ấy rút đơn.", c.TenCua(tk), 3));
-                Bao(p, L.S("Đã gửi đơn. Sau {0} ngày sợi chỉ sẽ được gỡ, bạn vẫn rút đơn được trong thời gian này.", 3));
+                GuiThu(tkKia, L.S("Đơn chia tay"), L.S("{0} đã gửi đơn chia tay. Sau {1} ngày sợi chỉ sẽ được gỡ, trừ khi người ấy rút đơn.", c.TenCua(tk), KetDuyenConfig.NGAY_CHO_CHIA_TAY_MOT_PHIA));
+                Bao(p, L.S("Đã gửi đơn. Sau {0} ngày sợi chỉ sẽ được gỡ, bạn vẫn rút đơn được trong thời gian này.", KetDuyenConfig.NGAY_CHO_CHIA_TAY_MOT_PHIA));
                 break;
 
             case 2:
@@ -781,9 +781,9 @@ public class KetDuyenServer : MonoBehaviour
             case 4:
                 // Người ấy vắng quá 30 ngày thì được tự gỡ sợi chỉ
                 if (!DateTime.TryParse(c.LaA(tkKia) ? c.ngayVaoA : c.ngayVaoB, out var lanVaoKia)
-                    || (DateTime.Now - lanVaoKia).TotalDays < 30)
+                    || (DateTime.Now - lanVaoKia).TotalDays < KetDuyenConfig.NGAY_VANG_MAT_TU_CHIA)
                 {
-                    Bao(p, L.S("Người ấy chưa vắng quá {0} ngày.", 30));
+                    Bao(p, L.S("Người ấy chưa vắng quá {0} ngày.", KetDuyenConfig.NGAY_VANG_MAT_TU_CHIA));
                     return;
                 }
                 ChiaTayThat(c, L.S("Sợi chỉ đã được gỡ vì người ấy vắng mặt quá lâu."));
@@ -795,7 +795,7 @@ public class KetDuyenServer : MonoBehaviour
     private static bool XuLyChiaTayDenHan(KdCap c)
     {
         if (string.IsNullOrEmpty(c.xinChiaTay) || c.ngayXin == DateTime.MinValue) return false;
-        if ((DateTime.Now - c.ngayXin).TotalDays < 3) return false;
+        if ((DateTime.Now - c.ngayXin).TotalDays < KetDuyenConfig.NGAY_CHO_CHIA_TAY_MOT_PHIA) return false;
         ChiaTayThat(c, L.S("Đơn chia tay đã đủ {0} ngày, sợi chỉ đã được gỡ.", 3));
         return true;
     }
@@ -861,18 +861,18 @@ public class KetDuyenServer : MonoBehaviour
 
         if (nhan == 1)
         {
-            if (p.diamonds.Value < 199) { Bao(p, L.S("Không đủ kim cương! Cần {0} KC.", 199)); return; }
+            if (p.diamonds.Value < KetDuyenConfig.GIA_NHAN_NGOC_KC) { Bao(p, L.S("Không đủ kim cương! Cần {0} KC.", KetDuyenConfig.GIA_NHAN_NGOC_KC)); return; }
         }
-        else if (p.coins.Value < 200000)
+        else if (p.coins.Value < KetDuyenConfig.GIA_NHAN_BAC_XU)
         {
-            Bao(p, L.S("Không đủ xu! Cần {0:N0} xu.", 200000)); return;
+            Bao(p, L.S("Không đủ xu! Cần {0:N0} xu.", KetDuyenConfig.GIA_NHAN_BAC_XU)); return;
         }
 
         int got = p.ServerAddItem(data, 1);
         if (got <= 0) { Bao(p, L.S("Balo đầy! Hãy dọn bớt chỗ trống rồi mua lại.")); return; }
 
-        if (nhan == 1) p.SpendDiamonds(199);
-        else p.SpendCoins(200000);
+        if (nhan == 1) p.SpendDiamonds(KetDuyenConfig.GIA_NHAN_NGOC_KC);
+        else p.SpendCoins(KetDuyenConfig.GIA_NHAN_BAC_XU);
         p.SaveToDatabase();
 
         p.TargetAddItemToBackpack(p.Owner, data, got);
@@ -902,12 +902,12 @@ public class KetDuyenServer : MonoBehaviour
         { Bao(p, L.S("Hai bạn đã đặt lễ rồi, chờ tới lượt nhé.")); return; }
 
         if (kieu > 1) return;
-        int gia = kieu == 0 ? 300000
-                : (traKC ? 300 : 3000000);
+        int gia = kieu == 0 ? KetDuyenConfig.LE_AM_CUNG_XU
+                : (traKC ? KetDuyenConfig.LE_LINH_DINH_KC : KetDuyenConfig.LE_LINH_DINH_XU);
         if (kieu == 1 && traKC ? p.diamonds.Value < gia : p.coins.Value < gia)
         { Bao(p, kieu == 1 && traKC ? L.S("Không đủ kim cương! Cần {0} KC.", gia) : L.S("Không đủ xu! Cần {0:N0} xu.", gia)); return; }
 
-        float batDau = Time.unscaledTime + (kieu == 1 ? 600f : 0);
+        float batDau = Time.unscaledTime + (kieu == 1 ? KetDuyenConfig.GIAY_BAO_TRUOC_LINH_DINH : 0);
 
         lechCho.Add(new LeDat
         {
@@ -991,8 +991,8 @@ public class KetDuyenServer : MonoBehaviour
         var ot = NPC_OngTo.TimTheoTenScene("DatKyNiem");
         if (ot == null) { Bao(nguoiTra, L.S("Không tìm thấy Ông Tơ, lễ bị huỷ.")); return; }
 
-        int gia = d.kieu == 0 ? 300000
-                : (d.traKC ? 300 : 3000000);
+        int gia = d.kieu == 0 ? KetDuyenConfig.LE_AM_CUNG_XU
+                : (d.traKC ? KetDuyenConfig.LE_LINH_DINH_KC : KetDuyenConfig.LE_LINH_DINH_XU);
         if (d.traKC ? nguoiTra.diamonds.Value < gia : nguoiTra.coins.Value < gia)
         { Bao(nguoiTra, L.S("Không đủ tiền làm lễ, lễ bị huỷ.")); Bao(nguoiTra == A ? B : A, L.S("Lễ Se Chỉ bị huỷ vì không đủ tiền.")); return; }
 
@@ -1046,7 +1046,7 @@ public class KetDuyenServer : MonoBehaviour
                 string tkDich = Tk(dich);
                 if (!le.cap.LaA(tkDich) && !string.Equals(le.cap.tkB, tkDich, StringComparison.OrdinalIgnoreCase)) return false;
                 if (nguoiLam.gameObject.scene.name != "DatKyNiem") return false;
-                return Vector2.Distance(nguoiLam.transform.position, dich.transform.position) <= 15f;
+                return Vector2.Distance(nguoiLam.transform.position, dich.transform.position) <= KetDuyenConfig.TAM_KHACH;
         }
         return false;
     }
@@ -1189,11 +1189,11 @@ public class KetDuyenServer : MonoBehaviour
             if (!string.IsNullOrEmpty(c.xinChiaTay))
             {
                 t.xinChiaTayBoi = c.TenCua(c.xinChiaTay);
-                t.ngayConLaiChiaTay = Mathf.Max(0, 3 - (int)(DateTime.Now - c.ngayXin).TotalDays);
+                t.ngayConLaiChiaTay = Mathf.Max(0, KetDuyenConfig.NGAY_CHO_CHIA_TAY_MOT_PHIA - (int)(DateTime.Now - c.ngayXin).TotalDays);
             }
             // Tự gỡ được khi người ấy vắng quá 30 ngày
             string ngayVaoKia = c.LaA(tkKia) ? c.ngayVaoA : c.ngayVaoB;
-            t.coTheTuChia = DateTime.TryParse(ngayVaoKia, out var lanVao) && (DateTime.Now - lanVao).TotalDays >= 30;
+            t.coTheTuChia = DateTime.TryParse(ngayVaoKia, out var lanVao) && (DateTime.Now - lanVao).TotalDays >= KetDuyenConfig.NGAY_VANG_MAT_TU_CHIA;
         }
 
         t.leTrangThai = MoTaHangCho(tk);

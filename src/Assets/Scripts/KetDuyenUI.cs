@@ -638,7 +638,7 @@ public class KetDuyenUI : MonoBehaviour
             Nut(
             L.F(
             "Một phía ({0:N0} xu)",
-            100000),
+            KetDuyenConfig.PHI_CHIA_TAY_MOT_PHIA),
             new Vector2(
             0f,
             Y3
@@ -693,7 +693,7 @@ public class KetDuyenUI : MonoBehaviour
         Nut(
         L.F(
         "Nhẫn Bạc · {0:N0} xu",
-        200000),
+        KetDuyenConfig.GIA_NHAN_BAC_XU),
         new Vector2(
         -230f,
         205f),
@@ -705,7 +705,7 @@ public class KetDuyenUI : MonoBehaviour
         Nut(
         L.F(
         "Nhẫn Ngọc Uyên Ương · {0} KC",
-        199),
+        KetDuyenConfig.GIA_NHAN_NGOC_KC),
         new Vector2(
         230f,
         205f),
@@ -744,7 +744,7 @@ public class KetDuyenUI : MonoBehaviour
             Nut(
             L.F(
             "Ấm Cúng · {0:N0} xu",
-            300000),
+            KetDuyenConfig.LE_AM_CUNG_XU),
             new Vector2(
             -370f,
             -10f),
@@ -759,7 +759,7 @@ public class KetDuyenUI : MonoBehaviour
             Nut(
             L.F(
             "Linh Đình · {0:N0} xu",
-            3000000),
+            KetDuyenConfig.LE_LINH_DINH_XU),
             new Vector2(
             0f,
             -10f),
@@ -773,7 +773,7 @@ public class KetDuyenUI : MonoBehaviour
             Nut(
             L.F(
             "Linh Đình · {0} KC",
-            300),
+            KetDuyenConfig.LE_LINH_DINH_KC),
             new Vector2(
             370f,
             -10f),
