@@ -513,7 +513,7 @@ public partial class PlayerStats : NetworkBehaviour
         if (!duLieuBan)
         {
             duLieuBan = true;
-            hanGhiKeTiep = Time.time + 2.5f;
+            hanGhiKeTiep = Time.time + GIAY_GOM_GHI;
         }
     }
 

@@ -240,7 +240,7 @@ public partial class PlayerStats : NetworkBehaviour
         if (!IsServerInitialized || loai == HieuUngDau.Khong) return;
         int ma = (int)loai;
         float lanCuoi;
-        if (hieuUngLanCuoi.TryGetValue(ma, out lanCuoi) && Time.time - lanCuoi < 2.5f) return;
+        if (hieuUngLanCuoi.TryGetValue(ma, out lanCuoi) && Time.time - lanCuoi < HIEU_UNG_GIAN_CACH) return;
         hieuUngLanCuoi[ma] = Time.time;
         RpcHieuUngDau(ma);
     }

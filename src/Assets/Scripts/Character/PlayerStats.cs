@@ -210,7 +210,7 @@ public partial class PlayerStats : NetworkBehaviour
         {
             if (!nvChinhDaNap || nvChinh.nv != 40 || nvChinh.buoc != 1)
             { NvGuiTrangThai(); return; }
-            if (vong < 0 || vong >= 5) return;
+            if (vong < 0 || vong >= NhiemVu40De.SO_VONG) return;
             if (Time.time < nvThiHen) return;
             nvThiHen = Time.time + 0.6f;
 
@@ -263,7 +263,7 @@ public partial class PlayerStats : NetworkBehaviour
         {
             if (!nvChinhDaNap || nvChinh.nv != 40 || nvChinh.buoc != 1)
             { NvGuiTrangThai(); return; }
-            if (vong < 0 || vong >= 5) return;
+            if (vong < 0 || vong >= NhiemVu40De.SO_VONG) return;
             NvThiDuMang();
             if (nvChinh.thiKq[vong] != 0 || nvChinh.thiBatDau[vong] == 0 || nvChinh.thiSeed[vong] == 0)
             { NvGuiTrangThai(); return; }

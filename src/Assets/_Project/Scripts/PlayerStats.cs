@@ -499,7 +499,7 @@ public partial class PlayerStats : NetworkBehaviour
         if (IsOwner)
         {
             clientSyncTimer += Time.deltaTime;
-            if (clientSyncTimer >= 5f) { clientSyncTimer = 0f; SyncClientDataToServer(); }
+            if (clientSyncTimer >= CLIENT_SYNC_INTERVAL) { clientSyncTimer = 0f; SyncClientDataToServer(); }
         }
 
         // 2. [SERVER] Quét thuốc hết hạn mỗi 5s.

@@ -150,7 +150,7 @@ public partial class PlayerStats : NetworkBehaviour
     {
         try
         {
-            if (IsAdmin <= 0 || viec < 0 || viec > 3) return;
+            if (IsAdmin <= 0 || viec < NV_ADMIN_XEM || viec > NV_ADMIN_NHAY) return;
             ten = (ten ?? "").Trim();
 
             // Người đang online thì tác động trực tiếp + đẩy trạng thái xuống luôn — đúng như mong đợi của admin
@@ -159,7 +159,7 @@ public partial class PlayerStats : NetworkBehaviour
             {
                 if (!trenMang.nvChinhDaNap || trenMang.nvChinh == null) { TargetNotifyClient(Owner, "[ADMIN] Người này chưa nạp xong tiến độ nhiệm vụ, thử lại sau vài giây."); return; }
                 string xong = trenMang.NvAdminApDung(trenMang.nvChinh, viec, nv, allowUnlock: true);
-                if (viec != 0) { trenMang.NvGhi(); trenMang.NvGuiTrangThai();
+                if (viec != NV_ADMIN_XEM) { trenMang.NvGhi(); trenMang.NvGuiTrangThai();
                     if (trenMang != this) trenMang.TargetNotifyClient(trenMang.Owner, "Admin vừa chỉnh tiến độ nhiệm vụ chính của bạn.");
                     Debug.Log("[Nhiệm vụ chính] ADMIN " + accountUsername + " chỉnh " + trenMang.accountUsername + ": " + xong); }
                 TargetNotifyClient(Owner, "[ADMIN] " + trenMang.playerName.Value + " (online): " + xong);
@@ -186,7 +186,7 @@ public partial class PlayerStats : NetworkBehaviour
             NvDuMangTd(td);
 
             string kqOff = NvAdminApDung(td, viec, nv, allowUnlock: false);
-            if (viec != 0 && viec != 2)
+            if (viec != NV_ADMIN_XEM && viec != NV_ADMIN_HOAN_THANH)
             {
                 db.NhiemVuChinhGhi(tk, JsonUtility.ToJson(td));
                 Debug.Log("[Nhiệm vụ chính] ADMIN " + accountUsername + " chỉnh " + tk + " (offline): " + kqOff);

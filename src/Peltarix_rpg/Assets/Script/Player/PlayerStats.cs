@@ -31,30 +31,30 @@ public partial class PlayerStats
         DaKhamConfig cfg = DaKhamConfig.Lay();
         if (string.IsNullOrEmpty(serverInventoryJson))
         {
-            KetQuaDa(0, false, "Máy chủ chưa nạp xong kho đồ, thử lại sau!", false);
+            KetQuaDa(KQ_KHAM, false, "Máy chủ chưa nạp xong kho đồ, thử lại sau!", false);
             return;
         }
         if (oTrangBi < 0 || oTrangBi > 4)
         {
-            KetQuaDa(0, false, "Ô trang bị không hợp lệ!", false);
+            KetQuaDa(KQ_KHAM, false, "Ô trang bị không hợp lệ!", false);
             return;
         }
         ItemData da = ItemData.FindItem(tenDa);
         if (da == null || !da.LaDaKham())
         {
-            KetQuaDa(0, false, "Đó không phải đá khảm!", false);
+            KetQuaDa(KQ_KHAM, false, "Đó không phải đá khảm!", false);
             return;
         }
         InventorySaveData inv = ParseServerInventory();
         if (inv.equippedItems == null || oTrangBi >= inv.equippedItems.Length || string.IsNullOrEmpty(inv.equippedItems[oTrangBi]))
         {
-            KetQuaDa(0, false, "Ô này chưa mặc trang bị nào!", false);
+            KetQuaDa(KQ_KHAM, false, "Ô này chưa mặc trang bị nào!", false);
             return;
         }
         ItemData trangBi = ItemData.FindItem(inv.equippedItems[oTrangBi]);
         if (trangBi == null || trangBi.type != ItemData.ItemType.Equipment)
         {
-            KetQuaDa(0, false, "Món ở ô này không khảm đá được!", false);
+            KetQuaDa(KQ_KHAM, false, "Món ở ô này không khảm đá được!", false);
             return;
         }
         if (inv.equippedItemsData == null || inv.equippedItemsData.Length < 5)
@@ -78,7 +78,7 @@ public partial class PlayerStats
         bool dacBiet = da.LaDaDacBiet();
         if (!dacBiet && duLieu.SoDaChiSo >= cfg.soODaChiSo)
         {
-            KetQuaDa(0, false, string.Format("Trang bị đã đủ {0} viên đá chỉ số!", cfg.soODaChiSo), false);
+            KetQuaDa(KQ_KHAM, false, string.Format("Trang bị đã đủ {0} viên đá chỉ số!", cfg.soODaChiSo), false);
             return;
         }
         int cap = da.capDaKham;
@@ -91,12 +91,12 @@ public partial class PlayerStats
         tiLe = DaKham.CongMayMan(this, tiLe);
         if (coins.Value < giaVang)
         {
-            KetQuaDa(0, false, string.Format("Không đủ vàng! Cần {0:N0}.", giaVang), false);
+            KetQuaDa(KQ_KHAM, false, string.Format("Không đủ vàng! Cần {0:N0}.", giaVang), false);
             return;
         }
         if (dungKimCuong && diamonds.Value < giaKC)
         {
-            KetQuaDa(0, false, string.Format("Không đủ kim cương! Cần {0}.", giaKC), false);
+            KetQuaDa(KQ_KHAM, false, string.Format("Không đủ kim cương! Cần {0}.", giaKC), false);
             return;
         }
         InventoryItemData daTrongBaLo = null;
@@ -111,7 +111,7 @@ public partial class PlayerStats
         }
         if (daTrongBaLo == null)
         {
-            KetQuaDa(0, false, "Không có " + da.itemName + " trong ba lô!", false);
+            KetQuaDa(KQ_KHAM, false, "Không có " + da.itemName + " trong ba lô!", false);
             return;
         }
         daTrongBaLo.amount--;
@@ -152,7 +152,7 @@ public partial class PlayerStats
             TargetLoadInventory(base.Owner, serverInventoryJson);
         }
         SaveToDatabase();
-        KetQuaDa(0, thanhCong, thongBao, true);
+        KetQuaDa(KQ_KHAM, thanhCong, thongBao, true);
     }
 
     /// Ghép nhiều viên đá chỉ số cùng cấp thành một viên cấp kế tiếp.
@@ -162,41 +162,41 @@ public partial class PlayerStats
         DaKhamConfig cfg = DaKhamConfig.Lay();
         if (string.IsNullOrEmpty(serverInventoryJson))
         {
-            KetQuaDa(1, false, "Máy chủ chưa nạp xong kho đồ!", false);
+            KetQuaDa(KQ_GHEP, false, "Máy chủ chưa nạp xong kho đồ!", false);
             return;
         }
         ItemData da = ItemData.FindItem(tenDa);
         if (da == null || !da.LaDaChiSo())
         {
-            KetQuaDa(1, false, "Chỉ ghép được đá chỉ số (đá đặc biệt không có cấp)!", false);
+            KetQuaDa(KQ_GHEP, false, "Chỉ ghép được đá chỉ số (đá đặc biệt không có cấp)!", false);
             return;
         }
         if (da.capDaKham >= 5)
         {
-            KetQuaDa(1, false, "Đá đã ở cấp cao nhất!", false);
+            KetQuaDa(KQ_GHEP, false, "Đá đã ở cấp cao nhất!", false);
             return;
         }
         ItemData daMoi = DaKham.TimDaChiSo(da.loaiDaKham, da.capDaKham + 1);
         if (daMoi == null)
         {
-            KetQuaDa(1, false, string.Format("Chưa có đá {0} cấp {1}!", DaKham.TenLoai(da.loaiDaKham), da.capDaKham + 1), false);
+            KetQuaDa(KQ_GHEP, false, string.Format("Chưa có đá {0} cấp {1}!", DaKham.TenLoai(da.loaiDaKham), da.capDaKham + 1), false);
             return;
         }
         int soVien = Mathf.Max(2, cfg.soVienGhep);
         int giaVang = DaKhamConfig.TheoCap<int>(cfg.giaGhepVang, da.capDaKham, 0);
         if (coins.Value < giaVang)
         {
-            KetQuaDa(1, false, string.Format("Không đủ vàng! Cần {0:N0}.", giaVang), false);
+            KetQuaDa(KQ_GHEP, false, string.Format("Không đủ vàng! Cần {0:N0}.", giaVang), false);
             return;
         }
         if (ServerCountItem(da.itemName) < soVien)
         {
-            KetQuaDa(1, false, string.Format("Cần {0} viên {1}!", soVien, da.itemName), false);
+            KetQuaDa(KQ_GHEP, false, string.Format("Cần {0} viên {1}!", soVien, da.itemName), false);
             return;
         }
         if (!ServerTryConsumeItem(da.itemName, soVien))
         {
-            KetQuaDa(1, false, string.Format("Cần {0} viên {1}!", soVien, da.itemName), false);
+            KetQuaDa(KQ_GHEP, false, string.Format("Cần {0} viên {1}!", soVien, da.itemName), false);
             return;
         }
         float tiLe = cfg.TiLeGhepTheoCap(da.capDaKham);
@@ -210,7 +210,7 @@ public partial class PlayerStats
                 TargetLoadInventory(base.Owner, serverInventoryJson);
             }
             SaveToDatabase();
-            KetQuaDa(1, false, string.Format("Ghép hỏng! (tỉ lệ {0:0.#}%) ", DaKham.CongMayMan(this, tiLe)) + string.Format("Mất {0} viên, giữ lại {1} {2}.", soVien - giuLai, giuLai, da.itemName), true);
+            KetQuaDa(KQ_GHEP, false, string.Format("Ghép hỏng! (tỉ lệ {0:0.#}%) ", DaKham.CongMayMan(this, tiLe)) + string.Format("Mất {0} viên, giữ lại {1} {2}.", soVien - giuLai, giuLai, da.itemName), true);
             return;
         }
         if (ServerAddItem(daMoi, 1) <= 0)
@@ -220,7 +220,7 @@ public partial class PlayerStats
             {
                 TargetLoadInventory(base.Owner, serverInventoryJson);
             }
-            KetQuaDa(1, false, "Ba lô đầy, không có chỗ cho viên đá mới! Đã trả lại đá.", false);
+            KetQuaDa(KQ_GHEP, false, "Ba lô đầy, không có chỗ cho viên đá mới! Đã trả lại đá.", false);
             return;
         }
         SpendCoins(giaVang);
@@ -229,7 +229,7 @@ public partial class PlayerStats
         {
             TargetLoadInventory(base.Owner, serverInventoryJson);
         }
-        KetQuaDa(1, true, string.Format("Ghép thành công! {0} {1} → 1 <color=#FFD37A>{2}</color>", soVien, da.itemName, daMoi.itemName), true);
+        KetQuaDa(KQ_GHEP, true, string.Format("Ghép thành công! {0} {1} → 1 <color=#FFD37A>{2}</color>", soVien, da.itemName, daMoi.itemName), true);
     }
 
     /// Phân giải một nhóm đồ trắng thành một viên đá.
@@ -239,23 +239,23 @@ public partial class PlayerStats
         DaKhamConfig cfg = DaKhamConfig.Lay();
         if (string.IsNullOrEmpty(serverInventoryJson))
         {
-            KetQuaDa(2, false, "Máy chủ chưa nạp xong kho đồ!", false);
+            KetQuaDa(KQ_PHAN_GIAI, false, "Máy chủ chưa nạp xong kho đồ!", false);
             return;
         }
         int soMon = cacMon != null ? cacMon.Length : 0;
         if (soMon < cfg.soMonPhanGiaiToiThieu)
         {
-            KetQuaDa(2, false, string.Format("Cần ít nhất {0} món đồ trắng!", cfg.soMonPhanGiaiToiThieu), false);
+            KetQuaDa(KQ_PHAN_GIAI, false, string.Format("Cần ít nhất {0} món đồ trắng!", cfg.soMonPhanGiaiToiThieu), false);
             return;
         }
         if (soMon > cfg.soMonPhanGiaiToiDa)
         {
-            KetQuaDa(2, false, string.Format("Tối đa {0} món một lần!", cfg.soMonPhanGiaiToiDa), false);
+            KetQuaDa(KQ_PHAN_GIAI, false, string.Format("Tối đa {0} món một lần!", cfg.soMonPhanGiaiToiDa), false);
             return;
         }
         if (coins.Value < cfg.giaPhanGiai)
         {
-            KetQuaDa(2, false, string.Format("Không đủ vàng! Cần {0:N0}.", cfg.giaPhanGiai), false);
+            KetQuaDa(KQ_PHAN_GIAI, false, string.Format("Không đủ vàng! Cần {0:N0}.", cfg.giaPhanGiai), false);
             return;
         }
         InventorySaveData inv = ParseServerInventory();
@@ -273,7 +273,7 @@ public partial class PlayerStats
             }
             if (viTri < 0)
             {
-                KetQuaDa(2, false, "Thiếu đồ trắng '" + tenMon + "' (chỉ phân giải được trang bị cấp 0, chưa khảm, không chỉ số)!", false);
+                KetQuaDa(KQ_PHAN_GIAI, false, "Thiếu đồ trắng '" + tenMon + "' (chỉ phân giải được trang bị cấp 0, chưa khảm, không chỉ số)!", false);
                 return;
             }
             InventoryItemData monBo = inv.items[viTri];
@@ -284,7 +284,7 @@ public partial class PlayerStats
         ItemData daRa = BocDaPhanGiai(cfg, soMon, out bac);
         if (daRa == null)
         {
-            KetQuaDa(2, false, "Máy chủ chưa có đá nào để phân giải ra (chưa tạo asset đá)!", false);
+            KetQuaDa(KQ_PHAN_GIAI, false, "Máy chủ chưa có đá nào để phân giải ra (chưa tạo asset đá)!", false);
             return;
         }
         if (DaKham.DuocBocLai(this))
@@ -300,13 +300,13 @@ public partial class PlayerStats
         }
         if (ServerNhetVaoBaLo(inv, new InventoryItemData { itemName = daRa.itemName, amount = 1 }, 1) <= 0)
         {
-            KetQuaDa(2, false, "Ba lô đầy!", false);
+            KetQuaDa(KQ_PHAN_GIAI, false, "Ba lô đầy!", false);
             return;
         }
         SpendCoins(cfg.giaPhanGiai);
         SaveAndPushInventory(inv);
         string mau = daRa.LaDaDacBiet() ? "#E7A6FF" : bac >= 3 ? "#FF9E5E" : bac == 2 ? "#7FD8FF" : "#FFD37A";
-        KetQuaDa(2, true, string.Format("Phân giải {0} món → <color={1}>{2}</color>!", soMon, mau, daRa.itemName), true);
+        KetQuaDa(KQ_PHAN_GIAI, true, string.Format("Phân giải {0} món → <color={1}>{2}</color>!", soMon, mau, daRa.itemName), true);
     }
 
     [ObserversRpc]
