@@ -403,7 +403,7 @@ public class DatKyNiemCanh : MonoBehaviour
         var item = ItemData.FindItem(c.hat);
         if (item == null || item.growthStages == null || item.growthStages.Length == 0) return;
         int gd = Mathf.Clamp(c.giaiDoan, 0, item.growthStages.Length - 1);
-        var pos = DatKyNiemConfig.TamO(DatKyNiemConfig.OCuaMa(m.id, o)) + new Vector3(0, 0.37f, 0);
+        var pos = DatKyNiemConfig.TamO(DatKyNiemConfig.OCuaMa(m.id, o)) + new Vector3(0, DatKyNiemConfig.CAY_LECH_Y, 0);
         var go = new GameObject("Cay_" + o);
         go.transform.SetParent(m.goc.transform, false);
         go.transform.position = pos;
@@ -528,7 +528,7 @@ public class DatKyNiemCanh : MonoBehaviour
         var d = m.d;
         for (int i = 0; i < 20 && d != null; i++)
         {
-            int o = Random.Range(0, 2500);
+            int o = Random.Range(0, DatKyNiemConfig.SO_O_MANH);
             if (!d.ODaMo(o) || d.Gach(3, o) != 0 || d.cay.ContainsKey((short)o)) continue;
             return DatKyNiemConfig.TamO(DatKyNiemConfig.OCuaMa(m.id, o))
                    + new Vector3(Random.Range(-0.3f, 0.3f), Random.Range(-0.3f, 0.3f), 0);
@@ -566,15 +566,15 @@ public class DatKyNiemCanh : MonoBehaviour
 
     public void ToMieng(int idManh, int mieng, Color mau)
     {
-        int bx = mieng % 10, by = mieng / 10;
-        for (int dy = 0; dy < 5; dy++)
-            for (int dx = 0; dx < 5; dx++)
+        int bx = mieng % DatKyNiemConfig.SO_MIENG_CANH, by = mieng / DatKyNiemConfig.SO_MIENG_CANH;
+        for (int dy = 0; dy < DatKyNiemConfig.MIENG; dy++)
+            for (int dx = 0; dx < DatKyNiemConfig.MIENG; dx++)
             {
-                int lx = bx * 5 + dx, ly = by * 5 + dy;
+                int lx = bx * DatKyNiemConfig.MIENG + dx, ly = by * DatKyNiemConfig.MIENG + dy;
                 bool vien = dx == 0 || dy == 0 || dx == 4 || dy == 4;
                 var c = mau;
                 if (!vien) c.a *= 0.45f;
-                DatXemTruoc(DatKyNiemConfig.OCuaMa(idManh, lx + ly * 50), null, c);
+                DatXemTruoc(DatKyNiemConfig.OCuaMa(idManh, lx + ly * DatKyNiemConfig.O_XAY), null, c);
             }
     }
 

@@ -15,7 +15,7 @@ public class DatKyNiemManh
     public long lanCuoi;          // epoch giây UTC
     public int vatIdKe = 1;
     // 4 lớp gạch.
-    public readonly ushort[][] lop = new ushort[4][];        // null = toàn trống; RLE lúc ghi
+    public readonly ushort[][] lop = new ushort[DatKyNiemConfig.SO_LOP_GACH][];        // null = toàn trống; RLE lúc ghi
     public readonly List<DoDaDat> doVat = new List<DoDaDat>(); // đồ đã đặt
     public readonly Dictionary<short, CayO> cay = new Dictionary<short, CayO>();  // vị trí → cây ĐANG lên
     public readonly List<VatNuoiNhe> vat = new List<VatNuoiNhe>();  // mô phỏng nhẹ
@@ -31,31 +31,31 @@ public class DatKyNiemManh
 
     public bool CoMieng(int m)
     {
-        if (m < 0 || m >= 100) return false;
+        if (m < 0 || m >= DatKyNiemConfig.SO_MIENG) return false;
         return m < 64 ? (mieng0 & (1UL << m)) != 0 : (mieng1 & (1UL << (m - 64))) != 0;
     }
     public void MoMieng(int m)
     {
-        if (m < 0 || m >= 100) return;
+        if (m < 0 || m >= DatKyNiemConfig.SO_MIENG) return;
         if (m < 64) mieng0 |= 1UL << m; else mieng1 |= 1UL << (m - 64);
     }
     /// <summary>Số miếng đã mở.</summary>
     public int SoMieng()
     {
         int n = 0;
-        for (int m = 0; m < 100; m++) if (CoMieng(m)) n++;
+        for (int m = 0; m < DatKyNiemConfig.SO_MIENG; m++) if (CoMieng(m)) n++;
         return n;
     }
     /// <summary>Miếng chưa mở nằm cạnh một miếng đã mở trong lưới.</summary>
     public bool MiengMoDuoc(int m)
     {
-        if (m < 0 || m >= 100 || CoMieng(m)) return false;
-        int cot = 10;
+        if (m < 0 || m >= DatKyNiemConfig.SO_MIENG || CoMieng(m)) return false;
+        int cot = DatKyNiemConfig.SO_MIENG_CANH;
         int o = m % cot, h = m / cot;
         return (o > 0 && CoMieng(m - 1)) || (o < cot - 1 && CoMieng(m + 1))
             || (h > 0 && CoMieng(m - cot)) || (h < cot - 1 && CoMieng(m + cot));
     }
-    public bool ODaMo(int o) => o >= 0 && o < 2500
+    public bool ODaMo(int o) => o >= 0 && o < DatKyNiemConfig.SO_O_MANH
         && CoMieng(DatKyNiemConfig.MiengCuaO(o));
 
     public ushort Gach(int l, int o)
@@ -65,11 +65,11 @@ public class DatKyNiemManh
     }
     public void DatGach(int l, int o, ushort v)
     {
-        if (o < 0 || o >= 2500) return;
+        if (o < 0 || o >= DatKyNiemConfig.SO_O_MANH) return;
         if (lop[l] == null)
         {
             if (v == 0) return;                       // xoá trên lớp trống thì thôi
-            lop[l] = new ushort[2500];
+            lop[l] = new ushort[DatKyNiemConfig.SO_O_MANH];
         }
         lop[l][o] = v;
     }
@@ -78,14 +78,14 @@ public class DatKyNiemManh
     /// Đồ đứng trả ngay; đồ phẳng lấy đồ đặt trước nhất.</summary>
     public int DoChiemO(int o, DanhMucDoTrangTri dm, int loc = 0)
     {
-        int c = o % 50, h = o / 50;
+        int c = o % DatKyNiemConfig.O_XAY, h = o / DatKyNiemConfig.O_XAY;
         int trenDau = -1;
         for (int i = 0; i < doVat.Count; i++)
         {
             DoDaDat d = doVat[i];
             DoTrangTri dt = dm != null ? dm.Tim(d.doId) : null;
             int rong = dt != null ? dt.rong : 1, cao = dt != null ? dt.cao : 1;
-            int c0 = d.o % 50, h0 = d.o / 50;
+            int c0 = d.o % DatKyNiemConfig.O_XAY, h0 = d.o / DatKyNiemConfig.O_XAY;
             if (c < c0 || c >= c0 + rong || h < h0 || h >= h0 + cao) continue;
             if (dt != null && dt.phang) { if (loc != 2 && trenDau < 0) trenDau = i; }
             else if (loc != 1) return i;
@@ -130,7 +130,7 @@ public class DatKyNiemManh
     public void GhiNhatKy(string dong)
     {
         nhatKy.Insert(0, dong);
-        while (nhatKy.Count > 12) nhatKy.RemoveAt(nhatKy.Count - 1);
+        while (nhatKy.Count > DatKyNiemConfig.NHAT_KY_TOI_DA) nhatKy.RemoveAt(nhatKy.Count - 1);
     }
 
     /// <summary>Ghi NỘI DUNG mảnh (không kể id/chủ) — RLE nền để gọn.</summary>
@@ -142,7 +142,7 @@ public class DatKyNiemManh
         w.Write(mangAn);
         w.Write(vatIdKe);
         w.Write(khoaXayToi);
-        for (int l = 0; l < 4; l++) GhiLop(w, lop[l]);
+        for (int l = 0; l < DatKyNiemConfig.SO_LOP_GACH; l++) GhiLop(w, lop[l]);
         w.Write((ushort)doVat.Count);
         foreach (DoDaDat d in doVat) { w.Write(d.doId); w.Write(d.o); }
         w.Write((ushort)cay.Count);
@@ -179,7 +179,7 @@ public class DatKyNiemManh
         mangAn = r.ReadInt32();
         vatIdKe = r.ReadInt32();
         khoaXayToi = r.ReadInt64();
-        for (int l = 0; l < 4; l++) lop[l] = DocLop(r);
+        for (int l = 0; l < DatKyNiemConfig.SO_LOP_GACH; l++) lop[l] = DocLop(r);
         doVat.Clear();
         int n = r.ReadUInt16();
         for (int i = 0; i < n; i++) doVat.Add(new DoDaDat { doId = r.ReadInt16(), o = r.ReadInt16() });
@@ -249,7 +249,7 @@ public class DatKyNiemManh
     {
         int solan = r.ReadUInt16();
         if (solan == 0) return null;   // toàn trống: null
-        ushort[] t = new ushort[2500];
+        ushort[] t = new ushort[DatKyNiemConfig.SO_O_MANH];
         int vt = 0;
         for (int lap = 0; lap < solan; lap++)
         {

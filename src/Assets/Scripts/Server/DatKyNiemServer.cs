@@ -96,9 +96,9 @@ public class DatKyNiemServer : MonoBehaviour
             catch (Exception ex)
             {
                 Debug.LogError($"[Đất Kỷ Niệm] Mảnh {r.id} hỏng dữ liệu, giữ chủ + mở lại miếng đầu: {ex.Message}");
-                m.MoMieng(44);
+                m.MoMieng(DatKyNiemConfig.MIENG_DAU);
             }
-            if (m.SoMieng() == 0) m.MoMieng(44);
+            if (m.SoMieng() == 0) m.MoMieng(DatKyNiemConfig.MIENG_DAU);
             manh[m.id] = m;
             manhTheoTk[m.chuTk] = m.id;
         }
@@ -302,8 +302,8 @@ public class DatKyNiemServer : MonoBehaviour
         if (!DangOTrongMap(p)) return false;
         var g = DatKyNiemConfig.GocManh(idManh);
         Vector3 lo = DatKyNiemConfig.GOC_GRID + new Vector3(g.x - noi, g.y - noi, 0f);
-        Vector3 hi = DatKyNiemConfig.GOC_GRID + new Vector3(g.x + 54 + noi,
-                                                            g.y + 54 + noi, 0f);
+        Vector3 hi = DatKyNiemConfig.GOC_GRID + new Vector3(g.x + DatKyNiemConfig.BUOC + noi,
+                                                            g.y + DatKyNiemConfig.BUOC + noi, 0f);
         Vector3 v = p.transform.position;
         return v.x >= lo.x && v.x <= hi.x && v.y >= lo.y && v.y <= hi.y;
     }
@@ -483,14 +483,14 @@ public class DatKyNiemServer : MonoBehaviour
         if (!DatKyNiemConfig.MaHopLe(id)) { Bao(p, "Mảnh đất không hợp lệ!"); return; }
         if (manh.ContainsKey(id)) { Bao(p, "Mảnh này đã có chủ!"); return; }
         if (ManhCua(p.accountUsername) != null) { Bao(p, "Mỗi tài khoản chỉ được một mảnh đất!"); return; }
-        if (p.CurrentLevel < 50) { Bao(p, $"Cần đạt cấp {50} mới mua được đất!"); return; }
+        if (p.CurrentLevel < DatKyNiemConfig.CAP_TOI_THIEU) { Bao(p, $"Cần đạt cấp {DatKyNiemConfig.CAP_TOI_THIEU} mới mua được đất!"); return; }
 
         int gia = DatKyNiemConfig.GiaManhXu(manh.Count);
         if (!TraTien(p, gia, kimCuong, "Mua mảnh đất")) return;
 
         long ho = (long)DatKyNiemConfig.GioUnix();
         var m = new DatKyNiemManh { id = id, chuTk = p.accountUsername, chuTen = p.playerName.Value, ngayMua = ho, lanCuoi = ho };
-        m.MoMieng(44);
+        m.MoMieng(DatKyNiemConfig.MIENG_DAU);
         manh[id] = m;
         manhTheoTk[m.chuTk] = id;
         DaDoi(m, luuNgay: true);
@@ -523,9 +523,9 @@ public class DatKyNiemServer : MonoBehaviour
         if (!SanSang(p) || cacO == null || cacO.Length == 0) return;
         var m = ManhXay(p, idManh);
         if (m == null) return;
-        if (lop < 0 || lop >= 4) return;
+        if (lop < 0 || lop >= DatKyNiemConfig.SO_LOP_GACH) return;
         if (m.khoaXayToi > DatKyNiemConfig.GioUnix()) { Bao(p, "Mảnh đất này đang bị khoá xây do vi phạm!"); return; }
-        if (cacO.Length > 400) { Bao(p, "Mỗi lần chỉ lát tối đa " + 400 + " ô!"); return; }
+        if (cacO.Length > DatKyNiemConfig.TOI_DA_O_MOI_LENH_XAY) { Bao(p, "Mỗi lần chỉ lát tối đa " + DatKyNiemConfig.TOI_DA_O_MOI_LENH_XAY + " ô!"); return; }
 
         var dm = DanhMucXay.Lay();
         GachXay gach = null;
@@ -571,12 +571,12 @@ public class DatKyNiemServer : MonoBehaviour
         if (TeencodeServer.KhoSo(p.accountUsername, doId) <= 0)
         { Bao(p, $"Bạn không còn {d.ten} trong kho trang trí!"); return; }
 
-        int col = o % 50, hang = o / 50;
-        if (o < 0 || col + d.rong > 50 || hang + d.cao > 50) { Bao(p, "Không đủ chỗ đặt món này!"); return; }
+        int col = o % DatKyNiemConfig.O_XAY, hang = o / DatKyNiemConfig.O_XAY;
+        if (o < 0 || col + d.rong > DatKyNiemConfig.O_XAY || hang + d.cao > DatKyNiemConfig.O_XAY) { Bao(p, "Không đủ chỗ đặt món này!"); return; }
         for (int i = 0; i < d.rong; i++)
             for (int j = 0; j < d.cao; j++)
             {
-                int chiSo = col + i + (hang + j) * 50;
+                int chiSo = col + i + (hang + j) * DatKyNiemConfig.O_XAY;
                 if (!m.ODaMo(chiSo) || m.DoVuong(chiSo, d, dm) || m.cay.ContainsKey((short)chiSo))
                 { Bao(p, "Chỗ này đã có đồ, có cây, hoặc chưa mở đất!"); return; }
             }
@@ -626,10 +626,10 @@ public class DatKyNiemServer : MonoBehaviour
         int toiDa = DatKyNiemConfig.OTrongToiDa(m.SoMieng());
         if (m.cay.Count >= toiDa) { Bao(p, $"Đã đủ {toiDa} ô trồng! Mở thêm miếng đất để có thêm ô."); return; }
 
-        float chiPhi = DaKham.ChiPhiMau(p, 10f);
+        float chiPhi = DaKham.ChiPhiMau(p, DatKyNiemConfig.MAU_CUOC);
         if (p.CurrentHealth < chiPhi) { Bao(p, "Không đủ sức khoẻ để cuốc đất!"); return; }
         p.TakeDamage(chiPhi);
-        p.AddXP(15f);
+        p.AddXP(DatKyNiemConfig.XP_CUOC);
         m.cay[(short)o] = new CayO { trangThai = 1 };
         DaDoi(m);
     }
@@ -646,13 +646,13 @@ public class DatKyNiemServer : MonoBehaviour
         if (seed == null || seed.type != ItemData.ItemType.Seed || seed.growthStages == null ||
             seed.growthStages.Length < 2 || seed.harvestItem == null)
         { Bao(p, "Đây không phải hạt giống gieo được!"); return; }
-        float chiPhi = DaKham.ChiPhiMau(p, 5f);
+        float chiPhi = DaKham.ChiPhiMau(p, DatKyNiemConfig.MAU_GIEO);
         if (p.CurrentHealth < chiPhi) { Bao(p, "Không đủ sức khoẻ để gieo hạt!"); return; }
 
         if (!p.ServerTryConsumeItem(seed.itemName, 1)) { Bao(p, $"Bạn không có hạt giống này!"); return; }
         p.TargetRemoveItemFromBackpack(p.Owner, seed.itemName, 1);
         p.TakeDamage(chiPhi);
-        p.AddXP(20f);
+        p.AddXP(DatKyNiemConfig.XP_GIEO);
 
         c.trangThai = 2;
         c.hat = seed.itemName;
@@ -675,10 +675,10 @@ public class DatKyNiemServer : MonoBehaviour
         DatKyNiemManh.CapNhatCay(c, ho);
         if (c.tuoi || DatKyNiemManh.CayChin(c)) return;
 
-        float chiPhi = DaKham.ChiPhiMau(p, 3f);
+        float chiPhi = DaKham.ChiPhiMau(p, DatKyNiemConfig.MAU_TUOI);
         if (p.CurrentHealth < chiPhi) { Bao(p, "Không đủ sức khoẻ để tưới!"); return; }
         p.TakeDamage(chiPhi);
-        p.AddXP(10f);
+        p.AddXP(DatKyNiemConfig.XP_TUOI);
         c.tuoi = true;
         c.moc = ho;
         DaDoi(m);
@@ -786,7 +786,7 @@ public class DatKyNiemServer : MonoBehaviour
         if (oTrong.Count == 0) { Bao(p, "Không có ô đất đã cuốc nào đang trống!"); return; }
         oTrong.Sort();
 
-        float chiPhi = DaKham.ChiPhiMau(p, 5f);
+        float chiPhi = DaKham.ChiPhiMau(p, DatKyNiemConfig.MAU_GIEO);
         int coHat = p.ServerCountItem(seed.itemName);
         int soO = Mathf.Min(oTrong.Count, Mathf.Min(coHat, SoOMauDu(p, chiPhi)));
         if (coHat <= 0) { Bao(p, $"Bạn không có {seed.itemName}!"); return; }
@@ -794,7 +794,7 @@ public class DatKyNiemServer : MonoBehaviour
         if (!p.ServerTryConsumeItem(seed.itemName, soO)) { Bao(p, "Không lấy được hạt giống khỏi ba lô, thử lại!"); return; }
         p.TargetRemoveItemFromBackpack(p.Owner, seed.itemName, soO);
         p.TakeDamage(chiPhi * soO);
-        p.AddXP(20f * soO);
+        p.AddXP(DatKyNiemConfig.XP_GIEO * soO);
 
         double ho = DatKyNiemConfig.GioUnix();
         for (int i = 0; i < soO; i++)
@@ -834,11 +834,11 @@ public class DatKyNiemServer : MonoBehaviour
         }
         if (canTuoi.Count == 0) { Bao(p, "Không có cây nào cần tưới!"); DaDoi(m); return; }
 
-        float chiPhi = DaKham.ChiPhiMau(p, 3f);
+        float chiPhi = DaKham.ChiPhiMau(p, DatKyNiemConfig.MAU_TUOI);
         int soCay = Mathf.Min(canTuoi.Count, SoOMauDu(p, chiPhi));
         if (soCay <= 0) { Bao(p, "Không đủ sức khoẻ để tưới!"); return; }
         p.TakeDamage(chiPhi * soCay);
-        p.AddXP(10f * soCay);
+        p.AddXP(DatKyNiemConfig.XP_TUOI * soCay);
         for (int i = 0; i < soCay; i++)
         {
             canTuoi[i].tuoi = true;
@@ -855,8 +855,8 @@ public class DatKyNiemServer : MonoBehaviour
     static void PhatTrom(PlayerStats p, DatKyNiemManh m, string mon)
     {
         var crime = p.GetComponent<CrimeSystem>();
-        if (crime != null) crime.ServerAddCrime(20, true);
-        Bao(p, $"Bạn vừa thu trộm trên đất của {m.chuTen}! +{20} điểm tội ác.");
+        if (crime != null) crime.ServerAddCrime(DatKyNiemConfig.TOI_AC_THU_TROM, true);
+        Bao(p, $"Bạn vừa thu trộm trên đất của {m.chuTen}! +{DatKyNiemConfig.TOI_AC_THU_TROM} điểm tội ác.");
         string moc = (DateTime.UtcNow.AddHours(7)).ToString("dd/MM HH:mm");   // giờ Việt Nam
         m.GhiNhatKy($"{moc} · {p.playerName.Value} thu trộm {mon}");
         var chu = TimOnline(m.chuTk);
@@ -940,7 +940,7 @@ public class DatKyNiemServer : MonoBehaviour
         if (!SanSang(p)) return;
         var m = ManhCuaToi(p);
         if (m == null) return;
-        soLuong = Mathf.Clamp(soLuong, 1, 999 - m.mangAn);
+        soLuong = Mathf.Clamp(soLuong, 1, DatKyNiemConfig.MANG_TOI_DA - m.mangAn);
         if (soLuong <= 0) { Bao(p, "Máng ăn đã đầy!"); return; }
         if (!p.ServerTryConsumeItem("Thức ăn gia súc", soLuong))
         { Bao(p, $"Bạn không đủ {soLuong} {"Thức ăn gia súc"}!"); return; }
@@ -1005,7 +1005,7 @@ public class DatKyNiemServer : MonoBehaviour
         if (them)
         {
             if (ten == m.chuTen || m.choPhep.Contains(ten)) return;
-            if (m.choPhep.Count >= 30) { Bao(p, $"Danh sách tối đa {30} người!"); return; }
+            if (m.choPhep.Count >= DatKyNiemConfig.CHO_PHEP_TOI_DA) { Bao(p, $"Danh sách tối đa {DatKyNiemConfig.CHO_PHEP_TOI_DA} người!"); return; }
             m.choPhep.Add(ten);
             Bao(p, $"{ten} giờ được thu hoạch và tưới trên đất của bạn.");
         }
@@ -1017,7 +1017,7 @@ public class DatKyNiemServer : MonoBehaviour
     public static void AdminDatLai(PlayerStats p, int id)
     {
         if (p == null || p.IsAdmin <= 0 || !manh.TryGetValue(id, out var m)) return;
-        for (int l = 0; l < 4; l++) m.lop[l] = null;
+        for (int l = 0; l < DatKyNiemConfig.SO_LOP_GACH; l++) m.lop[l] = null;
         foreach (var z in m.doVat) TeencodeServer.KhoDoi(ToAmDo.LayVaXoa(m.id, z.o, z.doId, m.chuTk), z.doId, 1);
         m.doVat.Clear();
         DaDoi(m, luuNgay: true);
