@@ -117,7 +117,7 @@ public static class FamConfig
     public static long FarmXpFromGold(long gold)
     {
         if (gold <= 0L) return 0L;
-        return System.Math.Max(1L, gold / 10L);
+        return System.Math.Max(1L, gold / GOLD_PER_FARM_XP);
     }
 
     /// <summary>CP được cộng cho thành viên khi hái gold (1 CP mỗi 300 gold, tối thiểu 1).</summary>

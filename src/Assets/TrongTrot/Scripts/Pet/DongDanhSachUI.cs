@@ -52,7 +52,7 @@ public class DongDanhSachUI : MonoBehaviour
     public TextMeshProUGUI txtTraiNoiDung;
 
     [Tooltip("Bề ngang TỐI ĐA của bong bóng (pixel). Tin ngắn thì bong bóng co lại vừa chữ, tin dài thì dừng ở mức này rồi xuống dòng. Để 0 thì code tự dùng 260.")]
-    public float beRongToiDa = 260f;
+    public float beRongToiDa = BE_RONG_MAC_DINH;
 
     [Tooltip("Bong bóng tin của CHÍNH MÌNH (bên phải).")]
     public GameObject bongPhai;

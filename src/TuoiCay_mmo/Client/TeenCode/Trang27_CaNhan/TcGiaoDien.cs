@@ -203,7 +203,7 @@ public static class TcGiaoDien
     {
         // khung cha trong suốt — lòng, mặt và khung ảnh đều là con.
         var vien = TcUi.O(cha, "Avatar", Vector2.zero, new Vector2(co, co), new Color32(0, 0, 0, 0));
-        float v = co * KHUNG_PHONG, k = v / 64f;
+        float v = co * KHUNG_PHONG, k = v / ANH;
         Vector2 mat = new Vector2(38, 29) * k, lech = new Vector2(0f, 1.5f) * k;   // lỗ mặt 38×29 px ảnh, nhích lên 1.5 px
         var trong = TcUi.O(vien.transform, "Long", lech, mat + new Vector2(4, 4) * k, nen ?? new Color32(44, 31, 20, 255));
         GiaoDienChung.Anh(trong.transform, "Sang", new Vector2(0, mat.y * 0.08f), new Vector2(mat.x, mat.x) * 0.95f, HatSang(), new Color(1f, 0.92f, 0.7f, 0.22f), cuon9: false);
