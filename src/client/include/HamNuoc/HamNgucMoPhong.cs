@@ -171,20 +171,20 @@ public class HamNgucMoPhong
             if (tang >= HamNgucConfig.QUAI[3].tuTang && tyLe < 10) loai = 3;
             else if (tang >= HamNgucConfig.QUAI[2].tuTang && tyLe < 25) loai = 2;
             else if (tang >= HamNgucConfig.QUAI[1].tuTang && tyLe < 45) loai = 1;
-            ThemCho(Rnd(120), loai);
+            ThemCho(Rnd(HamNgucConfig.TICK_SINH_QUAI), loai);
         }
         if (soThe[10] > 0)
             foreach (var p in pets)
-                if (p.song) p.khien = (int)(p.mauMax * 20L * soThe[10] / 100L);
+                if (p.song) p.khien = (int)(p.mauMax * (long)HamNgucConfig.THE_KHIEN * soThe[10] / 100L);
     }
 
     private void ThemCho(int tickSinh, int loai)
     {
         int mep = Rnd(4), x, y;
-        if (mep == 0) { x = Rnd(18000); y = 0; }
-        else if (mep == 1) { x = Rnd(18000); y = 11000; }
-        else if (mep == 2) { x = 0; y = Rnd(11000); }
-        else { x = 18000; y = Rnd(11000); }
+        if (mep == 0) { x = Rnd(HamNgucConfig.SAN_RONG); y = 0; }
+        else if (mep == 1) { x = Rnd(HamNgucConfig.SAN_RONG); y = HamNgucConfig.SAN_CAO; }
+        else if (mep == 2) { x = 0; y = Rnd(HamNgucConfig.SAN_CAO); }
+        else { x = HamNgucConfig.SAN_RONG; y = Rnd(HamNgucConfig.SAN_CAO); }
         choSinh.Add(new ChoSinh { tick = tickSinh, loai = loai, x = x, y = y });
     }
 
@@ -216,7 +216,7 @@ public class HamNgucMoPhong
                 if (p.song)
                 {
                     p.mauMax = (int)((long)p.mauGoc * (100 + HamNgucConfig.NC_MOI_CAP[2] * capNangCap[2]) / 100L);
-                    p.mau = (int)Math.Min((long)p.mauMax, p.mau + p.mauMax * 25L / 100L);
+                    p.mau = (int)Math.Min((long)p.mauMax, p.mau + p.mauMax * (long)HamNgucConfig.PHAN_TRAM_HOI_KHI_MUA_MAU / 100L);
                 }
         return true;
     }
@@ -231,19 +231,19 @@ public class HamNgucMoPhong
             foreach (var p in pets)
                 if (p.song && (yeu == null || (long)p.mau * yeu.mauMax < (long)yeu.mau * p.mauMax)) yeu = p;
             if (yeu == null) return false;
-            int hoi = (int)(yeu.mauMax * 25L / 100L);
+            int hoi = (int)(yeu.mauMax * (long)HamNgucConfig.PHAN_TRAM_HOI_MAU / 100L);
             yeu.mau = Math.Min(yeu.mauMax, yeu.mau + hoi);
-            hoiChieuHoiMau = 120;
+            hoiChieuHoiMau = HamNgucConfig.HOI_CHIEU_HOI_MAU;
             hinh.Add(new SuKienHinh { loai = 7, x = yeu.x, y = yeu.y, so = hoi, pet = yeu.stt });
             return true;
         }
         if (chieu == 1)
         {
             if (hoiChieuHuGoi > 0) return false;
-            long tam2 = 4000L * 4000L;
+            long tam2 = (long)HamNgucConfig.TAM_HU_GOI * HamNgucConfig.TAM_HU_GOI;
             foreach (var q in quai)
-                if (q.song && KC2(q.x, q.y, nguoiX, nguoiY) <= tam2) q.tickDu = 30;
-            hoiChieuHuGoi = 150;
+                if (q.song && KC2(q.x, q.y, nguoiX, nguoiY) <= tam2) q.tickDu = HamNgucConfig.TICK_HU_GOI;
+            hoiChieuHuGoi = HamNgucConfig.HOI_CHIEU_HU_GOI;
             return true;
         }
         return false;
@@ -261,7 +261,7 @@ public class HamNgucMoPhong
         soThe[ma]++;
         theMoi[0] = theMoi[1] = theMoi[2] = -1;
         tickMoiThe = 0;
-        if (tickChoDotSau > 10) tickChoDotSau = 10;
+        if (tickChoDotSau > HamNgucConfig.TICK_SAU_KHI_CHON) tickChoDotSau = HamNgucConfig.TICK_SAU_KHI_CHON;
     }
 
     private void MoiThe()
@@ -272,7 +272,7 @@ public class HamNgucMoPhong
         if (c >= lo) c++;
         if (c >= hi) c++;
         theMoi[0] = a; theMoi[1] = b; theMoi[2] = c;
-        tickMoiThe = 60;
+        tickMoiThe = HamNgucConfig.TICK_NGHI_CHON_THE;
     }
 
     public void Buoc(int huong)
@@ -287,7 +287,7 @@ public class HamNgucMoPhong
 
         if (tickChoang <= 0 && huong >= 1 && huong <= 8)
         {
-            int tocNguoi = 450 * (100 + 30 * soThe[9]) / 100;
+            int tocNguoi = HamNgucConfig.TOC_NGUOI * (100 + HamNgucConfig.THE_CHAY_NHANH * soThe[9]) / 100;
             int cheo = tocNguoi * 7071 / 10000;
             int dX = 0, dY = 0;
             switch (huong)
@@ -301,8 +301,8 @@ public class HamNgucMoPhong
                 case 7: dX = -tocNguoi; break;
                 case 8: dX = -cheo; dY = cheo; break;
             }
-            nguoiX = Math.Max(0, Math.Min(18000, nguoiX + dX));
-            nguoiY = Math.Max(0, Math.Min(11000, nguoiY + dY));
+            nguoiX = Math.Max(0, Math.Min(HamNgucConfig.SAN_RONG, nguoiX + dX));
+            nguoiY = Math.Max(0, Math.Min(HamNgucConfig.SAN_CAO, nguoiY + dY));
             huongNguoi = huong;
         }
 
@@ -329,12 +329,12 @@ public class HamNgucMoPhong
 
         if (quai.Count == 0 && choSinh.Count == 0)
         {
-            if (dot >= 5) { xong = true; thang = true; return; }
+            if (dot >= HamNgucConfig.SO_DOT) { xong = true; thang = true; return; }
             if (tickChoDotSau < 0)
             {
                 if (theMoi[0] >= 0) NhanThe(theMoi[0]);
                 MoiThe();
-                tickChoDotSau = 60;
+                tickChoDotSau = HamNgucConfig.TICK_NGHI_CHON_THE;
             }
             else if (--tickChoDotSau <= 0)
             {
@@ -342,19 +342,19 @@ public class HamNgucMoPhong
                 BatDauDot(dot + 1);
             }
         }
-        else if (tickDot >= 750 && dot < 5)
+        else if (tickDot >= HamNgucConfig.TICK_HET_DOT && dot < HamNgucConfig.SO_DOT)
         {
             if (theMoi[0] >= 0) NhanThe(theMoi[0]);
             MoiThe();
             BatDauDot(dot + 1);
         }
 
-        if (tick >= 4200) { xong = true; thang = false; }
+        if (tick >= HamNgucConfig.TICK_TOI_DA) { xong = true; thang = false; }
     }
 
     private void BuocQuai()
     {
-        long tamNoLon2 = 700L * 700L;
+        long tamNoLon2 = (long)HamNgucConfig.TAM_CHAM_NGUOI * HamNgucConfig.TAM_CHAM_NGUOI;
         foreach (var q in quai)
         {
             if (!q.song) continue;
@@ -375,7 +375,7 @@ public class HamNgucMoPhong
             int dX = diTru || mucPet == null ? nguoiX : mucPet.x;
             int dY = diTru || mucPet == null ? nguoiY : mucPet.y;
             long dNguoi = KC2(dX, dY, q.x, q.y);
-            int tamXa = diTru ? 700 : q.tam;
+            int tamXa = diTru ? HamNgucConfig.TAM_CHAM_NGUOI : q.tam;
 
             if (dNguoi > (long)tamXa * tamXa)
             {
@@ -406,7 +406,7 @@ public class HamNgucMoPhong
 
     private void No(Quai q)
     {
-        long tam2 = 1500L * 1500L;
+        long tam2 = (long)HamNgucConfig.TAM_NO * HamNgucConfig.TAM_NO;
         foreach (var p in pets)
             if (p.song && KC2(p.x, p.y, q.x, q.y) <= tam2) DanhPet(p, q.cong, null);
         if (tickBatTu <= 0 && KC2(nguoiX, nguoiY, q.x, q.y) <= tam2) NguoiBiCham();
@@ -419,14 +419,14 @@ public class HamNgucMoPhong
     private void NguoiBiCham()
     {
         soLanBiCham++;
-        tickChoang = 10;
-        tickBatTu = 20;
-        int mat = (int)(tinhThe100 * 20L / 100L);
+        tickChoang = HamNgucConfig.TICK_CHOANG;
+        tickBatTu = HamNgucConfig.TICK_BAT_TU;
+        int mat = (int)(tinhThe100 * (long)HamNgucConfig.PHAN_TRAM_ROI_KHI_CHAM / 100L);
         if (mat > 0)
         {
             tinhThe100 -= mat;
-            int x = Math.Max(0, Math.Min(18000, nguoiX + (Rnd(2) == 0 ? -1500 : 1500)));
-            int y = Math.Max(0, Math.Min(11000, nguoiY + (Rnd(2) == 0 ? -1200 : 1200)));
+            int x = Math.Max(0, Math.Min(HamNgucConfig.SAN_RONG, nguoiX + (Rnd(2) == 0 ? -1500 : 1500)));
+            int y = Math.Max(0, Math.Min(HamNgucConfig.SAN_CAO, nguoiY + (Rnd(2) == 0 ? -1200 : 1200)));
             tinhThe.Add(new TinhThe { id = idKe++, x = x, y = y, giaTri100 = -mat });
         }
         hinh.Add(new SuKienHinh { loai = 6, x = nguoiX, y = nguoiY, so = mat });
@@ -434,7 +434,7 @@ public class HamNgucMoPhong
 
     private void DanhPet(Pet p, int satThuong, Quai nguon)
     {
-        long s = satThuong * 400L / (400 + p.thu);
+        long s = satThuong * (long)HamNgucConfig.DEF_NUA / (HamNgucConfig.DEF_NUA + p.thu);
         if (p.tickThu > 0) s /= 2;
         if (s < 1) s = 1;
         int phat = (int)s;
@@ -444,7 +444,7 @@ public class HamNgucMoPhong
         int phan = soThe[6];
         if (phan > 0 && nguon != null && nguon.song)
         {
-            nguon.mau -= (int)Math.Max(1L, s * 15L * phan / 100L);
+            nguon.mau -= (int)Math.Max(1L, s * HamNgucConfig.THE_GIAP_GAI * phan / 100L);
             if (nguon.mau <= 0) nguon.song = false;
         }
         if (p.mau <= 0) { p.mau = 0; p.song = false; }
@@ -459,7 +459,7 @@ public class HamNgucMoPhong
             if (!p.song) continue;
             p.px = p.x; p.py = p.y;
             if (p.tickThu > 0) p.tickThu--;
-            if (hoiSoi > 0 && tick % 10 == 0)
+            if (hoiSoi > 0 && tick % HamNgucConfig.TICK_MOI_GIAY == 0)
                 p.mau = (int)Math.Min((long)p.mauMax, p.mau + (long)p.mauMax * hoiSoi / 100L);
 
             Quai muc = null;
@@ -478,21 +478,21 @@ public class HamNgucMoPhong
                 if (d3 > 2000L * 2000L) DiToi(p, nguoiX, nguoiY, d3);
                 continue;
             }
-            if (d2 > 1300L * 1300L) { DiToi(p, muc.x, muc.y, d2); continue; }
+            if (d2 > (long)HamNgucConfig.TAM_DANH_PET * HamNgucConfig.TAM_DANH_PET) { DiToi(p, muc.x, muc.y, d2); continue; }
             if (p.nhip > 0) continue;
 
-            p.nhip += 1000;
+            p.nhip += HamNgucConfig.NHIP_PET;
             p.huongX = muc.x >= p.x ? 1 : -1;
             long dmg = (long)p.cong * (100 + HamNgucConfig.NC_MOI_CAP[0] * capCong) / 100L;
             int hopLy = soThe[7];
-            if (hopLy > 0 && p.mau * 2 < p.mauMax) dmg = dmg * (100 + 20 * hopLy) / 100L;
+            if (hopLy > 0 && p.mau * 2 < p.mauMax) dmg = dmg * (100 + HamNgucConfig.THE_CUONG_NO * hopLy) / 100L;
             int chiMang = soThe[2];
-            if (chiMang > 0 && Rnd(100) < 15 * chiMang) dmg *= 2;
+            if (chiMang > 0 && Rnd(100) < HamNgucConfig.THE_CHI_MANG * chiMang) dmg *= 2;
 
             int r = Rnd(p.tongTiLe);
             p.tickHanhDong = tick;
             if (r < p.tiLeDanh) DanhThuong(p, muc, dmg);
-            else if ((r -= p.tiLeDanh) < p.tiLeThu) { p.tickThu = 15; p.hanhDongCuoi = 2; hinh.Add(new SuKienHinh { loai = 9, x = p.x, y = p.y, pet = p.stt }); }
+            else if ((r -= p.tiLeDanh) < p.tiLeThu) { p.tickThu = HamNgucConfig.TICK_THU; p.hanhDongCuoi = 2; hinh.Add(new SuKienHinh { loai = 9, x = p.x, y = p.y, pet = p.stt }); }
             else if ((r -= p.tiLeThu) < p.tiLeChieu)
             {
                 int noCan = Math.Max(1, p.noCan - soThe[11]);
@@ -501,7 +501,7 @@ public class HamNgucMoPhong
                     p.no = 0;
                     p.hanhDongCuoi = 3;
                     long dmgVo = dmg * p.heSoChieu100 / 100L * (100 + HamNgucConfig.NC_MOI_CAP[3] * capChieu) / 100L;
-                    long tam2 = 1800L * 1800L;
+                    long tam2 = (long)HamNgucConfig.TAM_CHIEU * HamNgucConfig.TAM_CHIEU;
                     int cx = muc.x, cy = muc.y;
                     foreach (var q in quai)
                         if (q.song && KC2(q.x, q.y, cx, cy) <= tam2) DanhQuai(p, q, dmgVo);
@@ -511,7 +511,7 @@ public class HamNgucMoPhong
             }
             else if ((r -= p.tiLeChieu) < p.tiLeHoi)
             {
-                int hoi = (int)(p.mauMax * 6L / 100L);
+                int hoi = (int)(p.mauMax * (long)HamNgucConfig.PHAN_TRAM_TU_HOI / 100L);
                 p.mau = Math.Min(p.mauMax, p.mau + hoi);
                 p.hanhDongCuoi = 4;
                 hinh.Add(new SuKienHinh { loai = 7, x = p.x, y = p.y, so = hoi, pet = p.stt });
@@ -523,8 +523,8 @@ public class HamNgucMoPhong
     private void DiToi(Pet p, int tx, int ty, long d2)
     {
         int canh = Math.Max(1, CanBac(d2));
-        p.x += (int)((tx - p.x) * 300L / canh);
-        p.y += (int)((ty - p.y) * 300L / canh);
+        p.x += (int)((tx - p.x) * (long)HamNgucConfig.TOC_PET / canh);
+        p.y += (int)((ty - p.y) * (long)HamNgucConfig.TOC_PET / canh);
         if (tx != p.x) p.huongX = tx > p.x ? 1 : -1;
     }
 
@@ -537,24 +537,24 @@ public class HamNgucMoPhong
         int lan = soThe[1];
         if (lan > 0)
         {
-            long tam2 = 1500L * 1500L;
+            long tam2 = (long)HamNgucConfig.TAM_LAN * HamNgucConfig.TAM_LAN;
             foreach (var q in quai)
                 if (q.song && q != muc && KC2(q.x, q.y, cx, cy) <= tam2)
-                    DanhQuai(p, q, dmg * 30L * lan / 100L);
+                    DanhQuai(p, q, dmg * HamNgucConfig.THE_DANH_LAN * lan / 100L);
         }
     }
 
     private void DanhQuai(Pet p, Quai q, long dmg, bool chinh = false)
     {
-        long s = dmg * 400L / (400 + q.thu);
+        long s = dmg * HamNgucConfig.DEF_NUA / (HamNgucConfig.DEF_NUA + q.thu);
         if (s < 1) s = 1;
         if (s > q.mau) s = q.mau;
         q.mau -= (int)s;
         hinh.Add(new SuKienHinh { loai = 1, x = q.x, y = q.y, so = (int)s, x2 = p.x, y2 = p.y, phu = chinh ? 1 : 0, pet = p.stt });
         int hut = soThe[0];
-        if (hut > 0 && p.song) p.mau = (int)Math.Min((long)p.mauMax, p.mau + s * 8L * hut / 100L);
+        if (hut > 0 && p.song) p.mau = (int)Math.Min((long)p.mauMax, p.mau + s * HamNgucConfig.THE_HUT_MAU * hut / 100L);
         int bang = soThe[8];
-        if (bang > 0) q.tickCham = 20 + 10 * (bang - 1);
+        if (bang > 0) q.tickCham = HamNgucConfig.THE_BANG_GIA_TICK + 10 * (bang - 1);
         if (q.mau <= 0) q.song = false;
     }
 
@@ -573,9 +573,9 @@ public class HamNgucMoPhong
 
     private void BuocTinhThe()
     {
-        int tamNhat = 900 * (1 + soThe[5]);
+        int tamNhat = HamNgucConfig.TAM_NHAT * (1 + soThe[5]);
         long tam2 = (long)tamNhat * tamNhat;
-        int nhuan = 100 + 25 * soThe[4];
+        int nhuan = 100 + HamNgucConfig.THE_TINH_THE * soThe[4];
         for (int i = 0; i < tinhThe.Count; i++)
         {
             var t = tinhThe[i];
@@ -588,7 +588,7 @@ public class HamNgucMoPhong
                 if (t.giaTri100 >= 0) tongNhat100 += c;
                 hinh.Add(new SuKienHinh { loai = 5, x = t.x, y = t.y, so = c });
             }
-            if (nhat || t.tuoi >= 80)
+            if (nhat || t.tuoi >= HamNgucConfig.TICK_TINH_THE_SONG)
             {
                 t.con = false;
                 tinhThe.RemoveAt(i);
@@ -617,7 +617,7 @@ public class HamNgucMoPhong
                 if (huong > 8) return null;
                 for (int k = 0; k < so && !m.xong; k++)
                 {
-                    if (m.tick >= 4200) break;
+                    if (m.tick >= HamNgucConfig.TICK_TOI_DA) break;
                     while (iSu < nSu)
                     {
                         int o = vSu + iSu * 4;
