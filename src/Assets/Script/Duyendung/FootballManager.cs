@@ -59,7 +59,7 @@ public class FootballManager : MonoBehaviour
     private FbTournament tour;               // giải diễn ra hôm nay (null nếu không có)
     private readonly List<FbTeam> teams = new List<FbTeam>();
     private readonly List<FbMatch> matches = new List<FbMatch>();
-    private int gioBocTham = 12;             // mặc định 12h; mở sau 12h thì bốc thăm sau 2 tiếng
+    private int gioBocTham = FootballConfig.HOUR_DRAW;             // mặc định 12h; mở sau 12h thì bốc thăm sau 2 tiếng
     private float lanDoSanKe;                // giới hạn tần suất dò lại sân trong scene
     private bool daKeuThieuSan;              // để chỉ cảnh báo một lần, không spam log
 
@@ -209,7 +209,7 @@ public class FootballManager : MonoBehaviour
         tour = null;
         teams.Clear();
         matches.Clear();
-        gioBocTham = 12;
+        gioBocTham = FootballConfig.HOUR_DRAW;
 
         var tm = TimeManager.Instance;
         var db = DatabaseManager.Instance;
@@ -229,7 +229,7 @@ public class FootballManager : MonoBehaviour
         {
             // Mở đăng ký từ sáng. Kỳ đã bốc thăm thì thôi — dù máy khởi động lại giữa
             // chừng cũng không bốc lại từ đầu.
-            if (hour >= 20)
+            if (hour >= FootballConfig.GIO_CUOI_MO_MUON)
             {
                 Debug.Log($"[Football] Đã {hour}h, không kịp mở kỳ giải ngày {day}/{month}/{year} nữa.");
                 return;
@@ -240,10 +240,10 @@ public class FootballManager : MonoBehaviour
             if (tour == null) return;
             coChinhSuaDong = true;
         }
-        else if (tour.state == 3 && hour < 12)
+        else if (tour.state == FootballConfig.TOUR_CANCELLED && hour < FootballConfig.HOUR_DRAW)
         {
             // Mở lại đăng ký cho kỳ đã huỷ.
-            tour.state = 0;
+            tour.state = FootballConfig.TOUR_REGISTERING;
             db.SaveTournament(tour);
             coChinhSuaDong = true;
         }
@@ -253,7 +253,7 @@ public class FootballManager : MonoBehaviour
 
         if (coChinhSuaDong)
         {
-            if (hour >= 12) gioBocTham = hour + 2;
+            if (hour >= FootballConfig.HOUR_DRAW) gioBocTham = hour + FootballConfig.GIO_MO_MUON;
             Debug.Log($"[Football] Đã mở kỳ giải ngày {day}/{month}/{year}. " +
                       $"Đăng ký tới {gioBocTham}h.");
             BroadcastWorld("⚽ GIẢI ĐÁ BÓNG GIỮA CÁC FAM đã mở đăng ký! " +
@@ -264,7 +264,7 @@ public class FootballManager : MonoBehaviour
         }
 
         // Kỳ đã tồn tại từ trước (vd: server lên sau 12h vì crash / deploy)
-        if (tour.state == 0 && hour >= 12)
+        if (tour.state == FootballConfig.TOUR_REGISTERING && hour >= FootballConfig.HOUR_DRAW)
         {
             DongDangKyVaBocTham();
         }
@@ -298,8 +298,8 @@ public class FootballManager : MonoBehaviour
         if (TimDoiCuaFam(me.famId) != null)
         { pf.SrvNotify("Fam bạn đã đăng ký kỳ giải này rồi!"); return; }
 
-        if (teams.Count >= 16)
-        { pf.SrvNotify($"Kỳ giải đã đủ {16} fam, không nhận thêm!"); return; }
+        if (teams.Count >= FootballConfig.MAX_TEAMS)
+        { pf.SrvNotify($"Kỳ giải đã đủ {FootballConfig.MAX_TEAMS} fam, không nhận thêm!"); return; }
 
         // Chỉ nhận tên cầu thủ THẬT SỰ trong fam, tối đa 5 người, không trùng
         var chon = new List<string>();
@@ -344,7 +344,7 @@ public class FootballManager : MonoBehaviour
         RefreshFam(famRec.famId);
 
         BroadcastWorld($"⚽ Fam [{famRec.famName}] vừa đăng ký giải đá bóng! " +
-                       $"({teams.Count}/{16} đội)");
+                       $"({teams.Count}/{FootballConfig.MAX_TEAMS} đội)");
     }
 
     public void TryUnregister(PlayerFam pf)
@@ -374,9 +374,9 @@ public class FootballManager : MonoBehaviour
     {
         if (tour == null || tour.state != 0) return;
 
-        if (teams.Count < 2)
+        if (teams.Count < FootballConfig.MIN_TEAMS)
         {
-            tour.state = 3;
+            tour.state = FootballConfig.TOUR_CANCELLED;
             DatabaseManager.Instance.SaveTournament(tour);
             BroadcastWorld($"⚽ Giải đá bóng ngày {tour.day} đã huỷ vì chỉ có {teams.Count} fam đăng ký.");
             Debug.Log("[Football] Huỷ kỳ giải: không đủ đội.");
@@ -397,7 +397,7 @@ public class FootballManager : MonoBehaviour
 
         TaoVongDau(round: 1, teamIds: LayDanhSachIdDoi());
 
-        tour.state = 1;
+        tour.state = FootballConfig.TOUR_RUNNING;
         DatabaseManager.Instance.SaveTournament(tour);
 
         BroadcastWorld($"⚽ ĐÃ BỐC THĂM! {teams.Count} fam tranh tài. Vào sân bóng xem ngay!");
@@ -444,10 +444,10 @@ public class FootballManager : MonoBehaviour
         bool coBye = false;
         foreach (var m in matches)
         {
-            if (m.state == 0 && m.IsBye)
+            if (m.state == FootballConfig.MATCH_PENDING && m.IsBye)
             {
                 m.winnerTeamId = (m.team1Id != -1) ? m.team1Id : m.team2Id;
-                m.state = 2;
+                m.state = FootballConfig.MATCH_DONE;
                 DatabaseManager.Instance.SaveMatch(m);
                 coBye = true;
                 var t = TimDoi(m.winnerTeamId);
@@ -464,7 +464,7 @@ public class FootballManager : MonoBehaviour
     public void ServerFinishMatch(int matchId, int score1, int score2)
     {
         var m = TimTran(matchId);
-        if (m == null || m.state == 2) return;
+        if (m == null || m.state == FootballConfig.MATCH_DONE) return;
 
         m.score1 = Mathf.Max(0, score1);
         m.score2 = Mathf.Max(0, score2);
@@ -472,7 +472,7 @@ public class FootballManager : MonoBehaviour
         else if (m.score2 > m.score1)   m.winnerTeamId = m.team2Id;
         else                            m.winnerTeamId = m.team1Id;  // hoà tới cuối vẫn phải có người thắng
 
-        m.state = 2;
+        m.state = FootballConfig.MATCH_DONE;
         DatabaseManager.Instance.SaveMatch(m);
 
         int loserId = (m.winnerTeamId == m.team1Id) ? m.team2Id : m.team1Id;
@@ -535,7 +535,7 @@ public class FootballManager : MonoBehaviour
         }
         tour.topScorerUser = top != null ? top.username : "";
 
-        tour.state = 2;
+        tour.state = FootballConfig.TOUR_FINISHED;
         DatabaseManager.Instance.SaveTournament(tour);
 
         PhatThuong(champ, top);
@@ -546,18 +546,18 @@ public class FootballManager : MonoBehaviour
         if (champ != null && FamManager.Instance != null)
         {
             FamManager.Instance.ServerAddPrize(
-                champ.famId, 1500000L, 500L);
+                champ.famId, FootballConfig.CHAMPION_GOLD, FootballConfig.CHAMPION_DIAMOND);
             BroadcastWorld($"🏆 [{champ.famName}] VÔ ĐỊCH giải đá bóng! " +
-                           $"Nhận {1500000:N0} vàng + {500} kim cương.");
+                           $"Nhận {FootballConfig.CHAMPION_GOLD:N0} vàng + {FootballConfig.CHAMPION_DIAMOND} kim cương.");
         }
 
         if (top != null && FamManager.Instance != null)
         {
             FamManager.Instance.ServerGiveCurrencyTo(
-                top.username, 500000, 50,
+                top.username, FootballConfig.TOP_SCORER_GOLD, FootballConfig.TOP_SCORER_DIAMOND,
                 $"Vua phá lưới giải đá bóng ({top.goals} bàn)!");
             BroadcastWorld($"👟 VUA PHÁ LƯỚI: {top.charName} với {top.goals} bàn — nhận " +
-                           $"{500000:N0} vàng + {50} kim cương.");
+                           $"{FootballConfig.TOP_SCORER_GOLD:N0} vàng + {FootballConfig.TOP_SCORER_DIAMOND} kim cương.");
         }
 
         Debug.Log("[Football] Giải kết thúc, đã phát thưởng.");
@@ -664,11 +664,11 @@ public class FootballManager : MonoBehaviour
         FbMatch tran = null;
         foreach (var m in matches)
         {
-            if (m.round != round || m.state == 2 || m.IsBye) continue;
+            if (m.round != round || m.state == FootballConfig.MATCH_DONE || m.IsBye) continue;
             if (m.pitch == r.pitch.pitchIndex || LaySan(m.pitch) == null)
             {
                 // Trận của sân này: bắt. HOẶC trận gán cho sân không có: nhận luôn.
-                if (m.state == 1 && CoSanDangDa(m.matchId)) continue;
+                if (m.state == FootballConfig.MATCH_PLAYING && CoSanDangDa(m.matchId)) continue;
                 tran = m;
                 break;
             }
@@ -684,7 +684,7 @@ public class FootballManager : MonoBehaviour
         r.touch1 = r.touch2 = 0;
         r.lastToucher = ""; r.lastSide = -1;
 
-        tran.state = 1;
+        tran.state = FootballConfig.MATCH_PLAYING;
         DatabaseManager.Instance.SaveMatch(tran);
 
         r.pitch.tenDoi1.Value = t1.famName;
@@ -698,9 +698,9 @@ public class FootballManager : MonoBehaviour
             r.pitch.ball.ServerChoLan(false);
         }
 
-        r.timer = 90f;
+        r.timer = FootballConfig.KICKOFF_WAIT_SECONDS;
         r.giayHienThi = -1;
-        DatTrangThaiSan(r, 1, "Chuẩn bị vào sân");
+        DatTrangThaiSan(r, FootballConfig.PITCH_WAITING, "Chuẩn bị vào sân");
         GoiCauThuVaoSan(r);
 
         BroadcastWorld($"⚽ Sân {r.pitch.pitchIndex + 1}: [{t1.famName}] gặp [{t2.famName}] — " +
@@ -748,10 +748,10 @@ public class FootballManager : MonoBehaviour
             return;
         }
 
-        r.timer = 300f;
+        r.timer = FootballConfig.MATCH_SECONDS;
         r.giayHienThi = -1;   // ép gửi lại giây thật của lượt đếm ngược mới, dù trùng số
         r.dangHiepPhu = false;
-        DatTrangThaiSan(r, 2, "Bóng lăn!");
+        DatTrangThaiSan(r, FootballConfig.PITCH_PLAYING, "Bóng lăn!");
 
         if (r.pitch.ball != null)
         {
@@ -779,14 +779,14 @@ public class FootballManager : MonoBehaviour
 
     void HetGio(PitchRun r)
     {
-        if (r.state == 2)   // Hết hiệp thường
+        if (r.state == FootballConfig.PITCH_PLAYING)   // Hết hiệp thường
         {
             if (r.score1 != r.score2) { KetThucTran(r, "Hết giờ"); return; }
 
-            r.timer = 180f;
+            r.timer = FootballConfig.EXTRA_TIME_SECONDS;
             r.giayHienThi = -1;
             r.dangHiepPhu = true;
-            DatTrangThaiSan(r, 3, "HIỆP PHỤ — bàn thắng vàng");
+            DatTrangThaiSan(r, FootballConfig.PITCH_EXTRA, "HIỆP PHỤ — bàn thắng vàng");
             if (r.pitch.ball != null)
             {
                 r.pitch.ball.ServerDatLai(r.pitch.ViTriTamSan);
@@ -809,9 +809,9 @@ public class FootballManager : MonoBehaviour
 
         string thang = r.score1 > r.score2 ? r.team1.famName :
                        (r.score2 > r.score1 ? r.team2.famName : r.team1.famName);
-        DatTrangThaiSan(r, 5, $"Hết trận — {thang} thắng! ({lyDo})");
+        DatTrangThaiSan(r, FootballConfig.PITCH_ENDED, $"Hết trận — {thang} thắng! ({lyDo})");
 
-        r.timer = 60f;
+        r.timer = FootballConfig.BREAK_SECONDS;
         r.giayHienThi = -1;
 
         // Ghi kết quả vào giải ngay khi hết trận
@@ -825,7 +825,7 @@ public class FootballManager : MonoBehaviour
         if (runs == null) return;
         foreach (var r in runs)
         {
-            if (r == null || r.pitch == null || r.state == 0) continue;
+            if (r == null || r.pitch == null || r.state == FootballConfig.PITCH_IDLE) continue;
             if (r.pitch.ball != null)
             {
                 r.pitch.ball.ServerChoLan(false);
@@ -861,7 +861,7 @@ public class FootballManager : MonoBehaviour
         r.pitch.tiSo2.Value   = 0;
         r.giayHienThi = -1;                 // ép gửi 0 thật dù trước đó đã là 0
         DayDongHo(r, 0);
-        DatTrangThaiSan(r, 0, "");  // Về lại trạng thái chờ
+        DatTrangThaiSan(r, FootballConfig.PITCH_IDLE, "");  // Về lại trạng thái chờ
     }
 
     void GiaoBongLai(PitchRun r)
@@ -873,7 +873,7 @@ public class FootballManager : MonoBehaviour
         }
         r.timer = r.thoiGianConLaiSauBan;
         r.giayHienThi = -1;   // ép đẩy số thật trên lần xử lý này
-        DatTrangThaiSan(r, r.dangHiepPhu ? 3 : 2, "");
+        DatTrangThaiSan(r, r.dangHiepPhu ? FootballConfig.PITCH_EXTRA : FootballConfig.PITCH_PLAYING, "");
     }
 
     // -------------------------------------------------------------------
@@ -883,9 +883,9 @@ public class FootballManager : MonoBehaviour
     {
         var r = LayRun(pitchIndex);
         if (r == null) return;
-        if (r.state != 2 && r.state != 3) return;  // chỉ ghi bàn khi đang đá
+        if (r.state != FootballConfig.PITCH_PLAYING && r.state != FootballConfig.PITCH_EXTRA) return;  // chỉ ghi bàn khi đang đá
 
-        bool pn = r.state == 3;
+        bool pn = r.state == FootballConfig.PITCH_EXTRA;
         bool phanLuoi = (r.lastSide >= 0 && r.lastSide != doiGhiBan);
 
         if (doiGhiBan == 0) r.score1++; else r.score2++;
@@ -916,8 +916,8 @@ public class FootballManager : MonoBehaviour
         }
 
         r.thoiGianConLaiSauBan = r.timer;
-        DatTrangThaiSan(r, 4, phanLuoi ? "PHẢN LƯỚI NHÀ!" : "VÀOOO!");
-        r.timer = 3f;
+        DatTrangThaiSan(r, FootballConfig.PITCH_GOAL, phanLuoi ? "PHẢN LƯỚI NHÀ!" : "VÀOOO!");
+        r.timer = FootballConfig.GOAL_PAUSE_SECONDS;
     }
 
     public void ServerBaoChamBong(int pitchIndex, string username, int side)
@@ -1025,7 +1025,7 @@ public class FootballManager : MonoBehaviour
 
     /// <summary>true nếu có giải đang mở đăng ký hoặc đang đá.</summary>
     public bool CoGiaiDangDienRa =>
-        tour != null && (tour.state == 0 || tour.state == 1);
+        tour != null && (tour.state == FootballConfig.TOUR_REGISTERING || tour.state == FootballConfig.TOUR_RUNNING);
 
     // -------------------------------------------------------------------
     // DỮ LIỆU CHO UI
@@ -1035,7 +1035,7 @@ public class FootballManager : MonoBehaviour
     {
         var data = new FbInfoData
         {
-            soDoiToiDa   = 16,
+            soDoiToiDa   = FootballConfig.MAX_TEAMS,
             coGiai       = tour != null,
         };
 
@@ -1047,14 +1047,14 @@ public class FootballManager : MonoBehaviour
         {
             data.trangThai = "Hôm nay không có giải";
             data.ghiChu    = "Giải đá bóng giữa các fam diễn ra vào ngày 10, 20 và 30 mỗi tháng.\n" +
-                             $"Mở đăng ký từ 0h, bốc thăm lúc {12}h.";
+                             $"Mở đăng ký từ 0h, bốc thăm lúc {FootballConfig.HOUR_DRAW}h.";
             return JsonUtility.ToJson(data);
         }
 
         data.state        = tour.state;
         data.trangThai    = FootballConfig.TourStateName(tour.state);
         data.soDoiDaDangKy= teams.Count;
-        data.dangMoDangKy = tour.state == 0;
+        data.dangMoDangKy = tour.state == FootballConfig.TOUR_REGISTERING;
 
         var famTeam = famRec != null ? TimDoiCuaFam(famRec.famId) : null;
         data.famDaDangKy = famTeam != null;
@@ -1078,11 +1078,11 @@ public class FootballManager : MonoBehaviour
             else
                 data.ghiChu = "Chỉ chủ fam mới đăng ký được đội hình.";
         }
-        else if (tour.state == 1)
+        else if (tour.state == FootballConfig.TOUR_RUNNING)
         {
             data.ghiChu = "Bảng đấu đã bốc thăm. Xem lịch thi đấu bên dưới.";
         }
-        else if (tour.state == 3)
+        else if (tour.state == FootballConfig.TOUR_CANCELLED)
         {
             data.ghiChu = $"Kỳ này huỷ vì chưa đủ {2} fam đăng ký.";
         }
