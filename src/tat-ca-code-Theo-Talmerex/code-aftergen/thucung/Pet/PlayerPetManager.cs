@@ -742,12 +742,12 @@ public class PlayerPetManager : NetworkBehaviour
         int mucThuong = PetConfig.SoManhKhiRa(bp.rarity);
 
         // Phí cố định, không phụ thuộc số sao.
-        if (stats.coins.Value < 20000)
+        if (stats.coins.Value < PetConfig.PHI_PHAN_RA)
         {
-            TargetNotifyPetResult(Owner, $"Cần {20000:N0} xu để phân rã thú cưng!");
+            TargetNotifyPetResult(Owner, $"Cần {PetConfig.PHI_PHAN_RA:N0} xu để phân rã thú cưng!");
             return;
         }
-        stats.SpendCoins(20000);
+        stats.SpendCoins(PetConfig.PHI_PHAN_RA);
 
         if (!string.IsNullOrEmpty(petGuid))
         {
@@ -1114,7 +1114,7 @@ public class PlayerPetManager : NetworkBehaviour
             return;
         }
 
-        if (!ServerHasItem(stats, "Mảnh Thú Cưng", 10))
+        if (!ServerHasItem(stats, "Mảnh Thú Cưng", PetConfig.THANH_TAY_SO_MANH))
         {
             TargetNotifyPetResult(Owner, "Cần 10 Mảnh Thú Cưng để thanh tẩy!");
             return;
@@ -1122,16 +1122,16 @@ public class PlayerPetManager : NetworkBehaviour
 
         if (dungKimCuong)
         {
-            if (stats.diamonds.Value < 45) { TargetNotifyPetResult(Owner, "Không đủ Kim Cương!"); return; }
+            if (stats.diamonds.Value < PetConfig.THANH_TAY_GIA_KIM_CUONG) { TargetNotifyPetResult(Owner, "Không đủ Kim Cương!"); return; }
         }
         else
         {
-            if (stats.coins.Value < 300000) { TargetNotifyPetResult(Owner, "Không đủ Xu!"); return; }
+            if (stats.coins.Value < PetConfig.THANH_TAY_GIA_XU) { TargetNotifyPetResult(Owner, "Không đủ Xu!"); return; }
         }
 
-        ServerRemoveItem(stats, "Mảnh Thú Cưng", 10);
-        if (dungKimCuong) stats.SpendDiamonds(45);
-        else stats.SpendCoins(300000);
+        ServerRemoveItem(stats, "Mảnh Thú Cưng", PetConfig.THANH_TAY_SO_MANH);
+        if (dungKimCuong) stats.SpendDiamonds(PetConfig.THANH_TAY_GIA_KIM_CUONG);
+        else stats.SpendCoins(PetConfig.THANH_TAY_GIA_XU);
 
         if (petEntry == null)
         {
