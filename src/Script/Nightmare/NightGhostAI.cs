@@ -28,7 +28,7 @@ public class NightGhostAI : NetworkBehaviour, INightLightTarget
     public Vector3 TargetPosition => transform.position;
     public Scene TargetScene => gameObject.scene;
     public bool ServerIsAlive() => !resolved && hp.Value > 0;
-    public bool ServerIsBeingChanneled => Time.time - lastLightTime <= 1.2f;
+    public bool ServerIsBeingChanneled => Time.time - lastLightTime <= NightHunterConfig.GHOST_REGEN_DELAY;
 
     // ============================== Loại & thiết lập ==============================
     [Header("Loại ma")]
@@ -211,7 +211,7 @@ public class NightGhostAI : NetworkBehaviour, INightLightTarget
         // held = ĐANG BỊ ĐÈN GHÌ.
         if (held.Value != frozen) held.Value = frozen;
 
-        bool lowula = Time.time - lastLightTime <= 1.2f;
+        bool lowula = Time.time - lastLightTime <= NightHunterConfig.GHOST_REGEN_DELAY;
         if (!frozen && lowula && fleeTimer <= 0f) StartFlee();
 
         // Vừa có mục tiêu thì khựng lại một chút trước khi lao vào.
@@ -225,7 +225,7 @@ public class NightGhostAI : NetworkBehaviour, INightLightTarget
         // Hết bị soi thì máu tự hồi dần.
         if (!lowula && hpFloat < maxHp)
         {
-            hpFloat = Mathf.Min(maxHp, hpFloat + 8f * dt);
+            hpFloat = Mathf.Min(maxHp, hpFloat + NightHunterConfig.GHOST_REGEN_PER_SEC * dt);
             SyncHp();
         }
     }
@@ -343,7 +343,7 @@ public class NightGhostAI : NetworkBehaviour, INightLightTarget
             huong = v.y > 0f ? (int)WalkDirection.Up : (int)WalkDirection.Down;
         if (animDir.Value == huong) return;
         animDir.Value = huong;
-        dirCooldown = 0.35f;
+        dirCooldown = NightHunterConfig.GHOST_DIR_CHANGE_INTERVAL;
     }
 
     // ============================== Nhận sát thương (server) ==============================

@@ -665,7 +665,7 @@ public class PlayerNightHunter : NetworkBehaviour
         // Dầu chỉ hao khi đèn đang bật: đèn + soi đang soi + mỗi ma giữ đèn (0.35/s).
         if (lanternOn.Value && oil.Value > 0f)
         {
-            float drain = 1f + (channeling.Value ? 1.6f : 0f) + 0.35f * heldGhosts;
+            float drain = NightHunterConfig.OIL_BURN_BASE + (channeling.Value ? NightHunterConfig.OIL_BURN_CHANNEL_EXTRA : 0f) + NightHunterConfig.OIL_BURN_PER_HELD_GHOST * heldGhosts;
             if (DaKham.Co(stats, DaDacBiet.DemDen))
                 drain *= 1f - Mathf.Clamp01(DaKhamConfig.Lay().demDenGiamDauPhanTram / 100f);
             oil.Value = Mathf.Max(0f, oil.Value - drain * dt);

@@ -141,7 +141,7 @@ public class NightHunterManager : MonoBehaviour
     public void ServerReportSoulsSold(int amount)
     {
         if (amount <= 0) return;
-        saturation = Mathf.Clamp01(saturation + amount * 0.0002f);
+        saturation = Mathf.Clamp01(saturation + amount * NightHunterConfig.SATURATION_PER_SOUL);
         SaveMarket();
     }
 
@@ -189,7 +189,7 @@ public class NightHunterManager : MonoBehaviour
         if (!InstanceFinder.IsServerStarted) return;
 
         // Mỗi giờ trôi qua, độ bão hoà thị trường giảm dần.
-        saturation = Mathf.Clamp01(saturation - 0.1f);
+        saturation = Mathf.Clamp01(saturation - NightHunterConfig.SATURATION_DECAY_PER_HOUR);
         SaveMarket();
 
         if (hour == 18)
@@ -284,8 +284,8 @@ public class NightHunterManager : MonoBehaviour
             }
         }
 
-        float biteSq = 3.5f * 3.5f;
-        float farSq = 22f * 22f;
+        float biteSq = NightHunterConfig.GNAW_RADIUS * NightHunterConfig.GNAW_RADIUS;
+        float farSq = NightHunterConfig.GHOST_SLEEP_RADIUS * NightHunterConfig.GHOST_SLEEP_RADIUS;
 
         // 2) Cập nhật từng con ma
         for (int i = 0; i < ghostBuf.Count; i++)
