@@ -337,13 +337,13 @@ public static class NhiemVu34De
         while (lonNhat - 1 >= 0 && d.noi[rang, lonNhat - 1] == KHO) lonNhat--;
         int nhoNhat = t;
         while (nhoNhat + 1 <= SO_BUOC && d.noi[rang, nhoNhat + 1] == KHO) nhoNhat++;
-        bool ceNgoai = false;
+        bool coNgoai = false;
         for (int i = chon; i <= liet; i++)
         {
             if (!d.LoMat(rang, i)) continue;
-            if (i < lonNhat - 2 || i > nhoNhat + 2) ceNgoai = true;
+            if (i < lonNhat - 2 || i > nhoNhat + 2) coNgoai = true;
         }
-        if (!ceNgoai) return false;
+        if (!coNgoai) return false;
 
         // 3) Có lúc trộm đứng chụm với người khác.
         bool con = false;

@@ -79,9 +79,9 @@ public class CuaKenhVe : MonoBehaviour
     {
         DamBao();
         if (inst == null) return;
-        bool ddo = map == MapToi();
+        bool cungMap = map == MapToi();
         bool coTruoc = Song;
-        Song = song && ddo;
+        Song = song && cungMap;
         Mau = mau;
         MauMax = Mathf.Max(1, mauMax);
         Tat = tat;

@@ -211,8 +211,8 @@ public class NightGhostAI : NetworkBehaviour, INightLightTarget
         // held = ĐANG BỊ ĐÈN GHÌ.
         if (held.Value != frozen) held.Value = frozen;
 
-        bool lowula = Time.time - lastLightTime <= NightHunterConfig.GHOST_REGEN_DELAY;
-        if (!frozen && lowula && fleeTimer <= 0f) StartFlee();
+        bool vuaBiSoi = Time.time - lastLightTime <= NightHunterConfig.GHOST_REGEN_DELAY;
+        if (!frozen && vuaBiSoi && fleeTimer <= 0f) StartFlee();
 
         // Vừa có mục tiêu thì khựng lại một chút trước khi lao vào.
         if (hasPrey && !intentHasPrey) wakeDelay = wakeUpDelay;
@@ -223,7 +223,7 @@ public class NightGhostAI : NetworkBehaviour, INightLightTarget
         intentSleeping = sleeping;
 
         // Hết bị soi thì máu tự hồi dần.
-        if (!lowula && hpFloat < maxHp)
+        if (!vuaBiSoi && hpFloat < maxHp)
         {
             hpFloat = Mathf.Min(maxHp, hpFloat + NightHunterConfig.GHOST_REGEN_PER_SEC * dt);
             SyncHp();

@@ -90,11 +90,11 @@ public partial class NhiemVuChinhUI : MonoBehaviour
             kq.enableAutoSizing = true; kq.fontSizeMin = 13f; kq.fontSizeMax = 20f;
         }
         string cho = ConLaiGio(td != null ? td.kcHen : 0);
-        bool ombk = td != null && td.kcNghe.Count >= 4;
+        bool duTinDon = td != null && td.kcNghe.Count >= 4;
         GiaoDienChung.NutVang(ruotKc, "XepLai", L.T("Xếp lại từ đầu"), new Vector2(-400f, -300f), new Vector2(260f, 64f), 22f, out var _).onClick.AddListener(() => { chiaKc = new int[9]; kqKc = null; VeBangKc(); });
-        string nhanRa = choKc ? "..." : cho.Length > 0 ? L.F("Chờ {0}", cho) : !ombk ? L.T("Chưa đủ tin đồn") : L.T("Ra sân kéo co");
+        string nhanRa = choKc ? "..." : cho.Length > 0 ? L.F("Chờ {0}", cho) : !duTinDon ? L.T("Chưa đủ tin đồn") : L.T("Ra sân kéo co");
         Button nut = GiaoDienChung.NutVang(ruotKc, "RaSan", nhanRa, new Vector2(-60f, -300f), new Vector2(360f, 70f), 24f, out var _);
-        nut.interactable = !choKc && cho.Length == 0 && ombk && NhiemVu38De.HopLe(chiaKc);
+        nut.interactable = !choKc && cho.Length == 0 && duTinDon && NhiemVu38De.HopLe(chiaKc);
         nut.onClick.AddListener(() =>
         {
             if (choKc || PlayerStats.Instance == null || !NhiemVu38De.HopLe(chiaKc)) return;

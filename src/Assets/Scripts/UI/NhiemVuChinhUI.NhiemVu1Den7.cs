@@ -488,7 +488,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         }
 
         int ma = NhiemVu7DuLieu.ChiSoNhan(giu.ma);
-        bool dana = ma >= 0 && td.daGiao.Contains(ma);
+        bool daGiao = ma >= 0 && td.daGiao.Contains(ma);
         TMPro.TextMeshProUGUI dong = GiaoDienChung.Chu(
             GiaoDienChung.Khung(ruotHoiThoai, "Loi", new Vector2(0, 150), new Vector2(760, 190)),
             "Chu", L.T("Tôi biết thế này:") + "\n" + DongManh(td, i, true), Vector2.zero,
@@ -500,7 +500,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
 
         if (!DuaThuDuoc(giu.ma))
         {
-            if (dana)
+            if (daGiao)
             {
                 GiaoDienChung.Chu(ruotHoiThoai, "DaNhan",
                     L.T("Thư của lão Gác Đêm tôi nhận rồi, đọc đi đọc lại mấy lần. Cảm ơn cháu."), new Vector2(0, -30),

@@ -90,8 +90,8 @@ public class CanhDongFx : MonoBehaviour
                 float d = Vector2.Distance(new Vector2(x + 0.5f, y + 0.5f), new Vector2(8, 8)) / 8f;
                 float a = Mathf.Clamp01(1f - d); a = a * a * (3f - 2f * a);
                 t.SetPixel(x, y, new Color(1, 1, 1, a));
-                bool vionh = d > 0.78f && d <= 1f, loi = x == 5 && y == 10;
-                v.SetPixel(x, y, vionh ? new Color(0.8f, 0.93f, 1f, 0.85f) : loi ? Color.white : new Color(0.85f, 0.95f, 1f, 0.08f * (d < 1f ? 1f : 0f)));
+                bool vien = d > 0.78f && d <= 1f, loi = x == 5 && y == 10;
+                v.SetPixel(x, y, vien ? new Color(0.8f, 0.93f, 1f, 0.85f) : loi ? Color.white : new Color(0.85f, 0.95f, 1f, 0.08f * (d < 1f ? 1f : 0f)));
             }
         t.Apply(false, true); v.Apply(false, true);
         spTron = Sprite.Create(t, new Rect(0, 0, 16, 16), new Vector2(.5f, .5f), 32);

@@ -145,17 +145,17 @@ public class GemUpgradeManager : NetworkBehaviour
             List<ItemData> viens = byColor[cat];
             for (int i = 1; i <= 2; i++)
             {
-                ItemData V1nhapkhau = viens.Find(g => g.gemLevel == i);
-                ItemData V2dulieu = viens.Find(g => g.gemLevel == i + 1);
-                if (V1nhapkhau == null || V2dulieu == null) continue;
+                ItemData vienNguon = viens.Find(g => g.gemLevel == i);
+                ItemData vienKetQua = viens.Find(g => g.gemLevel == i + 1);
+                if (vienNguon == null || vienKetQua == null) continue;
 
                 // Mã công thức = tên viên nguồn.
                 cachedRecipes.Add(new GemRecipe {
-                    source = V1nhapkhau,
-                    result = V2dulieu,
+                    source = vienNguon,
+                    result = vienKetQua,
                     fromLevel = i,
-                    displayName = string.Format("{0}  →  Cấp {1}", NameOf(V1nhapkhau), i + 1),
-                    ma = NameOf(V1nhapkhau)
+                    displayName = string.Format("{0}  →  Cấp {1}", NameOf(vienNguon), i + 1),
+                    ma = NameOf(vienNguon)
                 });
             }
         }
@@ -165,32 +165,32 @@ public class GemUpgradeManager : NetworkBehaviour
         {
             for (int i = 1; i <= 3; i++)
             {
-                ItemData V5magic = byColor[ItemData.ItemCategory.Gem_Rainbow]
+                ItemData vienCauVong = byColor[ItemData.ItemCategory.Gem_Rainbow]
                     .Find(g => g.gemLevel == i);
-                if (V5magic == null) continue;
+                if (vienCauVong == null) continue;
 
                 // Mỗi màu trong MAU_CAU_VONG lấy đúng 1 viên cùng cấp.
-                ItemData[] V4gemNguyenLieu = new ItemData[MAU_CAU_VONG.Length];
+                ItemData[] vienNguyenLieu = new ItemData[MAU_CAU_VONG.Length];
                 for (int m = 0; m < MAU_CAU_VONG.Length; m++)
                 {
-                    V4gemNguyenLieu[m] = byColor.ContainsKey(MAU_CAU_VONG[m])
+                    vienNguyenLieu[m] = byColor.ContainsKey(MAU_CAU_VONG[m])
                         ? byColor[MAU_CAU_VONG[m]].Find(g => g.gemLevel == i)
                         : null;
                 }
 
                 // BỎ QUA — chỉ thêm công thức nếu đủ mọi màu.
-                bool usef5 = true;
+                bool duMau = true;
                 for (int m = 0; m < MAU_CAU_VONG.Length; m++)
-                    if (V4gemNguyenLieu[m] == null) { usef5 = false; }
-                if (!usef5) continue;
+                    if (vienNguyenLieu[m] == null) { duMau = false; }
+                if (!duMau) continue;
 
                 // Mã công thức: "CAUVONG_<cấp>"
-                string ten = NameOf(V5magic);
+                string ten = NameOf(vienCauVong);
                 cachedRecipes.Add(new GemRecipe {
-                    source = V4gemNguyenLieu[0],
-                    result = V5magic,
+                    source = vienNguyenLieu[0],
+                    result = vienCauVong,
                     fromLevel = i,
-                    nguyenLieu = V4gemNguyenLieu,
+                    nguyenLieu = vienNguyenLieu,
                     displayName = string.Format("{0}  ←  1 viên mỗi màu cấp {1}", ten, i),
                     ma = "CAUVONG_" + i
                 });
@@ -333,16 +333,16 @@ public class GemUpgradeManager : NetworkBehaviour
         string per1stColor = NameOf(recipe.nguyenLieu[0]);
 
         // 1) Kiểm tra đủ 4 màu (mỗi màu 1 viên) trước khi động vào gì cả.
-        List<string> false1va3 = new List<string>();
-        foreach (ItemData mien1 in recipe.nguyenLieu)
+        List<string> thieu = new List<string>();
+        foreach (ItemData vien in recipe.nguyenLieu)
         {
-            if (stats.ServerCountItem(NameOf(mien1)) < 1)
-                false1va3.Add(NameOf(mien1));
+            if (stats.ServerCountItem(NameOf(vien)) < 1)
+                thieu.Add(NameOf(vien));
         }
-        if (false1va3.Count > 0)
+        if (thieu.Count > 0)
         {
             TargetGemResult(conn, false, false, per1stColor, resultReal,
-                "Không đủ nguyên liệu! Còn thiếu: " + string.Join(", ", false1va3));
+                "Không đủ nguyên liệu! Còn thiếu: " + string.Join(", ", thieu));
             return;
         }
 
@@ -357,9 +357,9 @@ public class GemUpgradeManager : NetworkBehaviour
 
         // 3) Trừ mỗi màu 1 viên. Hỏng giữa chừng → hoàn nguyên trước khi báo.
         List<ItemData> consumed = new List<ItemData>();
-        foreach (ItemData mien1 in recipe.nguyenLieu)
+        foreach (ItemData vien in recipe.nguyenLieu)
         {
-            if (!stats.ServerTryConsumeItem(NameOf(mien1), 1))
+            if (!stats.ServerTryConsumeItem(NameOf(vien), 1))
             {
                 foreach (ItemData done in consumed) stats.ServerAddItem(done, 1);
                 PushInventory(stats, conn);
@@ -367,7 +367,7 @@ public class GemUpgradeManager : NetworkBehaviour
                     "Không trừ được nguyên liệu, thử lại!");
                 return;
             }
-            consumed.Add(mien1);
+            consumed.Add(vien);
         }
 
         // 4) Tỉ lệ thành công áp dụng 1 lần duy nhất cho cả lần ghép.

@@ -273,12 +273,12 @@ public class PlayerUIManager : MonoBehaviour
         if (item.LaDoNuoiThu())
         {
             PlayerStats stats = PlayerStats.Instance;
-            bool tenKheo = item.doNuoiThu == ItemData.LoaiDoNuoiThu.CuonDayMau;
+            bool laBongBay = item.doNuoiThu == ItemData.LoaiDoNuoiThu.CuonDayMau;
             InventoryItemData thuDangChon = stats == null ? null
-                : (tenKheo ? stats.bongBayConClient : stats.thuCuoiConClient);
+                : (laBongBay ? stats.bongBayConClient : stats.thuCuoiConClient);
             ItemData thuMau = thuDangChon == null ? null : ItemData.FindItem(thuDangChon.itemName);
             if (thuMau == null)
-                info += tenKheo
+                info += laBongBay
                     ? "\n\n<color=#FF8080>Chưa chọn bóng bay nào (ba lô → Dùng một quả bóng).</color>"
                     : "\n\n<color=#FF8080>Chưa chọn thú cưỡi nào (ba lô → Dùng một con thú).</color>";
             else

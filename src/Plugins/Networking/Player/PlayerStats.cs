@@ -58,7 +58,7 @@ public partial class PlayerStats : NetworkBehaviour
 
         GetComponent<PlayerChest>()?.ServerGomTenMon(co);
 
-        bool co35 = false;
+        bool coMoi = false;
         foreach (var ten in co)
         {
             ItemData item = ItemData.FindItem(ten);
@@ -67,9 +67,9 @@ public partial class PlayerStats : NetworkBehaviour
             if (item.equipType != ItemData.EquipType.Outfit &&
                 item.equipType != ItemData.EquipType.Wing &&
                 item.equipType != ItemData.EquipType.Aura) continue;
-            if (tapNgoaiTrang.Add(item.name)) { thanhTuu.ngoaiTrang.Add(item.name); co35 = true; }
+            if (tapNgoaiTrang.Add(item.name)) { thanhTuu.ngoaiTrang.Add(item.name); coMoi = true; }
         }
-        if (co35) thanhTuuBan = true;
+        if (coMoi) thanhTuuBan = true;
 
         DatGiaTriThanhTuu(LoaiThanhTuu.NgoaiTrang, tapNgoaiTrang.Count, true);
     }

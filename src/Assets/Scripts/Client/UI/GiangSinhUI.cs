@@ -208,10 +208,10 @@ public class GiangSinhUI : MonoBehaviour
             Chu(o, "Ten", TenMon(m.ten), new Vector2(0, 0), new Vector2(222, 44), 18, GiaoDienChung.KEM);
             Chu(o, "Gia", L.F("{0} điểm + {1:N0} xu", m.diem, m.xu) + (m.kieu == 0 ? L.T(" · chỉ số ngẫu nhiên") : ""),
                 new Vector2(0, -36f), new Vector2(226, 30), 15, GiaoDienChung.TD);
-            bool duu = GiangSinhClient.Diem >= m.diem && xu >= m.xu;
+            bool du = GiangSinhClient.Diem >= m.diem && xu >= m.xu;
             Button nut = Nut(o, "Doi", L.T("Đổi"), new Vector2(0, -84f), new Vector2(150, 48),
                 () => PlayerStats.Instance?.CmdGsDoi(chiSo, 1), 20f);
-            nut.interactable = duu;
+            nut.interactable = du;
         }
     }
 

@@ -18,16 +18,16 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         var cot = TcUi.Cuon(d, "CotNV", new Vector2(-545, (tren + duoi) / 2f), new Vector2(350, tren - duoi), 6, out _);
         for (int i = 1; i <= 51; i++)
         {
-            int st = i <= 50 ? TinhTrang(i) : 0; bool ceo = i <= 50;
-            float cao = ceo ? CAO_THE_QUA : 74f;
+            int st = i <= 50 ? TinhTrang(i) : 0; bool coQua = i <= 50;
+            float cao = coQua ? CAO_THE_QUA : 74f;
             var o = GiaoDienChung.Anh(cot, "TheNV" + i, Vector2.zero, new Vector2(340, cao), TcUi.The, i == nv ? GiaoDienChung.TD : GiaoDienChung.VANG, true);
             TcUi.LE(o.gameObject, -1f, cao);
             var vo = GiaoDienChung.Anh(o.transform, "Long", Vector2.zero, new Vector2(330, cao - 10), TcUi.The, st == 0 ? new Color(0.17f, 0.12f, 0.07f, 0.85f) : GiaoDienChung.LONG, true).GetComponent<RectTransform>();
-            string ghi = ceo ? $"{i} · {L.T(TEN_NV[i])}" : $"{i} · ???";
-            GiaoDienChung.Chu(vo, "Ten", ghi, new Vector2(0, ceo ? 27 : 13), new Vector2(300, 32), 21, st == 0 ? TcUi.MO : GiaoDienChung.TD, TextAlignmentOptions.Left, true);
+            string ghi = coQua ? $"{i} · {L.T(TEN_NV[i])}" : $"{i} · ???";
+            GiaoDienChung.Chu(vo, "Ten", ghi, new Vector2(0, coQua ? 27 : 13), new Vector2(300, 32), 21, st == 0 ? TcUi.MO : GiaoDienChung.TD, TextAlignmentOptions.Left, true);
             string pho = st == 2 ? L.T("Đã xong") : st == 1 ? TienDoNgan(i) : L.T("Xong nhiệm vụ trước để mở");
-            GiaoDienChung.Chu(vo, "Phu", pho, new Vector2(0, ceo ? 1 : -16), new Vector2(300, 28), 17, st == 2 ? TcUi.XANH : st == 1 ? GiaoDienChung.KEM : TcUi.MO, TextAlignmentOptions.Left, false);
-            if (ceo) VeHangQua(vo, i, st == 2);
+            GiaoDienChung.Chu(vo, "Phu", pho, new Vector2(0, coQua ? 1 : -16), new Vector2(300, 28), 17, st == 2 ? TcUi.XANH : st == 1 ? GiaoDienChung.KEM : TcUi.MO, TextAlignmentOptions.Left, false);
+            if (coQua) VeHangQua(vo, i, st == 2);
             if (st <= 0) continue;
             o.raycastTarget = true; int k = i; o.gameObject.AddComponent<Button>().onClick.AddListener(() => { bangChon = k; MoBang(); });
         }

@@ -113,7 +113,7 @@ public class BongBayVisual : MonoBehaviour
         var kieu = data.kieu;
         bool dieu = kieu == BongBayData.Kieu.Dieu;
         bool den = kieu == BongBayData.Kieu.Den;
-        bool luong2 = kieu == BongBayData.Kieu.Nhay;
+        bool nhay = kieu == BongBayData.Kieu.Nhay;
         Vector2 nut, nutDuoi;
         if (dieu || den)
         {
@@ -124,7 +124,7 @@ public class BongBayVisual : MonoBehaviour
         else
         {
             float w = Mathf.Cos(2f * f2);
-            if (luong2)
+            if (nhay)
             {
                 float t = Mathf.Repeat(f / CHU_KY, 1f) * 24;
                 if (t >= 8 && t < 16) w -= 5.0f * Mathf.Sin((t - 8) / 8f * Mathf.PI);

@@ -224,8 +224,8 @@ public class SurvivalTrieuHoiView : MonoBehaviour
 
     void Update()
     {
-        bool vaReM = Time.time >= hanXet;
-        if (vaReM) hanXet = Time.time + 0.125f;
+        bool denHanXet = Time.time >= hanXet;
+        if (denHanXet) hanXet = Time.time + 0.125f;
 
         xoaTam.Clear();
         foreach (var kv in ds)
@@ -240,7 +240,7 @@ public class SurvivalTrieuHoiView : MonoBehaviour
             t.position = viTri;
 
             // của mình thì luôn thấy, còn lại chỉ thấy khi ở trong tầm nhìn
-            if (vaReM)
+            if (denHanXet)
             {
                 bool laCuaToi = h.chu.laCuaToi();
                 h.hien = laCuaToi || SurvivalDarkness.TrongTamNhin(viTri);
