@@ -336,7 +336,7 @@ public class FamManager : MonoBehaviour
     {
         int c = 0;
         foreach (FamMemberRec m in GetMembers(famId))
-            if (m.role == 1) c++;
+            if (m.role == FamConfig.ROLE_DEPUTY) c++;
         return c;
     }
 
@@ -375,7 +375,7 @@ public class FamManager : MonoBehaviour
         appsByFam[newId] = new List<FamAppRec>();
         warehouse[newId] = new Dictionary<string, int>();
 
-        var me = new FamMemberRec { username = pf.User, charName = pf.CharName, famId = newId, role = 2, joinTime = now };
+        var me = new FamMemberRec { username = pf.User, charName = pf.CharName, famId = newId, role = FamConfig.ROLE_LEADER, joinTime = now };
         memberByUser[pf.User] = me;
         membersByFam[newId].Add(me);
 
@@ -398,7 +398,7 @@ public class FamManager : MonoBehaviour
         if (CountPendingApplications(pf.User) >= MAX_PENDING_APPLICATIONS)
         { pf.SrvNotify($"Bạn đang chờ duyệt ở {MAX_PENDING_APPLICATIONS} fam rồi. Hãy huỷ bớt đơn cũ!"); return; }
 
-        int fee = Mathf.Clamp(fam.joinFee, 1, 100000);
+        int fee = Mathf.Clamp(fam.joinFee, FamConfig.JOIN_FEE_MIN, FamConfig.JOIN_FEE_MAX);
         if (pf.Stats == null) return;
         if (pf.Stats.diamonds.Value < fee)
         { pf.SrvNotify($"Xin vào fam này cần {fee} kim cương!"); return; }
@@ -417,7 +417,7 @@ public class FamManager : MonoBehaviour
         // Báo riêng cho lãnh đạo đang online của fam
         foreach (FamMemberRec m in GetMembers(famId))
         {
-            if (m.role < 1) continue;
+            if (m.role < FamConfig.ROLE_DEPUTY) continue;
             PlayerFam lp = GetOnline(m.username);
             if (lp != null) { lp.SrvNotify($"📩 {pf.CharName} vừa xin vào fam!"); lp.SrvRefreshUI(); }
         }
@@ -435,7 +435,7 @@ public class FamManager : MonoBehaviour
     public void TryAccept(PlayerFam pf, string targetUser)
     {
         FamRecord fam; FamMemberRec me;
-        if (!RequireRole(pf, 1, out fam, out me)) return;
+        if (!RequireRole(pf, FamConfig.ROLE_DEPUTY, out fam, out me)) return;
         FamAppRec app = FindApplication(fam.famId, targetUser);
         if (app == null) { pf.SrvNotify("Đơn này không còn nữa."); return; }
         if (GetMember(targetUser) != null)
@@ -452,7 +452,7 @@ public class FamManager : MonoBehaviour
         var m = new FamMemberRec
         {
             username = app.username, charName = app.charName, famId = fam.famId,
-            role = 0, joinTime = DateTimeOffset.UtcNow.ToUnixTimeSeconds()
+            role = FamConfig.ROLE_MEMBER, joinTime = DateTimeOffset.UtcNow.ToUnixTimeSeconds()
         };
         memberByUser[app.username] = m;
         GetMembers(fam.famId).Add(m);
@@ -476,7 +476,7 @@ public class FamManager : MonoBehaviour
     public void TryReject(PlayerFam pf, string targetUser)
     {
         FamRecord fam; FamMemberRec me;
-        if (!RequireRole(pf, 1, out fam, out me)) return;
+        if (!RequireRole(pf, FamConfig.ROLE_DEPUTY, out fam, out me)) return;
         FamAppRec app = FindApplication(fam.famId, targetUser);
         if (app == null) { pf.SrvNotify("Đơn này không còn nữa."); return; }
         string charName = app.charName;
@@ -490,15 +490,15 @@ public class FamManager : MonoBehaviour
     public void TryKick(PlayerFam pf, string targetUser)
     {
         FamRecord fam; FamMemberRec me;
-        if (!RequireRole(pf, 1, out fam, out me)) return;
+        if (!RequireRole(pf, FamConfig.ROLE_DEPUTY, out fam, out me)) return;
         if (BiKhoaViNgayThiDau(pf)) return;
         if (targetUser == pf.User) { pf.SrvNotify("Bạn không thể tự đuổi chính mình!"); return; }
         FamMemberRec target = GetMember(targetUser);
         if (target == null || target.famId != fam.famId)
         { pf.SrvNotify("Người này không ở trong fam của bạn."); return; }
-        if (me.role == 1 && target.role >= 1)
+        if (me.role == FamConfig.ROLE_DEPUTY && target.role >= FamConfig.ROLE_DEPUTY)
         { pf.SrvNotify("Phó fam chỉ được đuổi thành viên thường!"); return; }
-        if (target.role == 2) { pf.SrvNotify("Không thể đuổi chủ fam!"); return; }
+        if (target.role == FamConfig.ROLE_LEADER) { pf.SrvNotify("Không thể đuổi chủ fam!"); return; }
 
         string charName = target.charName;
         RemoveMemberInternal(fam, target, $"Bạn đã bị đuổi khỏi fam [{fam.famName}].");
@@ -511,7 +511,7 @@ public class FamManager : MonoBehaviour
         FamRecord fam; FamMemberRec me;
         if (!RequireMember(pf, out fam, out me)) return;
         if (BiKhoaViNgayThiDau(pf)) return;
-        if (me.role == 2)
+        if (me.role == FamConfig.ROLE_LEADER)
         { pf.SrvNotify("Chủ fam phải chuyển quyền cho người khác hoặc giải tán fam trước khi rời!"); return; }
         string charName = me.charName;
         int famId = fam.famId;
@@ -540,13 +540,13 @@ public class FamManager : MonoBehaviour
     public void TryPromote(PlayerFam pf, string targetUser)
     {
         FamRecord fam; FamMemberRec me;
-        if (!RequireRole(pf, 2, out fam, out me)) return;
+        if (!RequireRole(pf, FamConfig.ROLE_LEADER, out fam, out me)) return;
         FamMemberRec m = GetMember(targetUser);
         if (m == null || m.famId != fam.famId) { pf.SrvNotify("Người này không ở trong fam của bạn."); return; }
         if (m.role != 0) { pf.SrvNotify("Người này đã có chức vụ rồi."); return; }
-        if (CountDeputies(fam.famId) >= 1)
+        if (CountDeputies(fam.famId) >= FamConfig.MAX_DEPUTIES)
         { pf.SrvNotify($"Fam chỉ được có {1} phó fam. Hãy miễn nhiệm người cũ trước!"); return; }
-        m.role = 1;
+        m.role = FamConfig.ROLE_DEPUTY;
         SaveMember(m);
         SyncMembership(m.username);
         NotifyFam(fam.famId, $"⭐ {m.charName} được bổ nhiệm làm PHÓ FAM!", null);
@@ -556,11 +556,11 @@ public class FamManager : MonoBehaviour
     public void TryDemote(PlayerFam pf, string targetUser)
     {
         FamRecord fam; FamMemberRec me;
-        if (!RequireRole(pf, 2, out fam, out me)) return;
+        if (!RequireRole(pf, FamConfig.ROLE_LEADER, out fam, out me)) return;
         FamMemberRec m = GetMember(targetUser);
         if (m == null || m.famId != fam.famId) { pf.SrvNotify("Người này không ở trong fam của bạn."); return; }
         if (m.role != 1) { pf.SrvNotify("Người này không phải phó fam."); return; }
-        m.role = 0;
+        m.role = FamConfig.ROLE_MEMBER;
         SaveMember(m);
         SyncMembership(m.username);
         NotifyFam(fam.famId, $"{m.charName} đã thôi giữ chức phó fam.", null);
@@ -570,14 +570,14 @@ public class FamManager : MonoBehaviour
     public void TryTransferLeader(PlayerFam pf, string targetUser)
     {
         FamRecord fam; FamMemberRec me;
-        if (!RequireRole(pf, 2, out fam, out me)) return;
+        if (!RequireRole(pf, FamConfig.ROLE_LEADER, out fam, out me)) return;
         if (BiKhoaViNgayThiDau(pf)) return;
         if (targetUser == pf.User) { pf.SrvNotify("Bạn đang là chủ fam rồi!"); return; }
         FamMemberRec target = GetMember(targetUser);
         if (target == null || target.famId != fam.famId) { pf.SrvNotify("Người này không ở trong fam của bạn."); return; }
 
-        me.role = 0;
-        target.role = 2;
+        me.role = FamConfig.ROLE_MEMBER;
+        target.role = FamConfig.ROLE_LEADER;
         fam.leaderUser = target.username;
         SaveMember(me);
         SaveMember(target);
@@ -591,7 +591,7 @@ public class FamManager : MonoBehaviour
     public void TryDisband(PlayerFam pf)
     {
         FamRecord fam; FamMemberRec me;
-        if (!RequireRole(pf, 2, out fam, out me)) return;
+        if (!RequireRole(pf, FamConfig.ROLE_LEADER, out fam, out me)) return;
         if (BiKhoaViNgayThiDau(pf)) return;
         if (MemberCount(fam.famId) > 1)
         { pf.SrvNotify("Phải đưa hết thành viên ra khỏi fam trước khi giải tán!"); return; }
@@ -619,8 +619,8 @@ public class FamManager : MonoBehaviour
     public void TrySetJoinFee(PlayerFam pf, int fee)
     {
         FamRecord fam; FamMemberRec me;
-        if (!RequireRole(pf, 2, out fam, out me)) return;
-        fam.joinFee = Mathf.Clamp(fee, 1, 100000);
+        if (!RequireRole(pf, FamConfig.ROLE_LEADER, out fam, out me)) return;
+        fam.joinFee = Mathf.Clamp(fee, FamConfig.JOIN_FEE_MIN, FamConfig.JOIN_FEE_MAX);
         SaveFam(fam);
         pf.SrvNotify($"Đã đặt phí gia nhập: {fam.joinFee} kim cương.");
         RefreshFam(fam.famId);
@@ -639,7 +639,7 @@ public class FamManager : MonoBehaviour
     public void TryChangeIcon(PlayerFam pf, string rawIconId)
     {
         FamRecord fam; FamMemberRec me;
-        if (!RequireRole(pf, 2, out fam, out me)) return;
+        if (!RequireRole(pf, FamConfig.ROLE_LEADER, out fam, out me)) return;
         if (pf.Stats == null) return;
         string icon = (rawIconId ?? "").Trim();
         if (!FamIconLibrary.IsValid(icon)) { pf.SrvNotify("Icon này không còn tồn tại, hãy chọn cái khác!"); return; }
@@ -658,7 +658,7 @@ public class FamManager : MonoBehaviour
     public void TrySetNotice(PlayerFam pf, string notice)
     {
         FamRecord fam; FamMemberRec me;
-        if (!RequireRole(pf, 2, out fam, out me)) return;
+        if (!RequireRole(pf, FamConfig.ROLE_LEADER, out fam, out me)) return;
         fam.notice = FamConfig.ClampNotice(notice);
         SaveFam(fam);
         pf.SrvNotify("Đã cập nhật thông báo fam.");
@@ -673,7 +673,7 @@ public class FamManager : MonoBehaviour
         FamRecord fam; FamMemberRec me;
         if (!RequireMember(pf, out fam, out me)) return;
         if (pf.Stats == null) return;
-        amount = Mathf.Clamp(amount, 0, 100000000);
+        amount = Mathf.Clamp(amount, 0, FamConfig.DONATE_GOLD_MAX);
         if (amount <= 0) { pf.SrvNotify("Số vàng góp phải lớn hơn 0!"); return; }
         if (pf.Stats.coins.Value < amount) { pf.SrvNotify("Bạn không đủ vàng!"); return; }
 
@@ -684,7 +684,7 @@ public class FamManager : MonoBehaviour
         AddContribution(fam, me, cp, grantGuildXp: false); // góp tiền KHÔNG tăng cấp fam
         pf.SrvNotify(cp > 0
             ? $"Đã góp {amount:N0} vàng vào Quỹ Cống Nạp (+{cp} điểm cống hiến)."
-            : $"Đã góp {amount:N0} vàng. (Cần góp đủ {5000:N0} vàng mới được 1 điểm cống hiến)");
+            : $"Đã góp {amount:N0} vàng. (Cần góp đủ {FamConfig.GOLD_PER_CP:N0} vàng mới được 1 điểm cống hiến)");
         RefreshFam(fam.famId);
     }
 
@@ -693,7 +693,7 @@ public class FamManager : MonoBehaviour
         FamRecord fam; FamMemberRec me;
         if (!RequireMember(pf, out fam, out me)) return;
         if (pf.Stats == null) return;
-        amount = Mathf.Clamp(amount, 0, 1000000);
+        amount = Mathf.Clamp(amount, 0, FamConfig.DONATE_DIAMOND_MAX);
         if (amount <= 0) { pf.SrvNotify("Số kim cương góp phải lớn hơn 0!"); return; }
         if (pf.Stats.diamonds.Value < amount) { pf.SrvNotify("Bạn không đủ kim cương!"); return; }
 
@@ -709,8 +709,8 @@ public class FamManager : MonoBehaviour
     public void TryUpgradeMemberCap(PlayerFam pf)
     {
         FamRecord fam; FamMemberRec me;
-        if (!RequireRole(pf, 2, out fam, out me)) return;
-        if (fam.memberCap >= 50) { pf.SrvNotify("Sức chứa đã đạt tối đa!"); return; }
+        if (!RequireRole(pf, FamConfig.ROLE_LEADER, out fam, out me)) return;
+        if (fam.memberCap >= FamConfig.CAP_MAX) { pf.SrvNotify("Sức chứa đã đạt tối đa!"); return; }
         int idx = FamConfig.CapRaiseIndex(fam.memberCap);
         int reqLvl = FamConfig.CapRequiredLevel(idx);
         if (fam.Level < reqLvl)
@@ -723,7 +723,7 @@ public class FamManager : MonoBehaviour
             $"(Cống Nạp {fam.donaGold:N0} + Nông Trại {fam.farmGold:N0})."); return; }
         fam.donaDiamond -= diaNeed;
         string spendErr; TrySpendUpgradeGold(fam, goldNeed, out spendErr);
-        fam.memberCap = Mathf.Min(50, fam.memberCap + 5);
+        fam.memberCap = Mathf.Min(FamConfig.CAP_MAX, fam.memberCap + FamConfig.CAP_STEP);
         SaveFam(fam);
         NotifyFam(fam.famId, $"🏗️ Fam đã mở rộng lên {fam.memberCap} chỗ!", null);
         RefreshFam(fam.famId);
@@ -732,11 +732,11 @@ public class FamManager : MonoBehaviour
     public void TryDistribute(PlayerFam pf, string targetUser, int gold, int xp)
     {
         FamRecord fam; FamMemberRec me;
-        if (!RequireRole(pf, 2, out fam, out me)) return;
+        if (!RequireRole(pf, FamConfig.ROLE_LEADER, out fam, out me)) return;
         FamMemberRec m = GetMember(targetUser);
         if (m == null || m.famId != fam.famId) { pf.SrvNotify("Người này không ở trong fam của bạn."); return; }
-        gold = Mathf.Clamp(gold, 0, 100000000);
-        xp = Mathf.Clamp(xp, 0, 100000000);
+        gold = Mathf.Clamp(gold, 0, FamConfig.DISTRIBUTE_MAX);
+        xp = Mathf.Clamp(xp, 0, FamConfig.DISTRIBUTE_MAX);
         if (gold <= 0 && xp <= 0) { pf.SrvNotify("Hãy nhập số vàng hoặc XP muốn phát!"); return; }
         if (gold > fam.farmGold) { pf.SrvNotify($"Quỹ Nông Trại chỉ còn {fam.farmGold:N0} vàng!"); return; }
         if (xp > fam.farmXp) { pf.SrvNotify($"Quỹ Nông Trại chỉ còn {fam.farmXp:N0} XP!"); return; }
@@ -908,7 +908,7 @@ public class FamManager : MonoBehaviour
         int capIdx = FamConfig.CapRaiseIndex(fam.memberCap);
         FamMemberRec leader = null;
         foreach (FamMemberRec m in GetMembers(fam.famId))
-            if (m.role == 2) { leader = m; break; }
+            if (m.role == FamConfig.ROLE_LEADER) { leader = m; break; }
 
         var data = new FamInfoData
         {
@@ -926,7 +926,7 @@ public class FamManager : MonoBehaviour
             capGold = FamConfig.CapRaiseGold(capIdx),
             capDiamond = FamConfig.CapRaiseDiamond(capIdx),
             capReqLevel = FamConfig.CapRequiredLevel(capIdx),
-            capMaxed = fam.memberCap >= 50,
+            capMaxed = fam.memberCap >= FamConfig.CAP_MAX,
             rowGold = FamConfig.FarmRowGold(fam.farmRows),
             rowMaxed = fam.farmRows >= 8
         };
@@ -956,7 +956,7 @@ public class FamManager : MonoBehaviour
     public string BuildApplicationsJson(PlayerFam pf)
     {
         FamMemberRec me = GetMember(pf.User);
-        if (me == null || me.role < 1) return "";
+        if (me == null || me.role < FamConfig.ROLE_DEPUTY) return "";
         List<FamAppRec> list = GetApps(me.famId);
         var rows = new FamAppRow[list.Count];
         for (int i = 0; i < list.Count; i++)
@@ -1069,7 +1069,7 @@ public class FamManager : MonoBehaviour
         if (!RequireMember(pf, out f, out me)) return false;
         if (me.role < minRole)
         {
-            pf.SrvNotify(minRole >= 2 ? "Chỉ chủ fam mới làm được việc này!" : "Chỉ chủ fam hoặc phó fam mới làm được việc này!");
+            pf.SrvNotify(minRole >= FamConfig.ROLE_LEADER ? "Chỉ chủ fam mới làm được việc này!" : "Chỉ chủ fam hoặc phó fam mới làm được việc này!");
             return false;
         }
         return true;
