@@ -32,7 +32,7 @@ public partial class PlayerStats : NetworkBehaviour
     // Viên: hiển thị + tăng chỉ số — owner toggle, server rebroadcast
     public readonly SyncVar<byte> syncVien = new SyncVar<byte>();
     public readonly SyncVar<bool> syncAoCauVong = new SyncVar<bool>();
-    int hdBuoc = 1000;
+    int hdBuoc = HuongDanConfig.MOC_XONG;
 
     // ── KẺ RÌNH (server-authoritative, tồn tại xuyên map chuyển scene) ────────
     public readonly SyncVar<string> kdNguoiAy = new SyncVar<string>("");

@@ -297,7 +297,7 @@ public partial class PlayerStats : NetworkBehaviour
         try
         {
             if (!hdDaNap || HuongDanConfig.LaKetThuc(hdBuoc)) return;
-            hdBuoc = 1001;
+            hdBuoc = HuongDanConfig.MOC_BO_QUA;
             DatabaseManager.Instance?.HuongDanGhi(accountUsername, hdBuoc);
             NvGuiTrangThai(); // sổ nhiệm vụ biết ngay là đã được nhận nhiệm vụ
         }
