@@ -22,7 +22,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
     private void VeChiTiet37(RectTransform p)
     {
         NvChinhTienDo td = TD;
-        bool xong = TinhTrang(37) == 2;
+        bool xong = TinhTrang(37) == NpcQuestIcon.DA_XONG;
         bool dangLam = td.nv == 37 && td.buoc == 1;
 
         GiaoDienChung.Chu(p, "Ten", L.T("Lẻn Vào Kho"), new Vector2(0f, 320f), new Vector2(1040f, 50f), 34f, GiaoDienChung.TD, TextAlignmentOptions.Left, true);

@@ -312,7 +312,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
     private void VeChiTiet32(RectTransform p)
     {
         var td = TD;
-        bool xong = TinhTrang(32) == 2;
+        bool xong = TinhTrang(32) == NpcQuestIcon.DA_XONG;
         bool dangLam = td.nv == 32 && (td.buoc == 1 || td.buoc == 2);
         int tong = td.ybVat.Count;
         int daGiai = NhiemVu32DuLieu.SoDaGiai(td.ybVat, td.ybXong);

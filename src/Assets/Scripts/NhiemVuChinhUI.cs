@@ -46,10 +46,10 @@ public partial class NhiemVuChinhUI : MonoBehaviour
     static int TinhTrang(int nv)
     {
         NvChinhTienDo td = TD;
-        if (td == null) return 0;
-        if (td.nv > nv || (td.nv == nv && td.buoc == 3)) return 2;
-        if (td.nv == nv) return 1;
-        return 0;
+        if (td == null) return NpcQuestIcon.CHUA_MO;
+        if (td.nv > nv || (td.nv == nv && td.buoc == 3)) return NpcQuestIcon.DA_XONG;
+        if (td.nv == nv) return NpcQuestIcon.DANG_LAM;
+        return NpcQuestIcon.CHUA_MO;
     }
 
     void Update()

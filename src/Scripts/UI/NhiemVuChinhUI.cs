@@ -230,7 +230,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
     void VeChiTiet36(RectTransform p)
     {
         var td = TD;
-        bool xong = TinhTrang(36) == 2;
+        bool xong = TinhTrang(36) == NpcQuestIcon.DA_XONG;
         bool coCong = td.nv == 36 && td.buoc == 1;
         GiaoDienChung.Chu(p, "Ten", L.T("Bánh Răng Tháp Đồng Hồ"), new Vector2(0f, 320f),
             new Vector2(1040f, 50f), 34f, GiaoDienChung.TD, TextAlignmentOptions.Left, true);

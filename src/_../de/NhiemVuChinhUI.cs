@@ -221,7 +221,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
     void VeChiTiet35(RectTransform p)
     {
         var td = TD;
-        bool xong = TinhTrang(35) == 2;
+        bool xong = TinhTrang(35) == NpcQuestIcon.DA_XONG;
         bool dangLam = td.nv == 35 && td.buoc == 1;
 
         GiaoDienChung.Chu(p, "Ten", L.T("Chuyến Xe Bò Cuối Ngày"), new Vector2(0f, 320f), new Vector2(1040f, 50f), 34f, GiaoDienChung.TD, TextAlignmentOptions.Left, true);

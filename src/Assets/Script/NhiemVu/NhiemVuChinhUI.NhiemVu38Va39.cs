@@ -8,7 +8,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
 {
     void VeChiTiet38(RectTransform p)
     {
-        NvChinhTienDo td = TD; bool xong = TinhTrang(38) == 2;
+        NvChinhTienDo td = TD; bool xong = TinhTrang(38) == NpcQuestIcon.DA_XONG;
         bool dangLam = td.nv == 38 && td.buoc == 1;
         GiaoDienChung.Chu(p, "Ten", L.T("Kéo Co Đêm Hội"), new Vector2(0f, 320f), new Vector2(1040f, 50f), 34f, GiaoDienChung.TD, TextAlignmentOptions.Left, true);
         string mt = xong ? L.T("Làng mình thắng kéo co đêm hội, chiếc cúp đặt ở Đình Làng.") : td.nv < 38 ? L.T("Xong nhiệm vụ 37 để mở.")
@@ -186,7 +186,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
 
     void VeChiTiet39(RectTransform p)
     {
-        NvChinhTienDo td = TD; bool xong = TinhTrang(39) == 2;
+        NvChinhTienDo td = TD; bool xong = TinhTrang(39) == NpcQuestIcon.DA_XONG;
         bool dangLam = td.nv == 39 && td.buoc == 1;
         GiaoDienChung.Chu(p, "Ten", L.T("Truy Nguồn Đám Cháy"), new Vector2(0f, 320f), new Vector2(1040f, 50f), 34f, GiaoDienChung.TD, TextAlignmentOptions.Left, true);
         string mt = xong ? L.T("Đã tìm ra chỗ lửa bắt đầu, ngoài đồng giờ treo biển cấm lửa.") : td.nv < 39 ? L.T("Xong nhiệm vụ 38 để mở.")

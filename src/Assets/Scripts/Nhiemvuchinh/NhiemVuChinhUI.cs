@@ -8,7 +8,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
 {
     private static string MucTieu15(NvChinhTienDo td)
     {
-        if (TinhTrang(15) == 2) return L.T("Từ một cái kẹp tóc, bạn đã đổi được cả con bò!");
+        if (TinhTrang(15) == NpcQuestIcon.DA_XONG) return L.T("Từ một cái kẹp tóc, bạn đã đổi được cả con bò!");
         if (td.nv < 15) return L.T("Xong nhiệm vụ 14 để mở.");
         switch (td.buoc)
         {
@@ -20,7 +20,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
 
     private static string MucTieu14(NvChinhTienDo td)
     {
-        if (TinhTrang(14) == 2) return L.T("Con dao đã ra lò!");
+        if (TinhTrang(14) == NpcQuestIcon.DA_XONG) return L.T("Con dao đã ra lò!");
         if (td.nv < 14) return L.T("Xong nhiệm vụ 13 để mở.");
         if (td.buoc != 0) return L.T("Đứng cạnh THỢ RÈN, bấm \"Vào lò rèn\": nghe ông gõ mẫu rồi gõ lại đúng nhịp, đủ ba công đoạn trước khi sắt nguội.");
         return L.T("Đến gặp THỢ RÈN ở Thành Phố, ông đang cần một người có nhịp tay tốt.");
@@ -28,7 +28,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
 
     private static string MucTieu13(NvChinhTienDo td)
     {
-        if (TinhTrang(13) == 2) return L.T("Đã đuổi bóng sương khỏi Thành Phố!");
+        if (TinhTrang(13) == NpcQuestIcon.DA_XONG) return L.T("Đã đuổi bóng sương khỏi Thành Phố!");
         if (td.nv < 13) return L.T("Xong nhiệm vụ 12 để mở.");
         switch (td.buoc)
         {
@@ -44,7 +44,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
 
     private static string MucTieu11(NvChinhTienDo td)
     {
-        if (TinhTrang(11) == 2) return L.T("Hạ được cả năm cao thủ kéo búa bao!");
+        if (TinhTrang(11) == NpcQuestIcon.DA_XONG) return L.T("Hạ được cả năm cao thủ kéo búa bao!");
         if (td.nv < 11) return L.T("Xong nhiệm vụ 10 để mở.");
         if (td.buoc == 0) return L.T("Đến gặp THẦY BÓI VÒNG QUAY ở Thành Phố, ông đang tìm người dám thách đấu.");
         int o = Mathf.Clamp(td.kbbNguoi, 0, NhiemVu11DuLieu.CAO_THU.Length - 1);
@@ -53,7 +53,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
 
     private static string MucTieu10(NvChinhTienDo td)
     {
-        if (TinhTrang(10) == 2) return L.T("Chiếc khăn đã tan thành tuyết trên vai một người lạ!");
+        if (TinhTrang(10) == NpcQuestIcon.DA_XONG) return L.T("Chiếc khăn đã tan thành tuyết trên vai một người lạ!");
         if (td.nv < 10) return L.T("Xong nhiệm vụ 9 để mở.");
         if (td.buoc != 0) return L.T("Tìm một NGƯỜI CHƠI khác chưa từng nhận khăn, đứng gần rồi bấm \"Trao khăn\" dưới chân người ấy.");
         return L.T("Đến gặp BÀ TUYẾT MÙA ĐÔNG ở Thành Phố, bà có món quà muốn nhờ cháu trao đi.");
@@ -61,7 +61,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
 
     private static string MucTieu9(NvChinhTienDo td)
     {
-        if (TinhTrang(9) == 2) return L.T("Tấm ảnh kỷ niệm đã liền lại!");
+        if (TinhTrang(9) == NpcQuestIcon.DA_XONG) return L.T("Tấm ảnh kỷ niệm đã liền lại!");
         if (td.nv < 9) return L.T("Xong nhiệm vụ 8 để mở.");
         if (td.buoc != 0) return L.T("Đứng cạnh THỢ GHÉP NGỌC, bấm \"Bắt đầu ghép\" rồi ghép lại tấm ảnh trước khi keo khô.");
         return L.T("Đến gặp THỢ GHÉP NGỌC ở Thành Phố, ông đang ủ rũ vì chuyện gì đó.");
@@ -69,7 +69,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
 
     private static string MucTieu8(NvChinhTienDo td)
     {
-        if (TinhTrang(8) == 2) return L.T("Hộp nhạc đã chơi trọn bài!");
+        if (TinhTrang(8) == NpcQuestIcon.DA_XONG) return L.T("Hộp nhạc đã chơi trọn bài!");
         if (td.nv < 8) return L.T("Xong nhiệm vụ 7 để mở.");
         if (td.buoc == 0) return L.T("Đến gặp THƯƠNG NHÂN PHƯƠNG XA ở Làng, ông vừa đi buôn về.");
         if (!DaNgheDuNv8(td)) return L.F("Đi nghe ba người ngân bài hát · đã nghe {0}/{1}. Tới gần ai thì bấm \"Nghe ngân\" dưới chân người đó.", SoDaNgheNv8(td), NhiemVu8DuLieu.NGUOI_NHO.Length);
@@ -78,7 +78,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
 
     private static string MucTieu7(NvChinhTienDo td)
     {
-        if (TinhTrang(7) == 2) return L.T("Hội Đèn Đêm đã đoàn tụ bên đống lửa!");
+        if (TinhTrang(7) == NpcQuestIcon.DA_XONG) return L.T("Hội Đèn Đêm đã đoàn tụ bên đống lửa!");
         if (td.nv < 7) return L.T("Xong nhiệm vụ 6 để mở.");
         switch (td.buoc)
         {
@@ -108,7 +108,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
 
     private static string MucTieu6(NvChinhTienDo td)
     {
-        if (TinhTrang(6) == 2) return L.T("Bộ tranh ép hoa của Cô Hoa đã xong!");
+        if (TinhTrang(6) == NpcQuestIcon.DA_XONG) return L.T("Bộ tranh ép hoa của Cô Hoa đã xong!");
         if (td.nv < 6) return L.T("Xong nhiệm vụ 5 để mở.");
         switch (td.buoc)
         {
@@ -120,7 +120,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
 
     private static string MucTieu5(NvChinhTienDo td)
     {
-        if (TinhTrang(5) == 2) return L.T("Cô giúp việc đã về làng!");
+        if (TinhTrang(5) == NpcQuestIcon.DA_XONG) return L.T("Cô giúp việc đã về làng!");
         if (td.nv < 5) return L.T("Xong nhiệm vụ 4 để mở.");
         switch (td.buoc)
         {
@@ -134,7 +134,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
 
     private static string MucTieu4(NvChinhTienDo td)
     {
-        if (TinhTrang(4) == 2) return L.T("Đã tìm lại chùm chìa khoá!");
+        if (TinhTrang(4) == NpcQuestIcon.DA_XONG) return L.T("Đã tìm lại chùm chìa khoá!");
         if (td.nv < 4) return L.T("Xong nhiệm vụ 3 để mở.");
         switch (td.buoc)
         {
@@ -148,7 +148,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
 
     private static string MucTieu3(NvChinhTienDo td)
     {
-        if (TinhTrang(3) == 2) return L.T("Tiệc Mùa Gặt đã êm!");
+        if (TinhTrang(3) == NpcQuestIcon.DA_XONG) return L.T("Tiệc Mùa Gặt đã êm!");
         if (td.nv < 3) return L.T("Xong nhiệm vụ 2 để mở.");
         if (td.buoc == 0) return L.T("Đến gặp TRƯỞNG LÀNG, ông có việc muốn nhờ.");
         int moi = SoDaMoi();

@@ -13,7 +13,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
     void VeChiTiet2(RectTransform p)
     {
         NvChinhTienDo td = TD;
-        bool daXong = TinhTrang(2) == 2;
+        bool daXong = TinhTrang(2) == NpcQuestIcon.DA_XONG;
 
         GiaoDienChung.Chu(p, "Ten", L.T("Ai Trộm Hạt Giống?"),
             new Vector2(0, 320), new Vector2(1040, 50), 34, GiaoDienChung.TD, TMPro.TextAlignmentOptions.Left);
@@ -45,7 +45,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
 
     static string MucTieu1(NvChinhTienDo td)
     {
-        if (TinhTrang(1) == 2) return L.T("Đã hoàn thành!");
+        if (TinhTrang(1) == NpcQuestIcon.DA_XONG) return L.T("Đã hoàn thành!");
         int du = SoDaGap(), can = TongCanGap();
         switch (td.buoc)
         {
@@ -62,7 +62,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
 
     static string MucTieu2(NvChinhTienDo td)
     {
-        if (TinhTrang(2) == 2) return L.T("Đã phá xong vụ án! Kẻ trộm là Lão Ngư Mùa Thu.");
+        if (TinhTrang(2) == NpcQuestIcon.DA_XONG) return L.T("Đã phá xong vụ án! Kẻ trộm là Lão Ngư Mùa Thu.");
         if (td.nv < 2) return L.T("Xong nhiệm vụ 1 để mở.");
         if (td.buoc == 0) return L.T("Đến gặp TRƯỞNG LÀNG để nghe kể về vụ án.");
         int du = SoDaNghe(), can = NhiemVu2DuLieu.NHAN_CHUNG.Length;
@@ -72,7 +72,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
     void VeChiTiet3(RectTransform p)
     {
         NvChinhTienDo td = TD;
-        bool daXong = TinhTrang(3) == 2;
+        bool daXong = TinhTrang(3) == NpcQuestIcon.DA_XONG;
 
         GiaoDienChung.Chu(p, "Ten", L.T("Tiệc Mùa Gặt"),
             new Vector2(0, 320), new Vector2(1040, 50), 34, GiaoDienChung.TD, TMPro.TextAlignmentOptions.Left);
@@ -108,7 +108,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
     void VeChiTiet4(RectTransform p)
     {
         NvChinhTienDo td = TD;
-        bool daXong = TinhTrang(4) == 2;
+        bool daXong = TinhTrang(4) == NpcQuestIcon.DA_XONG;
 
         GiaoDienChung.Chu(p, "Ten", L.T("Lũ Chó Tha Chìa Khoá"),
             new Vector2(0, 320), new Vector2(1040, 50), 34, GiaoDienChung.TD, TMPro.TextAlignmentOptions.Left);
@@ -158,7 +158,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
     void VeChiTiet5(RectTransform p)
     {
         NvChinhTienDo td = TD;
-        bool daXong = TinhTrang(5) == 2;
+        bool daXong = TinhTrang(5) == NpcQuestIcon.DA_XONG;
 
         GiaoDienChung.Chu(p, "Ten", L.T("Dẫn Người Giúp Việc Về"),
             new Vector2(0, 320), new Vector2(1040, 50), 34, GiaoDienChung.TD, TMPro.TextAlignmentOptions.Left);
@@ -199,7 +199,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
     void VeChiTiet6(RectTransform p)
     {
         NvChinhTienDo td = TD;
-        bool daXong = TinhTrang(6) == 2;
+        bool daXong = TinhTrang(6) == NpcQuestIcon.DA_XONG;
 
         GiaoDienChung.Chu(p, "Ten", L.T("Bắt Bướm Hiếm"),
             new Vector2(0, 320), new Vector2(1040, 50), 34, GiaoDienChung.TD, TMPro.TextAlignmentOptions.Left);
@@ -238,7 +238,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
     void VeChiTiet7(RectTransform p)
     {
         NvChinhTienDo td = TD;
-        bool daXong = TinhTrang(7) == 2;
+        bool daXong = TinhTrang(7) == NpcQuestIcon.DA_XONG;
         bool coThu = td.nv == 7 && td.buoc != 0;
 
         GiaoDienChung.Chu(p, "Ten", L.T("Năm Lá Thư Không Tên"),
@@ -306,7 +306,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
     void VeChiTiet8(RectTransform p)
     {
         NvChinhTienDo td = TD;
-        bool daXong = TinhTrang(8) == 2;
+        bool daXong = TinhTrang(8) == NpcQuestIcon.DA_XONG;
         bool dangDen = td.nv == 8 && td.buoc == 1;
 
         GiaoDienChung.Chu(p, "Ten", L.T("Hộp Nhạc Phương Xa"),

@@ -131,7 +131,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
     void VeChiTiet40(RectTransform p)
     {
         var td = TD;
-        bool xong = TinhTrang(40) == 2;
+        bool xong = TinhTrang(40) == NpcQuestIcon.DA_XONG;
         bool choMo = td.nv == 40 && td.buoc == 1;
         GiaoDienChung.Chu(p, "Ten", L.T("Kỳ Thi Trạng Nguyên"), new Vector2(0, 320), new Vector2(1040, 50), 34f, GiaoDienChung.TD, TextAlignmentOptions.Left, true);
         string muc = xong ? L.T("Đã đỗ Trạng Nguyên! Cả làng mở tiệc mừng ba ngày ba đêm.")

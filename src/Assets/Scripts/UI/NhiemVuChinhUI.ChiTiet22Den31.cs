@@ -30,7 +30,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
 
         var td = TD;
         var c = NhiemVuChinhConfig.Lay();
-        var mt = TinhTrang(22) == 2 ? L.T("Đã mở được cái rương!")
+        var mt = TinhTrang(22) == NpcQuestIcon.DA_XONG ? L.T("Đã mở được cái rương!")
             : td.nv < 22 ? L.T("Xong nhiệm vụ 21 để mở.")
             : td.buoc == 0 ? L.T("Đến NHÀ TÙ gặp THƯƠNG NHÂN CHỢ ĐEN, ông vừa mua được một cái rương khoá chặt.")
             : L.F("Đứng cạnh THƯƠNG NHÂN CHỢ ĐEN, gắn thử hạt ngọc vào ổ khoá · đã thử {0}/{1} lần.", td.okKq.Count / 2, c.soLanThuNv22);
@@ -54,7 +54,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
     {
         var td = TD;
         bool dangDong = td.nv == 23 && td.buoc == 1 && NhiemVu23DuLieu.HopLe(td.rnCap, td.rnCan);
-        var mt = TinhTrang(23) == 2 ? L.T("Lão Ngư đã có đủ nước muối ngâm cá!")
+        var mt = TinhTrang(23) == NpcQuestIcon.DA_XONG ? L.T("Lão Ngư đã có đủ nước muối ngâm cá!")
             : td.nv < 23 ? L.T("Xong nhiệm vụ 22 để mở.")
             : td.buoc == 0 ? L.T("Đến THÀNH PHỐ gặp LÃO NGƯ MÙA THU, lão đang loay hoay pha nước muối.")
             : dangDong ? L.F("Đong ĐÚNG {0} lít nước muối bằng ba thùng {1}, {2} và {3} lít rồi mang cho LÃO NGƯ.", td.rnCan, td.rnCap[0], td.rnCap[1], td.rnCap[2])
@@ -70,7 +70,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
 
         var td = TD;
         var c = NhiemVuChinhConfig.Lay();
-        var mt = TinhTrang(24) == 2 ? L.T("Hầm cũ đã sáng rực!")
+        var mt = TinhTrang(24) == NpcQuestIcon.DA_XONG ? L.T("Hầm cũ đã sáng rực!")
             : td.nv < 24 ? L.T("Xong nhiệm vụ 23 để mở.")
             : td.buoc == 0 ? L.T("Đến KHU RỪNG gặp NGƯỜI GÁC HẦM, tầng hầm cũ đang tối om.")
             : L.T("Đứng cạnh NGƯỜI GÁC HẦM, làm cho cả 25 cây đuốc cùng cháy.");
@@ -84,7 +84,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
     {
         var td = TD;
         bool choMo = td.nv == 25 && td.buoc != 0 && td.buoc != 3 && NhiemVu25DuLieu.HopLe(td);
-        var mt = TinhTrang(25) == 2 ? L.T("Ba chiếc chuông gió đã về chỗ cũ!")
+        var mt = TinhTrang(25) == NpcQuestIcon.DA_XONG ? L.T("Ba chiếc chuông gió đã về chỗ cũ!")
             : td.nv < 25 ? L.T("Xong nhiệm vụ 24 để mở.")
             : td.buoc == 0 ? L.T("Đến THÀNH PHỐ gặp NGƯỜI GÁC SƯƠNG QUÊN, chuông gió quanh phố bị bão thổi bay mất.")
             : td.buoc == 2 ? L.T("Đủ 3 chiếc chuông rồi! Mang về cho NGƯỜI GÁC SƯƠNG QUÊN treo lại.")
@@ -131,7 +131,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
     {
         var td = TD;
         bool dang = td.nv == 26 && td.buoc == 1 && NhiemVu26DuLieu.HopLe(td.qsDo, td.qsHai, td.qsCho);
-        var mt = TinhTrang(26) == 2 ? L.T("Cả bầy đã sang sông đi chợ phiên!")
+        var mt = TinhTrang(26) == NpcQuestIcon.DA_XONG ? L.T("Cả bầy đã sang sông đi chợ phiên!")
             : td.nv < 26 ? L.T("Xong nhiệm vụ 25 để mở.")
             : td.buoc == 0 ? L.T("Xuống NHÀ TÙ gặp ÔNG LÃO LANG THANG, ông cần người chèo đò đưa bầy thú qua sông.")
             : L.F("Đứng cạnh ÔNG LÃO, chở cả bầy sang bờ bên kia mà không mất con nào · khéo thì {0} chuyến.", td.qsIt);
@@ -144,7 +144,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
     private void VeChiTiet27(RectTransform p)
     {
         var td = TD;
-        var mt = TinhTrang(27) == 2 ? L.T("Lô hàng đã xếp kín rương, lên đường rồi!")
+        var mt = TinhTrang(27) == NpcQuestIcon.DA_XONG ? L.T("Lô hàng đã xếp kín rương, lên đường rồi!")
             : td.nv < 27 ? L.T("Xong nhiệm vụ 26 để mở.")
             : td.buoc == 0 ? L.T("Đến THÀNH PHỐ gặp THỢ BÁN TRANG BỊ, anh ta xếp mãi một lô hàng mà không vừa rương.")
             : L.F("Đứng cạnh THỢ BÁN TRANG BỊ, xếp kín cái rương {0}×{1} ô bằng mọi món hàng.", td.xhRong, td.xhCao);
@@ -157,7 +157,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
     private void VeChiTiet28(RectTransform p)
     {
         var td = TD;
-        var mt = TinhTrang(28) == 2 ? L.T("Lá bùa một nét đã treo đầu chợ!")
+        var mt = TinhTrang(28) == NpcQuestIcon.DA_XONG ? L.T("Lá bùa một nét đã treo đầu chợ!")
             : td.nv < 28 ? L.T("Xong nhiệm vụ 27 để mở.")
             : td.buoc == 0 ? L.T("Đến THÀNH PHỐ gặp THẦY BÓI VÒNG QUAY, thầy cần người vẽ bùa giúp.")
             : L.F("Đứng cạnh THẦY BÓI, vẽ một nét liền qua đủ {0} đường chỉ, không đường nào vẽ hai lần.", td.vnCanh.Count / 2);
@@ -170,7 +170,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
     private void VeChiTiet29(RectTransform p)
     {
         var td = TD;
-        bool nau = TinhTrang(29) == 2;
+        bool nau = TinhTrang(29) == NpcQuestIcon.DA_XONG;
         bool dang = td.nv == 29 && td.buoc == 1;
         int tong = NhiemVu29DuLieu.MON.Length;
         int xong = td.nv == 29 ? NhiemVu29DuLieu.SoDaTang(td.tmTang) : 0;
@@ -218,7 +218,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
     private void VeChiTiet30(RectTransform p)
     {
         var td = TD;
-        bool xong = TinhTrang(30) == 2;
+        bool xong = TinhTrang(30) == NpcQuestIcon.DA_XONG;
         bool dang = td.nv == 30 && td.buoc == 1;
         bool hien = (dang || xong) && td.dtCau.Count > 0;
         int soCau = td.dtCau.Count;
@@ -302,7 +302,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
     private void VeChiTiet31(RectTransform p)
     {
         var td = TD;
-        bool xong = TinhTrang(31) == 2;
+        bool xong = TinhTrang(31) == NpcQuestIcon.DA_XONG;
         bool dang = td.nv == 31 && td.buoc == 1;
         int tong = td.dlTui.Count;
         int da = NhiemVu31DuLieu.SoDaTra(td.dlTui, td.dlTra);

@@ -11,7 +11,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
     void VeChiTiet9(RectTransform p)
     {
         NvChinhTienDo td = TD;
-        bool xong = TinhTrang(9) == 2;
+        bool xong = TinhTrang(9) == NpcQuestIcon.DA_XONG;
         bool dangGhep = td.nv == 9 && td.buoc != 0;
         GiaoDienChung.Chu(p, "Ten", L.T("Tấm Ảnh Kỷ Niệm"), new Vector2(0, 320), new Vector2(1040, 50), 34f, GiaoDienChung.TD, TextAlignmentOptions.Left, true);
         GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0, 235), new Vector2(1040, 100)), "Chu", MucTieu9(td), Vector2.zero, new Vector2(1000, 90), 24f, GiaoDienChung.KEM, TextAlignmentOptions.Center, false);
@@ -51,7 +51,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
     void VeChiTiet10(RectTransform p)
     {
         NvChinhTienDo td = TD;
-        bool daTrao = TinhTrang(10) == 2;
+        bool daTrao = TinhTrang(10) == NpcQuestIcon.DA_XONG;
         GiaoDienChung.Chu(p, "Ten", L.T("Chiếc Khăn Truyền Tay"), new Vector2(0, 320), new Vector2(1040, 50), 34f, GiaoDienChung.TD, TextAlignmentOptions.Left, true);
         GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0, 235), new Vector2(1040, 100)), "Chu", MucTieu10(td), Vector2.zero, new Vector2(1000, 90), 24f, GiaoDienChung.KEM, TextAlignmentOptions.Center, false);
 
@@ -90,7 +90,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
     void VeChiTiet11(RectTransform p)
     {
         NvChinhTienDo td = TD;
-        bool xong = TinhTrang(11) == 2;
+        bool xong = TinhTrang(11) == NpcQuestIcon.DA_XONG;
         bool dangDau = td.nv == 11 && td.buoc == 1;
         GiaoDienChung.Chu(p, "Ten", L.T("Năm Cao Thủ Kéo Búa Bao"), new Vector2(0, 320), new Vector2(1040, 50), 34f, GiaoDienChung.TD, TextAlignmentOptions.Left, true);
         GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0, 235), new Vector2(1040, 100)), "Chu", MucTieu11(td), Vector2.zero, new Vector2(1000, 90), 24f, GiaoDienChung.KEM, TextAlignmentOptions.Center, false);
@@ -121,7 +121,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
     void VeChiTiet12(RectTransform p)
     {
         NvChinhTienDo td = TD;
-        bool xong = TinhTrang(12) == 2;
+        bool xong = TinhTrang(12) == NpcQuestIcon.DA_XONG;
         bool dangDo = td.nv == 12 && td.buoc == 1;
         NhiemVuChinhConfig cau = NhiemVuChinhConfig.Lay();
         GiaoDienChung.Chu(p, "Ten", L.T("Que Dò Của Thợ Đào"), new Vector2(0, 320), new Vector2(1040, 50), 34f, GiaoDienChung.TD, TextAlignmentOptions.Left, true);
@@ -154,7 +154,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
 
     private static string MucTieu12(NvChinhTienDo td)
     {
-        if (TinhTrang(12) == 2) return L.T("Hũ bạc đã về tay Thợ Đào!");
+        if (TinhTrang(12) == NpcQuestIcon.DA_XONG) return L.T("Hũ bạc đã về tay Thợ Đào!");
         if (td.nv < 12) return L.T("Xong nhiệm vụ 11 để mở.");
         switch (td.buoc)
         {
@@ -167,7 +167,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
     void VeChiTiet13(RectTransform p)
     {
         NvChinhTienDo td = TD;
-        bool xong = TinhTrang(13) == 2;
+        bool xong = TinhTrang(13) == NpcQuestIcon.DA_XONG;
         bool tra = td.nv == 13 && td.buoc == 1;
         GiaoDienChung.Chu(p, "Ten", L.T("Bóng Sương Đội Lốt"), new Vector2(0, 320), new Vector2(1040, 50), 34f, GiaoDienChung.TD, TextAlignmentOptions.Left, true);
         GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0, 235), new Vector2(1040, 100)), "Chu", MucTieu13(td), Vector2.zero, new Vector2(1000, 90), 24f, GiaoDienChung.KEM, TextAlignmentOptions.Center, false);
@@ -207,7 +207,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
     void VeChiTiet14(RectTransform p)
     {
         NvChinhTienDo td = TD;
-        bool xong = TinhTrang(14) == 2;
+        bool xong = TinhTrang(14) == NpcQuestIcon.DA_XONG;
         NhiemVuChinhConfig cau = NhiemVuChinhConfig.Lay();
         GiaoDienChung.Chu(p, "Ten", L.T("Nhịp Búa Thợ Rèn"), new Vector2(0, 320), new Vector2(1040, 50), 34f, GiaoDienChung.TD, TextAlignmentOptions.Left, true);
         GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0, 235), new Vector2(1040, 100)), "Chu", MucTieu14(td), Vector2.zero, new Vector2(1000, 90), 24f, GiaoDienChung.KEM, TextAlignmentOptions.Center, false);
@@ -229,7 +229,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
     void VeChiTiet15(RectTransform p)
     {
         NvChinhTienDo td = TD;
-        bool xong = TinhTrang(15) == 2;
+        bool xong = TinhTrang(15) == NpcQuestIcon.DA_XONG;
         bool dangGiu = td.nv == 15 && td.buoc == 1;
         GiaoDienChung.Chu(p, "Ten", L.T("Từ Kẹp Tóc Tới Con Bò"), new Vector2(0, 320), new Vector2(1040, 50), 34f, GiaoDienChung.TD, TextAlignmentOptions.Left, true);
         GiaoDienChung.Chu(GiaoDienChung.Khung(p, "MucTieu", new Vector2(0, 235), new Vector2(1040, 100)), "Chu", MucTieu15(td), Vector2.zero, new Vector2(1000, 90), 24f, GiaoDienChung.KEM, TextAlignmentOptions.Center, false);

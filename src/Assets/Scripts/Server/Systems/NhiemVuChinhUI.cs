@@ -71,7 +71,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
     void VeChiTiet33(RectTransform p)
     {
         var td = TD;
-        bool trongKy = TinhTrang(33) == 2;
+        bool trongKy = TinhTrang(33) == NpcQuestIcon.DA_XONG;
         bool choPhienDich = td.nv == 33 && (td.buoc == 1 || td.buoc == 2);
         int n = td.khCau.Count;
         int xong = NhiemVu33DuLieu.SoXong(td.khBuoc);
@@ -314,7 +314,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
     void VeChiTiet34(RectTransform p)
     {
         var td = TD;
-        bool trongKy = TinhTrang(34) == 2;
+        bool trongKy = TinhTrang(34) == NpcQuestIcon.DA_XONG;
         bool cho = td.nv == 34 && td.buoc == 1;
 
         GiaoDienChung.Chu(p, "Ten", L.T("Quả Cầu Tua Lại"), new Vector2(0, 320), new Vector2(1040, 50), 34, GiaoDienChung.TD, TextAlignmentOptions.Left, true);

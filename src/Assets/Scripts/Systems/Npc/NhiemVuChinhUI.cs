@@ -12,23 +12,23 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         if (goi == null) { GiaoDienChung.Chu(d, "Cho", L.T("Đang tải nhiệm vụ..."), Vector2.zero, new Vector2(800, 60), 30, GiaoDienChung.KEM, TextAlignmentOptions.Center, false); PlayerStats.Instance.CmdNvXin(); return; }
         int tiep = Mathf.Clamp(TD.nv, 1, 50);
         // Bấm ô nào thì xem ô đó, miễn là ô đã mở (đang làm hoặc xong). Đóng bảng giữ lựa chọn.
-        int nv = bangChon >= 1 && bangChon <= 50 && TinhTrang(bangChon) > 0 ? bangChon : tiep;
+        int nv = bangChon >= 1 && bangChon <= 50 && TinhTrang(bangChon) > NpcQuestIcon.CHUA_MO ? bangChon : tiep;
 
         float tren = 345, duoi = goi.laAdmin ? -222f : -395f;
         var cot = TcUi.Cuon(d, "CotNV", new Vector2(-545, (tren + duoi) / 2f), new Vector2(350, tren - duoi), 6, out _);
         for (int i = 1; i <= 51; i++)
         {
-            int st = i <= 50 ? TinhTrang(i) : 0; bool coQua = i <= 50;
+            int st = i <= 50 ? TinhTrang(i) : NpcQuestIcon.CHUA_MO; bool coQua = i <= 50;
             float cao = coQua ? CAO_THE_QUA : 74f;
             var o = GiaoDienChung.Anh(cot, "TheNV" + i, Vector2.zero, new Vector2(340, cao), TcUi.The, i == nv ? GiaoDienChung.TD : GiaoDienChung.VANG, true);
             TcUi.LE(o.gameObject, -1f, cao);
-            var vo = GiaoDienChung.Anh(o.transform, "Long", Vector2.zero, new Vector2(330, cao - 10), TcUi.The, st == 0 ? new Color(0.17f, 0.12f, 0.07f, 0.85f) : GiaoDienChung.LONG, true).GetComponent<RectTransform>();
+            var vo = GiaoDienChung.Anh(o.transform, "Long", Vector2.zero, new Vector2(330, cao - 10), TcUi.The, st == NpcQuestIcon.CHUA_MO ? new Color(0.17f, 0.12f, 0.07f, 0.85f) : GiaoDienChung.LONG, true).GetComponent<RectTransform>();
             string ghi = coQua ? $"{i} · {L.T(TEN_NV[i])}" : $"{i} · ???";
-            GiaoDienChung.Chu(vo, "Ten", ghi, new Vector2(0, coQua ? 27 : 13), new Vector2(300, 32), 21, st == 0 ? TcUi.MO : GiaoDienChung.TD, TextAlignmentOptions.Left, true);
-            string pho = st == 2 ? L.T("Đã xong") : st == 1 ? TienDoNgan(i) : L.T("Xong nhiệm vụ trước để mở");
-            GiaoDienChung.Chu(vo, "Phu", pho, new Vector2(0, coQua ? 1 : -16), new Vector2(300, 28), 17, st == 2 ? TcUi.XANH : st == 1 ? GiaoDienChung.KEM : TcUi.MO, TextAlignmentOptions.Left, false);
-            if (coQua) VeHangQua(vo, i, st == 2);
-            if (st <= 0) continue;
+            GiaoDienChung.Chu(vo, "Ten", ghi, new Vector2(0, coQua ? 27 : 13), new Vector2(300, 32), 21, st == NpcQuestIcon.CHUA_MO ? TcUi.MO : GiaoDienChung.TD, TextAlignmentOptions.Left, true);
+            string pho = st == NpcQuestIcon.DA_XONG ? L.T("Đã xong") : st == NpcQuestIcon.DANG_LAM ? TienDoNgan(i) : L.T("Xong nhiệm vụ trước để mở");
+            GiaoDienChung.Chu(vo, "Phu", pho, new Vector2(0, coQua ? 1 : -16), new Vector2(300, 28), 17, st == NpcQuestIcon.DA_XONG ? TcUi.XANH : st == NpcQuestIcon.DANG_LAM ? GiaoDienChung.KEM : TcUi.MO, TextAlignmentOptions.Left, false);
+            if (coQua) VeHangQua(vo, i, st == NpcQuestIcon.DA_XONG);
+            if (st <= NpcQuestIcon.CHUA_MO) continue;
             o.raycastTarget = true; int k = i; o.gameObject.AddComponent<Button>().onClick.AddListener(() => { bangChon = k; MoBang(); });
         }
 
@@ -335,7 +335,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         var khung = GiaoDienChung.Khung(p, "DanhSach", new Vector2(0, -70), new Vector2(1040, 490));
         var c = TcUi.Cuon(khung, "Cuon", Vector2.zero, new Vector2(1020, 470), 4, out _);
         string scene = null;
-        bool xong = TinhTrang(1) == 2;
+        bool xong = TinhTrang(1) == NpcQuestIcon.DA_XONG;
         foreach (var g in NhiemVuChinhDuLieu.DanhSachCanChao())
         {
             if (g.scene != scene) { scene = g.scene; TcUi.ChuHang(TcUi.Hang(c, "Khu", 40, 8, TextAnchor.MiddleLeft), L.T(TenMap.Hien(g.scene)), 26, GiaoDienChung.TD, -1f, 1f, TextAlignmentOptions.Left, true); }

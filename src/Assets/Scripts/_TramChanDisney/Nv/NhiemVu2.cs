@@ -158,7 +158,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         DongSo();
         var v = GiaoDienChung.DungBang(transform, "SoVatChung", L.T("Sổ Vật Chứng"), new Vector2(1400, 900), THU_TU_SO, DongSo, out soGo);
         if (goi == null) return;
-        bool daXong = TinhTrang(2) == 2;
+        bool daXong = TinhTrang(2) == NpcQuestIcon.DA_XONG;
         var cuon = TcUi.Cuon(GiaoDienChung.Khung(v, "Nen", new Vector2(0, -40), new Vector2(1300, 720)), "Cuon",
             Vector2.zero, new Vector2(1280, 700), 6, out var cuonCo);
         foreach (var nc in NhiemVu2DuLieu.NHAN_CHUNG)
@@ -208,7 +208,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         var v = GiaoDienChung.DungBang(transform, "SoKhachMoi", L.T("Sổ Khách Mời"), new Vector2(1400, 900), THU_TU_SO, DongSo, out soGo);
         soLoai = 1;
         if (goi == null) return;
-        bool daXong = TinhTrang(3) == 2;
+        bool daXong = TinhTrang(3) == NpcQuestIcon.DA_XONG;
         var cuon = TcUi.Cuon(GiaoDienChung.Khung(v, "Nen", new Vector2(0, -40), new Vector2(1300, 720)), "Cuon",
             Vector2.zero, new Vector2(1280, 700), 6, out var cuonCo);
         foreach (var k in NhiemVu3DuLieu.KHACH)
@@ -274,7 +274,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
         soLoai = 2;
         if (goi == null) return;
         var td = goi.td;
-        bool daTraXong = TinhTrang(7) == 2;
+        bool daTraXong = TinhTrang(7) == NpcQuestIcon.DA_XONG;
 
         // --- trái: khung giờ + năm lá ---
         var trai = TcUi.Cuon(GiaoDienChung.Khung(v, "Nen", new Vector2(-330, -40), new Vector2(680, 760)), "Cuon",

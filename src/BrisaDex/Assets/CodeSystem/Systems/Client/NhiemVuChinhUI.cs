@@ -242,7 +242,7 @@ public partial class NhiemVuChinhUI : MonoBehaviour
     {
         var td = TD; var truyen = NhiemVuThuGom.Cua(nv); var cfg = CfgThuGom(nv);
         if (truyen == null) return;
-        bool xongXuoi = TinhTrang(nv) == 2;
+        bool xongXuoi = TinhTrang(nv) == NpcQuestIcon.DA_XONG;
         bool langHien = td.nv == nv;
         bool dangGui = langHien && td.buoc == 1;
 
