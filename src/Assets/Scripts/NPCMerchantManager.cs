@@ -376,8 +376,7 @@ public class NPCMerchantManager : NetworkBehaviour
             int maxStack = itemBluep.maxStack > 0 ? itemBluep.maxStack : 99;
             foreach (var item in inv.items)
             {
-                if (item != null && item.itemName.Equals(itemBluep.itemName, System.StringComparison.OrdinalIgnoreCase) && item.amount < maxStack
-                    && string.IsNullOrEmpty(item.instanceId) && !item.CoHeSoRieng() && item.upgradeLevel == 0 && !item.CoDaNao && item.expireAbsDay == 0)
+                if (item != null && item.itemName.Equals(itemBluep.itemName, System.StringComparison.OrdinalIgnoreCase) && item.amount < maxStack && item.LaMonThuong)
                 {
                     coForAnGop = true;
                     break;
@@ -399,8 +398,7 @@ public class NPCMerchantManager : NetworkBehaviour
             int maxStack = itemBluep.maxStack > 0 ? itemBluep.maxStack : 99;
             foreach (var item in inv.items)
             {
-                if (item != null && item.itemName.Equals(itemBluep.itemName, System.StringComparison.OrdinalIgnoreCase) && item.amount < maxStack
-                    && string.IsNullOrEmpty(item.instanceId) && !item.CoHeSoRieng() && item.upgradeLevel == 0 && !item.CoDaNao && item.expireAbsDay == 0)
+                if (item != null && item.itemName.Equals(itemBluep.itemName, System.StringComparison.OrdinalIgnoreCase) && item.amount < maxStack && item.LaMonThuong)
                 {
                     item.amount += 1;
                     daGopVaoODoSan = true;

@@ -97,9 +97,7 @@ public partial class PlayerStats : NetworkBehaviour
         long cho = (long)oTrong * chong;
         foreach (InventoryItemData slot in inv.items)
         {
-            if (slot != null && ItemNameMatches(slot.itemName, mon.itemName) && slot.amount < chong
-                && string.IsNullOrEmpty(slot.instanceId) && !slot.CoHeSoRieng() && slot.upgradeLevel == 0
-                && !slot.CoDaNao && slot.expireAbsDay == 0)
+            if (slot != null && ItemNameMatches(slot.itemName, mon.itemName) && slot.amount < chong && slot.LaMonThuong)
                 cho += chong - slot.amount;
         }
         return (int)Math.Min((long)so, cho);

@@ -92,9 +92,7 @@ public partial class PlayerStats : NetworkBehaviour
         {
             foreach (var exist in inv.items)
             {
-                if (exist != null && ItemNameMatches(exist.itemName, itemData.itemName) && exist.amount < sizeLimit
-                    && string.IsNullOrEmpty(exist.instanceId) && !exist.CoHeSoRieng() && exist.upgradeLevel == 0
-                    && !exist.CoDaNao && exist.expireAbsDay == 0)
+                if (exist != null && ItemNameMatches(exist.itemName, itemData.itemName) && exist.amount < sizeLimit && exist.LaMonThuong)
                 {
                     int space = Mathf.Min(sizeLimit - exist.amount, remaining);
                     exist.amount += space;
@@ -140,9 +138,7 @@ public partial class PlayerStats : NetworkBehaviour
         if (itemData.isStackable && !isPet)
             foreach (var exist in inv.items)
             {
-                if (exist != null && ItemNameMatches(exist.itemName, itemData.itemName) && exist.amount < sizeLimit
-                    && string.IsNullOrEmpty(exist.instanceId) && !exist.CoHeSoRieng() && exist.upgradeLevel == 0
-                    && !exist.CoDaNao && exist.expireAbsDay == 0)
+                if (exist != null && ItemNameMatches(exist.itemName, itemData.itemName) && exist.amount < sizeLimit && exist.LaMonThuong)
                 {
                     remaining -= Mathf.Min(sizeLimit - exist.amount, remaining);
                     if (remaining <= 0) return amount;

@@ -84,6 +84,8 @@ public class InventoryItemData
     public int SoDaChiSo => daChiSo == null ? 0 : daChiSo.Length;
     /// <summary>Có bất kỳ đá nào (thường / đặc biệt).</summary>
     public bool CoDaNao => SoDaChiSo > 0 || !string.IsNullOrEmpty(daDacBiet);
+    /// <summary>Món thường (không GUID, hệ số riêng, cường hóa, đá hay hạn dùng): món mới cùng tên chồng thêm vào được.</summary>
+    public bool LaMonThuong => string.IsNullOrEmpty(instanceId) && !CoHeSoRieng() && upgradeLevel == 0 && !CoDaNao && expireAbsDay == 0;
 
     /// <summary>
     /// Chuỗi đại diện các chỉ số riêng của trang bị; "" khi không có gì khác mặc định.
