@@ -13,8 +13,7 @@ public partial class DatabaseManager : MonoBehaviour
         if (string.IsNullOrEmpty(user) || string.IsNullOrEmpty(oldPass) || string.IsNullOrEmpty(newPass)) return "Vui lòng nhập đầy đủ thông tin!";
         if (newPass.Length < 6) return "Mật khẩu mới phải chứa ít nhất 6 ký tự!";
 
-        string oldHash = HashPassword(oldPass);
-        string newHash = HashPassword(newPass);
+        string newHash = BamMatKhauCoMuoi(newPass);
 
         using (MySqlConnection conn = new MySqlConnection(connectionString))
         {
@@ -23,13 +22,11 @@ public partial class DatabaseManager : MonoBehaviour
                 conn.Open();
                 
                 // 1. Kiểm tra tài khoản có tồn tại và mật khẩu cũ có khớp không
-                using (MySqlCommand checkCmd = new MySqlCommand("SELECT COUNT(*) FROM accounts WHERE username = @user AND password = @oldPass", conn))
+                using (MySqlCommand checkCmd = new MySqlCommand("SELECT password FROM accounts WHERE username = @user", conn))
                 {
                     checkCmd.Parameters.AddWithValue("@user", user);
-                    checkCmd.Parameters.AddWithValue("@oldPass", oldHash);
                     
-                    int exists = Convert.ToInt32(checkCmd.ExecuteScalar());
-                    if (exists == 0) return "Tài khoản hoặc mật khẩu cũ không chính xác!";
+                    if (!KhopMatKhau(oldPass, checkCmd.ExecuteScalar() as string)) return "Tài khoản hoặc mật khẩu cũ không chính xác!";
                 }
 
                 // 2. Cập nhật mật khẩu mới

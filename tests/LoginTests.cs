@@ -34,6 +34,10 @@ public partial class LoginTests : IDisposable
         ui.btnRegister.onClick.Invoke();
         Assert.True(GameHost.RunUntil(() => ui.txtStatus.text == "Đăng ký tài khoản thành công!"), ui.txtStatus.text);
         Assert.True(GameHost.RunUntil(() => ui.panelLogin.activeSelf), "back to the login panel");
+        // The password is kept salted: not as its bare SHA-256, and not as the same string as another account's with that password.
+        string other = Register();
+        Assert.Equal(0, TestGame.Scalar("SELECT COUNT(*) FROM accounts WHERE username = @u AND password = SHA2('matkhau1', 256)", user));
+        Assert.NotEqual(TestGame.Text("SELECT password FROM accounts WHERE username = @u", other), TestGame.Text("SELECT password FROM accounts WHERE username = @u", user));
         TestGame.Sql("UPDATE accounts SET level = 7, coins = 1234 WHERE username = @u", user);
 
         ui.inputLoginUser.text = user;
@@ -115,10 +119,12 @@ public partial class LoginTests : IDisposable
         TestGame.Sql("UPDATE accounts SET banned_until = NOW() + INTERVAL 20 YEAR, ban_reason = NULL WHERE username = @u", user);
         Assert.Equal("Tài khoản của bạn đang bị khoá VĨNH VIỄN.", LogInOnScreen(user, TestGame.Pass).msg);
 
-        // A ban that has run out no longer stops the login.
-        TestGame.Sql("UPDATE accounts SET banned_until = NOW() - INTERVAL 1 HOUR WHERE username = @u", user);
+        // A ban that has run out no longer stops the login. The password here is stored as before salting (a bare SHA-256):
+        // it still logs in, and is stored salted from then on.
+        TestGame.Sql("UPDATE accounts SET banned_until = NOW() - INTERVAL 1 HOUR, password = SHA2('matkhau1', 256) WHERE username = @u", user);
         Assert.Equal((true, "Đăng nhập thành công!"), LogInOnScreen(user, TestGame.Pass));
         Assert.NotNull(TestGame.Player(user));
+        Assert.StartsWith("pbkdf2$", TestGame.Text("SELECT password FROM accounts WHERE username = @u", user));
     }
 
     [Fact]

@@ -410,7 +410,7 @@ public partial class DatabaseManager : MonoBehaviour
         }
     }
 
-    // Mã hóa mật khẩu bằng SHA256 (Client sẽ dùng hàm này để Hash trước khi gửi đi, Server dùng để xác thực)
+    // Băm SHA256 không muối: cách lưu cũ, chỉ còn để nhận ra mật khẩu của tài khoản tạo trước khi có muối (xem KhopMatKhau)
     public string HashPassword(string pass)
     {
         if (string.IsNullOrEmpty(pass)) return "";
@@ -426,26 +426,51 @@ public partial class DatabaseManager : MonoBehaviour
         }
     }
 
+    // Băm mật khẩu để lưu: PBKDF2-SHA256 với muối ngẫu nhiên riêng, dạng "pbkdf2$muối$băm" (vừa cột password 64 ký tự)
+    public string BamMatKhauCoMuoi(string pass, byte[] muoi = null)
+    {
+        if (muoi == null) { muoi = new byte[16]; using (RandomNumberGenerator rng = RandomNumberGenerator.Create()) rng.GetBytes(muoi); }
+        using (Rfc2898DeriveBytes pbkdf2 = new Rfc2898DeriveBytes(pass, muoi, 100000, HashAlgorithmName.SHA256))
+            return "pbkdf2$" + Convert.ToBase64String(muoi) + "$" + Convert.ToBase64String(pbkdf2.GetBytes(24));
+    }
+
+    // So mật khẩu gõ vào với chuỗi đã lưu; tài khoản cũ còn lưu SHA256 không muối thì so theo HashPassword
+    public bool KhopMatKhau(string pass, string daLuu)
+    {
+        if (string.IsNullOrEmpty(pass) || string.IsNullOrEmpty(daLuu)) return false;
+        string[] phan = daLuu.Split('$');
+        if (phan.Length == 3 && phan[0] == "pbkdf2") return BamMatKhauCoMuoi(pass, Convert.FromBase64String(phan[1])) == daLuu;
+        return HashPassword(pass) == daLuu;
+    }
+
     // ==================================================
     // HÀM XÁC THỰC ĐĂNG NHẬP
     // ==================================================
-    // Băm mật khẩu rồi so với tài khoản trong CSDL.
+    // So mật khẩu với tài khoản trong CSDL; tài khoản cũ (SHA256 không muối) được lưu lại có muối ngay khi đăng nhập đúng.
     public bool XacThucDangNhap(string user, string pass)
     {
         if (string.IsNullOrEmpty(user) || string.IsNullOrEmpty(pass)) return false;
-        string h = HashPassword(pass);
         using (MySqlConnection conn = new MySqlConnection(connectionString))
         {
             try
             {
                 conn.Open();
-                string sql = "SELECT 1 FROM accounts WHERE username = @user AND password = @pass LIMIT 1";
+                string sql = "SELECT password FROM accounts WHERE username = @user LIMIT 1";
+                string daLuu;
                 using (MySqlCommand cmd = new MySqlCommand(sql, conn))
                 {
                     cmd.Parameters.AddWithValue("@user", user);
-                    cmd.Parameters.AddWithValue("@pass", h);
-                    return cmd.ExecuteScalar() != null;
+                    daLuu = cmd.ExecuteScalar() as string;
                 }
+                if (!KhopMatKhau(pass, daLuu)) return false;
+                if (!daLuu.StartsWith("pbkdf2$"))
+                    using (MySqlCommand cmd = new MySqlCommand("UPDATE accounts SET password = @pass WHERE username = @user", conn))
+                    {
+                        cmd.Parameters.AddWithValue("@user", user);
+                        cmd.Parameters.AddWithValue("@pass", BamMatKhauCoMuoi(pass));
+                        cmd.ExecuteNonQuery();
+                    }
+                return true;
             }
             catch (Exception e)
             {
@@ -460,7 +485,7 @@ public partial class DatabaseManager : MonoBehaviour
     {
         if (string.IsNullOrEmpty(pass))
             return DocTaiKhoan(null, null, true); // mật khẩu rỗng: luôn trả kết quả thất bại
-        return DocTaiKhoan(user, HashPassword(pass), true);
+        return DocTaiKhoan(user, pass, true);
     }
 
     // Đọc dữ liệu tài khoản SAU KHI đã biết chắc danh tính — không lọc theo mật khẩu.
@@ -470,25 +495,24 @@ public partial class DatabaseManager : MonoBehaviour
     }
 
     // DÙNG CHUNG: đọc dữ liệu tài khoản, kèm thông báo nếu tài khoản đang bị khoá.
-    private LoginResult DocTaiKhoan(string user, string hashedPass, bool canMatKhau)
+    private LoginResult DocTaiKhoan(string user, string pass, bool canMatKhau)
     {
         LoginResult res = new LoginResult { success = false, charName = "", gender = 0, level = 1, coins = 0, diamonds = 0, inventoryData = "", currentXP = 0f, currentHealth = 100f, deliveryData = "", mailData = "", cookingData = "", miningData = "", skillData = "", minigameData = "", crimePoints = 0, crimeNgay = -1, isBanned = false, banMessage = "" };
-        if (string.IsNullOrEmpty(user) || (canMatKhau && string.IsNullOrEmpty(hashedPass))) return res;
+        if (string.IsNullOrEmpty(user) || (canMatKhau && string.IsNullOrEmpty(pass))) return res;
 
         using (MySqlConnection conn = new MySqlConnection(connectionString))
         {
             try
             {
                 conn.Open();
-                string sql = "SELECT is_admin, char_name, gender, level, current_xp, current_health, coins, diamonds, inventory_data, delivery_data, mail_data, cooking_data, mining_data, skill_data, pets_data, minigame_data, IFNULL(crime_points, 0) AS crime_points, IFNULL(crime_ngay, -1) AS crime_ngay, banned_until, ban_reason FROM accounts WHERE username = @user" + (canMatKhau ? " AND password = @pass" : "");
+                string sql = "SELECT is_admin, char_name, gender, level, current_xp, current_health, coins, diamonds, inventory_data, delivery_data, mail_data, cooking_data, mining_data, skill_data, pets_data, minigame_data, IFNULL(crime_points, 0) AS crime_points, IFNULL(crime_ngay, -1) AS crime_ngay, banned_until, ban_reason, password FROM accounts WHERE username = @user";
                 using (MySqlCommand cmd = new MySqlCommand(sql, conn))
                 {
                     cmd.Parameters.AddWithValue("@user", user);
-                    if (canMatKhau) cmd.Parameters.AddWithValue("@pass", hashedPass);
 
                     using (MySqlDataReader reader = cmd.ExecuteReader())
                     {
-                        if (reader.Read())
+                        if (reader.Read() && (!canMatKhau || KhopMatKhau(pass, reader["password"] as string)))
                         {
                             res.success = true;
                             res.isAdmin = reader["is_admin"] != DBNull.Value ? Convert.ToInt32(reader["is_admin"]) : 0;
@@ -724,7 +748,7 @@ public partial class DatabaseManager : MonoBehaviour
             return "Tên nhân vật phải chứa từ 2 đến 20 ký tự!";
         string cleanCharName = charName.Trim();
 
-        string h = HashPassword(pass);
+        string h = BamMatKhauCoMuoi(pass);
 
         using (MySqlConnection conn = new MySqlConnection(connectionString))
         {
