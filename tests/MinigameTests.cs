@@ -920,6 +920,7 @@ public class MinigameTests : IDisposable
         Ui<UnityEngine.UI.Button>(npc, "btnDangKy").onClick.Invoke();
         Assert.True(GameHost.RunUntil(() => Noticed("Bạn quá mệt! Mỗi ván tốn 20 sức khoẻ"), 1f), string.Join("\n", notices));
         Assert.False(SurvivalMatchManager.Instance.DangCho(a));
+        Assert.Equal("Đăng ký (-20 sức khoẻ)", Ui<TMPro.TextMeshProUGUI>(npc, "txtNutDangKy").text);
 
         // Midnight closes the day: A (second, online) is paid at once with the second's aura; B's prize and aura (first) wait for him; the day's rows go.
         Clock.AdminAdvanceToNextDay();

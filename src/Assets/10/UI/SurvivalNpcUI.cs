@@ -81,8 +81,12 @@ public class SurvivalNpcUI : MonoBehaviour
 
         if (daDangKy) PlayerSurvival.Local.CmdHuyDangKy();
         else          PlayerSurvival.Local.CmdDangKy();
+    }
 
-        daDangKy = !daDangKy;
+    // Server trả lời: người này còn trong hàng chờ hay không (bị từ chối, đã huỷ, hay đã vào trận thì không).
+    public void NhanDangKy(bool dangCho)
+    {
+        daDangKy = dangCho;
         CapNhatNut();
     }
 

@@ -101,7 +101,9 @@ public class PlayerSurvival : NetworkBehaviour
                       $"cần còn trên {20f:0} mới đăng ký được. Ăn gì đó rồi quay lại nhé.");
             return;
         }
-        ServerBao(SurvivalMatchManager.Instance.ServerDangKy(TenTaiKhoan));
+        string cau = SurvivalMatchManager.Instance.ServerDangKy(TenTaiKhoan);
+        TargetDangCho(Owner, SurvivalMatchManager.Instance.DangCho(TenTaiKhoan));
+        ServerBao(cau);
     }
 
     /// <summary>Rút khỏi hàng chờ.</summary>
@@ -109,7 +111,9 @@ public class PlayerSurvival : NetworkBehaviour
     public void CmdHuyDangKy()
     {
         if (SurvivalMatchManager.Instance == null) return;
-        ServerBao(SurvivalMatchManager.Instance.ServerHuyDangKy(TenTaiKhoan));
+        string cau = SurvivalMatchManager.Instance.ServerHuyDangKy(TenTaiKhoan);
+        TargetDangCho(Owner, false);
+        ServerBao(cau);
     }
 
     /// <summary>Xin bảng talnetix danh hôm nay.</summary>
@@ -229,6 +233,9 @@ public class PlayerSurvival : NetworkBehaviour
     public void ServerGuiTran(SVTranMsg m) => TargetTran(Owner, m);
 
     [Server]
+    public void ServerBaoDangCho(bool dangCho) => TargetDangCho(Owner, dangCho);
+
+    [Server]
     public void ServerBaoRuongMo(int chiSo)
     {
         TargetRuongMo(Owner, chiSo);
@@ -261,6 +268,13 @@ public class PlayerSurvival : NetworkBehaviour
     private void TargetBao(NetworkConnection c, string cau)
     {
         GameNotice.Show(cau, GameNotice.Kind.Info);
+    }
+
+    /// <summary>Server báo người này còn trong hàng chờ hay không — nút của bảng đăng ký theo đó.</summary>
+    [TargetRpc]
+    private void TargetDangCho(NetworkConnection c, bool dangCho)
+    {
+        SurvivalNpcUI.Instance?.NhanDangKy(dangCho);
     }
 
     [TargetRpc]
@@ -362,6 +376,7 @@ public class PlayerSurvival : NetworkBehaviour
         GameAudioManager.Play("gong");
         // Client không tự dựng map — chỉ nhận hạt giống và mở HUD.
         SurvivalWorldView.HatGiong = hatGiong;
+        SurvivalNpcUI.Instance?.NhanDangKy(false);   // vào trận là rời hàng chờ
         TuyetKyCuoi = "";
         TkDaDungCuoi = false;
         NoCuoi = 0f;

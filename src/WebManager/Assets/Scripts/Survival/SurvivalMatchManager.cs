@@ -267,6 +267,7 @@ public class SurvivalMatchManager : MonoBehaviour
             if (!ps.DuSucKhoeVaoTran)
             {
                 ps.ServerBao("Bạn quá mệt nên bị loại khỏi trận Sương Quên (mỗi ván tốn " + $"{20f:0} sức khoẻ). Nghỉ ngơi rồi đăng ký lại nhé.");
+                ps.ServerBaoDangCho(false);
                 continue;
             }
             duDieuKien.Add((tk, ps));
@@ -288,6 +289,7 @@ public class SurvivalMatchManager : MonoBehaviour
             if (!ps.ServerTruPhiVaoTran())
             {
                 ps.ServerBao("Không trừ được sức khoẻ, bạn chưa được vào trận. Đăng ký lại nhé.");
+                ps.ServerBaoDangCho(false);
                 continue;
             }
             var n = new SVNguoiChoi { taiKhoan = taiKhoan, tenNhanVat = ps.TenNhanVat };
