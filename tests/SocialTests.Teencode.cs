@@ -60,7 +60,7 @@ public partial class SocialTests
     [Fact]
     public void TeencodeBoardPostLikeRepostExchangeBoostAndDelete()
     {
-        var a = Member("diamonds = 20, coins = 100000");
+        var a = Member("diamonds = 20, coins = 600000");
         var b = Member(newClient: true);
         // Bạn Bè ▸ Teencode: the wallet; a post in three icons lands on top of the Mới feed; a second within 30 s is refused.
         OpenBoard(a);
@@ -80,20 +80,24 @@ public partial class SocialTests
         Press("The9");
         Assert.True(Showing("DanhSach", "đăng lại bài của " + a.playerName.Value), Shows("DanhSach"));
 
-        // a: coins → Ruby is closed (a daily allowance of 0); 10 KC → 30 Ruby; boosting takes 30; deleting marks the post gone.
+        // a: coins → Ruby up to the day's 50 (500,000 coins), then refused; 10 KC → 30 Ruby; boosting takes 30; deleting marks the post gone.
         OpenBoard(a);
         Press("The6");
+        Type("OSoDoi", "60");
+        Press("DoiXu");
+        Assert.True(GameHost.RunUntil(() => Said("Đã đổi 500,000 xu lấy 50 Ruby.")));
+        Assert.Equal(100000, a.coins.Value);
         Type("OSoDoi", "10");
         Press("DoiXu");
         Assert.True(GameHost.RunUntil(() => Said("Hôm nay đã đổi đủ Ruby từ xu")));
         Type("OSoDoi", "10");
         Press("DoiKc");
-        Assert.True(Showing("Vi", "Ruby: <b>31</b>"), Shows("Vi"));
+        Assert.True(Showing("Vi", "Ruby: <b>81</b>"), Shows("Vi"));
         Assert.Equal(10, a.diamonds.Value);
         Press("The0");
         Press($"Bai{id}/Day");
         Assert.True(Showing($"Bai{id}/MoTa", "đang được đẩy"), Shows($"Bai{id}/MoTa"));
-        Assert.True(Showing("Vi", "Ruby: <b>1</b>"), Shows("Vi"));
+        Assert.True(Showing("Vi", "Ruby: <b>51</b>"), Shows("Vi"));
         Press($"Bai{id}/Xoa");
         Assert.True(Showing($"Bai{id}/MoTa", "đã ẩn"), Shows($"Bai{id}/MoTa"));
     }

@@ -717,7 +717,7 @@ public class TeencodeServer : MonoBehaviour
         GuiVi(p);
     }
 
-    /// <summary>Xu → Ruby (10.000 xu = 1 Ruby); kim cương → Ruby (1 kim cương = 3 Ruby).</summary>
+    /// <summary>Xu → Ruby (10.000 xu = 1 Ruby, tối đa 50 Ruby mỗi ngày); kim cương → Ruby (1 kim cương = 3 Ruby).</summary>
     public static void DoiRuby(PlayerStats p, bool kimCuong, int soDonVi)
     {
         if (!SanSang(p) || soDonVi <= 0 || soDonVi > 100000) return;
@@ -725,7 +725,7 @@ public class TeencodeServer : MonoBehaviour
 
         if (!kimCuong)
         {
-            int conLai = 0 - v.rubyXuNgay;
+            int conLai = 50 - v.rubyXuNgay;
             if (conLai <= 0) { Bao(p, "Hôm nay đã đổi đủ Ruby từ xu, mai đổi tiếp nhé!"); return; }
             int ruby = Mathf.Min(soDonVi, conLai);
             long xu = (long)ruby * 10000L;
