@@ -418,7 +418,7 @@ public partial class PlayerStats : NetworkBehaviour
         bool stackable = gameItem != null && gameItem.isStackable
                          && string.IsNullOrEmpty(mon.instanceId) && !mon.CoHeSoRieng()
                          && mon.upgradeLevel == 0 && !mon.CoDaNao;
-        int sizeLimit = (stackable && gameItem.maxStack > 0) ? gameItem.maxStack : 1;
+        int sizeLimit = stackable ? (gameItem.maxStack > 0 ? gameItem.maxStack : 99) : 1;
         int remaining = soLuong;
 
         if (stackable)
